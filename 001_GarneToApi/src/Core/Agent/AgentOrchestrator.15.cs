@@ -1,0 +1,6 @@
+namespace GarneTo.Api.Core.Agent
+{
+    public sealed partial class AgentOrchestrator : IAgentOrchestrator
+    {
+    }
+}

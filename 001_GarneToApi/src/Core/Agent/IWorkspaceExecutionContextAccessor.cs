@@ -1,0 +1,18 @@
+using System;
+using Microsoft.Extensions.Options;
+using GarneTo.Api.Configuration;
+
+namespace GarneTo.Api.Core.Agent;
+
+/// <summary>
+/// Workspace root for the current execution.
+/// </summary>
+public interface IWorkspaceExecutionContextAccessor
+{
+    string CurrentWorkspaceRoot { get; }
+
+    /// <summary>
+    /// Sets the workspace root until the returned handle is disposed.
+    /// </summary>
+    IDisposable BeginScope(string workspaceRoot);
+}

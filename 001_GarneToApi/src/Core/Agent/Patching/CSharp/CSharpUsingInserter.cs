@@ -1,0 +1,30 @@
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using System.Linq;
+
+namespace GarneTo.Api.Core.Agent.Patching.CSharp;
+
+public sealed class CSharpUsingInserter
+{
+    public string AddUsing(
+        string sourceCode,
+        string namespaceName)
+    {
+        var root = CSharpSyntaxTree.ParseText(sourceCode ?? string.Empty).GetCompilationUnitRoot();
+
+        // Compares the directive's name text with ordinal equality, so aliased and static usings
+        // with that name also count as present.
+        var exists = root.Usings.Any(u => string.Equals(u.Name?.ToString(), namespaceName, StringComparison.Ordinal));
+        if (exists)
+        {
+            // Returns the text unchanged when the directive is already there, so repeated calls do
+            // not add duplicates.
+            return root.ToFullString();
+        }
+
+        var usingDirective = SyntaxFactory.UsingDirective(SyntaxFactory.ParseName(namespaceName));
+        var updatedRoot = root.AddUsings(usingDirective);
+
+        return updatedRoot.ToFullString();
+    }
+}

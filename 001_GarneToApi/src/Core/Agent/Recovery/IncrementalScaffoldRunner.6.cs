@@ -1,0 +1,5 @@
+namespace GarneTo.Api.Core.Agent.Recovery;
+
+public sealed partial class IncrementalScaffoldRunner
+{
+}

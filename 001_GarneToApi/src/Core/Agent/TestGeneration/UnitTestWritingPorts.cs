@@ -1,0 +1,30 @@
+using GarneTo.Api.Core.Agent.Channels.Models;
+using GarneTo.Api.Core.Agent.Code.Models;
+using GarneTo.Api.Core.Agent.TestFirst;
+
+namespace GarneTo.Api.Core.Agent.TestGeneration;
+
+/// <summary>Starts one named step, so the timeline says where the phase is.</summary>
+public delegate IUnitTestStep UnitTestStepStarter(string kind, string summary);
+
+/// <summary>One step in progress; finish it exactly once.</summary>
+public interface IUnitTestStep
+{
+	/// <summary>Marks the step finished with an outcome and a one-line detail.</summary>
+	void Finish(string outcome, string? detail);
+}
+
+/// <summary>Everything the unit-test writing flow reaches outside itself through.</summary>
+public sealed record UnitTestWritingPorts(
+	GarneTo.Cloud.ModelGateway.IModelProvider Provider,
+	CodeToolchainTool Toolchain,
+	TestFirstGateRunner Gate,
+	PartyActionConfirmation? MayInstall,
+	UnitTestStepStarter StartStep)
+{
+	/// <summary>Asks before running a command whose consequence is the project's own.</summary>
+	public Func<string, string, CancellationToken, Task<bool>> MayRun { get; init; } = (_, _, _) => Task.FromResult(true);
+
+	/// <summary>Asks before writing a file, as the tool's own confirmation would.</summary>
+	public Func<string, string, string, string, CancellationToken, Task<bool>> MayWrite { get; init; } = (_, _, _, _, _) => Task.FromResult(true);
+}

@@ -1,0 +1,16 @@
+namespace GarneTo.Api.Core.Agent.Workspace.Symbols;
+
+/// <summary>
+/// Kinds of code symbol recorded in the symbol graph.
+/// </summary>
+public enum CodeSymbolKind
+{
+    Namespace,
+    Class,
+    Interface,
+    Struct,
+    Record,
+    Method,
+    Property,
+    Constructor
+}

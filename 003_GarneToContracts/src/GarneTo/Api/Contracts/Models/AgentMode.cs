@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace GarneTo.Api.Contracts.Models;
+
+/// <summary>
+/// Serialized by member name, so renaming a member changes the JSON contract.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum AgentMode
+{
+    Planning,
+    Executing
+}
