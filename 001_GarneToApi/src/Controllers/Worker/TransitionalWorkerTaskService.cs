@@ -447,7 +447,7 @@ public sealed class TransitionalWorkerTaskService : ITransitionalWorkerTaskServi
         RunId: history.RunId ?? history.TaskId,
         TaskId: history.TaskId,
         Status: history.IsCompleted ? "completed" : history.IsFailed ? "failed" : "running",
-        SubmittedAtUtc: history.LastUpdatedUtc,
+        StartedAtUtc: history.LastUpdatedUtc,
         CompletedAtUtc: history.IsRunning ? null : history.LastUpdatedUtc,
         ConversationId: history.ConversationId,
         Objective: history.Objective,
