@@ -17,21 +17,6 @@ public sealed class AgentSafetyApproval
     public bool HighRiskApproved { get; init; }
 }
 
-public enum AgentStatusSeverity
-{
-    [JsonPropertyName("info")]
-    Info,
-
-    [JsonPropertyName("warning")]
-    Warning,
-
-    [JsonPropertyName("error")]
-    Error,
-
-    [JsonPropertyName("success")]
-    Success
-}
-
 /// <summary>
 /// One status update in the stream. IsTerminal and RequiresUserAction both default to false, so
 /// only events that set them end a run or ask the user to act.

@@ -9,5 +9,13 @@ namespace GarneTo.Api.Contracts.Models;
 public enum AgentMode
 {
     Planning,
-    Executing
+    Executing,
+    Agent,
+    Ask,
+    Author,
+    Chat,
+    Execute,
+    Execution,
+    Interactive,
+    Plan
 }

@@ -17,5 +17,13 @@ public enum ExecutionPolicyMode
     ChangedFilesOnly,
     ScopedMultiFile,
     ReviewOnly,
-    Autonomous
+    Autonomous,
+    DryRunOnly,
+    EditAny,
+    BoundedAutonomy,
+    AutomatedWorkspaceEdit,
+    Chat,
+    ConservativePatch,
+    ReviewedGeneration,
+    ReviewedMultiFile
 }

@@ -12,5 +12,15 @@ public enum RequestStage
     Planned,
     Executing,
     Completed,
-    Failed
+    Failed,
+    Intent,
+    Plan,
+    Planner,
+    Planning,
+    Investigate,
+    Execute,
+    Execution,
+    Executor,
+    Reconciliation,
+    Finalization
 }
