@@ -48,7 +48,7 @@ public static partial class RedactionMarkup
         return redacted;
     }
 
-    private static string RedactLine(string line)
+    internal static string RedactLine(string line)
     {
         var result = line;
         result = SensitiveQuotedValueRegex().Replace(result, static match => match.Groups["key"].Value + match.Groups["delimiter"].Value + match.Groups["quote"].Value + "[REDACTED]" + match.Groups["quote"].Value);

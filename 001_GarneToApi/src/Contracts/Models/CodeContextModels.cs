@@ -15,10 +15,10 @@ public sealed class CodeContextSection
     public string Purpose { get; set; } = string.Empty;
 
     [JsonPropertyName("startLine")]
-    public int StartLine { get; set; }
+    public int? StartLine { get; set; }
 
     [JsonPropertyName("endLine")]
-    public int EndLine { get; set; }
+    public int? EndLine { get; set; }
 
     [JsonPropertyName("content")]
     public string Content { get; set; } = string.Empty;

@@ -71,14 +71,32 @@ public sealed class PlanStepResult
     [JsonPropertyName("type")]
     public string Type { get; set; } = string.Empty;
 
+    [JsonPropertyName("action")]
+    public string? Action { get; set; }
+
     [JsonPropertyName("targetPath")]
     public string? TargetPath { get; set; }
+
+    [JsonPropertyName("description")]
+    public string? Description { get; set; }
 
     [JsonPropertyName("content")]
     public string Content { get; set; } = string.Empty;
 
+    [JsonPropertyName("diff")]
+    public string? Diff { get; set; }
+
+    [JsonPropertyName("changedOldLineCount")]
+    public int ChangedOldLineCount { get; set; }
+
+    [JsonPropertyName("changedNewLineCount")]
+    public int ChangedNewLineCount { get; set; }
+
     [JsonPropertyName("noChangesDetected")]
     public bool NoChangesDetected { get; set; }
+
+    [JsonPropertyName("requiresExplicitReview")]
+    public bool RequiresExplicitReview { get; set; }
 }
 
 /// <summary>
@@ -91,8 +109,6 @@ public sealed record ClarificationOption(
 
 public sealed class NarrationPlanStep
 {
-    [JsonPropertyName("title")]
-    public string Title { get; set; } = string.Empty;
 }
 
 public sealed class NarrationDecision
@@ -127,6 +143,4 @@ public sealed class NarrationDemoLogin
 /// </summary>
 public sealed class AgentRationale
 {
-    [JsonPropertyName("summary")]
-    public string Summary { get; set; } = string.Empty;
 }

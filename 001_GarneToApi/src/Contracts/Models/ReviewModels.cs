@@ -16,6 +16,8 @@ public sealed class AgentReviewHistoryEntry
 
 public sealed class AgentEvaluationAssertionResult
 {
+    [JsonPropertyName("success")]
+    public bool Success { get; init; }
 }
 
 public sealed class CodeReviewFinding
@@ -51,10 +53,10 @@ public sealed class ValidationDiagnosticError
     public string? File { get; set; }
 
     [JsonPropertyName("line")]
-    public int? Line { get; set; }
+    public int Line { get; set; }
 
     [JsonPropertyName("column")]
-    public int? Column { get; set; }
+    public int Column { get; set; }
 
     [JsonPropertyName("message")]
     public string Message { get; set; } = string.Empty;

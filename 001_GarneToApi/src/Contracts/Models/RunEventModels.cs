@@ -10,6 +10,13 @@ public sealed class AgentCommandExecutionEvent
     [JsonPropertyName("command")]
     public string Command { get; set; } = string.Empty;
 
+    [JsonPropertyName("workingDirectory")]
+    public string? WorkingDirectory { get; set; }
+
+    /// <summary>running, completed, failed or cancelled.</summary>
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+
     [JsonPropertyName("exitCode")]
     public int? ExitCode { get; set; }
 
@@ -21,6 +28,15 @@ public sealed class AgentCheckpointSummary
 {
     [JsonPropertyName("checkpointId")]
     public string CheckpointId { get; set; } = string.Empty;
+
+    [JsonPropertyName("taskId")]
+    public string? TaskId { get; set; }
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+
+    [JsonPropertyName("targetPath")]
+    public string? TargetPath { get; set; }
 
     [JsonPropertyName("changedFiles")]
     public IReadOnlyList<string> ChangedFiles { get; set; } = Array.Empty<string>();
@@ -82,4 +98,8 @@ public sealed class AgentBackgroundTaskState
 
     [JsonPropertyName("response")]
     public AgentResponse? Response { get; set; }
+
+    /// <summary>The action waiting for the user's decision, if any.</summary>
+    [JsonPropertyName("pendingAction")]
+    public Core.Agent.Approval.ActionRequest? PendingAction { get; set; }
 }
