@@ -2,6 +2,7 @@ using System.Threading;
 using PelvoRia.App;
 using PelvoRia.Cloud;
 using PelvoRia.Rendering;
+using PelvoRia.Worker;
 
 namespace PelvoRia;
 
@@ -56,7 +57,7 @@ public static class Program
                 interactive,
                 utf8,
                 TimeSpan.FromMilliseconds(250),
-                authenticator: authenticator);
+                cloud: authenticator);
             return await app.RunAsync(args, cancellation.Token);
         }
         finally { Console.CancelKeyPress -= handler; }

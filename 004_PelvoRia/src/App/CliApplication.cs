@@ -290,7 +290,7 @@ public sealed class CliApplication
                 timeout,
                 approvalSurfaceExpected,
                 ShowDiff: parsed.Has("diff"),
-                InteractiveOutput: outputIsTerminal,
+                OutputIsTerminal: outputIsTerminal,
                 settings) with { Model = selectedModel },
             cancellationToken);
     }

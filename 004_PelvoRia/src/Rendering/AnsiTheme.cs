@@ -143,11 +143,13 @@ public sealed class Theme
         [ThemeRole.Removed] = Escape(false, "#DF7A7A"),
         [ThemeRole.DiffAdded] = Escape(false, "#70C695", "#16241D"),
         [ThemeRole.DiffRemoved] = Escape(false, "#DF7A7A", "#2A181A"),
+        [ThemeRole.DiffContext] = Escape(false, "#9CA6B3"),
         [ThemeRole.Edit] = Escape(false, "#A79FE6"),
         [ThemeRole.Code] = Escape(false, "#72C3D4"),
         [ThemeRole.Emphasis] = Escape(true, "#E8ECF2"),
         [ThemeRole.Border] = Escape(false, "#2B3440"),
         [ThemeRole.CauseBorder] = Escape(false, "#4C8DFF"),
+        [ThemeRole.PhaseBorder] = Escape(false, "#3B556B"),
         [ThemeRole.PlanBorder] = Escape(false, "#3B556B"),
         [ThemeRole.ApprovalBorder] = Escape(false, "#B58A3C"),
         [ThemeRole.ApprovalTitle] = Escape(true, "#E2B85F")

@@ -51,7 +51,7 @@ public sealed class WorkerClient : IDisposable
         SendJsonAsync<JsonElement>(HttpMethod.Get, "/worker/v1/conversations/queue?sessionId=" + Uri.EscapeDataString(conversationId) + "&workspaceRoot=" + Uri.EscapeDataString(workspaceRoot), null, token);
 
     public Task AcknowledgeBackgroundResultAsync(string conversationId, string workspaceRoot, string id, CancellationToken token) =>
-        SendEmptyAsync(HttpMethod.Post, "/worker/v1/conversations/queue/" + Segment(id) + "/receipt", new { sessionId = conversationId, workspaceRoot, channel = "cli" }, token);
+        SendEmptyAsync(HttpMethod.Post, "/worker/v1/conversations/queue/" + Segment(id) + "/receipt", new { sessionId = conversationId, workspaceRoot, consumer = "cli" }, token);
 
     public Task<WorkerActionDecisionResponse> DecideActionAsync(string taskId, string actionId, WorkerActionDecisionRequest decision, CancellationToken cancellationToken) =>
         SendJsonAsync<WorkerActionDecisionResponse>(HttpMethod.Post, $"/worker/v1/tasks/{Segment(taskId)}/actions/{Segment(actionId)}/decision", decision, cancellationToken);
