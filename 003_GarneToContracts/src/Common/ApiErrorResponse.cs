@@ -1,10 +1,10 @@
 namespace GarneTo.Contracts.Common;
 
 /// <summary>
-/// CorrelationId is optional so errors raised before a correlation id exists can still be
-/// serialized.
+/// TraceId (the request's trace identifier, as the worker sets it) is optional so errors raised
+/// outside a request can still be serialized.
 /// </summary>
-public sealed record ApiError(string Code, string Message, string? CorrelationId = null);
+public sealed record ApiError(string Code, string Message, string? TraceId = null);
 public sealed record EndpointOwnership(string Operation, string Owner, string Method, string RouteTemplate);
 public sealed record CorrelationContext(string CorrelationId)
 {
