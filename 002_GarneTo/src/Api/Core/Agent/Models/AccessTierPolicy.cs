@@ -1,9 +1,9 @@
 namespace GarneTo.Api.Core.Agent.Models;
 
 public readonly record struct AccessTierRequest(
-    bool IsByok,
+    bool HasByokKey,
     bool IsAuthenticated,
-    bool IsPaidPlan);
+    bool IsPaid);
 
 public static class AccessTierPolicy
 {
@@ -11,12 +11,12 @@ public static class AccessTierPolicy
     {
         // Own-key access wins over plan and sign-in state, so an unauthenticated own-key user
         // still resolves to Byok.
-        if (request.IsByok) 
+        if (request.HasByokKey) 
 {
  return AccessTier.Byok;
 }
 
         // Paid needs both sign-in and a paid plan; either flag alone falls back to Free.
-        return request.IsAuthenticated && request.IsPaidPlan ? AccessTier.Paid : AccessTier.Free;
+        return request.IsAuthenticated && request.IsPaid ? AccessTier.Paid : AccessTier.Free;
     }
 }

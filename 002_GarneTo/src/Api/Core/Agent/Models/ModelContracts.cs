@@ -14,6 +14,14 @@ public enum ModelCapability
     Embeddings,
     Local,
     Api,
+    TextGeneration,
+    Streaming,
+    Chat,
+    Agentic,
+    CodePatch,
+    StructuredOutput,
+    LongContext,
+    VisionAnalysis,
 }
 
 public enum AccessTier
@@ -21,6 +29,8 @@ public enum AccessTier
     Free,
     Paid,
     Byok,
+    Standard,
+    ByokExternal,
 }
 
 public interface IModelProvider

@@ -2,10 +2,11 @@ namespace GarneTo.Api.Core.Agent.Models;
 
 /// <summary>
 /// Zero estimated tokens always fits any budget; vision can be demanded here or through required
-/// capabilities.
+/// capabilities. The capability is the routing stage key; the other names callers pass for the
+/// same thing (images, input tokens, task kind) fold into the members the router reads.
 /// </summary>
 public sealed record CanonicalRouteRequest(
-    string Stage,
+    string Capability,
     TaskComplexity Complexity,
     AccessTier Tier,
     IReadOnlyList<ModelCapability> RequiredCapabilities,
@@ -15,7 +16,27 @@ public sealed record CanonicalRouteRequest(
     RoutingMode Mode = RoutingMode.Auto,
     string? FixedModelId = null,
     bool FixedFallbackAllowed = false,
-    string? ByokProvider = null);
+    string? ByokProvider = null,
+    string? TaskKind = null,
+    bool HasImages = false,
+    string? StageName = null,
+    bool RequireStructuredOutput = false,
+    int EstimatedInputTokens = 0,
+    string? RoutingCouncilId = null)
+{
+    public string Stage => Capability;
+
+    public bool RequiresVision { get; init; } = RequiresVision || HasImages;
+
+    public int EstimatedPromptTokens { get; init; } = Math.Max(EstimatedPromptTokens, EstimatedInputTokens);
+
+    public string? TaskType { get; init; } = TaskType ?? TaskKind ?? RoutingCouncilId ?? StageName;
+
+    public IReadOnlyList<ModelCapability> RequiredCapabilities { get; init; } =
+        RequireStructuredOutput && !RequiredCapabilities.Contains(ModelCapability.StructuredOutput)
+            ? [.. RequiredCapabilities, ModelCapability.StructuredOutput]
+            : RequiredCapabilities;
+}
 
 /// <summary>
 /// On failure Provider, ModelId and Profile are null and FailureReason explains why.

@@ -23,6 +23,10 @@ public enum RoutingMode
 {
     Auto,
     Fixed,
+    Cascade,
+    FixedModel,
+    UserFixed,
+    CloudManaged,
 }
 
 /// <summary>
