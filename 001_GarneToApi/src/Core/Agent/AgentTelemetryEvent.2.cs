@@ -42,20 +42,6 @@ internal enum BackgroundWorkKind
     CommitDraft
 }
 
-/// <summary>
-/// The coarse taxonomy of where an investigation stands on its suspects.
-/// </summary>
-public enum CandidateStatus
-{
-    /// <summary>
-    /// There is no converter attribute here, so System.Text.Json writes these as numbers unless its
-    /// options add one. Unexamined is 0, the default.
-    /// </summary>
-    Unexamined,
-    Eliminated,
-    Confirmed
-}
-
 public enum CompactionTier
 {
     Tier0,

@@ -86,7 +86,7 @@ public sealed partial class DiffService : IDiffService
         var liveMethods = _methodCatalogService.ExtractMethods(
             targetPath,
             liveFileSection.Content,
-            anchorStartLine: 1,
+            baseLine: 1,
             intent.RelevantSections
                 .Where(section => SectionMatchesTargetPath(section, targetPath))
                 .SelectMany(section => section.Members)
@@ -94,7 +94,7 @@ public sealed partial class DiffService : IDiffService
         var liveSymbols = _methodCatalogService.ExtractSymbols(
             targetPath,
             liveFileSection.Content,
-            anchorStartLine: 1,
+            baseLine: 1,
             intent.RelevantSections
                 .Where(section => SectionMatchesTargetPath(section, targetPath))
                 .SelectMany(section => section.Members)
@@ -102,8 +102,8 @@ public sealed partial class DiffService : IDiffService
         var rebaseResult = _anchorModificationEngine.Apply(
             targetPath,
             targetLines.Select(line => line.Display).ToArray(),
-            anchorStartLine: 1,
-            anchorScope: new AnchorScope(rebasedTarget.Value.StartLine, rebasedTarget.Value.EndLine),
+            fileBaseLine: 1,
+            scope: new AnchorScope(rebasedTarget.Value.StartLine, rebasedTarget.Value.EndLine),
             edits: edits,
             methods: liveMethods,
             symbols: liveSymbols);

@@ -13,14 +13,6 @@ namespace GarneTo.Api.Core.Agent;
 public sealed partial class DiffService : IDiffService
 {
     private static readonly Regex IdentifierPattern = new("[A-Za-z_][A-Za-z0-9_]*", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private readonly partial struct ComparableLine : IEquatable<ComparableLine>
-    {
-        public ComparableLine(string display, string comparable)
-        {
-            Display = display;
-            Comparable = comparable;
-        }
-    }
 
     // ---------------------------------------------------------------------
     // Core diff algorithm.

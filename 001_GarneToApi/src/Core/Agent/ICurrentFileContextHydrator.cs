@@ -12,9 +12,9 @@ public interface ICurrentFileContextHydrator
     /// <summary>True when the active file was hydrated as context; otherwise
     /// failureReason says why not.</summary>
     bool TryHydrate(
-        string workspaceRoot,
-        string targetPath,
-        IReadOnlyList<string> approvedScope,
-        out CodeContextSection section,
-        out string failureReason);
+        string? workspaceRoot,
+        string? targetPath,
+        IReadOnlyList<string>? approvedScope,
+        out CodeContextSection? section,
+        out string? failureReason);
 }

@@ -105,18 +105,6 @@ public enum InvestigationQuestionStatus
 }
 
 /// <summary>
-/// How a retry changes the investigation; Blocked means no retry is made.
-/// </summary>
-public enum InvestigationRetryMutation
-{
-    None,
-    EscalateProfile,
-    CompactObservations,
-    FullCompaction,
-    Blocked
-}
-
-/// <summary>
 /// Why an investigation tool call failed; None means it did not.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<InvestigationToolFailureKind>))]

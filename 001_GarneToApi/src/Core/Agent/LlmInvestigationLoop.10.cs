@@ -92,7 +92,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             if (!searchedASingleFile)
             {
                 var role = roles.Classify(candidate);
-                if (role != SourceFileRole.Application && !includedRoles.Contains(role))
+                if (role != SourceFileRole.Source && !includedRoles.Contains(role))
                 {
                     leftOut.Add((candidate, role));
                     continue;

@@ -23,18 +23,6 @@ public sealed partial class PromptResolver : IPromptResolver
         "add", "update", "change", "modify", "fix", "create", "build", "implement", "enable", "find",
         "file", "files", "code", "project", "repo", "repository", "service", "system"
     };
-    private static readonly System.Text.RegularExpressions.Regex UiRestyleSignal = new(
-        @"\b(re-?style|re-?styling|re-?design|revamp|re-?theme|modernize|modernise)\b"
-        + @"|\b(improve|enhance|polish|upgrade|refresh|clean\s*up|beautify|overhaul)\b[^.\n]{0,40}"
-            + @"\b(ui|ux|design|styl|theme|look|layout|interface|frontend|front-end|css|appearance|visual|dashboard)\b"
-        + @"|\bmake\b[^.\n]{0,40}\b(it|the\s+\w+|this)\b[^.\n]{0,20}\b(look|feel)\b"
-            + @"[^.\n]{0,20}\b(modern|professional|nicer|prettier|cleaner|polished|enterprise|beautiful|slick)\b"
-        + @"|\b(add|introduce|apply|enable)\b[^.\n]{0,30}"
-            + @"\b(dark\s*mode|light\s*mode|dark/light|a\s+theme|theming|icons?|an?\s+enterprise\s+(theme|style|look))\b"
-        + @"|\b(enterprise|professional|modern|corporate)\b[^.\n]{0,20}\b(styl|theme|look|design|ui|ux)\b",
-        System.Text.RegularExpressions.RegexOptions.Compiled
-            | System.Text.RegularExpressions.RegexOptions.IgnoreCase
-            | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
     private static readonly IReadOnlyDictionary<string, string> ExecutionPayloadParts =
         new Dictionary<string, string>

@@ -44,7 +44,7 @@ public static class WorkspaceOutline
             // Classify wants an absolute, OS-separated path, so the relative '/' path is turned
             // back before joining the root.
             var role = roles.Classify(Path.Combine(workspaceRoot, path.Replace('/', Path.DirectorySeparatorChar)));
-            if (role == SourceFileRole.Production)
+            if (role == SourceFileRole.Source)
             {
                 appFiles.Add(path);
             }
