@@ -1,4 +1,3 @@
-using GarneTo.Api.Core.Agent.Scaffolds;
 using GarneTo.Api.Infrastructure.LLM;
 
 namespace GarneTo.Api.Core.Agent.Recovery;

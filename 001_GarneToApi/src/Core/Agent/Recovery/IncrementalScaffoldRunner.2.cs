@@ -1,10 +1,8 @@
 using System.Text.Json;
 using System.Threading;
 using GarneTo.Api.Core.Agent.Completion;
-using GarneTo.Api.Core.Agent.Executor.Tools;
 using GarneTo.Api.Core.Agent.Recovery.Templates;
 using GarneTo.Api.Core.Agent.Usage;
-using GarneTo.Api.Core.Agent.Work;
 using GarneTo.Api.Infrastructure.LLM.AnthropicModels;
 using GarneTo.Api.Infrastructure.LLM.Cloud;
 

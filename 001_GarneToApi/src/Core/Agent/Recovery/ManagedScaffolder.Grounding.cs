@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using GarneTo.Api.Core.Agent.Recovery.Entity;
 using GarneTo.Api.Core.Agent.Recovery.Templates;
 
 namespace GarneTo.Api.Core.Agent.Recovery;

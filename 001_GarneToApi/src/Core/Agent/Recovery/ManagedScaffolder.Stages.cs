@@ -1,6 +1,3 @@
-using GarneTo.Api.Core.Agent.Recovery.Entity;
-using GarneTo.Api.Core.Agent.Recovery.Spec;
-using GarneTo.Api.Core.CliOutput;
 
 namespace GarneTo.Api.Core.Agent.Recovery;
 

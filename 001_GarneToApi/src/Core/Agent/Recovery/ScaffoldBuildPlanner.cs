@@ -128,7 +128,7 @@ public static class ScaffoldBuildPlanner
                 continue;
             }
 
-            // Same observable fact Plan stamps HasInstallAuthority from, so the two proof paths
+            // Same observable fact Plan stamps DependenciesAlreadyPresent from, so the two proof paths
             // cannot diverge.
             var hasInstalledModules = !string.IsNullOrWhiteSpace(workspaceRoot)
                 && Directory.Exists(Path.Combine(
@@ -144,11 +144,11 @@ public static class ScaffoldBuildPlanner
                 InstallsDependencies: true,
                 BlocksDependents: true,
                 Component: ScaffoldCheckComponent.Frontend,
-                ExecutionTimeout: NpmInstallBudget,
-                HasInstallAuthority: hasInstalledModules,
+                Timeout: NpmInstallBudget,
+                DependenciesAlreadyPresent: hasInstalledModules,
                 Phase: Agent.Usage.RunPhase.Build,
-                ReuseInputs: DependencyReuseInputs(workspaceRoot, directory),
-                RestorableOutputPaths: new[] { "node_modules" }));
+                DependencyInputs: DependencyReuseInputs(workspaceRoot, directory),
+                DependencyDirectories: new[] { "node_modules" }));
         }
 
         return checks;
@@ -400,11 +400,11 @@ public static class ScaffoldBuildPlanner
                 Component: ScaffoldCheckComponent.Frontend,
 
                 // A cold install of a real scaffold needs its own budget rather than a generic build cap.
-                ExecutionTimeout: NpmInstallBudget,
-                HasInstallAuthority: hasInstalledModules,
+                Timeout: NpmInstallBudget,
+                DependenciesAlreadyPresent: hasInstalledModules,
                 Phase: Agent.Usage.RunPhase.Build,
-                ReuseInputs: DependencyReuseInputs(workspaceRoot, directory),
-                RestorableOutputPaths: new[] { "node_modules" }));
+                DependencyInputs: DependencyReuseInputs(workspaceRoot, directory),
+                DependencyDirectories: new[] { "node_modules" }));
 
             checks.Add(new BuildCheck(
                 Label: $"npm run build ({DisplayDir(directory)})",
@@ -416,7 +416,7 @@ public static class ScaffoldBuildPlanner
                 Component: ScaffoldCheckComponent.Frontend,
 
                 // A production bundle routinely needs longer than a generic build cap.
-                ExecutionTimeout: ProductionBuildBudget,
+                Timeout: ProductionBuildBudget,
                 Phase: Agent.Usage.RunPhase.Build));
         }
 

@@ -269,7 +269,7 @@ namespace GarneTo.Api.Core.Agent.Recovery
                 // complete.
                 results.Add(new ScaffoldCheckResult(
                     check.Label,
-                    succeeded ? ScaffoldCheckStatus.Ok : ScaffoldCheckStatus.Failed,
+                    succeeded ? ScaffoldCheckStatus.Passed : ScaffoldCheckStatus.Failed,
                     succeeded
                         ? "ok"
                         : outcome.TimedOut

@@ -76,7 +76,7 @@ public sealed class ScaffoldEstimateService : IScaffoldEstimateService
             return null;
         }
 
-        var request = new ScaffoldTemplateSelectionRequest(objective, Depth: depth);
+        var request = new ScaffoldTemplateSelectionRequest(objective, AppDepth: depth);
         return _selector.Evaluate(request).Selected;
     }
 
