@@ -63,7 +63,7 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
                     "Application",
                     "Create every file needed for the requested application: project/config files, source, and any entry point. Make it build and run. "
                     + "If this application has a user interface, " + EnterpriseUiStandard,
-                    runsBuild: true,
+                    BuildCheckpoint: true,
                     "everything the app needs to build and run",
                     false, ScaffoldStageKind.Domain, null, ScaffoldStageComponent.General),
             };
@@ -84,7 +84,7 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
             + $"framework (do not, for example, write a Vite index.html but a Create-React-App react-scripts manifest). "
             + $"Later stages will place all source under the directory these configs define, so the manifest, build tool and "
             + $"entry convention must agree now.",
-            runsBuild: false,
+            BuildCheckpoint: false,
             "the solution, project files and build config",
             false, ScaffoldStageKind.Infrastructure, "ProjectStructure", ScaffoldStageComponent.General));
 
@@ -107,7 +107,7 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
                     + "Keep this stage SMALL — output only these few files. Do NOT build the secondary pages, forms, CRUD or data features yet, and do NOT add icon libraries, charts, data tables or imagery yet; those come in later stages. A large response risks being cut off before it is complete, which would leave the app with no source, so stay minimal. "
                     + "Commit to ONE frontend toolchain and ONE directory layout (matching the package manifest) and keep every file under it. The app MUST build and RENDER this shell in a browser. "
                     + "After this stage the frontend must BUILD and render the shell.",
-                runsBuild: true,
+                BuildCheckpoint: true,
                 "a minimal runnable app shell you can preview immediately",
                 false, ScaffoldStageKind.Infrastructure, "FrontendShell", ScaffoldStageComponent.Frontend));
 
@@ -132,7 +132,7 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
                     + "This must be a POLISHED, MODERN PRODUCT — not raw unstyled HTML: designed lists (cards or rows, not raw bullets) with hover affordances, styled inputs and buttons with clear hover/focus/disabled states, and real empty, loading and error states. "
                     + EnterpriseUiStandard
                     + "After this stage the frontend must BUILD and the primary workflow must work.",
-                runsBuild: true,
+                BuildCheckpoint: true,
                 "the pages, data and interactions, added onto the shell",
                 false, ScaffoldStageKind.Domain, null, ScaffoldStageComponent.Frontend));
 
@@ -151,7 +151,7 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
                     + "and caller contract compatible. Return complete updated content only for existing files that genuinely need a visual change. If a "
                     + "desired visual improvement would require a new file, dependency, public prop, route, provider, state change, or functional "
                     + "rewrite, leave that improvement out. The same application must build and behave identically after this pass.",
-                runsBuild: true,
+                BuildCheckpoint: true,
                 "a design pass to make the UI production-quality",
                 false, ScaffoldStageKind.Refinement, null, ScaffoldStageComponent.Frontend));
         }
@@ -161,19 +161,19 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
             stages.Add(new ScaffoldStage(
                 "Backend domain model",
                 "Create ONLY the backend domain: the entity/model classes and the data-access context (e.g. an EF Core DbContext) with their relationships. No controllers, services, or repositories yet. SOME OF THIS MAY ALREADY EXIST — the backend foundation you were given ships its own base entity and starter types, and they are in the files you can see. Add the entities this app needs BESIDE them; never declare a type that is already declared there. A second declaration of the same name does not override the first, it stops the project compiling.",
-                runsBuild: false,
+                BuildCheckpoint: false,
                 "the entities and how they relate",
                 false, ScaffoldStageKind.Domain, null, ScaffoldStageComponent.Backend));
             stages.Add(new ScaffoldStage(
                 "Backend data & services",
                 "Create the backend data-access and business layer: repositories, services, and DTOs for the domain, plus any mapping/config. No HTTP controllers yet. THE ENTITIES ALREADY EXIST — the previous stage created them and they are in the files you were given. Import that namespace and use those exact types. Do NOT declare an entity a second time in your own namespace: two classes with the same name make every reference to it ambiguous and nothing compiles. If an entity is missing a field you need, that is a reason to use the field it does have, not to define a rival class beside it. CRITICAL — cover the WHOLE domain, not just one entity. Go through EVERY entity/model created in the previous stage and, for each one, create a COMPLETE, fully-working concrete repository AND a concrete service (with real CRUD and business logic), not merely an interface. If there are N entities there must be N working repositories and N working services — never leave an entity with only an interface, an empty class, a stub, or a NotImplementedException, and never implement one entity and skip the rest. Every interface you declare MUST have its concrete implementation in this same stage. It is better to give each entity a complete, correct implementation than to leave any of them half-done.",
-                runsBuild: false,
+                BuildCheckpoint: false,
                 "repositories, services and DTOs over the domain",
                 false, ScaffoldStageKind.Domain, null, ScaffoldStageComponent.Backend));
             stages.Add(new ScaffoldStage(
                 "Backend API",
                 "Create the backend HTTP layer and wire everything together: controllers/endpoints for each area, request/response handling, dependency registration, auth, and the application entry point (e.g. Program.cs). REGISTER EVERY dependency in the DI container: every repository and service interface that has an implementation MUST be registered in the entry point (e.g. AddScoped<IFoo, Foo>() for each) so that EVERY controller's injected dependency resolves at runtime — a controller that injects a service which was never registered crashes the app on startup. Do not register only some of them; go through all the services and repositories the previous stages created and register each one. The application must START and RUN on a fresh machine against an EMPTY database, not merely compile. If you create the database schema at startup, use a method that works WITHOUT pre-generated migration files — for EF Core call db.Database.EnsureCreated(), NOT db.Database.Migrate() (Migrate() throws on a fresh project that has no Migrations/ folder). Equivalently for other stacks: create/sync the schema on boot rather than depending on migrations that do not exist yet. SEED realistic sample data on first startup, idempotently (only when the relevant tables are empty), so a fresh install is NOT an empty shell — a user opening the app must see real content, not just empty states. Seed a small but representative set for the domain's main entities (for an e-commerce app, e.g. a few categories and several products with names, prices, descriptions and images; for a task app, a handful of tasks; etc.), with sensible relationships, so the primary screens are populated the moment the app comes up. CALL ONLY WHAT EXISTS. The services, repositories and entities were written in the previous stages and are in the files you were given. Before you call a service method, find that method on that interface and match its EXACT name, parameters and return type. If a controller needs something the interface does not have, add it to the interface AND to its implementation in this stage — never call a method that is not declared. Use each entity's OWN id type exactly as declared (if the model says int, the route parameter, the comparison and the service argument are all int — do not switch to Guid). After this stage the backend must COMPILE and START.",
-                runsBuild: true,
+                BuildCheckpoint: true,
                 "controllers, auth and the app entry point",
                 false, ScaffoldStageKind.Domain, null, ScaffoldStageComponent.Backend));
         }
@@ -187,7 +187,7 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
                     + "return type exactly as it is — no screen or component should need editing. Point the frontend's dev-server proxy (or API base URL) at "
                     + "the port the backend actually listens on, and if the app signs people in, store the token the sign-in call returns and send it on every "
                     + "later request. Keep the error handling a real app needs: a failed request must surface as a usable message on screen, never a blank page.",
-                runsBuild: true,
+                BuildCheckpoint: true,
                 "swapping the sample data for the real thing",
                 false, ScaffoldStageKind.Join, null, ScaffoldStageComponent.Frontend));
         }

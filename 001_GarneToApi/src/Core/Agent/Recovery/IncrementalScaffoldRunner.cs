@@ -169,7 +169,7 @@ public sealed partial class IncrementalScaffoldRunner
 
         // No selector registered (tests, degraded host): the deterministic ranker alone.
         return new ScaffoldTemplateChoice(_templateSelector?.Select(
-            new ScaffoldTemplateSelectionRequest(objective, null, appDepth)));
+            new ScaffoldTemplateSelectionRequest(objective, null, appDepth)), false);
     }
 
     /// <summary>

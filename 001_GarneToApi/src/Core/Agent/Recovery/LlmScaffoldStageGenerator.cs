@@ -130,7 +130,7 @@ public sealed class LlmScaffoldStageGenerator : IScaffoldStageGenerator
         CancellationToken cancellationToken = default)
     {
         // Every stage asks the factory for a provider with allowCodingOptimized set to false.
-        var provider = _providerFactory.Create(allowCodingOptimized: false);
+        var provider = _providerFactory.Create(false);
         var llmRequest = new LlmExecutionRequest
         {
             TaskType = TaskType.Modify,

@@ -80,7 +80,7 @@ public sealed class PreApprovalCompileCheck
 
             WriteAll(shadow, files);
             var before = await _loop.Verifier
-                .VerifyAsync(shadow, tracked, cancellationToken, verificationStage: ScaffoldVerificationStage.Code)
+                .VerifyAsync(shadow, tracked, cancellationToken, stage: ScaffoldVerificationStage.Code)
                 .ConfigureAwait(false);
 
             if (!before.Verified)
@@ -107,7 +107,7 @@ public sealed class PreApprovalCompileCheck
             RestoreAll(shadow, originals);
 
             var baseline = await _loop.Verifier
-                .VerifyAsync(shadow, tracked, cancellationToken, verificationStage: ScaffoldVerificationStage.Code)
+                .VerifyAsync(shadow, tracked, cancellationToken, stage: ScaffoldVerificationStage.Code)
                 .ConfigureAwait(false);
             if (!baseline.Verified || baseline.AnyFailed)
             {
@@ -124,7 +124,7 @@ public sealed class PreApprovalCompileCheck
                     tracked,
                     maxRepairAttempts,
                     cancellationToken,
-                    verificationStage: ScaffoldVerificationStage.Code)
+                    stage: ScaffoldVerificationStage.Code)
                 .ConfigureAwait(false);
 
             if (!report.Verification.Verified || report.Verification.AnyFailed)
@@ -159,7 +159,7 @@ public sealed class PreApprovalCompileCheck
                 workspaceRoot, report.RepairAttempts, string.Join(", ", changed.Keys));
 
             return new PreApprovalCompileResult(
-                changed.Count == 0 ? PreApprovalCompileOutcome.DoesNotCompile : PreApprovalCompileOutcome.Repaired,
+                changed.Count == 0 ? PreApprovalCompileOutcome.DoesNotCompile : PreApprovalCompileOutcome.RepairedToCompile,
                 changed,
                 firstErrors,
                 report.RepairAttempts);

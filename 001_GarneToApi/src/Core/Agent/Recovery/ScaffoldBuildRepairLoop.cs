@@ -228,7 +228,7 @@ public sealed partial class ScaffoldBuildRepairLoop
             : check => onProgress(
                 ScaffoldProgress.BuildStatus(
                     DescribeCheckStarting(check),
-                    stream: null,
+                    terminalOutput: null,
                     passed: null,
                     ComponentName(check.Component)));
 

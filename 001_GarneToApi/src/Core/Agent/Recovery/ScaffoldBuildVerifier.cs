@@ -233,7 +233,7 @@ namespace GarneTo.Api.Core.Agent.Recovery
                         return ran;
                     },
                     cancellationToken,
-                    reuse: _reuseBuilds).ConfigureAwait(false);
+                    allowBuildReuse: _reuseBuilds).ConfigureAwait(false);
 
                 // Progress is reported only for checks that actually ran now. Reused answers were
                 // already reported by their earlier execution, and skips are not reported as

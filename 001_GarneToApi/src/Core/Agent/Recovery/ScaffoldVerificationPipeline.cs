@@ -65,8 +65,6 @@ public sealed class ScaffoldVerificationPipeline
                     attemptsPerStage,
                     cancellationToken,
                     onProgress,
-                    onEvidenceChanged: null,
-                    onPersist: null,
                     onDependenciesInstalled: stage == ScaffoldVerificationStage.Dependencies
                         ? onDependenciesInstalled
                         : null,

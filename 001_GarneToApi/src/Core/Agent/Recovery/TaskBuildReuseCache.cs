@@ -162,7 +162,7 @@ public sealed class TaskBuildReuseCache:IDisposable
                     _successes[command+after+afterArtifacts]=outcome;
                 }
             }
-            Current.Value?.Report?.Invoke(new(check.Label,dependencies?BuildReuseKind.DependenciesInstalled:BuildReuseKind.BuildInstalled,outcome.ExecutionId));
+            Current.Value?.Report?.Invoke(new(check.Label,dependencies?BuildReuseKind.DependenciesRecorded:BuildReuseKind.BuildRecorded,outcome.ExecutionId));
             return outcome;
         }
         finally{semaphore.Release();}

@@ -63,7 +63,7 @@ public sealed class LlmScaffoldLayoutSelector : IScaffoldLayoutSelector
             // A fresh scope per call, so the provider factory can be scoped while this selector
             // outlives any one request.
             using var scope = _scopeFactory.CreateScope();
-            var provider = scope.ServiceProvider.GetRequiredService<ILLMProviderFactory>().Create(preferLocal: false);
+            var provider = scope.ServiceProvider.GetRequiredService<ILLMProviderFactory>().Create(false);
             var response = await provider.ExecuteAsync(new LlmExecutionRequest
             {
                 TaskType = TaskType.Generate,

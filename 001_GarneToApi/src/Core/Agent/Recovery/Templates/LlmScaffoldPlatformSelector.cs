@@ -56,7 +56,7 @@ public sealed class LlmScaffoldPlatformSelector : IScaffoldPlatformSelector
             // A new scope per call, as in the layout selector, so a scoped provider factory can be
             // resolved from this longer-lived selector.
             using var scope = _scopeFactory.CreateScope();
-            var provider = scope.ServiceProvider.GetRequiredService<ILLMProviderFactory>().Create(preferLocal: false);
+            var provider = scope.ServiceProvider.GetRequiredService<ILLMProviderFactory>().Create(false);
             var response = await provider.ExecuteAsync(new LlmExecutionRequest
             {
                 TaskType = TaskType.Generate,
