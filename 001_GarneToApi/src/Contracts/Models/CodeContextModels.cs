@@ -45,10 +45,10 @@ public sealed class CodeContextMember
     public string Signature { get; set; } = string.Empty;
 
     [JsonPropertyName("startLine")]
-    public int StartLine { get; set; }
+    public int? StartLine { get; set; }
 
     [JsonPropertyName("endLine")]
-    public int EndLine { get; set; }
+    public int? EndLine { get; set; }
 
     [JsonPropertyName("containerName")]
     public string? ContainerName { get; set; }

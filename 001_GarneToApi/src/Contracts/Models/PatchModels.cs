@@ -45,10 +45,25 @@ public sealed class PatchQualityScore
     public string RiskLevel { get; set; } = "low";
 
     [JsonPropertyName("signals")]
-    public IReadOnlyList<string> Signals { get; set; } = Array.Empty<string>();
+    public IReadOnlyList<PatchQualitySignal> Signals { get; set; } = Array.Empty<PatchQualitySignal>();
 
     [JsonPropertyName("requiresExplicitReview")]
     public bool RequiresExplicitReview { get; set; }
+}
+
+/// <summary>
+/// One penalty behind a patch quality score: Weight is what it took off the score.
+/// </summary>
+public sealed class PatchQualitySignal
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("weight")]
+    public double Weight { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
 }
 
 public sealed class PatchCoverageSummary

@@ -18,6 +18,9 @@ public sealed class AgentEvaluationAssertionResult
 {
     [JsonPropertyName("success")]
     public bool Success { get; init; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; init; } = string.Empty;
 }
 
 public sealed class CodeReviewFinding
