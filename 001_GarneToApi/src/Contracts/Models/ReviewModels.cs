@@ -14,6 +14,33 @@ public sealed class AgentReviewHistoryEntry
 {
 }
 
+/// <summary>
+/// The user's decision on one step or file of a run under review (api/agent/tasks/{taskId}/review).
+/// </summary>
+public sealed class AgentReviewDecisionRequest
+{
+    [JsonPropertyName("action")]
+    public AgentReviewAction Action { get; set; }
+
+    [JsonPropertyName("file")]
+    public string? File { get; set; }
+
+    [JsonPropertyName("reason")]
+    public string? Reason { get; set; }
+
+    [JsonPropertyName("stepIndex")]
+    public int StepIndex { get; set; }
+}
+
+/// <summary>
+/// A message the user adds to a running task (api/agent/tasks/{taskId}/interject).
+/// </summary>
+public sealed class AgentInterjectionRequest
+{
+    [JsonPropertyName("prompt")]
+    public string Prompt { get; set; } = string.Empty;
+}
+
 public sealed class AgentEvaluationAssertionResult
 {
     [JsonPropertyName("success")]
