@@ -117,7 +117,7 @@ public sealed class PatchCoverageReportSummary
     public string Status { get; set; } = string.Empty;
 
     [JsonPropertyName("operationResults")]
-    public IReadOnlyList<string> OperationResults { get; set; } = Array.Empty<string>();
+    public IReadOnlyList<OperationCoverageResultSummary> OperationResults { get; set; } = Array.Empty<OperationCoverageResultSummary>();
 
     [JsonPropertyName("expectedFiles")]
     public IReadOnlyList<string> ExpectedFiles { get; set; } = Array.Empty<string>();
@@ -162,7 +162,73 @@ public sealed class PatchBatchExecutionSummary
     public int? FailedBatchIndex { get; set; }
 
     [JsonPropertyName("results")]
-    public IReadOnlyList<string> Results { get; set; } = Array.Empty<string>();
+    public IReadOnlyList<PatchBatchResultSummary> Results { get; set; } = Array.Empty<PatchBatchResultSummary>();
+}
+
+/// <summary>
+/// Whether one planned operation shows in the patch, and the lines that show it.
+/// </summary>
+public sealed class OperationCoverageResultSummary
+{
+    [JsonPropertyName("operationId")]
+    public string OperationId { get; set; } = string.Empty;
+
+    [JsonPropertyName("operationType")]
+    public string OperationType { get; set; } = string.Empty;
+
+    [JsonPropertyName("targetPath")]
+    public string TargetPath { get; set; } = string.Empty;
+
+    [JsonPropertyName("targetSymbol")]
+    public string? TargetSymbol { get; set; }
+
+    [JsonPropertyName("satisfied")]
+    public bool Satisfied { get; set; }
+
+    [JsonPropertyName("partiallySatisfied")]
+    public bool PartiallySatisfied { get; set; }
+
+    [JsonPropertyName("evidence")]
+    public string Evidence { get; set; } = string.Empty;
+
+    [JsonPropertyName("missingReason")]
+    public string? MissingReason { get; set; }
+
+    [JsonPropertyName("addedEvidenceLines")]
+    public IReadOnlyList<string> AddedEvidenceLines { get; set; } = Array.Empty<string>();
+
+    [JsonPropertyName("removedEvidenceLines")]
+    public IReadOnlyList<string> RemovedEvidenceLines { get; set; } = Array.Empty<string>();
+}
+
+public sealed class PatchBatchResultSummary
+{
+    [JsonPropertyName("batchIndex")]
+    public int BatchIndex { get; set; }
+
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("partial")]
+    public bool Partial { get; set; }
+
+    [JsonPropertyName("targetPath")]
+    public string TargetPath { get; set; } = string.Empty;
+
+    [JsonPropertyName("completedOperations")]
+    public IReadOnlyList<string> CompletedOperations { get; set; } = Array.Empty<string>();
+
+    [JsonPropertyName("pendingOperations")]
+    public IReadOnlyList<string> PendingOperations { get; set; } = Array.Empty<string>();
+
+    [JsonPropertyName("failureType")]
+    public string? FailureType { get; set; }
+
+    [JsonPropertyName("failureMessage")]
+    public string? FailureMessage { get; set; }
 }
 
 public sealed class PerFileExecutionResult
