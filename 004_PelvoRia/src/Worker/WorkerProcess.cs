@@ -24,7 +24,11 @@ public sealed class WorkerProcess : IAsyncDisposable
     {
         this.process = process;
         Connection = connection;
+        // A CLI ended by a signal (terminal closed, kill) takes its worker with it.
+        AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
     }
+
+    private void OnProcessExit(object? sender, EventArgs e) => Kill();
 
     public WorkerConnection Connection { get; }
 
@@ -91,6 +95,7 @@ public sealed class WorkerProcess : IAsyncDisposable
         catch
         {
             worker.Kill();
+            AppDomain.CurrentDomain.ProcessExit -= worker.OnProcessExit;
             process.Dispose();
             throw;
         }
@@ -221,6 +226,7 @@ public sealed class WorkerProcess : IAsyncDisposable
         {
         }
         Kill();
+        AppDomain.CurrentDomain.ProcessExit -= OnProcessExit;
         process.Dispose();
     }
 
