@@ -24,9 +24,10 @@ public enum RoutingMode
     Auto,
     Fixed,
     Cascade,
-    FixedModel,
-    UserFixed,
     CloudManaged,
+    /// <summary>The worker reads a user's pinned model under these names; it is set as Fixed.</summary>
+    FixedModel = Fixed,
+    UserFixed = Fixed,
 }
 
 /// <summary>
