@@ -233,7 +233,7 @@ namespace GarneTo.Api.Core.Agent.Recovery
                         return ran;
                     },
                     cancellationToken,
-                    reuse: _reuseBuilds).ConfigureAwait(false);
+                    allowBuildReuse: _reuseBuilds).ConfigureAwait(false);
 
                 // Progress is reported only for checks that actually ran now. Reused answers were
                 // already reported by their earlier execution, and skips are not reported as
@@ -269,7 +269,7 @@ namespace GarneTo.Api.Core.Agent.Recovery
                 // complete.
                 results.Add(new ScaffoldCheckResult(
                     check.Label,
-                    succeeded ? ScaffoldCheckStatus.Ok : ScaffoldCheckStatus.Failed,
+                    succeeded ? ScaffoldCheckStatus.Passed : ScaffoldCheckStatus.Failed,
                     succeeded
                         ? "ok"
                         : outcome.TimedOut
