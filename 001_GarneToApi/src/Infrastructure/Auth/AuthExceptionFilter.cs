@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using GarneTo.Api.Contracts.Errors;
 using GarneTo.Api.Core.Observability;
-using GarneTo.Api.Hosting.Http;
 
 namespace GarneTo.Api.Infrastructure.Auth;
 

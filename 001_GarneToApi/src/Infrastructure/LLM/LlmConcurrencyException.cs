@@ -36,7 +36,7 @@ public sealed class LlmConcurrencyException : TimeoutException
         // timeout. Seconds are rounded, so 29.6 shows as 30.
         return failure switch
         {
-            LlmConcurrencyFailure.Queue =>
+            LlmConcurrencyFailure.QueueTimeout =>
                 $"The {providerId} model is busy. Please retry shortly (queue timeout after {timeout.TotalSeconds:0} seconds).",
             _ =>
                 $"The {providerId} model request exceeded {timeout.TotalSeconds:0} seconds and was cancelled. Please retry.",

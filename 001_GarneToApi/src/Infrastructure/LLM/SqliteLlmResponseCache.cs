@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Options;
+using GarneTo.Api.Infrastructure.Persistence;
 using GarneTo.Api.Infrastructure.LLM.Models;
 
 namespace GarneTo.Api.Infrastructure.LLM;
@@ -15,6 +17,19 @@ public sealed class SqliteLlmResponseCache : ILlmResponseCache
     // non-volatile flag lets a thread act on a stale view of initialization state.
     private volatile bool _initialized;
     private readonly SemaphoreSlim _initializationLock = new(1, 1);
+
+    /// <summary>
+    /// The registered form: the cache lives in llm-response-cache.db in the worker's data folder.
+    /// </summary>
+    public SqliteLlmResponseCache(IOptions<LlmResponseCacheOptions> options)
+        : this(
+            new SqliteConnectionStringBuilder
+            {
+                DataSource = Path.Combine(WorkerDataPaths.DefaultDataDirectory(), "llm-response-cache.db")
+            }.ToString(),
+            options.Value)
+    {
+    }
 
     public SqliteLlmResponseCache(string connectionString, LlmResponseCacheOptions options)
     {

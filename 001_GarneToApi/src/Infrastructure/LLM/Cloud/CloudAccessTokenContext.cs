@@ -7,18 +7,23 @@ public sealed class CloudAccessTokenContext : ICloudAccessTokenContext
     /// value.
     /// </summary>
     private readonly AsyncLocal<string?> _current = new();
+    private readonly AsyncLocal<string?> _role = new();
 
     public string? CurrentAccessToken => _current.Value;
+
+    public string? Role => _role.Value;
 
     /// <summary>
     /// Scopes must be disposed in reverse order of Begin; disposing restores whatever token was
     /// current before.
     /// </summary>
-    public IDisposable Begin(string? accessToken)
+    public IDisposable Begin(string? accessToken, string? role = null)
     {
         var previous = _current.Value;
+        var previousRole = _role.Value;
         _current.Value = Normalize(accessToken);
-        return new Scope(this, previous);
+        _role.Value = Normalize(role);
+        return new Scope(this, previous, previousRole);
     }
 
     /// <summary>
@@ -31,12 +36,14 @@ public sealed class CloudAccessTokenContext : ICloudAccessTokenContext
     {
         private CloudAccessTokenContext _owner;
         private string? _previous;
+        private string? _previousRole;
         private int _disposed;
 
-        public Scope(CloudAccessTokenContext owner, string? previous)
+        public Scope(CloudAccessTokenContext owner, string? previous, string? previousRole)
         {
             _owner = owner;
             _previous = previous;
+            _previousRole = previousRole;
         }
 
         public void Dispose()
@@ -45,6 +52,7 @@ public sealed class CloudAccessTokenContext : ICloudAccessTokenContext
             if (Interlocked.Exchange(ref _disposed, 1) == 0)
             {
                 _owner._current.Value = _previous;
+                _owner._role.Value = _previousRole;
             }
         }
     }

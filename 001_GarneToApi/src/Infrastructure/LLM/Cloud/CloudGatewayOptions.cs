@@ -21,6 +21,18 @@ public sealed class CloudGatewayOptions
     public string BaseUrl { get; set; } = string.Empty;
 
     /// <summary>
+    /// Base URL of the account authority that answers /account/session for the account gate;
+    /// the gateway's BaseUrl when not set.
+    /// </summary>
+    public string AuthorityBaseUrl
+    {
+        get => string.IsNullOrWhiteSpace(_authorityBaseUrl) ? BaseUrl : _authorityBaseUrl;
+        set => _authorityBaseUrl = value;
+    }
+
+    private string? _authorityBaseUrl;
+
+    /// <summary>
     /// Per-request timeout for gateway calls, in seconds; defaults to five minutes.
     /// </summary>
     public int RequestTimeoutSeconds { get; set; } = 300;

@@ -7,5 +7,8 @@ public interface ICloudAccessTokenContext
 {
     string CurrentAccessToken { get; }
 
-    IDisposable Begin(string accessToken);
+    /// <summary>The device role that came with the task-scoped token, if any.</summary>
+    string? Role { get; }
+
+    IDisposable Begin(string accessToken, string? role = null);
 }

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
-using GarneTo.Api.Configuration;
 using GarneTo.Api.Infrastructure.LLM.Models;
 
 namespace GarneTo.Api.Infrastructure.LLM.Cloud;
@@ -38,7 +37,7 @@ public sealed class WorkerAccountGate(
         }
         // The task-scoped token wins over the stored one, so a caller's own credential is checked
         // first.
-        var token = taskToken.Current ?? tokens.Read();
+        var token = taskToken.CurrentAccessToken ?? tokens.GetValidToken();
         if (string.IsNullOrWhiteSpace(token))
         {
             return SignIn;
@@ -58,7 +57,7 @@ public sealed class WorkerAccountGate(
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) }
         };
         // The device role is sent only with a task-scoped token, never with the stored one.
-        if (taskToken.Current is not null && taskToken.Role is not null)
+        if (taskToken.CurrentAccessToken is not null && taskToken.Role is not null)
         {
             request.Headers.Add("X-GarneTo-Device-Role", taskToken.Role);
         }
