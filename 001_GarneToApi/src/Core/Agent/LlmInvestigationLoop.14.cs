@@ -21,7 +21,7 @@ using GarneTo.Api.Core.Agent.Planning;
 
 namespace GarneTo.Api.Core.Agent;
 
-public sealed partial class LlmInvestigationLoop(IMisaToLogger logger, ILlmDecisionService decisions, ModelGatewayOptions? modelGatewayOptions = null) : ILlmInvestigationLoop, IContextProvider, IInvestigationReadDispatcher
+public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IContextProvider, IInvestigationReadDispatcher
 {
     private sealed record ToolExecutionObservation(bool Succeeded, string Observation, IReadOnlyList<string> Files, RuntimeToolFacts? Runtime, bool SuccessCriteriaMet)
     {
@@ -82,5 +82,23 @@ public sealed partial class LlmInvestigationLoop(IMisaToLogger logger, ILlmDecis
             }
             return true;
         }
+    }
+
+    private static InvestigationReadCall ReadCall(JsonElement decision, int index)
+        => new(index, GetString(decision, "tool", false) ?? "", decision.TryGetProperty("arguments", out var arguments) ? arguments : default);
+
+    /// <summary>
+    /// Runs one independent read of a batch through the loop's own read tools, with its own sections and files.
+    /// </summary>
+    public async Task<InvestigationReadResult> ExecuteReadAsync(
+        InvestigationReadCall call,
+        LlmInvestigationRequest request,
+        string root,
+        CancellationToken token)
+    {
+        var sections = new List<CodeContextSection>();
+        var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var result = await ExecuteToolAsync(request, root, call.Tool, call.Arguments, sections, files, approvalGranted: false, token);
+        return new InvestigationReadResult(call.Index, result.Succeeded, result.Observation, result.Files, sections);
     }
 }

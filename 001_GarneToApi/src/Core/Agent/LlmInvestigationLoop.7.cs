@@ -609,4 +609,9 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         SymbolFactsCache[key] = (DateTimeOffset.UtcNow, facts);
         return facts;
     }
+
+    private static readonly TimeSpan SymbolFactsCacheWindow = TimeSpan.FromMinutes(5);
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DateTimeOffset At, SymbolFacts Facts)> SymbolFactsCache =
+        new(StringComparer.Ordinal);
 }

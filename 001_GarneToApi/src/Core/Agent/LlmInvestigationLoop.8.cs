@@ -599,4 +599,23 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             null,
             false);
     }
+
+    /// <summary>
+    /// What is known of one symbol: its single declaration (null when none or several resolve), that
+    /// declaration's first line and source, every reference with the declaration enclosing it, and the
+    /// candidate declaration lines when no single declaration resolved.
+    /// </summary>
+    private sealed record SymbolFacts(
+        DeclarationResolver.DeclarationRange? Declaration,
+        string? DeclarationFirstLine,
+        string? DeclarationText,
+        IReadOnlyList<SymbolReferenceFinder.SymbolReference> References,
+        IReadOnlyDictionary<string, DeclarationResolver.EnclosingDeclaration> EnclosingByReference,
+        IReadOnlyList<string> DeclaredAt)
+    {
+        public static readonly SymbolFacts None = new(
+            null, null, null, [], new Dictionary<string, DeclarationResolver.EnclosingDeclaration>(), []);
+
+        public bool HasAnything => Declaration is not null || References.Count > 0 || DeclaredAt.Count > 0;
+    }
 }

@@ -25,7 +25,7 @@ public sealed partial class LlmInvestigationLoop
         }
 
         var symbol = pattern.Trim();
-        var facts = ResolveSymbolFacts(workspaceRoot, symbol, line: null);
+        var facts = ResolveSymbolFacts(workspaceRoot, symbol, pathHint: null);
         if (!facts.HasAnything)
         {
             return null;
