@@ -1,4 +1,3 @@
-using GarneTo.Api.Configuration;
 
 namespace GarneTo.Api.Core.Agent;
 

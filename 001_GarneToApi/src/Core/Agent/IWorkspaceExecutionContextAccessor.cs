@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Extensions.Options;
-using GarneTo.Api.Configuration;
 
 namespace GarneTo.Api.Core.Agent;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
 using Microsoft.Extensions.Options;
-using GarneTo.Api.Configuration;
 
 namespace GarneTo.Api.Core.Agent;
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Options;
-using GarneTo.Api.Configuration;
 
 namespace GarneTo.Api.Core.Agent;
 
