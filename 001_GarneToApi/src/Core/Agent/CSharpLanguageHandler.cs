@@ -313,7 +313,7 @@ public sealed class CSharpLanguageHandler : ILanguageHandler
                 StartLine: startLine,
                 EndLine: endLine,
                 Ordinal: ordinal++,
-                Text: method.ToFullString()));
+                Body: method.ToFullString()));
         }
 
         foreach (var constructor in root.DescendantNodes().OfType<ConstructorDeclarationSyntax>())
@@ -333,7 +333,7 @@ public sealed class CSharpLanguageHandler : ILanguageHandler
                 StartLine: startLine,
                 EndLine: endLine,
                 Ordinal: ordinal++,
-                Text: constructor.ToFullString()));
+                Body: constructor.ToFullString()));
         }
 
         // Methods are collected before constructors, so ordinals are renumbered after sorting by

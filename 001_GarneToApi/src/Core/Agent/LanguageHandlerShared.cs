@@ -11,7 +11,7 @@ internal static class LanguageHandlerShared
 {
     /// <summary>
     /// Keeps only methods, functions and constructors that carry both lines, sorted by start line
-    /// so OrderInFile matches file order.
+    /// so Ordinal matches file order.
     /// </summary>
     public static IReadOnlyList<MethodDescriptor> BuildFallbackRanges(
         LanguageDocument document,
@@ -31,11 +31,11 @@ internal static class LanguageHandlerShared
                     ? member.Name.Trim()
                     : member.Signature.Trim(),
                 ContainerName: string.IsNullOrWhiteSpace(member.ContainerName) ? null : member.ContainerName.Trim(),
-                ParameterList: null,
+                ReturnType: null,
                 ParameterCount: ParseParameterCount(member.Signature),
                 StartLine: member.StartLine!.Value,
                 EndLine: member.EndLine!.Value,
-                OrderInFile: index,
+                Ordinal: index,
                 string.Empty))
             .ToArray();
     }
@@ -61,7 +61,7 @@ internal static class LanguageHandlerShared
                 ParameterCount: ParseParameterCount(member.Signature),
                 StartLine: member.StartLine!.Value,
                 EndLine: member.EndLine!.Value,
-                OrderInFile: index))
+                Ordinal: index))
             .ToArray();
     }
 
