@@ -50,7 +50,7 @@ public sealed class ActionVerificationEngine : IActionVerificationEngine
             TaskId = request.TaskId,
             ActionId = request.ActionId,
             Level = AgentVerificationLevel.Execution,
-            Status = success ? AgentVerificationStatus.Succeeded : AgentVerificationStatus.Failed,
+            Status = success ? AgentVerificationStatus.Passed : AgentVerificationStatus.Failed,
             FailureType = success ? null : ResolveExecutionFailureType(request),
             Evidence = success
                 ? "Action executed without errors."
@@ -94,7 +94,7 @@ public sealed class ActionVerificationEngine : IActionVerificationEngine
             TaskId = request.TaskId,
             ActionId = request.ActionId,
             Level = AgentVerificationLevel.Structural,
-            Status = isValid ? AgentVerificationStatus.Succeeded : AgentVerificationStatus.Failed,
+            Status = isValid ? AgentVerificationStatus.Passed : AgentVerificationStatus.Failed,
             FailureType = isValid ? null : "StructuralValidationFailed",
             Evidence = isValid
                 ? "Structural validation passed."
@@ -141,7 +141,7 @@ public sealed class ActionVerificationEngine : IActionVerificationEngine
             TaskId = request.TaskId,
             ActionId = request.ActionId,
             Level = AgentVerificationLevel.Compilation,
-            Status = success ? AgentVerificationStatus.Succeeded : AgentVerificationStatus.Failed,
+            Status = success ? AgentVerificationStatus.Passed : AgentVerificationStatus.Failed,
             FailureType = success ? null : "BuildFailed",
             Evidence = success
                 ? "Build completed successfully."
@@ -189,7 +189,7 @@ public sealed class ActionVerificationEngine : IActionVerificationEngine
             TaskId = request.TaskId,
             ActionId = request.ActionId,
             Level = AgentVerificationLevel.Behavior,
-            Status = success ? AgentVerificationStatus.Succeeded : AgentVerificationStatus.Failed,
+            Status = success ? AgentVerificationStatus.Passed : AgentVerificationStatus.Failed,
             FailureType = success ? null : "TestsFailed",
             Evidence = success
                 ? $"All {summary.TotalTests} test(s) passed."

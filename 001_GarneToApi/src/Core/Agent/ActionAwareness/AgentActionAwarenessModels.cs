@@ -2,64 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace GarneTo.Api.Core.Agent.ActionAwareness;
 
-/// <summary>
-/// The JSON attributes in this file name only properties. Enum values therefore serialize as
-/// numbers under the default System.Text.Json settings, so reordering members changes the stored
-/// values.
-/// </summary>
-public enum AgentActionType
-{
-    Unknown,
-    FileRead,
-    WorkspaceScan,
-    PatchGeneration,
-    PatchApply,
-    DependencyCheck,
-    CompilerBuild,
-    FocusedTest,
-    BuildGuard,
-    ValidationPipeline,
-    VerificationAttempt,
-    ApprovalGate,
-    PipelineStage
-}
-
-public enum AgentActionStatus
-{
-    Pending,
-    Succeeded,
-    Failed,
-    DryRunSucceeded,
-    Skipped,
-    RequiresApproval,
-    Cancelled
-}
-
-/// <summary>
-/// The declaration order differs from the engine's checks. Execution covers apply and validation
-/// together, and the Structural level is a separate check.
-/// </summary>
-public enum AgentVerificationLevel
-{
-    Structural,
-    Execution,
-    Compilation,
-    Behavior,
-    Objective
-}
-
-/// <summary>
-/// The engine here produces only Succeeded, Failed and Skipped.
-/// </summary>
-public enum AgentVerificationStatus
-{
-    Succeeded,
-    Failed,
-    PartialSuccess,
-    Skipped,
-    InsufficientEvidence
-}
-
 public sealed class AgentActionExecutionResult
 {
     [JsonPropertyName("actionId")]

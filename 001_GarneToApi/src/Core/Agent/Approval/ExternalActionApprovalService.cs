@@ -179,7 +179,7 @@ public sealed class ExternalActionApprovalService(
                 Role: "event",
                 Content: action.Description ?? action.Tool,
                 TaskId: action.TaskId,
-                DedupeKey: action.ActionId + ":" + eventName,
+                IdempotencyKey: action.ActionId + ":" + eventName,
                 Payload: JsonSerializer.SerializeToElement(values)));
         }
         catch

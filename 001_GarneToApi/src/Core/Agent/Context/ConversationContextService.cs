@@ -192,7 +192,7 @@ public sealed class ConversationContextService : IConversationContextService
                 Persistence.ConversationEntryKind.Summary,
                 "assistant",
                 MemoryPrefix + "\n" + summary,
-                DedupeKey: "rollover:" + key,
+                IdempotencyKey: "rollover:" + key,
                 Payload: System.Text.Json.JsonSerializer.SerializeToElement(new { coveredThroughEntryId = 0L, archiveMessageIds = Array.Empty<string>(), parentConversationId = key, handoffMemoryId = memory.MemoryId }),
                 SessionId: childSessionId,
                 WorkspaceRoot: workspaceRoot,
@@ -382,7 +382,7 @@ public sealed class ConversationContextService : IConversationContextService
         // kinds count 0.
         var rawTokens = entries.Where(entry => entry.EntryId > coveredThrough).Sum(entry => entry.Kind switch
         {
-            Persistence.ConversationEntryKind.User or Persistence.ConversationEntryKind.Assistant => TokenEstimator.Estimate(entry.Content),
+            Persistence.ConversationEntryKind.UserMessage or Persistence.ConversationEntryKind.AssistantMessage => TokenEstimator.Estimate(entry.Content),
             Persistence.ConversationEntryKind.Event when ConversationToolWork.Describe(entry) is { } work => TokenEstimator.Estimate(work.Full),
             _ => 0
         });

@@ -13,8 +13,8 @@ public interface IRunInterjectionCoordinator
         string taskId,
         string currentObjective,
         bool useLocal,
-        AgentProviderSelection providerSelection,
-        Func<AgentStreamEvent, Task> onStream,
+        AgentProviderSelection? providerSelection,
+        Func<AgentStreamEvent, Task>? onStream,
         CancellationToken cancellationToken,
         bool currentWorkIsSettled = false);
 }

@@ -3,15 +3,6 @@
 namespace GarneTo.Api.Core.Agent.Models;
 
 /// <summary>
-/// Cascade is the default routing when a request does not pin a model.
-/// </summary>
-public enum RoutingMode
-{
-    Cascade,
-    Pinned
-}
-
-/// <summary>
 /// The resolved routing intent for a chat request. Carried by <see cref="AccessTierAmbientContext"/>
 /// across async boundaries.
 /// </summary>

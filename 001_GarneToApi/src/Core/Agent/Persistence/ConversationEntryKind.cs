@@ -19,4 +19,10 @@ public enum ConversationEntryKind
     /// What the client holds for a turn.
     /// </summary>
     ClientEntry,
+
+    /// <summary>
+    /// A plain message and a run step, as the display projection reads them.
+    /// </summary>
+    Message,
+    Step,
 }

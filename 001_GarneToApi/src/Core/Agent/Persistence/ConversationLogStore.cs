@@ -5,7 +5,6 @@ using Microsoft.Extensions.Configuration;
 
 namespace GarneTo.Api.Core.Agent.Persistence
 {
-    public enum ConversationEntryKind { Message, ToolCall, ToolResult, Summary }
     /// <summary>
     /// Payload, TaskId and IdempotencyKey are optional; EntryId orders entries within one
     /// conversation, as Read's afterEntryId cursor assumes.

@@ -22,10 +22,10 @@ public interface IApprovalDurabilityStore
     /// <summary>
     /// Stores the decision with its patches so a resumed task can replay what was approved.
     /// </summary>
-    void RecordDecision(string taskId, string approvalId, string decision, IReadOnlyList<GarneTo.Api.Contracts.Models.PendingApprovalPatch> patches, string? message = null);
+    void RecordDecision(string taskId, string? approvalId, string decision, IReadOnlyList<GarneTo.Api.Contracts.Models.PendingApprovalPatch> patches, string? message = null);
 
     /// <summary>
     /// Every decision recorded for the task.
     /// </summary>
-    IReadOnlyList<DurableApprovalRecord> GetRecords(string taskId);
+    IReadOnlyList<DurableApprovalRecord> GetRecords(string? taskId);
 }

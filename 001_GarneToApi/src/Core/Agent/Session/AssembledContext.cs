@@ -1,7 +1,6 @@
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.ActionAwareness;
-using GarneTo.Api.Core.Agent.Artifacts;
 using GarneTo.Api.Core.Agent.Checkpoints;
 using GarneTo.Api.Core.Agent.Compression;
 using GarneTo.Api.Core.Agent.Context;

@@ -6,7 +6,6 @@ using GarneTo.Api.Core.Agent.Checkpoints;
 using GarneTo.Api.Core.Agent.Compression;
 using GarneTo.Api.Core.Agent.Context;
 using GarneTo.Api.Core.Agent.Models;
-using GarneTo.Api.Core.Agent.Pipeline;
 using GarneTo.Api.Core.Agent.Status;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;

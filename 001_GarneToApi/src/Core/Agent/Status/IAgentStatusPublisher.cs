@@ -1,4 +1,5 @@
 using GarneTo.Api.Contracts.Models;
+using GarneTo.Api.Core.Agent.ActionAwareness;
 
 namespace GarneTo.Api.Core.Agent.Status;
 
