@@ -27,4 +27,4 @@ internal sealed record AgentReportSnapshotSource(
     DateTimeOffset StartedAt,
     DateTimeOffset? LastModelCallAt,
     IReadOnlyList<AgentReportTimedEvent> Events,
-    UserReportModelUsage ModelUsage);
+    IReadOnlyList<UserReportModelUsage>? ModelUsage);

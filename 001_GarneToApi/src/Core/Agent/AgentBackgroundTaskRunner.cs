@@ -1,0 +1,482 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Threading.Channels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using GarneTo.Api.Contracts;
+using GarneTo.Api.Contracts.Models;
+using GarneTo.Api.Core.Agent.Interjection;
+using GarneTo.Api.Core.Agent.Observability;
+using GarneTo.Api.Core.Agent.Patching.Engine;
+using GarneTo.Api.Core.Agent.Reporting;
+using GarneTo.Api.Core.Agent.Usage;
+using GarneTo.Contracts.Reporting;
+
+namespace GarneTo.Api.Core.Agent;
+
+/// <summary>
+/// Agent tasks run in the background: queued, run one scope each, followed through their events,
+/// interrupted, approved, rejected or cancelled by id.
+/// </summary>
+public interface IAgentBackgroundTaskRunner
+{
+    /// <summary>Throws <see cref="InvalidOperationException"/> for a request the runner cannot run.</summary>
+    AgentBackgroundTaskState Enqueue(AgentBackgroundTaskRequest request);
+
+    AgentBackgroundTaskState? GetState(string taskId);
+
+    /// <summary>The conversation's tasks, newest first.</summary>
+    IReadOnlyList<AgentBackgroundTaskState> GetStatesByConversation(string sessionId);
+
+    UserReportSnapshot? GetReportSnapshot(string taskId);
+
+    bool Exists(string taskId);
+
+    bool TryCancel(string taskId, out AgentBackgroundTaskState? state);
+
+    bool TryInterject(string taskId, string prompt, out AgentBackgroundTaskState? state, out string? reason);
+
+    bool TryApprove(string taskId, string? approvalId, out AgentBackgroundTaskState? state, out string? reason);
+
+    bool TryReject(string taskId, string? approvalId, out AgentBackgroundTaskState? state, out string? reason);
+
+    bool TrySubmitReviewDecision(string taskId, AgentReviewDecisionRequest request, out AgentBackgroundTaskState? state, out string? reason);
+
+    /// <summary>Every event of the task so far, then each new one, until the task ends.</summary>
+    IAsyncEnumerable<AgentStreamEvent> StreamEventsAsync(string taskId, CancellationToken cancellationToken);
+}
+
+public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgroundTaskRunner
+{
+    /// <summary>Status values as the task routes report them.</summary>
+    private const string Queued = "queued", Running = "running", Completed = "completed", Failed = "failed",
+        Blocked = "blocked", Cancelled = "cancelled", ApprovalRequired = "approvalRequired", ClarificationRequired = "clarificationRequired";
+
+    private readonly IServiceScopeFactory _scopeFactory;
+    private readonly IAgentInterjectionQueue _interjections;
+    private readonly IAgentRunUsageTracker _usage;
+    private readonly RunTraceWriter? _trace;
+    private readonly ILogger<AgentBackgroundTaskRunner> _logger;
+    private readonly ConcurrentDictionary<string, TrackedTask> _tasks = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Channel<TrackedTask> _queue = Channel.CreateUnbounded<TrackedTask>();
+
+    public AgentBackgroundTaskRunner(
+        IServiceScopeFactory scopeFactory,
+        IAgentInterjectionQueue interjections,
+        ILogger<AgentBackgroundTaskRunner> logger,
+        IAgentRunUsageTracker? usage = null,
+        RunTraceWriter? trace = null)
+    {
+        _scopeFactory = scopeFactory;
+        _interjections = interjections;
+        _logger = logger;
+        _usage = usage ?? NullAgentRunUsageTracker.Instance;
+        _trace = trace;
+    }
+
+    public AgentBackgroundTaskState Enqueue(AgentBackgroundTaskRequest request)
+    {
+        var agentRequest = request.AgentRequest
+            ?? throw new InvalidOperationException("A background task needs an agent request.");
+        if (string.IsNullOrWhiteSpace(agentRequest.Input))
+        {
+            throw new InvalidOperationException("A background task needs an input.");
+        }
+
+        var taskId = $"task-{Guid.NewGuid():N}";
+        // The run's interjection channel is the task id, so messages sent to this task reach it.
+        agentRequest.OwnerTaskId = taskId;
+        var task = new TrackedTask(taskId, request, AgentBackgroundTaskKinds.Normalize(request.TaskType));
+        _tasks[taskId] = task;
+        _queue.Writer.TryWrite(task);
+        return task.Snapshot();
+    }
+
+    public AgentBackgroundTaskState? GetState(string taskId) =>
+        _tasks.TryGetValue(taskId, out var task) ? task.Snapshot() : null;
+
+    public IReadOnlyList<AgentBackgroundTaskState> GetStatesByConversation(string sessionId) =>
+        _tasks.Values
+            .Where(task => string.Equals(task.SessionId, sessionId, StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(task => task.CreatedAt)
+            .Select(task => task.Snapshot())
+            .ToArray();
+
+    public bool Exists(string taskId) => !string.IsNullOrWhiteSpace(taskId) && _tasks.ContainsKey(taskId);
+
+    public bool TryCancel(string taskId, out AgentBackgroundTaskState? state)
+    {
+        state = null;
+        if (!_tasks.TryGetValue(taskId, out var task) || task.IsFinished)
+        {
+            return false;
+        }
+
+        task.Cancellation.Cancel();
+        task.Finish(Cancelled, "cancelled", null, task.Response);
+        state = task.Snapshot();
+        return true;
+    }
+
+    public bool TryInterject(string taskId, string prompt, out AgentBackgroundTaskState? state, out string? reason)
+    {
+        state = null;
+        reason = null;
+        if (!_tasks.TryGetValue(taskId, out var task))
+        {
+            reason = "Task not found.";
+            return false;
+        }
+
+        if (task.IsFinished || string.IsNullOrWhiteSpace(prompt))
+        {
+            reason = task.IsFinished ? "The task has already finished." : "The message is empty.";
+            return false;
+        }
+
+        _interjections.Enqueue(taskId, new AgentInterjection { Prompt = prompt.Trim(), ConversationKey = task.SessionId });
+        state = task.Snapshot();
+        return true;
+    }
+
+    /// <summary>
+    /// Applies the approved patches the task is waiting on; a safety approval without patches runs
+    /// the task again with high-risk approval granted.
+    /// </summary>
+    public bool TryApprove(string taskId, string? approvalId, out AgentBackgroundTaskState? state, out string? reason)
+    {
+        if (!TryGetAwaiting(taskId, approvalId, out var task, out state, out reason))
+        {
+            return false;
+        }
+
+        var response = task!.Response!;
+        if (response.PendingApprovalPatches.Count == 0)
+        {
+            task.Request.AgentRequest!.SafetyApproval = new AgentSafetyApproval { HighRiskApproved = true };
+            task.Restart();
+            _queue.Writer.TryWrite(task);
+            state = task.Snapshot();
+            return true;
+        }
+
+        using var scope = _scopeFactory.CreateScope();
+        var engine = scope.ServiceProvider.GetRequiredService<IPatchApplicationEngine>();
+        var changed = new List<string>();
+        foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
+        {
+            var result = engine.ApplyApprovedAsync(new ApprovedPatch
+            {
+                TaskId = taskId,
+                ApprovalId = string.IsNullOrWhiteSpace(patch.ApprovalId) ? response.ApprovalId ?? string.Empty : patch.ApprovalId,
+                PatchId = string.IsNullOrWhiteSpace(patch.PatchId) ? $"{response.ApprovalId}:patch:{index}" : patch.PatchId,
+                WorkspaceRoot = patch.WorkspaceRoot,
+                TargetPath = patch.TargetPath,
+                OriginalHash = patch.OriginalHash,
+                ProposedHash = patch.ProposedHash,
+                ProposedContent = patch.ProposedContent,
+                Diff = patch.Diff
+            }, CancellationToken.None).GetAwaiter().GetResult();
+            if (!result.Applied)
+            {
+                reason = string.IsNullOrWhiteSpace(result.FailureMessage) ? "Failed to apply approved patch." : result.FailureMessage;
+                task.Finish(Blocked, "approval_apply_failed", reason, response);
+                state = task.Snapshot();
+                return true;
+            }
+
+            changed.AddRange(result.ChangedFiles.Count > 0 ? result.ChangedFiles : [patch.TargetPath]);
+        }
+
+        response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        response.PendingApprovalPatches = [];
+        response.Status = "Completed";
+        task.Finish(Completed, "approval applied", null, response);
+        state = task.Snapshot();
+        return true;
+    }
+
+    public bool TryReject(string taskId, string? approvalId, out AgentBackgroundTaskState? state, out string? reason)
+    {
+        if (!TryGetAwaiting(taskId, approvalId, out var task, out state, out reason))
+        {
+            return false;
+        }
+
+        task!.Finish(Cancelled, "approval rejected", null, task.Response);
+        state = task.Snapshot();
+        return true;
+    }
+
+    /// <summary>A review is taken only for a task that has finished its run.</summary>
+    public bool TrySubmitReviewDecision(string taskId, AgentReviewDecisionRequest request, out AgentBackgroundTaskState? state, out string? reason)
+    {
+        state = null;
+        reason = null;
+        if (!_tasks.TryGetValue(taskId, out var task) || !task.IsFinished)
+        {
+            reason = "The task has not finished yet.";
+            return false;
+        }
+
+        task.Review = request;
+        state = task.Snapshot();
+        return true;
+    }
+
+    public UserReportSnapshot? GetReportSnapshot(string taskId)
+    {
+        if (!_tasks.TryGetValue(taskId, out var task))
+        {
+            return null;
+        }
+
+        var state = task.Snapshot();
+        var usage = _usage.GetUsage(taskId);
+        return AgentReportSnapshotBuilder.Build(new AgentReportSnapshotSource(
+            taskId,
+            task.SessionId,
+            taskId,
+            state.TaskType,
+            task.Request.AgentRequest?.Mode ?? string.Empty,
+            state.Status,
+            state.CurrentStep,
+            state.Progress,
+            state.Response?.FailureType,
+            state.Error,
+            null,
+            task.CreatedAt,
+            null,
+            task.Events.Select(item => new AgentReportTimedEvent(item.Event, item.At)).ToArray(),
+            usage.ByModel.Select(model => new UserReportModelUsage(string.Empty, model.Model, model.Calls, model.PromptTokens, model.CompletionTokens)).ToArray()),
+            DateTimeOffset.UtcNow);
+    }
+
+    public async IAsyncEnumerable<AgentStreamEvent> StreamEventsAsync(string taskId, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        if (!_tasks.TryGetValue(taskId, out var task))
+        {
+            yield break;
+        }
+
+        var next = 0;
+        while (true)
+        {
+            var (events, finished, changed) = task.Read(next);
+            foreach (var item in events)
+            {
+                yield return item.Event;
+            }
+
+            next += events.Count;
+            if (finished && events.Count == 0)
+            {
+                yield break;
+            }
+
+            if (events.Count == 0)
+            {
+                await changed.WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        await foreach (var task in _queue.Reader.ReadAllAsync(stoppingToken).ConfigureAwait(false))
+        {
+            // Each task runs on its own, so a long run does not hold up the tasks queued after it.
+            _ = RunAsync(task, stoppingToken);
+        }
+    }
+
+    private async Task RunAsync(TrackedTask task, CancellationToken stoppingToken)
+    {
+        if (task.IsFinished || !task.TryStart())
+        {
+            return;
+        }
+
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, task.Cancellation.Token);
+        using var usageScope = _usage.BeginRun(task.TaskId, trackModelUsage: true);
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var orchestrator = scope.ServiceProvider.GetRequiredService<IAgentOrchestrator>();
+            var response = await orchestrator.RunAsync(
+                task.Request.AgentRequest!,
+                streamEvent =>
+                {
+                    task.Add(streamEvent);
+                    _trace?.Write(task.TaskId, streamEvent);
+                    return Task.CompletedTask;
+                },
+                linked.Token).ConfigureAwait(false);
+            task.Finish(StatusOf(response), response.Status ?? Completed, response.Error, response);
+        }
+        catch (OperationCanceledException) when (linked.IsCancellationRequested)
+        {
+            task.Finish(Cancelled, "cancelled", null, task.Response);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Background task failed. taskId={TaskId}", task.TaskId);
+            task.Finish(Failed, "failed", ex.Message, task.Response);
+        }
+        finally
+        {
+            _trace?.WriteUsage(task.TaskId, _usage.GetUsage(task.TaskId), task.Status);
+        }
+    }
+
+    /// <summary>Maps the run's response status to the task status, in the task routes' camelCase.</summary>
+    internal static string StatusOf(AgentResponse response)
+    {
+        var status = response.Status ?? (string.Equals(response.Type, "error", StringComparison.OrdinalIgnoreCase) ? Failed : Completed);
+        if (status.Contains("ApprovalRequired", StringComparison.OrdinalIgnoreCase) || response.PendingApprovalPatches.Count > 0)
+        {
+            return ApprovalRequired;
+        }
+
+        return status.Length == 0 ? Completed : char.ToLowerInvariant(status[0]) + status[1..];
+    }
+
+    private bool TryGetAwaiting(string taskId, string? approvalId, out TrackedTask? task, out AgentBackgroundTaskState? state, out string? reason)
+    {
+        state = null;
+        reason = null;
+        if (!_tasks.TryGetValue(taskId, out task))
+        {
+            reason = "Task not found.";
+            return false;
+        }
+
+        if (task.Status != ApprovalRequired || task.Response is null)
+        {
+            reason = "The task is not waiting for approval.";
+            return false;
+        }
+
+        if (!string.IsNullOrWhiteSpace(approvalId) && !string.IsNullOrWhiteSpace(task.Response.ApprovalId) &&
+            !string.Equals(approvalId.Trim(), task.Response.ApprovalId, StringComparison.Ordinal))
+        {
+            reason = "The approval id does not match the task's pending approval.";
+            return false;
+        }
+
+        return true;
+    }
+
+    private sealed class TrackedTask(string taskId, AgentBackgroundTaskRequest request, string taskType)
+    {
+        private readonly object _sync = new();
+        private readonly List<(AgentStreamEvent Event, DateTimeOffset At)> _events = new();
+        private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private string? _currentStep;
+        private int _progress;
+        private string? _error;
+        private bool _started;
+
+        public string TaskId { get; } = taskId;
+        public AgentBackgroundTaskRequest Request { get; } = request;
+        public string? SessionId { get; } = request.SessionId ?? request.AgentRequest?.SessionId;
+        public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
+        public CancellationTokenSource Cancellation { get; private set; } = new();
+        public string Status { get; private set; } = Queued;
+        public AgentResponse? Response { get; private set; }
+        public AgentReviewDecisionRequest? Review { get; set; }
+
+        /// <summary>Anything but queued or running has ended this run (an approval may start another).</summary>
+        public bool IsFinished => Status is not (Queued or Running);
+
+        public IReadOnlyList<(AgentStreamEvent Event, DateTimeOffset At)> Events
+        {
+            get { lock (_sync) return _events.ToArray(); }
+        }
+
+        public bool TryStart()
+        {
+            lock (_sync)
+            {
+                if (_started) return false;
+                _started = true;
+                Status = Running;
+                Signal();
+                return true;
+            }
+        }
+
+        /// <summary>Queues the task again after an approval, keeping its events.</summary>
+        public void Restart()
+        {
+            lock (_sync)
+            {
+                _started = false;
+                Status = Queued;
+                Cancellation = new CancellationTokenSource();
+                Signal();
+            }
+        }
+
+        public void Add(AgentStreamEvent streamEvent)
+        {
+            lock (_sync)
+            {
+                _events.Add((streamEvent, DateTimeOffset.UtcNow));
+                _currentStep = streamEvent.CurrentStep ?? _currentStep;
+                _progress = streamEvent.Progress is { } progress ? Math.Clamp(progress, 0, 100) : _progress;
+                Signal();
+            }
+        }
+
+        /// <summary>A cancelled task stays cancelled, whatever its run reports when it stops.</summary>
+        public void Finish(string status, string currentStep, string? error, AgentResponse? response)
+        {
+            lock (_sync)
+            {
+                if (Status == Cancelled)
+                {
+                    return;
+                }
+
+                Status = status;
+                _currentStep = currentStep;
+                _progress = 100;
+                _error = error;
+                Response = response;
+                Signal();
+            }
+        }
+
+        public (IReadOnlyList<(AgentStreamEvent Event, DateTimeOffset At)> Events, bool Finished, Task Changed) Read(int from)
+        {
+            lock (_sync)
+            {
+                return (_events.Skip(from).ToArray(), IsFinished, _changed.Task);
+            }
+        }
+
+        public AgentBackgroundTaskState Snapshot()
+        {
+            lock (_sync)
+            {
+                return new AgentBackgroundTaskState
+                {
+                    TaskId = TaskId,
+                    TaskType = taskType,
+                    Status = Status,
+                    CurrentStep = _currentStep,
+                    Progress = _progress,
+                    Error = _error,
+                    Response = Response
+                };
+            }
+        }
+
+        private void Signal()
+        {
+            _changed.TrySetResult();
+            _changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+    }
+}
