@@ -58,7 +58,7 @@ public sealed class BuildTestRecoveryLoop
                 return new BuildTestRecoveryResult(
                     Succeeded: true,
                     Blocked: false,
-                    RepairAttemptsUsed: attempts,
+                    RepairAttempts: attempts,
                     Diagnostics: diagnostics,
                     Observations: observations,
                     Message: "Validation completed successfully.");
@@ -75,7 +75,7 @@ public sealed class BuildTestRecoveryLoop
                 return new BuildTestRecoveryResult(
                     Succeeded: false,
                     Blocked: true,
-                    RepairAttemptsUsed: attempts,
+                    RepairAttempts: attempts,
                     Diagnostics: diagnostics,
                     Observations: observations,
                     Message: blockedMessage);
@@ -89,7 +89,7 @@ public sealed class BuildTestRecoveryLoop
                 return new BuildTestRecoveryResult(
                     Succeeded: false,
                     Blocked: true,
-                    RepairAttemptsUsed: attempts,
+                    RepairAttempts: attempts,
                     Diagnostics: diagnostics,
                     Observations: observations,
                     Message: limitMessage);
@@ -114,7 +114,7 @@ public sealed class BuildTestRecoveryLoop
                 return new BuildTestRecoveryResult(
                     Succeeded: false,
                     Blocked: true,
-                    RepairAttemptsUsed: attempts,
+                    RepairAttempts: attempts,
                     Diagnostics: diagnostics,
                     Observations: observations,
                     Message: message);
