@@ -1,6 +1,5 @@
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Infrastructure.LLM;
-using GarneTo.Api.Json;
 using System.Text.Json.Serialization;
 
 namespace GarneTo.Api.Core.Agent.Git;

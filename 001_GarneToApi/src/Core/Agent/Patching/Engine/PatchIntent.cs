@@ -1,7 +1,6 @@
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Patching.Planning;
-using GarneTo.Api.Core.Agent.Patching.Structural;
 
 namespace GarneTo.Api.Core.Agent.Patching.Engine;
 

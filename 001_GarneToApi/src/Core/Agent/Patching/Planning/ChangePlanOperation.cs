@@ -1,5 +1,3 @@
-using GarneTo.Api.Core.Project;
-
 namespace GarneTo.Api.Core.Agent.Patching.Planning;
 
 public sealed class ChangePlanOperation

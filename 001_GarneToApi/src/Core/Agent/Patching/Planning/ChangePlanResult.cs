@@ -1,15 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using GarneTo.Api.Core.Agent.Tasks;
-using GarneTo.Api.Core.Coding;
-using GarneTo.Api.Core.Logging;
-using GarneTo.Api.Core.LlmGateway;
-using GarneTo.Api.Core.LlmGateway.Models;
-using GarneTo.Api.Core.Project;
-using GarneTo.Api.Core.Workspace.Files;
-using GarneTo.Api.Core.Workspace.Indexing;
-using GarneTo.Api.Core.Workspace.Profiles;
-using GarneTo.Contracts.Agent.Project;
 
 namespace GarneTo.Api.Core.Agent.Patching.Planning;
 

@@ -1,5 +1,6 @@
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Patching.Engine;
+using GarneTo.Api.Core.Agent.Patching.Nlp;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;

@@ -20,5 +20,5 @@ public interface IMcpConnection : IAsyncDisposable
     /// <summary>
     /// Sends without waiting for any reply.
     /// </summary>
-    Task SendNotificationAsync(string method, object? parameters, CancellationToken cancellationToken = default);
+    Task SendNotificationAsync(string method, object? parameters = null, CancellationToken cancellationToken = default);
 }

@@ -131,7 +131,7 @@ public abstract class CommandToolBase : IAgentTool
         return ToolRiskLevel.Medium;
     }
 
-    protected static string Redact(string value) => string.IsNullOrEmpty(value) ? string.Empty : SecretPattern.Replace(value, "$1=[REDACTED]");
+    protected internal static string Redact(string value) => string.IsNullOrEmpty(value) ? string.Empty : SecretPattern.Replace(value, "$1=[REDACTED]");
 
     private static string ResolveWorkingDirectory(AgentToolRequest request)
     {

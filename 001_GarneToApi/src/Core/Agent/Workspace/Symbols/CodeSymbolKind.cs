@@ -9,6 +9,7 @@ public enum CodeSymbolKind
     Class,
     Interface,
     Struct,
+    Enum,
     Record,
     Method,
     Property,
