@@ -1,3 +1,4 @@
+using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System.Linq;
@@ -22,7 +23,12 @@ public sealed class CSharpUsingInserter
             return root.ToFullString();
         }
 
-        var usingDirective = SyntaxFactory.UsingDirective(SyntaxFactory.ParseName(namespaceName));
+        // A factory-made directive carries no trivia; without normalizing it would print as
+        // "usingX;" glued to the next line.
+        var newLine = (sourceCode ?? string.Empty).Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
+        var usingDirective = SyntaxFactory.UsingDirective(SyntaxFactory.ParseName(namespaceName))
+            .NormalizeWhitespace()
+            .WithTrailingTrivia(SyntaxFactory.EndOfLine(newLine));
         var updatedRoot = root.AddUsings(usingDirective);
 
         return updatedRoot.ToFullString();
