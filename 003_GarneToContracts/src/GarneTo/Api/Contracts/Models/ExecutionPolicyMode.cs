@@ -25,5 +25,7 @@ public enum ExecutionPolicyMode
     Chat,
     ConservativePatch,
     ReviewedGeneration,
-    ReviewedMultiFile
+    ReviewedMultiFile,
+    auto,
+    quick
 }
