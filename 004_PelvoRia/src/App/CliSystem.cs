@@ -56,15 +56,12 @@ public sealed class CliSystem : ICliSystem
 }
 
 /// <summary>
-/// The provider keys the worker can use when started with this environment.
+/// The provider keys, as environment configuration, that a worker started from this environment
+/// reads (DeepSeek, Gemini, the first OpenAI-compatible provider).
 /// </summary>
 public static class ProviderEnvironment
 {
-    public static readonly IReadOnlyList<string> KeyNames =
-    [
-        "DeepSeek__ApiKey", "Gemini__ApiKey", "OpenAiCompatible__Providers__0__ApiKey",
-        "DEEPSEEK_API_KEY", "GEMINI_API_KEY", "OPENAI_API_KEY"
-    ];
+    public static readonly IReadOnlyList<string> KeyNames = ["DeepSeek__ApiKey", "Gemini__ApiKey", "OpenAiCompatible__Providers__0__ApiKey"];
 
     public static bool HasAnyKey(ICliSystem system)
         => KeyNames.Any(name => !string.IsNullOrWhiteSpace(system.GetEnvironmentVariable(name)));
