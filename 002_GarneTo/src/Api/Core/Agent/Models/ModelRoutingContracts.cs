@@ -23,6 +23,11 @@ public enum RoutingMode
 {
     Auto,
     Fixed,
+    Cascade,
+    CloudManaged,
+    /// <summary>The worker reads a user's pinned model under these names; it is set as Fixed.</summary>
+    FixedModel = Fixed,
+    UserFixed = Fixed,
 }
 
 /// <summary>
