@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using GarneTo.Api.Core.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
 
 namespace GarneTo.Api.Infrastructure.LLM;

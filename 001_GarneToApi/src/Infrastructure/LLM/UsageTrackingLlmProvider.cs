@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using GarneTo.Api.Core.Agent.Context;
-using GarneTo.Api.Core.Agent.Messages;
 using GarneTo.Api.Core.Agent.Usage;
 using GarneTo.Api.Infrastructure.LLM.Models;
 
