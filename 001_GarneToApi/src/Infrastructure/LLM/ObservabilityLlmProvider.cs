@@ -90,7 +90,7 @@ public sealed class ObservabilityLlmProvider(
         {
             Name = success ? "llm.call.succeeded" : "llm.call.failed",
             Category = "llm",
-            Severity = success ? ObservabilitySeverity.Info : ObservabilitySeverity.Error,
+            Severity = success ? ObservabilitySeverity.Information : ObservabilitySeverity.Error,
             LlmCallId = call.CallId,
             RunId = call.RunId,
             RequestId = call.RequestId,
