@@ -3,9 +3,6 @@ using GarneTo.Api.Core.Agent.Approval;
 
 namespace GarneTo.Api.Infrastructure.Persistence;
 
-/// <summary>Saved is false when the expected version was stale; Settings is then what is stored.</summary>
-public sealed record ApprovalSettingsSaveResult(bool Saved, ApprovalSettings Settings);
-
 /// <summary>
 /// Approval settings per experience mode ("simple", the default, or "dev") in one JSON file
 /// (approval-settings.json in the worker's data folder). Each save bumps the version; a save

@@ -11,3 +11,6 @@ public interface IApprovalSettingsStore
 
     ApprovalSettingsSaveResult Save(string experienceMode, int expectedVersion, ApprovalSettings settings);
 }
+
+/// <summary>Saved is false when the expected version was stale; Settings is then what is stored.</summary>
+public sealed record ApprovalSettingsSaveResult(bool Saved, ApprovalSettings Settings);
