@@ -17,11 +17,15 @@ public static class WorkerDataPaths
     }
 
     /// <summary>
-    /// The worker's own data folder under the local application data folder, created on first use.
+    /// The worker's own data folder, created on first use: GARNETO_DATA_ROOT when the command line
+    /// that started the worker set it, else GarneTo under the local application data folder.
     /// </summary>
     public static string DefaultDataDirectory()
     {
-        var directory = Path.Combine(LocalApplicationData(), "GarneTo");
+        var configured = Environment.GetEnvironmentVariable("GARNETO_DATA_ROOT");
+        var directory = string.IsNullOrWhiteSpace(configured)
+            ? Path.Combine(LocalApplicationData(), "GarneTo")
+            : Path.GetFullPath(configured.Trim());
         Directory.CreateDirectory(directory);
         return directory;
     }
