@@ -1,6 +1,5 @@
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
-using GarneTo.Api.Core.Analysis;
 
 namespace GarneTo.Api.Core.Agent;
 

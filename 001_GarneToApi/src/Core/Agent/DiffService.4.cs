@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
-using GarneTo.Api.Core.Workspaces;
 
 namespace GarneTo.Api.Core.Agent;
 

@@ -1,4 +1,3 @@
-using GarneTo.Api.Core.SelfImprovement;
 using GarneTo.Api.Contracts.Models;
 using System.Text.Json;
 

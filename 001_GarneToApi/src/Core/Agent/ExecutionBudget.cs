@@ -1,9 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GarneTo.Api.Contracts.Models;
-using GarneTo.Api.Core.Messaging;
-using GarneTo.Api.Core.Services;
-using GarneTo.Api.Core.Tools;
 
 namespace GarneTo.Api.Core.Agent;
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using GarneTo.Api.Contracts.Models;
-using GarneTo.Api.Core.Runtime;
 
 namespace GarneTo.Api.Core.Agent;
 

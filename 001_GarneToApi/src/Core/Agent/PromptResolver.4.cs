@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using GarneTo.Api.Contracts.LLM;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Context;
 using GarneTo.Api.Core.Agent.Models;

@@ -1,12 +1,8 @@
 using Microsoft.Extensions.Options;
-using GarneTo.Api.Agents.Models;
-using GarneTo.Api.Core.AgentSafety;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Memory;
 using GarneTo.Api.Core.Agent.Models;
-using GarneTo.Api.Core.Repo;
-using GarneTo.Api.Infrastructure.Config;
 
 namespace GarneTo.Api.Core.Agent;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Context;
-using GarneTo.Api.Core.Agent.Content;
 using GarneTo.Api.Core.Agent.Memory;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Prompts;
