@@ -8,5 +8,8 @@ public enum InvestigationCheckpointStatus
     Completed,
     PartialResumeAvailable,
     FailedRecoverable,
-    FailedTerminal
+    FailedTerminal,
+
+    /// <summary>Resumable by starting a fresh continuation rather than the saved pass.</summary>
+    FreshContinuationNeeded
 }
