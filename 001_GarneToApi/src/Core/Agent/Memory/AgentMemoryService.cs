@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using GarneTo.Api.Core.Agent.Context;
-using GarneTo.Api.Core.Configuration;
 
 namespace GarneTo.Api.Core.Agent.Memory;
 

@@ -1,4 +1,3 @@
-using GarneTo.Api.Core.Agent.Loop;
 
 namespace GarneTo.Api.Core.Agent.Persistence;
 

@@ -1,4 +1,3 @@
-using GarneTo.Api.Core.Agent.Continuations;
 using GarneTo.Api.Core.Agent.Session;
 
 namespace GarneTo.Api.Core.Agent.Resume;

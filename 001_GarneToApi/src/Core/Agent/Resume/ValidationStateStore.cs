@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using GarneTo.Api.Contracts.Models;
-using GarneTo.Api.Contracts.Tools;
 using GarneTo.Api.Core.Agent.RunLedger;
 using GarneTo.Api.Infrastructure.Storage;
 

@@ -2,7 +2,6 @@ using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.ActionAwareness;
 using GarneTo.Api.Core.Agent.Compression;
 using GarneTo.Api.Core.Agent.Models;
-using GarneTo.Api.Core.Agent.Continuations;
 
 namespace GarneTo.Api.Core.Agent.Session;
 
