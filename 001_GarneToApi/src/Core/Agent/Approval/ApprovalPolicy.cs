@@ -158,7 +158,7 @@ public static class ApprovalDecision
         var by = (grantCovers, settingCovers) switch
         {
             (true, true) => AllowedBy.Mixed,
-            (true, false) => AllowedBy.StandingGrant,
+            (true, false) => AllowedBy.SessionGrant,
             _ => AllowedBy.Setting
         };
 
@@ -176,7 +176,7 @@ public static class ApprovalDecision
             || (part.Category == ActionCategory.Git && action.Irreversible)
             || (part.Category == ActionCategory.WriteFile
                 && action.Irreversible
-                && part.Scope != ActionScope.InWorkspace));
+                && part.Scope != ActionScope.Workspace));
     }
 
     /// <summary>
@@ -187,10 +187,10 @@ public static class ApprovalDecision
     {
         return part.Category switch
         {
-            ActionCategory.ReadFile => part.Scope == ActionScope.InWorkspace
+            ActionCategory.ReadFile => part.Scope == ActionScope.Workspace
                 ? settings.ReadFiles
                 : settings.ReadFilesOutsideWorkspace,
-            ActionCategory.WriteFile when part.Scope == ActionScope.InWorkspace => settings.EditFiles,
+            ActionCategory.WriteFile when part.Scope == ActionScope.Workspace => settings.EditFiles,
             ActionCategory.WriteFile when part.Scope == ActionScope.OutsideWorkspace => settings.EditFilesOutsideWorkspace,
             ActionCategory.RunCommand => settings.AllCommands
                 || (settings.SafeCommands && action.ModelDeclaredSafe == true),

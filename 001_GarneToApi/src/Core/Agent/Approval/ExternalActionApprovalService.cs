@@ -48,7 +48,7 @@ public sealed class ExternalActionApprovalService(
         var d = AgentToolCatalog.Get(request.Tool.Trim());
         var action = ActionFacts.From(
             actionId, taskId, request.ConversationId.Trim(), d, request.Arguments,
-            workspaceRoot, originalRootOverride: null);
+            workspaceRoot, rationale: null);
         // The payload is hashed before any decision so the hash returned to the caller matches the
         // one stored on the action.
         var payloadHash = Hash(request.Payload);
@@ -57,7 +57,7 @@ public sealed class ExternalActionApprovalService(
             PayloadHash = payloadHash,
             Description = Describe(action),
             Preview = action.Parts.Any(part => part.Category == ActionCategory.WriteFile)
-                ? new ActionPreview(Before: request.Payload, After: null, Diff: null)
+                ? new ActionPreview(Diff: request.Payload)
                 : action.Preview
         };
 
@@ -143,9 +143,10 @@ public sealed class ExternalActionApprovalService(
         // set.
         var actions = pendingActions.GetForConversation(key);
         var decision = new ActionDecision(
-            approved: false,
+            Approved: false,
             ActionDecisionSource.SurfaceUnavailable,
-            grant: "once");
+            Feedback: null,
+            Grant: "once");
         // The count can be below the number of journaled denials if another decision resolves an
         // action in between.
         var released = pendingActions.ResolveForConversation(key, decision);
@@ -174,7 +175,7 @@ public sealed class ExternalActionApprovalService(
             // Set last so eventName overrides any payload property of the same name.
             values["eventName"] = JsonSerializer.SerializeToElement(eventName);
             conversationLog.Append(new ConversationEntryDraft(
-                ConversationId: conversationId,
+                ConversationKey: conversationId,
                 Kind: ConversationEntryKind.Event,
                 Role: "event",
                 Content: action.Description ?? action.Tool,

@@ -106,7 +106,7 @@ public sealed class LlmConversationSummarizer : IConversationSummarizer
         using var scope = scopeFactory.CreateScope();
         var providerFactory = scope.ServiceProvider.GetRequiredService<ILLMProviderFactory>();
         var provider = routed is null
-            ? providerFactory.Create()
+            ? providerFactory.Create(useLocal: false)
             : providerFactory.Create(new LlmProviderSelection(
                 routed.Provider,
                 LlmExecutionProfile.Structured,

@@ -11,4 +11,4 @@ public sealed record DocumentWriteResult(
     int LinesAdded = 0,
     int LinesRemoved = 0,
     string? Diff = null,
-    int TotalLines = 0);
+    int FileLineCount = 0);

@@ -44,7 +44,7 @@ public sealed class SemanticSliceSelector
         }
 
         // Skip selection when there is no meaningful continuation context
-        if (continuationMode == ContinuationMode.NewObjective)
+        if (continuationMode == ContinuationMode.NewTask)
         {
             return null;
         }
@@ -210,8 +210,8 @@ public sealed class SemanticSliceSelector
                    string.Empty;
         }
 
-        // RetryFailure / ContinueActive: the current objective is what matters
-        if (continuationMode is ContinuationMode.RetryFailure or ContinuationMode.ContinueActive)
+        // ActiveContinuation: the current objective is what matters
+        if (continuationMode is ContinuationMode.ActiveContinuation)
         {
             return sessionContext?.ActiveObjective ?? string.Empty;
         }

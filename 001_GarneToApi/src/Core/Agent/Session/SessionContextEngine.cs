@@ -440,7 +440,7 @@ public sealed class SessionContextEngine : ISessionContextEngine
         CancellationToken cancellationToken = default)
     {
         // Get run state from runtime store
-        var runHistory = _runStateStore.ListRecent(limit: 100);
+        var runHistory = _runStateStore.ListRecent(maxEntries: 100);
 
         // Get session context records to enrich run entries with objective data
         var sessionIds = await _store.ListSessionIdsAsync(cancellationToken);

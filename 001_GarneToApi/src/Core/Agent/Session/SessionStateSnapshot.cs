@@ -25,10 +25,10 @@ public sealed record SessionStateSnapshot
     public IReadOnlyList<ArtifactLineageRecord> Artifacts { get; init; } = Array.Empty<ArtifactLineageRecord>();
 
     /// <summary>
-    /// Defaults to Full, whereas SessionContextRecord.ContinuationMode takes the enum's default
-    /// value.
+    /// Defaults to a full (active) continuation, whereas SessionContextRecord.ContinuationMode takes
+    /// the enum's default value.
     /// </summary>
-    public ContinuationMode ContinuationMode { get; init; } = ContinuationMode.Full;
+    public ContinuationMode ContinuationMode { get; init; } = ContinuationMode.ActiveContinuation;
 
     public ContextBudgetSnapshot? ContextBudget { get; init; }
 

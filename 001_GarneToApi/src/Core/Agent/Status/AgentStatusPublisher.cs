@@ -469,7 +469,7 @@ public sealed class AgentStatusPublisher : IAgentStatusPublisher
             AgentStage.Failed => AgentTimelineStatus.Failed,
             AgentStage.Cancelled => AgentTimelineStatus.Cancelled,
             AgentStage.WaitingForApproval or AgentStage.ApprovalRequired => AgentTimelineStatus.Blocked,
-            _ => status.Severity == AgentStatusSeverity.Error ? AgentTimelineStatus.Failed : AgentTimelineStatus.Active,
+            _ => status.Severity == AgentStatusSeverity.Error ? AgentTimelineStatus.Failed : AgentTimelineStatus.Running,
         };
     }
 
