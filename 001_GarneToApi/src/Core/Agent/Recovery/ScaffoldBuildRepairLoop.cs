@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
-using GarneTo.Api.Core.Agent.Patching.Files;
 using GarneTo.Api.Core.Agent.Patching.Planning;
 using GarneTo.Api.Core.Agent.TestGeneration;
 using GarneTo.Api.Infrastructure.LLM.Cloud;
