@@ -84,6 +84,7 @@ internal static class OpenAiChatWire
         int timeoutSeconds,
         CancellationToken cancellationToken)
     {
+        using var sent = message;
         using var timeout = ProviderWire.Timeout(timeoutSeconds, cancellationToken);
         using var response = await client.SendAsync(message, timeout.Token).ConfigureAwait(false);
         await ProviderWire.EnsureSuccessAsync(response, provider, timeout.Token).ConfigureAwait(false);
@@ -113,6 +114,7 @@ internal static class OpenAiChatWire
         int stallSeconds,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
+        using var sent = message;
         using var timeout = ProviderWire.Timeout(timeoutSeconds, cancellationToken);
         using var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
         await ProviderWire.EnsureSuccessAsync(response, provider, timeout.Token).ConfigureAwait(false);

@@ -20,9 +20,9 @@ public sealed class ObservabilityHealth
 }
 
 /// <summary>
-/// Holds the latest events in a bounded in-process buffer and logs each one. An event with an
-/// invalid name is refused; when the buffer is full the oldest event gives way. Both count as
-/// dropped. Metadata is cut to the keys the storage policy allows.
+/// Holds the latest events in a bounded in-process buffer and logs each one at debug level. An
+/// event with an invalid name is refused; when the buffer is full the oldest event gives way. Both
+/// count as dropped. Metadata is cut to the keys the storage policy allows.
 /// </summary>
 public sealed class BufferedObservabilityEventWriter(
     ObservabilityMetadataPolicy metadataPolicy,
@@ -50,7 +50,7 @@ public sealed class BufferedObservabilityEventWriter(
             health.RecordDropped();
         }
 
-        logger.LogInformation(
+        logger.LogDebug(
             "Observability event {EventName} category={Category} success={Success} provider={Provider} model={Model} durationMs={DurationMs} runId={RunId}",
             stored.Name,
             stored.Category,
