@@ -24,7 +24,7 @@ public sealed class PatchPreviewResult
 
     public string UnifiedDiff { get; init; } = string.Empty;
 
-    public PatchStrategy Strategy { get; init; }
+    public PatchStrategy? Strategy { get; init; }
 
     public bool FileWritten { get; init; }
 

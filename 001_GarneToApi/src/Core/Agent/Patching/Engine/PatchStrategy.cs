@@ -11,5 +11,7 @@ public enum PatchStrategy
     TokenAwareFuzzyPatch,
     ExactSearchReplace,
     NormalizedSearchReplace,
-    LlmReanchor
+    LlmReanchor,
+    AstPatch,
+    Upsert
 }

@@ -11,4 +11,6 @@ public enum ChangeScope
     File,
     MultiFile,
     Repository,
+    Symbol,
+    Block,
 }

@@ -12,4 +12,9 @@ public enum OperationPlanAuthority
     LlmPlanned,
     SafetyDerived,
     HeuristicAdvisory,
+    EvidenceBound,
+    PredecessorEvidence,
+    SourceBackfilled,
+    Unspecified,
+    FreeForm,
 }

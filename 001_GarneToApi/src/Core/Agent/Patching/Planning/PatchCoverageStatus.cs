@@ -19,4 +19,9 @@ public enum PatchCoverageStatus
     PatchCoverageFailed,
     FullRewriteRequiresExplicitApproval,
     ChangePlanRequiresClarification,
+    RefusedMissingRangeOrSymbol,
+    Unsafe,
+    FullPatchPreview,
+    MultiTargetPatchPreview,
+    MultiTargetPartialPatchPreview,
 }

@@ -1,5 +1,4 @@
 using GarneTo.Api.Core.Agent;
-using GarneTo.Api.Services;
 
 namespace GarneTo.Api.Core.Agent.Patching.Planning;
 
