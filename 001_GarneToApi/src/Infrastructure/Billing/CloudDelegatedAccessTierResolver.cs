@@ -25,10 +25,10 @@ public sealed class CloudDelegatedAccessTierResolver : IAccessTierResolver
             IsPaid: isPaid));
 
         return Task.FromResult(new ActiveRouting(
-            tier: tier,
-            mode: RoutingMode.CloudManaged,
-            managedModelId: null,
-            byokProvider: isByok ? byokProvider : null));
+            Tier: tier,
+            Mode: RoutingMode.CloudManaged,
+            FixedModelId: null,
+            ByokProvider: isByok ? byokProvider : null));
     }
 
     private static bool HasPaidPlanClaim(string? encodedToken)

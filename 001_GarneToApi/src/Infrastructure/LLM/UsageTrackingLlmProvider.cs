@@ -107,7 +107,7 @@ public sealed class UsageTrackingLlmProvider : ILLMProvider
                 // that has a catch clause.
                 try
                 {
-                    moved = await enumerator.MoveNextAsync().ConfigureAwait(false);
+                    moved = await enumerator.MoveNextAsync();
                 }
                 catch (Exception ex)
                 {
