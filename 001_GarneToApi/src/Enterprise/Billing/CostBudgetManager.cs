@@ -211,8 +211,8 @@ public sealed class CostBudgetManager
         {
             TaskId = taskId,
             Stage = decision.Allowed ? "budget.allowed" : "budget.blocked",
-            Type = decision.Allowed ? AgentTimelineEventType.Info : AgentTimelineEventType.Warning,
-            Status = decision.Allowed ? AgentTimelineStatus.Completed : AgentTimelineStatus.Blocked,
+            Type = AgentTimelineEventType.Observation,
+            Status = decision.Allowed ? AgentTimelineStatus.Succeeded : AgentTimelineStatus.Blocked,
             Title = decision.Allowed ? "Budget check passed" : "Budget check blocked model call",
             Message = decision.Reason,
             Data = decision

@@ -391,7 +391,7 @@ public sealed class LlmProviderFactory : ILLMProviderFactory
     {
         // Policy is checked before any adapter is built, so a blocked provider throws without
         // touching its service.
-        var effectivePolicy = _enterprisePolicyService.GetEffectivePolicy(projectRoot: null);
+        var effectivePolicy = _enterprisePolicyService.GetEffectivePolicy(workspacePath: null);
         EnsureProviderAllowed(providerId, effectivePolicy);
 
         var baseProvider = BuildCachedProvider(providerId, useLocal);
