@@ -233,7 +233,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         GarneTo.Api.Core.Agent.Models.AgentScopeDecision scopeDecision,
         GarneTo.Api.Core.Agent.Models.AgentIntent intent)
     {
-        if (IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind))
+        if (CanonicalIntentClassifier.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind))
         {
             return (true, intent, null);
         }

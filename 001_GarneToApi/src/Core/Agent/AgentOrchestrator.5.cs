@@ -628,12 +628,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             || string.Equals(intentKind, "InlineEdit", StringComparison.OrdinalIgnoreCase)
             || string.Equals(intentKind, "RepoAnalysis", StringComparison.OrdinalIgnoreCase)
             || string.Equals(intentKind, "RunCommand", StringComparison.OrdinalIgnoreCase)
-            || IsScaffoldIntentKind(intentKind);
-    }
-
-    internal static bool IsScaffoldIntentKind(string? intentKind)
-    {
-        return string.Equals(intentKind, "RepoScaffold", StringComparison.OrdinalIgnoreCase);
+            || CanonicalIntentClassifier.IsScaffoldIntentKind(intentKind);
     }
 
     internal static string AppendPlanToReason(string reason, string? candidatePlan)
@@ -666,7 +661,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         // History turns keep repository-scoped turns in tool execution, but a
         // repository-scoped (non-scaffold) turn whose context resolved to nothing to scope
         // answers directly.
-        return !repositoryScoped || (nothingToScope && !IsScaffoldIntentKind(intentKind));
+        return !repositoryScoped || (nothingToScope && !CanonicalIntentClassifier.IsScaffoldIntentKind(intentKind));
     }
 
     private AgentResponse? BuildScaffoldWorkspaceClarification(string? workspaceRoot)

@@ -83,7 +83,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     {
         // The scaffold check comes before the image and capability checks, so a scaffold intent
         // with images attached still skips investigation.
-        if (IsScaffoldIntentKind(intentKind))
+        if (CanonicalIntentClassifier.IsScaffoldIntentKind(intentKind))
         {
             return false;
         }

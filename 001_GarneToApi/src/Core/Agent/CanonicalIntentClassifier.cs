@@ -31,6 +31,9 @@ public sealed class CanonicalIntentClassifier : ICanonicalIntentClassifier
     /// </summary>
     public const string ScaffoldIntentKind = "RepoScaffold";
 
+    internal static bool IsScaffoldIntentKind(string? intentKind)
+        => string.Equals(intentKind, ScaffoldIntentKind, StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Default confidence reported for the fallback <see cref="FallbackIntentKind"/> when classification
     /// cannot be resolved. Non-prompt-derived (fallback path only).

@@ -87,7 +87,7 @@ public sealed class CanonicalPromptInputBuilder : ICanonicalPromptInputBuilder
         // Runs after the role filter and mutates the envelope it produced; scaffold kinds keep
         // their own kind and mode.
         if (taskType == TaskType.Modify &&
-            !AgentOrchestrator.IsScaffoldIntentKind(rebuiltIntent.CanonicalEnvelope.Intent.Kind))
+            !CanonicalIntentClassifier.IsScaffoldIntentKind(rebuiltIntent.CanonicalEnvelope.Intent.Kind))
         {
             rebuiltIntent.CanonicalEnvelope.Mode = "RepoModify";
             rebuiltIntent.CanonicalEnvelope.Intent.Kind = "RepoModify";

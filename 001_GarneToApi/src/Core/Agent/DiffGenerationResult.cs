@@ -8,7 +8,7 @@ namespace GarneTo.Api.Core.Agent;
 /// plus any conflict found.
 /// </summary>
 public sealed record DiffGenerationResult(
-    string Diff,
+    string UnifiedDiff,
     CodeContextSection? SourceSection,
     bool UsedFullSectionFallback,
     int HunkCount,

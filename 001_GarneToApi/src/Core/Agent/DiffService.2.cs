@@ -36,7 +36,7 @@ public sealed partial class DiffService : IDiffService
         {
             // Edits that name no path were dropped from editTargetSet. So an edit with a blank
             // path next to one with a path still counts as single-target.
-            var allowMultiTarget = AgentOrchestrator.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind);
+            var allowMultiTarget = CanonicalIntentClassifier.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind);
 
             if (!allowMultiTarget)
             {

@@ -349,7 +349,7 @@ public sealed partial class DiffService : IDiffService
 
             // Each file is diffed against the text read before any of its edits, so one file's
             // diff contains all of its edits together.
-            var fileDiff = AgentOrchestrator.BuildUnifiedDiffFromRawLines(
+            var fileDiff = BuildUnifiedDiffFromRawLines(
                 fileGroup.Key,
                 currentText,
                 updatedText);
@@ -505,7 +505,7 @@ public sealed partial class DiffService : IDiffService
                 anyOccurrenceLeft = true;
             }
 
-            var fileDiff = AgentOrchestrator.BuildUnifiedDiffFromRawLines(
+            var fileDiff = BuildUnifiedDiffFromRawLines(
                 fileGroup.Key,
                 currentText,
                 updatedText);
@@ -619,7 +619,7 @@ public sealed partial class DiffService : IDiffService
         // Only the canonical envelope's intent kind decides scaffolding. A missing envelope passes
         // null, which IsScaffoldIntentKind receives as is.
         var envelopeKind = intent.CanonicalEnvelope?.Intent.Kind;
-        if (!AgentOrchestrator.IsScaffoldIntentKind(envelopeKind))
+        if (!CanonicalIntentClassifier.IsScaffoldIntentKind(envelopeKind))
         {
             return false;
         }
@@ -749,5 +749,43 @@ public sealed partial class DiffService : IDiffService
             TargetMemberName: null,
             PatchConflict: null);
         return true;
+    }
+
+    /// <summary>
+    /// Builds a unified-diff payload (<c>--- a/&lt;path&gt;</c> / <c>+++ b/&lt;path&gt;</c>, then a
+    /// single <c>@@</c> hunk with one contiguous <c>-line</c> block followed by one contiguous
+    /// <c>+line</c> block) from a raw <paramref name="before"/>/<paramref name="after"/> pair.
+    /// Returns <see cref="string.Empty"/> when the two are identical.
+    /// </summary>
+    internal static string BuildUnifiedDiffFromRawLines(string targetPath, string before, string after)
+    {
+        if (string.Equals(before, after, StringComparison.Ordinal))
+            return string.Empty;
+
+        var beforeLines = SplitDiffBodyLines(before);
+        var afterLines = SplitDiffBodyLines(after);
+
+        var diff = new System.Text.StringBuilder();
+        diff.Append("--- a/").Append(targetPath).Append('\n');
+        diff.Append("+++ b/").Append(targetPath).Append('\n');
+        // The hunk always starts at line 1 and replaces the whole body; e.g. 3 lines before and 4
+        // after give "@@ -1,3 +1,4 @@".
+        diff.Append("@@ -1,").Append(beforeLines.Length).Append(" +1,").Append(afterLines.Length).AppendLine(" @@");
+        foreach (var line in beforeLines)
+            diff.Append('-').AppendLine(line);
+        foreach (var line in afterLines)
+            diff.Append('+').AppendLine(line);
+        return diff.ToString();
+    }
+
+    private static string[] SplitDiffBodyLines(string content)
+    {
+        if (string.IsNullOrEmpty(content))
+            return Array.Empty<string>();
+
+        var lines = content.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        // A single trailing newline does not produce an extra empty line, so "a\nb\n" splits to
+        // two lines; other blank lines are kept.
+        return lines.Length > 1 && lines[^1].Length == 0 ? lines[..^1] : lines;
     }
 }

@@ -14,6 +14,13 @@ namespace GarneTo.Api.Core.Agent;
 public sealed class Executor : IAgentExecutor
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private static readonly HashSet<string> NonCodeExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".md", ".markdown", ".txt", ".rst", ".adoc", ".json", ".yaml", ".yml", ".xml", ".csv", ".ini", ".toml", ".env", ".config"
+    };
+
+    /// <summary>True for documents, data and configuration files, which an edit may write whole (empty search text).</summary>
+    internal static bool IsNonCodeFile(string path) => NonCodeExtensions.Contains(Path.GetExtension(path));
     private readonly ILLMProviderFactory _providerFactory;
     private readonly IModifyResponseSanitizer _modifyResponseSanitizer;
     private readonly ILogger<Executor> _logger;

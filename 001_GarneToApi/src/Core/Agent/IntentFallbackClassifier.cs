@@ -49,9 +49,9 @@ public sealed class IntentFallbackClassifier : IIntentFallbackClassifier
         var provider = _providerFactory.Create(
             LlmProviderSelectionResolver.Resolve(
                 parsedIntent.UseLocal,
-                prompt.Profile,
+                prompt.Profile ?? LlmExecutionProfile.Structured,
                 request.ProviderSelection,
-                model: prompt.Model));
+                preferredModel: prompt.Model));
         var response = await provider.ExecuteAsync(prompt, cancellationToken);
         // A null here leaves the caller on its initial summary; no log line is written for
         // rejected responses, only for accepted ones.

@@ -74,7 +74,7 @@ public sealed partial class PromptResolver : IPromptResolver
     private ModifyContractMode ResolveModifyContractMode(AgentIntent intent)
     {
         // A null envelope or intent kind is passed through to the scaffold check as it is.
-        if (AgentOrchestrator.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind))
+        if (CanonicalIntentClassifier.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind))
             return ModifyContractMode.ScaffoldContract;
 
         if (intent.IsNewFileCreation)

@@ -324,7 +324,7 @@ public sealed class Validator : IAgentValidator
         var issues = payloadIssues is null
             ? ValidateModifyPayloadContract(payload, modify, intent, expectedTargetPath, expectedSearchSnippet).ToList()
             : payloadIssues.ToList();
-        var isScaffoldIntent = AgentOrchestrator.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind);
+        var isScaffoldIntent = CanonicalIntentClassifier.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind);
         if (isScaffoldIntent)
         {
             // Scaffold intents are judged only on the payload contract. The diff is not inspected.
@@ -624,7 +624,7 @@ public sealed class Validator : IAgentValidator
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
-        var isScaffoldIntent = AgentOrchestrator.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind);
+        var isScaffoldIntent = CanonicalIntentClassifier.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind);
         // More than one distinct edit path is allowed only for scaffold intents or a resolved
         // removal. Paths are compared after normalization, ignoring case.
         if (editPaths.Length > 1 && !isScaffoldIntent && !IsResolvedRemoval(modify))

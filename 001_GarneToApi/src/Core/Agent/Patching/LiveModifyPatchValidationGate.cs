@@ -74,7 +74,7 @@ public sealed class LiveModifyPatchValidationGate : ILiveModifyPatchValidationGa
         // says it is new. Such edits skip the scope and root-cause checks but still face the
         // workspace-root check.
         var isScaffoldCreateModify = !File.Exists(resolvedTargetPath2) &&
-            (AgentOrchestrator.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind)
+            (CanonicalIntentClassifier.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind)
              || intent.IsNewFileCreation
              || IsNewFileCreateModify(intent, modifyResult, targetPath));
         var scope = intent.DiscoveredFiles
