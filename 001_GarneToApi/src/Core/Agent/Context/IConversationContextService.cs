@@ -13,13 +13,13 @@ public interface IConversationContextService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// force defaults to false. Setting it asks for compaction even when it would not otherwise be
-    /// needed.
+    /// forceCompaction defaults to false. Setting it asks for compaction even when it would not
+    /// otherwise be needed.
     /// </summary>
     Task<ConversationContextUpdateResult?> RecordAndCompactIfNeededAsync(
         string sessionId,
         string? workspaceRoot,
-        bool force = false,
+        bool forceCompaction = false,
         CancellationToken cancellationToken = default);
 
     /// <summary>
