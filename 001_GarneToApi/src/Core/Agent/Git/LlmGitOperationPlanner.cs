@@ -63,7 +63,7 @@ public sealed class LlmGitOperationPlanner : IGitOperationPlanner
             return new GitOperationPlan { NeedsClarification = true, Note = "No version-control request was provided." };
         }
 
-        var provider = _providerFactory.Create();
+        var provider = _providerFactory.Create(false);
         var user = new StringBuilder()
             .AppendLine("Request:")
             .AppendLine(objective)
