@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Linq;
-using GarneTo.Api.Core.Agent.TestFirst;
 
 namespace GarneTo.Api.Core.Agent.TestGeneration;
 
