@@ -1,5 +1,3 @@
-using GarneTo.Api.Core.Agent.TestFirst;
-using GarneTo.Api.Core.Runtimes;
 using GarneTo.Contracts;
 
 namespace GarneTo.Api.Core.Agent.TestGeneration

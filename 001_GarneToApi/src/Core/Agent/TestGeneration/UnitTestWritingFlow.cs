@@ -3,8 +3,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using GarneTo.Api.Core.Agent.Dependencies;
 using GarneTo.Api.Core.Agent.Recovery;
-using GarneTo.Api.Core.Agent.TestFirst;
-using GarneTo.Api.Core.Agent.Tools.Workspace;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
-using GarneTo.Api.Core.Agent.Channels.Models;
-using GarneTo.Api.Core.Agent.Code.Models;
-using GarneTo.Api.Core.Agent.TestFirst;
+using GarneTo.Api.Core.Agent.Recovery;
+using GarneTo.Api.Infrastructure.LLM;
 
 namespace GarneTo.Api.Core.Agent.TestGeneration;
 
@@ -16,9 +15,9 @@ public interface IUnitTestStep
 
 /// <summary>Everything the unit-test writing flow reaches outside itself through.</summary>
 public sealed record UnitTestWritingPorts(
-	GarneTo.Cloud.ModelGateway.IModelProvider Provider,
+	ILLMProvider Provider,
 	CodeToolchainTool Toolchain,
-	TestFirstGateRunner Gate,
+	TestFirstGate Gate,
 	PartyActionConfirmation? MayInstall,
 	UnitTestStepStarter StartStep)
 {
@@ -28,3 +27,9 @@ public sealed record UnitTestWritingPorts(
 	/// <summary>Asks before writing a file, as the tool's own confirmation would.</summary>
 	public Func<string, string, string, string, CancellationToken, Task<bool>> MayWrite { get; init; } = (_, _, _, _, _) => Task.FromResult(true);
 }
+
+/// <summary>The project's own tools the flow runs: build and install commands, and its declared test suites.</summary>
+public sealed record CodeToolchainTool(IBuildCommandRunner Commands, DeclaredTestSuiteRunner Suites);
+
+/// <summary>Asks the party before installing a package: the command and why it is needed.</summary>
+public delegate Task<bool> PartyActionConfirmation(string command, string why, CancellationToken cancellationToken);

@@ -11,7 +11,6 @@ using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Approval;
 using GarneTo.Api.Core.Agent.Tools;
-using GarneTo.Api.Core.Agent.Tools.Verification;
 using GarneTo.Api.Core.Agent.Tools.Shell;
 using GarneTo.Api.Infrastructure.LLM;
 

@@ -9,7 +9,6 @@ using GarneTo.Api.Core.Artifacts;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Cloud;
 using GarneTo.Api.Infrastructure.LLM.Models;
-using GarneTo.Api.Options;
 namespace GarneTo.Api.Core.Agent.Verification;
 /// <summary>
 /// Scenario is kept off the serialized proof and only travels with the in-memory record.

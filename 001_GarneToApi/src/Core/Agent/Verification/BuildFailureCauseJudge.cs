@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Recovery;
-using GarneTo.Api.Core.Agent.Repair;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Cloud;
 using GarneTo.Api.Infrastructure.LLM.Models;

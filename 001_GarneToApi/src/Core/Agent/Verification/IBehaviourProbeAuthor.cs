@@ -2,14 +2,11 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using GarneTo.Api.Core.Agent.Arbiter;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Contracts.Models;
-using GarneTo.Api.Core.Agent.Workers;
-using GarneTo.Api.Core.Agent.Traces;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
-using GarneTo.Contracts;
+using GarneTo.Api.Contracts;
 
 namespace GarneTo.Api.Core.Agent.Verification;
 

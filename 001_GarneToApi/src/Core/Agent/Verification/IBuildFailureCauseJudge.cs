@@ -8,13 +8,12 @@ namespace GarneTo.Api.Core.Agent.Verification;
 public interface IBuildFailureCauseJudge
 {
     /// <summary>
-    /// Both tuple lists are unnamed pairs. Callers and implementations must agree on what each
-    /// position holds.
+    /// Null when no verdict could be had.
     /// </summary>
-    Task<BuildFailureCauseVerdict> JudgeAsync(
+    Task<BuildFailureCauseVerdict?> JudgeAsync(
         string request,
-        IReadOnlyList<(string, string)> changes,
-        IReadOnlyList<(string, IReadOnlyList<string>)> failures,
+        IReadOnlyList<(string File, string Diff)> changes,
+        IReadOnlyList<(string Check, IReadOnlyList<string> Issues)> failures,
         AgentRequest agentRequest,
         CancellationToken cancellationToken);
 }
