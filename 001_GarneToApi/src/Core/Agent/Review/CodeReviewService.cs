@@ -76,7 +76,7 @@ public sealed class CodeReviewService
                 "There are no changes to review.");
         }
 
-        var provider = _providerFactory.Create();
+        var provider = _providerFactory.Create(useLocal: false);
         var user = UserContent(diff, changedFiles, standards, subject);
         var request = new LlmExecutionRequest
         {

@@ -63,9 +63,9 @@ public sealed class DeclaredTestSuiteRunner
             // and the run are not configured alike.
             var compile = new BuildCheck(
                 $"{suite.Framework} build ({(string.IsNullOrEmpty(suite.WorkingDirectory) ? "project root" : suite.WorkingDirectory)})",
-                suite.Command, suite.CompileArguments, suite.WorkingDirectory, AutoDetected: false,
-                CheckInInactiveSubtrees: false, ScaffoldCheckComponent.Project, SuiteBudget,
-                EnvironmentDefault: false, Environment: suite.Environment, Phase: RunPhase.Build, true);
+                suite.Command, suite.CompileArguments, suite.WorkingDirectory, InstallsDependencies: false,
+                BlocksDependents: false, ScaffoldCheckComponent.Project, SuiteBudget,
+                DependenciesAlreadyPresent: false, Environment: suite.Environment, Phase: RunPhase.Build, CacheableBuild: true);
 
             // The same reuse as the workspace build (see TaskBuildReuseCache's
             // comment for why this is safe) - and here it matters more, because
@@ -103,9 +103,9 @@ public sealed class DeclaredTestSuiteRunner
         // the tests; only the compile stage is reused.
         var run = new BuildCheck(
             $"{suite.Framework} ({(string.IsNullOrEmpty(suite.WorkingDirectory) ? "project root" : suite.WorkingDirectory)})",
-            suite.Command, runArgs, suite.WorkingDirectory, AutoDetected: false,
-            CheckInInactiveSubtrees: false, ScaffoldCheckComponent.Project, SuiteBudget,
-            EnvironmentDefault: false, Environment: suite.Environment, Phase: RunPhase.Tests, false);
+            suite.Command, runArgs, suite.WorkingDirectory, InstallsDependencies: false,
+            BlocksDependents: false, ScaffoldCheckComponent.Project, SuiteBudget,
+            DependenciesAlreadyPresent: false, Environment: suite.Environment, Phase: RunPhase.Tests, CacheableBuild: false);
 
         // A timeout is checked only after Executed, so a process that never started reports its
         // skip reason rather than a timeout message.

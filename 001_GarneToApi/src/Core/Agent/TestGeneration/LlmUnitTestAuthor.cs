@@ -223,9 +223,9 @@ public sealed class LlmUnitTestAuthor : IUnitTestAuthor
             .Append(Suspected(test.Suspected, "this test was written to expose these - a failure on one is the code's unless the test itself is wrong"));
         // Setup files are shown so an Environment verdict can return each config file whole, based
         // on how it stands now.
-        foreach (var setup in setupFiles)
+        foreach (var file in setupFiles)
         {
-            user.AppendLine($"--- test setup: {setup.Path}").AppendLine(setup.Content).AppendLine();
+            user.AppendLine($"--- test setup: {file.Path}").AppendLine(file.Content).AppendLine();
         }
         AppendSources(user, sources);
 

@@ -130,6 +130,7 @@ public sealed class ReproductionScriptGate
                 "script",
                 script.Interpreter,
                 string.Empty,
+                string.Empty,
                 string.Empty);
 
             // The host is asked before anything touches disk, so a denial leaves no file behind;

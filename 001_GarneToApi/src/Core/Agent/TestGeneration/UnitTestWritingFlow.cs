@@ -192,7 +192,7 @@ public sealed class UnitTestWritingFlow(IUnitTestAuthor author, ILogger<UnitTest
 		{
 			TestSuiteResult outcome = await ports.Toolchain.Suites.RunAsync(suite, root, cancellationToken, planned.Path).ConfigureAwait(false);
 
-			if (outcome.Outcome is TestSuiteOutcome.NoFailure)
+			if (outcome.Outcome is TestSuiteOutcome.Passed)
 			{
 				// A test that passes while the author suspected more behaviour is given one chance
 				// to expose it; the rewritten test is run again before anything is reported.

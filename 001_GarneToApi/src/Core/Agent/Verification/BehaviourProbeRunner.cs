@@ -4,6 +4,7 @@ using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Approval;
 using GarneTo.Api.Core.Agent.Recovery;
 using GarneTo.Api.Core.Agent.Tools.Harness;
+using GarneTo.Contracts.Security;
 
 namespace GarneTo.Api.Core.Agent.Verification;
 
@@ -74,6 +75,104 @@ public sealed class BehaviourProbeRunner
         IActionGate? actionGate = null, IEnforcedProbeExecutor? isolation = null)
     {
         _runner = runner; _runtimes = runtimes; _actionGate = actionGate; _isolation = isolation;
+    }
+
+    /// <summary>
+    /// Runs an authored probe against a copy of the workspace (or the given isolated workspace):
+    /// its files go to a harness folder, its entry file runs under the declared runtime from the
+    /// copy's root, and the verdict is read from the result file the probe writes to
+    /// GARNETO_PROBE_RESULT. The result must carry this run's GARNETO_PROBE_ID and agree with the
+    /// exit code (0 holds, 1 refuted); anything else is couldNotRun, never refuted.
+    /// </summary>
+    public async Task<ProofStep> RunAsync(
+        BehaviourProbePlan plan, BehaviourProbeInput input, AgentRequest request, BehaviourProbeBudget budget,
+        Func<AgentStreamEvent, Task>? stream, CancellationToken token, int maximum, TimeSpan timeout,
+        IProbeExecutionWorkspace? isolated = null, string? variant = null, string? endpointUrl = null)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        ProofStep Step(string verdict, string? reason, string observed, ProofExecution? ran = null, JsonElement? measured = null) => new()
+        {
+            Id = id, Kind = input.Kind, Claim = plan.Claim ?? input.Objective, Verdict = verdict, Reason = reason,
+            Observed = SecretRedactor.Redact(observed, 12_000), Ran = ran,
+            Executions = ran is null ? Array.Empty<ProofExecution>() : [ran], MeasuredValue = measured,
+        };
+        if (!string.IsNullOrWhiteSpace(plan.CannotProbeBecause)) return Step("couldNotRun", "modelDeclined", plan.CannotProbeBecause);
+        if (!budget.TryClaim(maximum)) return Step("couldNotRun", "probeBudgetExhausted", "");
+        var source = request.Context?.WorkspaceRoot;
+        if (isolated is null && (string.IsNullOrWhiteSpace(source) || !Directory.Exists(source)))
+            return Step("couldNotRun", "workspaceUnavailable", "");
+        if (plan.Files.Count is < 1 or > 8 || plan.EntryFile is null || !plan.Files.Any(file => file.Path == plan.EntryFile))
+            return Step("couldNotRun", "invalidProbePlan", "");
+
+        using var owned = isolated is null ? WorkspaceScratchCopy.Create(source!, token) : null;
+        var workspace = isolated ?? owned!;
+        var runtime = _runtimes.Discover(workspace.Root, workspace.SourceFiles).FirstOrDefault(item => item.Id == plan.Runtime);
+        if (runtime is null) return Step("couldNotRun", "runtimeNotDeclared", "");
+        var harness = Path.Combine(Path.GetFullPath(workspace.Root), ".garneto", "harness", id);
+        foreach (var file in plan.Files)
+        {
+            var full = Path.GetFullPath(Path.Combine(harness, file.Path));
+            if (Path.IsPathRooted(file.Path) || !full.StartsWith(harness + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                return Step("couldNotRun", "invalidProbePlan", file.Path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+            await File.WriteAllTextAsync(full, file.Content, token).ConfigureAwait(false);
+        }
+
+        var result = Path.Combine(harness, "result.json");
+        var entry = Path.GetRelativePath(workspace.Root, Path.Combine(harness, plan.EntryFile)).Replace('\\', '/');
+        var arguments = string.Join(" ", runtime.PrefixArguments.Append(entry).Select(argument => argument.Contains(' ') ? "\"" + argument + "\"" : argument));
+        var command = runtime.Executable + " " + arguments;
+        var environment = new Dictionary<string, string> { ["GARNETO_PROBE_RESULT"] = result, ["GARNETO_PROBE_ID"] = id };
+        if (variant is not null) environment["GARNETO_PROBE_VARIANT"] = variant;
+        if (endpointUrl is not null) environment["GARNETO_PROBE_URL"] = endpointUrl;
+
+        if (_actionGate is not null)
+        {
+            var approval = await _actionGate.RequestAsync(new ActionRequest
+            {
+                ActionId = Guid.NewGuid().ToString("N"), TaskId = request.OwnerTaskId ?? request.SessionId ?? id,
+                ConversationId = request.SessionId, Tool = "run_probe",
+                Parts = [new ActionPart(ActionCategory.RunCommand, ActionScope.OutsideWorkspace)],
+                Targets = [workspace.Root], Sensitive = true, Risk = ActionRisk.Medium,
+                Description = plan.Claim, Rationale = plan.Claim, Preview = new ActionPreview(null, command, null),
+                PayloadHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(plan.Files))),
+            }, request, stream, token).ConfigureAwait(false);
+            if (!approval.Approved) return Step("couldNotRun", "probeApprovalDenied", "");
+        }
+
+        var check = new BuildCheck("Behaviour probe", runtime.Executable, arguments, string.Empty, InstallsDependencies: false,
+            BlocksDependents: false, ScaffoldCheckComponent.Project, timeout, Environment: environment, Phase: Usage.RunPhase.Proof);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var outcome = _isolation is not null
+            ? await _isolation.RunAsync(check, workspace.Root, token).ConfigureAwait(false)
+            : await _runner.RunAsync(check, workspace.Root, token).ConfigureAwait(false);
+        if (!outcome.Executed) return Step("couldNotRun", "probeNotExecuted", outcome.SkipReason ?? "");
+        var ran = new ProofExecution(command, outcome.ExitCode, clock.Elapsed.TotalMilliseconds);
+        var output = string.IsNullOrWhiteSpace(outcome.Stderr) ? outcome.Stdout : outcome.Stderr;
+        if (outcome.TimedOut) return Step("couldNotRun", "probeTimedOut", output, ran);
+        if (!File.Exists(result)) return Step("couldNotRun", "probeResultMissing", output, ran);
+
+        JsonElement answer;
+        try
+        {
+            using var document = JsonDocument.Parse(await File.ReadAllTextAsync(result, token).ConfigureAwait(false));
+            answer = document.RootElement.Clone();
+        }
+        catch (JsonException)
+        {
+            return Step("couldNotRun", "probeResultUnreadable", output, ran);
+        }
+        JsonElement? observed = answer.ValueKind == JsonValueKind.Object && answer.TryGetProperty("observed", out var value) ? value : null;
+        var observedText = observed?.GetRawText() ?? "";
+        if (answer.ValueKind != JsonValueKind.Object || !answer.TryGetProperty("proofId", out var proofId) || proofId.ValueKind != JsonValueKind.String || proofId.GetString() != id)
+            return Step("couldNotRun", "probeResultUnbound", output, ran);
+        var status = answer.TryGetProperty("status", out var statusValue) && statusValue.ValueKind == JsonValueKind.String ? statusValue.GetString() : null;
+        if (status != "completed") return Step("couldNotRun", "probeCouldNotRun", observedText, ran);
+        if (!answer.TryGetProperty("holds", out var holdsValue) || holdsValue.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            return Step("couldNotRun", "probeResultUnreadable", output, ran);
+        var holds = holdsValue.GetBoolean();
+        if (outcome.ExitCode != (holds ? 0 : 1)) return Step("couldNotRun", "probeResultInconsistent", observedText, ran);
+        return Step(holds ? "holds" : "refuted", null, observedText, ran, observed);
     }
 }
 

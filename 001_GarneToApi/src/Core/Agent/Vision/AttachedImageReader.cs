@@ -105,11 +105,9 @@ public sealed class AttachedImageReader : IAttachedImageReader
     public static VisionRoute ResolveRoute(bool useOwnKey, string? providerId, string? deepSeekVisionModel = null)
     {
         var resolvedProvider = LlmProviderSelectionResolver.Resolve(
-            isTerminalAgentFlow: false,
+            useLocal: false,
             profile: LlmExecutionProfile.Fast,
-            requestedSelection: new AgentProviderSelection { ProviderId = providerId ?? string.Empty, UseOwnKey = useOwnKey },
-            terminalSettings: null,
-            localSettings: null).ProviderId;
+            requested: new AgentProviderSelection { ProviderId = providerId ?? string.Empty, UseOwnKey = useOwnKey }).ProviderId;
         var model = VisionModelFor(resolvedProvider, deepSeekVisionModel);
         return string.IsNullOrWhiteSpace(model)
             ? VisionRoute.Unavailable

@@ -55,7 +55,7 @@ public sealed class FrontendVisualValidationLoop
             new BrowserToolRequest(
                 request.TaskId,
                 BrowserToolAction.CaptureScreenshot,
-                FileName: "visual-validation.txt"),
+                ArtifactName: "visual-validation.txt"),
             cancellationToken);
         observations.Add(screenshot.Observation);
 
