@@ -21,48 +21,61 @@ public sealed class AppInstanceLauncher(IActionGate gate)
     public const string HttpReadySignal = "{http}";
     public async Task<AppInstanceLaunchResult> StartAsync(AppInstancePlan plan, AgentRequest request, Func<AgentStreamEvent, Task> stream, CancellationToken token, TimeSpan timeout, AppInstanceEnvironment? environment = null)
     {
-        // The snapshot is created before approval so the request can carry its protected-config
-        // identity; the outer catch disposes it if anything below throws.
-        var workspace = AppInstanceWorkspace.CreateSnapshot(plan.WorkspaceRoot, request.ProtectedConfigRevision);
+        var source = request.Context?.WorkspaceRoot;
+        if (string.IsNullOrWhiteSpace(source) || !Directory.Exists(source) || string.IsNullOrWhiteSpace(request.OwnerTaskId))
+            return new AppInstanceLaunchResult(null, "workspaceUnavailable");
+        // The snapshot is created before approval so the request can name exactly what runs; the
+        // outer catch disposes it if anything below throws.
+        var workspace = AppInstanceWorkspace.Create(source, plan.RuntimeDirectory, token);
         try
         {
-            var relative = Path.GetRelativePath(plan.WorkspaceRoot, workspace.WorkspaceRoot);
-            // A working directory that is not the workspace root is remapped into the snapshot at
-            // the same relative path; if SafeTarget rejects it the launch stops before any
-            // approval is requested.
-            var cwd = plan.WorkingDirectory == plan.WorkspaceRoot ? workspace.WorkspaceRoot : PromotionSnapshot.SafeTarget(workspace.WorkspaceRoot, Path.GetRelativePath(plan.WorkspaceRoot, plan.WorkingDirectory)!, out var target) ? target : null;
-            if (cwd is null) return new AppInstanceLaunchResult(ApprovalResultKind.PathChanged);
-            // The approval request binds the runtime, config identity, provider environment
-            // identity and the serialized owned commands, so a change to any of them yields a
-            // different request.
-            var decision = await gate.RequestAsync(new ActionRequest(ActionKind.Shell, request.AuthenticatedUserId, request.SessionId, request.TaskId, request.ClientActionId, $"instance-{request.TaskId}", [relative], [], new Dictionary<string, string?> { ["instance.runtime"] = plan.Runtime, ["instance.protectedConfigIdentity"] = workspace.ProtectedConfigIdentity, ["instance.providerEnv"] = environment?.Identity }, request.ProtectedConfigRevision, request.PlanCorrelationId ?? request.VerificationCorrelationId, ActionResource.Instance,
-                ["verificationseed:" + request.VerificationCorrelationId, ..plan.OwnedProcessCommands.Select(command => JsonSerializer.Serialize(command))], [request.ProtectedConfigRevision], "instance", ["instance"]), stream, token);
-            if (decision.Kind != ApprovalResultKind.Approved) return new AppInstanceLaunchResult(decision.Kind);
-            // The port is checked only after approval; a port outside 1 to 65535 returns without
-            // starting anything.
-            if (plan.Port < 1 || plan.Port > 65535) return new AppInstanceLaunchResult(ApprovalResultKind.UnsatisfiedPrerequisites);
-            Directory.CreateDirectory(workspace.RuntimeRoot);
-            Directory.CreateDirectory(workspace.DataRoot);
-            var data = workspace.DataRoot;
-            var runtime = workspace.RuntimeRoot;
+            // A working directory is remapped into the snapshot at the same relative path; if
+            // SafeTarget rejects it the launch stops before any approval is requested.
+            var cwd = plan.WorkingDirectory is "" or "." ? workspace.WorkspaceRoot : PromotionSnapshot.SafeTarget(workspace.WorkspaceRoot, plan.WorkingDirectory, out var target) ? target : null;
+            if (cwd is null || !Directory.Exists(cwd))
+            {
+                workspace.Dispose();
+                return new AppInstanceLaunchResult(null, "instanceDirectoryOutsideCopy");
+            }
             string Value(string value) => value.Replace("{port}", workspace.Port.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal).Replace("{baseUrl}", workspace.BaseUrl, StringComparison.Ordinal).Replace("{workspaceRoot}", workspace.WorkspaceRoot, StringComparison.Ordinal).Replace("{runtimeRoot}", workspace.RuntimeRoot, StringComparison.Ordinal).Replace("{dataRoot}", workspace.DataRoot, StringComparison.Ordinal);
             var rawArguments = plan.Arguments.Select(Value).ToArray();
             // Each expanded argument must be at most 4096 characters with no NUL, matching the
             // limit the host applies to other inputs.
             if (rawArguments.Any(arg => arg is null || arg.Length > 4096 || arg.Contains('\0')))
-                return new AppInstanceLaunchResult(ApprovalResultKind.UnsatisfiedPrerequisites);
-            var envelope = new AppInstanceHostCommand(plan.Runtime, rawArguments, workspace.WorkspaceRoot, cwd, data, workspace.Port);
+            {
+                workspace.Dispose();
+                return new AppInstanceLaunchResult(null, "invalidInstancePlan");
+            }
+            var envelope = new AppInstanceHostCommand(plan.Runtime, rawArguments, workspace.WorkspaceRoot, cwd, workspace.DataRoot, workspace.Port);
             // The command travels as a single Base64 JSON argument so argument boundaries and
             // quoting survive the hop to the host process.
             var encoded = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(envelope));
+            var command = plan.Runtime + " " + string.Join(" ", rawArguments.Select(argument => JsonSerializer.Serialize(argument)));
+            // The approval binds the runtime, arguments, directory and provider environment
+            // identity, so a change to any of them yields a different request.
+            var decision = await gate.RequestAsync(new ActionRequest
+            {
+                ActionId = Guid.NewGuid().ToString("N"), TaskId = request.OwnerTaskId!, ConversationId = request.SessionId,
+                Tool = "start_background_command", Parts = [new ActionPart(ActionCategory.RunCommand, ActionScope.OutsideWorkspace)],
+                Targets = [Path.GetFullPath(source)], Sensitive = true, Risk = ActionRisk.High,
+                Description = "Start a copy of the app", Rationale = "Start a copy of the app",
+                Preview = new ActionPreview(JsonSerializer.Serialize(new { plan.Runtime, arguments = rawArguments, workingDirectory = Path.GetRelativePath(workspace.WorkspaceRoot, cwd), providerEnvironment = environment?.Names }), command, workspace.BaseUrl),
+                PayloadHash = PromotionSnapshot.Hash(JsonSerializer.Serialize(new { plan.Runtime, rawArguments, cwd, provider = environment?.Identity })),
+            }, request, stream, token);
+            if (!decision.Approved)
+            {
+                workspace.Dispose();
+                return new AppInstanceLaunchResult(null, "instanceApprovalDenied");
+            }
             var start = new ProcessStartInfo("dotnet")
             {
-                WorkingDirectory = runtime, UseShellExecute = false
+                WorkingDirectory = workspace.RuntimeRoot, UseShellExecute = false,
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
             };
             // Provider settings go through one variable that the host parses, checks and merges;
             // they are not set directly on the child.
             if (environment is not null)
-                start.Environment["GARNETO_INSTANCE_ENVIRONMENT"] =
+                start.Environment[AppInstanceEnvironment.HostVariable] =
                     JsonSerializer.Serialize(environment.Values);
             // These variables are removed from the inherited environment so the host does not
             // start with this process's hooks, environment name or build and report paths.
@@ -72,53 +85,32 @@ public sealed class AppInstanceLauncher(IActionGate gate)
                 "GARNETO_LOCKED_CLI_MANIFEST"
             })
                 start.Environment.Remove(sensitive);
-            var path = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            var child = Path.Combine(Path.GetDirectoryName(path)!, "GarneTo.InstanceHost.dll");
-            start.ArgumentList.Add(child);
+            // The worker's own assembly is the host: Program starts ProbeProcessHost.RunInstanceAsync
+            // for this argument.
+            start.ArgumentList.Add(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            start.ArgumentList.Add("--internal-instance-host");
             start.ArgumentList.Add(encoded);
+            // The reserved port is let go just before the app starts, so the app can bind it.
+            workspace.ReleasePort();
             var clock = Stopwatch.StartNew();
             // The process starts here; every later early return must dispose the instance so the
             // process and snapshot are not left behind.
-            var instance = new OwnedAppInstance(workspace, request.TaskId, start, token);
+            var instance = new OwnedAppInstance(workspace, request.OwnerTaskId!, start, token);
             try
             {
-                foreach (var command in plan.OwnedProcessCommands)
-                    if (command.Length is < 1 or > 4096 || command.Contains('\0'))
-                    {
-                        try { await instance.DisposeAsync(); } catch { }
-                        return new AppInstanceLaunchResult(ApprovalResultKind.UnsatisfiedPrerequisites);
-                    }
-
-                // An Http readiness type is mapped to the sentinel "{http}", so a text readiness
-                // value equal to "{http}" is also treated as an HTTP probe.
-                var readiness = plan.Readiness is not null &&
-                                string.Equals(plan.Readiness.Type, ReadinessType.Http, StringComparison.Ordinal)
-                    ? HttpReadySignal
-                    : plan.Readiness?.Value;
-                if (readiness is not null)
+                // The sentinel "{http}" waits for any HTTP answer on the port; any other value
+                // waits for that text in the output.
+                var ready = plan.ReadySignal == HttpReadySignal
+                    ? await instance.WaitForHttpAsync(timeout, token)
+                    : await instance.WaitForTextAsync(plan.ReadySignal, timeout, token);
+                if (!ready)
                 {
-                    if (readiness.Length is <= 0 or > 4096 || readiness.Contains('\0'))
-                    {
-                        try { await instance.DisposeAsync(); } catch { }
-                        return new AppInstanceLaunchResult(ApprovalResultKind.UnsatisfiedPrerequisites);
-                    }
-                    var ready = readiness == HttpReadySignal
-                        ? await instance.WaitForHttpAsync(timeout, token)
-                        : await instance.WaitForTextAsync(readiness, timeout, token);
-                    if (!ready)
-                    {
-                        try { await instance.DisposeAsync(); } catch { }
-                        return new AppInstanceLaunchResult(ApprovalResultKind.ProviderStartupFailed);
-                    }
+                    try { await instance.DisposeAsync(); } catch { }
+                    return new AppInstanceLaunchResult(null, "instanceNotReady");
                 }
                 clock.Stop();
                 instance.StartupDurationMs = clock.Elapsed.TotalMilliseconds;
-                // Token and cookies are read before the approval control is disposed, then
-                // returned with the running instance.
-                var controlToken = decision.Control?.Token;
-                var cookies = decision.Control?.Cookies;
-                decision.Control?.Dispose();
-                return new AppInstanceLaunchResult(ApprovalResultKind.Approved, instance, controlToken, cookies);
+                return new AppInstanceLaunchResult(instance);
             }
             catch
             {
@@ -130,11 +122,9 @@ public sealed class AppInstanceLauncher(IActionGate gate)
                 {
                 }
 
-                // Any failure after start disposes the instance; cancellation is reported as
-                // Timeout, anything else as ProviderStartupFailed.
-                return new AppInstanceLaunchResult(token.IsCancellationRequested
-                    ? ApprovalResultKind.Timeout
-                    : ApprovalResultKind.ProviderStartupFailed);
+                // Any failure after start disposes the instance; cancellation is reported as a
+                // timeout, anything else as a failed start.
+                return new AppInstanceLaunchResult(null, token.IsCancellationRequested ? "instanceTimedOut" : "instanceStartFailed");
             }
         }
         catch

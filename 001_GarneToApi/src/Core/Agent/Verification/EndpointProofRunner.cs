@@ -198,7 +198,7 @@ public sealed class EndpointProofRunner
                 request.OwnerTaskId!,
                 supervisedCommand,
                 workingDirectory,
-                readySignal: Regex.Escape(server.ReadySignal));
+                readyPattern: Regex.Escape(server.ReadySignal));
             if (!start.Succeeded || start.Process is null)
             {
                 step = Fail(input, plan, "serverStartFailed", start.Error ?? "");
@@ -213,7 +213,7 @@ public sealed class EndpointProofRunner
                     commandTimeout.Token).ConfigureAwait(false);
                 // Matching the signal is not enough on its own. The process must also still be
                 // running, or a server that printed the signal and exited would count as ready.
-                ready = wait.Outcome == BackgroundWaitOutcome.ReadySignalMatched && owned.IsRunning;
+                ready = wait.Outcome == BackgroundWaitOutcome.Matched && owned.IsRunning;
                 if (!ready)
                 {
                     step = Fail(input, plan, "serverNotReady", wait.Output);
