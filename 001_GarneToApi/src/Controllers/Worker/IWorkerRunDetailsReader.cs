@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent;
-using GarneTo.Contracts.Models;
 using GarneTo.Contracts.Worker;
 
 namespace GarneTo.Api.Controllers.Worker;

@@ -12,18 +12,8 @@ using Microsoft.AspNetCore.OutputCaching;
 using Microsoft.Extensions.Options;
 using GarneTo.Api.Controllers;
 using GarneTo.Api.Core.Agent.Session;
-using GarneTo.Api.Core.Agent.Workflow;
-using GarneTo.Api.Core.Auth;
-using GarneTo.Api.Core.Direct;
-using GarneTo.Api.Core.Org;
-using GarneTo.Api.Core.SelfImprove;
-using GarneTo.Api.Core.Billing;
-using GarneTo.Api.Core.LocalCalls;
-using GarneTo.Api.Core.Reporting;
-using GarneTo.Api.Core.Skills;
 using GarneTo.Contracts.Common;
 using GarneTo.Contracts.Worker;
-using GarneTo.Contracts.Voice;
 
 namespace GarneTo.Api.Controllers.Worker;
 
@@ -252,7 +242,7 @@ public interface ITransitionalWorkerTaskService
     WorkerTaskControlResponse Rollback(string taskId, WorkerTaskControlRequest request);
     IAsyncEnumerable<WorkerTaskEvent> StreamEvents(string taskId, string? correlationId, CancellationToken cancellationToken);
     Task<WorkerRunListResponse> ListRuns(CancellationToken cancellationToken);
-    Task<WorkerRunSummary?> GetRun(string runId, CancellationToken cancellationToken);
+    Task<WorkerRunSummary> GetRun(string runId, CancellationToken cancellationToken);
 
     GarneTo.Contracts.Reporting.UserReportSnapshot? GetReportSnapshot(string taskId) => null;
 }

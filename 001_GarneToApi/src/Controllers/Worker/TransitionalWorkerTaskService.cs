@@ -368,11 +368,11 @@ public sealed class TransitionalWorkerTaskService : ITransitionalWorkerTaskServi
             metadata.ConversationId,
             metadata.CreatedAtUtc,
             _timeProvider.GetUtcNow(),
-            State: string.Empty,
+            CorrelationId: string.Empty,
             TaskType: state.TaskType,
             Progress: state.Progress,
             Error: state.Error,
-            Response: state.Response is null ? null : System.Text.Json.JsonSerializer.SerializeToElement(state.Response, Json),
+            Result: state.Response is null ? null : System.Text.Json.JsonSerializer.SerializeToElement(state.Response, Json),
             PendingAction: state.PendingAction is null ? null : System.Text.Json.JsonSerializer.SerializeToElement(state.PendingAction, Json));
 
     /// <summary>

@@ -173,13 +173,13 @@ public sealed class WorkerRunDetailsReader : IWorkerRunDetailsReader
         var events = entries
             .Where(entry => entry.Kind == ConversationEntryKind.Event && entry.Payload.HasValue)
             .Select((entry, index) => new WorkerTaskEvent(
-                SchemaVersion: 1,
+                ProtocolVersion: 1,
                 Sequence: index + 1,
                 EventId: $"archive-{entry.EntryId}",
                 TaskId: run.TaskId,
                 EventType: EventType(entry.Payload!.Value),
-                EmittedAtUtc: entry.AtUtc,
-                Message: string.Empty,
+                TimestampUtc: entry.AtUtc,
+                CorrelationId: string.Empty,
                 Payload: entry.Payload.Value.Clone()))
             .ToArray();
         // Only the last outcome entry counts when a task recorded several; Content may be null or

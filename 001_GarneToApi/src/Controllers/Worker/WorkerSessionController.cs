@@ -86,9 +86,9 @@ public sealed class WorkerSessionController : ControllerBase
         // no token with a null expiry.
         var hasToken = tokenStore.GetValidToken() is not null;
         return Ok(new WorkerSessionStatusResponse(
-            HasToken: hasToken,
+            Available: hasToken,
             ExpiresAtUtc: hasToken ? tokenStore.ExpiresAtUtc : null,
-            ProviderCredentialIds: _providerCredentials.ProviderIds,
+            ProviderIds: _providerCredentials.ProviderIds,
             ActiveProviderId: _providerCredentials.ActiveProviderId));
     }
 
@@ -102,11 +102,11 @@ public sealed class WorkerSessionController : ControllerBase
         }
 
         _providerCredentials.Set(request.ProviderId, request.ApiKey, request.MakeActive);
-        // HasKey reflects what the store now holds for the provider after Set, so it is read back
+        // Configured reflects what the store now holds for the provider after Set, so it is read back
         // rather than taken from the request. The id is echoed trimmed, matching how the store is
         // expected to key it.
         var status = _providerCredentials.Get(request.ProviderId);
-        return Ok(new WorkerProviderCredentialResponse(Updated: true, ProviderId: request.ProviderId.Trim(), HasKey: status is not null, ActiveProviderId: _providerCredentials.ActiveProviderId));
+        return Ok(new WorkerProviderCredentialResponse(Accepted: true, ProviderId: request.ProviderId.Trim(), Configured: status is not null, ActiveProviderId: _providerCredentials.ActiveProviderId));
     }
 
     // Explicit worker local conversation context endpoints. These operate on the
