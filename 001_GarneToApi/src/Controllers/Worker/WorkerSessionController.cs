@@ -141,7 +141,7 @@ public sealed class WorkerSessionController : ControllerBase
         var result = await conversationContextService.RecordAndCompactIfNeededAsync(
             request.SessionId,
             request.WorkspaceRoot,
-            force: true,
+            forceCompaction: true,
             cancellationToken);
 
         return Ok(result.Status);

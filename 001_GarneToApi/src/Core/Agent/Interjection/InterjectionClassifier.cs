@@ -136,7 +136,7 @@ public sealed class InterjectionClassifier : IInterjectionClassifier
             ReadOnlyAccess = kind == InterjectionKind.NextTask && paths is { Length: > 0 } ? new QueuedReadOnlyAccess(paths) : null
         };
 
-        return Validator.TryValidateObject(classification, new ValidationContext(classification), null, validateAllProperties: true)
+        return System.ComponentModel.DataAnnotations.Validator.TryValidateObject(classification, new ValidationContext(classification), null, validateAllProperties: true)
             ? classification
             : null;
     }
