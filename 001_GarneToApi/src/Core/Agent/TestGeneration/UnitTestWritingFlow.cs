@@ -3,8 +3,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using GarneTo.Api.Core.Agent.Dependencies;
 using GarneTo.Api.Core.Agent.Recovery;
-using GarneTo.Api.Core.Agent.TestFirst;
-using GarneTo.Api.Core.Agent.Tools.Workspace;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -194,7 +192,7 @@ public sealed class UnitTestWritingFlow(IUnitTestAuthor author, ILogger<UnitTest
 		{
 			TestSuiteResult outcome = await ports.Toolchain.Suites.RunAsync(suite, root, cancellationToken, planned.Path).ConfigureAwait(false);
 
-			if (outcome.Outcome is TestSuiteOutcome.NoFailure)
+			if (outcome.Outcome is TestSuiteOutcome.Passed)
 			{
 				// A test that passes while the author suspected more behaviour is given one chance
 				// to expose it; the rewritten test is run again before anything is reported.
