@@ -49,10 +49,10 @@ public static class UnappliedChanges
                 changes.Add(new UnappliedChange
                 {
                     File = relative,
-                    StartLine = region.StartLine,
-                    EndLine = region.StartLine + Math.Max(region.LineCount, 1) - 1,
-                    Before = region.Removed,
-                    After = region.Added,
+                    StartLine = region.Start,
+                    EndLine = region.Start + Math.Max(region.Count, 1) - 1,
+                    Before = region.Context,
+                    After = region.Changed,
                 });
             }
         }
