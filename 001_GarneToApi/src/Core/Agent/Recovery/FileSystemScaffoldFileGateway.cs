@@ -183,19 +183,20 @@ public sealed class FileSystemScaffoldFileGateway : IScaffoldFileGateway
             return false;
         }
 
-        var before = SecretScanner.Scan(fullPath, existing);
+        var scanner = new GarneTo.Api.Enterprise.Security.SecretScanner();
+        var before = scanner.Scan(existing, fullPath);
         if (before.Count == 0)
         {
             return false;
         }
 
         // Null new content is scanned as empty, so it counts as dropping every existing secret.
-        var after = SecretScanner.Scan(fullPath, newContent ?? string.Empty)
-            .Select(finding => finding.MaskedValue)
+        var after = scanner.Scan(newContent ?? string.Empty, fullPath)
+            .Select(finding => finding.Evidence)
             .ToHashSet(StringComparer.Ordinal);
 
         // Rewriting every byte is fine so long as each secret that was there is still there.
-        return before.Any(finding => !after.Contains(finding.MaskedValue));
+        return before.Any(finding => !after.Contains(finding.Evidence));
     }
 
     /// <summary>

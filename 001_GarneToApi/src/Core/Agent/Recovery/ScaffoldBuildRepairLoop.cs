@@ -1501,7 +1501,7 @@ public sealed partial class ScaffoldBuildRepairLoop
         // ratio. A replacement check uses a 0.50 retention floor. Either one alone rejects the
         // edit.
         var detail = PatchCoverageValidator.DescribeBulkContentLoss(
-                suppliedAsBulkContent: false,
+                allowFullFileRewrite: false,
                 before,
                 edit.NewContent,
                 RepairContentLossRatio,
