@@ -34,7 +34,7 @@ internal sealed class GitHistoryHarness
         var target = await Resolve(scratch, request.TargetRevision, token);
         if (target is null)
         {
-            proof.Reason = "gitTargetUnavailable";
+            proof = proof with { Reason = "gitTargetUnavailable" };
             return proof;
         }
         if (request.Operation == GitRehearsalOperation.Merge)
@@ -51,10 +51,12 @@ internal sealed class GitHistoryHarness
                 // the checks have to run against merged files on disk.
                 if (predicted.ExitCode == 1 || checks is null)
                 {
-                    proof.Kind = "gitMergePrediction";
-                    proof.Verdict = predicted.ExitCode == 0 ? "holds" : "refuted";
-                    proof.Reason = null;
-                    proof.Observed = JsonSerializer.Serialize(new
+                    proof = proof with
+                    {
+                        Kind = "gitMergePrediction",
+                        Verdict = predicted.ExitCode == 0 ? "holds" : "refuted",
+                        Reason = null,
+                        Observed = JsonSerializer.Serialize(new
                     {
                         operation = request.Operation.ToString(),
                         head = scratch.Revision,
@@ -62,7 +64,8 @@ internal sealed class GitHistoryHarness
                         engine = "merge-tree",
                         conflicts = lines.Skip(1).ToArray(),
                         trees = "committedTreesOnly"
-                    });
+                    })
+                    };
                     return proof;
                 }
             }
@@ -77,7 +80,7 @@ internal sealed class GitHistoryHarness
         };
         if (args.Length == 0)
         {
-            proof.Reason = "gitOperationUnsupported";
+            proof = proof with { Reason = "gitOperationUnsupported" };
             return proof;
         }
         var command = await scratch.GitAsync(args, token);
@@ -88,37 +91,49 @@ internal sealed class GitHistoryHarness
         {
             // Only a listed conflict counts as a refutation. A failure with no unmerged paths
             // means the rehearsal could not run.
-            proof.Verdict = conflicts.ExitCode == 0 && conflicts.Stdout.Length > 0 ? "refuted" : "couldNotRun";
-            proof.Reason = conflicts.Stdout.Length > 0 ? null : "gitRehearsalCommandFailed";
-            proof.Observed = JsonSerializer.Serialize(new { operation = request.Operation.ToString(), head = scratch.Revision, target, conflicts = conflicts.Stdout.Split('\0', StringSplitOptions.RemoveEmptyEntries), exitCode = command.ExitCode, stderr = command.Stderr });
+            proof = proof with
+            {
+                Verdict = conflicts.ExitCode == 0 && conflicts.Stdout.Length > 0 ? "refuted" : "couldNotRun",
+                Reason = conflicts.Stdout.Length > 0 ? null : "gitRehearsalCommandFailed",
+                Observed = JsonSerializer.Serialize(new { operation = request.Operation.ToString(), head = scratch.Revision, target, conflicts = conflicts.Stdout.Split('\0', StringSplitOptions.RemoveEmptyEntries), exitCode = command.ExitCode, stderr = command.Stderr })
+            };
             return proof;
         }
         if (checks is null && request.Operation == GitRehearsalOperation.Merge)
         {
-            proof.Kind = "gitMergePrediction";
-            proof.Verdict = "holds";
-            proof.Reason = null;
-            proof.Observed = JsonSerializer.Serialize(new { operation = "Merge", head = scratch.Revision, target, engine = "scratchMerge", conflicts = Array.Empty<string>(), trees = "committedTreesOnly" });
+            proof = proof with
+            {
+                Kind = "gitMergePrediction",
+                Verdict = "holds",
+                Reason = null,
+                Observed = JsonSerializer.Serialize(new { operation = "Merge", head = scratch.Revision, target, engine = "scratchMerge", conflicts = Array.Empty<string>(), trees = "committedTreesOnly" })
+            };
             return proof;
         }
         if (checks is null)
         {
-            proof.Reason = "gitRehearsalChecksUnavailable";
-            proof.Observed = "Operation completed in scratch; build/tests not established.";
+            proof = proof with
+            {
+                Reason = "gitRehearsalChecksUnavailable",
+                Observed = "Operation completed in scratch; build/tests not established."
+            };
             return proof;
         }
         await scratch.RefreshSourcesAsync(token);
         var check = await checks(scratch, token);
-        proof.Verdict = check.Verdict;
-        proof.Reason = check.Reason;
-        proof.Executions = check.Executions;
-        proof.Observed = JsonSerializer.Serialize(new
+        proof = proof with
+        {
+            Verdict = check.Verdict,
+            Reason = check.Reason,
+            Executions = check.Executions,
+            Observed = JsonSerializer.Serialize(new
         {
             operation = request.Operation.ToString(),
             head = scratch.Revision,
             target,
             check
-        });
+        })
+        };
         return proof;
     }
 
@@ -139,7 +154,7 @@ internal sealed class GitHistoryHarness
         // An equal good and bad give no range to search.
         if (good is null || good == bad)
         {
-            proof.Reason = "regressionRangeInvalid";
+            proof = proof with { Reason = "regressionRangeInvalid" };
             return proof;
         }
         // A good commit that is not an ancestor of the bad commit makes the bisect range
@@ -147,7 +162,7 @@ internal sealed class GitHistoryHarness
         var ancestry = await scratch.GitAsync(["merge-base", "--is-ancestor", good, bad], token);
         if (ancestry.ExitCode != 0)
         {
-            proof.Reason = "goodRevisionNotAncestor";
+            proof = proof with { Reason = "goodRevisionNotAncestor" };
             return proof;
         }
         async Task<ProofStep> ObserveAsync(string oid)
@@ -167,16 +182,19 @@ internal sealed class GitHistoryHarness
         {
             // Finish copies the proof with `with`, so the shared proof is left unchanged.
             // Executions from every probed commit are gathered into the result.
-            var final = proof with { Reason = reason, Verdict = verdict };
-            final.Executions = observations.Values.SelectMany(item => item.Executions).ToArray();
             // Probe and Ran come from the verified first bad commit. firstBad is always a key in
             // observations, because it was observed just before.
-            final.Probe = firstBad is null ? null : observations[firstBad].Probe;
-            final.Ran = firstBad is null ? null : observations[firstBad].Ran;
-            final.Observed = JsonSerializer.Serialize(firstBad is null
-                ? new { good, bad, observations }
-                : (object)new { good, bad, firstBad, diff, observations });
-            return final;
+            return proof with
+            {
+                Reason = reason,
+                Verdict = verdict,
+                Executions = observations.Values.SelectMany(item => item.Executions).ToArray(),
+                Probe = firstBad is null ? null : observations[firstBad].Probe,
+                Ran = firstBad is null ? null : observations[firstBad].Ran,
+                Observed = JsonSerializer.Serialize(firstBad is null
+                    ? new { good, bad, observations }
+                    : (object)new { good, bad, firstBad, diff, observations })
+            };
         }
         var goodProof = await ObserveAsync(good);
         // Here the claim means the regression is present, so the good commit must refute it and

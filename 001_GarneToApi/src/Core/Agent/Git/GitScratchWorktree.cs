@@ -136,7 +136,7 @@ internal sealed class GitScratchWorktree : IAsyncDisposable, IProbeExecutionWork
     private bool registered;
     private int disposed;
     private IReadOnlyList<string> sourceFiles = Array.Empty<string>();
-    IReadOnlyList<string> IProbeExecutionWorkspace.SourceFiles => sourceFiles;
+    public IReadOnlyList<string> SourceFiles => sourceFiles;
     public string Root { get; }
     public string Revision { get; private set; } = "";
 

@@ -175,14 +175,18 @@ public sealed class LlmGitOperationPlanner : IGitOperationPlanner
             };
         }
 
-        var plan = new GitOperationPlan { Commands = commands, Note = note, NeedsClarification = needsClarification };
         // assessmentTarget is kept only when it is a non-empty string of at most 256 characters;
         // anything else becomes null.
-        plan.AssessmentTarget = root.TryGetProperty("assessmentTarget", out var target)
-            && target.ValueKind == JsonValueKind.String
-            && target.GetString() is { Length: > 0 and <= 256 } value
-            ? value : null;
-        return plan;
+        return new GitOperationPlan
+        {
+            Commands = commands,
+            Note = note,
+            NeedsClarification = needsClarification,
+            AssessmentTarget = root.TryGetProperty("assessmentTarget", out var target)
+                && target.ValueKind == JsonValueKind.String
+                && target.GetString() is { Length: > 0 and <= 256 } value
+                ? value : null
+        };
     }
 
     /// <summary>

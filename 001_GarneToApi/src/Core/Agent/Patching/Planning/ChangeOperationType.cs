@@ -20,4 +20,11 @@ public enum ChangeOperationType
     ReplaceSelectedRange,
     RemoveSymbol,
     FullFileRewrite,
+    CreateFile,
+    ModifyCode,
+    ModifyLogic,
+    FixBug,
+    AddValidation,
+    UpdateContent,
+    UpdateMethodBody,
 }

@@ -10,4 +10,5 @@ public enum ChangeSize
     Medium,
     Large,
     FullRewrite,
+    Micro,
 }

@@ -40,8 +40,8 @@ public sealed class LlmEditCoverageJudge : IEditCoverageJudge
                 return null;
             }
 
-            // Fallback is switched off for this judgement call.
-            bool? verdict = await JudgeWithAsync(step, edits, providerFactory.Create(allowAnthropicFallback: false), cancellationToken)
+            // The judgement runs on the configured provider, not the local one.
+            bool? verdict = await JudgeWithAsync(step, edits, providerFactory.Create(useLocal: false), cancellationToken)
                 .ConfigureAwait(false);
 
             logger?.LogInformation(
