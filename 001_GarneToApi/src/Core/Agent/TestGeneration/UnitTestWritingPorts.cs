@@ -16,7 +16,7 @@ public interface IUnitTestStep
 /// <summary>Everything the unit-test writing flow reaches outside itself through.</summary>
 public sealed record UnitTestWritingPorts(
 	ILLMProvider Provider,
-	CodeToolchainTool Toolchain,
+	UnitTestToolchain Toolchain,
 	TestFirstGate Gate,
 	PartyActionConfirmation? MayInstall,
 	UnitTestStepStarter StartStep)
@@ -28,8 +28,13 @@ public sealed record UnitTestWritingPorts(
 	public Func<string, string, string, string, CancellationToken, Task<bool>> MayWrite { get; init; } = (_, _, _, _, _) => Task.FromResult(true);
 }
 
-/// <summary>The project's own tools the flow runs: build and install commands, and its declared test suites.</summary>
-public sealed record CodeToolchainTool(IBuildCommandRunner Commands, DeclaredTestSuiteRunner Suites);
+/// <summary>The project's own tools the flow runs: build and install commands, and its declared test suites through them.</summary>
+public sealed class UnitTestToolchain(IBuildCommandRunner commands)
+{
+	public IBuildCommandRunner Commands { get; } = commands;
+
+	public DeclaredTestSuiteRunner Suites { get; } = new(commands);
+}
 
 /// <summary>Asks the party before installing a package: the command and why it is needed.</summary>
 public delegate Task<bool> PartyActionConfirmation(string command, string why, CancellationToken cancellationToken);
