@@ -13,7 +13,8 @@ public sealed record WorkerTaskControlResponse(
     [property: JsonPropertyName("taskId")] string TaskId,
     [property: JsonPropertyName("status")] string Status,
     [property: JsonPropertyName("accepted")] bool Accepted,
-    [property: JsonPropertyName("details")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] JsonElement? Details = null);
+    [property: JsonPropertyName("details")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] JsonElement? Details = null,
+    [property: JsonPropertyName("correlationId")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? CorrelationId = null);
 
 public sealed record WorkerRunSummary(
     [property: JsonPropertyName("runId")] string RunId,

@@ -155,7 +155,7 @@ public sealed class WorkerRunDetailsReader : IWorkerRunDetailsReader
         // conversations beyond that limit are not found.
         if (string.IsNullOrWhiteSpace(conversationKey))
         {
-            conversationKey = conversationLog.List(limit: 500)
+            conversationKey = conversationLog.List(max: 500)
                 .FirstOrDefault(item => string.Equals(item.SessionId, run.ConversationId, StringComparison.OrdinalIgnoreCase))
                 ?.ConversationKey;
         }
@@ -164,7 +164,7 @@ public sealed class WorkerRunDetailsReader : IWorkerRunDetailsReader
         // Only the newest 5000 entries of the conversation are read (assuming the log returns the
         // latest first or last), so a task whose entries fall outside that window yields no
         // events; entries from other tasks sharing the conversation are dropped by task id.
-        var entries = conversationLog.Read(conversationKey!, limit: 5000)
+        var entries = conversationLog.Read(conversationKey!, max: 5000)
             .Where(entry => string.Equals(entry.TaskId, run.TaskId, StringComparison.OrdinalIgnoreCase))
             .ToArray();
         // Sequence numbers are renumbered from 1 over the filtered events, so they count position
