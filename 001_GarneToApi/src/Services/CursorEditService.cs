@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using GarneTo.Api.Contracts.Models;
+using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
