@@ -38,7 +38,7 @@ public static class RunOutcomes
         // say, so it is recorded once and ahead of everything else: `Checks` is
         // rendered in the order it arrives, and the proof has to be the first
         // thing a person sees claimed.
-        if (proof is not null && proof.Outcome == FixProofOutcome.ValidatedInCopy)
+        if (proof is not null && proof.Outcome == FixProofOutcome.Proven)
         {
             checks.Add(new AgentOutcomeCheck
             {
