@@ -124,7 +124,7 @@ public sealed class TransitionalWorkerTaskService : ITransitionalWorkerTaskServi
             await _conversationContext.RecordAndCompactIfNeededAsync(
                 request.ConversationId,
                 workspaceRoot,
-                force: false,
+                forceCompaction: false,
                 cancellationToken);
         }
 
