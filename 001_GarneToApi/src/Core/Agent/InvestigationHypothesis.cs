@@ -17,6 +17,6 @@ public sealed record InvestigationHypothesis
     public string ReplacesId { get; init; } = string.Empty;
     public string Statement { get; init; } = string.Empty;
     public double Confidence { get; init; }
-    public InvestigationHypothesisStatus Status { get; init; } = InvestigationHypothesisStatus.Active;
+    public InvestigationHypothesisStatus Status { get; init; } = InvestigationHypothesisStatus.Proposed;
     public IReadOnlyList<string> EvidenceFiles { get; init; } = Array.Empty<string>();
 }

@@ -154,7 +154,7 @@ internal static class InvestigationProtocol
                 || string.IsNullOrWhiteSpace(progress.Explanation))
                 return "Assess the pending tool result for its original question, cite its observation ID, and explain the outcome before choosing another action.";
             if (!state.Questions.Any(q => q.Id == progress.QuestionId)) return "Keep the question associated with the pending result in the state.";
-            if (progress.Outcome is InvestigationProgressKind.Answered && !state.Questions.Any(q => q.Id == progress.QuestionId && q.Status == InvestigationQuestionStatus.Answered)) return "Mark the answered question Answered in the state.";
+            if (progress.Outcome is InvestigationProgressKind.QuestionAnswered && !state.Questions.Any(q => q.Id == progress.QuestionId && q.Status == InvestigationQuestionStatus.Answered)) return "Mark the answered question Answered in the state.";
         }
         if (!InvestigationProtocol.TryParseAction(action, out var decision)) return "Use a supported action value.";
         // A final answer needs no nextAction or actionBasis.
