@@ -155,7 +155,7 @@ public sealed class WorkerRunDetailsReader : IWorkerRunDetailsReader
         // conversations beyond that limit are not found.
         if (string.IsNullOrWhiteSpace(conversationKey))
         {
-            conversationKey = conversationLog.List(limit: 500)
+            conversationKey = conversationLog.List(max: 500)
                 .FirstOrDefault(item => string.Equals(item.SessionId, run.ConversationId, StringComparison.OrdinalIgnoreCase))
                 ?.ConversationKey;
         }
@@ -164,7 +164,7 @@ public sealed class WorkerRunDetailsReader : IWorkerRunDetailsReader
         // Only the newest 5000 entries of the conversation are read (assuming the log returns the
         // latest first or last), so a task whose entries fall outside that window yields no
         // events; entries from other tasks sharing the conversation are dropped by task id.
-        var entries = conversationLog.Read(conversationKey!, limit: 5000)
+        var entries = conversationLog.Read(conversationKey!, max: 5000)
             .Where(entry => string.Equals(entry.TaskId, run.TaskId, StringComparison.OrdinalIgnoreCase))
             .ToArray();
         // Sequence numbers are renumbered from 1 over the filtered events, so they count position
@@ -173,13 +173,13 @@ public sealed class WorkerRunDetailsReader : IWorkerRunDetailsReader
         var events = entries
             .Where(entry => entry.Kind == ConversationEntryKind.Event && entry.Payload.HasValue)
             .Select((entry, index) => new WorkerTaskEvent(
-                SchemaVersion: 1,
+                ProtocolVersion: 1,
                 Sequence: index + 1,
                 EventId: $"archive-{entry.EntryId}",
                 TaskId: run.TaskId,
                 EventType: EventType(entry.Payload!.Value),
-                EmittedAtUtc: entry.AtUtc,
-                Message: string.Empty,
+                TimestampUtc: entry.AtUtc,
+                CorrelationId: string.Empty,
                 Payload: entry.Payload.Value.Clone()))
             .ToArray();
         // Only the last outcome entry counts when a task recorded several; Content may be null or
