@@ -48,12 +48,12 @@ public sealed class ProductionBuildRunner(
         // On Windows npm is a batch script, so it is started through cmd.exe /c instead of
         // directly.
         var check = new BuildCheck(
-            DisplayName: "npm run build",
-            Command: OperatingSystem.IsWindows() ? "cmd.exe" : "npm",
+            Label: "npm run build",
+            FileName: OperatingSystem.IsWindows() ? "cmd.exe" : "npm",
             Arguments: OperatingSystem.IsWindows() ? "/c npm run build" : "run build",
-            WorkingDirectory: relativeDirectory == "." ? string.Empty : relativeDirectory,
-            IsLongRunning: false,
-            IsExternal: false,
+            RelativeWorkingDirectory: relativeDirectory == "." ? string.Empty : relativeDirectory,
+            InstallsDependencies: false,
+            BlocksDependents: false,
             Component: ScaffoldCheckComponent.Project,
             Phase: RunPhase.Build);
         var outcome = await _runner.RunAsync(check, workspaceRoot, cancellationToken)

@@ -1,5 +1,4 @@
 using GarneTo.Api.Core.Sdlc;
-using GarneTo.Contracts.Sdlc;
 
 namespace GarneTo.Api.Core.Sdlc;
 

@@ -373,7 +373,7 @@ public sealed class SdlcProjectService(TimeProvider clock)
                 // Bug creation re-enters the project monitor that is already held. Monitors allow
                 // this on the same thread.
                 var recorded = CreateBug(root, slug,
-                    new SdlcBugDraft(failure.Name, failure.Message, "qa", "untriaged"));
+                    new SdlcBugDraft(failure.Name, failure.Message, "qa", "untriaged", ""));
                 // The second write attaches the proving test and suite identity, which the draft
                 // type cannot carry. It also lets the duplicate check above see this bug during
                 // the same loop.

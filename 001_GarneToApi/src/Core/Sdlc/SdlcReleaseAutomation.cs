@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using GarneTo.Api.Core.Config;
 namespace GarneTo.Api.Core.Sdlc;
 public sealed class SdlcReleaseProvider {
  private ISdlcProcessRunner process; public SdlcReleaseProvider(ISdlcProcessRunner process){this.process=process;}

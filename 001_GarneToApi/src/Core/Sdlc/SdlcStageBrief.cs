@@ -281,9 +281,9 @@ public static class SdlcStageBrief
         }
 
         return new SdlcDesignProgress(
-            WrittenArchitecture: FilesOf(workspaceRoot, project, stage, Source.Architecture).Any(),
-            WrittenTechDesign: FilesOf(workspaceRoot, project, stage, Source.TechDesign).Any(),
-            WrittenOverview: FilesOf(workspaceRoot, project, stage, Source.DesignOverview).Any());
+            Architecture: FilesOf(workspaceRoot, project, stage, Source.Architecture).Any(),
+            TechDesign: FilesOf(workspaceRoot, project, stage, Source.TechDesign).Any(),
+            Overview: FilesOf(workspaceRoot, project, stage, Source.DesignOverview).Any());
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace GarneTo.Api.Core.Sdlc;
 
 /// <summary>
-/// Moves stages through Planned, InProgress, InReview and Approved, throwing SdlcProjectException
+/// Moves stages through NotStarted, InProgress, InReview and Approved, throwing SdlcProjectException
 /// for any step taken out of order.
 /// </summary>
 public static class SdlcStageFlow
@@ -10,7 +10,7 @@ public static class SdlcStageFlow
     {
         var index = IndexOf(project, key);
         var stage = project.Stages[index];
-        if (stage.Status != SdlcStageStatus.Planned)
+        if (stage.Status != SdlcStageStatus.NotStarted)
         {
             throw new SdlcProjectException($"{stage.Name} has already started.");
         }
@@ -173,7 +173,7 @@ public static class SdlcStageFlow
         if (stage.RunsWithPrevious)
         {
             var previous = project.Stages[index - 1];
-            return previous.Status == SdlcStageStatus.Planned
+            return previous.Status == SdlcStageStatus.NotStarted
                 ? WaitingFor(project, index - 1).Append(previous.Name).Distinct().ToList()
                 : new List<string>();
         }

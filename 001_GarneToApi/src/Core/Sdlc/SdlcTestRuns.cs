@@ -160,7 +160,7 @@ public sealed class SdlcTestRuns
             results.Count,
             results.Count(r => r.Outcome == TestSuiteOutcome.Passed),
             results.Count(r => r.Outcome == TestSuiteOutcome.Failed),
-            results.Count(r => r.Outcome is TestSuiteOutcome.BuildFailed or TestSuiteOutcome.Error),
+            results.Count(r => r.Outcome is TestSuiteOutcome.DidNotCompile or TestSuiteOutcome.DidNotRun),
             results.Count > 0 && results.All(r => r.Outcome == TestSuiteOutcome.Passed),
             results.Count > 0
                 && results.All(r => !string.IsNullOrWhiteSpace(r.Suite.CompileArguments) && r.Outcome is TestSuiteOutcome.Passed or TestSuiteOutcome.Failed),
