@@ -1,7 +1,11 @@
 using System.Text.Json;
+using GarneTo.Api.Core.Agent;
+using GarneTo.Api.Core.Agent.Compression;
 using GarneTo.Api.Core.Agent.Context;
 using GarneTo.Api.Core.Agent.Persistence;
+using GarneTo.Api.Core.Agent.Session;
 using GarneTo.Api.Infrastructure.Persistence;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
@@ -28,6 +32,15 @@ public class ConversationCompactionTests : IDisposable
             Requests.Add(request);
             return Task.FromResult(reply(request));
         }
+    }
+
+    private sealed class Sessions : ISessionContextStore
+    {
+        public Dictionary<string, SessionContextRecord> Records { get; } = new();
+        public Task SaveAsync(SessionContextRecord record, CancellationToken cancellationToken = default) { Records[record.SessionId] = record; return Task.CompletedTask; }
+        public Task<SessionContextRecord?> LoadAsync(string scopedSessionId, CancellationToken cancellationToken = default) => Task.FromResult(Records.GetValueOrDefault(scopedSessionId));
+        public Task DeleteAsync(string scopedSessionId, CancellationToken cancellationToken = default) { Records.Remove(scopedSessionId); return Task.CompletedTask; }
+        public Task<IReadOnlyList<string>> ListSessionIdsAsync(CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<string>>(Records.Keys.ToArray());
     }
 
     private void Talk(string key, int turns)
@@ -87,5 +100,27 @@ public class ConversationCompactionTests : IDisposable
         Assert.False(string.IsNullOrWhiteSpace(unreadable.FailureReason));
         Assert.Equal("model down", failed.FailureReason);
         Assert.Null(_log.LatestSummary("c3"));
+    }
+
+    [Fact]
+    public async Task Rollover_starts_a_linked_conversation_that_opens_with_the_carried_memory()
+    {
+        Talk("s1", 3);
+        var sessions = new Sessions();
+        await sessions.SaveAsync(new SessionContextRecord { SessionId = "s1", ActiveObjective = "add login", RemainingIssueSummary = ["wire the form"] });
+        var service = new ConversationContextService(
+            Options.Create(new ConversationContextOptions()), sessions, new SessionContextKeyResolver(), NullCompressionArchiveStore.Instance,
+            NullLogger<ConversationContextService>.Instance, _log, new ConversationContextAssembler(_log));
+
+        var rollover = await service.RolloverAsync("s1", null, "s2");
+
+        Assert.Equal("s2", rollover!.NewConversationId);
+        Assert.Equal("s2", sessions.Records["s1"].ChildConversationId);
+        Assert.Equal("s1", sessions.Records["s2"].ParentConversationId);
+        Assert.Equal("add login", sessions.Records["s2"].ActiveObjective);
+        var opening = _log.Read("s2").Single();
+        Assert.Equal(ConversationEntryKind.Summary, opening.Kind);
+        Assert.StartsWith(ConversationContextService.MemoryPrefix, opening.Content);
+        Assert.Contains("wire the form", opening.Content);
     }
 }
