@@ -12,7 +12,10 @@ public enum AgentTimelineEventType
     Stage,
     Observation,
     Failure,
-    Recovery
+    Recovery,
+    ToolCompleted,
+    MilestoneCompleted,
+    StageFailed
 }
 
 /// <summary>
