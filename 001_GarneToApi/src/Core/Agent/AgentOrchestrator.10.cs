@@ -2,10 +2,7 @@ using System.Text.Json;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
-using GarneTo.Api.Core.Safety;
-using GarneTo.Api.Core.Transparency;
 using GarneTo.Api.Infrastructure.LLM;
-using GarneTo.Api.Infrastructure.VectorStore;
 
 namespace GarneTo.Api.Core.Agent
 {

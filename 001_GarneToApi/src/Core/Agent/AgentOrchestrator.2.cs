@@ -9,16 +9,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using GarneTo.Api.Contracts;
-using GarneTo.Api.Contracts.Enums;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Patching.Engine;
-using GarneTo.Api.Core.Agent.Patching.Execution;
 using GarneTo.Api.Core.Agent.Patching.Planning;
-using GarneTo.Api.Core.Agent.Patching.Pipeline;
-using GarneTo.Api.Core.Agent.Patching.Transactions;
 using GarneTo.Api.Core.Agent.Recovery;
-using GarneTo.Api.Core.Agent.Validation;
 
 public sealed partial class AgentOrchestrator : IAgentOrchestrator
 {

@@ -1,10 +1,7 @@
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Narration;
 using GarneTo.Api.Core.Agent.TestGeneration;
-using GarneTo.Api.Core.LLM.StreamingAssembly;
 using GarneTo.Api.Core.Observability;
-using GarneTo.Api.Core.Runtime;
-using GarneTo.Api.Core.Security;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 

@@ -1,24 +1,11 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using GeneratedFileType = GarneTo.Api.Contracts.Models.GeneratedFileType;
 using System.Text.Encodings.Web;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Patching;
 using GarneTo.Api.Core.Agent.Verification;
-using GarneTo.Api.Core.CodeAnalysis;
-using GarneTo.Api.Core.Identity;
-using GarneTo.Api.Core.Execution;
-using GarneTo.Api.Core.Execution.Agents;
-using GarneTo.Api.Core.Indexing;
-using GarneTo.Api.Core.ModelGateway;
-using GarneTo.Api.Core.Personality;
-using GarneTo.Api.Core.Process;
-using GarneTo.Api.Core.Safety;
-using GarneTo.Api.Core.Tasks;
-using GarneTo.Api.Core.Versioning;
-using GarneTo.Api.Core.WorkspaceIntelligence;
 using GarneTo.Cloud.ModelGateway;
 
 namespace GarneTo.Api.Core.Agent;

@@ -3,20 +3,9 @@ using System.Text.Json;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Models;
-using GarneTo.Api.Core.Cloud;
-using GarneTo.Api.Core.Execution;
-using GarneTo.Api.Core.Execution.IDE.Contracts;
-using GarneTo.Api.Core.Memory;
 using GarneTo.Api.Core.Observability;
-using GarneTo.Api.Core.Policy;
 using GarneTo.Api.Core.Repository;
-using GarneTo.Api.Core.Security;
-using GarneTo.Api.Core.Sessions;
-using GarneTo.Api.Core.Tools.Planning;
-using GarneTo.Api.Core.Tools.Locks;
-using GarneTo.Api.Core.WorkspaceTools;
 using GarneTo.Cloud.ModelGateway;
-using GarneTo.Cloud.ModelGateway.Contracts;
 
 namespace GarneTo.Api.Core.Agent;
 

@@ -14,17 +14,11 @@ using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core;
 using GarneTo.Api.Core.Agent.Diagnostics;
-using GarneTo.Api.Core.Agent.ExecutionPlanning;
-using GarneTo.Api.Core.Agent.FileFocus;
-using GarneTo.Api.Core.Agent.Investigation;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Observability;
 using GarneTo.Api.Core.Agent.Recovery;
 using GarneTo.Api.Core.Agent.Runtime;
 using GarneTo.Api.Core.Agent.Timeline;
-using GarneTo.Api.Core.Execution;
-using GarneTo.Api.Core.Validation;
-using GarneTo.Api.Workspace;
 using GarneTo.Contracts;
 
 namespace GarneTo.Api.Core.Agent;

@@ -1,22 +1,12 @@
 using System.Security.Cryptography;
 using GarneTo.Api.Configuration;
 using GarneTo.Api.Contracts.Models;
-using GarneTo.Api.Core.Agent.ContextPacks;
 using GarneTo.Api.Core.Agent.Documents;
-using GarneTo.Api.Core.Agent.EngineeringContext;
-using GarneTo.Api.Core.Agent.Flow;
-using GarneTo.Api.Core.Agent.Grounding;
-using GarneTo.Api.Core.Agent.LlmReasoning;
 using GarneTo.Api.Core.Agent.Memory;
-using GarneTo.Api.Core.Commands;
-using GarneTo.Api.Models;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using GarneTo.Api.Core.Agent.Approval;
-using static GarneTo.Api.Core.Agent.Planning.AgentToolCatalog;
-using static GarneTo.Api.Core.Agent.ProofRecordFactory;
 using GarneTo.Api.Core.Agent.Context;
-using GarneTo.Logging;
 using GarneTo.Api.Core.Agent.Planning;
 
 namespace GarneTo.Api.Core.Agent;

@@ -5,17 +5,12 @@ using System.Text.Json.Nodes;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Approval;
 using GarneTo.Api.Core.Agent.Context;
-using GarneTo.Api.Core.Agent.Governance;
-using GarneTo.Api.Core.Agent.Graph;
 using GarneTo.Api.Core.Agent.Memory;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Observability;
-using GarneTo.Api.Core.Agent.Output;
 using GarneTo.Api.Core.Agent.RepositoryAwareness;
 using GarneTo.Api.Core.Agent.Verification;
-using GarneTo.Api.Core.Workspace;
 using GarneTo.Api.Infrastructure.LLM;
-using GarneTo.Api.Options;
 
 namespace GarneTo.Api.Core.Agent;
 

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using GarneTo.Api.Contracts.Models;
-using GarneTo.Api.Core.Agent.AgentRuns;
 using GarneTo.Api.Core.Agent.Approval;
 using GarneTo.Api.Core.Agent.Compression;
 using GarneTo.Api.Core.Agent.Context;

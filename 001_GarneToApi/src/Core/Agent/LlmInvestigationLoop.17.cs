@@ -3,18 +3,12 @@ using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using GarneTo.Api.Core.Agent.Checkpoints;
 using GarneTo.Api.Core.Agent.Context;
-using GarneTo.Api.Core.Agent.Orchestration;
 using GarneTo.Api.Core.Agent.RepositoryAwareness;
 using GarneTo.Api.Core.Agent.Session;
-using GarneTo.Api.Core.Agent.Services.Validation;
-using GarneTo.Api.Core.Agent.Services.Execution;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Services;
-using GarneTo.Api.Core.AI;
 using GarneTo.Api.Core.Agent.Tools;
-using GarneTo.Api.Core.Agent.Tools.Filesystem;
 using GarneTo.Api.Core.Agent.Tools.Shell;
-using GarneTo.Api.Core.Hosting;
 using System.Text.Json;
 
 namespace GarneTo.Api.Core.Agent;

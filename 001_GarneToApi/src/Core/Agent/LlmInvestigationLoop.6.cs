@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using GarneTo.Cloud.ModelGateway;
-using GarneTo.ModelGateway;
 using GarneTo.Api.Core.Agent.Context;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Persistence;

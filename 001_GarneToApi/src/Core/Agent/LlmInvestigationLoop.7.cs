@@ -7,10 +7,6 @@ using GarneTo.Api.Core.Agent.Context;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Verification;
 using GarneTo.Api.Core.Agent.Workspace;
-using GarneTo.Api.Core.CodeAnalysis.Symbols;
-using GarneTo.Api.Core.Diagnostics;
-using GarneTo.Api.Core.Integrations.Media;
-using GarneTo.Api.Core.Integrations.Mcp;
 using GarneTo.Api.Infrastructure.LLM;
 
 namespace GarneTo.Api.Core.Agent;

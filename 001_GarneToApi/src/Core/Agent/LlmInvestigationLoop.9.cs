@@ -5,17 +5,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using GarneTo.Api.Core.Agent.Context;
-using GarneTo.Api.Core.Agent.Engine;
 using GarneTo.Api.Core.Agent.Patching.Planning;
 using GarneTo.Api.Core.Agent.Persistence;
 using GarneTo.Api.Core.Agent.Tools;
-using GarneTo.Api.Core.Agent.Tools.Cloud;
 using GarneTo.Api.Core.Agent.Tools.Data;
-using GarneTo.Api.Core.Agent.Tools.Patching;
-using GarneTo.Api.Core.Agent.Tools.Sr;
-using GarneTo.Api.Core.Agent.Tools.Structured;
-using GarneTo.Api.Core.Agent.Tools.Structured.DataModel;
-using GarneTo.Api.Core.Agent.Tools.Structured.Interop;
 using GarneTo.Cloud.ModelGateway;
 
 namespace GarneTo.Api.Core.Agent;

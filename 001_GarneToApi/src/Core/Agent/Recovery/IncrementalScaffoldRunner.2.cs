@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Threading;
-using GarneTo.Api.Core.Agent.Completion;
 using GarneTo.Api.Core.Agent.Recovery.Templates;
 using GarneTo.Api.Core.Agent.Usage;
-using GarneTo.Api.Infrastructure.LLM.AnthropicModels;
 using GarneTo.Api.Infrastructure.LLM.Cloud;
 
 namespace GarneTo.Api.Core.Agent.Recovery;

@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Recovery.Templates;
-using GarneTo.Api.Core.Agent.Validation;
-using GarneTo.Api.Core.Runtime;
 
 namespace GarneTo.Api.Core.Agent.Recovery;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using GarneTo.Api.Core.Agent.Completion;
 using GarneTo.Api.Core.Agent.Diagnostics;
 using GarneTo.Api.Core.Agent.Interjection;
 using GarneTo.Api.Core.Agent.Planning;
