@@ -197,7 +197,7 @@ public sealed class AnchorModificationEngine : IAnchorModificationEngine
 
         for (var candidateIndex = startIndex; candidateIndex <= endIndex; candidateIndex++)
         {
-            if (!ModifyEditContentPolicy.TryMatchPattern(searchLines, working, candidateIndex, allowMixedLineEndings: false, out var match))
+            if (!ModifyEditContentPolicy.TryMatchPattern(searchLines, working, candidateIndex, requireFullSourceConsumption: false, out var match))
             {
                 continue;
             }

@@ -197,7 +197,7 @@ public sealed class CodebaseRetrievalService : ICodebaseRetrievalService
                     FilePath: symbol.FilePath,
                     StartLine: symbol.StartLine,
                     EndLine: symbol.EndLine,
-                    ContainerName: symbol.ContainerName,
+                    ContainingType: symbol.ContainerName,
                     Signature: symbol.Signature))
                 .ToArray()
         };

@@ -356,7 +356,7 @@ public sealed class DependencyAnalysisService : IDependencyAnalysisService
             var handlerAnalysis = handler.AnalyzeDependencies(
                 new DependencyLanguageAnalysisContext(
                     RootPath: snapshot.RootPath,
-                    SourceFilesByPath: handlerSources));
+                    FilesByPath: handlerSources));
 
             foreach (var role in handlerAnalysis.FileRoles)
             {

@@ -29,4 +29,5 @@ public sealed record DiffGenerationResult(
     bool HasStructureMismatch,
     bool HasDuplicatedBlocks,
     string? TargetMemberName,
-    AgentConflictResult? Conflict);
+    AgentConflictResult? Conflict,
+    string? NoChangesReason = null);

@@ -189,12 +189,12 @@ public sealed partial class DiffService : IDiffService
         if (liveContext.Conflict is not null)
         {
             return new PatchPlanBuildResult(
-                Plan: null,
+                PatchPlan: null,
                 SourceSection: liveContext.SourceSection,
-                IsNoChanges: false,
+                FallbackRequired: false,
+                FallbackReason: null,
+                NoChangesDetected: false,
                 NoChangesReason: null,
-                WasSkipped: false,
-                SkipReason: null,
                 AnchorStrategy: "snapshot-conflict",
                 AnchorConfidence: 0,
                 FileLineCount: CountLines(liveContext.FileSection.Content),
@@ -271,17 +271,17 @@ public sealed partial class DiffService : IDiffService
                 + anchorResult.FailureReason + ". " + anchorResult.FailureDiagnostic);
         }
 
-        // If there were edits but none changed anything, the request is reported as skipped rather
-        // than as a no-change result. An empty edit list falls through and builds a plan.
+        // If there were edits but none changed anything, the request is reported as a no-change
+        // result. An empty edit list falls through and builds a plan.
         if (anchorResult.AppliedCount == 0 && edits.Count > 0)
         {
             return new PatchPlanBuildResult(
-                Plan: null,
+                PatchPlan: null,
                 SourceSection: sourceSection,
-                IsNoChanges: false,
-                NoChangesReason: null,
-                WasSkipped: true,
-                SkipReason: "No changes were required inside the provided boundary.",
+                FallbackRequired: false,
+                FallbackReason: null,
+                NoChangesDetected: true,
+                NoChangesReason: "No changes were required inside the provided boundary.",
                 AnchorStrategy: "exact-anchor",
                 AnchorConfidence: 1,
                 FileLineCount: originalLines.Count);
@@ -323,10 +323,10 @@ public sealed partial class DiffService : IDiffService
         return new PatchPlanBuildResult(
             plan,
             validationSourceSection,
-            IsNoChanges: false,
+            FallbackRequired: false,
+            FallbackReason: null,
+            NoChangesDetected: false,
             NoChangesReason: null,
-            WasSkipped: false,
-            SkipReason: null,
             AnchorStrategy: refinedTarget.Strategy,
             AnchorConfidence: refinedTarget.Confidence,
             FileLineCount: originalLines.Count);
@@ -440,33 +440,34 @@ public sealed partial class DiffService : IDiffService
     private static DiffGenerationResult CreateNoChangeResult(
         CodeContextSection sourceSection,
         int fileLineCount,
-        string anchorStrategy,
-        double anchorConfidence,
-        string noChangesReason)
+        string targetStrategy,
+        double targetConfidence,
+        string reason)
     {
         return new DiffGenerationResult(
             UnifiedDiff: null,
             SourceSection: sourceSection,
-            IsSafe: false,
+            UsedFullSectionFallback: false,
             HunkCount: 0,
-            IsNoChanges: true,
-            WasSkipped: false,
-            SkipReason: null,
-            AllowsWholeFileRewrite: false,
-            NoChangesReason: noChangesReason,
-            ChangeDetected: true,
-            AnchorStrategy: anchorStrategy,
-            AnchorConfidence: anchorConfidence,
-            AddedLineCount: 0,
-            RemovedLineCount: 0,
-            TargetBoundaryStartLine: 0,
-            TargetBoundaryEndLine: 0,
-            TargetBoundaryOriginalEndLine: 0,
+            NoChangesDetected: true,
+            IsPartialUpdate: false,
+            PartialUpdateContent: null,
+            FallbackRequired: false,
+            FallbackReason: null,
+            ExactAnchorMatch: false,
+            AnchorStrategy: targetStrategy,
+            AnchorConfidence: targetConfidence,
+            OriginalLineCount: 0,
+            UpdatedLineCount: 0,
+            DiffLineCount: 0,
+            ChangedOldLineCount: 0,
+            ChangedNewLineCount: 0,
             FileLineCount: fileLineCount,
-            BoundaryExpandedForSafety: false,
-            RewriteNeedsValidation: false,
-            RewriteValidationReason: null,
-            Conflict: null);
+            HasStructureMismatch: false,
+            HasDuplicatedBlocks: false,
+            TargetMemberName: null,
+            Conflict: null,
+            NoChangesReason: reason);
     }
 
     /// <summary>
@@ -482,25 +483,25 @@ public sealed partial class DiffService : IDiffService
         return new DiffGenerationResult(
             UnifiedDiff: null,
             SourceSection: sourceSection,
-            IsSafe: false,
+            UsedFullSectionFallback: false,
             HunkCount: 0,
-            IsNoChanges: false,
-            WasSkipped: false,
-            SkipReason: null,
-            AllowsWholeFileRewrite: false,
-            NoChangesReason: conflict.Reason,
-            ChangeDetected: false,
+            NoChangesDetected: false,
+            IsPartialUpdate: false,
+            PartialUpdateContent: null,
+            FallbackRequired: false,
+            FallbackReason: null,
+            ExactAnchorMatch: false,
             AnchorStrategy: "snapshot-conflict",
             AnchorConfidence: 0,
-            AddedLineCount: 0,
-            RemovedLineCount: 0,
-            TargetBoundaryStartLine: 0,
-            TargetBoundaryEndLine: 0,
-            TargetBoundaryOriginalEndLine: 0,
+            OriginalLineCount: 0,
+            UpdatedLineCount: 0,
+            DiffLineCount: 0,
+            ChangedOldLineCount: 0,
+            ChangedNewLineCount: 0,
             FileLineCount: fileLineCount,
-            BoundaryExpandedForSafety: false,
-            RewriteNeedsValidation: false,
-            RewriteValidationReason: null,
+            HasStructureMismatch: false,
+            HasDuplicatedBlocks: false,
+            TargetMemberName: null,
             Conflict: conflict);
     }
 
@@ -686,7 +687,7 @@ public sealed partial class DiffService : IDiffService
             return false;
         }
 
-        // mustExist is false so that paths for files still to be created can be resolved.
-        return TryResolveCandidatePath(fullRootPath, normalizedTargetPath, mustExist: false, out absolutePath, out reason);
+        // requireExistingFile is false so that paths for files still to be created can be resolved.
+        return TryResolveCandidatePath(fullRootPath, normalizedTargetPath, requireExistingFile: false, out absolutePath, out reason);
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class DiffService : IDiffService
         CodeContextSection liveFileSection,
         IReadOnlyList<ModifyEdit> edits)
     {
-        var targetLines = CreateComparableLines(liveFileSection.Content, preserveIndentationSensitiveWhitespace: false);
+        var targetLines = CreateComparableLines(liveFileSection.Content);
         if (targetLines.Count == 0)
         {
             return new SafeRebaseAttemptResult(false, sourceSection, "Current file snapshot is empty.");
@@ -231,7 +231,7 @@ public sealed partial class DiffService : IDiffService
 
     private static string? TryReadRangeContent(string content, int startLine, int endLine)
     {
-        var lines = CreateComparableLines(content, preserveIndentationSensitiveWhitespace: false);
+        var lines = CreateComparableLines(content);
         if (startLine < 1 || endLine < startLine)
         {
             return null;
@@ -477,9 +477,7 @@ public sealed partial class DiffService : IDiffService
             return null;
         }
 
-        var sourceLines = CreateComparableLines(
-            sourceSection.Content,
-            preserveIndentationSensitiveWhitespace: false);
+        var sourceLines = CreateComparableLines(sourceSection.Content);
         if (sourceLines.Count == 0 || sourceLines.Count > fileLines.Count)
         {
             return null;
@@ -549,7 +547,7 @@ public sealed partial class DiffService : IDiffService
             return sourceSection;
         }
 
-        var sourceLines = CreateComparableLines(sourceSection.Content, preserveIndentationSensitiveWhitespace: false);
+        var sourceLines = CreateComparableLines(sourceSection.Content);
         var sourceBaseLine = sourceSection.StartLine ?? 1;
 
         // If any edit's search block is not resolvable in the source section, the source is stale.
@@ -661,7 +659,7 @@ public sealed partial class DiffService : IDiffService
         int fileBaseLine)
     {
         var matches = new List<(int, int)>();
-        var searchLines = CreateComparableLines(search, preserveIndentationSensitiveWhitespace: false);
+        var searchLines = CreateComparableLines(search);
         if (searchLines.Count == 0 || searchLines.Count > fileLines.Count)
         {
             return matches;
@@ -710,7 +708,7 @@ public sealed partial class DiffService : IDiffService
             return false;
         }
 
-        var sectionLines = CreateComparableLines(section.Content, preserveIndentationSensitiveWhitespace: false);
+        var sectionLines = CreateComparableLines(section.Content);
         return sectionLines.Count == spanLength;
     }
 }

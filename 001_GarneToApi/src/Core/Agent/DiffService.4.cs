@@ -14,7 +14,7 @@ public sealed partial class DiffService : IDiffService
     {
         // Trailing blank lines are kept so that the count matches the inclusive section length
         // exactly.
-        var anchorLines = CreateComparableLines(sourceContent, removeTrailingBlankLine: false);
+        var anchorLines = CreateComparableLines(sourceContent);
         var sectionOffset = startLine - fileBaseLine;
         var sectionLength = endLine - startLine + 1;
 
@@ -161,7 +161,7 @@ public sealed partial class DiffService : IDiffService
                         Kind: "method",
                         Strategy: "name-search",
                         Confidence: 0.75,
-                        UserSpecified: false);
+                        ExactMatch: false);
                 }
             }
         }

@@ -324,7 +324,7 @@ public sealed partial class DiffService : IDiffService
     /// edits at line ends compare as equal. The displayed text keeps them unless trimming is
     /// requested.
     /// </summary>
-    private static List<ComparableLine> CreateComparableLines(string content, bool trimDisplayTrailingWhitespace)
+    private static List<ComparableLine> CreateComparableLines(string content, bool trimDisplayTrailingWhitespace = false)
     {
         if (string.IsNullOrEmpty(content))
         {

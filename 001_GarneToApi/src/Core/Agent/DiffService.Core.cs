@@ -59,5 +59,5 @@ public sealed partial class DiffService : IDiffService
         string AnchorStrategy,
         double AnchorConfidence,
         int FileLineCount,
-        AgentConflictResult Conflict);
+        AgentConflictResult? Conflict = null);
 }

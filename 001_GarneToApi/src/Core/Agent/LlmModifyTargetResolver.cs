@@ -83,7 +83,7 @@ public sealed class LlmModifyTargetResolver : IModifyTargetResolver
 
             // Always a non-local provider, with a small answer budget and no thinking, because
             // only one path is expected.
-            var provider = factory.Create(routeToLocal: false);
+            var provider = factory.Create(useLocal: false);
             var response = await provider.ExecuteAsync(
                 new LlmExecutionRequest
                 {

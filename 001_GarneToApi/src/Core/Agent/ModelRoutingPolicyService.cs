@@ -93,7 +93,7 @@ public sealed class ModelRoutingPolicyService : IModelRoutingPolicyService
 
         var routed = _modelRouter?.Route(new ModelRouteRequest(
             Stage: stage,
-            Capabilities: ResolveCapabilities(stage, prompt.TaskType),
+            RequiredCapabilities: ResolveCapabilities(stage, prompt.TaskType),
             EstimatedPromptTokens: EstimatePromptTokens(prompt)));
         if (routed?.Succeeded == true && !string.IsNullOrWhiteSpace(routed.ModelId))
         {
@@ -150,9 +150,9 @@ public sealed class ModelRoutingPolicyService : IModelRoutingPolicyService
 
         // The fallback never asks for a hard-edit default, even if a hard-edit model was denied.
         var fallback = _policyGate.EvaluateDefaultModel(
-            includeHardEdit: false,
+            useLocal: false,
             taskType: prompt.TaskType,
-            intent: prompt.PromptType.ToString());
+            promptType: prompt.PromptType.ToString());
         if (fallback.Allowed)
         {
             return fallback.ModelId;

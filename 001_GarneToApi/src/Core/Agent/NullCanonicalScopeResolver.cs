@@ -25,12 +25,12 @@ public sealed class NullCanonicalScopeResolver : ICanonicalScopeResolver
         // Preserve existing scope decision unchanged.
         var existingDecision = CanonicalRequestEnvelopeAdapter.GetScopeDecisionOrDefault(envelope, resolvedTaskType);
 
-        // OverrideApplied is always false and the source is copied from the envelope, so callers
+        // ResolverInvoked is always false and the source is copied from the envelope, so callers
         // see the prior decision as if no resolver ran.
         return new CanonicalScopeResolutionResult(
             Envelope: envelope,
             ScopeDecision: existingDecision,
             Source: envelope.Scope.Source,
-            OverrideApplied: false);
+            ResolverInvoked: false);
     }
 }

@@ -54,11 +54,11 @@ public static class ProactiveCompactionPlanner
             return ProactiveCompactionPlan.None;
         }
 
-        // Required only when dispatch is unsafe; compaction triggered by pressure or iteration
-        // count is only Recommended.
+        // Aggressive only when dispatch is unsafe; compaction triggered by pressure or iteration
+        // count is only Moderate.
         var severity = dispatchPlan.DispatchSafe
-            ? ProactiveCompactionSeverity.Recommended
-            : ProactiveCompactionSeverity.Required;
+            ? ProactiveCompactionSeverity.Moderate
+            : ProactiveCompactionSeverity.Aggressive;
 
         var windowAfterShellSlack = dispatchPlan.ModelContextWindowTokens - dispatchPlan.ReservedCompletionTokens - InvestigationDispatchPlanner.ResponseReserveTokens;
         // Target is 85% of what is left after the completion reserve and slack; e.g. (65,536 −

@@ -21,11 +21,11 @@ public sealed partial class PromptResolver : IPromptResolver
         bool isRetry,
         bool compactRetryPayload)
     {
-        // Only Modify uses a contract mode. Every other task is pinned to Replace so the later
+        // Only Modify uses a contract mode. Every other task is pinned to LockedSnippetScopedEdit so the later
         // contractMode checks still have a value, but they only run inside Modify branches.
         var contractMode = taskType == TaskType.Modify
             ? ResolveModifyContractMode(intent)
-            : ModifyContractMode.Replace;
+            : ModifyContractMode.LockedSnippetScopedEdit;
         // The current target section, and the currentFileContent taken from it, is null for every
         // task but Modify. So CURRENT_FILE_CONTEXT and the ContextMismatch method shape can only
         // be built for Modify.
@@ -246,9 +246,9 @@ public sealed partial class PromptResolver : IPromptResolver
                     targetSection,
                     modifySnippetCharLimit);
 
-                if (contractMode == ModifyContractMode.Replace)
+                if (contractMode == ModifyContractMode.LockedSnippetScopedEdit)
                 {
-                    // Surrounding context is only added in Replace mode, and never on a compact
+                    // Surrounding context is only added in LockedSnippetScopedEdit mode, and never on a compact
                     // retry.
                     var surroundingContext = compactRetryPayload
                         ? null
@@ -309,13 +309,13 @@ public sealed partial class PromptResolver : IPromptResolver
             canonicalEnvelope.Scope.ActiveFile ?? intent.TargetPath,
             canonicalEnvelope.Scope.DependencyImpact ?? intent.DependencyImpact);
         // Modify sends at most 8 diagnostics on a compact retry, or the Modify limit otherwise,
-        // narrowed to its files. Other tasks send up to 80 without file narrowing.
+        // errors and warnings only. Other tasks send up to 80, informational ones included.
         var workspaceDiagnostics = BuildWorkspaceDiagnosticsPayload(
             diagnosticsIntent,
             taskType == TaskType.Modify
                 ? compactRetryPayload ? 8 : ModifyDiagnosticsMaxItems
                 : 80,
-            skipFileNarrowing: taskType != TaskType.Modify);
+            includeInformationalDiagnostics: taskType != TaskType.Modify);
         if (workspaceDiagnostics.Length > 0)
         {
             // A compact retry drops the diagnostics but marks the budget mode. The mode is set
@@ -381,7 +381,7 @@ public sealed partial class PromptResolver : IPromptResolver
                 "your summary rather than deleting the declaration and leaving the " +
                 "reference dangling.";
 
-            if (contractMode == ModifyContractMode.Replace)
+            if (contractMode == ModifyContractMode.LockedSnippetScopedEdit)
             {
                 payload["modify_output_contract"] =
                     "Return exactly one JSON object in this shape: " +

@@ -129,11 +129,11 @@ public sealed partial class PromptResolver : IPromptResolver
         var includeRelationshipAwareContext = CanAffectExistingCodeRelationships(intent, normalizedPrompt);
 
         return new PlannerContext(
-            IncludeRepositoryMetadata: includeRepositoryMetadata,
-            IncludeDependencyAndImpactAnalysis: includeRepositoryMetadata
-                                               && includeImpactAnalysis
-                                               && includeRelationshipAwareContext,
-            RequireFixGrounding: canonicalEnvelope.Intent.ModelTaskType == TaskTypeModel.Fix);
+            IncludeRepositoryFiles: includeRepositoryMetadata,
+            IncludeDependencyImpactMetadata: includeRepositoryMetadata
+                                             && includeImpactAnalysis
+                                             && includeRelationshipAwareContext,
+            IsBugFix: canonicalEnvelope.Intent.ModelTaskType == TaskTypeModel.Fix);
     }
 
     /// <summary>

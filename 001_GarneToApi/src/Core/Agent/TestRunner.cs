@@ -157,7 +157,7 @@ public sealed class TestRunner : ITestRunner
                 $"dotnet {spec.Arguments}");
 
             var execution = await _commandExecutor.ExecuteAsync(
-                stage: "test",
+                tool: "test",
                 fileName: "dotnet",
                 arguments: spec.Arguments,
                 workingDirectory: spec.WorkingDirectory,
@@ -195,7 +195,7 @@ public sealed class TestRunner : ITestRunner
                     $"dotnet {spec.Arguments}");
 
                 var execution = await _commandExecutor.ExecuteAsync(
-                    stage: "test",
+                    tool: "test",
                     fileName: "dotnet",
                     arguments: spec.Arguments,
                     workingDirectory: spec.WorkingDirectory,

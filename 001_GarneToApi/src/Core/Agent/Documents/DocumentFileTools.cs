@@ -60,7 +60,7 @@ public static class DocumentFileTools
         // LinesAdded doubles as the file's line count because the diff is taken against an empty
         // previous content.
         WriteAtomically(target.Full, content);
-        var change = ScaffoldLineDiff.Build(target.Relative, previousContents: string.Empty, content);
+        var change = ScaffoldLineDiff.Build(target.Relative, before: string.Empty, content);
         return new DocumentWriteResult(true, $"Created {target.Relative}.", target.Relative, IsEdit: false,
             change.LinesAdded, LinesRemoved: 0, Diff: null, change.LinesAdded);
     }
@@ -108,7 +108,7 @@ public static class DocumentFileTools
 
         // Counts only the incoming block, so the reply's LinesAdded is the size of this chunk, not
         // of the file.
-        var change = ScaffoldLineDiff.Build(target.Relative, previousContents: string.Empty, incoming);
+        var change = ScaffoldLineDiff.Build(target.Relative, before: string.Empty, incoming);
         // The whole file's line count, not the appended block's.
         var wholeFileLines = ScaffoldLineDiff.Build(target.Relative, string.Empty, combined).LinesAdded;
         return new DocumentWriteResult(true,

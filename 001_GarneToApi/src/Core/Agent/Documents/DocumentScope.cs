@@ -53,11 +53,10 @@ public static class DocumentScope
     /// <summary>True when the classified intent is about the project as a whole.</summary>
     public static bool CoversWholeProject(string? modelInvestigationIntent)
     {
-        // A missing or unrecognised intent maps to Unset and counts as whole-project, so the
-        // larger budget is the default.
+        // A missing or unrecognised intent maps to null and counts as whole-project, so the
+        // larger budget is the default; the architecture survey and broad discovery cover it whole.
         var intent = InvestigationDepthResolver.MapModelInvestigationIntent(modelInvestigationIntent);
-        return intent is InvestigationIntent.Unset or InvestigationIntent.ProjectArchitecture
-            or InvestigationIntent.SystemDesign or InvestigationIntent.BusinessLogicDesign;
+        return intent is null or InvestigationIntent.ArchitecturalAudit or InvestigationIntent.RepositoryDiscovery;
     }
 
     /// <summary>The file budget for the run - the ceiling on reading.</summary>
