@@ -26,6 +26,8 @@ public enum ScaffoldStageComponent
     General,
     Frontend,
     Backend,
+    /// <summary>Code both halves build on; a passing shared checkpoint lifts every halt.</summary>
+    Shared,
 }
 
 /// <summary>

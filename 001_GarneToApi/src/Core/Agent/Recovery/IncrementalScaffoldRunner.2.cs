@@ -474,7 +474,7 @@ public sealed partial class IncrementalScaffoldRunner
     private bool RewritesAShippedFile(
         string targetPath,
         string stageName,
-        IReadOnlyCollection<string>? appliedModules)
+        IReadOnlyCollection<string>? appliedModules = null)
     {
         if (!IsShippedDesignSystem(targetPath) && !IsShippedAndroidFile(targetPath, appliedModules))
         {

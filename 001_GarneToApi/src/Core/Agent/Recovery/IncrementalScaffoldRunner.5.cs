@@ -28,11 +28,11 @@ public sealed partial class IncrementalScaffoldRunner
                     await this.run.ReportAsync(ScaffoldProgress.Lifecycle(index + 1, "running"));
                     this.run.cancellationToken.ThrowIfCancellationRequested();
                     // Interjections are only drained between stages. The first stage has nothing
-                    // before it, and there is nowhere to drain to without a task id. Approval and
-                    // side effects are both off here.
+                    // before it, and there is nowhere to drain to without a task id. The messages
+                    // are classified by the default provider, with the stage's work not yet settled.
                     if (!string.IsNullOrWhiteSpace(this.run.taskId) && index > 0)
                     {
-                        InterjectionHandlingResult interjectionHandlingResult = await this.run.runner._interjectionCoordinator.DrainAsync(this.run.taskId, this.run.objective, allowApproval: false, null, this.run.onInterjectionStream, this.run.cancellationToken, executeSideEffects: false).ConfigureAwait(continueOnCapturedContext: false);
+                        InterjectionHandlingResult interjectionHandlingResult = await this.run.runner._interjectionCoordinator.DrainAsync(this.run.taskId, this.run.objective, false, null, this.run.onInterjectionStream, this.run.cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                         if (interjectionHandlingResult.StopRequested)
                         {
                             // CompletedScaffoldStages is index, not index + 1, because this stage
