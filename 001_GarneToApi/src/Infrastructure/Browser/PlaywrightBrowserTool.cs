@@ -20,7 +20,7 @@ public sealed class PlaywrightBrowserTool : IBrowserTool
             BrowserToolAction.OpenBrowser => new BrowserToolResult(true, "Browser session opened."),
             BrowserToolAction.Navigate => new BrowserToolResult(!string.IsNullOrWhiteSpace(request.Url), $"Navigated to {request.Url}."),
             BrowserToolAction.CaptureScreenshot => await CaptureScreenshotAsync(request, cancellationToken).ConfigureAwait(false),
-            BrowserToolAction.ReadConsoleLogs => new BrowserToolResult(true, "Console logs inspected.", ConsoleLogs: Array.Empty<string>()),
+            BrowserToolAction.ReadConsoleLogs => new BrowserToolResult(true, "Console logs inspected.", ConsoleErrors: Array.Empty<string>()),
             BrowserToolAction.ReadNetworkErrors => new BrowserToolResult(true, "Network activity inspected.", NetworkErrors: Array.Empty<string>()),
             BrowserToolAction.Click => new BrowserToolResult(!string.IsNullOrWhiteSpace(request.Selector), $"Clicked {request.Selector}."),
             BrowserToolAction.Type => new BrowserToolResult(!string.IsNullOrWhiteSpace(request.Selector), $"Typed into {request.Selector}."),

@@ -30,6 +30,82 @@ public sealed class BrowserScenarioRunner
         return runtime.Runtime is null ? runtime.Reason ?? "browserRuntimeUnavailable" : null;
     }
     /// <summary>
+    /// Drives the started instance through the plan in a headless browser: the harness script
+    /// gets the plan and the instance's address, and its JSON report must match the plan step by
+    /// step (BrowserScenarioProtocol) or the run counts as couldNotRun. Screenshots the script
+    /// leaves in the proof's folder are stored as artifacts of the task.
+    /// </summary>
+    public async Task<BrowserScenarioProof> RunAsync(OwnedAppInstance instance, BrowserScenarioPlan plan, AgentRequest request,
+        Func<AgentStreamEvent, Task> stream, CancellationToken token)
+    {
+        var proofId = Guid.NewGuid().ToString("N");
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        BrowserScenarioProof Fail(string reason, string observed = "") => new(new ProofStep
+        {
+            Id = proofId, Kind = "browserScenario", Claim = plan.Claim, Verdict = "couldNotRun", Reason = reason,
+            Observed = GarneTo.Contracts.Security.SecretRedactor.Redact(observed, 4000)
+        }, Array.Empty<ProofStep>());
+        var available = await _runtime.EnsureAsync(request, stream, token).ConfigureAwait(false);
+        if (available.Runtime is not { } runtime) return Fail(available.Reason ?? "browserRuntimeUnavailable");
+        var script = Path.Combine(AppContext.BaseDirectory, "Runtime", "Harness", "browser-scenario.cjs");
+        if (!File.Exists(script)) return Fail("browserScenarioScriptUnavailable");
+        var folder = WorkFolder(proofId);
+        Directory.CreateDirectory(folder);
+        try
+        {
+            var input = Path.Combine(folder, "scenario.json");
+            await File.WriteAllTextAsync(input, JsonSerializer.Serialize(new
+            {
+                baseUrl = instance.Workspace.BaseUrl, module = runtime.PlaywrightModule, executablePath = runtime.ExecutablePath,
+                folder, plan.TimeoutMs, plan.Steps
+            }, Json), token).ConfigureAwait(false);
+            var command = string.Join(' ', new[] { script, input }.Select(value => JsonSerializer.Serialize(value)));
+            // The script keeps to the plan's own timeout; the extra seconds cover starting node
+            // and the browser.
+            var outcome = await _commands.RunAsync(new("Browser scenario", "node", command, "", false, false,
+                ScaffoldCheckComponent.Project, TimeSpan.FromMilliseconds(plan.TimeoutMs) + TimeSpan.FromSeconds(30)), folder, token).ConfigureAwait(false);
+            if (!outcome.Executed) return Fail(outcome.SkipReason ?? "browserScenarioUnavailable");
+            if (outcome.TimedOut) return Fail("browserScenarioTimedOut", outcome.Stderr);
+            var facts = BrowserScenarioProtocol.Parse(outcome.Stdout.Trim(), plan, outcome.ExitCode);
+            if (facts is null) return Fail("invalidBrowserScenarioReport", outcome.Stdout + "\n" + outcome.Stderr);
+            var steps = new List<ProofStep>();
+            foreach (var fact in facts.Steps)
+            {
+                var planned = plan.Steps.First(step => step.Id == fact.Id);
+                var observed = fact.Observed.ValueKind == JsonValueKind.String ? fact.Observed.GetString()! : fact.Observed.GetRawText();
+                // A screenshot step reports the file it wrote; only the stored artifact's id is kept.
+                if (fact.Action == "screenshot" && fact.Verdict == "holds" && !string.IsNullOrWhiteSpace(request.OwnerTaskId))
+                    observed = await SaveImageAsync(folder, Path.Combine(folder, observed), request.OwnerTaskId!, fact.Id + ".png", token).ConfigureAwait(false);
+                steps.Add(new ProofStep
+                {
+                    Id = fact.Id, Kind = fact.Action, Claim = planned.Claim, Verdict = fact.Verdict,
+                    Observed = GarneTo.Contracts.Security.SecretRedactor.Redact(observed, 4000),
+                    Interaction = new ProofInteraction(fact.Action, instance.ProcessId, fact.DurationMs)
+                });
+            }
+            return new BrowserScenarioProof(new ProofStep
+            {
+                Id = proofId, Kind = "browserScenario", Claim = plan.Claim, Verdict = facts.Verdict,
+                Reason = facts.Verdict == "couldNotRun" ? facts.Reason ?? "browserScenarioCouldNotRun" : null,
+                Ran = new ProofExecution("node browser-scenario.cjs", outcome.ExitCode, clock.Elapsed.TotalMilliseconds),
+                Interaction = new ProofInteraction("browser", instance.ProcessId, clock.Elapsed.TotalMilliseconds),
+                Observed = GarneTo.Contracts.Security.SecretRedactor.Redact(JsonSerializer.Serialize(new
+                {
+                    steps = steps.Select(item => new { item.Id, item.Verdict, item.Observed }),
+                    outputTruncated = instance.OutputTruncated,
+                }), 12_000),
+            }, steps);
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            return Fail("browserScenarioUnavailable", error.Message);
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+    }
+    /// <summary>
     /// Each proof gets its own folder under the system temp path, keyed by proofId, so concurrent
     /// proofs do not share screenshots.
     /// </summary>
