@@ -234,7 +234,7 @@ public interface ITransitionalWorkerTaskService
         => Task.FromResult(Create(request, accessToken));
 
     WorkerTaskResponse Get(string taskId);
-    WorkerTaskListResponse List(string conversationId);
+    WorkerTaskListResponse List(string? conversationId = null);
     WorkerTaskResponse Interject(string taskId, WorkerTaskInterjectionRequest request);
     WorkerTaskControlResponse Approve(string taskId, WorkerTaskDecisionRequest request);
     WorkerTaskControlResponse Reject(string taskId, WorkerTaskDecisionRequest request);

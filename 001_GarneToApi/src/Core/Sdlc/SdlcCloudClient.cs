@@ -17,7 +17,7 @@ public sealed class SdlcCloudClient(IHttpClientFactory clients, IWorkerCloudAcce
     public bool IsConfigured => !string.IsNullOrWhiteSpace(options.Value.BaseUrl) && tokens.GetValidToken() is not null;
 
     /// <summary>Issues an authenticated API request and returns its structured JSON result.  The target path is constrained to the application API.</summary>
-    public async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body, CancellationToken ct)
+    public async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body = null, CancellationToken cancellationToken = default)
     {
         // Rejects anything outside the API prefix, plus traversal and backslash forms, so the
         // combined URI cannot leave the API.
@@ -42,7 +42,7 @@ public sealed class SdlcCloudClient(IHttpClientFactory clients, IWorkerCloudAcce
         {
             request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         }
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // The 30-second limit covers the headers and the whole body read, and the caller's token
         // can still cancel sooner.
         timeout.CancelAfter(TimeSpan.FromSeconds(30));
@@ -89,9 +89,9 @@ public sealed class SdlcCloudClient(IHttpClientFactory clients, IWorkerCloudAcce
     }
 
     /// <summary>Verifies access for an action at a stage and returns the actor identity and role reported by the cloud.</summary>
-    public async Task<SdlcCloudIdentity> AuthorizeAsync(Guid projectId, string action, string stage, CancellationToken ct)
+    public async Task<SdlcCloudIdentity> AuthorizeAsync(Guid projectId, string action, string? stage = null, CancellationToken cancellationToken = default)
     {
-        var data = await SendAsync(HttpMethod.Post, $"/api/projects/{projectId}/authorize", new { action, stage }, ct);
+        var data = await SendAsync(HttpMethod.Post, $"/api/projects/{projectId}/authorize", new { action, stage }, cancellationToken);
         try
         {
             var identity = data.Deserialize<SdlcCloudIdentity>(new JsonSerializerOptions(JsonSerializerDefaults.Web));

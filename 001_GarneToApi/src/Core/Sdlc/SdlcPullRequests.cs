@@ -88,4 +88,22 @@ public sealed class SdlcPullRequests(ISdlcProcessRunner process)
         var url = create.Output.Trim(); ValidatePrUrl(remote, url);
         return new SdlcPullRequestResult(true, url);
     }
+    /// <summary>Reads a recorded GitHub pull request's state through the gh CLI; the caller checks it
+    /// against the item before applying it.</summary>
+    public async Task<SdlcPullRequestState> ReadAsync(string root, string url, CancellationToken token)
+    {
+        var view = await process.RunAsync(root, "gh", ["pr", "view", url, "--json",
+            "state,mergeable,statusCheckRollup,url,headRefName,baseRefName"], token);
+        if (view.ExitCode != 0) { throw new SdlcProjectException("Pull request status is unavailable. Check the provider sign-in before retrying."); }
+        try
+        {
+            using var document = JsonDocument.Parse(view.Output);
+            var pr = document.RootElement;
+            return new SdlcPullRequestState(pr.GetProperty("state").GetString() ?? "", pr.GetProperty("mergeable").GetString() ?? "",
+                pr.GetProperty("statusCheckRollup").Clone(), pr.GetProperty("url").GetString() ?? "",
+                pr.GetProperty("headRefName").GetString() ?? "", pr.GetProperty("baseRefName").GetString() ?? "");
+        }
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
+        { throw new SdlcProjectException("The provider returned an unreadable pull request status."); }
+    }
 }

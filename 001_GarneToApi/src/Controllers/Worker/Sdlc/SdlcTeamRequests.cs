@@ -12,3 +12,7 @@ public sealed record SdlcTeamPreference(string Kind, bool InApp, bool Email);
 /// StageKey is optional and defaults to null.
 /// </summary>
 public sealed record SdlcLocalPermission(string Action, string? StageKey=null);
+/// <summary>
+/// A null UserId clears the stage owner.
+/// </summary>
+public sealed record SdlcTeamOwner(Guid? UserId = null);

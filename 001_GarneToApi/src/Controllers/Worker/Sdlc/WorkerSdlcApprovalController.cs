@@ -6,6 +6,9 @@ using System.Collections.Concurrent;
 
 namespace GarneTo.Api.Controllers.Worker.Sdlc;
 
+/// <summary>A snapshot of a background stage job; Project is set once it is done without error, Data carries an operation's own result.</summary>
+public sealed record SdlcStageJob(string Id, int Percent, bool Done, SdlcProjectView? Project, string? Error, System.Text.Json.JsonElement? Data);
+
 /// <summary>
 /// Holds background stage jobs in memory, keyed by a random id, with at most one unfinished job per
 /// workspace and at most 16 unfinished jobs across all workspaces.

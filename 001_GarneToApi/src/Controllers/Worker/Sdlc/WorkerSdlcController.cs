@@ -56,7 +56,7 @@ public sealed class WorkerSdlcController : WorkerControllerSupport
         ProjectConversationAudit.Restore(log, root, slug, key);
         ProjectConversationAudit.Mirror(log, sessionId, new ProjectConversationOwner(root, slug, key));
         // Messages are read from the start of the log, up to 5000 of them.
-        return Ok(ConversationLogDisplayProjection.Read(log, sessionId, afterSequence: 0, limit: 5000));
+        return Ok(ConversationLogDisplayProjection.Read(log, sessionId, afterEntryId: 0, max: 5000));
     });
 
     [HttpGet]
@@ -89,7 +89,7 @@ public sealed class WorkerSdlcController : WorkerControllerSupport
         if (stage is null) throw new SdlcProjectException("Stage not found.");
         // Work may be sent only to a stage that has been started or sent back with change
         // requests. Pending, submitted and approved stages are refused.
-        if (stage.Status is not SdlcStageStatus.Active and not SdlcStageStatus.ChangesRequested)
+        if (stage.Status is not SdlcStageStatus.InProgress)
             throw new SdlcProjectException("Start or reopen this stage before sending work.");
         // Both busy sources are checked. A running stage job and an active worker task each keep
         // the workspace from taking new work.

@@ -173,5 +173,5 @@ public sealed class WorkerSdlcCriteriaController : WorkerControllerSupport
             UseOwnKey = selection.UseOwnKey,
             ApiKey = apiKey,
             ModelId = selection.ModelId
-        }, modelId: selection.UseOwnKey ? selection.ModelId : null);
+        }, preferredModel: selection.UseOwnKey ? selection.ModelId : null);
 }
