@@ -237,7 +237,7 @@ internal partial class Program
                 {
                     options.ModelContextWindows = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
                     {
-                        [options.Model] = options.DefaultContextWindowTokens
+                        [options.DefaultModel] = options.DefaultContextWindowTokens
                     };
                 }
 
@@ -245,7 +245,7 @@ internal partial class Program
                 {
                     options.ModelPerRequestBudgets = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
                     {
-                        [options.Model] = options.PerRequestBudgetTokens
+                        [options.DefaultModel] = options.PerRequestBudgetTokens
                     };
                 }
             })
@@ -493,7 +493,7 @@ internal partial class Program
         builder.Services.AddSingleton<IAgentTool, GetFileHashTool>();
         builder.Services.AddSingleton<IAgentTool, GetFileDiffTool>();
         builder.Services.AddSingleton<IAgentTool, RunShellCommandTool>();
-        builder.Services.AddSingleton<IAgentTool, PowerShellCommandTool>();
+        builder.Services.AddSingleton<IAgentTool, RunPowerShellCommandTool>();
         builder.Services.AddSingleton<IAgentTool, GitStatusTool>();
         builder.Services.AddSingleton<IAgentTool, GitDiffTool>();
         builder.Services.AddSingleton<IAgentTool, GitBranchTool>();
@@ -929,7 +929,7 @@ internal partial class Program
         builder.Services.AddSingleton<AgentBackgroundTaskRunner>();
         builder.Services.AddSingleton<IAgentBackgroundTaskRunner>(serviceProvider => serviceProvider.GetRequiredService<AgentBackgroundTaskRunner>());
         builder.Services.AddScoped<IAgentOrchestrator, AgentOrchestrator>();
-        builder.Services.AddScoped<ICursorEditService, GarneTo.Api.Core.Agent.CursorEditService>();
+        builder.Services.AddScoped<ICursorEditService, GarneTo.Api.Services.CursorEditService>();
         builder.Services.AddScoped<IInlineSuggestionService, InlineSuggestionService>();
         builder.Services.AddSingleton<IRepositoryIndexCache, SqliteRepositoryIndexCache>();
         builder.Services.AddSingleton<RepositoryIndexService>();
