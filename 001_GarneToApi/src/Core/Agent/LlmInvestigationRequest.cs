@@ -16,7 +16,7 @@ public sealed record LlmInvestigationRequest
     /// It is not serialized as part of the request contract.
     /// </summary>
     [JsonIgnore]
-    public SubInvestigationLimits SubInvestigation { get; init; } = SubInvestigationLimits.Root;
+    public SubInvestigationLimits? SubInvestigation { get; init; }
 
     /// <summary>
     /// TaskId and OwnerTaskId are separate values and may differ for one request.

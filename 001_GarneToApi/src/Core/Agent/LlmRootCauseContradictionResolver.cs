@@ -59,7 +59,7 @@ public sealed class LlmRootCauseContradictionResolver : IRootCauseContradictionR
             // A scope is created per call because the provider factory is resolved from it while
             // this resolver itself is constructed once with only the scope factory.
             using var scope = _scopeFactory.CreateScope();
-            var provider = scope.ServiceProvider.GetRequiredService<ILLMProviderFactory>().Create();
+            var provider = scope.ServiceProvider.GetRequiredService<ILLMProviderFactory>().Create(false);
 
             var response = await provider
                 .ExecuteAsync(new LlmExecutionRequest
