@@ -187,7 +187,8 @@ public enum UserActionType
     RejectDiff,
     Clarify,
     Retry,
-    Continue
+    Continue,
+    ApprovePermission
 }
 
 public static class ProofVerdicts

@@ -28,7 +28,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
 
         var relativePath = GetString(arguments, "path");
         var recursive = GetBoolean(arguments, "recursive", defaultValue: true);
-        var root = ResolveWorkspacePath(workspaceRoot, string.IsNullOrWhiteSpace(relativePath) ? "." : relativePath, expectDirectory: false);
+        var root = ResolveWorkspacePath(workspaceRoot, string.IsNullOrWhiteSpace(relativePath) ? "." : relativePath, mustExist: false);
 
         IEnumerable<string> candidates;
         if (File.Exists(root))
@@ -218,11 +218,11 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             false,
             BuildToolObservation(
                 "read_file",
-                wasSuccessful: false,
-                statement: "'" + relative + "' cannot be read: the user's account does not have access to it. Do NOT request it again. Work from what you can read, and say in your answer which file you could not read.",
-                count: null,
-                durationMs: null,
-                attempt: attempt),
+                false,
+                "'" + relative + "' cannot be read: the user's account does not have access to it. Do NOT request it again. Work from what you can read, and say in your answer which file you could not read.",
+                null,
+                null,
+                attempt),
             Array.Empty<string>());
     }
 
@@ -256,7 +256,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         HashSet<string> files)
     {
         var relative = GetString(arguments, "path", required: true);
-        var path = ResolveWorkspacePath(workspaceRoot, relative, expectDirectory: false);
+        var path = ResolveWorkspacePath(workspaceRoot, relative, mustExist: false);
         // The folder is probed only when the file looks absent: File.Exists returns false when the
         // folder cannot be listed, and without this probe an unreadable file would be reported as
         // a wrong path.
@@ -398,9 +398,9 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         HashSet<string> files)
     {
         var relative = GetString(arguments, "path", required: true);
-        // expectDirectory is true here but false in ReadFile. Anything that is not an existing
+        // mustExist is true here but false in ReadFile. Anything that is not an existing
         // text file is still refused just below.
-        var path = ResolveWorkspacePath(workspaceRoot, relative, expectDirectory: true);
+        var path = ResolveWorkspacePath(workspaceRoot, relative, mustExist: true);
         if (!File.Exists(path) || !IsLikelyTextFile(path))
         {
             return new ToolExecutionObservation(false, BuildToolObservation("get_file_summary", false, "Text file was not found.", null, null, null), Array.Empty<string>());
@@ -504,7 +504,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         {
             // The result is thrown away. The call is made for the checks ResolveWorkspacePath
             // applies to the path; the filter below compares the raw value against index paths.
-            ResolveWorkspacePath(workspaceRoot, pathFilter, expectDirectory: false);
+            ResolveWorkspacePath(workspaceRoot, pathFilter, mustExist: false);
         }
 
         var snapshot = _repositoryIndexService.GetSnapshot();

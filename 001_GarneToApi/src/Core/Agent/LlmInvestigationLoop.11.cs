@@ -538,7 +538,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
     {
         var title = "Read-only tool: " + toolName;
         var timelineStatus = succeeded
-            ? AgentTimelineStatus.Completed
+            ? AgentTimelineStatus.Succeeded
             : AgentTimelineStatus.Failed;
 
         // Record what the tool acted on (files, and the observation), not just its name.
@@ -579,7 +579,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 StatusEvent = new AgentStatusEvent
                 {
                     TaskId = request.TaskId,
-                    Stage = requiresUserAction ? AgentStage.AwaitingApproval : AgentStage.Investigation,
+                    Stage = requiresUserAction ? AgentStage.WaitingForApproval : AgentStage.Investigation,
                     EventType = requiresUserAction ? AgentStatusEventType.ApprovalRequired : AgentStatusEventType.ToolCompleted,
                     Severity = AgentStatusSeverity.Info,
                     Message = label,

@@ -198,7 +198,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, GarneT
         }
     }
 
-    private string BuildToolObservation(string toolName, bool succeeded, string message, object? output, string? promptPayloadKind = null, InvestigationToolAttempt? attempt = null)
+    private string BuildToolObservation(string toolName, bool succeeded, string message, object? output = null, string? promptPayloadKind = null, InvestigationToolAttempt? attempt = null)
         => Redact(JsonSerializer.Serialize(new
         {
             tool = toolName,

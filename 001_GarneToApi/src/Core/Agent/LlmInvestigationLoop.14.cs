@@ -13,11 +13,11 @@ namespace GarneTo.Api.Core.Agent;
 
 public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IContextProvider, IInvestigationReadDispatcher
 {
-    private sealed record ToolExecutionObservation(bool Succeeded, string Observation, IReadOnlyList<string> Files, RuntimeToolFacts? Runtime, bool SuccessCriteriaMet)
+    private sealed record ToolExecutionObservation(bool Succeeded, string Observation, IReadOnlyList<string> Files, RuntimeToolFacts? Runtime = null, bool SuccessCriteriaMet = false)
     {
-        public DocumentWriteResult? SanitizedFileWrite { get; init; }
+        public DocumentWriteResult? DocumentWritten { get; init; }
 
-        public ProofStep? SanitizedProof { get; init; }
+        public ProofStep? Proof { get; init; }
     }
     private sealed record RuntimeToolFacts(string? Command, string? WorkingDirectory, bool Ran, int? ExitCode, string CapturedOutput);
     private sealed record BudgetedObservation(int Index, string Content, int Tokens);

@@ -196,8 +196,8 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                     workspaceRoot,
                     correction.Why) with
                 {
+                    Description = BuildApprovalDescription(correction.Tool, corrected)
                 };
-                action.Description = BuildApprovalDescription(correction.Tool, corrected);
                 // A corrected action always goes through the approval gate, even though the
                 // original tool may have been approved. A denial is recorded as unproductive and
                 // ends correction.
@@ -214,7 +214,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 // tool and arguments.
                 var correctedResult = await tsl.ExecuteToolAsync(
                     request, workspaceRoot, correction.Tool, corrected, sections, files,
-                    toolApprovalGranted: true, timeoutCts.Token, dataProofBudget);
+                    approvalGranted: true, timeoutCts.Token, dataProofBudget);
                 var correctedOutcome = await RecordAndEscalateAsync(correctedResult);
                 tsl._logger.LogInformation(
                     "Corrected action executed. taskId={TaskId} failedTool={FailedTool} correctedTool={CorrectedTool} attempt={Attempt} succeeded={Succeeded} why={Why}",
@@ -279,10 +279,10 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             // This is sent as a failed control observation, so the model treats it as needing
             // action rather than as evidence.
             var observation = tsl.BuildToolObservation(
-                toolName, success: false,
+                toolName, false,
                 "You have not settled your own hypothesis: \"" + hypothesis.Statement + "\". "
                 + "Settle it NOW with the single call that confirms or refutes it — compare the value/branch you doubt against the code that produces or stores it, and re-read those exact lines if that is what it takes. Then finalise, restating that hypothesis with status \"supported\" or \"rejected\". Do not open a new line of enquiry first.",
-                artifactId: null, fingerprint: "control");
+                null, "control");
             await tsl.EmitToolActivityAsync(
                 request, toolName, observation, [], succeeded: false, onStream,
                 timeoutCts.Token, stepId: currentStepId);

@@ -54,12 +54,12 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
 
         var dispatchPlan = _dispatchPlanner.Plan(
             estimatedPromptTokens: estimatedPromptTokens,
-            configuredMaxCompletionTokens: configuredMaxTokens,
-            compactionWindowTokens: windowTokens,
-            executionProfile: request.ExecutionProfile,
+            profileMaxCompletionTokens: configuredMaxTokens,
+            modelContextWindowTokens: windowTokens,
+            selectedProfile: request.ExecutionProfile,
             hasArtifactContext: hasArtifactContext,
-            isFollowUp: isFollowUp,
-            isInvestigation: true);
+            isRetry: isFollowUp,
+            hasStructuredJsonRequirement: true);
 
         _telemetry.RecordPlanTelemetry(
             correlationId,

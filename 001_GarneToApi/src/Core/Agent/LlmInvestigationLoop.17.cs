@@ -116,7 +116,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 ObjectiveId = null,
                 VisitedPaths = visitedPaths.ToArray(),
                 UnresolvedCoverageAreas = areaCoverage is not null
-                    ? areaCoverage.Areas.Where(a => a.Status is InvestigationAreaCoverageStatus.Uncovered or InvestigationAreaCoverageStatus.Partial).Select(a => a.AreaKey).ToArray()
+                    ? areaCoverage.Areas.Where(a => a.Status is InvestigationAreaCoverageStatus.Unstarted or InvestigationAreaCoverageStatus.Partial).Select(a => a.AreaKey).ToArray()
                     : Array.Empty<string>(),
                 FrontierSummary = areaCoverage is not null && areaPlan is not null
                     ? _areaCoverageTracker.BuildFrontierSummary(areaCoverage, areaPlan)
@@ -220,6 +220,6 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             Array.Empty<string>(),
             new RuntimeToolFacts(result.Process?.Command ?? process.Command, string.Empty, true,
                 result.Process?.ExitCode, transcript),
-            MeaningfulProgress: result.Outcome == BackgroundWaitOutcome.Matched && !string.IsNullOrWhiteSpace(process.SuccessCriteria));
+            SuccessCriteriaMet: result.Outcome == BackgroundWaitOutcome.Matched && !string.IsNullOrWhiteSpace(process.SuccessCriteria));
     }
 }
