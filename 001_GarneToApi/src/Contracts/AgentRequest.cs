@@ -126,6 +126,16 @@ public sealed class AgentRequest
 
     [JsonIgnore]
     public IReadOnlyList<string> ProjectMemoryTitles { get; set; } = Array.Empty<string>();
+
+    /// <summary>Attached-image replays whose retention window has passed (the run confines them).</summary>
+    public AgentReuseExpiry? ReuseExpiry { get; set; }
+
+    public bool ClientClockSkewKnown { get; set; }
+}
+
+public sealed class AgentReuseExpiry
+{
+    public IReadOnlyList<string> ExpiredReplayDigests { get; set; } = Array.Empty<string>();
 }
 
 public sealed class AgentConversationMessage

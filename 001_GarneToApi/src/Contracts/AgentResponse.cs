@@ -34,6 +34,20 @@ public sealed class AgentResponse
     [JsonPropertyName("failureType")]
     public string? FailureType { get; set; }
 
+    public string? Summary { get; set; }
+
+    public string? FailureStage { get; set; }
+
+    public string? FailureReason { get; set; }
+
+    public string? FailureCategory { get; set; }
+
+    public string? FailureDiagnosticNext { get; set; }
+
+    public string? FailureExceptionType { get; set; }
+
+    public string? FailureReachedPhase { get; set; }
+
     [JsonIgnore]
     public Core.Agent.TestGeneration.RedGateResult? ReproducingTest { get; set; }
 

@@ -24,6 +24,8 @@ public static class AgentAuditEventTypes
     public const string RejectionRecorded = "rejection_recorded";
     public const string PolicyBlocked = "policy_blocked";
     public const string ToolUse = "tool_use";
+    public const string PolicyEvaluation = "policy_evaluation";
+    public const string ApplyState = "apply_state";
 }
 
 /// <summary>

@@ -86,6 +86,18 @@ public sealed class AgentStatusEvent
 /// </summary>
 public sealed class AgentStreamEvent
 {
+    public AgentStreamEvent()
+    {
+    }
+
+    /// <summary>An event of the given type and name whose payload travels as the JSON snapshot.</summary>
+    public AgentStreamEvent(string type, string eventName, IReadOnlyDictionary<string, object?> payload)
+    {
+        Type = type;
+        EventName = eventName;
+        Snapshot = System.Text.Json.JsonSerializer.Serialize(payload);
+    }
+
     [JsonPropertyName("type")]
     public string Type { get; set; } = "content";
 

@@ -49,7 +49,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             var validation = await _validationLoopService.ValidateAsync(files, cancellationToken);
             // Each branch records its own fixed estimates of the calls, tokens and cost avoided;
             // the figures are per branch, not measured.
-            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, estimatedCallsAvoided: 1, estimatedTokensSaved: 2200, estimatedCostSaved: 1200);
+            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, llmCallsSaved: 1, estimatedTokenSavings: 2200, latencySavingsMs: 1200);
             _auditTrailService.Record(
                 request.SessionId,
                 "validation_result",
@@ -86,7 +86,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 TargetPath = intent.TargetPath,
                 MaxUsages = 140
             });
-            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, estimatedCallsAvoided: 1, estimatedTokensSaved: 2000, estimatedCostSaved: 900);
+            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, llmCallsSaved: 1, estimatedTokenSavings: 2000, latencySavingsMs: 900);
             _auditTrailService.Record(
                 request.SessionId,
                 "files_selected",
@@ -119,7 +119,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 .Where(path => !string.IsNullOrWhiteSpace(path))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray();
-            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, estimatedCallsAvoided: 1, estimatedTokensSaved: 2000, estimatedCostSaved: 850);
+            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, llmCallsSaved: 1, estimatedTokenSavings: 2000, latencySavingsMs: 850);
             _auditTrailService.Record(request.SessionId, "scope_resolved", files, $"Deterministic dependency analysis returned {files.Length} impacted file(s).");
 
             return new AgentResponse
@@ -144,7 +144,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         if (ContainsAny(normalizedObjective, DiagnosticsIntentKeywords) && request.Diagnostics.Count > 0)
         {
             // This branch records a bypass but writes no audit entry, unlike the others.
-            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, estimatedCallsAvoided: 1, estimatedTokensSaved: 1600, estimatedCostSaved: 700);
+            _optimizationPolicyService.RecordDeterministicBypass(request.SessionId, llmCallsSaved: 1, estimatedTokenSavings: 1600, latencySavingsMs: 700);
             // Paths are normalized before the blank filter, so an entry whose file normalizes to
             // blank is dropped from both Content and Files.
             var diagnostics = request.Diagnostics

@@ -480,7 +480,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     {
         try
         {
-            _rollbackManager.Rollback(taskId, preserveApprovalWhenUnavailable: false);
+            _rollbackManager.Rollback(taskId, allowOverwriteUserModifiedFiles: false);
         }
         catch
         {

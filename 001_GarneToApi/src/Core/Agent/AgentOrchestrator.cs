@@ -572,9 +572,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         AgentRunScope? workspaceScope = null;
         var workspaceInput = _capturedRequests is not null
             ? GarneTo.Api.Core.Messages.OperationsMessageFormatter.Normalize(
-                request.Prompt,
+                request.Input,
                 MessageAddress.Resolve(
-                    request.Scope?.Files ?? [],
+                    request.TargetPath is { } targetPath ? [targetPath] : [],
                     WorkOrigin.Express(request).ResummingUntouched))
             : null;
         // The campaign queue is written only when a ledger is wired and the normalized input
@@ -598,19 +598,17 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             ? request
             : new AgentRequest
             {
-                Provider = request.Provider,
-                Model = request.Model,
-                ExecutionPath = request.ExecutionPath,
-                MaxTokens = request.MaxTokens,
-                Temperature = request.Temperature,
-                Scope = request.Scope,
-                Prompt = workspaceInput,
-                AttachedImage = request.AttachedImage,
-                ConfidenceMode = request.ConfidenceMode,
-                TimeoutSeconds = request.TimeoutSeconds,
-                OpenExpectedIndex = request.OpenExpectedIndex,
-                AnswerVisibility = request.AnswerVisibility,
-                ValidationProfile = request.ValidationProfile
+                ProviderSelection = request.ProviderSelection,
+                ModelSettings = request.ModelSettings,
+                ExecutionMode = request.ExecutionMode,
+                UseLocal = request.UseLocal,
+                TargetPath = request.TargetPath,
+                Input = workspaceInput,
+                Images = request.Images,
+                Context = request.Context,
+                SessionId = request.SessionId,
+                TaskType = request.TaskType,
+                Hints = request.Hints
             };
         // The gate runs before the outer try. An exception thrown here reaches the caller instead
         // of being turned into a Failed response, and a blocked run returns before any checkpoint,
@@ -638,7 +636,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             // ARBITRATION PHASE 3: ONE run-scoped folder per run, before the first artifact is written
             // (plan/, review/, proposed-changes/ all land here from the first write).
             // Idempotent and inert when no workspace resolves — the catchpoint below covers it.
-            workspaceScope = AgentRunScope.Begin(_workspaceExecutionContextAccessor.Workspace, idGen.RunId);
+            workspaceScope = AgentRunScope.Begin(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, idGen.RunId);
             // Item 2 (2026-05-24): capture the workspace checkpoint BEFORE the first apply —
             // run start, so a multi-file change that fails mid-way can roll the WHOLE run back
             // (create -> rollback restores the most recent checkpoint). Mirrors the manual path
@@ -675,7 +673,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             // it never aborts a run. From here every rule-carrying artifact can resolve against one
             // inspection pack, and the CHECKPOINT section can point back at this commit.
             await ArbitrationRunCatchpoint.TryCaptureAsync(
-                _workspaceExecutionContextAccessor.Workspace, workspaceScope, idGen.RunId, cancellationToken);
+                _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, workspaceScope, idGen.RunId, cancellationToken);
             // EXECUTION VISIBILITY PHASE 1: the central state model. Stores can be added idempotently at every layer;
             // the state records the decision the moment the lifecycle receives a concrete request.
             EnsureExecutionState(idGen.RunId, request);
@@ -689,15 +687,15 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             if (policyVeto is not null)
             {
                 _telemetry.RecordPolicyVeto(new AgentPolicyVetoEvent(
-                    DateTimeOffset.UtcNow, request.Prompt, "Coding Agent",
+                    DateTimeOffset.UtcNow, request.Input, "Coding Agent",
                     policyVeto.Reason, policyVeto.BlockedAction ?? string.Empty, policyVeto.MatchedRule ?? string.Empty, null));
                 // The denial is recorded under the run id before the abort response is built, so
                 // the audit trail carries the veto even though no execution record follows.
                 _auditTrailService.Record(new AgentAuditEvent(
-                    DateTimeOffset.UtcNow, request.Prompt, AgentAuditEventTypes.PolicyEvaluation,
+                    DateTimeOffset.UtcNow, request.Input, AgentAuditEventTypes.PolicyEvaluation,
                     Label: policyVeto.Reason, Outcome: AgentAuditOutcomes.Denied, MatchedRule: policyVeto.MatchedRule),
                     runId: idGen.RunId);
-                return BuildPolicyVetoAbort(policyVeto.Reason, request.Prompt);
+                return BuildPolicyVetoAbort(policyVeto.Reason, request.Input);
             }
 
             // PHASE 6: emit the run-start USER TASK SNAPSHOT — a run-provenance event carrying the task text
@@ -705,14 +703,14 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             // run id is assigned, as the first event of the run. It only ADDS to the timeline — it neither
             // changes execution nor alters the policy verdict above, which settles the run BEFORE any work
             // happens, so an abort path intentionally carries no task snapshot.
-            _timelineService.RecordTaskSnapshot(request.Prompt);
+            _timelineService.RecordTaskSnapshot(request.Input);
 
             // DISPLAY RELOCATION PHASE 8 (2026-05-24): register the workspace-local run artifact
             // surface (.garneto/display/index.json) as the initial client target. The case file
             // resolves artifact bodies by absolute path, so workspace confinement stays intact. The
             // terminal state write mutates the document so the workspace poll observes the run end.
             AgentArtifactSurfaceCatalog.BeginRunSurface(
-                _workspaceExecutionContextAccessor.Workspace, idGen.RunId, request.Prompt);
+                _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, idGen.RunId, request.Input);
             // EXECUTION VISIBILITY PHASE 1: the shared lifecycle (Pending -> Started) and the
             // run-spanning context stores (Session by workspace, Conversation by run id) the hot paths
             // merge into while the run executes. Additive — nothing here alters execution behavior.
@@ -730,7 +728,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 // risk fact at all and the Runs tab read NotEvaluated. Omitted only when the run
                 // carries no apply signal at all. The section RESULT ("applied" / "reviewed /
                 // withheld") is stamped again at the run end once the outcome is known.
-                var earlyApplyState = AgentResponseScopeEditors.ResolveApplyState(request.Scope);
+                var earlyApplyState = AgentResponseScopeEditors.ResolveApplyState(request);
                 // The audit record is emitted only when the scope carries some apply signal: a
                 // toggle, an effective value, or a withheld reason other than None. A scope with
                 // none of these writes no early APPLY_STATE event. Passing effective: null renders
@@ -738,7 +736,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 if (earlyApplyState.Toggle is not null || earlyApplyState.Effective is not null || earlyApplyState.Withheld != AgentApplyWithheldReason.None)
                 {
                     _auditTrailService.Record(new AgentAuditEvent(
-                        DateTimeOffset.UtcNow, request.Prompt, AgentAuditEventTypes.ApplyState,
+                        DateTimeOffset.UtcNow, request.Input, AgentAuditEventTypes.ApplyState,
                         Label: "APPLY STATE",
                         Outcome: RunApplyState.Render(earlyApplyState, effective: null),
                         MatchedRule: RunApplyState.RenderWithheld(earlyApplyState.Withheld)), runId: idGen.RunId);
@@ -775,7 +773,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                         // fresh expiry truth reaches pollers (terminal states write their own document
                         // below with final outcome data).
                         AgentArtifactSurfaceCatalog.RecordRunState(
-                            _workspaceExecutionContextAccessor.Workspace, idGen.RunId, "EXPIRED_REUSE");
+                            _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, idGen.RunId, "EXPIRED_REUSE");
                     }
                 }
 
@@ -846,14 +844,14 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
                     // Each rollup has its own catch. One telemetry failure neither skips the
                     // others nor changes the returned response.
-                    try { await _telemetry.RecordBridgeMetricsAsync(_workspaceExecutionContextAccessor.Workspace, correlationId, bridgeAttempted, redundantWritePrevented, deterministicStructuralSuccess, cancellationToken); } catch (Exception telemetryEx) { _logger.LogWarning(telemetryEx, "Bridge metrics telemetry append failed"); }
+                    try { await _telemetry.RecordBridgeMetricsAsync(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, correlationId, bridgeAttempted, redundantWritePrevented, deterministicStructuralSuccess, cancellationToken); } catch (Exception telemetryEx) { _logger.LogWarning(telemetryEx, "Bridge metrics telemetry append failed"); }
                     // Phase 16 (2026-05-24-changes-pie-and-tangent): fix_targeting rollup — per-run
                     // planned / applied / prevented counters for the metric pair's Track B half.
-                    try { GarneTo.Api.Core.Agent.Patching.FixTargetingMetrics.RecordRun(_workspaceExecutionContextAccessor.Workspace, correlationId); } catch (Exception fxEx) { _logger.LogWarning(fxEx, "Fix-targeting metrics telemetry rollup failed"); }
+                    try { GarneTo.Api.Core.Agent.Patching.FixTargetingMetrics.RecordRun(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, correlationId); } catch (Exception fxEx) { _logger.LogWarning(fxEx, "Fix-targeting metrics telemetry rollup failed"); }
                     // 2026-05-24-exact-path-grounding-gate: ambiguity_skips rollup. Empty reset buffer
                     // -> no record (anti-tautology: a run the gate had nothing to decide emits no
                     // trailer), so normal clean runs stay unchanged.
-                    try { ExactPathGroundingMetrics.RecordRun(_workspaceExecutionContextAccessor.Workspace, correlationId); } catch (Exception gateEx) { _logger.LogWarning(gateEx, "Exact-path-grounding metrics telemetry rollup failed"); }
+                    try { ExactPathGroundingMetrics.RecordRun(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, correlationId); } catch (Exception gateEx) { _logger.LogWarning(gateEx, "Exact-path-grounding metrics telemetry rollup failed"); }
                     // Calibration is snapshotted and persisted only when the structural bridge was
                     // attempted at least once in this run. A run with zero attempts writes no
                     // calibration file.
@@ -867,7 +865,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                         var snapshot = ClassificationCalibrationInstruments.Current.Snapshot(correlationId, idGen.RunId);
                         try
                         {
-                            await _telemetry.RecordClassificationCalibrationAsync(_workspaceExecutionContextAccessor.Workspace, correlationId, snapshot, cancellationToken);
+                            await _telemetry.RecordClassificationCalibrationAsync(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, correlationId, snapshot, cancellationToken);
                         }
                         catch (Exception calEx)
                         {
@@ -875,7 +873,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                         }
                         // The file write is attempted even if the telemetry call above threw,
                         // because each of the two has its own catch.
-                        try { ClassificationCalibrationFileWriter.Write(_workspaceExecutionContextAccessor.Workspace, snapshot); } catch (Exception calEx) { _logger.LogWarning(calEx, "Classification calibration snapshot write failed"); }
+                        try { ClassificationCalibrationFileWriter.Write(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, snapshot); } catch (Exception calEx) { _logger.LogWarning(calEx, "Classification calibration snapshot write failed"); }
                     }
 
                     // ADLER DEMO (2026-05-24-adler-classifier-live-wire-demo): projects the
@@ -904,7 +902,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // The run-state document is written before finalization, so pollers see the
                     // terminal state even if the finalize step does nothing.
                     AgentArtifactSurfaceCatalog.RecordRunState(
-                        _workspaceExecutionContextAccessor.Workspace, idGen.RunId, statusForRunState);
+                        _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, idGen.RunId, statusForRunState);
                     // ARBITRATION PHASE 5: the rule-carrying sibling describes the run
                     // AFTER the settle: CHECKPOINT (Phase 6 resolver over the run scope)
                     // then ARTIFACTS (this run's final paths). Best-effort and capped.
@@ -913,9 +911,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // session that touches a shared file reads whose day it is — best-effort too,
                     // a failed owner write never fails the run.
                     await ArbitrationRunCatchpoint.TryFinalizeAsync(
-                        _workspaceExecutionContextAccessor.Workspace, workspaceScope, idGen.RunId, statusForRunState,
+                        _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, workspaceScope, idGen.RunId, statusForRunState,
                         enrichedResponse.Response, cancellationToken, stampRequest: request,
-                        ownerRun: new ChangeOwnerRun(idGen.RunId, request.Prompt));
+                        ownerRun: new ChangeOwnerRun(idGen.RunId, request.Input));
                     return enrichedResponse;
                 }
             }
@@ -962,7 +960,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             // The state here comes only from RunLifecycleCoordinator. The NeedsDecision rewrite
             // used on the normal path is not applied to outer failures, and no finalize step runs.
             AgentArtifactSurfaceCatalog.RecordRunState(
-                _workspaceExecutionContextAccessor.Workspace,
+                _workspaceExecutionContextAccessor.CurrentWorkspaceRoot,
                 idGen.RunId,
                 RunLifecycleCoordinator.DetermineEffectiveRunStateStatus(failedOuterEnrichedResponse.Response, request));
             return failedOuterEnrichedResponse;

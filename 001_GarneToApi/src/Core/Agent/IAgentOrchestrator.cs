@@ -6,10 +6,10 @@ namespace GarneTo.Api.Core.Agent;
 public interface IAgentOrchestrator
 {
     /// <summary>
-    /// onStream returns a Task, so a handler can be asynchronous. It may also be null.
+    /// emitAsync returns a Task, so a handler can be asynchronous. It may also be null.
     /// </summary>
     Task<AgentResponse> RunAsync(
         AgentRequest request,
-        Func<AgentStreamEvent, Task>? onStream = null,
+        Func<AgentStreamEvent, Task>? emitAsync = null,
         CancellationToken cancellationToken = default);
 }

@@ -12,6 +12,12 @@ internal static class WorkOrigin
     public static bool ContinuesOtherWork(AgentRequest? request)
         => request?.Continuation?.OriginTaskType is { } origin && origin != TaskType.Fix;
 
+    /// <summary>How the request's work arrives: a resumed run carries its earlier work untouched.</summary>
+    public static WorkOriginExpression Express(AgentRequest request)
+        => new(request.ResumedFromPause && !ContinuesOtherWork(request));
+
     public static TaskType? OriginOf(AgentRequest? request, TaskType? thisRun)
         => request?.Continuation?.OriginTaskType ?? thisRun;
 }
+
+internal sealed record WorkOriginExpression(bool ResummingUntouched);

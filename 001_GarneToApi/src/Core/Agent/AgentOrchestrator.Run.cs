@@ -1,0 +1,316 @@
+using System.Diagnostics;
+using GarneTo.Api.Contracts;
+using GarneTo.Api.Contracts.Models;
+using GarneTo.Api.Core.Agent.Models;
+using GarneTo.Api.Core.Agent.Recovery;
+using GarneTo.Api.Core.Agent.Requests;
+
+namespace GarneTo.Api.Core.Agent;
+
+// The agent run itself (RunCoreAsync) and the run-lifecycle members RunAsync and the response
+// attach steps call.
+public sealed partial class AgentOrchestrator
+{
+    /// <summary>
+    /// One run: parse the intent, resolve the task type and scope, answer deterministically where
+    /// possible, plan when a plan is required, otherwise prompt the model and validate its reply,
+    /// retrying with a repair prompt up to <see cref="MaxExecutionAttempts"/> times. Changed files
+    /// then pass validation, targeted tests and review.
+    /// </summary>
+    private async Task<AgentResponse> RunCoreAsync(
+        AgentRequest request,
+        Func<AgentStreamEvent, Task>? onStream,
+        CancellationToken cancellationToken,
+        AgentRunId idGen)
+    {
+        var timer = Stopwatch.StartNew();
+        var taskId = idGen.RunId;
+        var sessionId = request.SessionId ?? taskId;
+        _reconcileRequestContext = request;
+        _declaredRequestVerdicts = Array.Empty<CapturedRequestVerdict>();
+        _investigationFindings = null!;
+        _investigationNoticed = null!;
+        _answerOnlyChange = null;
+        _changeDiagnosis = null!;
+        _reproducingTest = null!;
+
+        var intent = _intentParser.Parse(request);
+        var taskType = request.TaskType ?? _taskTypeResolver.Resolve(request, intent);
+        var scopeDecision = BuildExecutionScopeDecision(
+            request.Steps,
+            request.TargetPath ?? intent.TargetPath,
+            request.RelevantSections.Concat(intent.RelevantSections).ToArray(),
+            taskType,
+            intent.Objective,
+            request.Context.IdeAction?.Selection);
+        _auditTrailService.Record(sessionId, AgentAuditEventTypes.ScopeResolved, scopeDecision.Files, $"Task type {taskType}.");
+
+        var deterministic = await TryRunDeterministicExecutionAsync(request, intent, scopeDecision, taskType, cancellationToken);
+        if (deterministic is not null)
+        {
+            deterministic.TaskId ??= taskId;
+            return EnrichResponse(deterministic, scopeDecision, _executionStateService.Complete(sessionId));
+        }
+
+        if (taskType == TaskType.Plan || (scopeDecision.RequiresPlan && request.Steps.Count == 0))
+        {
+            var plan = await _planGenerator.GenerateAsync(intent, onStream, cancellationToken);
+            plan.TaskId ??= taskId;
+            _auditTrailService.Record(sessionId, AgentAuditEventTypes.PlanGenerated, scopeDecision.Files, $"{plan.Plan.Count} step(s).");
+            return EnrichResponse(plan, scopeDecision, _executionStateService.Complete(sessionId));
+        }
+
+        var prompt = _promptResolver.Resolve(intent, taskType);
+        ExecutionEnvelope? execution = null;
+        ValidationReport? report = null;
+        int totalTokens = 0, promptTokens = 0, completionTokens = 0, attempt = 0;
+        for (; attempt < MaxExecutionAttempts; attempt++)
+        {
+            _executionStateService.Update(sessionId, attempt + 1, isRunning: true);
+            execution = await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken);
+            totalTokens += execution.ProviderResponse.TotalTokens;
+            promptTokens += execution.ProviderResponse.PromptTokens;
+            completionTokens += execution.ProviderResponse.CompletionTokens;
+            report = _validator.Validate(execution, intent);
+            EmitValidationTelemetry(sessionId, taskType, prompt, execution, report, attempt);
+            if (report.IsValid || !report.ShouldRetry || attempt + 1 >= MaxExecutionAttempts)
+            {
+                break;
+            }
+
+            if (onStream is not null)
+            {
+                await onStream(new AgentStreamEvent
+                {
+                    Type = "status",
+                    TaskId = taskId,
+                    Message = BuildRetryNarration(attempt + 1, MaxExecutionAttempts, report, execution)
+                });
+            }
+
+            prompt = _promptResolver.CreateRetryPrompt(intent, taskType, prompt, execution, report);
+        }
+
+        AgentResponse response;
+        if (execution?.Result is null || report is null || !report.IsValid)
+        {
+            var message = execution?.UserVisibleMessage
+                ?? (report is null ? null : BuildRetryReason(report, execution!))
+                ?? execution?.FailureMessage
+                ?? "The model reply could not be used.";
+            response = CreateTaskErrorResponse(message, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
+            response.FailureType = report?.FailureType?.ToString() ?? execution?.FailureType;
+        }
+        else
+        {
+            response = MapResponse(execution.Result, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
+        }
+
+        response.TaskId ??= taskId;
+        var changedFiles = ExtractChangedFilesFromSingleExecution(taskType, response, intent);
+        if (changedFiles.Count > 0)
+        {
+            _auditTrailService.Record(sessionId, AgentAuditEventTypes.EditsProposed, changedFiles, $"{changedFiles.Count} file(s) changed.");
+            response = await AttachValidationAsync(response, changedFiles, sessionId, cancellationToken, request);
+            response = await AttachTestsAsync(response, changedFiles, sessionId, cancellationToken, request);
+            response = AttachReview(response, intent, scopeDecision, request, changedFiles, response.Diff);
+        }
+
+        return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId));
+    }
+
+    /// <summary>Every run has a session: a request without one runs under its run id.</summary>
+    private void EnsureExecutionState(string runId, AgentRequest request)
+    {
+        if (string.IsNullOrWhiteSpace(request.SessionId))
+        {
+            request.SessionId = runId;
+        }
+    }
+
+    private void BeginExecutionState(AgentRequest request, string runId) =>
+        _executionStateService.Start(request.SessionId ?? runId);
+
+    private static AgentPolicyVeto? NormalizeVeto(AgentPolicyDecision? decision) =>
+        decision is null || decision.Allowed
+            ? null
+            : new AgentPolicyVeto(
+                string.IsNullOrWhiteSpace(decision.Reason) ? "Blocked by policy." : decision.Reason,
+                null,
+                string.IsNullOrWhiteSpace(decision.Policy) ? null : decision.Policy);
+
+    private static AgentResponse BuildPolicyVetoAbort(string reason, string prompt) => new()
+    {
+        Type = "error",
+        Status = AgentRunStates.Failed,
+        Content = reason,
+        Error = reason,
+        FailureType = nameof(AgentFailureType.PolicyDenied),
+        FailureReason = reason
+    };
+
+    /// <summary>Gives the response its run id and names the state it ends in.</summary>
+    private static AgentRunResult EnrichResponseTimings(
+        AgentResponse response,
+        AgentRunId idGen,
+        long? executionElapsedMs,
+        long totalOperationElapsedMs)
+    {
+        response.TaskId ??= idGen.RunId;
+
+        return new AgentRunResult(response, RunLifecycleCoordinator.DetermineEffectiveRunStateStatus(response, new AgentRequest()));
+    }
+
+    /// <summary>A failed run without a failure category gets one from its failure type or error text.</summary>
+    private static AgentRunResult AttachFailureClassificationIfNeeded(AgentRunResult result)
+    {
+        var response = result.Response;
+        if (!string.Equals(result.RunState, AgentRunStates.Failed, StringComparison.OrdinalIgnoreCase)
+            || !string.IsNullOrWhiteSpace(response.FailureCategory))
+        {
+            return result;
+        }
+
+        response.FailureCategory = response.FailureType ?? FailureCategories.InternalError;
+        response.FailureDiagnosticNext ??= response.Error;
+        return result;
+    }
+
+    /// <summary>Whether a repair prompt made from this diagnostic would tell the model anything.</summary>
+    private static bool WouldWouldRepairPromptAnything(string diagnostic)
+    {
+        var text = diagnostic.Trim();
+        return text.Length >= 12
+            && text.Any(char.IsLetter)
+            && !text.StartsWith("RunLifecycleCoordinator threw", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Resolves the captured requests the run declared verdicts for. Requests stay open when the run
+    /// cannot close them; the note tells the user what was resolved and what still waits.
+    /// </summary>
+    private string? ReconcileCapturedRequests(
+        AgentRequest request,
+        IReadOnlyList<CapturedRequestVerdict> verdicts,
+        bool runCanCloseRequests)
+    {
+        var workspaceRoot = request.Context.WorkspaceRoot;
+        if (_capturedRequests is null || string.IsNullOrWhiteSpace(workspaceRoot))
+        {
+            return null;
+        }
+
+        var open = _capturedRequests.Open(workspaceRoot, request.SessionId);
+        if (open.Count == 0)
+        {
+            return null;
+        }
+
+        var resolved = new List<string>();
+        if (runCanCloseRequests)
+        {
+            foreach (var verdict in verdicts)
+            {
+                if (!Enum.TryParse<CapturedRequestState>(verdict.State, ignoreCase: true, out var state)
+                    || state == CapturedRequestState.Open
+                    || open.All(item => item.Id != verdict.Id))
+                {
+                    continue;
+                }
+
+                _capturedRequests.Resolve(workspaceRoot, verdict.Id, state, verdict.Note);
+                resolved.Add(verdict.Id);
+            }
+        }
+
+        var stillOpen = open.Where(item => !resolved.Contains(item.Id)).ToArray();
+        if (resolved.Count == 0 && stillOpen.Length == 0)
+        {
+            return null;
+        }
+
+        var lines = new List<string>();
+        if (resolved.Count > 0)
+        {
+            lines.Add($"Resolved {resolved.Count} captured request(s).");
+        }
+
+        lines.AddRange(stillOpen.Select(item => $"Still open: {item.Text}"));
+        return string.Join(Environment.NewLine, lines);
+    }
+
+    /// <summary>Publishes the answer-only route's proposed change as its unified diff.</summary>
+    private static void AttachAnswerOnlyChange(
+        AgentResponse response,
+        (string RelativePath, IReadOnlyList<Narration.ProposedChangeRegion> Regions)? change)
+    {
+        if (change is not { } proposed || proposed.Regions.Count == 0 || response.Diff is not null)
+        {
+            return;
+        }
+
+        var diff = new System.Text.StringBuilder();
+        diff.Append("--- a/").Append(proposed.RelativePath).Append('\n');
+        diff.Append("+++ b/").Append(proposed.RelativePath).Append('\n');
+        foreach (var region in proposed.Regions)
+        {
+            var replacement = region.Replacement.Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
+            diff.Append($"@@ -{region.StartLine},{region.EndLine - region.StartLine + 1} +{region.StartLine},{replacement.Length} @@\n");
+            foreach (var line in replacement)
+            {
+                diff.Append('+').Append(line).Append('\n');
+            }
+        }
+
+        response.Diff = diff.ToString();
+    }
+
+    /// <summary>
+    /// A build or test block replans the run's plan with a repair step; the recovery summary says
+    /// what happens next and the replan's steps come back for the response.
+    /// </summary>
+    private AgentFailureRecoverySummary ApplyPlanReplanForBlock(
+        AgentRequest request,
+        string taskId,
+        string objective,
+        AgentFailureType failureType,
+        string failureNote,
+        IReadOnlyList<string> changedFiles,
+        out IReadOnlyList<PlanStep> replanSteps)
+    {
+        replanSteps = Array.Empty<PlanStep>();
+        var reason = failureType switch
+        {
+            AgentFailureType.BuildFailed => Planning.PlanReplanningReason.BuildFailed,
+            AgentFailureType.TestFailed => Planning.PlanReplanningReason.TestFailed,
+            _ => (Planning.PlanReplanningReason?)null
+        };
+        if (reason is null)
+        {
+            return new AgentFailureRecoverySummary();
+        }
+
+        var plan = _planUpdateService.GetLatestForSession(request.SessionId ?? taskId)
+            ?? _planUpdateService.CreatePlan(taskId, objective, Array.Empty<Planning.AgentPlanStep>(), request.SessionId);
+        var decision = _planReplanningService.Replan(plan.Id, new Planning.PlanReplanningObservation(reason.Value, failureNote, changedFiles));
+        replanSteps = decision.Plan.Steps
+            .Where(step => step.Status != Planning.AgentPlanStepStatus.Completed)
+            .Select(step => new PlanStep
+            {
+                Plan = step.Title,
+                Description = step.Description,
+                TargetPath = step.TargetFiles.FirstOrDefault(),
+                Action = "modify"
+            })
+            .ToArray();
+        return new AgentFailureRecoverySummary
+        {
+            Attempted = decision.Replanned,
+            NextAction = decision.Message
+        };
+    }
+
+    /// <summary>Distinct, normalized, non-blank paths, at most <paramref name="take"/> of them.</summary>
+    private static string[] NormalizeDistinctReferenceables(IEnumerable<string?> paths, int take) =>
+        NormalizeDistinctPaths(paths.OfType<string>(), take);
+}
