@@ -15,16 +15,16 @@ namespace GarneTo.Api.Core.Agent
             // The request scope gathers every path the client named: the target, the IDE action
             // target, the relevant sections and the step targets.
             var requestScope = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            AddScopePath(requestScope, request.TargetPath);
-            AddScopePath(requestScope, request.Context?.IdeAction?.TargetPath);
+            AddNormalizedPath(requestScope, request.TargetPath);
+            AddNormalizedPath(requestScope, request.Context?.IdeAction?.TargetPath);
             foreach (var section in request.RelevantSections)
             {
-                AddScopePath(requestScope, section.Path);
+                AddNormalizedPath(requestScope, section.Path);
             }
 
             foreach (var step in request.Steps)
             {
-                AddScopePath(requestScope, step.TargetPath);
+                AddNormalizedPath(requestScope, step.TargetPath);
             }
 
             if (requestScope.Count == 0)
@@ -34,10 +34,10 @@ namespace GarneTo.Api.Core.Agent
             }
 
             var checkpointScope = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            AddScopePath(checkpointScope, checkpoint.TargetPath);
+            AddNormalizedPath(checkpointScope, checkpoint.TargetPath);
             foreach (var section in checkpoint.RelevantSections)
             {
-                AddScopePath(checkpointScope, section.Path);
+                AddNormalizedPath(checkpointScope, section.Path);
             }
 
             // A checkpoint that recorded no paths places no limit on scope, so any request may
@@ -135,7 +135,7 @@ namespace GarneTo.Api.Core.Agent
             {
                 ReasoningState = latest.ReasoningState ?? aggregate.ReasoningState,
                 CandidatePlan = string.IsNullOrWhiteSpace(latest.CandidatePlan) ? aggregate.CandidatePlan : latest.CandidatePlan,
-                CauseStanding = latest.CauseStanding != InvestigationCauseStanding.Unknown ? latest.CauseStanding : aggregate.CauseStanding,
+                CauseStanding = latest.CauseStanding != InvestigationCauseStanding.None ? latest.CauseStanding : aggregate.CauseStanding,
                 RuntimeObservations = aggregate.RuntimeObservations.Concat(latest.RuntimeObservations).ToArray(),
                 SubInvestigations = aggregate.SubInvestigations.Concat(latest.SubInvestigations).DistinctBy(item => item.Id).ToArray(),
                 Reproduction = latest.Reproduction ?? aggregate.Reproduction,

@@ -135,14 +135,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                         intent.UseLocal,
                         request.ProviderSelection,
                         onStream,
-                        cancellationToken,
-                        emitStatusWhenIdle: false);
+                        cancellationToken);
                     RecordCapturedRequests(request, drained);
-                    return new InvestigationSteerResult
-                    {
-                        StopRequested = drained.StopRequested,
-                        SteerDirectives = drained.SteerDirectives,
-                    };
+                    return new InvestigationSteerResult(drained.SteerDirectives, drained.StopRequested);
                 },
                 cancellationToken);
 
@@ -221,8 +216,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 intent.UseLocal,
                 request.ProviderSelection,
                 onStream,
-                cancellationToken,
-                emitStatusWhenIdle: false);
+                cancellationToken);
             RecordCapturedRequests(request, drainResult);
             // Notes and directives add up across passes. AppendSteeringContext at the start of the
             // next pass puts them into that pass's objective.
@@ -303,7 +297,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     {
                         unprovenTest = generation;
                     }
-                    if (generation?.Outcome == RedGateOutcome.FailedForTheExpectedReason)
+                    if (generation?.Outcome == RedGateOutcome.FailedAsExpected)
                     {
                         generatedFailingTest = generation;
                         if (!HypothesisReproduction.RunsElsewhere(generation, passResult))

@@ -122,9 +122,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 objective,
                 intent.UseLocal,
                 request.ProviderSelection,
-                directiveSink: null,
-                cancellationToken,
-                autoDispose: false);
+                onStream: null,
+                cancellationToken);
 
             // Notes come before steer directives here, while AppendSteeringContext puts directives
             // first.
@@ -818,8 +817,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         string phase,
         string objective,
         IReadOnlyList<string>? pendingNotes,
-        int? completedPlanSteps,
-        int? completedScaffoldStages)
+        int? completedPlanSteps = null,
+        int? completedScaffoldStages = null)
     {
         var workspaceRoot = request.Context?.WorkspaceRoot;
         if (string.IsNullOrWhiteSpace(request.SessionId) || string.IsNullOrWhiteSpace(workspaceRoot))

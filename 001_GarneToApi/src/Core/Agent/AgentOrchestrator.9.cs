@@ -382,8 +382,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         }
 
         var areas = areaFiles.Select(kv =>
-            new RepositoryArchitectureAreaSummary(kv.Key, kv.Value.Count > 0 ? kv.Value.First() : string.Empty,
-                Array.Empty<string>())).ToArray();
+            new RepositoryArchitectureAreaSummary { AreaKey = kv.Key, CandidateFiles = kv.Value.Count > 0 ? [kv.Value.First()] : [] }).ToArray();
 
         // The entry-point test here is case-insensitive and runs on the raw path, so a backslash
         // path never matches "/middleware/" here, even though ClassifyPath would tag it startup.
@@ -393,8 +392,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     || f.Path.Contains("/middleware/", StringComparison.OrdinalIgnoreCase))
             .Select(f => new RepositoryEntryPointSummary
             {
-                Path = f.Path,
-                EntryPointKind = f.Path.EndsWith("Program.cs", StringComparison.OrdinalIgnoreCase) ? "startup"
+                FilePath = f.Path,
+                EntryPointType = f.Path.EndsWith("Program.cs", StringComparison.OrdinalIgnoreCase) ? "startup"
                     : f.Path.EndsWith("Startup.cs", StringComparison.OrdinalIgnoreCase) ? "startup"
                     : "middleware"
             })
@@ -404,7 +403,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             .Where(f => f.Path.EndsWith(".csproj", StringComparison.OrdinalIgnoreCase))
             .Select(f => new RepositoryProjectSummary
             {
-                Path = f.Path,
+                ProjectPath = f.Path,
                 ProjectName = Path.GetFileNameWithoutExtension(f.Path)
             })
             .ToArray();
@@ -465,7 +464,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 AreaKey = area.AreaKey,
                 Status = covered
                     ? InvestigationAreaCoverageStatus.Covered
-                    : InvestigationAreaCoverageStatus.Unknown,
+                    : InvestigationAreaCoverageStatus.Unstarted,
                 Confidence = covered ? IntentFallbackConfidenceThreshold : 0.0,
                 FilesRead = areaFiles.Length,
                 EvidenceCount = aggregate.ValidatedEvidence.Count(e => areaFiles.Any(af => af.Equals(e.File, StringComparison.OrdinalIgnoreCase))),

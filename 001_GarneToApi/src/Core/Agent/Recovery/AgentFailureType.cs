@@ -47,4 +47,9 @@ public enum AgentFailureType
     /// The provider stopped responding mid-attempt.
     /// </summary>
     ProviderStopped,
+
+    /// <summary>
+    /// Every patch strategy was tried on a complete plan and none produced a preview.
+    /// </summary>
+    AllPatchStrategiesFailed,
 }
