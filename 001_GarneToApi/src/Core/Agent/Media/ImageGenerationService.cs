@@ -31,7 +31,7 @@ public sealed class ImageGenerationService
     public bool IsEnabled =>
         _options.CurrentValue.Enabled
         && _providers.Any(provider => provider.IsAvailable)
-        && RemainingCents() is null or > 0;
+        && (RemainingCents() is not { } remaining || remaining >= Math.Max(1, _options.CurrentValue.CostPerImageCents));
 
     public async Task<ImageGenerationResult> GenerateAsync(
         ImageGenerationRequest request,
