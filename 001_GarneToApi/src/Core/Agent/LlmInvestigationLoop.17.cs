@@ -165,7 +165,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
     /// Blocks until a background command started by this task prints its ready pattern, exits, or
     /// the timeout elapses, then turns the outcome into a tool observation for the model.
     /// </summary>
-    async Task<ToolExecutionObservation?> ExecuteWaitForBackgroundOutputAsync(
+    async Task<ToolExecutionObservation> WaitForBackgroundOutputAsync(
         LlmInvestigationRequest request,
         JsonElement arguments,
         CancellationToken cancellationToken)
