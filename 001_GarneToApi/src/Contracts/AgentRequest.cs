@@ -59,6 +59,13 @@ public sealed class AgentRequest
 
     public string? TargetPath { get; set; }
 
+    /// <summary>The solution, project and build profile the client chose for a build.</summary>
+    public string? SelectedSolution { get; set; }
+
+    public string? SelectedProject { get; set; }
+
+    public string? SelectedBuildProfile { get; set; }
+
     public ArtifactDestinationPolicy? ArtifactDestination { get; set; }
 
     public string? WorkItemId { get; set; }

@@ -269,4 +269,17 @@ public sealed class AgentResponse
 
     [JsonPropertyName("canonical")]
     public CanonicalResponseEnvelope? Canonical { get; set; }
+
+    /// <summary>How a run command resolved: what it ran, or why it could not run.</summary>
+    public Core.Agent.Build.BuildExecutionResolution? ExecutionResolution { get; set; }
+
+    public Core.Agent.Build.BuildPreflightResult? Preflight { get; set; }
+
+    public string? FailedTool { get; set; }
+
+    public string? RecommendedTool { get; set; }
+
+    public Core.Agent.BuildFixProposal? BuildFixProposal { get; set; }
+
+    public IReadOnlyList<string>? BuildFixHistory { get; set; }
 }

@@ -295,6 +295,9 @@ public static class SystemStepKinds
     public const string InstructionsApplied = "instructionsApplied";
     public const string MemoryUsed = "memoryUsed";
     public const string MemoryKept = "memoryKept";
+    public const string BuildPreflight = "buildPreflight";
+    public const string BrokerExecution = "brokerExecution";
+    public const string Retry = "retry";
 }
 
 /// <summary>The outcome a step carries in its data — rendered as the line's

@@ -240,7 +240,7 @@ public sealed record AgentSystemStep
     public required string Kind { get; init; }
 
     /// <summary><see cref="AgentStepOutcome"/> wire value.</summary>
-    public required string Outcome { get; init; }
+    public required string Outcome { get; set; }
 
     /// <summary>The active-voice UI label; qualitative, never raw paths.</summary>
     public string? Subject { get; init; }

@@ -27,12 +27,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         await onStream(SystemStepEvent(taskId, preflightStep, AgentStages.BuildPreflight));
 
         // The service is created lazily once and then reused by TryHandleRunCommandAsync.
-        _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(indexService: _indexService, toolBroker: _toolBroker);
+        _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(_buildPreflightOptions);
         var preflight = await _buildPreflightService.AnalyzeAsync(
             request.SessionId,
             request.Input,
             request.Context.WorkspaceRoot,
-            request.RelevantFiles ?? [],
+            request.RelevantSections.Select(section => section.Path).ToArray(),
             request.SelectedProject,
             request.SelectedSolution,
             request.SelectedBuildProfile,
@@ -47,7 +47,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             TaskId = taskId,
             CurrentStep = preflight.ExecutionReady ? AgentStages.BuildPreflight : AgentStages.BuildPreflightFailed,
             SystemStep = preflightStep,
-            Data = BuildPreflightPayloadAdapter.CreateEventData(preflight)
+            Snapshot = BuildPreflightPayloadAdapter.CreateEventData(preflight)
         });
 
         (var resolution, var explanationMessage) = preflight.ExecutionResolution is null
@@ -92,14 +92,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
         if (new[] { "build", "dotnet build" }.Contains(lower, StringComparer.OrdinalIgnoreCase))
         {
-            _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(
-                indexService: _indexService,
-                toolBroker: _toolBroker);
+            _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(_buildPreflightOptions);
             var preflight = await _buildPreflightService.AnalyzeAsync(
                 request.SessionId,
                 "build",
                 request.Context.WorkspaceRoot,
-                request.RelevantFiles ?? [],
+                request.RelevantSections.Select(section => section.Path).ToArray(),
                 request.SelectedProject,
                 request.SelectedSolution,
                 request.SelectedBuildProfile,
@@ -149,7 +147,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             var result = buildResult.ToolExecution;
             var succeeded = result.Success;
             var content = result.Error is null ? result.Output : $"{result.Output}\n{result.Error}";
-            await onStream(new AgentStreamEvent { Type = "chunk", Content = content, TaskId = taskId });
+            await onStream(new AgentStreamEvent { Type = "chunk", Delta = content, TaskId = taskId });
 
             if (succeeded)
             {
@@ -199,11 +197,13 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
                 if (decision.Classification.IsAutoFixable && decision.CompletionStatus == BuildFixCompletionStatus.Fixed)
                 {
-                    var attemptStep = SystemStepFor(taskId, SystemStepKinds.Retry, "build error fix");
-                    attemptStep.Attempt = decision.AttemptCount;
-                    attemptStep.MaxAttempts = decision.MaxAttempts;
-                    attemptStep.Code = decision.Classification.PrimaryErrorCode;
-                    attemptStep.Outcome = "succeeded";
+                    var attemptStep = SystemStepFor(taskId, SystemStepKinds.Retry, "build error fix") with
+                    {
+                        StepNumber = decision.AttemptCount,
+                        StepCount = decision.MaxAttempts,
+                        Detail = decision.Classification.PrimaryErrorCode,
+                        Outcome = "succeeded",
+                    };
                     await onStream(SystemStepEvent(taskId, attemptStep, AgentStages.ExecutingTool));
                     continue;
                 }

@@ -1,12 +1,22 @@
 using System.Text;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Core.Agent.Models;
+using GarneTo.Api.Core.Agent.Recovery;
 using GarneTo.Api.Core.Agent.TestGeneration;
 
 namespace GarneTo.Api.Core.Agent;
 
 public sealed partial class AgentOrchestrator
 {
+    // The build tools a run command uses; the preflight and the fix orchestrator are created on
+    // first use and kept for the run.
+    private GarneTo.Api.Core.Agent.Build.BuildPreflightService? _buildPreflightService;
+    private readonly GarneTo.Api.Core.Agent.Build.BuildExecutionEngine _buildExecutionEngine = new(new ProcessBuildCommandRunner());
+    private readonly BuildErrorClassifier _buildClassifier = new();
+    private readonly BuildFixService _buildFixService = new(new ProcessBuildCommandRunner());
+    private readonly BuildFixCompletionVerifier _buildFixCompletionVerifier = new();
+    private BuildFixOrchestrator? _buildFixOrchestrator;
+
     /// <summary>
     /// When the investigation named cause sites, the bypass may edit only one of them; with none
     /// named, nothing narrows the target.
