@@ -60,6 +60,40 @@ public sealed partial class AgentOrchestrator
             return EnrichResponse(plan, scopeDecision, _executionStateService.Complete(sessionId));
         }
 
+        var executionPolicy = _executionModePolicyEngine.Resolve(request, scopeDecision, taskType);
+        if (IsWriteTask(taskType))
+        {
+            // A write is checked by the execution mode (task type, target path) and by the safety
+            // policy (the intent, then its target path) before the model is asked for it.
+            var targetPath = intent.TargetPath ?? request.TargetPath;
+            var safety = ShouldEvaluateApplyTaskTypePolicy(taskType, intent)
+                ? _executionModePolicyEngine.EvaluateTaskType(executionPolicy, taskType)
+                : new AgentSafetyResult();
+            if (safety.Allowed && ShouldEvaluateTargetPathPolicy(taskType, intent))
+            {
+                safety = _executionModePolicyEngine.EvaluateTargetPath(executionPolicy, targetPath);
+            }
+
+            if (safety.Allowed)
+            {
+                safety = _safetyPolicyEngine.EvaluateIntent(intent, taskType);
+            }
+
+            if (safety.Allowed && !string.IsNullOrWhiteSpace(targetPath))
+            {
+                safety = _safetyPolicyEngine.EvaluateTargetPath(targetPath, intent.HighRiskApprovalGranted || request.SafetyApproval?.HighRiskApproved == true);
+            }
+
+            if (!safety.Allowed)
+            {
+                _auditTrailService.Record(sessionId, AgentAuditEventTypes.PolicyBlocked, safety.ImpactedPaths, safety.Reason);
+                var blocked = safety.RequiresStrongerApproval
+                    ? CreateSafetyApprovalRequiredResponse(CanonicalRequestEnvelopeAdapter.FromRequest(request), intent, safety, executionPolicy)
+                    : new AgentResponse { Type = "error", Status = AgentRunStates.Failed, Content = safety.Reason, Error = safety.Reason, FailureType = nameof(AgentFailureType.PolicyDenied), Safety = safety, TaskId = taskId };
+                return EnrichResponse(blocked, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
+            }
+        }
+
         var prompt = _promptResolver.Resolve(intent, taskType);
         ExecutionEnvelope? execution = null;
         ValidationReport? report = null;
@@ -116,7 +150,7 @@ public sealed partial class AgentOrchestrator
             response = AttachReview(response, intent, scopeDecision, request, changedFiles, response.Diff);
         }
 
-        return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId));
+        return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
     }
 
     /// <summary>Every run has a session: a request without one runs under its run id.</summary>
