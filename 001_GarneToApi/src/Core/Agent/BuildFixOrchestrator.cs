@@ -39,7 +39,8 @@ public sealed class BuildErrorClassifier
             .ToArray();
         var errorLines = text.Split('\n')
             .Select(line => line.Trim())
-            .Where(line => line.Contains("error", StringComparison.OrdinalIgnoreCase))
+            .Where(line => line.Contains(" error ", StringComparison.OrdinalIgnoreCase)
+                || line.StartsWith("error", StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.Ordinal)
             .Take(5)
             .ToArray();
