@@ -2,6 +2,8 @@ using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Repository;
+using GarneTo.Api.Infrastructure.LLM;
+using GarneTo.Api.Infrastructure.LLM.Models;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -34,6 +36,17 @@ public class DiffServiceTests : IDisposable
         TargetPath = "src/Calc.cs",
         RelevantSections = [new CodeContextSection { Path = "src/Calc.cs", Purpose = "target", StartLine = 1, EndLine = 9, Content = snapshot.TrimEnd('\n') }]
     };
+
+    private sealed class ReplyingProvider(string reply) : ILLMProvider, ILLMProviderFactory
+    {
+        public ILLMProvider Create(bool useLocal) => this;
+
+        public Task<LlmProviderResponse> ExecuteAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => Task.FromResult(new LlmProviderResponse(default, reply, 10, 8, 2, "complete"));
+
+        public IAsyncEnumerable<LlmStreamChunk> ExecuteStreamAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+    }
 
     private static ModifyEdit Edit(string search, string replace) => new() { TargetPath = "src/Calc.cs", Search = search, Replace = replace };
 
@@ -79,5 +92,33 @@ public class DiffServiceTests : IDisposable
 
         Assert.StartsWith("--- /dev/null\n+++ b/docs/README.md\n@@ -0,0 +1,2 @@\n+# Demo\n+A calculator.", result.UnifiedDiff.Replace("\r\n", "\n"));
         Assert.Equal(2, result.ChangedNewLineCount);
+    }
+
+    [Theory]
+    [InlineData("        return a + b;", true)]
+    [InlineData("        return a * b;", false)]
+    public async Task A_modify_reply_carries_its_diff_to_the_validator(string search, bool placed)
+    {
+        var diff = await CreateAsync();
+        var reply = System.Text.Json.JsonSerializer.Serialize(new { edits = new[] { new { targetPath = "src/Calc.cs", search, replace = "        return a - b;" } } });
+        var executor = new Executor(new ReplyingProvider(reply), new ModifyResponseSanitizer(), diff,
+            NullPatchQualityScoringEngine.Instance, NullLogger<Executor>.Instance);
+        var intent = Intent("make Add subtract");
+
+        var execution = await executor.ExecuteAsync(new StructuredPrompt { TaskType = TaskType.Modify }, intent);
+        var report = new Validator(NullLogger<Validator>.Instance).Validate(execution, intent);
+
+        var modify = Assert.IsType<ModifyResult>(execution.Result);
+        Assert.Equal(placed, report.IsValid);
+        if (placed)
+        {
+            Assert.Contains("+        return a - b;", modify.Diff);
+            Assert.True(modify.ExactAnchorMatch);
+        }
+        else
+        {
+            Assert.True(report.ShouldRetry);
+            Assert.Contains(report.Issues, issue => issue.StartsWith("Modify result could not be converted into a diff"));
+        }
     }
 }

@@ -23,12 +23,21 @@ public sealed class Executor : IAgentExecutor
     internal static bool IsNonCodeFile(string path) => NonCodeExtensions.Contains(Path.GetExtension(path));
     private readonly ILLMProviderFactory _providerFactory;
     private readonly IModifyResponseSanitizer _modifyResponseSanitizer;
+    private readonly IDiffService _diffService;
+    private readonly IPatchQualityScoringEngine _patchQualityScoringEngine;
     private readonly ILogger<Executor> _logger;
 
-    public Executor(ILLMProviderFactory providerFactory, IModifyResponseSanitizer modifyResponseSanitizer, ILogger<Executor> logger)
+    public Executor(
+        ILLMProviderFactory providerFactory,
+        IModifyResponseSanitizer modifyResponseSanitizer,
+        IDiffService diffService,
+        IPatchQualityScoringEngine patchQualityScoringEngine,
+        ILogger<Executor> logger)
     {
         _providerFactory = providerFactory;
         _modifyResponseSanitizer = modifyResponseSanitizer;
+        _diffService = diffService;
+        _patchQualityScoringEngine = patchQualityScoringEngine;
         _logger = logger;
     }
 
@@ -50,7 +59,7 @@ public sealed class Executor : IAgentExecutor
             response = await CallAsync(prompt, !useLocal, attempt, cancellationToken);
         }
 
-        return Read(prompt.TaskType, attempt, response, intent);
+        return Read(prompt.TaskType, attempt, response, intent, withDiff: true);
     }
 
     public async Task<ExecutionEnvelope> ExecuteModifyParseOnlyAsync(
@@ -86,7 +95,7 @@ public sealed class Executor : IAgentExecutor
             ResponseFormat = LlmResponseFormat.JsonObject
         }, cancellationToken);
 
-    private ExecutionEnvelope Read(TaskType taskType, int attempt, LlmProviderResponse response, AgentIntent intent)
+    private ExecutionEnvelope Read(TaskType taskType, int attempt, LlmProviderResponse response, AgentIntent intent, bool withDiff = false)
     {
         if (!response.Success)
         {
@@ -112,7 +121,7 @@ public sealed class Executor : IAgentExecutor
             IAgentExecutionResult? result = taskType switch
             {
                 TaskType.Plan => payload.Deserialize<PlanResult>(JsonOptions),
-                TaskType.Modify => ReadModify(payload, intent, out error),
+                TaskType.Modify => withDiff ? WithDiff(ReadModify(payload, intent, out error), intent) : ReadModify(payload, intent, out error),
                 TaskType.Fix => payload.Deserialize<FixResult>(JsonOptions),
                 TaskType.Validate => payload.Deserialize<ValidationResult>(JsonOptions),
                 _ => payload.Deserialize<GenerateResult>(JsonOptions)
@@ -154,6 +163,64 @@ public sealed class Executor : IAgentExecutor
         }
 
         return sanitized.Payload.Deserialize<ModifyResult>(JsonOptions);
+    }
+
+    /// <summary>
+    /// The edits turned into the diff of the file they change, with its anchor facts, the source
+    /// it was checked against and its quality score. Edits that cannot be placed keep the reason in
+    /// DiffGenerationError, which the validator reports for a retry.
+    /// </summary>
+    private ModifyResult? WithDiff(ModifyResult? modify, AgentIntent intent)
+    {
+        if (modify is null || modify.Edits is not { Count: > 0 })
+        {
+            return modify;
+        }
+
+        DiffGenerationResult diff;
+        try
+        {
+            diff = _diffService.Generate(intent, modify.Edits);
+        }
+        catch (InvalidOperationException ex)
+        {
+            return modify with { DiffGenerationError = ex.Message };
+        }
+
+        var quality = diff.Conflict is null && !diff.NoChangesDetected
+            ? _patchQualityScoringEngine.Score(intent, diff, modify.Edits)
+            : null;
+        return modify with
+        {
+            Diff = diff.UnifiedDiff ?? string.Empty,
+            IsPartialUpdate = diff.IsPartialUpdate,
+            PartialUpdateContent = diff.PartialUpdateContent,
+            FallbackRequired = diff.FallbackRequired,
+            FallbackReason = diff.FallbackReason,
+            NoChangesDetected = diff.NoChangesDetected,
+            UsedFullSectionFallback = diff.UsedFullSectionFallback,
+            SourcePurpose = diff.SourceSection?.Purpose,
+            TargetMemberName = diff.TargetMemberName,
+            ExactAnchorMatch = diff.ExactAnchorMatch,
+            AnchorStrategy = diff.AnchorStrategy,
+            AnchorConfidence = diff.AnchorConfidence,
+            HasStructureMismatch = diff.HasStructureMismatch,
+            HasDuplicatedBlocks = diff.HasDuplicatedBlocks,
+            OriginalLineCount = diff.OriginalLineCount,
+            UpdatedLineCount = diff.UpdatedLineCount,
+            DiffLineCount = diff.DiffLineCount,
+            ChangedOldLineCount = diff.ChangedOldLineCount,
+            ChangedNewLineCount = diff.ChangedNewLineCount,
+            FileLineCount = diff.FileLineCount,
+            Conflict = diff.Conflict,
+            PatchQuality = quality,
+            RequiresExplicitReview = quality?.RequiresExplicitReview ?? false,
+            ValidationSourcePath = diff.SourceSection?.Path,
+            ValidationSourcePurpose = diff.SourceSection?.Purpose,
+            ValidationSourceStartLine = diff.SourceSection?.StartLine,
+            ValidationSourceEndLine = diff.SourceSection?.EndLine,
+            ValidationSourceContent = diff.SourceSection?.Content
+        };
     }
 
     private static bool TryGetPayload(LlmProviderResponse response, out JsonElement payload, out string error)
