@@ -72,7 +72,7 @@ public sealed class BrowserScenarioRunner
             foreach (var fact in facts.Steps)
             {
                 var planned = plan.Steps.First(step => step.Id == fact.Id);
-                var observed = fact.Observed.ValueKind == JsonValueKind.String ? fact.Observed.GetString()! : fact.Observed.GetRawText();
+                var observed = fact.Observed.ValueKind switch { JsonValueKind.String => fact.Observed.GetString()!, JsonValueKind.Null => "", _ => fact.Observed.GetRawText() };
                 // A screenshot step reports the file it wrote; only the stored artifact's id is kept.
                 if (fact.Action == "screenshot" && fact.Verdict == "holds" && !string.IsNullOrWhiteSpace(request.OwnerTaskId))
                     observed = await SaveImageAsync(folder, Path.Combine(folder, observed), request.OwnerTaskId!, fact.Id + ".png", token).ConfigureAwait(false);
