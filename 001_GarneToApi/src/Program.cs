@@ -738,21 +738,29 @@ internal partial class Program
             sp.GetRequiredService<ScaffoldBuildRepairLoop>(),
             logger: sp.GetService<ILogger<ScaffoldVerificationPipeline>>()));
         builder.Services.AddScoped(sp => new IncrementalScaffoldRunner(
-            sp.GetRequiredService<IChangePlanner>(),
             sp.GetRequiredService<IScaffoldStagePlanner>(),
             sp.GetRequiredService<IScaffoldStageGenerator>(),
             sp.GetRequiredService<IScaffoldFileGateway>(),
-            sp.GetRequiredService<ScaffoldVerificationPipeline>(),
             sp.GetRequiredService<ScaffoldBuildRepairLoop>(),
-            sp.GetRequiredService<JsonLedger>(),
-            planComposer: sp.GetRequiredService<IScaffoldPlanComposer>(),
             logger: sp.GetService<ILogger<IncrementalScaffoldRunner>>(),
+            runProbe: runCheckEnabled ? sp.GetRequiredService<IScaffoldRunProbe>() : null,
+            runFixer: sp.GetRequiredService<IScaffoldBuildFixer>(),
+            planComposer: sp.GetRequiredService<IScaffoldPlanComposer>(),
+            templateSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldTemplateSelector>(),
+            templateService: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldTemplateService>(),
             schemaComposer: sp.GetRequiredService<IScaffoldSchemaComposer>(),
-            seedTrust: sp.GetRequiredService<IScaffoldSeedTrustResolver>(),
-            runCheckEnabled: runCheckEnabled,
+            llmTemplateSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.ILlmScaffoldTemplateSelector>(),
+            interjectionCoordinator: sp.GetRequiredService<IRunInterjectionCoordinator>(),
+            runResumeStateStore: sp.GetRequiredService<IRunResumeStateStore>(),
+            themeSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldThemeSelector>(),
+            layoutSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldLayoutSelector>(),
+            backendStackSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldBackendStackSelector>(),
+            templateRemoteSync: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldTemplateRemoteSync>(),
             templateRegistry: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldTemplateRegistry>(),
-            templateSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.ILlmScaffoldTemplateSelector>(),
-            portAssignmentService: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Ports.IScaffoldPortAssignmentService>()));
+            moduleSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.IScaffoldModuleSelector>(),
+            verificationPipeline: sp.GetRequiredService<ScaffoldVerificationPipeline>(),
+            platformSelector: sp.GetRequiredService<GarneTo.Api.Core.Agent.Recovery.Templates.IScaffoldPlatformSelector>(),
+            pipelineConfiguration: builder.Configuration));
         builder.Services.AddSingleton<IAgentPlanStore, AgentPlanStore>();
         builder.Services.AddSingleton<IApprovalSettingsStore, FileApprovalSettingsStore>();
         builder.Services.AddSingleton<PlanUpdateService>();
