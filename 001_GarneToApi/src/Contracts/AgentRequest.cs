@@ -59,6 +59,13 @@ public sealed class AgentRequest
 
     public string? TargetPath { get; set; }
 
+    /// <summary>The solution, project and build profile the client chose for a build.</summary>
+    public string? SelectedSolution { get; set; }
+
+    public string? SelectedProject { get; set; }
+
+    public string? SelectedBuildProfile { get; set; }
+
     public ArtifactDestinationPolicy? ArtifactDestination { get; set; }
 
     public string? WorkItemId { get; set; }
@@ -126,6 +133,16 @@ public sealed class AgentRequest
 
     [JsonIgnore]
     public IReadOnlyList<string> ProjectMemoryTitles { get; set; } = Array.Empty<string>();
+
+    /// <summary>Attached-image replays whose retention window has passed (the run confines them).</summary>
+    public AgentReuseExpiry? ReuseExpiry { get; set; }
+
+    public bool ClientClockSkewKnown { get; set; }
+}
+
+public sealed class AgentReuseExpiry
+{
+    public IReadOnlyList<string> ExpiredReplayDigests { get; set; } = Array.Empty<string>();
 }
 
 public sealed class AgentConversationMessage

@@ -34,6 +34,20 @@ public sealed class AgentResponse
     [JsonPropertyName("failureType")]
     public string? FailureType { get; set; }
 
+    public string? Summary { get; set; }
+
+    public string? FailureStage { get; set; }
+
+    public string? FailureReason { get; set; }
+
+    public string? FailureCategory { get; set; }
+
+    public string? FailureDiagnosticNext { get; set; }
+
+    public string? FailureExceptionType { get; set; }
+
+    public string? FailureReachedPhase { get; set; }
+
     [JsonIgnore]
     public Core.Agent.TestGeneration.RedGateResult? ReproducingTest { get; set; }
 
@@ -255,4 +269,17 @@ public sealed class AgentResponse
 
     [JsonPropertyName("canonical")]
     public CanonicalResponseEnvelope? Canonical { get; set; }
+
+    /// <summary>How a run command resolved: what it ran, or why it could not run.</summary>
+    public Core.Agent.Build.BuildExecutionResolution? ExecutionResolution { get; set; }
+
+    public Core.Agent.Build.BuildPreflightResult? Preflight { get; set; }
+
+    public string? FailedTool { get; set; }
+
+    public string? RecommendedTool { get; set; }
+
+    public Core.Agent.BuildFixProposal? BuildFixProposal { get; set; }
+
+    public IReadOnlyList<string>? BuildFixHistory { get; set; }
 }

@@ -24,6 +24,8 @@ public static class AgentAuditEventTypes
     public const string RejectionRecorded = "rejection_recorded";
     public const string PolicyBlocked = "policy_blocked";
     public const string ToolUse = "tool_use";
+    public const string PolicyEvaluation = "policy_evaluation";
+    public const string ApplyState = "apply_state";
 }
 
 /// <summary>
@@ -187,7 +189,8 @@ public enum UserActionType
     RejectDiff,
     Clarify,
     Retry,
-    Continue
+    Continue,
+    ApprovePermission
 }
 
 public static class ProofVerdicts
@@ -293,6 +296,9 @@ public static class SystemStepKinds
     public const string InstructionsApplied = "instructionsApplied";
     public const string MemoryUsed = "memoryUsed";
     public const string MemoryKept = "memoryKept";
+    public const string BuildPreflight = "buildPreflight";
+    public const string BrokerExecution = "brokerExecution";
+    public const string Retry = "retry";
 }
 
 /// <summary>The outcome a step carries in its data — rendered as the line's

@@ -86,6 +86,18 @@ public sealed class AgentStatusEvent
 /// </summary>
 public sealed class AgentStreamEvent
 {
+    public AgentStreamEvent()
+    {
+    }
+
+    /// <summary>An event of the given type and name whose payload travels as the JSON snapshot.</summary>
+    public AgentStreamEvent(string type, string eventName, IReadOnlyDictionary<string, object?> payload)
+    {
+        Type = type;
+        EventName = eventName;
+        Snapshot = System.Text.Json.JsonSerializer.Serialize(payload);
+    }
+
     [JsonPropertyName("type")]
     public string Type { get; set; } = "content";
 
@@ -228,7 +240,7 @@ public sealed record AgentSystemStep
     public required string Kind { get; init; }
 
     /// <summary><see cref="AgentStepOutcome"/> wire value.</summary>
-    public required string Outcome { get; init; }
+    public required string Outcome { get; set; }
 
     /// <summary>The active-voice UI label; qualitative, never raw paths.</summary>
     public string? Subject { get; init; }

@@ -27,12 +27,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         await onStream(SystemStepEvent(taskId, preflightStep, AgentStages.BuildPreflight));
 
         // The service is created lazily once and then reused by TryHandleRunCommandAsync.
-        _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(indexService: _indexService, toolBroker: _toolBroker);
+        _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(_buildPreflightOptions);
         var preflight = await _buildPreflightService.AnalyzeAsync(
             request.SessionId,
             request.Input,
             request.Context.WorkspaceRoot,
-            request.RelevantFiles ?? [],
+            request.RelevantSections.Select(section => section.Path).ToArray(),
             request.SelectedProject,
             request.SelectedSolution,
             request.SelectedBuildProfile,
@@ -47,7 +47,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             TaskId = taskId,
             CurrentStep = preflight.ExecutionReady ? AgentStages.BuildPreflight : AgentStages.BuildPreflightFailed,
             SystemStep = preflightStep,
-            Data = BuildPreflightPayloadAdapter.CreateEventData(preflight)
+            Snapshot = BuildPreflightPayloadAdapter.CreateEventData(preflight)
         });
 
         (var resolution, var explanationMessage) = preflight.ExecutionResolution is null
@@ -92,14 +92,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
         if (new[] { "build", "dotnet build" }.Contains(lower, StringComparer.OrdinalIgnoreCase))
         {
-            _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(
-                indexService: _indexService,
-                toolBroker: _toolBroker);
+            _buildPreflightService ??= new GarneTo.Api.Core.Agent.Build.BuildPreflightService(_buildPreflightOptions);
             var preflight = await _buildPreflightService.AnalyzeAsync(
                 request.SessionId,
                 "build",
                 request.Context.WorkspaceRoot,
-                request.RelevantFiles ?? [],
+                request.RelevantSections.Select(section => section.Path).ToArray(),
                 request.SelectedProject,
                 request.SelectedSolution,
                 request.SelectedBuildProfile,
@@ -149,7 +147,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             var result = buildResult.ToolExecution;
             var succeeded = result.Success;
             var content = result.Error is null ? result.Output : $"{result.Output}\n{result.Error}";
-            await onStream(new AgentStreamEvent { Type = "chunk", Content = content, TaskId = taskId });
+            await onStream(new AgentStreamEvent { Type = "chunk", Delta = content, TaskId = taskId });
 
             if (succeeded)
             {
@@ -199,11 +197,13 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
                 if (decision.Classification.IsAutoFixable && decision.CompletionStatus == BuildFixCompletionStatus.Fixed)
                 {
-                    var attemptStep = SystemStepFor(taskId, SystemStepKinds.Retry, "build error fix");
-                    attemptStep.Attempt = decision.AttemptCount;
-                    attemptStep.MaxAttempts = decision.MaxAttempts;
-                    attemptStep.Code = decision.Classification.PrimaryErrorCode;
-                    attemptStep.Outcome = "succeeded";
+                    var attemptStep = SystemStepFor(taskId, SystemStepKinds.Retry, "build error fix") with
+                    {
+                        StepNumber = decision.AttemptCount,
+                        StepCount = decision.MaxAttempts,
+                        Detail = decision.Classification.PrimaryErrorCode,
+                        Outcome = "succeeded",
+                    };
                     await onStream(SystemStepEvent(taskId, attemptStep, AgentStages.ExecutingTool));
                     continue;
                 }
@@ -382,8 +382,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         }
 
         var areas = areaFiles.Select(kv =>
-            new RepositoryArchitectureAreaSummary(kv.Key, kv.Value.Count > 0 ? kv.Value.First() : string.Empty,
-                Array.Empty<string>())).ToArray();
+            new RepositoryArchitectureAreaSummary { AreaKey = kv.Key, CandidateFiles = kv.Value.Count > 0 ? [kv.Value.First()] : [] }).ToArray();
 
         // The entry-point test here is case-insensitive and runs on the raw path, so a backslash
         // path never matches "/middleware/" here, even though ClassifyPath would tag it startup.
@@ -393,8 +392,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     || f.Path.Contains("/middleware/", StringComparison.OrdinalIgnoreCase))
             .Select(f => new RepositoryEntryPointSummary
             {
-                Path = f.Path,
-                EntryPointKind = f.Path.EndsWith("Program.cs", StringComparison.OrdinalIgnoreCase) ? "startup"
+                FilePath = f.Path,
+                EntryPointType = f.Path.EndsWith("Program.cs", StringComparison.OrdinalIgnoreCase) ? "startup"
                     : f.Path.EndsWith("Startup.cs", StringComparison.OrdinalIgnoreCase) ? "startup"
                     : "middleware"
             })
@@ -404,7 +403,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             .Where(f => f.Path.EndsWith(".csproj", StringComparison.OrdinalIgnoreCase))
             .Select(f => new RepositoryProjectSummary
             {
-                Path = f.Path,
+                ProjectPath = f.Path,
                 ProjectName = Path.GetFileNameWithoutExtension(f.Path)
             })
             .ToArray();
@@ -465,7 +464,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 AreaKey = area.AreaKey,
                 Status = covered
                     ? InvestigationAreaCoverageStatus.Covered
-                    : InvestigationAreaCoverageStatus.Unknown,
+                    : InvestigationAreaCoverageStatus.Unstarted,
                 Confidence = covered ? IntentFallbackConfidenceThreshold : 0.0,
                 FilesRead = areaFiles.Length,
                 EvidenceCount = aggregate.ValidatedEvidence.Count(e => areaFiles.Any(af => af.Equals(e.File, StringComparison.OrdinalIgnoreCase))),
