@@ -1,0 +1,112 @@
+using GarneTo.Api.Core.Agent.Recovery;
+using Xunit;
+
+namespace GarneToApi.Tests.recovery;
+
+public sealed class IncrementalScaffoldRunnerTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("scaffold-run-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private sealed class Planner(params ScaffoldStage[] stages) : IScaffoldStagePlanner
+    {
+        public IReadOnlyList<ScaffoldStage> Plan(string objective, string? appDepth = null) => stages;
+    }
+
+    private sealed class Generator(Func<ScaffoldStage, IReadOnlyList<ScaffoldFileEdit>> write) : IScaffoldStageGenerator
+    {
+        public Task<IReadOnlyList<ScaffoldFileEdit>> GenerateStageAsync(ScaffoldStageRequest request, CancellationToken cancellationToken = default)
+            => Task.FromResult(write(request.Stage));
+    }
+
+    private sealed class Builds(bool pass) : IBuildCommandRunner
+    {
+        public List<string> Ran { get; } = [];
+
+        public Task<BuildCommandOutcome> RunAsync(BuildCheck check, string workspaceRoot, CancellationToken cancellationToken = default)
+        {
+            lock (Ran) Ran.Add(check.Label);
+            return Task.FromResult(pass
+                ? BuildCommandOutcome.Ran(0, "ok", string.Empty)
+                : BuildCommandOutcome.Ran(1, "src/main.jsx(1,1): error: Unexpected token", string.Empty));
+        }
+    }
+
+    private sealed class NoFix : IScaffoldBuildFixer
+    {
+        public Task<ScaffoldFixResult> ProposeFixAsync(ScaffoldFixRequest request, CancellationToken cancellationToken = default)
+            => Task.FromResult(ScaffoldFixResult.None);
+    }
+
+    private static readonly ScaffoldFileEdit[] App =
+    [
+        new("package.json", "{ \"name\": \"notes\", \"scripts\": { \"build\": \"vite build\" }, \"devDependencies\": { \"vite\": \"^5.0.0\" } }"),
+        new("index.html", "<html><body><div id=\"root\"></div><script type=\"module\" src=\"/src/main.jsx\"></script></body></html>"),
+        new("src/main.jsx", "import { render } from './render'\nrender()\n"),
+        new("src/render.jsx", "export function render() {}\n"),
+        new("src/OldCopy.jsx", "export function render() {}\n"),
+    ];
+
+    private (IncrementalScaffoldRunner Runner, Builds Builds) Create(bool buildsPass, params ScaffoldStage[] stages)
+    {
+        var files = new FileSystemScaffoldFileGateway();
+        var builds = new Builds(buildsPass);
+        var repair = new ScaffoldBuildRepairLoop(new ScaffoldBuildVerifier(builds, reuseBuilds: false), new NoFix(), files);
+        var generator = new Generator(stage => stage.IsFeature ? [new ScaffoldFileEdit("src/Feature.jsx", "export const x = 1\n")] : App);
+        return (new IncrementalScaffoldRunner(new Planner(stages), generator, files, repair), builds);
+    }
+
+    [Fact]
+    public async Task A_run_writes_its_stage_prunes_what_nothing_imports_builds_and_reports()
+    {
+        var (runner, builds) = Create(true, new ScaffoldStage("Application", "Create the app.", BuildCheckpoint: true));
+        var progress = new List<ScaffoldProgress>();
+
+        var report = await runner.RunAsync(_root, "a notes app", item => { lock (progress) progress.Add(item); return Task.CompletedTask; });
+
+        Assert.True(report.Succeeded);
+        Assert.Contains("src/main.jsx", report.CreatedFiles);
+        Assert.True(File.Exists(Path.Combine(_root, "src", "render.jsx")));
+        // The duplicate nothing imports is removed before the whole build.
+        Assert.DoesNotContain("src/OldCopy.jsx", report.CreatedFiles);
+        Assert.False(File.Exists(Path.Combine(_root, "src", "OldCopy.jsx")));
+        Assert.NotEmpty(builds.Ran);
+        Assert.Contains(progress, item => item.Kind == ScaffoldProgressKind.Plan);
+        Assert.Contains(progress, item => item.Kind == ScaffoldProgressKind.StepLifecycle && item.StepState == "done");
+    }
+
+    [Fact]
+    public async Task A_feature_waits_while_its_half_does_not_build()
+    {
+        var (runner, _) = Create(false,
+            new ScaffoldStage("App shell", "Create the shell.", BuildCheckpoint: true, Component: ScaffoldStageComponent.Frontend),
+            new ScaffoldStage("Notes", "Add the notes.", BuildCheckpoint: true, IsFeature: true, Component: ScaffoldStageComponent.Frontend));
+
+        var report = await runner.RunAsync(_root, "a notes app", _ => Task.CompletedTask);
+
+        Assert.False(report.Succeeded);
+        var feature = report.Stages[1];
+        Assert.Empty(feature.CreatedFiles);
+        Assert.Contains("does not build", feature.DeclinedBecause);
+        Assert.False(File.Exists(Path.Combine(_root, "src", "Feature.jsx")));
+    }
+
+    [Fact]
+    public void The_backend_is_checked_only_after_its_last_stage_and_each_half_scopes_its_own_files()
+    {
+        ScaffoldStage[] stages =
+        [
+            new("Shell", "", Component: ScaffoldStageComponent.Frontend),
+            new("Domain", "", Component: ScaffoldStageComponent.Backend),
+            new("API", "", Component: ScaffoldStageComponent.Backend),
+            new("Connect", "", Kind: ScaffoldStageKind.Join, Component: ScaffoldStageComponent.Frontend),
+        ];
+        Assert.Equal([true, true, false, false], Enumerable.Range(0, 4).Select(i => IncrementalScaffoldRunner.BackendCheckpointDeferred(stages, i)));
+
+        string[] created = ["web/src/App.jsx", "backend/Api/Program.cs", "backend/Api/Api.csproj", "docker-compose.yml"];
+        Assert.Equal(["web/src/App.jsx", "docker-compose.yml"], IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Frontend, ScaffoldStageKind.Domain));
+        Assert.Equal(["backend/Api/Program.cs", "backend/Api/Api.csproj"], IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Backend, ScaffoldStageKind.Domain));
+        Assert.Equal(created, IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Frontend, ScaffoldStageKind.Join));
+    }
+}
