@@ -174,11 +174,11 @@ public sealed class AgentController : ControllerBase
             return StatusCode(StatusCodes.Status503ServiceUnavailable,
                 new GarneTo.Api.Contracts.ProviderConnectionTestResult(
                     Status: "failed",
-                    Source: "endpoint",
+                    Code: "endpoint",
                     Message: "Provider connection testing is unavailable in this build.",
                     ProviderId: request.ProviderId,
                     Model: request.Model,
-                    Reason: null));
+                    Models: null));
         }
 
         var result = await _providerConnectionTestService.TestAsync(request, cancellationToken);
@@ -628,7 +628,7 @@ public sealed class AgentController : ControllerBase
         var changedFiles = new List<string>();
         foreach (var approvedPatch in approvedPatches)
         {
-            var result = _patchApplicationEngine.ApplyApprovedAsync(approvedPatch).ConfigureAwait(false).GetAwaiter().GetResult();
+            var result = _patchApplicationEngine.ApplyApprovedAsync(approvedPatch, CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
             if (!result.Applied)
             {
                 var message = string.IsNullOrWhiteSpace(result.FailureMessage)
@@ -760,7 +760,7 @@ public sealed class AgentController : ControllerBase
                     .VerifyAndRepairAsync(
                         workspaceRoot,
                         buildFiles,
-                        maxAttempts: 2,
+                        maxRepairAttempts: 2,
                         verificationCts.Token)
                     .ConfigureAwait(false)
                     .GetAwaiter()
