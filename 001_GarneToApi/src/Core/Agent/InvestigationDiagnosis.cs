@@ -28,7 +28,7 @@ public static class InvestigationDiagnosis
     /// </summary>
     public static string WithTheFailingTest(string cause, RedGateResult? established)
     {
-        if (established is not { Outcome: RedGateOutcome.Red, Test: { } test } || string.IsNullOrWhiteSpace(test.RelativePath))
+        if (established is not { Outcome: RedGateOutcome.FailedAsExpected, Test: { } test } || string.IsNullOrWhiteSpace(test.RelativePath))
         {
             return cause;
         }

@@ -5,10 +5,7 @@ using Microsoft.Extensions.Options;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.Tools;
 using GarneTo.Api.Core.Agent.Tools.Harness;
-using GarneTo.Api.Core.Code;
 using GarneTo.Api.Core.Repository;
-using GarneTo.Api.Core.Search;
-using GarneTo.Api.Core.Validation;
 using GarneTo.Api.Infrastructure.LLM;
 
 namespace GarneTo.Api.Core.Agent;
@@ -404,51 +401,5 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, GarneT
         return string.IsNullOrWhiteSpace(exception.Message)
             ? "The investigation provider was interrupted after partial context was gathered."
             : $"The investigation provider was interrupted after partial context was gathered: {exception.Message.Trim()}";
-    }
-
-    private async Task SaveCheckpointAsync(
-        LlmInvestigationRequest request,
-        string workspaceRoot,
-        List<string> observations,
-        List<CodeContextSection> sections,
-        HashSet<string> files,
-        HashSet<string> visitedPaths,
-        List<InvestigationEvidence> evidence,
-        List<InvestigationHypothesis> hypotheses,
-        string? finalKind,
-        string? finalContent,
-        int fileReadCount,
-        int terminalExecutionCount,
-        int retryCount,
-        int callIndex,
-        TimeSpan elapsed,
-        CompletionState state,
-        bool wasCompacted,
-        int compactionCount,
-        GarneTo.Api.Core.Agent.RepositoryAwareness.RepositoryInvestigationSnapshot? repositorySnapshot = null,
-        GarneTo.Api.Core.Agent.RepositoryAwareness.InvestigationPlanState? areaPlan = null,
-        GarneTo.Api.Core.Agent.RepositoryAwareness.InvestigationAreaCoverageSnapshot? areaCoverage = null,
-        CancellationToken cancellationToken = default)
-    {
-        // The loop state is built first and then saved together with the progress counters; the
-        // counters are not part of the loop state, so both must be passed for a checkpoint to
-        // describe the run fully.
-        var loopState = BuildLoopState(
-            request, observations, sections, files, visitedPaths, evidence, hypotheses,
-            workspaceRoot, state, callIndex, elapsed, finalKind, finalContent);
-        // The checkpoint is keyed by thread and run identifiers, so a later save for the same run
-        // is expected to replace the earlier one. The snapshot, plan and coverage values may be
-        // null when a caller has not produced them yet.
-        await _checkpointStore.SaveAsync(request.ThreadId, request.RunId, loopState, new GarneTo.Api.Core.Agent.Checkpoints.InvestigationCheckpointProgress
-        {
-            FileReadCount = fileReadCount,
-            TerminalExecutionCount = terminalExecutionCount,
-            RetryCount = retryCount,
-            IsContextCompacted = wasCompacted,
-            CompactionCount = compactionCount,
-            RepositorySnapshot = repositorySnapshot,
-            AreaPlan = areaPlan,
-            AreaCoverage = areaCoverage
-        }, cancellationToken);
     }
 }

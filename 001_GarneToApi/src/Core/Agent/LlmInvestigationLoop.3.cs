@@ -365,9 +365,9 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             : BuildSystemPrompt(
                 retryCount,
                 request.Mode,
-                visionAvailable: visionToolAvailable,
+                imagesAttached: visionToolAvailable,
                 forceFinal: forceFinal,
-                imageGenAvailable: _imageGenerationService?.IsEnabled ?? false);
+                imageGenerationAvailable: _imageGenerationService?.IsEnabled ?? false);
 
         // On the standard route, a child run replaces the evidence-directed prompt with the fixed
         // child prompt. The evidence-directed route keeps the tool-filtered prompt.
@@ -426,7 +426,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         SupportedTools.Contains(toolName);
 
     internal static string SystemPromptForTests =>
-        BuildSystemPrompt(retryCount: 0, InvestigationMode.Standard, visionAvailable: false, forceFinal: false, imageGenAvailable: false);
+        BuildSystemPrompt(retryCount: 0, InvestigationMode.Standard, imagesAttached: false, forceFinal: false, imageGenerationAvailable: false);
 
 
     /// <summary>True once an approved investigation contract's file-read allowance is

@@ -200,7 +200,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 ExpectedOutcome = GetOptionalString(recipe, "expectedOutcome") ?? string.Empty,
                 ObservedOutcome = GetOptionalString(recipe, "observedOutcome") ?? string.Empty,
                 IsAutomatable = GetBoolean(recipe, "isAutomatable", false),
-                Source = verified ? ReproductionSource.Observed : ReproductionSource.Instructions
+                Source = verified ? ReproductionSource.Observed : ReproductionSource.Reported
             };
     }
 
@@ -359,7 +359,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                     ? CandidateStatus.Eliminated
                     : status.Equals("confirmed", StringComparison.OrdinalIgnoreCase)
                         ? CandidateStatus.Confirmed
-                        : CandidateStatus.Open,
+                        : CandidateStatus.Unexamined,
                 why,
                 values,
                 unexplained));

@@ -403,7 +403,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
     /// <summary>The limits that tell whether a context window is about to spill.</summary>
     internal static int CompactionWindowTokens(IModelTokenLimitResolver limits)
     {
-        return limits.GetContextWindowTokens(profile: null);
+        return limits.GetContextWindowTokens(null);
     }
 
     /// <summary>
@@ -489,7 +489,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 "recall_conversation",
                 true,
                 $"Returned {entries.Count} exact conversation entr{(entries.Count == 1 ? "y" : "ies")}.",
-                evidence: summaries),
+                summaries),
             Array.Empty<string>());
     }
 
@@ -515,7 +515,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         var requestedPath = GetString(arguments, "path", false);
         var recursive = GetBoolean(arguments, "recursive", false);
         // An empty path lists the workspace root.
-        var fullPath = ResolveWorkspacePath(workspaceRoot, string.IsNullOrWhiteSpace(requestedPath) ? "." : requestedPath, allowMissing: false);
+        var fullPath = ResolveWorkspacePath(workspaceRoot, string.IsNullOrWhiteSpace(requestedPath) ? "." : requestedPath, mustExist: false);
         if (!Directory.Exists(fullPath))
         {
             var notFoundAttempt = BuildFileToolAttempt("list_files", arguments, workspaceRoot, InvestigationToolFailureKind.PathNotFound, fullPath);

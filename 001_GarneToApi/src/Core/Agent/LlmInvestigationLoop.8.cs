@@ -333,7 +333,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         var (provider, connectionString) = WorkspaceDataSource.Discover(workspaceRoot);
         // When no supported provider or no connection string is found, the method returns before
         // the timing scope opens, so nothing is measured.
-        if (provider == DataProvider.Unsupported || string.IsNullOrWhiteSpace(connectionString))
+        if (provider == DataProvider.Unknown || string.IsNullOrWhiteSpace(connectionString))
         {
             return new ToolExecutionObservation(
                 false,

@@ -95,7 +95,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IInves
         try
         {
             var (provider, connection) = WorkspaceDataSource.Discover(workspaceRoot);
-            if (provider == DataProvider.None || string.IsNullOrWhiteSpace(connection))
+            if (provider == DataProvider.Unknown || string.IsNullOrWhiteSpace(connection))
             {
                 return null;
             }

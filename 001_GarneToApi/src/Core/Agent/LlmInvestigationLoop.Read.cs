@@ -167,8 +167,8 @@ public sealed partial class LlmInvestigationLoop
         // Only defect-style intents get the list, and only when nothing was confirmed. Every other
         // answer is returned unchanged, with null turned into empty.
         var settlesAReport = !anythingConfirmed &&
-                             intent is InvestigationIntent.AnalysisLookupAndExplain
-                                 or InvestigationIntent.BugNotReproducing;
+                             intent is InvestigationIntent.LocalizedFix
+                                 or InvestigationIntent.BugInvestigation;
         if (!settlesAReport)
         {
             return body;
@@ -240,7 +240,7 @@ public sealed partial class LlmInvestigationLoop
             return false;
         }
 
-        if (intent is not (InvestigationIntent.AnalysisLookupAndExplain or InvestigationIntent.BugNotReproducing))
+        if (intent is not (InvestigationIntent.LocalizedFix or InvestigationIntent.BugInvestigation))
         {
             return false;
         }
@@ -350,23 +350,22 @@ public sealed partial class LlmInvestigationLoop
         => BuildInvestigationContractBlock(contract);
 
     /// <summary>
-    /// Area-planning intents, overviews and architecture explanations start from an outline. Defect
-    /// intents and Unspecified do not.
+    /// Area-planning intents and repository overviews start from an outline. Defect intents and
+    /// deterministic edits do not.
     /// </summary>
     internal static bool StartsWithWorkspaceOutline(InvestigationIntent intent)
         => PlansAreasFor(intent)
-           || intent is InvestigationIntent.WorkspaceOverview or InvestigationIntent.ArchitectureExplanation;
+           || intent is InvestigationIntent.RepositoryDiscovery;
 
     /// <summary>
-    /// Every intent is area-planned except these five, so any intent added later is area-planned
+    /// Every intent is area-planned except these four, so any intent added later is area-planned
     /// unless it is listed here.
     /// </summary>
     internal static bool PlansAreasFor(InvestigationIntent intent)
-        => intent is not (InvestigationIntent.Unspecified
-            or InvestigationIntent.AnalysisLookupAndExplain
-            or InvestigationIntent.BugNotReproducing
-            or InvestigationIntent.WorkspaceOverview
-            or InvestigationIntent.ArchitectureExplanation);
+        => intent is not (InvestigationIntent.DeterministicEdit
+            or InvestigationIntent.LocalizedFix
+            or InvestigationIntent.BugInvestigation
+            or InvestigationIntent.RepositoryDiscovery);
 
     /// <summary>
     /// The steer for the current state of the plan; once a cause is confirmed it also says what is not
@@ -682,7 +681,7 @@ public sealed partial class LlmInvestigationLoop
     /// </summary>
     internal static bool ConclusionOwesADivergence(string? finalKind, int filesRead, InvestigationIntent intent)
     {
-        if (intent is not (InvestigationIntent.AnalysisLookupAndExplain or InvestigationIntent.BugNotReproducing))
+        if (intent is not (InvestigationIntent.LocalizedFix or InvestigationIntent.BugInvestigation))
         {
             return false;
         }

@@ -88,13 +88,13 @@ public sealed class InvestigationDistillationService : IInvestigationDistillatio
             {
                 // Covered, Deferred and NotApplicable areas are treated as settled and stay off
                 // the frontier.
-                if (entry.Status == RepositoryAwareness.InvestigationAreaCoverageStatus.Unexplored ||
+                if (entry.Status == RepositoryAwareness.InvestigationAreaCoverageStatus.Unstarted ||
                     entry.Status == RepositoryAwareness.InvestigationAreaCoverageStatus.Partial)
                 {
                     coverageFrontier.Add(new CoverageFrontierRecord
                     {
                         Area = entry.AreaKey,
-                        Status = entry.Status == RepositoryAwareness.InvestigationAreaCoverageStatus.Unexplored ? "unexplored" : "partial",
+                        Status = entry.Status == RepositoryAwareness.InvestigationAreaCoverageStatus.Unstarted ? "unexplored" : "partial",
                         Prerequisites = entry.BlockingReason ?? "Requires targeted investigation of this architecture area."
                     });
                 }
