@@ -1,0 +1,91 @@
+using System.Text.Json;
+using GarneTo.Api.Contracts.Models;
+using GarneTo.Api.Core.Agent;
+using GarneTo.Api.Core.Agent.Timeline;
+using GarneTo.Api.Core.Repository;
+using GarneTo.Api.Infrastructure.LLM;
+using GarneTo.Api.Infrastructure.LLM.Models;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace GarneToApi.Tests.loopA;
+
+public class InvestigationLoopTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("loopA-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    /// <summary>Answers each model call with the next scripted decision and keeps what it was asked.</summary>
+    private sealed class ScriptedModel(params string[] replies) : ILLMProvider, ILLMProviderFactory
+    {
+        private int _next;
+        public List<string> Prompts { get; } = [];
+
+        public ILLMProvider Create(bool useLocal) => this;
+
+        public Task<LlmProviderResponse> ExecuteAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+        {
+            Prompts.Add(string.Join("\n", request.Messages.Select(message => message.Content)));
+            var reply = replies[Math.Min(_next++, replies.Length - 1)];
+            return Task.FromResult(new LlmProviderResponse(JsonDocument.Parse(reply).RootElement.Clone(), reply, 10, 8, 2, "complete"));
+        }
+
+        public IAsyncEnumerable<LlmStreamChunk> ExecuteStreamAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+    }
+
+    private sealed class Index(string root) : IRepositoryIndexService
+    {
+        public RepositoryIndexSnapshot GetSnapshot() => new() { RootPath = root };
+        public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+
+    private async Task<(LlmInvestigationResult Result, ScriptedModel Model)> Investigate(params string[] replies)
+    {
+        var model = new ScriptedModel(replies);
+        var loop = new LlmInvestigationLoop(
+            model, new Index(_root), NullAgentPolicyControlService.Instance, NullAgentAuditTrailService.Instance,
+            new AgentTimelineService(), GarneTo.Api.Core.Agent.Memory.NullAgentMemoryService.Instance,
+            NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!);
+        var result = await loop.InvestigateAsync(new LlmInvestigationRequest
+        {
+            TaskId = "t1",
+            WorkspaceRoot = _root,
+            Objective = "What does the price rule return?",
+        });
+        return (result, model);
+    }
+
+    [Fact]
+    public async Task A_question_is_answered_from_the_file_the_model_read()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "src"));
+        File.WriteAllText(Path.Combine(_root, "src", "price.txt"), "price = base * 2\n");
+
+        var (result, model) = await Investigate(
+            """{"action":"tool_call","tool":"read_file","arguments":{"path":"src/price.txt"}}""",
+            """{"action":"final","kind":"direct_answer","content":"It doubles the base price.","evidence":[{"file":"src/price.txt","finding":"price = base * 2","startLine":1,"endLine":1,"confidence":0.9}]}""");
+
+        Assert.Equal("direct_answer", result.FinalKind);
+        Assert.Equal("It doubles the base price.", result.FinalContent);
+        Assert.Equal(1, result.FileReadCount);
+        Assert.Contains("src/price.txt", result.Files.Select(file => file.Replace('\\', '/')));
+        // The second decision was asked with what the read returned.
+        Assert.Contains("price = base * 2", model.Prompts[1]);
+    }
+
+    [Fact]
+    public async Task Unusable_decisions_end_the_run_as_an_invalid_reply_and_an_exact_repeat_is_refused()
+    {
+        var (invalid, _) = await Investigate("""{"action":"ponder"}""");
+        Assert.True(invalid.InvalidJsonError);
+        Assert.Null(invalid.FinalKind);
+
+        File.WriteAllText(Path.Combine(_root, "a.txt"), "one\n");
+        var read = """{"action":"tool_call","tool":"read_file","arguments":{"path":"a.txt"}}""";
+        var (repeated, model) = await Investigate(read, read, read, """{"action":"final","kind":"direct_answer","content":"done"}""");
+        Assert.Equal("done", repeated.FinalContent);
+        Assert.Contains("already made this exact read_file call", model.Prompts[3]);
+    }
+}
