@@ -577,11 +577,18 @@ public static class AgentRunServiceExtensions
             : policy.EvaluatePath(request.TargetPath!));
     }
 
-    /// <summary>Records the run's final text as the outcome of its awareness state.</summary>
-    public static void ProjectOutcome(this IActionAwarenessStateProjector projector, string runId, AgentResponse response) =>
-        RunOutcomes[runId] = response.UserVisibleMessage ?? response.Content;
-
-    internal static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> RunOutcomes = new(StringComparer.Ordinal);
+    /// <summary>The run's outcome as an awareness state: its final text, status and changed files.</summary>
+    public static AgentActionAwarenessState ProjectOutcome(this IActionAwarenessStateProjector projector, string runId, AgentResponse response) =>
+        projector.ApplyExecution(AgentActionAwarenessState.Empty, new AgentActionExecutionResult
+        {
+            ActionId = runId,
+            TaskId = runId,
+            ActionType = AgentActionType.Generate,
+            Status = string.Equals(response.Type, "error", StringComparison.OrdinalIgnoreCase) ? AgentActionStatus.Failed : AgentActionStatus.Succeeded,
+            FailureType = response.FailureType,
+            Message = response.UserVisibleMessage ?? response.Content,
+            ChangedFiles = response.ChangedFiles
+        });
 
     /// <summary>Captures each entry of a multi-entry message as an open note of the session.</summary>
     public static IReadOnlyList<CapturedRequest> Write(this ICapturedRequestLedger ledger, AgentRequest request, string input, Func<AgentStreamEvent, Task>? onStream)
