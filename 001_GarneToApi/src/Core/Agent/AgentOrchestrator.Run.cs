@@ -11,6 +11,10 @@ namespace GarneTo.Api.Core.Agent;
 // attach steps call.
 public sealed partial class AgentOrchestrator
 {
+    // Turns a modify reply's edits into the unified diff the approval carries. Null when unwired:
+    // the reply's own diff, if any, is used as is.
+    private readonly IDiffService? _diffService;
+
     /// <summary>
     /// One run: parse the intent, resolve the task type and scope, answer deterministically where
     /// possible, plan when a plan is required, otherwise prompt the model and validate its reply,
@@ -94,6 +98,20 @@ public sealed partial class AgentOrchestrator
             }
         }
 
+        if (taskType == TaskType.Modify)
+        {
+            // The model edits the target's current content, so it is loaded before the prompt.
+            var (hydrated, hydratedIntent, hydrateError) = EnsureModifyCurrentTargetContext(request, scopeDecision, intent);
+            if (!hydrated)
+            {
+                var missing = CreateTaskErrorResponse(hydrateError ?? "The target file could not be loaded.", 0, 0, 0, 0, timer.ElapsedMilliseconds);
+                missing.TaskId = taskId;
+                return EnrichResponse(missing, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
+            }
+
+            intent = hydratedIntent;
+        }
+
         var prompt = _promptResolver.Resolve(intent, taskType);
         ExecutionEnvelope? execution = null;
         ValidationReport? report = null;
@@ -137,16 +155,58 @@ public sealed partial class AgentOrchestrator
         }
         else
         {
-            response = MapResponse(execution.Result, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
+            var result = execution.Result;
+            if (result is ModifyResult { Edits.Count: > 0 } modify && string.IsNullOrEmpty(modify.Diff) && _diffService is not null)
+            {
+                var diff = _diffService.Generate(intent, modify.Edits);
+                result = modify with
+                {
+                    Diff = diff.UnifiedDiff,
+                    NoChangesDetected = diff.NoChangesDetected,
+                    IsPartialUpdate = diff.IsPartialUpdate,
+                    PartialUpdateContent = diff.PartialUpdateContent,
+                    FallbackRequired = diff.FallbackRequired,
+                    FallbackReason = diff.FallbackReason,
+                    UsedFullSectionFallback = diff.UsedFullSectionFallback,
+                    ExactAnchorMatch = diff.ExactAnchorMatch,
+                    AnchorStrategy = diff.AnchorStrategy,
+                    AnchorConfidence = diff.AnchorConfidence,
+                    TargetMemberName = diff.TargetMemberName,
+                    Conflict = modify.Conflict ?? diff.Conflict
+                };
+            }
+
+            response = MapResponse(result, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
         }
 
         response.TaskId ??= taskId;
+        if (!string.IsNullOrWhiteSpace(response.Diff))
+        {
+            // A change is proposed, never written here: its patches wait for the user's approval,
+            // which applies them.
+            var approvalId = taskId + ":approval";
+            var workspaceRoot = request.Context.WorkspaceRoot ?? _workspaceExecutionContextAccessor.CurrentWorkspaceRoot;
+            var patches = PendingApprovalPatchReconstructor.TryCreateFromUnifiedDiff(
+                taskId, approvalId, workspaceRoot, response.Diff, intent.TargetPath ?? request.TargetPath ?? string.Empty, _logger);
+            if (patches.Count > 0)
+            {
+                response.ApprovalId = approvalId;
+                response.PendingApprovalPatches = patches;
+                response.Status = "ApprovalRequired";
+                response.TargetPath ??= intent.TargetPath;
+            }
+        }
         var changedFiles = ExtractChangedFilesFromSingleExecution(taskType, response, intent);
         if (changedFiles.Count > 0)
         {
             _auditTrailService.Record(sessionId, AgentAuditEventTypes.EditsProposed, changedFiles, $"{changedFiles.Count} file(s) changed.");
-            response = await AttachValidationAsync(response, changedFiles, sessionId, cancellationToken, request);
-            response = await AttachTestsAsync(response, changedFiles, sessionId, cancellationToken, request);
+            if (response.PendingApprovalPatches.Count == 0)
+            {
+                // Validation and tests check files on disk, so they run only once changes are there.
+                response = await AttachValidationAsync(response, changedFiles, sessionId, cancellationToken, request);
+                response = await AttachTestsAsync(response, changedFiles, sessionId, cancellationToken, request);
+            }
+
             response = AttachReview(response, intent, scopeDecision, request, changedFiles, response.Diff);
         }
 
