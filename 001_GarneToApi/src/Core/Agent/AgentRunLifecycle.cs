@@ -559,23 +559,11 @@ public static class AgentRunServiceExtensions
     public static Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, CancellationToken cancellationToken) =>
         Task.CompletedTask;
 
-    /// <summary>The run-level policy: the requested model and target path must both be allowed.</summary>
-    public static Task<AgentPolicyDecision> EvaluateRunPolicyAsync(this IAgentPolicyControlService policy, AgentRequest request, CancellationToken cancellationToken)
-    {
-        var model = request.ProviderSelection?.ModelId ?? request.ModelSettings?.Default.ModelId;
-        if (!string.IsNullOrWhiteSpace(model))
-        {
-            var decision = policy.EvaluateModel(model);
-            if (!decision.Allowed)
-            {
-                return Task.FromResult(decision);
-            }
-        }
-
-        return Task.FromResult(string.IsNullOrWhiteSpace(request.TargetPath)
+    /// <summary>The run-level policy: the run's target path must not be a restricted one.</summary>
+    public static Task<AgentPolicyDecision> EvaluateRunPolicyAsync(this IAgentPolicyControlService policy, AgentRequest request, CancellationToken cancellationToken) =>
+        Task.FromResult(string.IsNullOrWhiteSpace(request.TargetPath)
             ? new AgentPolicyDecision()
             : policy.EvaluatePath(request.TargetPath!));
-    }
 
     /// <summary>The run's outcome as an awareness state: its final text, status and changed files.</summary>
     public static AgentActionAwarenessState ProjectOutcome(this IActionAwarenessStateProjector projector, string runId, AgentResponse response) =>
