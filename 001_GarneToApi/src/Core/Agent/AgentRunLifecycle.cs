@@ -559,29 +559,24 @@ public static class AgentRunServiceExtensions
     public static Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, CancellationToken cancellationToken) =>
         Task.CompletedTask;
 
-    /// <summary>The run-level policy: the requested model and target path must both be allowed.</summary>
-    public static Task<AgentPolicyDecision> EvaluateRunPolicyAsync(this IAgentPolicyControlService policy, AgentRequest request, CancellationToken cancellationToken)
-    {
-        var model = request.ProviderSelection?.ModelId ?? request.ModelSettings?.Default.ModelId;
-        if (!string.IsNullOrWhiteSpace(model))
-        {
-            var decision = policy.EvaluateModel(model);
-            if (!decision.Allowed)
-            {
-                return Task.FromResult(decision);
-            }
-        }
-
-        return Task.FromResult(string.IsNullOrWhiteSpace(request.TargetPath)
+    /// <summary>The run-level policy: the run's target path must not be a restricted one.</summary>
+    public static Task<AgentPolicyDecision> EvaluateRunPolicyAsync(this IAgentPolicyControlService policy, AgentRequest request, CancellationToken cancellationToken) =>
+        Task.FromResult(string.IsNullOrWhiteSpace(request.TargetPath)
             ? new AgentPolicyDecision()
             : policy.EvaluatePath(request.TargetPath!));
-    }
 
-    /// <summary>Records the run's final text as the outcome of its awareness state.</summary>
-    public static void ProjectOutcome(this IActionAwarenessStateProjector projector, string runId, AgentResponse response) =>
-        RunOutcomes[runId] = response.UserVisibleMessage ?? response.Content;
-
-    internal static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> RunOutcomes = new(StringComparer.Ordinal);
+    /// <summary>The run's outcome as an awareness state: its final text, status and changed files.</summary>
+    public static AgentActionAwarenessState ProjectOutcome(this IActionAwarenessStateProjector projector, string runId, AgentResponse response) =>
+        projector.ApplyExecution(AgentActionAwarenessState.Empty, new AgentActionExecutionResult
+        {
+            ActionId = runId,
+            TaskId = runId,
+            ActionType = AgentActionType.Generate,
+            Status = string.Equals(response.Type, "error", StringComparison.OrdinalIgnoreCase) ? AgentActionStatus.Failed : AgentActionStatus.Succeeded,
+            FailureType = response.FailureType,
+            Message = response.UserVisibleMessage ?? response.Content,
+            ChangedFiles = response.ChangedFiles
+        });
 
     /// <summary>Captures each entry of a multi-entry message as an open note of the session.</summary>
     public static IReadOnlyList<CapturedRequest> Write(this ICapturedRequestLedger ledger, AgentRequest request, string input, Func<AgentStreamEvent, Task>? onStream)
