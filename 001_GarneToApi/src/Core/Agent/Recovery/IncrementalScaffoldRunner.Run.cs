@@ -49,9 +49,18 @@ public sealed partial class IncrementalScaffoldRunner
         ScaffoldTemplateApplyResult? applied = null;
         if (!GeneratesFromScratchForDesign(designDocument) && _templateService is not null)
         {
-            var choice = await SelectTemplateAsync(objective, templateId, appDepth, cancellationToken).ConfigureAwait(false);
+            // A backend-only app with no design starts from the backend starter.
+            var requested = UsesBackendStarterTemplate(modules.Backend && !modules.Frontend, designDocument)
+                ? templateId ?? BackendOnlyTemplateId
+                : templateId;
+            var choice = await SelectTemplateAsync(objective, requested, appDepth, cancellationToken).ConfigureAwait(false);
             if (choice.Template is not null)
             {
+                if (_templateRemoteSync is not null)
+                {
+                    await _templateRemoteSync.EnsureAvailableAsync(choice.Template.Manifest.Id, cancellationToken).ConfigureAwait(false);
+                }
+
                 platformModule = ResolvePlatformModule(platform, choice.Template.Manifest);
                 applied = await ApplyTemplateAsync(run, choice.Template, platformModule, cancellationToken).ConfigureAwait(false);
             }
@@ -66,7 +75,11 @@ public sealed partial class IncrementalScaffoldRunner
         }
 
         run.entitySchema = schema is { IsEmpty: false } ? schema.Render() : null;
-        run.stages = _planner.Plan(objective, appDepth, modules);
+        // Feature stages past the cap are left out of the plan.
+        var features = 0;
+        run.stages = _planner.Plan(objective, appDepth, modules)
+            .Where(stage => !stage.IsFeature || ++features <= MaxFeatureStages)
+            .ToArray();
         var planSteps = _planComposer is null
             ? null
             : await _planComposer.ComposeAsync(objective, cancellationToken, designDocument).ConfigureAwait(false);
@@ -222,6 +235,44 @@ public sealed partial class IncrementalScaffoldRunner
         }
 
         return finalBuild;
+    }
+
+    /// <summary>
+    /// The .NET SDK versions this machine has (`dotnet --list-sdks`), read once per process; empty
+    /// when dotnet is missing or does not answer.
+    /// </summary>
+    private static IReadOnlyList<string> InstalledDotNetSdks()
+    {
+        if (_installedDotNetSdks is not null)
+        {
+            return _installedDotNetSdks;
+        }
+
+        var versions = new List<string>();
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", "--list-sdks")
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            });
+            if (process is not null)
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                if (process.WaitForExit(10_000) && output.Wait(1_000))
+                {
+                    versions.AddRange(output.Result
+                        .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                        .Select(line => line.Split(' ')[0]));
+                }
+            }
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // No dotnet on this machine: no SDK to name.
+        }
+
+        return _installedDotNetSdks = versions;
     }
 
     private static IEnumerable<string> ListWorkspaceFiles(string workspaceRoot)
@@ -382,7 +433,8 @@ public sealed partial class IncrementalScaffoldRunner
                 run.frontendOnly,
                 stage.Component,
                 run.designDocument,
-                run.documentFolders);
+                run.documentFolders,
+                InstalledDotNetSdks());
         }
 
         /// <summary>Why a feature of this half must wait: its half, or the code both share, does not build.</summary>
