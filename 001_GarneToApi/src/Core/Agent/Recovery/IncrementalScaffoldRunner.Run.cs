@@ -128,7 +128,7 @@ public sealed partial class IncrementalScaffoldRunner
             _runResumeStateStore.Clear(sessionId, workspaceRoot);
         }
 
-        return new IncrementalScaffoldReport(run.created.ToArray(), run.stageResults.ToArray(), finalBuild, runCheck, schema?.Authentication);
+        return new IncrementalScaffoldReport(run.created.Distinct(StringComparer.OrdinalIgnoreCase).ToArray(), run.stageResults.ToArray(), finalBuild, runCheck, schema?.Authentication);
     }
 
     private async Task<ScaffoldTemplateApplyResult?> ApplyTemplateAsync(RunScope run, ScaffoldTemplate template, string? platformModule, CancellationToken cancellationToken)
