@@ -4,7 +4,7 @@ namespace GarneTo.Api.Core.Agent.TestGeneration;
 /// What a test-first run knows about test files: whether a path is named like a test, which
 /// suite languages a file can belong to, and which existing test covers a source file.
 /// </summary>
-public sealed class TestFirstGate
+public sealed partial class TestFirstGate
 {
     private static readonly string[] ScriptExtensions = [".ts", ".tsx", ".mts", ".cts", ".js", ".jsx", ".mjs", ".cjs"];
 
