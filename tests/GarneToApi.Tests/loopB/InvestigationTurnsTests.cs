@@ -1,0 +1,94 @@
+using System.Text.Json;
+using GarneTo.Api.Core.Agent;
+using GarneTo.Api.Core.Agent.Memory;
+using GarneTo.Api.Core.Agent.Timeline;
+using GarneTo.Api.Core.Repository;
+using GarneTo.Api.Infrastructure.LLM;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using Xunit;
+
+namespace GarneToApi.Tests.loopB;
+
+public class InvestigationTurnsTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("garneto-turns-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private sealed class NoModels : ILLMProviderFactory
+    {
+        public ILLMProvider Create(bool useLocal) => throw new InvalidOperationException("no model in this test");
+    }
+
+    private LlmInvestigationLoop Loop()
+    {
+        var policyOptions = Options.Create(new AgentPolicyControlOptions());
+        var policy = new AgentPolicyControlService(policyOptions, NullLogger<AgentPolicyControlService>.Instance);
+        var index = new RepositoryIndexService(Options.Create(new RepositoryIndexOptions { RootPath = _root }),
+            NullRepositoryIndexCache.Instance, NullLogger<RepositoryIndexService>.Instance);
+        return new LlmInvestigationLoop(new NoModels(), index, policy, new AgentAuditTrailService(policyOptions, policy),
+            new AgentTimelineService(), new AgentMemoryService(NullLogger<AgentMemoryService>.Instance),
+            NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!);
+    }
+
+    private static JsonElement Args(string json) => JsonDocument.Parse(json).RootElement.Clone();
+
+    private static string Message(string observation) => JsonDocument.Parse(observation).RootElement.GetProperty("message").GetString()!;
+
+    [Fact]
+    public async Task A_read_returns_the_asked_window_and_paths_outside_the_workspace_or_missing_fail()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "src"));
+        File.WriteAllText(Path.Combine(_root, "src", "order.cs"), "class Order\n{\n    int Total;\n}\n");
+        var loop = Loop();
+        var request = new LlmInvestigationRequest { TaskId = "t1", WorkspaceRoot = _root, Objective = "where is the total" };
+
+        var read = await loop.ExecuteReadAsync(new InvestigationReadCall(0, "read_file", Args("""{"path":"src/order.cs","offset":2,"limit":2}""")), request, _root, CancellationToken.None);
+        var outside = await loop.ExecuteReadAsync(new InvestigationReadCall(1, "read_file", Args("""{"path":"../elsewhere.cs"}""")), request, _root, CancellationToken.None);
+        var missing = await loop.ExecuteReadAsync(new InvestigationReadCall(2, "read_file", Args("""{"path":"src/none.cs"}""")), request, _root, CancellationToken.None);
+
+        Assert.True(read.Succeeded);
+        Assert.Contains("lines 2-3 of 4", Message(read.Observation));
+        Assert.Equal("{\n    int Total;", Assert.Single(read.Sections).Content);
+        Assert.False(outside.Succeeded);
+        Assert.Contains("outside the approved workspace root", Message(outside.Observation));
+        Assert.False(missing.Succeeded);
+        Assert.StartsWith("No file exists at 'src/none.cs'", Message(missing.Observation));
+    }
+
+    [Fact]
+    public void Only_a_bare_complaint_with_nothing_to_look_at_is_underspecified()
+    {
+        Assert.True(LlmInvestigationLoop.IsUnderspecifiedObjective("it's broken"));
+        Assert.True(LlmInvestigationLoop.IsUnderspecifiedObjective("please fix the bug"));
+        Assert.False(LlmInvestigationLoop.IsUnderspecifiedObjective("fix the bug in InvoiceTotals"));
+        Assert.False(LlmInvestigationLoop.IsUnderspecifiedObjective("the total should include tax"));
+        Assert.False(LlmInvestigationLoop.IsUnderspecifiedObjective("add a dark mode toggle to the settings page"));
+        Assert.True(LlmInvestigationLoop.IsAnswerInChatObjective("explain the order flow in the chat"));
+        Assert.False(LlmInvestigationLoop.IsAnswerInChatObjective("explain the order flow"));
+    }
+
+    [Fact]
+    public void Route_segments_leave_out_the_ubiquitous_and_parameter_parts()
+    {
+        Assert.Equal(["invoices", "refund"], LlmInvestigationLoop.ExtractDistinctiveRouteSegments("https://shop.test/api/v1/invoices/42/refund?x=1"));
+    }
+
+    [Fact]
+    public void The_sliding_window_keeps_only_the_latest_read_of_a_file_window()
+    {
+        static string Read(string path, int start, string text) => JsonSerializer.Serialize(new
+        {
+            tool = "read_file", succeeded = true, message = "read",
+            output = new { path, startLine = start, numbered = text }
+        });
+        var older = Read("src/a.cs", 1, "old");
+        var other = Read("src/a.cs", 40, "further down");
+        var newer = Read("src/a.cs", 1, "new");
+
+        var window = LlmInvestigationLoop.ApplyObservationSlidingWindow([older, other, newer]);
+
+        Assert.Equal([other, newer], window);
+    }
+}
