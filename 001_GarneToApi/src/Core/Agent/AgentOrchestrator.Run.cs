@@ -39,7 +39,7 @@ public sealed partial class AgentOrchestrator
         _reproducingTest = null!;
 
         var intent = _intentParser.Parse(request);
-        var taskType = request.TaskType ?? _taskTypeResolver.Resolve(request, intent);
+        var taskType = _taskTypeResolver.Resolve(request, intent);
         var scopeDecision = BuildExecutionScopeDecision(
             request.Steps,
             request.TargetPath ?? intent.TargetPath,
@@ -56,7 +56,7 @@ public sealed partial class AgentOrchestrator
             return EnrichResponse(deterministic, scopeDecision, _executionStateService.Complete(sessionId));
         }
 
-        if (taskType == TaskType.Plan || (scopeDecision.RequiresPlan && request.Steps.Count == 0))
+        if (taskType == TaskType.Plan && !IsPlannerBlockedDuringExecution(request))
         {
             var plan = await _planGenerator.GenerateAsync(intent, onStream, cancellationToken);
             plan.TaskId ??= taskId;

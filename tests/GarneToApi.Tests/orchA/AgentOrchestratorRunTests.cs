@@ -1,0 +1,166 @@
+using System.Reflection;
+using System.Text.Json;
+using GarneTo.Api.Contracts;
+using GarneTo.Api.Core.Agent;
+using GarneTo.Api.Core.Agent.Models;
+using GarneTo.Api.Infrastructure.LLM;
+using GarneTo.Api.Infrastructure.LLM.Models;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using Xunit;
+
+namespace GarneToApi.Tests.orchA;
+
+public class AgentOrchestratorRunTests
+{
+    // The model stand-in: each call takes the next reply; a null reply throws.
+    private sealed class ScriptedProvider(params string?[] replies) : ILLMProvider, ILLMProviderFactory
+    {
+        public int Calls { get; private set; }
+
+        public ILLMProvider Create(bool useLocal) => this;
+
+        public Task<LlmProviderResponse> ExecuteAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+        {
+            var reply = replies[Math.Min(Calls++, replies.Length - 1)]
+                ?? throw new InvalidOperationException("provider down");
+            return Task.FromResult(new LlmProviderResponse(JsonDocument.Parse(reply).RootElement.Clone(), reply, 10, 8, 2, "complete"));
+        }
+
+        public IAsyncEnumerable<LlmStreamChunk> ExecuteStreamAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+    }
+
+    private sealed class PlainPromptResolver : IPromptResolver
+    {
+        public StructuredPrompt Resolve(AgentIntent intent, TaskType taskType) => new()
+        {
+            TaskType = taskType,
+            Messages = [new PromptMessage { Role = "user", Content = intent.Objective }]
+        };
+
+        public StructuredPrompt CreateRetryPrompt(AgentIntent intent, TaskType taskType, StructuredPrompt originalPrompt, ExecutionEnvelope failedExecution, ValidationReport report)
+            => Resolve(intent, taskType);
+    }
+
+    private sealed class WorkspaceIndex(string root) : GarneTo.Api.Core.Repository.IRepositoryIndexService
+    {
+        public GarneTo.Api.Contracts.Models.RepositoryIndexSnapshot GetSnapshot() => new() { RootPath = root };
+
+        public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+
+    private sealed class NoRisks : ICodeReviewRiskAnalysisService
+    {
+        public GarneTo.Api.Contracts.Models.CodeReviewSummary Analyze(CodeReviewRequest request) => new();
+    }
+
+    // Collaborators a run of these shapes never calls.
+    public class Unused : DispatchProxy
+    {
+        public static T Of<T>() where T : class => Create<T, Unused>();
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+            => throw new NotSupportedException(targetMethod?.Name);
+    }
+
+    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, string root = "") => new(
+        new IntentParser(),
+        new TaskTypeResolver(),
+        Unused.Of<IAgentScopeResolutionService>(),
+        new AgentExecutionStateService(),
+        Unused.Of<GarneTo.Api.Core.Repository.IFileDiscoveryService>(),
+        Unused.Of<IPlanGenerator>(),
+        Unused.Of<IPlanExecutor>(),
+        new PlainPromptResolver(),
+        new Executor(provider, new ModifyResponseSanitizer(), NullLogger<Executor>.Instance),
+        new Validator(NullLogger<Validator>.Instance),
+        new NoRisks(),
+        Unused.Of<IScopedAutonomousWorkflowEngine>(),
+        Unused.Of<IValidationLoopService>(),
+        Unused.Of<ITestRunner>(),
+        NullLogger<AgentOrchestrator>.Instance,
+        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
+        diffService: new DiffService(
+            new AnchorModificationEngine(new MethodCatalogService()),
+            new EditScopeValidator(Options.Create(new EditScopeValidationOptions())),
+            new MethodCatalogService(),
+            new WorkspaceIndex(root),
+            NullLogger<DiffService>.Instance));
+
+    private static string Workspace()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "orchA-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        File.WriteAllText(Path.Combine(root, "Calc.cs"), "public static class Calc\n{\n    public static int Sum(int a, int b) => a - b;\n}\n");
+        return root;
+    }
+
+    [Fact]
+    public async Task A_question_is_answered_from_the_model_reply()
+    {
+        var provider = new ScriptedProvider("""{"content":"Sum returns a minus b, so it subtracts."}""");
+        var root = Workspace();
+
+        var response = await Orchestrator(provider).RunAsync(new AgentRequest
+        {
+            Input = "What does Sum in Calc.cs return?",
+            Context = new() { WorkspaceRoot = root }
+        });
+
+        Assert.Equal("generate", response.Type);
+        Assert.Contains("subtracts", response.Content);
+        Assert.NotNull(response.TaskId);
+        Assert.Equal(1, provider.Calls);
+    }
+
+    [Fact]
+    public async Task An_edit_is_proposed_as_a_patch_that_waits_for_approval()
+    {
+        var provider = new ScriptedProvider("""{"edits":[{"targetPath":"Calc.cs","search":"    public static int Sum(int a, int b) => a - b;","replace":"    public static int Sum(int a, int b) => a + b;"}]}""");
+        var root = Workspace();
+
+        var response = await Orchestrator(provider, root).RunAsync(new AgentRequest
+        {
+            Input = "Fix Sum in Calc.cs so it adds instead of subtracting",
+            TaskType = TaskType.Modify,
+            TargetPath = "Calc.cs",
+            Context = new() { WorkspaceRoot = root }
+        });
+
+        Assert.Equal("ApprovalRequired", response.Status);
+        var patch = Assert.Single(response.PendingApprovalPatches);
+        Assert.Contains("a + b", patch.ProposedContent);
+        Assert.Contains("a - b", File.ReadAllText(Path.Combine(root, "Calc.cs")));
+    }
+
+    [Fact]
+    public async Task A_run_aimed_at_a_restricted_path_is_vetoed_before_the_model_is_asked()
+    {
+        var provider = new ScriptedProvider((string?)null);
+
+        var response = await Orchestrator(provider).RunAsync(new AgentRequest
+        {
+            Input = "Put the api key into .env",
+            TargetPath = ".env",
+            Context = new() { WorkspaceRoot = Workspace() }
+        });
+
+        Assert.Equal("Failed", response.Status);
+        Assert.Equal("PolicyDenied", response.FailureType);
+        Assert.Equal(0, provider.Calls);
+    }
+
+    [Fact]
+    public async Task Unusable_replies_are_retried_then_the_run_fails_and_a_throwing_model_fails_the_run_without_throwing()
+    {
+        var unusable = new ScriptedProvider("""{"content":""}""");
+        var retried = await Orchestrator(unusable).RunAsync(new AgentRequest { Input = "What does Sum do?" });
+        Assert.Equal("error", retried.Type);
+        Assert.Equal(3, unusable.Calls);
+
+        var down = await Orchestrator(new ScriptedProvider((string?)null)).RunAsync(new AgentRequest { Input = "What does Sum do?" });
+        Assert.Equal("Failed", down.Status);
+        Assert.Equal("OrchestratorEntryGuard", down.FailureStage);
+    }
+}
