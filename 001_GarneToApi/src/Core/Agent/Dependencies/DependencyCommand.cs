@@ -7,4 +7,10 @@ public sealed record DependencyCommand(string FileName, string Arguments, string
     /// it themselves.
     /// </summary>
     public bool SupportsIsolatedRehearsal { get; init; }
+
+    /// <summary>
+    /// The manager's manifest, relative to the project folder, also set by Plan; empty for a manager
+    /// whose manifest has no fixed name (.NET project files).
+    /// </summary>
+    public string Manifest { get; init; } = string.Empty;
 }

@@ -37,7 +37,20 @@ public static class DependencyCommandPlanner
         // other manager keeps the default false.
         return command is null ? null : command with
         {
-            SupportsIsolatedRehearsal = manager is PackageManager.Npm or PackageManager.Yarn or PackageManager.Pnpm or PackageManager.Pip
+            SupportsIsolatedRehearsal = manager is PackageManager.Npm or PackageManager.Yarn or PackageManager.Pnpm or PackageManager.Pip,
+            Manifest = manager switch
+            {
+                PackageManager.Npm or PackageManager.Yarn or PackageManager.Pnpm => "package.json",
+                PackageManager.Pip => "requirements.txt",
+                PackageManager.Poetry => "pyproject.toml",
+                PackageManager.Go => "go.mod",
+                PackageManager.Cargo => "Cargo.toml",
+                PackageManager.Composer => "composer.json",
+                PackageManager.Bundler => "Gemfile",
+                PackageManager.Maven => "pom.xml",
+                PackageManager.Gradle => "build.gradle",
+                _ => string.Empty
+            }
         };
     }
 

@@ -23,6 +23,12 @@ public sealed record DeclaredTestSuite(
     /// directory.
     /// </summary>
     public string Home => ProjectDirectory ?? WorkingDirectory;
+
+    /// <summary>Who the suite's tests belong to; set by <c>RepositoryTestInventory</c>.</summary>
+    public TestOwnershipState Ownership { get; init; }
+
+    /// <summary>The command line that runs the suite, as a proof names it.</summary>
+    public string? VerificationCommand => $"{Command} {Arguments}".Trim();
 }
 
 public static class DeclaredTestSuiteDiscovery

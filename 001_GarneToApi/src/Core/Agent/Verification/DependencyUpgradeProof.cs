@@ -6,6 +6,7 @@ using GarneTo.Api.Core.Agent.Dependencies;
 using GarneTo.Api.Core.Agent.Recovery;
 using GarneTo.Api.Core.Agent.TestGeneration;
 using GarneTo.Contracts.Security;
+using TestVerdict = GarneTo.Api.Core.Agent.TestGeneration.TestSuiteOutcome;
 
 namespace GarneTo.Api.Core.Agent.Verification;
 
@@ -72,15 +73,15 @@ public sealed class DependencyUpgradeProof(IBuildCommandRunner runner)
                 // The manifest hash is read from the real root, not from the sandbox copy.
                 string manifestHash = Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(Path.Combine(root, command.Manifest), deadline).ConfigureAwait(false))).ToLowerInvariant();
                 var result = await new DeclaredTestSuiteRunner(measuredRunner)
-                    .RunAsync(suite, sandbox.Root, root, manifestHash, null, deadline)
+                    .RunAsync(suite, sandbox.Root, deadline)
                     .ConfigureAwait(false);
-                observations.Add(result);
-                if (result.Verdict != TestVerdict.Passed)
+                observations.Add(new { manifestHash, result });
+                if (result.Outcome != TestVerdict.Passed)
                 {
                     // The first suite that does not pass stops the run. Its redacted output
                     // becomes the reason, or the verdict name if that output is blank.
                     return Conclude("refuted", SecretRedactor.Redact(result.Output, 4_000) is var failure && !string.IsNullOrWhiteSpace(failure)
-                        ? failure : result.Verdict.ToString());
+                        ? failure : result.Outcome.ToString());
                 }
             }
             return Conclude("holds");

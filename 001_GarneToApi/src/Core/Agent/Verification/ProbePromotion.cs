@@ -21,3 +21,11 @@ public sealed class ProbePromotionSources
 
 /// <summary>One file a proposed fix writes: its workspace-relative path and its full new content.</summary>
 public sealed record ProbePromotionChange(string TargetPath, string ProposedContent);
+
+/// <summary>
+/// What promoting a probe to a regression test came to: whether the test was added, the reason it
+/// was not, the gate's offer or completion, the fix proof's state, a stale-graph note, the red and
+/// repeat run evidence, and the red-failure judge's disposition.
+/// </summary>
+public sealed record ProbePromotionResult(bool Promoted, string? Reason, object? Promotion = null,
+    string? FixState = null, string? GraphState = null, string? Evidence = null, string? JudgeDisposition = null);
