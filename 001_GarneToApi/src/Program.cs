@@ -413,6 +413,9 @@ internal partial class Program
         builder.Services.AddSingleton<IActionVerificationEngine, ActionVerificationEngine>();
         builder.Services.AddSingleton<IActionAwarenessStateProjector, ActionAwarenessStateProjector>();
         builder.Services.AddSingleton<IAgentRunStateStore, AgentRunStateStore>();
+        builder.Services.AddSingleton<IAgentNarrationService, AgentNarrationService>();
+        builder.Services.AddSingleton<IAgentStatusContextAccessor, AgentStatusContextAccessor>();
+        builder.Services.AddSingleton<IAgentStatusPublisher, AgentStatusPublisher>();
         builder.Services.AddSingleton<IPromptRelationResolver, PromptRelationResolver>();
         builder.Services.AddSingleton<IContextBudgetTracker, ContextBudgetTracker>();
         builder.Services.AddSingleton<IConversationMirror, ProjectConversationMirror>();
