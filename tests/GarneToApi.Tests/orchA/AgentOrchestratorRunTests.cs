@@ -64,7 +64,14 @@ public class AgentOrchestratorRunTests
             => throw new NotSupportedException(targetMethod?.Name);
     }
 
-    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, string root = "") => new(
+    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, string root = "") => Orchestrator(provider, new DiffService(
+        new AnchorModificationEngine(new MethodCatalogService()),
+        new EditScopeValidator(Options.Create(new EditScopeValidationOptions())),
+        new MethodCatalogService(),
+        new WorkspaceIndex(root),
+        NullLogger<DiffService>.Instance));
+
+    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, DiffService diff) => new(
         new IntentParser(),
         new TaskTypeResolver(),
         Unused.Of<IAgentScopeResolutionService>(),
@@ -73,7 +80,7 @@ public class AgentOrchestratorRunTests
         Unused.Of<IPlanGenerator>(),
         Unused.Of<IPlanExecutor>(),
         new PlainPromptResolver(),
-        new Executor(provider, new ModifyResponseSanitizer(), NullLogger<Executor>.Instance),
+        new Executor(provider, new ModifyResponseSanitizer(), diff, NullPatchQualityScoringEngine.Instance, NullLogger<Executor>.Instance),
         new Validator(NullLogger<Validator>.Instance),
         new NoRisks(),
         Unused.Of<IScopedAutonomousWorkflowEngine>(),
@@ -81,12 +88,7 @@ public class AgentOrchestratorRunTests
         Unused.Of<ITestRunner>(),
         NullLogger<AgentOrchestrator>.Instance,
         policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
-        diffService: new DiffService(
-            new AnchorModificationEngine(new MethodCatalogService()),
-            new EditScopeValidator(Options.Create(new EditScopeValidationOptions())),
-            new MethodCatalogService(),
-            new WorkspaceIndex(root),
-            NullLogger<DiffService>.Instance));
+        diffService: diff);
 
     private static string Workspace()
     {
