@@ -41,7 +41,11 @@ public sealed class LocalRunProbe : IScaffoldRunProbe
 
         var port = ScaffoldProbeSupport.FreeLoopbackPort();
         var address = $"http://127.0.0.1:{port}";
-        var startInfo = new ProcessStartInfo(start.Value.Tool, start.Value.Arguments.Replace("{address}", address))
+        var arguments = start.Value.Arguments.Replace("{address}", address);
+        // npm ships as a batch shim on Windows, which only starts through the shell.
+        var startInfo = new ProcessStartInfo(
+            OperatingSystem.IsWindows() && start.Value.Tool == "npm" ? "cmd.exe" : start.Value.Tool,
+            OperatingSystem.IsWindows() && start.Value.Tool == "npm" ? $"/d /s /c \"npm {arguments}\"" : arguments)
         {
             WorkingDirectory = Path.Combine(workspaceRoot, start.Value.Directory),
             RedirectStandardOutput = true,
