@@ -104,8 +104,8 @@ public sealed class IncrementalScaffoldRunnerTests : IDisposable
         ];
         Assert.Equal([true, true, false, false], Enumerable.Range(0, 4).Select(i => IncrementalScaffoldRunner.BackendCheckpointDeferred(stages, i)));
 
-        string[] created = ["web/src/App.jsx", "backend/Api/Program.cs", "backend/Api/Api.csproj", "docker-compose.yml"];
-        Assert.Equal(["web/src/App.jsx", "docker-compose.yml"], IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Frontend, ScaffoldStageKind.Domain));
+        string[] created = ["web/src/App.jsx", "web/src/api/client.js", "backend/Api/Program.cs", "backend/Api/Api.csproj", "docker-compose.yml"];
+        Assert.Equal(["web/src/App.jsx", "web/src/api/client.js", "docker-compose.yml"], IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Frontend, ScaffoldStageKind.Domain));
         Assert.Equal(["backend/Api/Program.cs", "backend/Api/Api.csproj"], IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Backend, ScaffoldStageKind.Domain));
         Assert.Equal(created, IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Frontend, ScaffoldStageKind.Join));
     }

@@ -25,7 +25,9 @@ public sealed partial class IncrementalScaffoldRunner
     private static readonly string[] DependencyScanExcludedDirs =
         ["node_modules", ".git", "dist", "build", "out", "bin", "obj", ".next", ".garneto", ".misato", "coverage", "android"];
 
-    private static readonly string[] BackendFolders = ["backend", "server", "api", "Controllers"];
+    // A top-level folder that holds the API. Deeper down, "api" is usually the front end's own
+    // client layer (src/api/), so only the first segment counts.
+    private static readonly string[] BackendFolders = ["backend", "server", "api"];
 
     private static readonly string[] BackendExtensions = [".cs", ".csproj", ".sln", ".slnx", ".go", ".py", ".java"];
 
@@ -69,7 +71,7 @@ public sealed partial class IncrementalScaffoldRunner
     /// <summary>
     /// A file that runs or configures the API rather than the browser app: .NET, Go, Python or
     /// Java sources and projects, their settings, a Node server entry, or anything under a
-    /// backend/server/api folder.
+    /// top-level backend/server/api folder.
     /// </summary>
     internal static bool IsBackendServerFile(string path)
     {
@@ -84,7 +86,7 @@ public sealed partial class IncrementalScaffoldRunner
         return BackendExtensions.Any(extension => name.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
             || BackendFileNames.Contains(name, StringComparer.OrdinalIgnoreCase)
             || name.StartsWith("appsettings", StringComparison.OrdinalIgnoreCase)
-            || folders.Any(folder => BackendFolders.Contains(folder, StringComparer.OrdinalIgnoreCase));
+            || (folders.Length > 0 && BackendFolders.Contains(folders[0], StringComparer.OrdinalIgnoreCase));
     }
 
     /// <summary>
