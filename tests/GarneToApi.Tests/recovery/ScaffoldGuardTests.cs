@@ -14,7 +14,8 @@ public sealed class ScaffoldGuardTests
         var app = Files(
             ("web/package.json", "{}"),
             ("web/index.html", "<script type=\"module\" src=\"/src/main.tsx\"></script>"),
-            ("web/src/main.tsx", "import App from './App'\nimport '@/lib/api'"),
+            ("web/src/main.tsx", "import App from './App'\nimport '@/lib/api'\nimport { x } from 'utils/format'\nimport React from 'react'"),
+            ("web/src/utils/format.ts", "export const x = 1"),
             ("web/src/App.tsx", "import { Card } from './components'\nconst Page = () => import('./pages/Lazy')"),
             ("web/src/components/index.ts", "export * from './Card'"),
             ("web/src/components/Card.tsx", "export const Card = 1"),

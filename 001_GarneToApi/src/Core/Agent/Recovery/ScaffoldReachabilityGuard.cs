@@ -9,7 +9,7 @@ namespace GarneTo.Api.Core.Agent.Recovery;
 ///
 /// Only script files under a package's src/ folder count, and only for a package whose entry is
 /// known (a script index.html loads, or src/main.* / src/index.*). The import graph is walked from
-/// that entry through relative and "@/" imports. A package that imports by pattern
+/// that entry through relative, "@/" and "~/" imports, and bare names the package's own folders hold. A package that imports by pattern
 /// (import.meta.glob, require.context) is left alone, since its graph cannot be read statically.
 /// </summary>
 public static class ScaffoldReachabilityGuard
@@ -127,7 +127,7 @@ public static class ScaffoldReachabilityGuard
             return ResolveFile(Combine(DirOf(fromFile), specifier), byPath);
         }
 
-        if (specifier.StartsWith("@/", StringComparison.Ordinal))
+        if (specifier.StartsWith("@/", StringComparison.Ordinal) || specifier.StartsWith("~/", StringComparison.Ordinal))
         {
             return ResolveFile(Combine(root, "src/" + specifier[2..]), byPath);
         }
@@ -137,7 +137,9 @@ public static class ScaffoldReachabilityGuard
             return ResolveFile(Combine(root, specifier.TrimStart('/')), byPath);
         }
 
-        return null;
+        // A bare name is a package unless the project resolves it from its own folders
+        // (a baseUrl of src or of the package root).
+        return ResolveFile(Combine(root, "src/" + specifier), byPath) ?? ResolveFile(Combine(root, specifier), byPath);
     }
 
     private static string? ResolveFile(string basePath, Dictionary<string, string> byPath)
