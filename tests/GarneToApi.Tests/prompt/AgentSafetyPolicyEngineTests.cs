@@ -1,6 +1,8 @@
+using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Models;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
@@ -83,5 +85,18 @@ public class AgentSafetyPolicyEngineTests
         Assert.Contains("src/a.cs", tooManyLines.Reason);
 
         Assert.False(Engine.EvaluateRunProgress(["src/a.cs"], new Dictionary<string, int> { ["src/a.cs"] = 5 }, 5, 3, false).Allowed);
+    }
+
+    [Fact]
+    public void The_execution_mode_refuses_a_modify_where_nothing_may_be_applied_and_lets_it_write_where_it_may()
+    {
+        var engine = new ExecutionModePolicyEngine(Options.Create(new ExecutionModePolicyOptions()), NullLogger<ExecutionModePolicyEngine>.Instance);
+        var context = (ExecutionPolicyMode mode, TaskType taskType) =>
+            engine.Resolve(new AgentRequest { Input = "change Add", ExecutionMode = mode }, new AgentScopeDecision(), taskType);
+
+        Assert.False(engine.EvaluateTaskType(context(ExecutionPolicyMode.SuggestOnly, TaskType.Modify), TaskType.Modify).Allowed);
+        Assert.True(engine.EvaluateTaskType(context(ExecutionPolicyMode.RequireApproval, TaskType.Modify), TaskType.Modify).Allowed);
+        Assert.True(context(ExecutionPolicyMode.RequireApproval, TaskType.Modify).Summary.CanWrite);
+        Assert.False(context(ExecutionPolicyMode.RequireApproval, TaskType.Review).Summary.CanWrite);
     }
 }

@@ -67,13 +67,13 @@ public sealed class CodingAgentPolicyGate : ICodingAgentPolicyGate
             return "local-default";
         }
 
-        // Hard edit routing applies only to Validation and Edit; Planning always uses the planner
+        // Hard edit routing applies only to Validate and Modify; Plan always uses the planner
         // model whatever the prompt type, and a null task type falls to the standard model.
         var modelId = taskType switch
         {
-            TaskType.Planning => _modelRoutingOptions.PlannerModel,
-            TaskType.Validation when IsHardPrompt(promptType) => _modelRoutingOptions.HardEditModel,
-            TaskType.Edit when IsHardPrompt(promptType) => _modelRoutingOptions.HardEditModel,
+            TaskType.Plan => _modelRoutingOptions.PlannerModel,
+            TaskType.Validate when IsHardPrompt(promptType) => _modelRoutingOptions.HardEditModel,
+            TaskType.Modify when IsHardPrompt(promptType) => _modelRoutingOptions.HardEditModel,
             _ => _modelRoutingOptions.StandardExecutionModel,
         };
 

@@ -139,14 +139,14 @@ public sealed class ExecutionModePolicyEngine : IExecutionModePolicyEngine
     }
 
     /// <summary>
-    /// Edit, Fix and Refactor are still allowed in PreviewOnly and RequireApproval, because those
+    /// Modify, Fix and Refactor are still allowed in PreviewOnly and RequireApproval, because those
     /// modes produce a preview instead of applying. Create is not checked here.
     /// </summary>
     public AgentSafetyResult EvaluateTaskType(
         ExecutionModePolicyContext context,
         TaskType taskType)
     {
-        var isEditTask = taskType is TaskType.Edit or TaskType.Fix or TaskType.Refactor;
+        var isEditTask = taskType is TaskType.Modify or TaskType.Fix or TaskType.Refactor;
         if (isEditTask
             && !context.Summary.AllowApply
             && context.Summary.Mode is not (ExecutionPolicyMode.PreviewOnly or ExecutionPolicyMode.RequireApproval))
@@ -503,7 +503,7 @@ public sealed class ExecutionModePolicyEngine : IExecutionModePolicyEngine
 
     private static bool IsWriteTask(TaskType taskType)
     {
-        return taskType is TaskType.Edit or TaskType.Create or TaskType.Fix or TaskType.Refactor;
+        return taskType is TaskType.Modify or TaskType.Create or TaskType.Fix or TaskType.Refactor;
     }
 
     /// <summary>

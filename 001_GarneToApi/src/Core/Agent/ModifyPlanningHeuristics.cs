@@ -116,7 +116,7 @@ internal static class ModifyPlanningHeuristics
     {
         if (taskType != Agent.Models.TaskType.Modify)
         {
-            return taskType == Agent.Models.TaskType.Planner ? "planner_task" : "non_modify_task";
+            return taskType == Agent.Models.TaskType.Plan ? "planner_task" : "non_modify_task";
         }
 
         if (!IsTinyDeterministicModify(objective, selection))

@@ -32,9 +32,6 @@ public enum TaskType
     RepoModify,
     MultiFileModify,
     MultiFileEdit,
-    Planning,
-    Planner,
-    Validation,
     BuildSolution,
     None,
     Unknown
