@@ -1,0 +1,35 @@
+using GarneTo.Api.Core.Agent.Documents;
+using Xunit;
+
+namespace GarneToApi.Tests.prompt;
+
+public class DocumentFileToolsTests
+{
+    [Fact]
+    public void A_document_is_created_once_then_grown_and_edited_exactly_and_code_or_outside_paths_are_refused()
+    {
+        var root = Directory.CreateTempSubdirectory("garneto-docs-").FullName;
+        try
+        {
+            Assert.True(DocumentFileTools.Write(root, "docs/design.md", "# Design\nIntro.").Succeeded);
+            Assert.False(DocumentFileTools.Write(root, "docs/design.md", "# Again").Succeeded);
+
+            var appended = DocumentFileTools.Append(root, "docs/design.md", "## Flow\nIntro.");
+            Assert.Equal((2, 5), (appended.LinesAdded, appended.FileLineCount));
+            Assert.Equal("# Design\nIntro.\n\n## Flow\nIntro.", File.ReadAllText(Path.Combine(root, "docs", "design.md")));
+
+            Assert.False(DocumentFileTools.Edit(root, "docs/design.md", "Intro.", "Summary.").Succeeded);
+            var edited = DocumentFileTools.Edit(root, "docs/design.md", "## Flow\nIntro.", "## Flow\nRequests go to the worker.");
+            Assert.Equal((1, 1), (edited.LinesAdded, edited.LinesRemoved));
+
+            Assert.False(DocumentFileTools.Write(root, "src/Program.cs", "class P {}").Succeeded);
+            var outside = $"../{Path.GetFileName(root)}-outside.md";
+            Assert.False(DocumentFileTools.Write(root, outside, "# No").Succeeded);
+            Assert.False(File.Exists(Path.Combine(root, outside)));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+}
