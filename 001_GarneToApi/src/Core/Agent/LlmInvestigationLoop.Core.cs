@@ -96,14 +96,10 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
     /// <summary>
     /// Keeps the newest observations that fit the observation budget; the older ones are folded
     /// into one summary line at the front. The newest MaxObservations are always kept whole.
-    /// Fix and modify runs get the larger share of the context window because the code they read
-    /// is what the change is written from.
     /// </summary>
     private static IReadOnlyList<string> ApplyObservationBudget(IReadOnlyList<string> observations, TaskType taskType)
     {
-        var budgetTokens = taskType is TaskType.Fix or TaskType.Modify or TaskType.BugFix
-            ? MinInvestigationObservationBudgetTokens
-            : MinInvestigationObservationBudgetTokens / 2;
+        var budgetTokens = MinInvestigationObservationBudgetTokens;
         var kept = new List<BudgetedObservation>();
         var used = 0;
         for (var index = observations.Count - 1; index >= 0; index--)
