@@ -4,6 +4,7 @@ using GarneTo.Api.Core.Agent.Memory;
 using GarneTo.Api.Core.Agent.Timeline;
 using GarneTo.Api.Core.Repository;
 using GarneTo.Api.Infrastructure.LLM;
+using GarneTo.Api.Infrastructure.LLM.Models;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -21,13 +22,25 @@ public class InvestigationTurnsTests : IDisposable
         public ILLMProvider Create(bool useLocal) => throw new InvalidOperationException("no model in this test");
     }
 
-    private LlmInvestigationLoop Loop()
+    private sealed class ProseModel : ILLMProvider, ILLMProviderFactory
+    {
+        public ILLMProvider Create(bool useLocal) => this;
+
+        public Task<LlmProviderResponse> ExecuteAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => Task.FromResult(new LlmProviderResponse(default, "Sure - the total is computed in Order.", 10, 8, 2, "complete",
+                Success: false, FailureType: "InvalidJsonResponse"));
+
+        public IAsyncEnumerable<LlmStreamChunk> ExecuteStreamAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+    }
+
+    private LlmInvestigationLoop Loop(ILLMProviderFactory? models = null)
     {
         var policyOptions = Options.Create(new AgentPolicyControlOptions());
         var policy = new AgentPolicyControlService(policyOptions, NullLogger<AgentPolicyControlService>.Instance);
         var index = new RepositoryIndexService(Options.Create(new RepositoryIndexOptions { RootPath = _root }),
             NullRepositoryIndexCache.Instance, NullLogger<RepositoryIndexService>.Instance);
-        return new LlmInvestigationLoop(new NoModels(), index, policy, new AgentAuditTrailService(policyOptions, policy),
+        return new LlmInvestigationLoop(models ?? new NoModels(), index, policy, new AgentAuditTrailService(policyOptions, policy),
             new AgentTimelineService(), new AgentMemoryService(NullLogger<AgentMemoryService>.Instance),
             NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!);
     }
@@ -55,6 +68,16 @@ public class InvestigationTurnsTests : IDisposable
         Assert.Contains("outside the approved workspace root", Message(outside.Observation));
         Assert.False(missing.Succeeded);
         Assert.StartsWith("No file exists at 'src/none.cs'", Message(missing.Observation));
+    }
+
+    [Fact]
+    public async Task A_model_reply_that_is_no_json_ends_the_run_as_a_clarification_request()
+    {
+        var result = await Loop(new ProseModel()).InvestigateAsync(
+            new LlmInvestigationRequest { TaskId = "t2", WorkspaceRoot = _root, Objective = "where is the total" });
+
+        Assert.Equal("clarification_request", result.FinalKind);
+        Assert.Equal("I could not parse the investigation response.", result.FinalContent);
     }
 
     [Fact]

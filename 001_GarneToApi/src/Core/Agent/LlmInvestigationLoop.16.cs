@@ -189,14 +189,20 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
 
         if (!string.IsNullOrWhiteSpace(providerResponse.TextContent))
         {
-            // Non-blank text is expected to hold a JSON document; a root that is an array or
-            // scalar is ignored and the call falls through to the fallback.
-            using var parsed = JsonDocument.Parse(providerResponse.TextContent);
-            if (parsed.RootElement.ValueKind == JsonValueKind.Object)
+            // Non-blank text that holds a JSON object is used; text that is no JSON, or a root
+            // that is an array or scalar, falls through to the fallback.
+            try
             {
-                // Clone is required because the parsed document is disposed when this scope ends,
-                // which would invalidate the un-cloned root element.
-                return (parsed.RootElement.Clone(), correlationId, providerResponse.CurrentUnderstanding, providerResponse.ActionRationale);
+                using var parsed = JsonDocument.Parse(providerResponse.TextContent);
+                if (parsed.RootElement.ValueKind == JsonValueKind.Object)
+                {
+                    // Clone is required because the parsed document is disposed when this scope ends,
+                    // which would invalidate the un-cloned root element.
+                    return (parsed.RootElement.Clone(), correlationId, providerResponse.CurrentUnderstanding, providerResponse.ActionRationale);
+                }
+            }
+            catch (JsonException)
+            {
             }
         }
 
