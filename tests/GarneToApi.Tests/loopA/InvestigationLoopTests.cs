@@ -1,6 +1,10 @@
 using System.Text.Json;
 using GarneTo.Api.Contracts.Models;
+using GarneTo.Api.Contracts;
 using GarneTo.Api.Core.Agent;
+using GarneTo.Api.Core.Agent.Approval;
+using GarneTo.Api.Core.Agent.Tools;
+using GarneTo.Api.Core.Agent.Tools.Shell;
 using GarneTo.Api.Core.Agent.Timeline;
 using GarneTo.Api.Core.Repository;
 using GarneTo.Api.Infrastructure.LLM;
@@ -41,13 +45,29 @@ public class InvestigationLoopTests : IDisposable
         public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 
-    private async Task<(LlmInvestigationResult Result, ScriptedModel Model)> Investigate(params string[] replies)
+    /// <summary>Answers every approval with the same decision and counts the questions.</summary>
+    private sealed class Gate(bool approve) : IActionGate
+    {
+        public int Asked { get; private set; }
+
+        public Task<ActionDecision> RequestAsync(ActionRequest action, AgentRequest request, Func<AgentStreamEvent, Task> onStream, CancellationToken cancellationToken)
+        {
+            Asked++;
+            return Task.FromResult(new ActionDecision(approve, ActionDecisionSource.User, approve ? null : "not now"));
+        }
+    }
+
+    private Task<(LlmInvestigationResult Result, ScriptedModel Model)> Investigate(params string[] replies)
+        => Investigate(null, replies);
+
+    private async Task<(LlmInvestigationResult Result, ScriptedModel Model)> Investigate(IActionGate? gate, params string[] replies)
     {
         var model = new ScriptedModel(replies);
         var loop = new LlmInvestigationLoop(
             model, new Index(_root), NullAgentPolicyControlService.Instance, NullAgentAuditTrailService.Instance,
             new AgentTimelineService(), GarneTo.Api.Core.Agent.Memory.NullAgentMemoryService.Instance,
-            NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!);
+            NullLogger<LlmInvestigationLoop>.Instance, actionGate: gate!,
+            toolExecutionService: new ToolExecutionService([new RunPowerShellCommandTool()]));
         var result = await loop.InvestigateAsync(new LlmInvestigationRequest
         {
             TaskId = "t1",
@@ -87,5 +107,21 @@ public class InvestigationLoopTests : IDisposable
         var (repeated, model) = await Investigate(read, read, read, """{"action":"final","kind":"direct_answer","content":"done"}""");
         Assert.Equal("done", repeated.FinalContent);
         Assert.Contains("already made this exact read_file call", model.Prompts[3]);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task A_command_runs_only_after_the_gate_approves_it(bool approve)
+    {
+        var gate = new Gate(approve);
+        var (result, _) = await Investigate(gate,
+            """{"action":"tool_call","tool":"powershell_command","arguments":{"command":"echo made > made.txt","requires_approval":true}}""",
+            """{"action":"final","kind":"direct_answer","content":"done"}""");
+
+        Assert.Equal(1, gate.Asked);
+        Assert.Equal(approve, File.Exists(Path.Combine(_root, "made.txt")));
+        Assert.Equal(approve ? 1 : 0, result.TerminalExecutionCount);
+        Assert.Equal("done", result.FinalContent);
     }
 }
