@@ -2,6 +2,7 @@ using System.Text.Json;
 using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Memory;
 using GarneTo.Api.Core.Agent.Timeline;
+using GarneTo.Api.Core.Agent.Tools.Shell;
 using GarneTo.Api.Core.Repository;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
@@ -34,7 +35,7 @@ public class InvestigationTurnsTests : IDisposable
             => throw new NotSupportedException();
     }
 
-    private LlmInvestigationLoop Loop(ILLMProviderFactory? models = null)
+    private LlmInvestigationLoop Loop(ILLMProviderFactory? models = null, BackgroundProcessManager? background = null)
     {
         var policyOptions = Options.Create(new AgentPolicyControlOptions());
         var policy = new AgentPolicyControlService(policyOptions, NullLogger<AgentPolicyControlService>.Instance);
@@ -42,7 +43,7 @@ public class InvestigationTurnsTests : IDisposable
             NullRepositoryIndexCache.Instance, NullLogger<RepositoryIndexService>.Instance);
         return new LlmInvestigationLoop(models ?? new NoModels(), index, policy, new AgentAuditTrailService(policyOptions, policy),
             new AgentTimelineService(), new AgentMemoryService(NullLogger<AgentMemoryService>.Instance),
-            NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!);
+            NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!, backgroundProcesses: background);
     }
 
     private static JsonElement Args(string json) => JsonDocument.Parse(json).RootElement.Clone();
@@ -78,6 +79,31 @@ public class InvestigationTurnsTests : IDisposable
 
         Assert.Equal("clarification_request", result.FinalKind);
         Assert.Equal("I could not parse the investigation response.", result.FinalContent);
+    }
+
+    [Fact]
+    public async Task Waiting_on_a_background_command_reports_its_met_criterion_and_only_for_the_task_that_started_it()
+    {
+        var background = new BackgroundProcessManager();
+        var started = background.Start("t3", "echo server ready; sleep 5", _root, successCriteria: "the server says ready", readyPattern: "ready");
+        var loop = Loop(background: background);
+        var wait = Args($$"""{"handle":"{{started.Process!.Handle}}","timeoutSeconds":20}""");
+        try
+        {
+            var own = await loop.ExecuteReadAsync(new InvestigationReadCall(0, "wait_for_background_output", wait),
+                new LlmInvestigationRequest { TaskId = "t3" }, _root, CancellationToken.None);
+            var foreign = await loop.ExecuteReadAsync(new InvestigationReadCall(0, "wait_for_background_output", wait),
+                new LlmInvestigationRequest { TaskId = "other" }, _root, CancellationToken.None);
+
+            Assert.True(own.Succeeded, own.Observation);
+            Assert.Contains("MET THE SUCCESS CRITERIA", Message(own.Observation));
+            Assert.False(foreign.Succeeded);
+            Assert.Contains("belongs to this task", Message(foreign.Observation));
+        }
+        finally
+        {
+            background.StopAllForTask("t3");
+        }
     }
 
     [Fact]

@@ -187,7 +187,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         var timeout = TimeSpan.FromSeconds(Math.Clamp(GetInt(arguments, "timeoutSeconds", MaxDisplayedEntries), 1, 600));
         // A readyPattern in the arguments is resolved against the pattern stored when the process
         // was started.
-        var pattern = ResolveReadyPattern(GetString(arguments, "readyPattern"), process.ReadyPattern);
+        var pattern = ResolveReadyPattern(GetString(arguments, "readyPattern", false), process.ReadyPattern);
         var result = await _backgroundProcesses.WaitForAsync(process, pattern, timeout, cancellationToken).ConfigureAwait(false);
         if (result.Outcome == BackgroundWaitOutcome.Invalid)
             return Fail("wait_for_background_output", result.Error ?? "The wait could not be performed.");
