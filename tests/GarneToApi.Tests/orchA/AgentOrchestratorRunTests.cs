@@ -1,10 +1,14 @@
 using System.Reflection;
 using System.Text.Json;
 using GarneTo.Api.Contracts;
+using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
+using GarneTo.Api.Core.Agent.Interjection;
+using GarneTo.Api.Core.Agent.Patching.Engine;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -115,23 +119,36 @@ public class AgentOrchestratorRunTests
     }
 
     [Fact]
-    public async Task An_edit_is_proposed_as_a_patch_that_waits_for_approval()
+    public async Task An_edit_waits_for_approval_as_a_patch_and_the_approval_writes_it()
     {
         var provider = new ScriptedProvider("""{"edits":[{"targetPath":"Calc.cs","search":"    public static int Sum(int a, int b) => a - b;","replace":"    public static int Sum(int a, int b) => a + b;"}]}""");
         var root = Workspace();
-
-        var response = await Orchestrator(provider, root).RunAsync(new AgentRequest
+        var services = new ServiceCollection()
+            .AddScoped<IAgentOrchestrator>(_ => Orchestrator(provider, root))
+            .AddScoped<IPatchApplicationEngine, PatchApplicationEngine>()
+            .BuildServiceProvider();
+        var runner = new AgentBackgroundTaskRunner(services.GetRequiredService<IServiceScopeFactory>(), new AgentInterjectionQueue(), NullLogger<AgentBackgroundTaskRunner>.Instance);
+        await runner.StartAsync(CancellationToken.None);
+        var queued = runner.Enqueue(new AgentBackgroundTaskRequest
         {
-            Input = "Fix Sum in Calc.cs so it adds instead of subtracting",
-            TaskType = TaskType.Modify,
-            TargetPath = "Calc.cs",
-            Context = new() { WorkspaceRoot = root }
+            SessionId = "s1",
+            AgentRequest = new AgentRequest
+            {
+                Input = "Fix Sum in Calc.cs so it adds instead of subtracting",
+                TaskType = TaskType.Modify,
+                TargetPath = "Calc.cs",
+                Context = new() { WorkspaceRoot = root }
+            }
         });
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await foreach (var _ in runner.StreamEventsAsync(queued.TaskId, timeout.Token)) { }
 
-        Assert.Equal("ApprovalRequired", response.Status);
-        var patch = Assert.Single(response.PendingApprovalPatches);
-        Assert.Contains("a + b", patch.ProposedContent);
+        var waiting = runner.GetState(queued.TaskId)!;
+        Assert.Equal("approvalRequired", waiting.Status);
         Assert.Contains("a - b", File.ReadAllText(Path.Combine(root, "Calc.cs")));
+        Assert.True(runner.TryApprove(queued.TaskId, waiting.Response!.ApprovalId, out var approved, out var reason), reason);
+        Assert.Equal("completed", approved!.Status);
+        Assert.Contains("a + b", File.ReadAllText(Path.Combine(root, "Calc.cs")));
     }
 
     [Fact]
