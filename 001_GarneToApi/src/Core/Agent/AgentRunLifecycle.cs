@@ -36,8 +36,14 @@ public sealed record AgentRunId(string RunId, string CorrelationId);
 
 public static class AgentRunIdGenerator
 {
+    private static readonly AsyncLocal<AgentRunId?> CurrentRun = new();
+
+    /// <summary>The ids of the run the current async flow belongs to.</summary>
+    public static AgentRunId? Current => CurrentRun.Value;
+
     public static AgentRunId Create(AgentRequest request) =>
-        new(string.IsNullOrWhiteSpace(request.OwnerTaskId) ? Guid.NewGuid().ToString("N") : request.OwnerTaskId!,
+        CurrentRun.Value = new(
+            string.IsNullOrWhiteSpace(request.OwnerTaskId) ? Guid.NewGuid().ToString("N") : request.OwnerTaskId!,
             Guid.NewGuid().ToString("N"));
 }
 
@@ -68,38 +74,31 @@ public static class WorkspaceGate
 }
 
 /// <summary>
-/// The request the current async flow executes, with its execution time. With a state service the
-/// run's execution state is completed when the scope ends.
+/// The execution time of one request. With a state service the run's execution state is completed
+/// when the scope ends.
 /// </summary>
 public sealed class ExecutionRequestScope : IDisposable
 {
-    private static readonly AsyncLocal<AgentRequest?> CurrentRequest = new();
-    private readonly AgentRequest? _previous;
     private readonly Stopwatch _timer = Stopwatch.StartNew();
     private readonly IAgentExecutionStateService? _stateService;
     private readonly string? _stateKey;
 
-    private ExecutionRequestScope(AgentRequest request, IAgentExecutionStateService? stateService, string? stateKey)
+    private ExecutionRequestScope(IAgentExecutionStateService? stateService, string? stateKey)
     {
-        _previous = CurrentRequest.Value;
-        CurrentRequest.Value = request;
         _stateService = stateService;
         _stateKey = stateKey;
     }
 
-    public static AgentRequest? Current => CurrentRequest.Value;
-
     public long ElapsedMs => _timer.ElapsedMilliseconds;
 
-    public static ExecutionRequestScope SetRequest(AgentRequest request) => new(request, null, null);
+    public static ExecutionRequestScope SetRequest(AgentRequest request) => new(null, null);
 
     public static ExecutionRequestScope SetRequest(AgentRequest request, IAgentExecutionStateService stateService, string runId) =>
-        new(request, stateService, string.IsNullOrWhiteSpace(request.SessionId) ? runId : request.SessionId);
+        new(stateService, string.IsNullOrWhiteSpace(request.SessionId) ? runId : request.SessionId);
 
     public void Dispose()
     {
         _timer.Stop();
-        CurrentRequest.Value = _previous;
         if (_stateService is not null && _stateKey is not null)
         {
             _stateService.Complete(_stateKey);
@@ -544,7 +543,7 @@ public static class AgentRunServiceExtensions
     public static AgentTimelineEvent RecordTaskSnapshot(this IAgentTimelineService timeline, string prompt) =>
         timeline.Record(new AgentTimelineEvent
         {
-            TaskId = ExecutionRequestScope.Current?.OwnerTaskId ?? string.Empty,
+            TaskId = AgentRunIdGenerator.Current?.RunId ?? string.Empty,
             Stage = "task",
             Type = AgentTimelineEventType.Stage,
             Status = AgentTimelineStatus.Running,
