@@ -35,18 +35,19 @@ public sealed partial class AgentScopeResolutionService(
             return Decision(named, 1.0, taskType);
 
         var workspace = request.Context?.WorkspaceRoot;
-        var matches = Discover(request.Input, workspace);
-        if (matches.Count == 0 && settings.EnableIndexRefreshOnNoMatch)
+        var indexed = Discover(request.Input, workspace);
+        if (indexed is { Count: 0 } && settings.EnableIndexRefreshOnNoMatch)
         {
             index.RefreshAsync().GetAwaiter().GetResult();
-            matches = Discover(request.Input, workspace);
+            indexed = Discover(request.Input, workspace);
         }
+        var matches = indexed ?? [];
 
         var best = matches.Count == 0 ? 0 : matches.Max(match => match.Score);
         var top = matches.Where(match => match.Score >= best).Select(match => match.Path).ToArray();
         var token = FileToken(request.Input, request.PreferredExtension);
         if (!string.IsNullOrWhiteSpace(workspace) && token is not null &&
-            ((matches.Count == 0 && settings.EnablePowerShellFallback) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous)))
+            ((matches.Count == 0 && (settings.EnablePowerShellFallback || indexed is null)) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous)))
         {
             var found = fallback.SearchByToken(token, workspace, settings.PowerShellSearchTimeoutMs);
             logger.LogInformation("Scope file search for {Token}: {Count} candidate(s), reason {Reason}", token, found.Candidates.Count, found.Reason ?? "none");
@@ -93,13 +94,16 @@ public sealed partial class AgentScopeResolutionService(
         ResolvedTaskType = taskType
     };
 
-    /// <summary>The index covers one root; its matches count only when that root is this workspace.</summary>
-    private IReadOnlyList<FileDiscoveryMatch> Discover(string input, string? workspace)
+    /// <summary>
+    /// The index covers one root; when that is not this workspace it can't answer (null), and the
+    /// file-name search is the only source.
+    /// </summary>
+    private IReadOnlyList<FileDiscoveryMatch>? Discover(string input, string? workspace)
     {
         var root = index.GetSnapshot().RootPath;
         if (!string.IsNullOrWhiteSpace(workspace) && !string.IsNullOrWhiteSpace(root) &&
             !string.Equals(Path.GetFullPath(workspace).TrimEnd('/', '\\'), Path.GetFullPath(root).TrimEnd('/', '\\'), StringComparison.OrdinalIgnoreCase))
-            return [];
+            return null;
         return discovery.Discover(input, MaxDiscoveredFiles).Files;
     }
 
