@@ -9,6 +9,7 @@ using GarneTo.Api.Core.Agent.Timeline;
 using GarneTo.Api.Core.Repository;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -63,11 +64,17 @@ public class InvestigationLoopTests : IDisposable
     private async Task<(LlmInvestigationResult Result, ScriptedModel Model)> Investigate(IActionGate? gate, params string[] replies)
     {
         var model = new ScriptedModel(replies);
-        var loop = new LlmInvestigationLoop(
+        // Batched reads run through the loop itself, each in its own scope, as the worker wires it.
+        LlmInvestigationLoop? loop = null;
+        var services = new ServiceCollection()
+            .AddScoped<IInvestigationReadDispatcher>(_ => loop!)
+            .BuildServiceProvider();
+        loop = new LlmInvestigationLoop(
             model, new Index(_root), NullAgentPolicyControlService.Instance, NullAgentAuditTrailService.Instance,
             new AgentTimelineService(), GarneTo.Api.Core.Agent.Memory.NullAgentMemoryService.Instance,
             NullLogger<LlmInvestigationLoop>.Instance, actionGate: gate!,
-            toolExecutionService: new ToolExecutionService([new RunPowerShellCommandTool()]));
+            toolExecutionService: new ToolExecutionService([new RunPowerShellCommandTool()]),
+            readBatchRunner: new InvestigationReadBatchRunner(services.GetRequiredService<IServiceScopeFactory>()));
         var result = await loop.InvestigateAsync(new LlmInvestigationRequest
         {
             TaskId = "t1",
@@ -93,6 +100,22 @@ public class InvestigationLoopTests : IDisposable
         Assert.Contains("src/price.txt", result.Files.Select(file => file.Replace('\\', '/')));
         // The second decision was asked with what the read returned.
         Assert.Contains("price = base * 2", model.Prompts[1]);
+    }
+
+    [Fact]
+    public async Task Independent_reads_asked_for_together_are_all_read_before_the_next_decision()
+    {
+        File.WriteAllText(Path.Combine(_root, "a.txt"), "alpha\n");
+        File.WriteAllText(Path.Combine(_root, "b.txt"), "beta\n");
+
+        var (result, model) = await Investigate(
+            """{"action":"tool_call","tool_calls":[{"tool":"read_file","arguments":{"path":"a.txt"}},{"tool":"read_file","arguments":{"path":"b.txt"}}]}""",
+            """{"action":"final","kind":"direct_answer","content":"both read"}""");
+
+        Assert.Equal(2, result.FileReadCount);
+        Assert.Equal(2, model.Prompts.Count);
+        Assert.Contains("alpha", model.Prompts[1]);
+        Assert.Contains("beta", model.Prompts[1]);
     }
 
     [Fact]
