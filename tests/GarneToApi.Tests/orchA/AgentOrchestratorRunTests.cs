@@ -77,20 +77,24 @@ public class AgentOrchestratorRunTests
         Unused.Of<IPlanGenerator>(),
         Unused.Of<IPlanExecutor>(),
         new PlainPromptResolver(),
-        new Executor(provider, new ModifyResponseSanitizer(), NullLogger<Executor>.Instance),
+        new Executor(
+            provider,
+            new ModifyResponseSanitizer(),
+            new DiffService(
+                new AnchorModificationEngine(new MethodCatalogService()),
+                new EditScopeValidator(Options.Create(new EditScopeValidationOptions())),
+                new MethodCatalogService(),
+                new WorkspaceIndex(root),
+                NullLogger<DiffService>.Instance),
+            NullPatchQualityScoringEngine.Instance,
+            NullLogger<Executor>.Instance),
         new Validator(NullLogger<Validator>.Instance),
         new NoRisks(),
         Unused.Of<IScopedAutonomousWorkflowEngine>(),
         Unused.Of<IValidationLoopService>(),
         Unused.Of<ITestRunner>(),
         NullLogger<AgentOrchestrator>.Instance,
-        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
-        diffService: new DiffService(
-            new AnchorModificationEngine(new MethodCatalogService()),
-            new EditScopeValidator(Options.Create(new EditScopeValidationOptions())),
-            new MethodCatalogService(),
-            new WorkspaceIndex(root),
-            NullLogger<DiffService>.Instance));
+        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance));
 
     private static string Workspace()
     {

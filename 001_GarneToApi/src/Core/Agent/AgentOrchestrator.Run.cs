@@ -11,10 +11,6 @@ namespace GarneTo.Api.Core.Agent;
 // attach steps call.
 public sealed partial class AgentOrchestrator
 {
-    // Turns a modify reply's edits into the unified diff the approval carries. Null when unwired:
-    // the reply's own diff, if any, is used as is.
-    private readonly IDiffService? _diffService;
-
     /// <summary>
     /// One run: parse the intent, resolve the task type and scope, answer deterministically where
     /// possible, plan when a plan is required, otherwise prompt the model and validate its reply,
@@ -119,9 +115,7 @@ public sealed partial class AgentOrchestrator
         for (; attempt < MaxExecutionAttempts; attempt++)
         {
             _executionStateService.Update(sessionId, attempt + 1, isRunning: true);
-            execution = WithGeneratedDiff(
-                await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken),
-                intent);
+            execution = await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken);
             totalTokens += execution.ProviderResponse.TotalTokens;
             promptTokens += execution.ProviderResponse.PromptTokens;
             completionTokens += execution.ProviderResponse.CompletionTokens;
@@ -192,70 +186,6 @@ public sealed partial class AgentOrchestrator
         }
 
         return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
-    }
-
-    /// <summary>
-    /// A modify reply carries edits; the validator judges the diff they make, so the diff is
-    /// generated first. A diff that cannot be made is reported on the result.
-    /// </summary>
-    private ExecutionEnvelope WithGeneratedDiff(ExecutionEnvelope execution, AgentIntent intent)
-    {
-        if (_diffService is null
-            || execution.Result is not ModifyResult { Edits.Count: > 0 } modify
-            || !string.IsNullOrEmpty(modify.Diff))
-        {
-            return execution;
-        }
-
-        ModifyResult result;
-        try
-        {
-            var diff = _diffService.Generate(intent, modify.Edits);
-            result = modify with
-            {
-                Diff = diff.UnifiedDiff,
-                NoChangesDetected = diff.NoChangesDetected,
-                IsPartialUpdate = diff.IsPartialUpdate,
-                PartialUpdateContent = diff.PartialUpdateContent,
-                FallbackRequired = diff.FallbackRequired,
-                FallbackReason = diff.FallbackReason,
-                UsedFullSectionFallback = diff.UsedFullSectionFallback,
-                ExactAnchorMatch = diff.ExactAnchorMatch,
-                AnchorStrategy = diff.AnchorStrategy,
-                AnchorConfidence = diff.AnchorConfidence,
-                TargetMemberName = diff.TargetMemberName,
-                HasStructureMismatch = diff.HasStructureMismatch,
-                HasDuplicatedBlocks = diff.HasDuplicatedBlocks,
-                OriginalLineCount = diff.OriginalLineCount,
-                UpdatedLineCount = diff.UpdatedLineCount,
-                DiffLineCount = diff.DiffLineCount,
-                ChangedOldLineCount = diff.ChangedOldLineCount,
-                ChangedNewLineCount = diff.ChangedNewLineCount,
-                FileLineCount = diff.FileLineCount,
-                Conflict = modify.Conflict ?? diff.Conflict
-            };
-        }
-        catch (InvalidOperationException ex)
-        {
-            result = modify with { DiffGenerationError = ex.Message };
-        }
-
-        return new ExecutionEnvelope
-        {
-            TaskType = execution.TaskType,
-            Attempt = execution.Attempt,
-            ProviderResponse = execution.ProviderResponse,
-            RawPayload = execution.RawPayload,
-            Result = result,
-            ParsedSuccessfully = execution.ParsedSuccessfully,
-            ParseError = execution.ParseError,
-            IsRejected = execution.IsRejected,
-            FailureType = execution.FailureType,
-            FailureMessage = execution.FailureMessage,
-            UserVisibleMessage = execution.UserVisibleMessage,
-            LockedTargetPath = execution.LockedTargetPath,
-            LockedTargetSnippet = execution.LockedTargetSnippet
-        };
     }
 
     /// <summary>Every run has a session: a request without one runs under its run id.</summary>

@@ -449,10 +449,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         GarneTo.Api.Core.Agent.Requests.ICapturedRequestLedger? capturedRequests = null,
         GarneTo.Api.Core.Agent.TestGeneration.IHypothesisReproduction? hypothesisReproduction = null,
         GarneTo.Api.Core.Agent.Approval.TaskInvestigationMemory? taskInvestigations = null,
-        GarneTo.Api.Core.Agent.Verification.IRegressionInvestigationProof? regressionProof = null,
-        IDiffService? diffService = null)
+        GarneTo.Api.Core.Agent.Verification.IRegressionInvestigationProof? regressionProof = null)
     {
-        _diffService = diffService;
         _hypothesisReproduction = hypothesisReproduction;
         _taskInvestigations = taskInvestigations;
         _regressionProof = regressionProof;
