@@ -2,8 +2,10 @@ using System.Text.Json;
 using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Memory;
 using GarneTo.Api.Core.Agent.Timeline;
+using GarneTo.Api.Core.Agent.Tools.Shell;
 using GarneTo.Api.Core.Repository;
 using GarneTo.Api.Infrastructure.LLM;
+using GarneTo.Api.Infrastructure.LLM.Models;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -21,15 +23,27 @@ public class InvestigationTurnsTests : IDisposable
         public ILLMProvider Create(bool useLocal) => throw new InvalidOperationException("no model in this test");
     }
 
-    private LlmInvestigationLoop Loop()
+    private sealed class ProseModel : ILLMProvider, ILLMProviderFactory
+    {
+        public ILLMProvider Create(bool useLocal) => this;
+
+        public Task<LlmProviderResponse> ExecuteAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => Task.FromResult(new LlmProviderResponse(default, "Sure - the total is computed in Order.", 10, 8, 2, "complete",
+                Success: false, FailureType: "InvalidJsonResponse"));
+
+        public IAsyncEnumerable<LlmStreamChunk> ExecuteStreamAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+    }
+
+    private LlmInvestigationLoop Loop(ILLMProviderFactory? models = null, BackgroundProcessManager? background = null)
     {
         var policyOptions = Options.Create(new AgentPolicyControlOptions());
         var policy = new AgentPolicyControlService(policyOptions, NullLogger<AgentPolicyControlService>.Instance);
         var index = new RepositoryIndexService(Options.Create(new RepositoryIndexOptions { RootPath = _root }),
             NullRepositoryIndexCache.Instance, NullLogger<RepositoryIndexService>.Instance);
-        return new LlmInvestigationLoop(new NoModels(), index, policy, new AgentAuditTrailService(policyOptions, policy),
+        return new LlmInvestigationLoop(models ?? new NoModels(), index, policy, new AgentAuditTrailService(policyOptions, policy),
             new AgentTimelineService(), new AgentMemoryService(NullLogger<AgentMemoryService>.Instance),
-            NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!);
+            NullLogger<LlmInvestigationLoop>.Instance, actionGate: null!, backgroundProcesses: background);
     }
 
     private static JsonElement Args(string json) => JsonDocument.Parse(json).RootElement.Clone();
@@ -55,6 +69,41 @@ public class InvestigationTurnsTests : IDisposable
         Assert.Contains("outside the approved workspace root", Message(outside.Observation));
         Assert.False(missing.Succeeded);
         Assert.StartsWith("No file exists at 'src/none.cs'", Message(missing.Observation));
+    }
+
+    [Fact]
+    public async Task A_model_reply_that_is_no_json_ends_the_run_as_a_clarification_request()
+    {
+        var result = await Loop(new ProseModel()).InvestigateAsync(
+            new LlmInvestigationRequest { TaskId = "t2", WorkspaceRoot = _root, Objective = "where is the total" });
+
+        Assert.Equal("clarification_request", result.FinalKind);
+        Assert.Equal("I could not parse the investigation response.", result.FinalContent);
+    }
+
+    [Fact]
+    public async Task Waiting_on_a_background_command_reports_its_met_criterion_and_only_for_the_task_that_started_it()
+    {
+        var background = new BackgroundProcessManager();
+        var started = background.Start("t3", "echo server ready; sleep 5", _root, successCriteria: "the server says ready", readyPattern: "ready");
+        var loop = Loop(background: background);
+        var wait = Args($$"""{"handle":"{{started.Process!.Handle}}","timeoutSeconds":20}""");
+        try
+        {
+            var own = await loop.ExecuteReadAsync(new InvestigationReadCall(0, "wait_for_background_output", wait),
+                new LlmInvestigationRequest { TaskId = "t3" }, _root, CancellationToken.None);
+            var foreign = await loop.ExecuteReadAsync(new InvestigationReadCall(0, "wait_for_background_output", wait),
+                new LlmInvestigationRequest { TaskId = "other" }, _root, CancellationToken.None);
+
+            Assert.True(own.Succeeded, own.Observation);
+            Assert.Contains("MET THE SUCCESS CRITERIA", Message(own.Observation));
+            Assert.False(foreign.Succeeded);
+            Assert.Contains("belongs to this task", Message(foreign.Observation));
+        }
+        finally
+        {
+            background.StopAllForTask("t3");
+        }
     }
 
     [Fact]
