@@ -68,14 +68,7 @@ public class AgentOrchestratorRunTests
             => throw new NotSupportedException(targetMethod?.Name);
     }
 
-    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, string root = "") => Orchestrator(provider, new DiffService(
-        new AnchorModificationEngine(new MethodCatalogService()),
-        new EditScopeValidator(Options.Create(new EditScopeValidationOptions())),
-        new MethodCatalogService(),
-        new WorkspaceIndex(root),
-        NullLogger<DiffService>.Instance));
-
-    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, DiffService diff) => new(
+    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, string root = "") => new(
         new IntentParser(),
         new TaskTypeResolver(),
         Unused.Of<IAgentScopeResolutionService>(),
@@ -84,15 +77,24 @@ public class AgentOrchestratorRunTests
         Unused.Of<IPlanGenerator>(),
         Unused.Of<IPlanExecutor>(),
         new PlainPromptResolver(),
-        new Executor(provider, new ModifyResponseSanitizer(), diff, NullPatchQualityScoringEngine.Instance, NullLogger<Executor>.Instance),
+        new Executor(
+            provider,
+            new ModifyResponseSanitizer(),
+            new DiffService(
+                new AnchorModificationEngine(new MethodCatalogService()),
+                new EditScopeValidator(Options.Create(new EditScopeValidationOptions())),
+                new MethodCatalogService(),
+                new WorkspaceIndex(root),
+                NullLogger<DiffService>.Instance),
+            NullPatchQualityScoringEngine.Instance,
+            NullLogger<Executor>.Instance),
         new Validator(NullLogger<Validator>.Instance),
         new NoRisks(),
         Unused.Of<IScopedAutonomousWorkflowEngine>(),
         Unused.Of<IValidationLoopService>(),
         Unused.Of<ITestRunner>(),
         NullLogger<AgentOrchestrator>.Instance,
-        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
-        diffService: diff);
+        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance));
 
     private static string Workspace()
     {
