@@ -38,7 +38,7 @@ public sealed record WorkerTaskInterjectionRequest(
 
 public sealed record WorkerTaskDecisionRequest(
     [property: JsonPropertyName("approvalId")] string ApprovalId,
-    [property: JsonPropertyName("comment")] string Comment,
+    [property: JsonPropertyName("comment")] string? Comment,
     [property: JsonPropertyName("idempotencyKey")] string IdempotencyKey);
 
 /// <summary>

@@ -9,6 +9,7 @@ using GarneTo.Api.Core.Agent.Interjection;
 using GarneTo.Api.Core.Agent.Observability;
 using GarneTo.Api.Core.Agent.Patching.Engine;
 using GarneTo.Api.Core.Agent.Reporting;
+using GarneTo.Api.Core.Agent.Status;
 using GarneTo.Api.Core.Agent.Usage;
 using GarneTo.Contracts.Reporting;
 
@@ -299,9 +300,16 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
 
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, task.Cancellation.Token);
         using var usageScope = _usage.BeginRun(task.TaskId, trackModelUsage: true);
+        // The run's stages go to the run state under the task's id; run history reads them there.
+        using var scope = _scopeFactory.CreateScope();
+        var status = scope.ServiceProvider.GetRequiredService<IAgentStatusPublisher>();
+        using var statusContext = scope.ServiceProvider.GetRequiredService<IAgentStatusContextAccessor>()
+            .Push(new AgentStatusPublishContext { TaskId = task.TaskId, ConversationId = task.SessionId });
+        using var workspaceScope = scope.ServiceProvider.GetRequiredService<IWorkspaceExecutionContextAccessor>()
+            .BeginScope(task.Request.AgentRequest!.Context?.WorkspaceRoot!);
         try
         {
-            using var scope = _scopeFactory.CreateScope();
+            await status.PublishStageAsync(AgentStage.Received, message: task.Request.AgentRequest!.Input, cancellationToken: linked.Token).ConfigureAwait(false);
             var orchestrator = scope.ServiceProvider.GetRequiredService<IAgentOrchestrator>();
             var response = await orchestrator.RunAsync(
                 task.Request.AgentRequest!,
@@ -325,6 +333,9 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
         finally
         {
+            await status.PublishStageAsync(
+                task.Status switch { Completed => AgentStage.Completed, Cancelled => AgentStage.Cancelled, ApprovalRequired or ClarificationRequired => AgentStage.WaitingForApproval, _ => AgentStage.Failed },
+                message: task.Request.AgentRequest!.Input, isTerminal: true).ConfigureAwait(false);
             _trace?.WriteUsage(task.TaskId, _usage.GetUsage(task.TaskId), task.Status);
         }
     }

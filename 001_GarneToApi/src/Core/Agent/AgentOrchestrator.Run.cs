@@ -36,13 +36,11 @@ public sealed partial class AgentOrchestrator
 
         var intent = _intentParser.Parse(request);
         var taskType = _taskTypeResolver.Resolve(request, intent);
-        var scopeDecision = BuildExecutionScopeDecision(
-            request.Steps,
-            request.TargetPath ?? intent.TargetPath,
-            request.RelevantSections.Concat(intent.RelevantSections).ToArray(),
-            taskType,
-            intent.Objective,
-            request.Context.IdeAction?.Selection);
+        // A write task the client scoped no file for falls through to the workspace scope resolver.
+        var scopeDecision = ResolveExecutionScopeOrDiscoverAsync(
+            request, intent, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), taskType, isExecutionMode: true).ScopeDecision;
+        // The write then targets its one scoped file.
+        intent = IsWriteTask(taskType) ? BuildExecutionIntent(intent, scopeDecision.Files) : intent;
         _auditTrailService.Record(sessionId, AgentAuditEventTypes.ScopeResolved, scopeDecision.Files, $"Task type {taskType}.");
 
         var deterministic = await TryRunDeterministicExecutionAsync(request, intent, scopeDecision, taskType, cancellationToken);

@@ -5,7 +5,8 @@ using GarneTo.Api.Contracts.Models;
 namespace GarneTo.Api.Core.Repository;
 
 /// <summary>
-/// Indexes the files under RepositoryIndex:RootPath (else the current directory): each file's type,
+/// Indexes the files of the workspace the asking run works in (else RepositoryIndex:RootPath, else the
+/// current directory): each file's type,
 /// declared symbols and imports, and the import edges between indexed files. Unchanged files are read
 /// back from the cache by their mtime. Refreshed at start and then every minute.
 /// </summary>
@@ -25,13 +26,17 @@ public sealed partial class RepositoryIndexService : BackgroundService, IReposit
     private readonly RepositoryIndexOptions _options;
     private readonly IRepositoryIndexCache _cache;
     private readonly ILogger<RepositoryIndexService> _logger;
+    private readonly GarneTo.Api.Core.Agent.IWorkspaceExecutionContextAccessor? _workspaces;
     private RepositoryIndexSnapshot _snapshot = new();
+    private string? _workspaceRoot;
 
     public RepositoryIndexService(
         IOptions<RepositoryIndexOptions> options,
         IRepositoryIndexCache cache,
-        ILogger<RepositoryIndexService> logger)
+        ILogger<RepositoryIndexService> logger,
+        GarneTo.Api.Core.Agent.IWorkspaceExecutionContextAccessor? workspaces = null)
     {
+        _workspaces = workspaces;
         _options = options.Value;
         _cache = cache;
         _logger = logger;
@@ -42,13 +47,25 @@ public sealed partial class RepositoryIndexService : BackgroundService, IReposit
         RepositoryIndexFileEntry File,
         IReadOnlyList<RepositoryGraphSymbolEntry> Symbols);
 
-    public RepositoryIndexSnapshot GetSnapshot() => Volatile.Read(ref _snapshot);
+    public RepositoryIndexSnapshot GetSnapshot()
+    {
+        // A run in another workspace than the one indexed has its workspace indexed first.
+        var workspace = _workspaces?.CurrentWorkspaceRoot;
+        if (!string.IsNullOrWhiteSpace(workspace) &&
+            !string.Equals(Path.GetFullPath(workspace), Volatile.Read(ref _snapshot).RootPath, StringComparison.OrdinalIgnoreCase))
+        {
+            _workspaceRoot = Path.GetFullPath(workspace);
+            RefreshAsync().GetAwaiter().GetResult();
+        }
+
+        return Volatile.Read(ref _snapshot);
+    }
 
     public Task RefreshAsync(CancellationToken cancellationToken = default)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, _options.SnapshotRefreshTimeoutSeconds)));
-        var root = Path.GetFullPath(string.IsNullOrWhiteSpace(_options.RootPath) ? Directory.GetCurrentDirectory() : _options.RootPath);
+        var root = _workspaceRoot ?? Path.GetFullPath(string.IsNullOrWhiteSpace(_options.RootPath) ? Directory.GetCurrentDirectory() : _options.RootPath);
         var artifacts = new List<RepositoryIndexedFileGraphArtifact>();
         foreach (var path in EnumerateFiles(root))
         {
