@@ -163,6 +163,11 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
 
         using var scope = _scopeFactory.CreateScope();
         var engine = scope.ServiceProvider.GetRequiredService<IPatchApplicationEngine>();
+        // The files are checkpointed before the approved patches land and marked as the agent's once
+        // written, so the task's rollback restores them.
+        var checkpoints = scope.ServiceProvider.GetRequiredService<GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager>();
+        var paths = response.PendingApprovalPatches.Select(patch => Path.GetFullPath(Path.Combine(patch.WorkspaceRoot ?? string.Empty, patch.TargetPath))).ToArray();
+        checkpoints.CreateCheckpoint(taskId, paths);
         var changed = new List<string>();
         foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
         {
@@ -182,17 +187,20 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             {
                 reason = string.IsNullOrWhiteSpace(result.FailureMessage) ? "Failed to apply approved patch." : result.FailureMessage;
                 task.Finish(Blocked, "approval_apply_failed", reason, response);
+                PublishEnd(task);
                 state = task.Snapshot();
                 return true;
             }
 
             changed.AddRange(result.ChangedFiles.Count > 0 ? result.ChangedFiles : [patch.TargetPath]);
+            if (File.Exists(paths[index])) checkpoints.MarkAgentChangedFile(taskId, paths[index], File.ReadAllText(paths[index]));
         }
 
         response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         response.PendingApprovalPatches = [];
         response.Status = "Completed";
         task.Finish(Completed, "approval applied", null, response);
+        PublishEnd(task);
         state = task.Snapshot();
         return true;
     }
@@ -205,6 +213,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
 
         task!.Finish(Cancelled, "approval rejected", null, task.Response);
+        PublishEnd(task);
         state = task.Snapshot();
         return true;
     }
@@ -333,11 +342,23 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
         finally
         {
-            await status.PublishStageAsync(
-                task.Status switch { Completed => AgentStage.Completed, Cancelled => AgentStage.Cancelled, ApprovalRequired or ClarificationRequired => AgentStage.WaitingForApproval, _ => AgentStage.Failed },
-                message: task.Request.AgentRequest!.Input, isTerminal: true).ConfigureAwait(false);
+            PublishEnd(task);
             _trace?.WriteUsage(task.TaskId, _usage.GetUsage(task.TaskId), task.Status);
         }
+    }
+
+    /// <summary>Records where the task ended (a run, an approval or a rejection) in the run state that run history reads.</summary>
+    private void PublishEnd(TrackedTask task)
+    {
+        using var scope = _scopeFactory.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IAgentStatusPublisher>().PublishAsync(new AgentStatusEvent
+        {
+            TaskId = task.TaskId,
+            ConversationId = task.SessionId,
+            Stage = task.Status switch { Completed => AgentStage.Completed, Cancelled => AgentStage.Cancelled, ApprovalRequired or ClarificationRequired => AgentStage.WaitingForApproval, _ => AgentStage.Failed },
+            Message = task.Request.AgentRequest!.Input,
+            IsTerminal = true
+        }).GetAwaiter().GetResult();
     }
 
     /// <summary>Maps the run's response status to the task status, in the task routes' camelCase.</summary>
