@@ -359,6 +359,14 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             Message = task.Request.AgentRequest!.Input,
             IsTerminal = true
         }).GetAwaiter().GetResult();
+        // The run's verdict joins its conversation's log, where the run's details are read back.
+        var workspaceRoot = task.Request.AgentRequest!.Context?.WorkspaceRoot;
+        if (scope.ServiceProvider.GetRequiredService<ISessionContextKeyResolver>().Resolve(task.SessionId, workspaceRoot) is { } key)
+        {
+            scope.ServiceProvider.GetRequiredService<Persistence.IConversationLog>().Append(new Persistence.ConversationEntryDraft(
+                key, Persistence.ConversationEntryKind.TaskOutcome, "assistant", task.Response?.Content ?? task.Status,
+                TaskId: task.TaskId, SessionId: task.SessionId, WorkspaceRoot: workspaceRoot));
+        }
     }
 
     /// <summary>Maps the run's response status to the task status, in the task routes' camelCase.</summary>
