@@ -72,6 +72,20 @@ public class InvestigationTurnsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_search_without_a_path_covers_the_workspace_and_describes_the_name_it_found()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "src"));
+        File.WriteAllText(Path.Combine(_root, "src", "order.cs"), "class Order\n{\n    int Total;\n}\n");
+
+        var search = await Loop().ExecuteReadAsync(new InvestigationReadCall(0, "search_files", Args("""{"pattern":"Total"}""")),
+            new LlmInvestigationRequest { TaskId = "t4", WorkspaceRoot = _root }, _root, CancellationToken.None);
+
+        Assert.True(search.Succeeded, search.Observation);
+        Assert.StartsWith("Found 1 match(es).", Message(search.Observation));
+        Assert.Equal(["src/order.cs"], search.Files.Select(file => file.Replace('\\', '/')));
+    }
+
+    [Fact]
     public async Task A_model_reply_that_is_no_json_ends_the_run_as_a_clarification_request()
     {
         var result = await Loop(new ProseModel()).InvestigateAsync(

@@ -26,7 +26,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 Array.Empty<string>());
         }
 
-        var relativePath = GetString(arguments, "path");
+        var relativePath = GetString(arguments, "path", false);
         var recursive = GetBoolean(arguments, "recursive", defaultValue: true);
         var root = ResolveWorkspacePath(workspaceRoot, string.IsNullOrWhiteSpace(relativePath) ? "." : relativePath, mustExist: false);
 
@@ -498,8 +498,8 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         string workspaceRoot,
         JsonElement arguments)
     {
-        var pathFilter = GetString(arguments, "path");
-        var query = GetString(arguments, "query");
+        var pathFilter = GetString(arguments, "path", false);
+        var query = GetString(arguments, "query", false);
         if (!string.IsNullOrWhiteSpace(pathFilter))
         {
             // The result is thrown away. The call is made for the checks ResolveWorkspacePath

@@ -330,7 +330,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IInves
         // The enrichment is read dynamically, so a missing member fails at run time rather than at
         // compile time.
         dynamic facts = enrichment;
-        dynamic declaration = facts.declaration;
+        dynamic declaration = facts.target;
         if (declaration is null)
         {
             // Nothing declares it: only the places that mention it are passed on.
@@ -342,18 +342,18 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IInves
                 false,
                 0,
                 (string)facts.vocabulary,
-                (string[])facts.declaredAt);
+                (string[])facts.declared_at);
         }
 
         // The declaredAt list is not passed on here, because a resolved declaration already names
         // its single site.
         return SymbolFactsSentence(
             (string)declaration.path,
-            (int)declaration.startLine,
-            (int)declaration.endLine,
+            (int)declaration.line,
+            (int)declaration.end_line,
             (bool)declaration.corroborated,
-            (bool)declaration.holdsAValue,
-            ((object[])facts.writes).Length,
+            (bool)declaration.is_data,
+            ((object[])facts.assignments).Length,
             (string)facts.vocabulary);
     }
 
