@@ -165,9 +165,9 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         var engine = scope.ServiceProvider.GetRequiredService<IPatchApplicationEngine>();
         // The files are checkpointed before the approved patches land and marked as the agent's once
         // written, so the task's rollback restores them.
-        var checkpoints = scope.ServiceProvider.GetRequiredService<GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager>();
+        var checkpoints = scope.ServiceProvider.GetService<GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager>();
         var paths = response.PendingApprovalPatches.Select(patch => Path.GetFullPath(Path.Combine(patch.WorkspaceRoot ?? string.Empty, patch.TargetPath))).ToArray();
-        checkpoints.CreateCheckpoint(taskId, paths);
+        checkpoints?.CreateCheckpoint(taskId, paths);
         var changed = new List<string>();
         foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
         {
@@ -193,7 +193,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             }
 
             changed.AddRange(result.ChangedFiles.Count > 0 ? result.ChangedFiles : [patch.TargetPath]);
-            if (File.Exists(paths[index])) checkpoints.MarkAgentChangedFile(taskId, paths[index], File.ReadAllText(paths[index]));
+            if (File.Exists(paths[index])) checkpoints?.MarkAgentChangedFile(taskId, paths[index], File.ReadAllText(paths[index]));
         }
 
         response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
@@ -311,11 +311,11 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         using var usageScope = _usage.BeginRun(task.TaskId, trackModelUsage: true);
         // The run's stages go to the run state under the task's id; run history reads them there.
         using var scope = _scopeFactory.CreateScope();
-        var status = scope.ServiceProvider.GetRequiredService<IAgentStatusPublisher>();
-        using var statusContext = scope.ServiceProvider.GetRequiredService<IAgentStatusContextAccessor>()
-            .Push(new AgentStatusPublishContext { TaskId = task.TaskId, ConversationId = task.SessionId });
-        using var workspaceScope = scope.ServiceProvider.GetRequiredService<IWorkspaceExecutionContextAccessor>()
-            .BeginScope(task.Request.AgentRequest!.Context?.WorkspaceRoot!);
+        var status = scope.ServiceProvider.GetService<IAgentStatusPublisher>() ?? NullAgentStatusPublisher.Instance;
+        using var statusContext = scope.ServiceProvider.GetService<IAgentStatusContextAccessor>()
+            ?.Push(new AgentStatusPublishContext { TaskId = task.TaskId, ConversationId = task.SessionId });
+        using var workspaceScope = scope.ServiceProvider.GetService<IWorkspaceExecutionContextAccessor>()
+            ?.BeginScope(task.Request.AgentRequest!.Context?.WorkspaceRoot!);
         try
         {
             await status.PublishStageAsync(AgentStage.Received, message: task.Request.AgentRequest!.Input, cancellationToken: linked.Token).ConfigureAwait(false);
@@ -351,7 +351,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
     private void PublishEnd(TrackedTask task)
     {
         using var scope = _scopeFactory.CreateScope();
-        scope.ServiceProvider.GetRequiredService<IAgentStatusPublisher>().PublishAsync(new AgentStatusEvent
+        (scope.ServiceProvider.GetService<IAgentStatusPublisher>() ?? NullAgentStatusPublisher.Instance).PublishAsync(new AgentStatusEvent
         {
             TaskId = task.TaskId,
             ConversationId = task.SessionId,
@@ -361,9 +361,10 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }).GetAwaiter().GetResult();
         // The run's verdict joins its conversation's log, where the run's details are read back.
         var workspaceRoot = task.Request.AgentRequest!.Context?.WorkspaceRoot;
-        if (scope.ServiceProvider.GetRequiredService<ISessionContextKeyResolver>().Resolve(task.SessionId, workspaceRoot) is { } key)
+        if (scope.ServiceProvider.GetService<Persistence.IConversationLog>() is { } log &&
+            scope.ServiceProvider.GetService<ISessionContextKeyResolver>()?.Resolve(task.SessionId, workspaceRoot) is { } key)
         {
-            scope.ServiceProvider.GetRequiredService<Persistence.IConversationLog>().Append(new Persistence.ConversationEntryDraft(
+            log.Append(new Persistence.ConversationEntryDraft(
                 key, Persistence.ConversationEntryKind.TaskOutcome, "assistant", task.Response?.Content ?? task.Status,
                 TaskId: task.TaskId, SessionId: task.SessionId, WorkspaceRoot: workspaceRoot));
         }
