@@ -199,6 +199,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         response.PendingApprovalPatches = [];
         response.Status = "Completed";
+        response.Content = "Approved changes were applied to " + string.Join(", ", response.ChangedFiles) + ".";
         task.Finish(Completed, "approval applied", null, response);
         PublishEnd(task);
         state = task.Snapshot();
