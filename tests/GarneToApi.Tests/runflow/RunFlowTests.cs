@@ -74,6 +74,20 @@ public class RunFlowTests
     }
 
     [Fact]
+    public void The_repository_index_follows_the_workspace_of_the_run_asking()
+    {
+        var root = Workspace();
+        var workspaces = new WorkspaceExecutionContextAccessor();
+        var index = new GarneTo.Api.Core.Repository.RepositoryIndexService(
+            Options.Create(new GarneTo.Api.Core.Repository.RepositoryIndexOptions { RootPath = Path.GetTempPath() }),
+            GarneTo.Api.Core.Repository.NullRepositoryIndexCache.Instance, NullLogger<GarneTo.Api.Core.Repository.RepositoryIndexService>.Instance, workspaces);
+
+        using var _ = workspaces.BeginScope(root);
+
+        Assert.Equal(["calc.py"], index.GetSnapshot().Files.Select(file => file.Path));
+    }
+
+    [Fact]
     public async Task An_approved_edit_is_listed_in_run_history_and_the_task_rollback_restores_the_file()
     {
         var root = Workspace();
