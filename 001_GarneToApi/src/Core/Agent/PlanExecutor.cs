@@ -6,14 +6,13 @@ namespace GarneTo.Api.Core.Agent;
 
 /// <summary>
 /// Runs plan steps in order: each step's instruction becomes an intent for its target file, the
-/// prompt for its action goes to the model, and modify edits become a diff. Nothing is written
+/// prompt for its action goes to the model, whose modify edits come back as a diff. Nothing is written
 /// here: changed files come back as diffs that need explicit review, and the approval flow applies
 /// them. A step the policy keeps out of scope, or one the model fails, stops the run.
 /// </summary>
 public sealed class PlanExecutor(
     IPromptResolver promptResolver,
     IAgentExecutor executor,
-    IDiffService diffService,
     ILogger<PlanExecutor> logger) : IPlanExecutor
 {
     public async Task<AgentResponse> ExecuteAsync(
@@ -66,7 +65,7 @@ public sealed class PlanExecutor(
                 break;
             }
 
-            results.Add(envelope.Result is ModifyResult modify ? ModifyStep(intent, modify, action, step.Description) : new PlanStepResult
+            results.Add(envelope.Result is ModifyResult modify ? ModifyStep(target, modify, action, step.Description) : new PlanStepResult
             {
                 Type = taskType.ToString().ToLowerInvariant(),
                 Action = action,
@@ -96,23 +95,20 @@ public sealed class PlanExecutor(
         };
     }
 
-    private PlanStepResult ModifyStep(AgentIntent intent, ModifyResult modify, string action, string description)
+    /// <summary>The executor has already turned the step's edits into its diff.</summary>
+    private static PlanStepResult ModifyStep(string? target, ModifyResult modify, string action, string description) => new()
     {
-        var diff = diffService.Generate(intent, modify.Edits);
-        return new PlanStepResult
-        {
-            Type = "modify",
-            Action = action,
-            TargetPath = intent.TargetPath,
-            Description = description,
-            Content = diff.NoChangesDetected ? ("No changes were necessary. " + modify.NoChangeReason).Trim() : diff.UnifiedDiff,
-            Diff = diff.NoChangesDetected ? null : diff.UnifiedDiff,
-            ChangedOldLineCount = diff.ChangedOldLineCount,
-            ChangedNewLineCount = diff.ChangedNewLineCount,
-            NoChangesDetected = diff.NoChangesDetected,
-            RequiresExplicitReview = !diff.NoChangesDetected
-        };
-    }
+        Type = "modify",
+        Action = action,
+        TargetPath = target,
+        Description = description,
+        Content = modify.NoChangesDetected ? ("No changes were necessary. " + modify.NoChangeReason).Trim() : modify.Diff,
+        Diff = modify.NoChangesDetected ? null : modify.Diff,
+        ChangedOldLineCount = modify.ChangedOldLineCount,
+        ChangedNewLineCount = modify.ChangedNewLineCount,
+        NoChangesDetected = modify.NoChangesDetected,
+        RequiresExplicitReview = !modify.NoChangesDetected
+    };
 
     private static string FirstNonBlank(params string?[] values) =>
         values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim() ?? string.Empty;
