@@ -4,8 +4,8 @@ using GarneTo.Api.Contracts;
 namespace GarneTo.Api.Contracts.Models;
 
 /// <summary>
-/// Settable properties for request binding. ProviderSelection has no initializer, so it falls to
-/// the enum's zero member when absent.
+/// Settable properties for request binding. ProviderSelection may be left out: the run's provider
+/// is used then.
 /// </summary>
 public sealed class InlineSuggestionRequest
 {
@@ -25,7 +25,7 @@ public sealed class InlineSuggestionRequest
     public bool UseLocal { get; set; }
 
     [JsonPropertyName("providerSelection")]
-    public AgentProviderSelection ProviderSelection { get; set; }
+    public AgentProviderSelection? ProviderSelection { get; set; }
 }
 
 /// <summary>

@@ -167,7 +167,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         // written, so the task's rollback restores them.
         var checkpoints = scope.ServiceProvider.GetService<GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager>();
         var paths = response.PendingApprovalPatches.Select(patch => Path.GetFullPath(Path.Combine(patch.WorkspaceRoot ?? string.Empty, patch.TargetPath))).ToArray();
-        checkpoints?.CreateCheckpoint(taskId, paths);
+        var checkpoint = checkpoints?.CreateCheckpoint(taskId, paths);
         var changed = new List<string>();
         foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
         {
@@ -197,6 +197,15 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
 
         response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        // The checkpoint joins the run state, where run history and the checkpoint history read it.
+        if (checkpoint is not null)
+        {
+            scope.ServiceProvider.GetService<IAgentRunStateStore>()?.RecordCheckpoint(taskId, new AgentCheckpointSummary
+            {
+                CheckpointId = checkpoint.CheckpointId, TaskId = taskId, ChangedFiles = response.ChangedFiles, Timestamp = checkpoint.CreatedAt,
+                Message = scope.ServiceProvider.GetService<IAgentNarrationService>()?.DescribeCheckpoint(checkpoint.CheckpointId, response.ChangedFiles)
+            });
+        }
         response.PendingApprovalPatches = [];
         response.Status = "Completed";
         response.Content = "Approved changes were applied to " + string.Join(", ", response.ChangedFiles) + ".";
