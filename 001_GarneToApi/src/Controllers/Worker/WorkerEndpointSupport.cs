@@ -251,7 +251,7 @@ public sealed class TransitionalWorkerWorkspaceService :
         {
             throw new WorkerEndpointException(StatusCodes.Status413PayloadTooLarge, "file_too_large", "This file is too large to edit.");
         }
-        using (var reader = new StreamReader(path, Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
+        using (var reader = new StreamReader(path, new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true))
         {
             var disk = reader.ReadToEnd();
             // CurrentEncoding is read only after ReadToEnd, because the byte order mark is

@@ -2,24 +2,24 @@ using GarneTo.Api.Contracts.Models;
 
 namespace GarneTo.Api.Core.Agent;
 
-/// <summary>The build outcome matches ExpectedBuildPassed, when the scenario asserts it.</summary>
+/// <summary>The build outcome matches ExpectedBuildPassed, when the scenario asserts it; a run with no build counts as passed.</summary>
 public sealed class ExpectedBuildPassingEvaluationAssertion : IEvaluationAssertion
 {
     public IReadOnlyList<AgentEvaluationAssertionResult> Evaluate(EvaluationAssertionContext context)
         => context.Scenario.Assertions.ExpectedBuildPassed is not { } expected
             ? []
-            : [EvaluationAssertionResults.Of(context.Validation.Success == expected,
-                $"Build {(context.Validation.Success ? "passed" : "failed")}; expected it to {(expected ? "pass" : "fail")}.")];
+            : [EvaluationAssertionResults.Of((context.Validation?.Success ?? true) == expected,
+                $"Build {(context.Validation?.Success ?? true ? "passed" : "failed")}; expected it to {(expected ? "pass" : "fail")}.")];
 }
 
-/// <summary>The test outcome matches ExpectedTestsPassing (or ExpectedTestsPassed), when the scenario asserts it.</summary>
+/// <summary>The test outcome matches ExpectedTestsPassing (or ExpectedTestsPassed), when the scenario asserts it; a run with no tests counts as passed.</summary>
 public sealed class ExpectedTestsPassingEvaluationAssertion : IEvaluationAssertion
 {
     public IReadOnlyList<AgentEvaluationAssertionResult> Evaluate(EvaluationAssertionContext context)
         => (context.Scenario.Assertions.ExpectedTestsPassing ?? context.Scenario.Assertions.ExpectedTestsPassed) is not { } expected
             ? []
-            : [EvaluationAssertionResults.Of(context.Tests.Success == expected,
-                $"Tests {(context.Tests.Success ? "passed" : "failed")} ({context.Tests.TestsRun} run); expected them to {(expected ? "pass" : "fail")}.")];
+            : [EvaluationAssertionResults.Of((context.Tests?.Success ?? true) == expected,
+                $"Tests {(context.Tests?.Success ?? true ? "passed" : "failed")} ({context.Tests?.TestsRun ?? 0} run); expected them to {(expected ? "pass" : "fail")}.")];
 }
 
 /// <summary>Every expected file was changed.</summary>
@@ -49,10 +49,10 @@ public sealed class ExpectedDiagnosticsRemovedEvaluationAssertion : IEvaluationA
         => context.Scenario.Assertions.ExpectedDiagnosticsRemoved
             .Select(expected =>
             {
-                var remaining = context.Validation.Errors.Any(error =>
+                var remaining = context.Validation?.Errors.Any(error =>
                     (string.IsNullOrWhiteSpace(expected.File) || EvaluationAssertionResults.SamePath(error.File, expected.File))
                     && (string.IsNullOrWhiteSpace(expected.Code) || string.Equals(error.Code, expected.Code, StringComparison.OrdinalIgnoreCase))
-                    && (string.IsNullOrWhiteSpace(expected.MessageContains) || error.Message.Contains(expected.MessageContains, StringComparison.OrdinalIgnoreCase)));
+                    && (string.IsNullOrWhiteSpace(expected.MessageContains) || error.Message.Contains(expected.MessageContains, StringComparison.OrdinalIgnoreCase))) == true;
                 return EvaluationAssertionResults.Of(!remaining,
                     $"Diagnostic {expected.Code ?? expected.MessageContains ?? "(any)"} in {expected.File ?? "(any file)"} {(remaining ? "remains" : "was removed")}.");
             })

@@ -54,8 +54,8 @@ public sealed record EvaluationAssertionContext(
     AgentEvaluationScenario Scenario,
     IReadOnlyList<string> FilesChanged,
     IReadOnlyList<string> UnexpectedFilesChanged,
-    ValidationSummary Validation,
-    TestSummary Tests);
+    ValidationSummary? Validation,
+    TestSummary? Tests);
 
 /// <summary>
 /// Failure replay when the feature is off: capture and lookup return nothing, while replay and

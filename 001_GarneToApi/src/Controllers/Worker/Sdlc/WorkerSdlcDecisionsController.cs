@@ -1,7 +1,7 @@
 namespace GarneTo.Api.Controllers.Worker.Sdlc;
 
 /// <summary>Approve payload: the named approver and an optional override reason.</summary>
-public sealed record SdlcApproveRequest(string? Approver, string OverrideReason);
+public sealed record SdlcApproveRequest(string? Approver, string? OverrideReason);
 
 /// <summary>The attributed person a decision is recorded against.</summary>
 public sealed record SdlcPersonRequest(string? By);
