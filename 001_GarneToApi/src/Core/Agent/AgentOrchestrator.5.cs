@@ -744,5 +744,5 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     internal static bool IsWriteTaskForTest(TaskType taskType) => IsWriteTask(taskType);
 
     internal static bool IsTransientExecutorFailure(Exception exception) =>
-        TransientProviderFailure.IsTransient(exception);
+        GarneTo.Api.Infrastructure.LLM.ProviderFailureClassification.IsTransient(exception);
 }

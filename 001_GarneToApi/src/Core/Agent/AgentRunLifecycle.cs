@@ -321,15 +321,15 @@ public sealed record AgentApplyState(bool? Toggle, bool? Effective, AgentApplyWi
 
 public static class AgentResponseScopeEditors
 {
-    /// <summary>The apply toggle the request's execution mode asks for; no mode is no apply signal.</summary>
+    /// <summary>
+    /// The apply toggle the request's execution mode asks for, by the mode policy's apply rule; a
+    /// mode that does not permit apply withholds it. No mode is no apply signal.
+    /// </summary>
     public static AgentApplyState ResolveApplyState(AgentRequest request) => request.ExecutionMode switch
     {
         null => new AgentApplyState(null, null, AgentApplyWithheldReason.None),
-        ExecutionPolicyMode.AutoApplySafe or ExecutionPolicyMode.AutoApplyWithCheckpoint or ExecutionPolicyMode.SafeApply
-            or ExecutionPolicyMode.Autonomous => new AgentApplyState(true, null, AgentApplyWithheldReason.None),
-        ExecutionPolicyMode.PreviewOnly or ExecutionPolicyMode.SuggestOnly or ExecutionPolicyMode.ReviewOnly
-            or ExecutionPolicyMode.DryRunOnly => new AgentApplyState(false, null, AgentApplyWithheldReason.PolicyMode),
-        _ => new AgentApplyState(false, null, AgentApplyWithheldReason.None)
+        { } mode when ExecutionModePolicyEngine.PermitsApply(mode) => new AgentApplyState(true, null, AgentApplyWithheldReason.None),
+        _ => new AgentApplyState(false, null, AgentApplyWithheldReason.PolicyMode)
     };
 }
 
@@ -473,20 +473,6 @@ internal static class RunMetricsFile
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.AppendAllText(path, JsonSerializer.Serialize(record) + Environment.NewLine);
     }
-}
-
-/// <summary>Provider failures that a retry may clear (time-outs, overload, dropped connections).</summary>
-public static class TransientProviderFailure
-{
-    public static bool IsTransient(Exception exception) => exception switch
-    {
-        TimeoutException => true,
-        TaskCanceledException => false,
-        HttpRequestException http => http.StatusCode is null
-            || (int)http.StatusCode.Value is 408 or 429 or >= 500,
-        IOException => true,
-        _ => exception.InnerException is not null && IsTransient(exception.InnerException)
-    };
 }
 
 /// <summary>The run lifecycle's calls on the existing services, in the form the orchestrator makes them.</summary>

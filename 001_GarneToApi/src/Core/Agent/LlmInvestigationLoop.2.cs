@@ -343,7 +343,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, GarneT
                 "ProviderTimeout" or "ProviderCancelled" or "ProviderOverloaded" or "ProviderRateLimited"
                     or "ProviderAuthFailure" or "ProviderInvalidRequest" or "ProviderBalanceExhausted"
                     or "ManagedServiceUnavailable" => true,
-                _ => TransientProviderFailure.IsTransient(invalidOperation)
+                _ => Infrastructure.LLM.ProviderFailureClassification.IsTransient(invalidOperation)
             };
         }
 

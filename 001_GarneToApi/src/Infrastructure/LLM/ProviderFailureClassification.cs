@@ -67,6 +67,20 @@ public static class ProviderFailureClassification
         failureType is BalanceExhausted or AuthFailure or InvalidRequest or ManagedServiceUnavailable or AccountRequired;
 
     /// <summary>
+    /// True for failures a retry may clear: a retriable FailureType (rate limit, overload, timeout),
+    /// a time-out, a dropped connection or a retriable HTTP status, anywhere in the chain.
+    /// Cancellation is not transient.
+    /// </summary>
+    public static bool IsTransient(Exception exception) => exception switch
+    {
+        TaskCanceledException => false,
+        TimeoutException or IOException => true,
+        _ when (exception.Data["FailureType"] as string) is RateLimited or Overloaded or Timeout => true,
+        HttpRequestException http => http.StatusCode is null || FromStatusCode((int)http.StatusCode.Value) is RateLimited or Overloaded or Timeout,
+        _ => exception.InnerException is not null && IsTransient(exception.InnerException)
+    };
+
+    /// <summary>
     /// A status with no mapping, such as 302, leaves FailureType unset, and UserReason then returns
     /// null for this exception.
     /// </summary>
