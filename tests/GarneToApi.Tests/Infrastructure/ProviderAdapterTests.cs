@@ -93,6 +93,9 @@ public sealed class ProviderAdapterTests
         Assert.Contains("status 402", error.Message);
         Assert.Equal(ProviderFailureClassification.BalanceExhausted, error.Data["FailureType"]);
         Assert.Contains("run out of balance", ProviderFailureClassification.UserReason(error));
+        // A balance failure is not retried; an overloaded provider's tagged failure is, even wrapped.
+        Assert.False(ProviderFailureClassification.IsTransient(error));
+        Assert.True(ProviderFailureClassification.IsTransient(new Exception("run failed", ProviderFailureClassification.Failure(503, "busy"))));
     }
 
     [Fact]
