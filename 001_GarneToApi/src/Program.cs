@@ -675,6 +675,7 @@ internal partial class Program
         });
         builder.Services.AddScoped<IBehaviourProofService, BehaviourProofService>();
         builder.Services.AddSingleton<ProbePromotionSources>();
+        builder.Services.AddScoped<ProbeTestPromotionService>();
         builder.Services.AddScoped<GarneTo.Api.Core.Agent.Verification.IRegressionInvestigationProof, GarneTo.Api.Core.Agent.Verification.RegressionInvestigationProofService>();
         builder.Services.AddScoped<EndpointProofRunner>();
         builder.Services.AddScoped<IAppScenarioAuthor, LlmAppScenarioAuthor>();

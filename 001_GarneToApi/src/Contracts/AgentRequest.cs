@@ -138,7 +138,41 @@ public sealed class AgentRequest
     public AgentReuseExpiry? ReuseExpiry { get; set; }
 
     public bool ClientClockSkewKnown { get; set; }
+
+    /// <summary>
+    /// The client sent the workspace's current content with the request (see WorkspaceSnapshot and
+    /// InputArtifacts), so work that must be bound to what was launched can be.
+    /// </summary>
+    public bool PreloadedWorkspaceContent { get; init; }
+
+    public AgentWorkspaceSnapshot? WorkspaceSnapshot { get; init; }
+
+    public IReadOnlyList<AgentInputArtifact> InputArtifacts { get; init; } = Array.Empty<AgentInputArtifact>();
+
+    /// <summary>Free-form string entries (taskId, userOptIn, ...); a missing key has no entry.</summary>
+    public IReadOnlyDictionary<string, string> Metadata { get; init; } = new Dictionary<string, string>(StringComparer.Ordinal);
+
+    /// <summary>The key a replay of this request's command is known by.</summary>
+    public string? ReplayCommandKey { get; init; }
+
+    public string? RequestClass { get; init; }
+
+    public string? Provenance { get; init; }
+
+    public string? Actor { get; init; }
+
+    public string? ClientRequestId { get; init; }
 }
+
+/// <summary>
+/// How the workspace content sent with a request was captured: the method ("prepared_content" for
+/// content the client read itself), whether a capture limit cut it short, a diagnostic when capture
+/// went wrong, and the largest file it would read.
+/// </summary>
+public sealed record AgentWorkspaceSnapshot(string Method, bool CaptureLimitReached = false, string? Diagnostic = null, long MaxFileBytes = 512 * 1024);
+
+/// <summary>One file sent with a request, under its role ("prepared_current_content": the file as it is now).</summary>
+public sealed record AgentInputArtifact(string Role, string SafePath, string Content);
 
 public sealed class AgentReuseExpiry
 {

@@ -8,6 +8,9 @@ public sealed record ProofStep
     public required string Id { get; init; }
     public required string Kind { get; init; }
     public required string Claim { get; init; }
+
+    /// <summary>The workspace-relative source file the claim is about.</summary>
+    public string? Scope { get; init; }
     public ProofProbe? Probe { get; init; }
     public ProofExecution? Ran { get; init; }
 

@@ -36,6 +36,8 @@ public sealed class FixedModelLlmProvider : ILLMProvider
         LlmExecutionRequest request,
         CancellationToken cancellationToken = default)
         => _inner.ExecuteStreamAsync(request.WithModel(_modelId), cancellationToken);
+
+    public string GetModel() => _modelId;
 }
 
 /// <summary>

@@ -10,4 +10,7 @@ public interface ILLMProvider
     Task<LlmProviderResponse> ExecuteAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default);
 
     IAsyncEnumerable<LlmStreamChunk> ExecuteStreamAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default);
+
+    /// <summary>The model every call is pinned to; "default" when each request or the adapter picks it.</summary>
+    string GetModel() => "default";
 }

@@ -18,4 +18,12 @@ public interface ILLMProviderFactory
                        string.Equals(selection.ProviderId, "local", StringComparison.OrdinalIgnoreCase);
         return Create(useLocal);
     }
+
+    /// <summary>
+    /// The provider one role of a request's run uses: the request's own provider choice (and its model
+    /// when the user brings a key) at the role's profile, as <see cref="ModelRoles"/> names it.
+    /// </summary>
+    public ILLMProvider CreateForRole(GarneTo.Api.Contracts.AgentRequest request, LlmExecutionProfile role) =>
+        Create(LlmProviderSelectionResolver.Resolve(request.UseLocal, role, request.ProviderSelection,
+            preferredModel: request.ProviderSelection?.UseOwnKey == true ? request.ProviderSelection.ModelId : null));
 }

@@ -10,3 +10,10 @@ public enum LlmExecutionProfile
     Structured,
     StreamingNarration
 }
+
+/// <summary>The profile each role of a run asks its provider for.</summary>
+public static class ModelRoles
+{
+    /// <summary>Judging and verifying evidence: structured answers, as the criteria verifier asks for.</summary>
+    public const LlmExecutionProfile Verification = LlmExecutionProfile.Structured;
+}

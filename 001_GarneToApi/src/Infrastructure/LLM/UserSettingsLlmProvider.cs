@@ -224,6 +224,8 @@ public sealed class UserSettingsLlmProvider : ILLMProvider
     { this.inner = inner; this.registry = registry; this.providerForConnection = providerForConnection; this.currentConnectionId = currentConnectionId; this.instructionsComposer = instructionsComposer; }
     internal ILLMProvider Inner => inner;
 
+    public string GetModel() => inner.GetModel();
+
     public Task<LlmProviderResponse> ExecuteAsync(LlmExecutionRequest request, CancellationToken cancellationToken = default)
     { var applied = Apply(request); return applied.Provider.ExecuteAsync(applied.Request, cancellationToken); }
 

@@ -29,6 +29,9 @@ public sealed record DeclaredTestSuite(
 
     /// <summary>The command line that runs the suite, as a proof names it.</summary>
     public string? VerificationCommand => $"{Command} {Arguments}".Trim();
+
+    /// <summary>What makes two suites the same one: framework, language, home and the commands.</summary>
+    public string Signature => $"{Framework}|{Language}|{Home}|{VerificationCommand}|{CompileArguments}";
 }
 
 public static class DeclaredTestSuiteDiscovery

@@ -41,6 +41,52 @@ public sealed class DeclaredTestSuiteRunner
         _commandRunner = commandRunner;
     }
 
+    /// <summary>Runs commands as processes on this machine.</summary>
+    public DeclaredTestSuiteRunner() : this(new ProcessBuildCommandRunner())
+    {
+    }
+
+    /// <summary>The same suite: both declared and of one signature.</summary>
+    internal static bool AreEquivalent(DeclaredTestSuite? first, DeclaredTestSuite? second) =>
+        first is not null && second is not null && first.Signature == second.Signature;
+
+    /// <summary>
+    /// Whether a workspace-relative path lies under the suite's home (an empty home is the whole
+    /// workspace); a path that climbs out with ".." or is rooted never does.
+    /// </summary>
+    internal static bool WithinContainment(string? relativePath, string? home)
+    {
+        if (string.IsNullOrWhiteSpace(relativePath) || Path.IsPathRooted(relativePath)) return false;
+        var parts = relativePath.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Contains("..")) return false;
+        var prefix = (home ?? string.Empty).Replace('\\', '/').Trim('/');
+        return prefix is "" or "." || string.Join('/', parts).StartsWith(prefix + "/", StringComparison.Ordinal);
+    }
+
+    /// <summary>Whether the code names <paramref name="identifier"/> as a whole word.</summary>
+    internal static bool References(string code, string identifier) =>
+        System.Text.RegularExpressions.Regex.IsMatch(code, $@"(?<![\w$]){System.Text.RegularExpressions.Regex.Escape(identifier)}(?![\w$])");
+
+    /// <summary>
+    /// Runs one test of <paramref name="suite"/> against prepared workspace content: a scratch copy
+    /// of the workspace's root gets the prepared files written over it, the suite's compile stage
+    /// (when it declares one) must succeed, and then only <paramref name="testPath"/> runs. The exit
+    /// code is 0 when the test passed, 1 when it failed and -1 when it gave no verdict.
+    /// </summary>
+    internal TargetedTestRun RunTargetedRequiredCompile(Verification.ProbeWorkspaceSnapshot workspace, DeclaredTestSuite suite, string testPath)
+    {
+        using var copy = Verification.WorkspaceScratchCopy.Create(workspace.Root);
+        foreach (var (path, content) in workspace.Files)
+        {
+            if (!Verification.PromotionSnapshot.SafeTarget(copy.Root, path, out var target))
+                throw new IOException("Prepared content names a file outside the workspace: " + path);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.WriteAllText(target, content);
+        }
+        var run = RunAsync(suite, copy.Root, CancellationToken.None, testPath).GetAwaiter().GetResult();
+        return new TargetedTestRun(run.Outcome, run.Outcome switch { TestSuiteOutcome.Passed => 0, TestSuiteOutcome.Failed => 1, _ => -1 }, run.Output);
+    }
+
     /// <summary>
     /// Runs <paramref name="suite"/> and reports what happened.
     /// </summary>
@@ -253,3 +299,6 @@ public sealed class DeclaredTestSuiteRunner
             ? text ?? string.Empty
             : "[earlier output omitted]\n" + text[^MaxOutputChars..];
 }
+
+/// <summary>One targeted test run: its outcome, exit code (0 passed, 1 failed, -1 no verdict) and output.</summary>
+public sealed record TargetedTestRun(TestSuiteOutcome Outcome, int ExitCode, string Text);

@@ -24,4 +24,10 @@ public interface IRedFailureJudge
         string runOutput,
         ILLMProvider provider,
         CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Judges whether a test promoted from a probe fails on the original code independently: by its
+    /// own procedure, on the outcome the claim names. The verdict's Disposition carries the answer.
+    /// </summary>
+    Task<RedFailureVerdict> JudgeAsync(RedFailureJudgeInput input, CancellationToken cancellationToken);
 }

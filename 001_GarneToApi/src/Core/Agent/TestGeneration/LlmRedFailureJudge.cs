@@ -114,6 +114,74 @@ Reply with JSON only, in this order: {"why": "one sentence", "failedAt": "setup|
         }
     }
 
+    private const string IndependencePrompt = """
+You judge one thing: whether a regression test fails on the original code independently. It was written
+from a probe that showed a claim about the code, and it must show the same claim by its own procedure.
+
+The criterion is named in the input. For "distinct_procedure_and_outcome" the test qualifies only when it
+drives the code under test itself (not a copy of it, and not a guessed value) and its failure in the run
+output is the distinguishing assertion firing on the outcome the claim names.
+
+"disposition" is "valid_independent_red" when it qualifies, "not_independent" when it fails without
+exercising the code under test by its own procedure, and "wrong_reason" when it fails for anything else
+(setup, a missing module, a syntax error, another assertion).
+
+Write "why" first, then give the disposition. Reply with JSON only: {"why": "one sentence", "disposition": "..."}
+""";
+
+    private static readonly string[] Dispositions = ["valid_independent_red", "not_independent", "wrong_reason"];
+
+    /// <summary>
+    /// No provider, no run output, a failed call or an answer outside the three dispositions gives
+    /// "judge_unavailable", which promotes nothing.
+    /// </summary>
+    public async Task<RedFailureVerdict> JudgeAsync(RedFailureJudgeInput input, CancellationToken cancellationToken)
+    {
+        var unavailable = new RedFailureVerdict(false, "The test could not be judged.") { Disposition = "judge_unavailable" };
+        if (input.Provider is null || string.IsNullOrWhiteSpace(input.RunOutput)) return unavailable;
+        var output = input.RunOutput.Length > MaxOutputCharacters ? input.RunOutput[^MaxOutputCharacters..] : input.RunOutput;
+        var code = string.Join("\n\n", input.SentCode.Select(part => $"{part.Kind} ({part.Path}, part {part.Part + 1}):\n```\n{part.Text}\n```"));
+        try
+        {
+            var response = await input.Provider.ExecuteAsync(new LlmExecutionRequest
+            {
+                TaskType = TaskType.Generate,
+                PromptType = PromptType.ExecutionPrompt,
+                TemplateId = "judge.red-test.independence.v1",
+                Profile = LlmExecutionProfile.Structured,
+                ResponseFormat = LlmResponseFormat.JsonObject,
+                ThinkingLevel = ThinkingLevel.None,
+                MaxCompletionTokens = 600,
+                Messages =
+                [
+                    new PromptMessage { Role = "system", Content = IndependencePrompt },
+                    new PromptMessage
+                    {
+                        Role = "user",
+                        Content = $"Claim:\n{input.Claim}\n\nDistinguishing assertion:\n{input.DistinguishingAssertion}\n\n" +
+                            $"Criterion: {input.Criterion}\n\n{code}\n\nWhat the test run printed on the original code:\n```\n{output}\n```",
+                    },
+                ],
+            }, cancellationToken).ConfigureAwait(false);
+            var json = response.Payload.ValueKind == System.Text.Json.JsonValueKind.Object
+                ? response.Payload.GetRawText()
+                : response.TextContent;
+            if (string.IsNullOrWhiteSpace(json)) return unavailable;
+            using var document = System.Text.Json.JsonDocument.Parse(json);
+            var root = document.RootElement;
+            var disposition = root.ValueKind == System.Text.Json.JsonValueKind.Object && root.TryGetProperty("disposition", out var value) &&
+                value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
+            if (!Dispositions.Contains(disposition)) return unavailable;
+            var why = root.TryGetProperty("why", out var text) && text.ValueKind == System.Text.Json.JsonValueKind.String ? text.GetString() ?? "" : "";
+            return new RedFailureVerdict(disposition == "valid_independent_red", why.Trim()) { Disposition = disposition };
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            logger?.LogWarning(exception, "Could not judge whether the promoted test fails independently.");
+            return unavailable;
+        }
+    }
+
     internal static string SystemPromptForTest => SystemPrompt;
 
     /// <summary>

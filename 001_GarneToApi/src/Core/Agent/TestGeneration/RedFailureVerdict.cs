@@ -8,7 +8,14 @@ public sealed record RedFailureVerdict(
     bool ForTheReportedReason,
     string Why,
     IReadOnlyList<NeighbourFailure> OtherFailingTests = null,
-    string FailedAt = null);
+    string FailedAt = null)
+{
+    /// <summary>
+    /// The judgement of a promoted test (<see cref="RedFailureJudgeInput"/>): "valid_independent_red",
+    /// "not_independent", "wrong_reason" or "judge_unavailable"; null for the reported-reason form.
+    /// </summary>
+    public string? Disposition { get; init; }
+}
 
 /// <summary>
 /// A test in the same file that failed together with the one asserting the reported behaviour, with

@@ -10,4 +10,8 @@ public sealed record ScenarioTest(
     string Content,
     string Why,
     IReadOnlyList<string>? Exercises = null,
-    bool PreExisting = false);
+    bool PreExisting = false)
+{
+    /// <summary>The assertion that tells the reported behaviour apart; empty when none was named.</summary>
+    public string DistinguishingAssertion { get; init; } = string.Empty;
+}

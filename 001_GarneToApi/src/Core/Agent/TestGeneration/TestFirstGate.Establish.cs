@@ -102,9 +102,12 @@ public sealed partial class TestFirstGate
                 ? null
                 : await _judge.JudgeAsync(objective, test, run.Output, provider, cancellationToken).ConfigureAwait(false);
             if (verdict?.ForTheReportedReason != false)
+            {
+                _established.Add((codeUnderTest, test with { RelativePath = relativePath }));
                 return new RedGateResult(RedGateOutcome.FailedAsExpected, test,
                     $"A test of the reported scenario fails before any change ({relativePath}): {test.Why}",
                     suite, run.Output, verdict?.OtherFailingTests);
+            }
             if (attempt >= MaxAttempts)
                 return new RedGateResult(RedGateOutcome.FailedForAnotherReason, test,
                     $"The test ({relativePath}) fails, but not because of the problem you reported ({verdict.Why}).",

@@ -23,7 +23,38 @@ public sealed record BehaviourProbePlan(
     public IReadOnlyList<string> SmokeRoutes { get; init; } = Array.Empty<string>();
     public RegressionRange? RegressionRange { get; init; }
     public bool HoldsMeansBugReproduces { get; init; }
+
+    /// <summary>The workspace content the probe was run against; null when none was prepared.</summary>
+    public ProbeWorkspaceSnapshot? Workspace { get; init; }
+
+    /// <summary>Files under the workspace left out of that content; any makes it incomplete.</summary>
+    public int IgnoredDescendants { get; init; }
+
+    /// <summary>The launch content the probe script was bound to; empty when it was not bound.</summary>
+    public BehaviourProbeFile Script { get; init; } = new(string.Empty, string.Empty);
+
+    /// <summary>The project's declared test suite, and the one its regression tests run in.</summary>
+    public GarneTo.Api.Core.Agent.TestGeneration.DeclaredTestSuite? TestSuite { get; init; }
+
+    public GarneTo.Api.Core.Agent.TestGeneration.DeclaredTestSuite? RegressionSuite { get; init; }
+
+    /// <summary>The operation the probe exercises; an empty method identity when none was named.</summary>
+    public ProbeCanonicalOperation CanonicalOperation { get; init; } = new(string.Empty, 0, 0, 0);
 }
+
+/// <summary>
+/// Workspace content prepared for a probe: its root on disk, how it was captured ("prepared_content"),
+/// and each file's content by workspace-relative path.
+/// </summary>
+public sealed record ProbeWorkspaceSnapshot(string Root, string Method,
+    System.Collections.Immutable.ImmutableDictionary<string, string> Files) : IProbeExecutionWorkspace
+{
+    public IReadOnlyList<string> SourceFiles => Files.Keys.Order(StringComparer.Ordinal).ToArray();
+}
+
+/// <summary>The method a probe targets, the document it sits in, and which of its operation spans.</summary>
+public sealed record ProbeCanonicalOperation(string TargetMethodIdentity, int OperationDocumentIdentity,
+    int OperationSpanIndex, int OperationSpanCount);
 
 /// <summary>
 /// Either revision may be null, so a range can be open at one end.

@@ -39,6 +39,26 @@ public sealed class FixProof : IDisposable
     }
 
     /// <summary>
+    /// A proof stated as evidence (the init members below), for <see cref="FixProofVerifier"/>; it
+    /// can still prove with processes run on this machine.
+    /// </summary>
+    public FixProof() : this(new DeclaredTestSuiteRunner())
+    {
+    }
+
+    /// <summary>The test that tells the fixed behaviour apart (its path).</summary>
+    public string? DistinguishingCheck { get; init; }
+
+    /// <summary>What shows the change is the cause ("originalRefuted": the test fails on the original code).</summary>
+    public string? CausalityEvidence { get; init; }
+
+    /// <summary>The check run a second time ("repeated").</summary>
+    public string? RepeatedCheck { get; init; }
+
+    /// <summary>What shows the rest of the behaviour is kept ("repeatPassed": the repeat agreed).</summary>
+    public string? BehaviourPreservationEvidence { get; init; }
+
+    /// <summary>
     /// The copy is borrowed from the recovery cache and every later proof of this
     /// turn writes into it - so the files written over the top are put back when
     /// the turn ends. Without that the next proof would find them present, which

@@ -53,7 +53,7 @@ public sealed class ProbeTestPromotionService(TestFirstGate gate, IActionGate ac
         // otherwise it is null.
         var suite = Eligible(proof, probe) && !changes.Any() && (proof.Kind == "regression"
             ? probe.RegressionSuite : probe.TestSuite) is { } declared
-            ? DeclaredTestSuiteRunner.AreEquivalent(probe.TestSuite, declared) && DeclaredTestSuiteRunner.WithinContainment(proof.Scope, declared.Root) ? declared : null : null;
+            ? DeclaredTestSuiteRunner.AreEquivalent(probe.TestSuite, declared) && DeclaredTestSuiteRunner.WithinContainment(proof.Scope, declared.Home) ? declared : null : null;
         // A missing "userOptIn" entry counts as permitted. Only an explicit "on" value permits
         // when the key is present.
         var permitted = !request.Metadata.TryGetValue("userOptIn", out var value) || value == "on";
@@ -106,10 +106,10 @@ public sealed class ProbeTestPromotionService(TestFirstGate gate, IActionGate ac
                 JudgeSentCode.Segment(item.Item1, item.Item2, item.Item3)).ToArray();
             var verdict = await judge.JudgeAsync(new RedFailureJudgeInput(request.SessionId,
                 request.OwnerTaskId, proof.Id, test.DistinguishingAssertion, proof.Claim,
-                "distinct_procedure_and_outcome", result.Text, sentCode, provider is OpenAIProvider ? "external_openai" : "local_ollama", provider.GetModel(),
+                "distinct_procedure_and_outcome", result.Text, sentCode, provider is OpenAiCompatibleProvider ? "external_openai" : "local_ollama", provider.GetModel(),
                 ActionHash.Compute(new ActionUseDescriptor(ActionCategory.RunCommand, [], endpoint,
                     request.RequestClass, request.Provenance, true, ActionDataFlow.ExternalProviderEgress)),
-                launchDigest), token);
+                launchDigest) { Provider = provider }, token);
             if (verdict.Disposition != "valid_independent_red") return new ProbePromotionResult(false, "promotionUnavailable", JudgeDisposition: verdict.Disposition);
             // When changes were proposed, any drift in source file hashes, or a change target
             // already existing under either root, invalidates the repeat proof.

@@ -10,7 +10,7 @@ internal static class PromotionSnapshot
     /// Throws above 20000 files or 256 MiB in total. A listed file that is unsafe or missing also
     /// throws rather than being skipped.
     /// </summary>
-    internal static System.Collections.Immutable.ImmutableDictionary<string, string> Capture(WorkspaceScratchCopy copy)
+    internal static System.Collections.Immutable.ImmutableDictionary<string, string> Capture(IProbeExecutionWorkspace copy)
     {
         var builder = System.Collections.Immutable.ImmutableDictionary.CreateBuilder<string, string>(StringComparer.Ordinal);
         long bytes = 0; if (copy.SourceFiles.Count > 20000) throw new InvalidDataException("promotionSnapshotLimit");
