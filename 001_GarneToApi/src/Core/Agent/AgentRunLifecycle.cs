@@ -18,7 +18,6 @@ public static class AgentRunStates
     public const string Completed = "Completed";
     public const string Failed = "Failed";
     public const string NeedsDecision = "NeedsDecision";
-    public const string Cancelled = "Cancelled";
 }
 
 public static class FailureCategories
@@ -385,7 +384,6 @@ public sealed record AgentAuditEvent(
 
 public static class AgentAuditOutcomes
 {
-    public const string Allowed = "allowed";
     public const string Denied = "denied";
 }
 
