@@ -644,7 +644,7 @@ public sealed class CliApplication
             await output.WriteLineAsync("✓ worker is available");
         }
         catch (Exception exception) when (exception is WorkerConfigurationException
-            or WorkerStartException or WorkerRequestException)
+            or WorkerStartException or WorkerRequestException or WorkerUnavailableException)
         {
             ok = false;
             await output.WriteLineAsync("✗ worker is unavailable — " + exception.Message);

@@ -35,7 +35,7 @@ public sealed class ApprovalPrompter
             while (true)
             {
                 await output.WriteLineAsync($"Include regression test {optional.Path} (proof {optional.ProofId})? [Y/n]");
-                var answer = (await input.ReadLineAsync(cancellationToken))?.Trim().ToLowerInvariant();
+                var answer = (await ReadLineAsync(cancellationToken))?.Trim().ToLowerInvariant();
                 // End of input counts as a denial, so a closed stdin never approves anything.
                 if (answer is null) return new("deny", "once", "input closed before approval");
                 if (answer is "" or "y") break;
@@ -63,7 +63,7 @@ public sealed class ApprovalPrompter
             else
                 await output.WriteLineAsync($"  {theme.Style("[y]", ThemeRole.Emphasis)} once   {theme.Style("[s]", ThemeRole.Emphasis)} this session   {theme.Style("[a]", ThemeRole.Emphasis)} always   {theme.Style("[n]", ThemeRole.Emphasis)} deny   {theme.Style("[f]", ThemeRole.Emphasis)} feedback");
             await output.WriteAsync("> ");
-            var choice = (await input.ReadLineAsync(cancellationToken))?.Trim().ToLowerInvariant();
+            var choice = (await ReadLineAsync(cancellationToken))?.Trim().ToLowerInvariant();
             switch (choice)
             {
                 // Exclusions go out as null rather than an empty list when nothing was excluded.
@@ -77,7 +77,7 @@ public sealed class ApprovalPrompter
                 case "f":
                     await output.WriteAsync("Feedback: ");
                     // Feedback is a denial. If input closes at this point, the message is null.
-                    return new("deny", "once", await input.ReadLineAsync(cancellationToken));
+                    return new("deny", "once", await ReadLineAsync(cancellationToken));
                 case null: return new("deny", "once", "input closed before approval");
             }
         }
@@ -94,14 +94,14 @@ public sealed class ApprovalPrompter
         {
             await output.WriteLineAsync($"  {theme.Style("[y]", ThemeRole.Emphasis)} apply   {theme.Style("[n]", ThemeRole.Emphasis)} reject   {theme.Style("[c]", ThemeRole.Emphasis)} reject with comment   {theme.Style("[d]", ThemeRole.Emphasis)} full diff");
             await output.WriteAsync("> ");
-            var choice = (await input.ReadLineAsync(cancellationToken))?.Trim().ToLowerInvariant();
+            var choice = (await ReadLineAsync(cancellationToken))?.Trim().ToLowerInvariant();
             switch (choice)
             {
                 case "y": return new("approve", "once");
                 case "n": return new("deny", "once");
                 case "c":
                     await output.WriteAsync("Comment: ");
-                    return new("deny", "once", await input.ReadLineAsync(cancellationToken));
+                    return new("deny", "once", await ReadLineAsync(cancellationToken));
                 case "d": await WriteDiffsAsync(patches, true, cancellationToken); break;
                 case null: return new("deny", "once", "input closed before approval");
             }
@@ -126,10 +126,16 @@ public sealed class ApprovalPrompter
         // free text only.
         if (choices.Count > 0) await output.WriteLineAsync("Type a number, or your own answer.");
         await output.WriteAsync("> ");
-        var answer = (await input.ReadLineAsync(cancellationToken))?.Trim();
+        var answer = (await ReadLineAsync(cancellationToken))?.Trim();
         if (string.IsNullOrWhiteSpace(answer)) return null;
         return int.TryParse(answer, out var selected) && selected >= 1 && selected <= choices.Count? choices[selected - 1].Value: answer;
     }
+
+    /// <summary>
+    /// The console reader does not watch the token while it waits, so the read is left behind and
+    /// Ctrl+C ends the prompt at once.
+    /// </summary>
+    private Task<string?> ReadLineAsync(CancellationToken cancellationToken) => Task.Run(input.ReadLine).WaitAsync(cancellationToken);
 
     private async Task WriteDiffsAsync(IReadOnlyList<CliPendingPatch> patches, bool full, CancellationToken cancellationToken)
     {
