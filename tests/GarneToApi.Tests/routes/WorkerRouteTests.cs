@@ -101,7 +101,7 @@ public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<Worke
     public async Task A_background_command_is_listed_its_output_read_and_it_is_stopped()
     {
         await using var processes = new BackgroundProcessManager();
-        var handle = processes.Start("task-1", "echo ready && sleep 30", worker.Workspace).Process!.Handle;
+        var handle = processes.Start("task-1", OperatingSystem.IsWindows() ? "echo ready; Start-Sleep 30" : "echo ready && sleep 30", worker.Workspace).Process!.Handle;
         var commands = new WorkerBackgroundCommandsController(processes);
         await WorkerFixture.Until(() => Task.FromResult(processes.FindAnywhere(handle)!.ReadTail(500).Contains("ready")));
 
