@@ -369,6 +369,13 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             Message = task.Request.AgentRequest!.Input,
             IsTerminal = true
         }).GetAwaiter().GetResult();
+        // The run's state joins the durable state store, where run history finds it after the worker restarts.
+        scope.ServiceProvider.GetService<Persistence.IAgentStateStore>()?.SaveAsync(new Persistence.AgentPersistedState
+        {
+            SessionState = new Runtime.AgentSessionState { TaskId = task.TaskId, SessionId = task.SessionId ?? string.Empty, Objective = task.Request.AgentRequest!.Input ?? string.Empty },
+            RunState = scope.ServiceProvider.GetService<IAgentRunStateStore>()?.Get(task.TaskId),
+            FinalSummary = task.Response?.Content
+        }).GetAwaiter().GetResult();
         // The run's verdict joins its conversation's log, where the run's details are read back.
         var workspaceRoot = task.Request.AgentRequest!.Context?.WorkspaceRoot;
         if (scope.ServiceProvider.GetService<Persistence.IConversationLog>() is { } log &&

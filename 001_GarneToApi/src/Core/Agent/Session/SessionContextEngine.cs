@@ -20,6 +20,7 @@ public sealed class SessionContextEngine : ISessionContextEngine
     private readonly IConversationBudgetResolver _conversationBudgetResolver;
     private readonly IInvestigationCheckpointStore _checkpointStore;
     private readonly ILogger<SessionContextEngine> _logger;
+    private readonly GarneTo.Api.Core.Agent.Persistence.IAgentStateStore? _stateStore;
 
     public SessionContextEngine(
         ISessionContextStore store,
@@ -27,7 +28,8 @@ public sealed class SessionContextEngine : ISessionContextEngine
         IAgentRunStateStore runStateStore,
         IConversationBudgetResolver conversationBudgetResolver,
         IInvestigationCheckpointStore checkpointStore,
-        ILogger<SessionContextEngine> logger)
+        ILogger<SessionContextEngine> logger,
+        GarneTo.Api.Core.Agent.Persistence.IAgentStateStore? stateStore = null)
     {
         _store = store;
         _sessionKeyResolver = sessionKeyResolver;
@@ -35,6 +37,7 @@ public sealed class SessionContextEngine : ISessionContextEngine
         _conversationBudgetResolver = conversationBudgetResolver;
         _checkpointStore = checkpointStore;
         _logger = logger;
+        _stateStore = stateStore;
     }
 
     public async Task<SessionContextRecord?> GetContextAsync(
@@ -439,12 +442,18 @@ public sealed class SessionContextEngine : ISessionContextEngine
         string workspaceRoot,
         CancellationToken cancellationToken = default)
     {
-        // Get run state from runtime store
-        var runHistory = _runStateStore.ListRecent(maxEntries: 100);
+        // Get run state from runtime store, then the runs earlier workers left in the durable state store
+        var runHistory = _runStateStore.ListRecent(maxEntries: 100).ToList();
+        foreach (var taskId in _stateStore is null ? [] : await _stateStore.ListTaskIdsAsync(cancellationToken))
+        {
+            if (!runHistory.Any(run => string.Equals(run.TaskId, taskId, StringComparison.OrdinalIgnoreCase))
+                && (await _stateStore!.LoadAsync(taskId, cancellationToken))?.RunState is { } state)
+                runHistory.Add(AgentRunStateStore.HistoryEntry(state));
+        }
 
         // Get session context records to enrich run entries with objective data
         var sessionIds = await _store.ListSessionIdsAsync(cancellationToken);
-        // Run conversation ids are matched against session ids ignoring case.
+        // A run's conversation id, scoped to the workspace as session ids are, is matched ignoring case.
         var sessionMap = new Dictionary<string, SessionContextRecord>(StringComparer.OrdinalIgnoreCase);
         foreach (var scopedSessionId in sessionIds)
         {
@@ -459,7 +468,7 @@ public sealed class SessionContextEngine : ISessionContextEngine
         {
             SessionContextRecord? context = null;
             if (!string.IsNullOrWhiteSpace(entry.ConversationId)
-                && sessionMap.TryGetValue(entry.ConversationId, out var ctx))
+                && sessionMap.TryGetValue(_sessionKeyResolver.Resolve(entry.ConversationId, workspaceRoot)!, out var ctx))
             {
                 context = ctx;
             }
@@ -488,7 +497,8 @@ public sealed class SessionContextEngine : ISessionContextEngine
         {
             // Sessions already represented by a run entry are skipped, so each conversation
             // appears at most once.
-            if (enriched.Any(e => string.Equals(e.ConversationId, scopedSessionId, StringComparison.OrdinalIgnoreCase)))
+            if (enriched.Any(e => !string.IsNullOrWhiteSpace(e.ConversationId)
+                    && string.Equals(_sessionKeyResolver.Resolve(e.ConversationId, workspaceRoot), scopedSessionId, StringComparison.OrdinalIgnoreCase)))
                 continue;
 
             // Session-only entries are reported as a completed "Session" stage with zero

@@ -157,6 +157,12 @@ public sealed class AgentRunStateStore : IAgentRunStateStore
             };
         }
 
+        return HistoryEntry(snapshot);
+    }
+
+    /// <summary>The history entry a run's state stands for, also for a state read back from the durable store.</summary>
+    internal static AgentRunHistoryEntry HistoryEntry(AgentRunStateSnapshot snapshot)
+    {
         return new AgentRunHistoryEntry
         {
             TaskId = snapshot.TaskId,
