@@ -4,7 +4,7 @@ namespace GarneTo.Contracts.Worker;
 
 /// <summary>
 /// Fields up to IdempotencyKey carry no ignore condition, so they are always written, as null when
-/// unset; only the later optional fields are left out when null, and the flags are left out
+/// unset; only the later optional fields are left out when null, and the two flags are left out
 /// when false, which for a bool is WhenWritingDefault.
 /// </summary>
 public sealed record WorkerTaskCreateRequest(
@@ -31,8 +31,7 @@ public sealed record WorkerTaskCreateRequest(
     [property: JsonPropertyName("artifactFlow")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] WorkerArtifactFlow? ArtifactFlow = null,
     [property: JsonPropertyName("designDocuments")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? DesignDocuments = null,
     [property: JsonPropertyName("clientTurnId")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ClientTurnId = null,
-    [property: JsonPropertyName("clientTurnSummary")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ClientTurnSummary = null,
-    [property: JsonPropertyName("approvalSurfaceExpected")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool ApprovalSurfaceExpected = false);
+    [property: JsonPropertyName("clientTurnSummary")][property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ClientTurnSummary = null);
 
 /// <summary>
 /// Its properties have no JsonPropertyName attribute, so their JSON names depend on the serializer

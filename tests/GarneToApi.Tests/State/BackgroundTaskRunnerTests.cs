@@ -37,7 +37,8 @@ public class BackgroundTaskRunnerTests
         var (runner, queued, events) = await Run("Completed");
 
         Assert.Equal("queued", queued.Status);
-        Assert.Equal("reading", Assert.Single(events).CurrentStep);
+        Assert.Equal(["reading", null], events.Select(item => item.CurrentStep));
+        Assert.Equal("done", events[^1].Type);
         var done = runner.GetState(queued.TaskId)!;
         Assert.Equal("completed", done.Status);
         Assert.Equal("done", done.Response!.Content);

@@ -13,12 +13,12 @@ public sealed class WorkerTaskCreateRequestTests
     {
         var bare = JsonSerializer.SerializeToElement(new WorkerTaskCreateRequest("ws1", "fix it", "dev"), Json);
         Assert.False(bare.TryGetProperty("clientTurnId", out _));
-        Assert.False(bare.TryGetProperty("approvalSurfaceExpected", out _));
+        Assert.False(bare.TryGetProperty("interactiveSurfaceExpected", out _));
         Assert.Equal(JsonValueKind.Null, bare.GetProperty("conversationId").ValueKind);
 
-        var full = JsonSerializer.SerializeToElement(new WorkerTaskCreateRequest("ws1", "fix it", "dev", ClientTurnId: "turn-1", ClientTurnSummary: "multi-file execution", ApprovalSurfaceExpected: true), Json);
+        var full = JsonSerializer.SerializeToElement(new WorkerTaskCreateRequest("ws1", "fix it", "dev", ClientTurnId: "turn-1", ClientTurnSummary: "multi-file execution", InteractiveSurfaceExpected: true), Json);
         Assert.Equal("turn-1", full.GetProperty("clientTurnId").GetString());
         Assert.Equal("multi-file execution", full.GetProperty("clientTurnSummary").GetString());
-        Assert.True(full.GetProperty("approvalSurfaceExpected").GetBoolean());
+        Assert.True(full.GetProperty("interactiveSurfaceExpected").GetBoolean());
     }
 }

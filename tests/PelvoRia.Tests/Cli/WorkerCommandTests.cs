@@ -171,7 +171,7 @@ public sealed class WorkerCommandTests : IDisposable
         Assert.Equal("run_end", end.GetProperty("type").GetString());
         Assert.Equal("Added the README.", end.GetProperty("message").GetString());
         Assert.True(worker.Saw("POST", "/worker/v1/tasks/t1/actions/a1/decision", "\"decision\":\"approve\""));
-        Assert.True(worker.Saw("POST", "/worker/v1/tasks", "\"approvalSurfaceExpected\":true"));
+        Assert.True(worker.Saw("POST", "/worker/v1/tasks", "\"interactiveSurfaceExpected\":true"));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
+using GarneTo.Api.Core.Agent.Approval;
 using GarneTo.Api.Core.Agent.Interjection;
 using GarneTo.Api.Core.Agent.Observability;
 using GarneTo.Api.Core.Agent.Patching.Engine;
@@ -57,6 +58,8 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
     private readonly IAgentInterjectionQueue _interjections;
     private readonly IAgentRunUsageTracker _usage;
     private readonly RunTraceWriter? _trace;
+    private readonly PendingActionDecisions? _pendingActions;
+    private readonly SurfaceLeaseRegistry? _surfaceLeases;
     private readonly ILogger<AgentBackgroundTaskRunner> _logger;
     private readonly ConcurrentDictionary<string, TrackedTask> _tasks = new(StringComparer.OrdinalIgnoreCase);
     private readonly Channel<TrackedTask> _queue = Channel.CreateUnbounded<TrackedTask>();
@@ -66,13 +69,17 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         IAgentInterjectionQueue interjections,
         ILogger<AgentBackgroundTaskRunner> logger,
         IAgentRunUsageTracker? usage = null,
-        RunTraceWriter? trace = null)
+        RunTraceWriter? trace = null,
+        PendingActionDecisions? pendingActions = null,
+        SurfaceLeaseRegistry? surfaceLeases = null)
     {
         _scopeFactory = scopeFactory;
         _interjections = interjections;
         _logger = logger;
         _usage = usage ?? NullAgentRunUsageTracker.Instance;
         _trace = trace;
+        _pendingActions = pendingActions;
+        _surfaceLeases = surfaceLeases;
     }
 
     public AgentBackgroundTaskState Enqueue(AgentBackgroundTaskRequest request)
@@ -87,20 +94,22 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         var taskId = $"task-{Guid.NewGuid():N}";
         // The run's interjection channel is the task id, so messages sent to this task reach it.
         agentRequest.OwnerTaskId = taskId;
-        var task = new TrackedTask(taskId, request, AgentBackgroundTaskKinds.Normalize(request.TaskType));
+        var task = new TrackedTask(taskId, request, AgentBackgroundTaskKinds.Normalize(request.TaskType), _usage);
         _tasks[taskId] = task;
+        // Whether someone is there to answer an action's approval; a subscribed event stream holds the surface.
+        _surfaceLeases?.Expect(taskId, request.InteractiveSurfaceExpected);
         _queue.Writer.TryWrite(task);
         return task.Snapshot();
     }
 
     public AgentBackgroundTaskState? GetState(string taskId) =>
-        _tasks.TryGetValue(taskId, out var task) ? task.Snapshot() : null;
+        _tasks.TryGetValue(taskId, out var task) ? task.Snapshot(_pendingActions?.GetForTask(taskId)) : null;
 
     public IReadOnlyList<AgentBackgroundTaskState> GetStatesByConversation(string sessionId) =>
         _tasks.Values
             .Where(task => string.Equals(task.SessionId, sessionId, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(task => task.CreatedAt)
-            .Select(task => task.Snapshot())
+            .Select(task => task.Snapshot(_pendingActions?.GetForTask(task.TaskId)))
             .ToArray();
 
     public bool Exists(string taskId) => !string.IsNullOrWhiteSpace(taskId) && _tasks.ContainsKey(taskId);
@@ -108,13 +117,16 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
     public bool TryCancel(string taskId, out AgentBackgroundTaskState? state)
     {
         state = null;
-        if (!_tasks.TryGetValue(taskId, out var task) || task.IsFinished)
+        // A task waiting for approval has not finished: cancelling it ends it, as a rejection does.
+        if (!_tasks.TryGetValue(taskId, out var task) || task.IsFinished && task.Status != ApprovalRequired)
         {
             return false;
         }
 
+        var awaiting = task.IsFinished;
         task.Cancellation.Cancel();
         task.Finish(Cancelled, "cancelled", null, task.Response);
+        if (awaiting) PublishEnd(task);
         state = task.Snapshot();
         return true;
     }
@@ -270,6 +282,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             yield break;
         }
 
+        using var lease = _surfaceLeases?.Take(taskId);
         var next = 0;
         while (true)
         {
@@ -409,7 +422,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         return true;
     }
 
-    private sealed class TrackedTask(string taskId, AgentBackgroundTaskRequest request, string taskType)
+    private sealed class TrackedTask(string taskId, AgentBackgroundTaskRequest request, string taskType, IAgentRunUsageTracker usage)
     {
         private readonly object _sync = new();
         private readonly List<(AgentStreamEvent Event, DateTimeOffset At)> _events = new();
@@ -471,7 +484,10 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             }
         }
 
-        /// <summary>A cancelled task stays cancelled, whatever its run reports when it stops.</summary>
+        /// <summary>
+        /// A cancelled task stays cancelled, whatever its run reports when it stops. A task that has
+        /// ended for good closes its events with "done" or "error", carrying the run's model use.
+        /// </summary>
         public void Finish(string status, string currentStep, string? error, AgentResponse? response)
         {
             lock (_sync)
@@ -486,6 +502,20 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
                 _progress = 100;
                 _error = error;
                 Response = response;
+                if (status is Completed or Failed or Blocked or Cancelled)
+                {
+                    var used = usage.GetUsage(TaskId);
+                    _events.Add((new AgentStreamEvent
+                    {
+                        Type = status == Completed ? "done" : "error", TaskId = TaskId, TaskStatus = status, Message = error,
+                        StatusEvent = new AgentStatusEvent
+                        {
+                            TaskId = TaskId, ConversationId = SessionId, IsTerminal = true,
+                            Metadata = { ["llmCalls"] = $"{used.LlmCalls}", ["promptTokens"] = $"{used.PromptTokens}", ["completionTokens"] = $"{used.CompletionTokens}" }
+                        }
+                    }, DateTimeOffset.UtcNow));
+                }
+
                 Signal();
             }
         }
@@ -498,7 +528,8 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             }
         }
 
-        public AgentBackgroundTaskState Snapshot()
+        /// <summary>A running task whose run waits on an action's approval reports that action.</summary>
+        public AgentBackgroundTaskState Snapshot(ActionRequest? pendingAction = null)
         {
             lock (_sync)
             {
@@ -506,11 +537,12 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
                 {
                     TaskId = TaskId,
                     TaskType = taskType,
-                    Status = Status,
+                    Status = pendingAction is not null && Status == Running ? ApprovalRequired : Status,
                     CurrentStep = _currentStep,
                     Progress = _progress,
                     Error = _error,
-                    Response = Response
+                    Response = Response,
+                    PendingAction = pendingAction
                 };
             }
         }
