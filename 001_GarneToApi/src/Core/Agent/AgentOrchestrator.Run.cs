@@ -23,6 +23,48 @@ public sealed partial class AgentOrchestrator
         CancellationToken cancellationToken,
         AgentRunId idGen)
     {
+        // The conversation carries across turns: the session's context is assembled and its record
+        // updated, the log's retained turns reach the model with this turn, and the turn's message
+        // and reply join the conversation's log.
+        var conversationKey = new SessionContextKeyResolver().Resolve(request.SessionId, request.Context.WorkspaceRoot);
+        var assembled = _contextAssembler is null ? null : await _contextAssembler.AssembleAsync(request, cancellationToken);
+        if (assembled is not null && _sessionContextEngine is not null)
+        {
+            await _sessionContextEngine.InitializeOrUpdateAsync(request, assembled.ContinuationMode, cancellationToken);
+        }
+
+        if (conversationKey is not null && _conversationContextAssembler is not null)
+        {
+            request.ConversationSoFar ??= string.Join("\n", _conversationContextAssembler
+                .Assemble(conversationKey, assembled?.ConversationBudgetTokens ?? 0).Messages.Select(message => $"{message.Role}: {message.Content}"));
+        }
+
+        AppendConversationTurn(conversationKey, Persistence.ConversationEntryKind.UserMessage, "user", request.Input, idGen.RunId, request,
+            request.SuppressUserMessage ? System.Text.Json.JsonSerializer.SerializeToElement(new { suppressUserMessage = true }) : null);
+        var response = await RunTurnAsync(request, onStream, cancellationToken, idGen);
+        AppendConversationTurn(conversationKey, Persistence.ConversationEntryKind.AssistantMessage, "assistant", response.Content, idGen.RunId, request);
+        return response;
+    }
+
+    private readonly Session.IContextAssembler? _contextAssembler;
+    private readonly Context.IConversationContextAssembler? _conversationContextAssembler;
+    private readonly Persistence.IConversationLog? _conversationLog;
+
+    private void AppendConversationTurn(string? conversationKey, Persistence.ConversationEntryKind kind, string role, string? content, string taskId, AgentRequest request, System.Text.Json.JsonElement? payload = null)
+    {
+        if (_conversationLog is not null && conversationKey is not null && !string.IsNullOrWhiteSpace(content))
+        {
+            _conversationLog.Append(new Persistence.ConversationEntryDraft(
+                conversationKey, kind, role, content, TaskId: taskId, Payload: payload, SessionId: request.SessionId, WorkspaceRoot: request.Context.WorkspaceRoot));
+        }
+    }
+
+    private async Task<AgentResponse> RunTurnAsync(
+        AgentRequest request,
+        Func<AgentStreamEvent, Task>? onStream,
+        CancellationToken cancellationToken,
+        AgentRunId idGen)
+    {
         var timer = Stopwatch.StartNew();
         var taskId = idGen.RunId;
         var sessionId = request.SessionId ?? taskId;
@@ -106,6 +148,12 @@ public sealed partial class AgentOrchestrator
             intent = hydratedIntent;
         }
 
+        if (!string.IsNullOrWhiteSpace(request.ConversationSoFar))
+        {
+            // The model reads the turn in the light of the conversation so far.
+            intent = intent with { Objective = $"Conversation so far:\n{request.ConversationSoFar}\n\nNow the user says: \"{intent.Objective}\"\nContinue the conversation and respond to the user's latest message using the context above." };
+        }
+
         var prompt = _promptResolver.Resolve(intent, taskType);
         ExecutionEnvelope? execution = null;
         ValidationReport? report = null;
@@ -167,6 +215,11 @@ public sealed partial class AgentOrchestrator
                 response.PendingApprovalPatches = patches;
                 response.Status = "ApprovalRequired";
                 response.TargetPath ??= intent.TargetPath;
+                if (executionPolicy.Summary.CanApplyChanges)
+                {
+                    // The run's execution mode applies changes: they are written now, not held for approval.
+                    await ApplyPendingPatchesAsync(response, taskId, cancellationToken);
+                }
             }
         }
         var changedFiles = ExtractChangedFilesFromSingleExecution(taskType, response, intent);
@@ -184,6 +237,46 @@ public sealed partial class AgentOrchestrator
         }
 
         return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
+    }
+
+    /// <summary>
+    /// Writes the response's patches as an approval would, checkpointed so the task's rollback
+    /// restores them; a patch that cannot be applied fails the run.
+    /// </summary>
+    private async Task ApplyPendingPatchesAsync(AgentResponse response, string taskId, CancellationToken cancellationToken)
+    {
+        var paths = response.PendingApprovalPatches.Select(patch => Path.GetFullPath(Path.Combine(patch.WorkspaceRoot ?? string.Empty, patch.TargetPath))).ToArray();
+        _checkpointManager.CreateCheckpoint(taskId, paths);
+        var changed = new List<string>();
+        foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
+        {
+            var result = await _patchApplicationEngine.ApplyApprovedAsync(new Patching.Engine.ApprovedPatch
+            {
+                TaskId = taskId, ApprovalId = patch.ApprovalId, PatchId = patch.PatchId, WorkspaceRoot = patch.WorkspaceRoot ?? string.Empty,
+                TargetPath = patch.TargetPath, OriginalHash = patch.OriginalHash, ProposedHash = patch.ProposedHash, ProposedContent = patch.ProposedContent, Diff = patch.Diff
+            }, cancellationToken);
+            if (!result.Applied)
+            {
+                response.Type = "error";
+                response.Status = AgentRunStates.Failed;
+                response.Error = response.Content = result.FailureMessage ?? "The change could not be applied.";
+                response.FailureType = result.FailureType?.ToString();
+                break;
+            }
+
+            changed.AddRange(result.ChangedFiles.Count > 0 ? result.ChangedFiles : [patch.TargetPath]);
+            _checkpointManager.MarkAgentChangedFile(taskId, paths[index], File.ReadAllText(paths[index]));
+        }
+
+        response.PendingApprovalPatches = [];
+        response.ApprovalId = null;
+        response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        response.FileWritePerformed = changed.Count > 0;
+        if (response.Status != AgentRunStates.Failed)
+        {
+            response.Status = "Completed";
+            response.Content = "Applied the changes to " + string.Join(", ", response.ChangedFiles) + ".";
+        }
     }
 
     /// <summary>Every run has a session: a request without one runs under its run id.</summary>

@@ -449,8 +449,14 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         GarneTo.Api.Core.Agent.Requests.ICapturedRequestLedger? capturedRequests = null,
         GarneTo.Api.Core.Agent.TestGeneration.IHypothesisReproduction? hypothesisReproduction = null,
         GarneTo.Api.Core.Agent.Approval.TaskInvestigationMemory? taskInvestigations = null,
-        GarneTo.Api.Core.Agent.Verification.IRegressionInvestigationProof? regressionProof = null)
+        GarneTo.Api.Core.Agent.Verification.IRegressionInvestigationProof? regressionProof = null,
+        GarneTo.Api.Core.Agent.Session.IContextAssembler? contextAssembler = null,
+        IConversationContextAssembler? conversationContextAssembler = null,
+        GarneTo.Api.Core.Agent.Persistence.IConversationLog? conversationLog = null)
     {
+        _contextAssembler = contextAssembler;
+        _conversationContextAssembler = conversationContextAssembler;
+        _conversationLog = conversationLog;
         _hypothesisReproduction = hypothesisReproduction;
         _taskInvestigations = taskInvestigations;
         _regressionProof = regressionProof;

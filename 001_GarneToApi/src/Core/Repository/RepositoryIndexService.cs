@@ -14,7 +14,7 @@ public sealed partial class RepositoryIndexService : BackgroundService, IReposit
 {
     private static readonly HashSet<string> SkippedFolders = new(StringComparer.OrdinalIgnoreCase)
     {
-        ".git", ".vs", ".idea", "node_modules", "bin", "obj", "dist", "build", ".next", "coverage", "packages"
+        ".git", ".garneto", ".vs", ".idea", "node_modules", "bin", "obj", "dist", "build", ".next", "coverage", "packages"
     };
 
     private static readonly HashSet<string> IndexedExtensions = new(StringComparer.OrdinalIgnoreCase)

@@ -299,13 +299,15 @@ public static class ConversationLogDisplayProjection
 
     private static bool IsDisplayEntry(ConversationEntry entry) => entry.Kind is
         ConversationEntryKind.Message or
+        ConversationEntryKind.UserMessage or
+        ConversationEntryKind.AssistantMessage or
         ConversationEntryKind.Step or
         ConversationEntryKind.Event or
         ConversationEntryKind.ClientEntry;
 
     internal static ConversationDisplayEntry? Project(ConversationEntry entry)
     {
-        if (entry.Kind == ConversationEntryKind.Message
+        if (entry.Kind is ConversationEntryKind.Message or ConversationEntryKind.UserMessage
             && Property(entry.Payload, "suppressUserMessage") is { ValueKind: JsonValueKind.True })
             // Internal attachment pointers may be persisted for the lever message waterfall, but
             // they must never become visible native transcript rows.
@@ -337,7 +339,7 @@ public static class ConversationLogDisplayProjection
             return new ConversationDisplayEntry(entry.EntryId, "assistant", content, id, kind,
                 stableSystemStep ? ReadString(narrationPayload, "timestamp") ?? timestamp : timestamp, projectedMetadata);
         }
-        var typed = entry.Kind == ConversationEntryKind.Message
+        var typed = entry.Kind is ConversationEntryKind.Message or ConversationEntryKind.UserMessage
             // Managed intent text may carry short-lived execution context (including an absolute
             // worktree path); display/evidence projections must show only the user's original words.
             ? UserMessageAsTyped(entry)
