@@ -2,6 +2,7 @@ using System.Text.Json;
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent;
+using GarneTo.Api.Core.Agent.Approval;
 using GarneTo.Api.Core.Agent.Context;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Persistence;
@@ -74,7 +75,7 @@ public class RunCoreJoinTests
         public CodeReviewSummary Analyze(CodeReviewRequest request) => new();
     }
 
-    private static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null) => new(
+    private static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null) => new(
         new IntentParser(),
         new TaskTypeResolver(),
         AgentOrchestratorRunTests.Unused.Of<IAgentScopeResolutionService>(),
@@ -104,7 +105,8 @@ public class RunCoreJoinTests
         policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
         contextAssembler: new BudgetOnly(),
         conversationContextAssembler: log is null ? null : new ConversationContextAssembler(log),
-        conversationLog: log);
+        conversationLog: log,
+        approvalSettings: settings);
 
     private static string Workspace()
     {
@@ -135,7 +137,7 @@ public class RunCoreJoinTests
     }
 
     [Fact]
-    public async Task An_edit_is_written_when_its_execution_mode_applies_changes_and_held_for_approval_when_it_asks_for_one()
+    public async Task An_edit_is_written_when_its_execution_mode_and_the_approval_settings_allow_it_and_held_for_approval_otherwise()
     {
         var edit = """{"edits":[{"targetPath":"Calc.cs","search":"    public static int Sum(int a, int b) => a - b;","replace":"    public static int Sum(int a, int b) => a + b;"}]}""";
         var policy = new ExecutionModePolicyEngine(Options.Create(new ExecutionModePolicyOptions()), NullLogger<ExecutionModePolicyEngine>.Instance);
@@ -150,8 +152,13 @@ public class RunCoreJoinTests
         Assert.Equal("ApprovalRequired", waiting.Status);
         Assert.Contains("a - b", File.ReadAllText(Path.Combine(held, "Calc.cs")));
 
+        var settings = new FileApprovalSettingsStore(Path.Combine(held, "approval-settings.json"));
+        var asked = Workspace();
+        Assert.Equal("ApprovalRequired", (await Orchestrator(new RecordingProvider(_ => edit), asked, policy: policy, settings: settings).RunAsync(Request(asked, null))).Status);
+
+        settings.Save(null, 1, new ApprovalSettings { EditFiles = true });
         var applied = Workspace();
-        var done = await Orchestrator(new RecordingProvider(_ => edit), applied, policy: policy).RunAsync(Request(applied, null));
+        var done = await Orchestrator(new RecordingProvider(_ => edit), applied, policy: policy, settings: settings).RunAsync(Request(applied, null));
         Assert.Equal("Completed", done.Status);
         Assert.Empty(done.PendingApprovalPatches);
         Assert.Equal(["Calc.cs"], done.ChangedFiles);

@@ -23,7 +23,7 @@ public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<Worke
     [Fact]
     public async Task A_task_waits_for_approval_then_its_run_is_listed_with_its_checkpoint_and_rolls_back()
     {
-        var task = (await worker.Send(Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "In calc.py make add subtract", mode = "dev", executionMode = "RequireApproval", conversationId = "routes-task" })).Body.GetProperty("taskId").GetString()!;
+        var task = (await worker.Send(Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "In calc.py make add subtract", mode = "dev", conversationId = "routes-task" })).Body.GetProperty("taskId").GetString()!;
         var waiting = await Settled($"worker/v1/tasks/{task}", "awaiting_approval");
         var approvalId = waiting.GetProperty("result").GetProperty("approvalId").GetString();
 
@@ -43,7 +43,7 @@ public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<Worke
     [Fact]
     public async Task The_agent_api_runs_a_task_to_its_approval_and_reports_its_checkpoint_and_history()
     {
-        var task = (await worker.Send(Post, "api/agent/tasks", new { sessionId = "routes-agent", agentRequest = new { input = "In calc.py make add subtract", executionMode = "RequireApproval", context = new { workspaceRoot = worker.Workspace } } })).Body.GetProperty("taskId").GetString()!;
+        var task = (await worker.Send(Post, "api/agent/tasks", new { sessionId = "routes-agent", agentRequest = new { input = "In calc.py make add subtract", context = new { workspaceRoot = worker.Workspace } } })).Body.GetProperty("taskId").GetString()!;
         var waiting = await Settled($"api/agent/tasks/{task}", "approvalRequired");
         await worker.Send(Post, $"api/agent/tasks/{task}/approve", new { approvalId = waiting.GetProperty("response").GetProperty("approvalId").GetString() });
         Assert.Equal(1, (await worker.Send(Post, $"api/agent/tasks/{task}/rollback", new { })).Body.GetProperty("restoredFiles").GetInt32());
@@ -167,9 +167,6 @@ public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<Worke
         var run = (await worker.Send(Post, "api/agent/evaluations/corpus/run", new { corpusPath = corpus, workspaceRoot = worker.Workspace })).Body.GetProperty("results")[0];
         Assert.Contains(run.GetProperty("assertions").EnumerateArray(), assertion => assertion.GetProperty("message").GetString()!.StartsWith("Tests passed"));
         Assert.DoesNotContain(run.GetProperty("errors").EnumerateArray(), error => error.GetString()!.Contains("Object reference"));
-        // The scenario's run applies its change (no mode asks for approval): the shared workspace is put back.
-        Assert.Equal(["calc.py"], run.GetProperty("filesChanged").EnumerateArray().Select(file => file.GetString()));
-        File.WriteAllText(Path.Combine(worker.Workspace, "calc.py"), WorkerFixture.Calc);
         Assert.Equal(400, (await worker.Send(Post, "api/agent/evaluations/run", new { scenarios = Array.Empty<object>() })).Status);
     }
 
@@ -182,7 +179,7 @@ public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<Worke
         Assert.Equal("In calc.py make mul divide", (await worker.Send(Get, $"api/agent/replay/bundles/{id}")).Body.GetProperty("prompt").GetString());
         Assert.Equal(1, (await worker.Send(Post, "api/agent/replay/export", new { bundleIds = new[] { id } })).Body.GetProperty("bundleCount").GetInt32());
 
-        await worker.Send(Post, "api/agent", new { input = "In calc.py make add subtract", sessionId = "routes-pilot", executionMode = "RequireApproval", context = new { workspaceRoot = worker.Workspace } });
+        await worker.Send(Post, "api/agent", new { input = "In calc.py make add subtract", sessionId = "routes-pilot", context = new { workspaceRoot = worker.Workspace } });
         var session = (await worker.Send(Get, $"api/agent/session-state?sessionId=routes-pilot&workspaceRoot={Root}")).Body.GetProperty("sessionId").GetString();
         var run = (await worker.Send(Get, $"api/agent/pilot/sessions/{Uri.EscapeDataString(session!)}")).Body.GetProperty("runs")[0].GetProperty("runId").GetString();
         Assert.Equal(200, (await worker.Send(Post, "api/agent/pilot/feedback", new { sessionId = session, runId = run, rating = "ThumbsDown", note = "wrong" })).Status);
@@ -193,7 +190,7 @@ public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<Worke
     [Fact]
     public async Task The_repository_index_covers_the_workspace_of_the_last_run_and_discovers_a_file_by_name()
     {
-        await worker.Send(Post, "api/agent", new { input = "In calc.py make add subtract", sessionId = "routes-index", executionMode = "RequireApproval", context = new { workspaceRoot = worker.Workspace } });
+        await worker.Send(Post, "api/agent", new { input = "In calc.py make add subtract", sessionId = "routes-index", context = new { workspaceRoot = worker.Workspace } });
         Assert.Contains((await worker.Send(Get, "api/repository-index")).Body.GetProperty("files").EnumerateArray(), file => file.GetProperty("path").GetString() == "calc.py");
         Assert.Equal("calc.py", (await worker.Send(Post, "api/repository-index/discover", new { prompt = "the calc module" })).Body.GetProperty("files")[0].GetProperty("path").GetString());
     }

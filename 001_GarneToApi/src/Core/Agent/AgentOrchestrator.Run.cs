@@ -49,6 +49,19 @@ public sealed partial class AgentOrchestrator
     private readonly Session.IContextAssembler? _contextAssembler;
     private readonly Context.IConversationContextAssembler? _conversationContextAssembler;
     private readonly Persistence.IConversationLog? _conversationLog;
+    private readonly GarneTo.Api.Infrastructure.Persistence.IApprovalSettingsStore? _approvalSettings;
+
+    /// <summary>
+    /// Whether the user's approval settings allow an in-workspace edit without asking, as the action
+    /// gate decides an apply_patch; without settings every edit asks.
+    /// </summary>
+    private bool EditsApproved(AgentRequest request) => _approvalSettings is not null &&
+        Approval.ApprovalDecision.Decide(_approvalSettings.Get(request.ExperienceMode), new HashSet<(Approval.ActionCategory, Approval.ActionScope)>(),
+            Approval.AgentToolCatalog.Get("apply_patch"), new Approval.ActionRequest
+            {
+                ActionId = request.SessionId ?? string.Empty, TaskId = request.SessionId ?? string.Empty, Tool = "apply_patch",
+                Parts = [new(Approval.ActionCategory.WriteFile, Approval.ActionScope.Workspace)], Targets = [], Risk = Approval.ActionRisk.Low
+            }) is Approval.GateOutcome.Allow;
 
     private void AppendConversationTurn(string? conversationKey, Persistence.ConversationEntryKind kind, string role, string? content, string taskId, AgentRequest request, System.Text.Json.JsonElement? payload = null)
     {
@@ -215,9 +228,10 @@ public sealed partial class AgentOrchestrator
                 response.PendingApprovalPatches = patches;
                 response.Status = "ApprovalRequired";
                 response.TargetPath ??= intent.TargetPath;
-                if (executionPolicy.Summary.CanApplyChanges)
+                if (executionPolicy.Summary.CanApplyChanges && EditsApproved(request))
                 {
-                    // The run's execution mode applies changes: they are written now, not held for approval.
+                    // The run's execution mode applies changes and the user's approval settings allow
+                    // workspace edits: they are written now, not held for approval.
                     await ApplyPendingPatchesAsync(response, taskId, cancellationToken);
                 }
             }

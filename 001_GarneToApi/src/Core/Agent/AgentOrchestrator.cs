@@ -452,8 +452,10 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         GarneTo.Api.Core.Agent.Verification.IRegressionInvestigationProof? regressionProof = null,
         GarneTo.Api.Core.Agent.Session.IContextAssembler? contextAssembler = null,
         IConversationContextAssembler? conversationContextAssembler = null,
-        GarneTo.Api.Core.Agent.Persistence.IConversationLog? conversationLog = null)
+        GarneTo.Api.Core.Agent.Persistence.IConversationLog? conversationLog = null,
+        GarneTo.Api.Infrastructure.Persistence.IApprovalSettingsStore? approvalSettings = null)
     {
+        _approvalSettings = approvalSettings;
         _contextAssembler = contextAssembler;
         _conversationContextAssembler = conversationContextAssembler;
         _conversationLog = conversationLog;
