@@ -60,7 +60,7 @@ public class RunHistoryTests
     }
 
     [Fact]
-    public async Task A_run_and_its_conversations_session_make_one_history_entry()
+    public async Task A_run_and_its_session_make_one_history_entry_with_or_without_a_conversation()
     {
         var workspace = Folder();
         var sessions = Folder();
@@ -70,10 +70,16 @@ public class RunHistoryTests
         });
         var runs = new AgentRunStateStore();
         runs.Record(new AgentStatusEvent { TaskId = "task-1", ConversationId = "c1", Stage = AgentStage.Completed, IsTerminal = true });
+        // A run without a conversation runs under its own task id as its session.
+        await new FileSessionContextStore(sessions).SaveAsync(new SessionContextRecord
+        {
+            SessionId = new SessionContextKeyResolver().Resolve("task-2", workspace)!, WorkspaceRoot = workspace, ActiveObjective = "Explain add"
+        });
+        runs.Record(new AgentStatusEvent { TaskId = "task-2", Stage = AgentStage.Completed, IsTerminal = true });
 
-        var run = Assert.Single(await LaterWorker(sessions, runs, Folder()).ListRunHistoryAsync(workspace));
+        var history = await LaterWorker(sessions, runs, Folder()).ListRunHistoryAsync(workspace);
 
-        Assert.Equal("task-1", run.TaskId);
-        Assert.Equal("Make add subtract", run.Objective);
+        Assert.Equal([("task-1", "Make add subtract"), ("task-2", "Explain add")],
+            history.Select(run => (run.TaskId, run.Objective)).OrderBy(run => run.TaskId));
     }
 }

@@ -462,13 +462,16 @@ public sealed class SessionContextEngine : ISessionContextEngine
                 sessionMap[scopedSessionId] = context;
         }
 
+        // A run without a conversation runs under its own task id as its session.
+        static string? SessionOf(AgentRunHistoryEntry run) => string.IsNullOrWhiteSpace(run.ConversationId) ? run.TaskId : run.ConversationId;
+
         // Merge: prefer session context objective/WorkItemId over run state when available
         var enriched = new List<AgentRunHistoryEntry>(runHistory.Count);
         foreach (var entry in runHistory)
         {
             SessionContextRecord? context = null;
-            if (!string.IsNullOrWhiteSpace(entry.ConversationId)
-                && sessionMap.TryGetValue(_sessionKeyResolver.Resolve(entry.ConversationId, workspaceRoot)!, out var ctx))
+            if (!string.IsNullOrWhiteSpace(SessionOf(entry))
+                && sessionMap.TryGetValue(_sessionKeyResolver.Resolve(SessionOf(entry), workspaceRoot)!, out var ctx))
             {
                 context = ctx;
             }
@@ -497,8 +500,8 @@ public sealed class SessionContextEngine : ISessionContextEngine
         {
             // Sessions already represented by a run entry are skipped, so each conversation
             // appears at most once.
-            if (enriched.Any(e => !string.IsNullOrWhiteSpace(e.ConversationId)
-                    && string.Equals(_sessionKeyResolver.Resolve(e.ConversationId, workspaceRoot), scopedSessionId, StringComparison.OrdinalIgnoreCase)))
+            if (enriched.Any(e => !string.IsNullOrWhiteSpace(SessionOf(e))
+                    && string.Equals(_sessionKeyResolver.Resolve(SessionOf(e), workspaceRoot), scopedSessionId, StringComparison.OrdinalIgnoreCase)))
                 continue;
 
             // Session-only entries are reported as a completed "Session" stage with zero
