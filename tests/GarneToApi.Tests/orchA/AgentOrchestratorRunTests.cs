@@ -145,13 +145,15 @@ public class AgentOrchestratorRunTests
             }
         });
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        await foreach (var _ in runner.StreamEventsAsync(queued.TaskId, timeout.Token)) { }
+        var events = Task.Run(async () => { await foreach (var _ in runner.StreamEventsAsync(queued.TaskId, timeout.Token)) { } });
+        for (var wait = 0; runner.GetState(queued.TaskId)!.Status != "approvalRequired" && wait < 2000; wait++) await Task.Delay(10);
 
         var waiting = runner.GetState(queued.TaskId)!;
         Assert.Equal("approvalRequired", waiting.Status);
         Assert.Contains("a - b", File.ReadAllText(Path.Combine(root, "Calc.cs")));
         Assert.True(runner.TryApprove(queued.TaskId, waiting.Response!.ApprovalId, out var approved, out var reason), reason);
         Assert.Equal("completed", approved!.Status);
+        await events;
         Assert.Contains("a + b", File.ReadAllText(Path.Combine(root, "Calc.cs")));
     }
 

@@ -109,11 +109,13 @@ public class RunFlowTests
             AgentRequest = new AgentRequest { Input = "In calc.py make add subtract", Context = new() { WorkspaceRoot = root } }
         });
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        await foreach (var _ in runner.StreamEventsAsync(queued.TaskId, timeout.Token)) { }
+        var events = Task.Run(async () => { await foreach (var _ in runner.StreamEventsAsync(queued.TaskId, timeout.Token)) { } });
+        for (var wait = 0; runner.GetState(queued.TaskId)!.Status != "approvalRequired" && wait < 2000; wait++) await Task.Delay(10);
         var history = services.GetRequiredService<IAgentRunStateStore>();
         Assert.True(history.ListRecent().Single(run => run.TaskId == queued.TaskId).IsRunning);
 
         Assert.True(runner.TryApprove(queued.TaskId, "a1", out _, out var reason), reason);
+        await events;
         Assert.Contains("a - b", File.ReadAllText(Path.Combine(root, "calc.py")));
         Assert.True(history.ListRecent().Single(run => run.TaskId == queued.TaskId).IsCompleted);
 

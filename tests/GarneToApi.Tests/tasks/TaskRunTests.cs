@@ -49,13 +49,14 @@ public class TaskRunTests
     public async Task Cancelling_a_task_that_waits_for_approval_ends_it()
     {
         var (runner, taskId) = await StartAsync((_, _) => Task.FromResult(new AgentResponse { Type = "modify", Status = "ApprovalRequired", ApprovalId = "a1" }));
-        await EventsAsync(runner, taskId);
+        var events = EventsAsync(runner, taskId);
+        for (var wait = 0; runner.GetState(taskId)!.Status != "approvalRequired" && wait < 500; wait++) await Task.Delay(10);
         Assert.Equal("approvalRequired", runner.GetState(taskId)!.Status);
 
         Assert.True(runner.TryCancel(taskId, out var state));
 
         Assert.Equal("cancelled", state!.Status);
-        Assert.Equal("error", (await EventsAsync(runner, taskId))[^1].Type);
+        Assert.Equal("error", (await events)[^1].Type);
     }
 
     [Fact]

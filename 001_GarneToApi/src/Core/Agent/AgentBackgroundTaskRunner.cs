@@ -44,7 +44,10 @@ public interface IAgentBackgroundTaskRunner
 
     bool TrySubmitReviewDecision(string taskId, AgentReviewDecisionRequest request, out AgentBackgroundTaskState? state, out string? reason);
 
-    /// <summary>Every event of the task so far, then each new one, until the task ends.</summary>
+    /// <summary>
+    /// Every event of the task so far, then each new one, until the task ends for good: a task waiting
+    /// for approval or clarification keeps its stream open.
+    /// </summary>
     IAsyncEnumerable<AgentStreamEvent> StreamEventsAsync(string taskId, CancellationToken cancellationToken);
 }
 
@@ -52,7 +55,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
 {
     /// <summary>Status values as the task routes report them.</summary>
     private const string Queued = "queued", Running = "running", Completed = "completed", Failed = "failed",
-        Blocked = "blocked", Cancelled = "cancelled", ApprovalRequired = "approvalRequired", ClarificationRequired = "clarificationRequired";
+        Blocked = "blocked", Cancelled = "cancelled", Paused = "paused", ApprovalRequired = "approvalRequired", ClarificationRequired = "clarificationRequired";
 
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly IAgentInterjectionQueue _interjections;
@@ -518,7 +521,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
                 _progress = 100;
                 _error = error;
                 Response = response;
-                if (status is Completed or Failed or Blocked or Cancelled)
+                if (status is Completed or Failed or Blocked or Cancelled or Paused)
                 {
                     var used = usage.GetUsage(TaskId);
                     _events.Add((new AgentStreamEvent
@@ -540,7 +543,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         {
             lock (_sync)
             {
-                return (_events.Skip(from).ToArray(), IsFinished, _changed.Task);
+                return (_events.Skip(from).ToArray(), IsFinished && Status is not (ApprovalRequired or ClarificationRequired), _changed.Task);
             }
         }
 
