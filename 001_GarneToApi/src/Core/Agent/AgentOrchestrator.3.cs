@@ -52,7 +52,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
         // Either an execution-like stage or Execution mode is enough to block. Mode is checked
         // separately because the two are set independently by SetRequestStage and SetRequestMode.
-        return request.Context.Stage is RequestStage.Execution or RequestStage.Reconciliation
+        return request.Context.Stage is RequestStage.Execution or RequestStage.Executor or RequestStage.Execute or RequestStage.Reconciliation
             || request.Context.Mode == AgentMode.Execution;
     }
 

@@ -167,50 +167,63 @@ public sealed partial class AgentOrchestrator
             intent = intent with { Objective = $"Conversation so far:\n{request.ConversationSoFar}\n\nNow the user says: \"{intent.Objective}\"\nContinue the conversation and respond to the user's latest message using the context above." };
         }
 
-        var prompt = _promptResolver.Resolve(intent, taskType);
-        ExecutionEnvelope? execution = null;
-        ValidationReport? report = null;
-        int totalTokens = 0, promptTokens = 0, completionTokens = 0, attempt = 0;
-        for (; attempt < MaxExecutionAttempts; attempt++)
-        {
-            _executionStateService.Update(sessionId, attempt + 1, isRunning: true);
-            execution = await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken);
-            totalTokens += execution.ProviderResponse.TotalTokens;
-            promptTokens += execution.ProviderResponse.PromptTokens;
-            completionTokens += execution.ProviderResponse.CompletionTokens;
-            report = _validator.Validate(execution, intent);
-            EmitValidationTelemetry(sessionId, taskType, prompt, execution, report, attempt);
-            if (report.IsValid || !report.ShouldRetry || attempt + 1 >= MaxExecutionAttempts)
-            {
-                break;
-            }
-
-            if (onStream is not null)
-            {
-                await onStream(new AgentStreamEvent
-                {
-                    Type = "status",
-                    TaskId = taskId,
-                    Message = BuildRetryNarration(attempt + 1, MaxExecutionAttempts, report, execution)
-                });
-            }
-
-            prompt = _promptResolver.CreateRetryPrompt(intent, taskType, prompt, execution, report);
-        }
-
+        // An executor-stage request brings a plan's steps back to be run: the plan executor runs
+        // them, and their edits are written or held for approval below as a single edit's are.
+        var runsPlanSteps = taskType == TaskType.Plan && request.Steps.Count > 0;
         AgentResponse response;
-        if (execution?.Result is null || report is null || !report.IsValid)
+        if (runsPlanSteps)
         {
-            var message = execution?.UserVisibleMessage
-                ?? (report is null ? null : BuildRetryReason(report, execution!))
-                ?? execution?.FailureMessage
-                ?? "The model reply could not be used.";
-            response = CreateTaskErrorResponse(message, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
-            response.FailureType = report?.FailureType?.ToString() ?? execution?.FailureType;
+            response = await _planExecutor.ExecuteAsync(sessionId, request.Steps, intent.RelevantSections, request.UseLocal, request.Diagnostics,
+                request.OriginalInput ?? request.Input, request.Context.WorkspaceRoot, intent.HighRiskApprovalGranted || request.SafetyApproval?.HighRiskApproved == true,
+                executionPolicy, onStream, cancellationToken, taskId);
         }
         else
         {
-            response = MapResponse(execution.Result, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
+            var prompt = _promptResolver.Resolve(intent, taskType);
+            ExecutionEnvelope? execution = null;
+            ValidationReport? report = null;
+            int totalTokens = 0, promptTokens = 0, completionTokens = 0, attempt = 0;
+            for (; attempt < MaxExecutionAttempts; attempt++)
+            {
+                _executionStateService.Update(sessionId, attempt + 1, isRunning: true);
+                execution = await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken);
+                totalTokens += execution.ProviderResponse.TotalTokens;
+                promptTokens += execution.ProviderResponse.PromptTokens;
+                completionTokens += execution.ProviderResponse.CompletionTokens;
+                report = _validator.Validate(execution, intent);
+                EmitValidationTelemetry(sessionId, taskType, prompt, execution, report, attempt);
+                if (report.IsValid || !report.ShouldRetry || attempt + 1 >= MaxExecutionAttempts)
+                {
+                    break;
+                }
+
+                if (onStream is not null)
+                {
+                    await onStream(new AgentStreamEvent
+                    {
+                        Type = "status",
+                        TaskId = taskId,
+                        Message = BuildRetryNarration(attempt + 1, MaxExecutionAttempts, report, execution)
+                    });
+                }
+
+                prompt = _promptResolver.CreateRetryPrompt(intent, taskType, prompt, execution, report);
+            }
+
+            if (execution?.Result is null || report is null || !report.IsValid)
+            {
+                var message = execution?.UserVisibleMessage
+                    ?? (report is null ? null : BuildRetryReason(report, execution!))
+                    ?? execution?.FailureMessage
+                    ?? "The model reply could not be used.";
+                response = CreateTaskErrorResponse(message, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
+                response.FailureType = report?.FailureType?.ToString() ?? execution?.FailureType;
+            }
+            else
+            {
+                response = MapResponse(execution.Result, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
+            }
+
         }
 
         response.TaskId ??= taskId;
@@ -236,7 +249,7 @@ public sealed partial class AgentOrchestrator
                 }
             }
         }
-        var changedFiles = ExtractChangedFilesFromSingleExecution(taskType, response, intent);
+        var changedFiles = runsPlanSteps ? ExtractChangedFilesFromPlanExecution(request.Steps, response) : ExtractChangedFilesFromSingleExecution(taskType, response, intent);
         if (changedFiles.Count > 0)
         {
             _auditTrailService.Record(sessionId, AgentAuditEventTypes.EditsProposed, changedFiles, $"{changedFiles.Count} file(s) changed.");
@@ -284,6 +297,7 @@ public sealed partial class AgentOrchestrator
 
         response.PendingApprovalPatches = [];
         response.ApprovalId = null;
+        response.RequiresExplicitReview = false;
         response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         response.FileWritePerformed = changed.Count > 0;
         if (response.Status != AgentRunStates.Failed)

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using GarneTo.Api.Contracts.Models;
 
 namespace GarneTo.Api.Core.Agent;
@@ -6,7 +7,8 @@ namespace GarneTo.Api.Core.Agent;
 /// <summary>Reads a golden task corpus from the JSON file the caller names.</summary>
 public sealed class GoldenTaskCorpusLoader : IGoldenTaskCorpusLoader
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    // Enums by name, as the worker writes this document (GET corpus) and as its categories stand.
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
 
     public async Task<GoldenTaskCorpusDocument> LoadAsync(string? corpusPath = null, CancellationToken cancellationToken = default)
     {
