@@ -20,7 +20,7 @@ namespace GarneToApi.Tests.orch;
 public class RunCoreJoinTests
 {
     // The model stand-in: answers by what the last message asks, and keeps every request it saw.
-    private sealed class RecordingProvider(Func<string, string> reply) : ILLMProvider, ILLMProviderFactory
+    internal sealed class RecordingProvider(Func<string, string> reply) : ILLMProvider, ILLMProviderFactory
     {
         public List<string> Seen { get; } = [];
 
@@ -75,16 +75,9 @@ public class RunCoreJoinTests
         public CodeReviewSummary Analyze(CodeReviewRequest request) => new();
     }
 
-    private static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null) => new(
-        new IntentParser(),
-        new TaskTypeResolver(),
-        AgentOrchestratorRunTests.Unused.Of<IAgentScopeResolutionService>(),
-        new AgentExecutionStateService(),
-        AgentOrchestratorRunTests.Unused.Of<GarneTo.Api.Core.Repository.IFileDiscoveryService>(),
-        AgentOrchestratorRunTests.Unused.Of<IPlanGenerator>(),
-        AgentOrchestratorRunTests.Unused.Of<IPlanExecutor>(),
-        new PlainPromptResolver(),
-        new Executor(
+    internal static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null)
+    {
+        var executor = new Executor(
             provider,
             new ModifyResponseSanitizer(),
             new DiffService(
@@ -94,21 +87,32 @@ public class RunCoreJoinTests
                 new WorkspaceIndex(root),
                 NullLogger<DiffService>.Instance),
             NullPatchQualityScoringEngine.Instance,
-            NullLogger<Executor>.Instance),
-        new Validator(NullLogger<Validator>.Instance),
-        new NoRisks(),
-        AgentOrchestratorRunTests.Unused.Of<IScopedAutonomousWorkflowEngine>(),
-        new Passing(),
-        new Passing(),
-        NullLogger<AgentOrchestrator>.Instance,
-        executionModePolicyEngine: policy,
-        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
-        contextAssembler: new BudgetOnly(),
-        conversationContextAssembler: log is null ? null : new ConversationContextAssembler(log),
-        conversationLog: log,
-        approvalSettings: settings);
+            NullLogger<Executor>.Instance);
+        return new(
+            new IntentParser(),
+            new TaskTypeResolver(),
+            AgentOrchestratorRunTests.Unused.Of<IAgentScopeResolutionService>(),
+            new AgentExecutionStateService(),
+            AgentOrchestratorRunTests.Unused.Of<GarneTo.Api.Core.Repository.IFileDiscoveryService>(),
+            AgentOrchestratorRunTests.Unused.Of<IPlanGenerator>(),
+            new PlanExecutor(new PlainPromptResolver(), executor, NullLogger<PlanExecutor>.Instance),
+            new PlainPromptResolver(),
+            executor,
+            new Validator(NullLogger<Validator>.Instance),
+            new NoRisks(),
+            AgentOrchestratorRunTests.Unused.Of<IScopedAutonomousWorkflowEngine>(),
+            new Passing(),
+            new Passing(),
+            NullLogger<AgentOrchestrator>.Instance,
+            executionModePolicyEngine: policy,
+            policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
+            contextAssembler: new BudgetOnly(),
+            conversationContextAssembler: log is null ? null : new ConversationContextAssembler(log),
+            conversationLog: log,
+            approvalSettings: settings);
+    }
 
-    private static string Workspace()
+    internal static string Workspace()
     {
         var root = Directory.CreateTempSubdirectory("orch-").FullName;
         File.WriteAllText(Path.Combine(root, "Calc.cs"), "public static class Calc\n{\n    public static int Sum(int a, int b) => a - b;\n}\n");
