@@ -38,18 +38,6 @@ public class RunCoreJoinTests
             => throw new NotSupportedException();
     }
 
-    private sealed class PlainPromptResolver : IPromptResolver
-    {
-        public StructuredPrompt Resolve(AgentIntent intent, TaskType taskType) => new()
-        {
-            TaskType = taskType,
-            Messages = [new PromptMessage { Role = "user", Content = intent.Objective }]
-        };
-
-        public StructuredPrompt CreateRetryPrompt(AgentIntent intent, TaskType taskType, StructuredPrompt originalPrompt, ExecutionEnvelope failedExecution, ValidationReport report)
-            => Resolve(intent, taskType);
-    }
-
     private sealed class BudgetOnly : IContextAssembler
     {
         public Task<AssembledContext> AssembleAsync(AgentRequest request, CancellationToken cancellationToken = default)
@@ -95,8 +83,8 @@ public class RunCoreJoinTests
             new AgentExecutionStateService(),
             AgentOrchestratorRunTests.Unused.Of<GarneTo.Api.Core.Repository.IFileDiscoveryService>(),
             AgentOrchestratorRunTests.Unused.Of<IPlanGenerator>(),
-            new PlanExecutor(new PlainPromptResolver(), executor, NullLogger<PlanExecutor>.Instance),
-            new PlainPromptResolver(),
+            new PlanExecutor(new AgentOrchestratorRunTests.PlainPromptResolver(), executor, NullLogger<PlanExecutor>.Instance),
+            new AgentOrchestratorRunTests.PlainPromptResolver(),
             executor,
             new Validator(NullLogger<Validator>.Instance),
             new NoRisks(),

@@ -35,7 +35,7 @@ public class AgentOrchestratorRunTests
             => throw new NotSupportedException();
     }
 
-    private sealed class PlainPromptResolver : IPromptResolver
+    internal sealed class PlainPromptResolver : IPromptResolver
     {
         public StructuredPrompt Resolve(AgentIntent intent, TaskType taskType) => new()
         {
