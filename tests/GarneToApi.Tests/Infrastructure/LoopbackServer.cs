@@ -10,20 +10,33 @@ internal sealed class LoopbackServer : IDisposable
 {
     public sealed record Seen(string Method, string PathAndQuery, WebHeaderCollection Headers, string Body);
 
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly Func<Seen, (int Status, string ContentType, string Body)> _reply;
     public List<Seen> Requests { get; } = new();
 
     public LoopbackServer(Func<Seen, (int Status, string ContentType, string Body)> reply)
     {
         _reply = reply;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
+        // A free port can be taken by another test between the probe and the start: try another one.
+        for (var attempt = 1; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = $"http://127.0.0.1:{port}";
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(BaseUrl + "/");
+            try
+            {
+                _listener.Start();
+                break;
+            }
+            catch (HttpListenerException) when (attempt < 5)
+            {
+            }
+        }
+
         _ = Task.Run(ServeAsync);
     }
 

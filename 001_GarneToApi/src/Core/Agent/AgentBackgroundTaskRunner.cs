@@ -120,8 +120,8 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
     public bool TryCancel(string taskId, out AgentBackgroundTaskState? state)
     {
         state = null;
-        // A task waiting for approval has not finished: cancelling it ends it, as a rejection does.
-        if (!_tasks.TryGetValue(taskId, out var task) || task.IsFinished && task.Status != ApprovalRequired)
+        // A task waiting for approval or clarification has not finished: cancelling it ends it, as a rejection does.
+        if (!_tasks.TryGetValue(taskId, out var task) || task.IsFinished && task.Status is not (ApprovalRequired or ClarificationRequired))
         {
             return false;
         }
