@@ -11,6 +11,7 @@ using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
 using GarneTo.Api.Infrastructure.Persistence;
 using GarneToApi.Tests.orchA;
+using static GarneToApi.Tests.orchA.AgentOrchestratorRunTests;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -51,18 +52,6 @@ public class RunCoreJoinTests
         public Task<TestSummary> RunAsync(IReadOnlyList<string> changedFiles, CancellationToken cancellationToken = default) => Task.FromResult(new TestSummary { Success = true });
     }
 
-    private sealed class WorkspaceIndex(string root) : GarneTo.Api.Core.Repository.IRepositoryIndexService
-    {
-        public RepositoryIndexSnapshot GetSnapshot() => new() { RootPath = root };
-
-        public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
-    private sealed class NoRisks : ICodeReviewRiskAnalysisService
-    {
-        public CodeReviewSummary Analyze(CodeReviewRequest request) => new();
-    }
-
     internal static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null)
     {
         var executor = new Executor(
@@ -98,13 +87,6 @@ public class RunCoreJoinTests
             conversationContextAssembler: log is null ? null : new ConversationContextAssembler(log),
             conversationLog: log,
             approvalSettings: settings);
-    }
-
-    internal static string Workspace()
-    {
-        var root = Directory.CreateTempSubdirectory("orch-").FullName;
-        File.WriteAllText(Path.Combine(root, "Calc.cs"), "public static class Calc\n{\n    public static int Sum(int a, int b) => a - b;\n}\n");
-        return root;
     }
 
     [Fact]

@@ -47,14 +47,14 @@ public class AgentOrchestratorRunTests
             => Resolve(intent, taskType);
     }
 
-    private sealed class WorkspaceIndex(string root) : GarneTo.Api.Core.Repository.IRepositoryIndexService
+    internal sealed class WorkspaceIndex(string root) : GarneTo.Api.Core.Repository.IRepositoryIndexService
     {
         public GarneTo.Api.Contracts.Models.RepositoryIndexSnapshot GetSnapshot() => new() { RootPath = root };
 
         public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 
-    private sealed class NoRisks : ICodeReviewRiskAnalysisService
+    internal sealed class NoRisks : ICodeReviewRiskAnalysisService
     {
         public GarneTo.Api.Contracts.Models.CodeReviewSummary Analyze(CodeReviewRequest request) => new();
     }
@@ -96,7 +96,7 @@ public class AgentOrchestratorRunTests
         NullLogger<AgentOrchestrator>.Instance,
         policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance));
 
-    private static string Workspace()
+    internal static string Workspace()
     {
         var root = Path.Combine(Path.GetTempPath(), "orchA-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);

@@ -26,7 +26,7 @@ public class PlanStepsJoinTests
             Steps = [new PlanStep { Description = "Make Sum add", TargetPath = "Calc.cs", Action = "modify", Prompt = new() { Instruction = "Make Sum in Calc.cs add" } }]
         };
 
-        var held = RunCoreJoinTests.Workspace();
+        var held = GarneToApi.Tests.orchA.AgentOrchestratorRunTests.Workspace();
         var waiting = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), held, policy: policy).RunAsync(Request(held));
         Assert.Equal(("plan_execution", "ApprovalRequired"), (waiting.Type, waiting.Status));
         Assert.Single(waiting.PendingApprovalPatches);
@@ -34,7 +34,7 @@ public class PlanStepsJoinTests
 
         var settings = new FileApprovalSettingsStore(Path.Combine(held, "approval-settings.json"));
         settings.Save(null, 1, new ApprovalSettings { EditFiles = true });
-        var applied = RunCoreJoinTests.Workspace();
+        var applied = GarneToApi.Tests.orchA.AgentOrchestratorRunTests.Workspace();
         var done = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), applied, policy: policy, settings: settings).RunAsync(Request(applied));
         Assert.Equal(("plan_execution", "Completed"), (done.Type, done.Status));
         Assert.Equal(["Calc.cs"], done.ChangedFiles);
