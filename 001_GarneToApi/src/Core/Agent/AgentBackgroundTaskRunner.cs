@@ -177,41 +177,18 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
 
         using var scope = _scopeFactory.CreateScope();
-        var engine = scope.ServiceProvider.GetRequiredService<IPatchApplicationEngine>();
-        // The files are checkpointed before the approved patches land and marked as the agent's once
-        // written, so the task's rollback restores them.
-        var checkpoints = scope.ServiceProvider.GetService<GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager>();
-        var paths = response.PendingApprovalPatches.Select(patch => Path.GetFullPath(Path.Combine(patch.WorkspaceRoot ?? string.Empty, patch.TargetPath))).ToArray();
-        var checkpoint = checkpoints?.CreateCheckpoint(taskId, paths);
-        var changed = new List<string>();
-        foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
+        var (checkpoint, changed, failure) = ApprovedPatchWriter.WriteAsync(scope.ServiceProvider.GetRequiredService<IPatchApplicationEngine>(),
+            scope.ServiceProvider.GetService<GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager>(), taskId, response, CancellationToken.None).GetAwaiter().GetResult();
+        if (failure is not null)
         {
-            var result = engine.ApplyApprovedAsync(new ApprovedPatch
-            {
-                TaskId = taskId,
-                ApprovalId = string.IsNullOrWhiteSpace(patch.ApprovalId) ? response.ApprovalId ?? string.Empty : patch.ApprovalId,
-                PatchId = string.IsNullOrWhiteSpace(patch.PatchId) ? $"{response.ApprovalId}:patch:{index}" : patch.PatchId,
-                WorkspaceRoot = patch.WorkspaceRoot,
-                TargetPath = patch.TargetPath,
-                OriginalHash = patch.OriginalHash,
-                ProposedHash = patch.ProposedHash,
-                ProposedContent = patch.ProposedContent,
-                Diff = patch.Diff
-            }, CancellationToken.None).GetAwaiter().GetResult();
-            if (!result.Applied)
-            {
-                reason = string.IsNullOrWhiteSpace(result.FailureMessage) ? "Failed to apply approved patch." : result.FailureMessage;
-                task.Finish(Blocked, "approval_apply_failed", reason, response);
-                PublishEnd(task);
-                state = task.Snapshot();
-                return true;
-            }
-
-            changed.AddRange(result.ChangedFiles.Count > 0 ? result.ChangedFiles : [patch.TargetPath]);
-            if (File.Exists(paths[index])) checkpoints?.MarkAgentChangedFile(taskId, paths[index], File.ReadAllText(paths[index]));
+            reason = string.IsNullOrWhiteSpace(failure.FailureMessage) ? "Failed to apply approved patch." : failure.FailureMessage;
+            task.Finish(Blocked, "approval_apply_failed", reason, response);
+            PublishEnd(task);
+            state = task.Snapshot();
+            return true;
         }
 
-        response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        response.ChangedFiles = changed;
         // The checkpoint joins the run state, where run history and the checkpoint history read it.
         if (checkpoint is not null)
         {

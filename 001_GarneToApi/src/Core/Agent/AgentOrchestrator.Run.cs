@@ -272,33 +272,19 @@ public sealed partial class AgentOrchestrator
     /// </summary>
     private async Task ApplyPendingPatchesAsync(AgentResponse response, string taskId, CancellationToken cancellationToken)
     {
-        var paths = response.PendingApprovalPatches.Select(patch => Path.GetFullPath(Path.Combine(patch.WorkspaceRoot ?? string.Empty, patch.TargetPath))).ToArray();
-        _checkpointManager.CreateCheckpoint(taskId, paths);
-        var changed = new List<string>();
-        foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
+        var (_, changed, failure) = await Patching.Engine.ApprovedPatchWriter.WriteAsync(_patchApplicationEngine, _checkpointManager, taskId, response, cancellationToken);
+        if (failure is not null)
         {
-            var result = await _patchApplicationEngine.ApplyApprovedAsync(new Patching.Engine.ApprovedPatch
-            {
-                TaskId = taskId, ApprovalId = patch.ApprovalId, PatchId = patch.PatchId, WorkspaceRoot = patch.WorkspaceRoot ?? string.Empty,
-                TargetPath = patch.TargetPath, OriginalHash = patch.OriginalHash, ProposedHash = patch.ProposedHash, ProposedContent = patch.ProposedContent, Diff = patch.Diff
-            }, cancellationToken);
-            if (!result.Applied)
-            {
-                response.Type = "error";
-                response.Status = AgentRunStates.Failed;
-                response.Error = response.Content = result.FailureMessage ?? "The change could not be applied.";
-                response.FailureType = result.FailureType?.ToString();
-                break;
-            }
-
-            changed.AddRange(result.ChangedFiles.Count > 0 ? result.ChangedFiles : [patch.TargetPath]);
-            _checkpointManager.MarkAgentChangedFile(taskId, paths[index], File.ReadAllText(paths[index]));
+            response.Type = "error";
+            response.Status = AgentRunStates.Failed;
+            response.Error = response.Content = failure.FailureMessage ?? "The change could not be applied.";
+            response.FailureType = failure.FailureType?.ToString();
         }
 
         response.PendingApprovalPatches = [];
         response.ApprovalId = null;
         response.RequiresExplicitReview = false;
-        response.ChangedFiles = changed.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        response.ChangedFiles = changed;
         response.FileWritePerformed = changed.Count > 0;
         if (response.Status != AgentRunStates.Failed)
         {
