@@ -145,7 +145,7 @@ public sealed partial class SdlcGit(ISdlcProcessRunner? runner)
     /// <summary>Project records under sdlc/ may be pending; any other uncommitted change is refused.</summary>
     public async Task RequireNoSourceChangesAsync(string root, CancellationToken token)
     {
-        var source = Lines(await RequireAsync(root, token, "status", "--porcelain", "--untracked-files=all"))
+        var source = (await RequireAsync(root, token, "status", "--porcelain", "--untracked-files=all")).Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(line => line.Length > 3 ? line[3..].Trim('"') : line)
             .Where(path => !path.StartsWith("sdlc/", StringComparison.Ordinal))
             .ToArray();
