@@ -13,6 +13,9 @@ public sealed class ReleaseReadinessRequest
     [JsonPropertyName("corpusPath")]
     public string? CorpusPath { get; init; }
 
+    [JsonPropertyName("workspaceRoot")]
+    public string? WorkspaceRoot { get; init; }
+
     [JsonPropertyName("scenarioIds")]
     public IReadOnlyList<string> ScenarioIds { get; init; } = Array.Empty<string>();
 

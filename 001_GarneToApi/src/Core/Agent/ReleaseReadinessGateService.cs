@@ -53,6 +53,7 @@ public sealed class ReleaseReadinessGateService : IReleaseReadinessGateService
         var evaluation = await _evaluationRunner.RunCorpusAsync(new GoldenTaskCorpusRunRequest
         {
             CorpusPath = request.CorpusPath,
+            WorkspaceRoot = request.WorkspaceRoot,
             ScenarioIds = request.ScenarioIds,
             Categories = request.Categories,
             ContinueOnFailure = request.ContinueOnFailure
