@@ -63,6 +63,8 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
     private readonly RunTraceWriter? _trace;
     private readonly PendingActionDecisions? _pendingActions;
     private readonly SurfaceLeaseRegistry? _surfaceLeases;
+    private readonly IConversationTaskQueue? _conversationQueue;
+    private readonly ISessionContextKeyResolver? _contextKeys;
     private readonly ILogger<AgentBackgroundTaskRunner> _logger;
     private readonly ConcurrentDictionary<string, TrackedTask> _tasks = new(StringComparer.OrdinalIgnoreCase);
     private readonly Channel<TrackedTask> _queue = Channel.CreateUnbounded<TrackedTask>();
@@ -74,7 +76,9 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         IAgentRunUsageTracker? usage = null,
         RunTraceWriter? trace = null,
         PendingActionDecisions? pendingActions = null,
-        SurfaceLeaseRegistry? surfaceLeases = null)
+        SurfaceLeaseRegistry? surfaceLeases = null,
+        IConversationTaskQueue? conversationQueue = null,
+        ISessionContextKeyResolver? contextKeys = null)
     {
         _scopeFactory = scopeFactory;
         _interjections = interjections;
@@ -83,6 +87,8 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         _trace = trace;
         _pendingActions = pendingActions;
         _surfaceLeases = surfaceLeases;
+        _conversationQueue = conversationQueue;
+        _contextKeys = contextKeys;
     }
 
     public AgentBackgroundTaskState Enqueue(AgentBackgroundTaskRequest request)
@@ -150,7 +156,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             return false;
         }
 
-        _interjections.Enqueue(taskId, new AgentInterjection { Prompt = prompt.Trim(), ConversationKey = task.SessionId });
+        _interjections.Enqueue(taskId, new AgentInterjection { Prompt = prompt.Trim(), ConversationKey = ConversationKey(task) });
         state = task.Snapshot();
         return true;
     }
@@ -323,15 +329,15 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         {
             await status.PublishStageAsync(AgentStage.Received, message: task.Request.AgentRequest!.Input, cancellationToken: linked.Token).ConfigureAwait(false);
             var orchestrator = scope.ServiceProvider.GetRequiredService<IAgentOrchestrator>();
-            var response = await orchestrator.RunAsync(
-                task.Request.AgentRequest!,
-                streamEvent =>
-                {
-                    task.Add(streamEvent);
-                    _trace?.Write(task.TaskId, streamEvent);
-                    return Task.CompletedTask;
-                },
-                linked.Token).ConfigureAwait(false);
+            Task Stream(AgentStreamEvent streamEvent)
+            {
+                task.Add(streamEvent);
+                _trace?.Write(task.TaskId, streamEvent);
+                StartIndependentRead(task, Stream, stoppingToken);
+                return Task.CompletedTask;
+            }
+
+            var response = await orchestrator.RunAsync(task.Request.AgentRequest!, Stream, linked.Token).ConfigureAwait(false);
             task.Finish(StatusOf(response), response.Status ?? Completed, response.Error, response);
         }
         catch (OperationCanceledException) when (linked.IsCancellationRequested)
@@ -349,6 +355,47 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             _trace?.WriteUsage(task.TaskId, _usage.GetUsage(task.TaskId), task.Status);
         }
     }
+
+    /// <summary>
+    /// Beside the owner's run, claims the head of its conversation's queue when it is an independent read and
+    /// runs it on the owner's request: its answer is recorded, or it is deferred to the queue as ordinary work,
+    /// or, declined, cancelled.
+    /// </summary>
+    private void StartIndependentRead(TrackedTask owner, Func<AgentStreamEvent, Task> stream, CancellationToken cancellationToken)
+    {
+        if (_conversationQueue is null || ConversationKey(owner) is not { } key ||
+            _conversationQueue.TryStartIndependentRead(key, owner.TaskId, _ => true) is not { } item)
+        {
+            return;
+        }
+
+        _ = Task.Run(async () =>
+        {
+            using var scope = _scopeFactory.CreateScope();
+            using var statusContext = scope.ServiceProvider.GetService<IAgentStatusContextAccessor>()
+                ?.Push(new AgentStatusPublishContext { TaskId = item.Id, ConversationId = owner.SessionId });
+            try
+            {
+                var read = await scope.ServiceProvider.GetRequiredService<IIndependentQueuedReadExecutor>()
+                    .ExecuteAsync(item, owner.Request.AgentRequest!, stream, cancellationToken).ConfigureAwait(false);
+                _ = read.Disposition switch
+                {
+                    IndependentReadDisposition.Completed => _conversationQueue.CompleteIndependentRead(key, item.Id, read.Answer!),
+                    IndependentReadDisposition.Deferred => _conversationQueue.DeferIndependentRead(key, item.Id),
+                    _ => _conversationQueue.Finish(key, item.Id, QueuedTaskStates.Cancelled)
+                };
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Independent read failed; deferred to the queue. taskId={TaskId} item={ItemId}", owner.TaskId, item.Id);
+                _conversationQueue.DeferIndependentRead(key, item.Id);
+            }
+        });
+    }
+
+    /// <summary>The conversation's key, as the conversation queue and log know it; none without a conversation.</summary>
+    private string? ConversationKey(TrackedTask task) =>
+        string.IsNullOrWhiteSpace(task.SessionId) || _contextKeys is null ? task.SessionId : _contextKeys.Resolve(task.SessionId, task.Request.AgentRequest!.Context?.WorkspaceRoot);
 
     /// <summary>Records where the task ended (a run, an approval or a rejection) in the run state that run history reads.</summary>
     private void PublishEnd(TrackedTask task)
