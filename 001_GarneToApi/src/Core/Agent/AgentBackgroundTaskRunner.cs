@@ -374,22 +374,14 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             using var scope = _scopeFactory.CreateScope();
             using var statusContext = scope.ServiceProvider.GetService<IAgentStatusContextAccessor>()
                 ?.Push(new AgentStatusPublishContext { TaskId = item.Id, ConversationId = owner.SessionId });
-            try
+            var read = await scope.ServiceProvider.GetRequiredService<IIndependentQueuedReadExecutor>()
+                .ExecuteAsync(item, owner.Request.AgentRequest!, stream, cancellationToken).ConfigureAwait(false);
+            _ = read.Disposition switch
             {
-                var read = await scope.ServiceProvider.GetRequiredService<IIndependentQueuedReadExecutor>()
-                    .ExecuteAsync(item, owner.Request.AgentRequest!, stream, cancellationToken).ConfigureAwait(false);
-                _ = read.Disposition switch
-                {
-                    IndependentReadDisposition.Completed => _conversationQueue.CompleteIndependentRead(key, item.Id, read.Answer!),
-                    IndependentReadDisposition.Deferred => _conversationQueue.DeferIndependentRead(key, item.Id),
-                    _ => _conversationQueue.Finish(key, item.Id, QueuedTaskStates.Cancelled)
-                };
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "Independent read failed; deferred to the queue. taskId={TaskId} item={ItemId}", owner.TaskId, item.Id);
-                _conversationQueue.DeferIndependentRead(key, item.Id);
-            }
+                IndependentReadDisposition.Completed => _conversationQueue.CompleteIndependentRead(key, item.Id, read.Answer!),
+                IndependentReadDisposition.Deferred => _conversationQueue.DeferIndependentRead(key, item.Id),
+                _ => _conversationQueue.Finish(key, item.Id, QueuedTaskStates.Cancelled)
+            };
         });
     }
 
