@@ -126,7 +126,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             }
 
             references.Add(relative);
-            matches.Add(new { path = relative, nameMatch = fileMatches, lineMatches = lineHits });
+            matches.Add(new { path = relative, nameMatch = fileMatches, lines = lineHits });
 
             // Results stop at 40 matched files, so later candidates are never examined. The counts
             // in the statements cover only the files visited up to that point.

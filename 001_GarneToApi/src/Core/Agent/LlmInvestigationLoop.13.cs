@@ -477,7 +477,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, GarneT
                     trimmed = trimmed[..240] + "...";
                 }
 
-                yield return new { lineNumber, text = trimmed };
+                yield return new { line = lineNumber, text = trimmed };
             }
         }
     }

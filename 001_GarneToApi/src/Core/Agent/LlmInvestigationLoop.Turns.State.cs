@@ -57,6 +57,13 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         public string? currentTargetArea;
         public bool deadlineFinalizationRequested;
         public bool confirmedCauseFinalizationRequested;
+        public int turnsRefusedAfterConfirmation;
+
+        // The steers already given once, by gate (and file, for a file read nearly whole), and
+        // when the plan was last shown: a negative settled count means never.
+        public HashSet<string> steersGiven = new(StringComparer.OrdinalIgnoreCase);
+        public int lastSettledCountShown = -1;
+        public int callsSinceShown;
 
         public InvestigationState reasoningState = new();
         public string? pendingObservationId;
