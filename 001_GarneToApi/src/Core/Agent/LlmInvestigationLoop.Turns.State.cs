@@ -64,6 +64,11 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         public HashSet<string> steersGiven = new(StringComparer.OrdinalIgnoreCase);
         public int lastSettledCountShown = -1;
         public int callsSinceShown;
+        public int computedEliminationsSeen;
+        public int computedEliminationChallenges;
+
+        // The line ranges each read delivered, by file, so a read that would deliver them again is refused.
+        public Dictionary<string, List<(int Start, int End)>> deliveredRanges = new(StringComparer.OrdinalIgnoreCase);
 
         public InvestigationState reasoningState = new();
         public string? pendingObservationId;
