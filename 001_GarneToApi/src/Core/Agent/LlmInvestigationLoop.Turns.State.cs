@@ -57,6 +57,18 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         public string? currentTargetArea;
         public bool deadlineFinalizationRequested;
         public bool confirmedCauseFinalizationRequested;
+        public int turnsRefusedAfterConfirmation;
+
+        // The steers already given once, by gate (and file, for a file read nearly whole), and
+        // when the plan was last shown: a negative settled count means never.
+        public HashSet<string> steersGiven = new(StringComparer.OrdinalIgnoreCase);
+        public int lastSettledCountShown = -1;
+        public int callsSinceShown;
+        public int computedEliminationsSeen;
+        public int computedEliminationChallenges;
+
+        // The line ranges each read delivered, by file, so a read that would deliver them again is refused.
+        public Dictionary<string, List<(int Start, int End)>> deliveredRanges = new(StringComparer.OrdinalIgnoreCase);
 
         public InvestigationState reasoningState = new();
         public string? pendingObservationId;
