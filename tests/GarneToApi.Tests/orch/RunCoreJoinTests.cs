@@ -52,7 +52,7 @@ public class RunCoreJoinTests
         public Task<TestSummary> RunAsync(IReadOnlyList<string> changedFiles, CancellationToken cancellationToken = default) => Task.FromResult(new TestSummary { Success = true });
     }
 
-    internal static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null)
+    internal static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null, GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager? checkpoints = null)
     {
         var executor = new Executor(
             provider,
@@ -86,7 +86,8 @@ public class RunCoreJoinTests
             contextAssembler: new BudgetOnly(),
             conversationContextAssembler: log is null ? null : new ConversationContextAssembler(log),
             conversationLog: log,
-            approvalSettings: settings);
+            approvalSettings: settings,
+            checkpointManager: checkpoints);
     }
 
     [Fact]

@@ -659,19 +659,11 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 // throws, the baseline is skipped too, and the run continues with only a logged
                 // warning.
                 var checkpoint = await _checkpointManager.CreateAsync("agent-orchestrator", onStream, cancellationToken);
-                // Item 2 (observed defect): the checkpoint bounds re-work but restores NOTHING — a rolled-
-                // back run left its newly created files on disk (three unwanted files + declared-but-unmade
-                // test targets in the live run). The SOURCE guard below glances only at STAGED source; an
-                // untracked new file is never staged and slipped through — the guard fires on tracked
-                // CHANGES but not on new files. The proper answer is the prerequisite — a checkpoint that restores a
-                // new-file baseline: snapshot the workspace's TRACKED and UNTRACKED-BUT-NAMED files AND the
-                // index here, then fold any later-written untracked source path into the same manifest the
-                // moment it lands (FileWriteAccess.TryWriteFileAsync hook). Restore = tracked files to their
-                // snapshot content, named-missing files removed, index restored — disk == index == the
-                // checkpoint, so the commit veto is satisfied by construction; untouched ignored and
-                // unallowlisted untracked files are never in the manifest. Best-effort like the capture: a
-                // snapshot failure logs and the guard below remains the residual shield.
-                await _checkpointManager.CreateNewFileBaselineAsync(cancellationToken);
+                // The new-file baseline: the run's checkpoint of the workspace's tracked files as it
+                // starts. Each file the run writes is folded into it as it lands (ApprovedPatchWriter),
+                // a new file as one that did not exist, so the task's rollback restores the tracked
+                // files and removes the new ones. Best-effort like the capture: a failure logs.
+                await _checkpointManager.CreateNewFileBaselineAsync(request.Context.WorkspaceRoot ?? _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, cancellationToken);
             }
             catch (Exception ex)
             {

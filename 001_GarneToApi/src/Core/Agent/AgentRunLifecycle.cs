@@ -5,6 +5,7 @@ using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.ActionAwareness;
 using GarneTo.Api.Core.Agent.Checkpoints;
+using GarneTo.Api.Core.Agent.Patching;
 using GarneTo.Api.Core.Agent.Requests;
 using GarneTo.Api.Core.Agent.Timeline;
 
@@ -539,8 +540,48 @@ public static class AgentRunServiceExtensions
     public static Task<CheckpointSnapshot> CreateAsync(this ICheckpointManager checkpoints, string taskId, Func<AgentStreamEvent, Task>? onStream, CancellationToken cancellationToken) =>
         Task.FromResult(checkpoints.CreateCheckpoint(taskId, Array.Empty<string>()));
 
-    public static Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, CancellationToken cancellationToken) =>
-        Task.CompletedTask;
+    /// <summary>
+    /// The run's new-file baseline: its checkpoint (under the run's id) of the workspace's tracked
+    /// files as the run starts. Each file the run later writes is folded into it
+    /// (<see cref="FoldIntoBaseline"/>), so the task's rollback restores the tracked files and
+    /// removes the files the run created.
+    /// </summary>
+    public static async Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, string? workspaceRoot, CancellationToken cancellationToken)
+    {
+        if (AgentRunIdGenerator.Current?.RunId is not { } runId || string.IsNullOrWhiteSpace(workspaceRoot) || !Directory.Exists(workspaceRoot))
+        {
+            return;
+        }
+
+        using var git = Process.Start(new ProcessStartInfo("git", ["ls-files", "-z"]) { WorkingDirectory = workspaceRoot, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var tracked = await git.StandardOutput.ReadToEndAsync(cancellationToken);
+        await git.WaitForExitAsync(cancellationToken);
+        checkpoints.CreateCheckpoint(runId, tracked.Split('\0', StringSplitOptions.RemoveEmptyEntries).Select(path => Path.GetFullPath(Path.Combine(workspaceRoot, path))).ToArray());
+    }
+
+    /// <summary>
+    /// Folds the files a run is about to write into the task's latest checkpoint, its baseline (a
+    /// new checkpoint when it has none): a file the checkpoint lacks joins it with its content now,
+    /// or as one that did not exist.
+    /// </summary>
+    public static CheckpointSnapshot FoldIntoBaseline(this ICheckpointManager checkpoints, string taskId, IReadOnlyList<string> paths)
+    {
+        if (checkpoints.GetLatest(taskId) is not { } baseline)
+        {
+            return checkpoints.CreateCheckpoint(taskId, paths);
+        }
+
+        lock (baseline.Files)
+        {
+            foreach (var path in paths.Distinct(StringComparer.OrdinalIgnoreCase).Where(path => !baseline.Files.Any(file => string.Equals(file.Path, path, StringComparison.OrdinalIgnoreCase))).ToArray())
+            {
+                var content = File.Exists(path) ? File.ReadAllText(path) : null;
+                baseline.Files.Add(new CheckpointFileSnapshot { Path = path, OriginalContent = content ?? string.Empty, OriginalHash = content is null ? string.Empty : new ContentHashService().Compute(content), Existed = content is not null });
+            }
+        }
+
+        return baseline;
+    }
 
     /// <summary>The run-level policy: the run's target path must not be a restricted one.</summary>
     public static Task<AgentPolicyDecision> EvaluateRunPolicyAsync(this IAgentPolicyControlService policy, AgentRequest request, CancellationToken cancellationToken) =>
@@ -575,5 +616,9 @@ public static class AgentRunServiceExtensions
             .ToArray();
     }
 
+    /// <summary>
+    /// Waits for the captures of <see cref="Write"/> to be in the ledger. The ledger writes each
+    /// capture to its file before Capture returns, so they are there when Write returns.
+    /// </summary>
     public static Task SettleWriteAsync(this ICapturedRequestLedger ledger, CancellationToken cancellationToken) => Task.CompletedTask;
 }

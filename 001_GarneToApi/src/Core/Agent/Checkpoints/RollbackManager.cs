@@ -193,6 +193,9 @@ public sealed class CheckpointFileSnapshot
     public string OriginalHash { get; init; } = string.Empty;
 
     public string? AgentAppliedHash { get; set; }
+
+    /// <summary>False for a file the run created: rollback removes it.</summary>
+    public bool Existed { get; init; } = true;
 }
 
 public sealed class RollbackResult
@@ -623,9 +626,10 @@ public sealed class RollbackManager : IRollbackManager
                 continue;
             }
 
-            // Restores the content captured at checkpoint time; the snapshot is kept, so a second
-            // rollback applies the same rules again.
-            File.WriteAllText(file.Path, file.OriginalContent);
+            // Restores the content captured at checkpoint time, or removes a file the run created;
+            // the snapshot is kept, so a second rollback applies the same rules again.
+            if (file.Existed) File.WriteAllText(file.Path, file.OriginalContent);
+            else File.Delete(file.Path);
             restoredFiles++;
         }
 

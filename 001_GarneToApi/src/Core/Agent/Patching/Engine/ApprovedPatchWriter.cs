@@ -5,9 +5,10 @@ using GarneTo.Api.Core.Agent.Models;
 namespace GarneTo.Api.Core.Agent.Patching.Engine;
 
 /// <summary>
-/// Writes a response's pending patches as an approval does: the files are checkpointed before the
-/// patches land and marked as the agent's once written, so the task's rollback restores them. It
-/// stops at the first patch that cannot be applied and returns that result.
+/// Writes a response's pending patches as an approval does: the files are folded into the run's
+/// checkpoint (its new-file baseline) before the patches land and marked as the agent's once
+/// written, so the task's rollback restores them. It stops at the first patch that cannot be
+/// applied and returns that result.
 /// </summary>
 internal static class ApprovedPatchWriter
 {
@@ -15,7 +16,7 @@ internal static class ApprovedPatchWriter
         IPatchApplicationEngine engine, ICheckpointManager? checkpoints, string taskId, AgentResponse response, CancellationToken cancellationToken)
     {
         var paths = response.PendingApprovalPatches.Select(patch => Path.GetFullPath(Path.Combine(patch.WorkspaceRoot ?? string.Empty, patch.TargetPath))).ToArray();
-        var checkpoint = checkpoints?.CreateCheckpoint(taskId, paths);
+        var checkpoint = checkpoints?.FoldIntoBaseline(taskId, paths);
         var changed = new List<string>();
         foreach (var (patch, index) in response.PendingApprovalPatches.Select((patch, index) => (patch, index)))
         {
