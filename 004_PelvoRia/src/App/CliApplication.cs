@@ -366,8 +366,11 @@ public sealed class CliApplication
             // Replays a stored run through the live renderer. "history" marks it as a replay, not
             // a new run.
             renderer.RenderStart(new RunDescriptor(id, workspace, "history", null, null, VersionString()));
+            // The footer counts the model calls and tokens the run's events carry, as the live run's does.
+            var usage = new TaskRunExecutor.UsageAccumulator();
             foreach (var evt in details.Events)
             {
+                usage.Observe(evt.Payload);
                 renderer.RenderEvent(evt);
             }
             renderer.RenderEnd(new RunCompletion(
@@ -375,7 +378,7 @@ public sealed class CliApplication
                 details.Run.Status == "completed" ? 0 : 1,
                 details.FinalMessage ?? details.Run.StatusMessage ?? string.Empty,
                 (details.Run.CompletedAtUtc ?? DateTimeOffset.UtcNow) - details.Run.StartedAtUtc,
-                new CliUsageSummary(0, 0, 0),
+                usage.Summary,
                 [],
                 details.Run.TaskId));
         }

@@ -178,7 +178,7 @@ public sealed partial class TaskRunExecutor
     private static int ExitCode(string status) => status switch { "completed" => 0, "failed" => 1, "cancelled" or "paused" => 4, _ => 1 };
     private static string? String(JsonElement parent, string name) => parent.ValueKind == JsonValueKind.Object && parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     private sealed record MonitorResult(string Status, int ExitCode, string Message, IReadOnlyList<string> ChangedFiles, WorkerTaskResponse? NextTask, IReadOnlyList<FileChange>? FileChanges = null, JsonElement? Outcome = null, JsonElement? Noticed = null, JsonElement? Findings = null, JsonElement? Options = null);
-    private sealed class UsageAccumulator
+    internal sealed class UsageAccumulator
     {
         private int calls, input, output;
         private JsonElement? phases;

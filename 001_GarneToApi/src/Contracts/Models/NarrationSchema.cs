@@ -312,6 +312,10 @@ public sealed class AgentRunHistoryEntry
     [JsonPropertyName("lastUpdatedUtc")]
     public DateTimeOffset LastUpdatedUtc { get; set; }
 
+    /// <summary>The time of the run's first recorded event; null when none is kept.</summary>
+    [JsonPropertyName("startedAtUtc")]
+    public DateTimeOffset? StartedAtUtc { get; set; }
+
     [JsonPropertyName("checkpointCount")]
     public int CheckpointCount { get; set; }
 

@@ -440,14 +440,14 @@ public sealed class TransitionalWorkerTaskService : ITransitionalWorkerTaskServi
     }
 
     /// <summary>
-    /// A run without its own id uses the task id. History keeps one timestamp, so it stands for
-    /// both submission and completion.
+    /// A run without its own id uses the task id. A run that kept no start time (a session-only
+    /// entry) starts at its last update.
     /// </summary>
     private static WorkerRunSummary MapRun(AgentRunHistoryEntry history) => new(
         RunId: history.RunId ?? history.TaskId,
         TaskId: history.TaskId,
         Status: history.IsCompleted ? "completed" : history.IsFailed ? "failed" : "running",
-        StartedAtUtc: history.LastUpdatedUtc,
+        StartedAtUtc: history.StartedAtUtc ?? history.LastUpdatedUtc,
         CompletedAtUtc: history.IsRunning ? null : history.LastUpdatedUtc,
         ConversationId: history.ConversationId,
         Objective: history.Objective,

@@ -350,8 +350,16 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
     }
 
-    /// <summary>Records where the task ended (a run, an approval or a rejection) in the run state that run history reads.</summary>
+    /// <summary>
+    /// Records where the task ended (a run, an approval or a rejection) in the run state that run
+    /// history reads; one end at a time, so the latest end is the state saved.
+    /// </summary>
     private void PublishEnd(TrackedTask task)
+    {
+        lock (task) PublishEndOnce(task);
+    }
+
+    private void PublishEndOnce(TrackedTask task)
     {
         using var scope = _scopeFactory.CreateScope();
         (scope.ServiceProvider.GetService<IAgentStatusPublisher>() ?? NullAgentStatusPublisher.Instance).PublishAsync(new AgentStatusEvent
@@ -369,11 +377,19 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             RunState = scope.ServiceProvider.GetService<IAgentRunStateStore>()?.Get(task.TaskId),
             FinalSummary = task.Response?.Content
         }).GetAwaiter().GetResult();
-        // The run's verdict joins its conversation's log, where the run's details are read back.
+        // The run's events and verdict join its conversation's log, where the run's details are read back.
         var workspaceRoot = task.Request.AgentRequest!.Context?.WorkspaceRoot;
         if (scope.ServiceProvider.GetService<Persistence.IConversationLog>() is { } log &&
             scope.ServiceProvider.GetService<ISessionContextKeyResolver>()?.Resolve(task.SessionId, workspaceRoot) is { } key)
         {
+            foreach (var ((streamEvent, at), index) in task.Events.Select((item, index) => (item, index)))
+            {
+                log.Append(new Persistence.ConversationEntryDraft(
+                    key, Persistence.ConversationEntryKind.Event, "event", streamEvent.Message ?? streamEvent.Type, TaskId: task.TaskId, AtUtc: at,
+                    IdempotencyKey: $"{task.TaskId}:event:{index}", Payload: System.Text.Json.JsonSerializer.SerializeToElement(streamEvent, System.Text.Json.JsonSerializerOptions.Web),
+                    SessionId: task.SessionId, WorkspaceRoot: workspaceRoot));
+            }
+
             log.Append(new Persistence.ConversationEntryDraft(
                 key, Persistence.ConversationEntryKind.TaskOutcome, "assistant", task.Response?.Content ?? task.Status,
                 TaskId: task.TaskId, SessionId: task.SessionId, WorkspaceRoot: workspaceRoot));

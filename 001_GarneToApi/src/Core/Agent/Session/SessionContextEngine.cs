@@ -489,6 +489,7 @@ public sealed class SessionContextEngine : ISessionContextEngine
                 IsCompleted = entry.IsCompleted,
                 IsFailed = entry.IsFailed,
                 LastUpdatedUtc = entry.LastUpdatedUtc,
+                StartedAtUtc = entry.StartedAtUtc,
                 CheckpointCount = entry.CheckpointCount,
                 CommandCount = entry.CommandCount,
                 LatestCheckpointId = entry.LatestCheckpointId

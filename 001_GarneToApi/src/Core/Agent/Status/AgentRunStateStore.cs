@@ -175,6 +175,7 @@ public sealed class AgentRunStateStore : IAgentRunStateStore
             IsCompleted = snapshot.IsCompleted,
             IsFailed = snapshot.IsFailed,
             LastUpdatedUtc = snapshot.LastUpdatedUtc,
+            StartedAtUtc = snapshot.RecentEvents.FirstOrDefault()?.Timestamp,
             CheckpointCount = snapshot.RecentCheckpoints.Count,
             LatestCheckpointId = snapshot.RecentCheckpoints.Count > 0
                 ? snapshot.RecentCheckpoints[snapshot.RecentCheckpoints.Count - 1].CheckpointId
