@@ -659,11 +659,11 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 // throws, the baseline is skipped too, and the run continues with only a logged
                 // warning.
                 var checkpoint = await _checkpointManager.CreateAsync("agent-orchestrator", onStream, cancellationToken);
-                // The new-file baseline: the run's checkpoint of the workspace's tracked files as it
-                // starts. Each file the run writes is folded into it as it lands (ApprovedPatchWriter),
-                // a new file as one that did not exist, so the task's rollback restores the tracked
-                // files and removes the new ones. Best-effort like the capture: a failure logs.
-                await _checkpointManager.CreateNewFileBaselineAsync(request.Context.WorkspaceRoot ?? _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, cancellationToken);
+                // The new-file baseline: the run's checkpoint, opened here. Each file the run writes
+                // is folded into it the moment before it lands (ApprovedPatchWriter), a new file as one
+                // that did not exist, so the task's rollback restores the files the run wrote and
+                // removes the ones it created. Best-effort like the capture: a failure logs.
+                await _checkpointManager.CreateNewFileBaselineAsync(cancellationToken);
             }
             catch (Exception ex)
             {

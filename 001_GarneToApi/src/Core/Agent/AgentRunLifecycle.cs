@@ -541,22 +541,21 @@ public static class AgentRunServiceExtensions
         Task.FromResult(checkpoints.CreateCheckpoint(taskId, Array.Empty<string>()));
 
     /// <summary>
-    /// The run's new-file baseline: its checkpoint (under the run's id) of the workspace's tracked
-    /// files as the run starts. Each file the run later writes is folded into it
-    /// (<see cref="FoldIntoBaseline"/>), so the task's rollback restores the tracked files and
-    /// removes the files the run created.
+    /// The run's new-file baseline: its checkpoint, under the run's id, opened as the run starts.
+    /// Each file the run writes joins it the moment before it lands (<see cref="FoldIntoBaseline"/>):
+    /// an existing file with its content then, a new file as one that did not exist. The task's
+    /// rollback so restores the files the run wrote and removes the ones it created. Contents are
+    /// taken per written file, not for the whole workspace here: the checkpoint manager keeps every
+    /// snapshot for the worker's life, and rollback restores only the files the run wrote.
     /// </summary>
-    public static async Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, string? workspaceRoot, CancellationToken cancellationToken)
+    public static Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, CancellationToken cancellationToken)
     {
-        if (AgentRunIdGenerator.Current?.RunId is not { } runId || string.IsNullOrWhiteSpace(workspaceRoot) || !Directory.Exists(workspaceRoot))
+        if (AgentRunIdGenerator.Current?.RunId is { } runId)
         {
-            return;
+            checkpoints.CreateCheckpoint(runId, Array.Empty<string>());
         }
 
-        using var git = Process.Start(new ProcessStartInfo("git", ["ls-files", "-z"]) { WorkingDirectory = workspaceRoot, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var tracked = await git.StandardOutput.ReadToEndAsync(cancellationToken);
-        await git.WaitForExitAsync(cancellationToken);
-        checkpoints.CreateCheckpoint(runId, tracked.Split('\0', StringSplitOptions.RemoveEmptyEntries).Select(path => Path.GetFullPath(Path.Combine(workspaceRoot, path))).ToArray());
+        return Task.CompletedTask;
     }
 
     /// <summary>
