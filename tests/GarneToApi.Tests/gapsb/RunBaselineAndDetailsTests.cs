@@ -23,20 +23,20 @@ public sealed class RunBaselineAndDetailsTests(WorkerFixture worker) : IClassFix
         var settings = new FileApprovalSettingsStore(Path.Combine(Directory.CreateTempSubdirectory().FullName, "approval-settings.json"));
         settings.Save(null, 1, new ApprovalSettings { EditFiles = true });
         var checkpoints = new CheckpointManager();
-        var edit = """{"edits":[{"targetPath":"Greet.cs","search":"","replace":"public static class Greet\n{\n}\n"}]}""";
+        var edit = """{"edits":[{"targetPath":"Lib/Greet.cs","search":"","replace":"public static class Greet\n{\n}\n"}]}""";
 
         var done = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), root,
             policy: new ExecutionModePolicyEngine(Options.Create(new ExecutionModePolicyOptions()), NullLogger<ExecutionModePolicyEngine>.Instance),
             settings: settings, checkpoints: checkpoints).RunAsync(new AgentRequest
             {
-                Input = "Add a new file Greet.cs with a Greet class", TaskType = TaskType.Modify, TargetPath = "Greet.cs", OwnerTaskId = "t1",
+                Input = "Add a new file Lib/Greet.cs with a Greet class", TaskType = TaskType.Modify, TargetPath = "Lib/Greet.cs", OwnerTaskId = "t1",
                 Context = new() { WorkspaceRoot = root }
             });
-        Assert.True(File.Exists(Path.Combine(root, "Greet.cs")), done.Content);
+        Assert.True(File.Exists(Path.Combine(root, "Lib", "Greet.cs")), done.Content);
 
         new RollbackManager(checkpoints).Rollback("t1");
 
-        Assert.Equal(["Calc.cs"], Directory.GetFiles(root).Select(Path.GetFileName));
+        Assert.Equal(["Calc.cs"], Directory.GetFileSystemEntries(root).Select(Path.GetFileName));
     }
 
     [Fact]

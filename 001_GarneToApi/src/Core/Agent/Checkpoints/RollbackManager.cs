@@ -626,10 +626,15 @@ public sealed class RollbackManager : IRollbackManager
                 continue;
             }
 
-            // Restores the content captured at checkpoint time, or removes a file the run created;
-            // the snapshot is kept, so a second rollback applies the same rules again.
+            // Restores the content captured at checkpoint time, or removes a file the run created
+            // with the folders it alone fills; the snapshot is kept, so a second rollback applies
+            // the same rules again.
             if (file.Existed) File.WriteAllText(file.Path, file.OriginalContent);
-            else File.Delete(file.Path);
+            else
+            {
+                File.Delete(file.Path);
+                for (var folder = Path.GetDirectoryName(file.Path); folder is not null && !Directory.EnumerateFileSystemEntries(folder).Any(); folder = Path.GetDirectoryName(folder)) Directory.Delete(folder);
+            }
             restoredFiles++;
         }
 
