@@ -5,6 +5,7 @@ using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent.ActionAwareness;
 using GarneTo.Api.Core.Agent.Checkpoints;
+using GarneTo.Api.Core.Agent.Patching;
 using GarneTo.Api.Core.Agent.Requests;
 using GarneTo.Api.Core.Agent.Timeline;
 
@@ -539,8 +540,47 @@ public static class AgentRunServiceExtensions
     public static Task<CheckpointSnapshot> CreateAsync(this ICheckpointManager checkpoints, string taskId, Func<AgentStreamEvent, Task>? onStream, CancellationToken cancellationToken) =>
         Task.FromResult(checkpoints.CreateCheckpoint(taskId, Array.Empty<string>()));
 
-    public static Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, CancellationToken cancellationToken) =>
-        Task.CompletedTask;
+    /// <summary>
+    /// The run's new-file baseline: its checkpoint, under the run's id, opened as the run starts.
+    /// Each file the run writes joins it the moment before it lands (<see cref="FoldIntoBaseline"/>):
+    /// an existing file with its content then, a new file as one that did not exist. The task's
+    /// rollback so restores the files the run wrote and removes the ones it created. Contents are
+    /// taken per written file, not for the whole workspace here: the checkpoint manager keeps every
+    /// snapshot for the worker's life, and rollback restores only the files the run wrote.
+    /// </summary>
+    public static Task CreateNewFileBaselineAsync(this ICheckpointManager checkpoints, CancellationToken cancellationToken)
+    {
+        if (AgentRunIdGenerator.Current?.RunId is { } runId)
+        {
+            checkpoints.CreateCheckpoint(runId, Array.Empty<string>());
+        }
+
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Folds the files a run is about to write into the task's latest checkpoint, its baseline (a
+    /// new checkpoint when it has none): a file the checkpoint lacks joins it with its content now,
+    /// or as one that did not exist.
+    /// </summary>
+    public static CheckpointSnapshot FoldIntoBaseline(this ICheckpointManager checkpoints, string taskId, IReadOnlyList<string> paths)
+    {
+        if (checkpoints.GetLatest(taskId) is not { } baseline)
+        {
+            return checkpoints.CreateCheckpoint(taskId, paths);
+        }
+
+        lock (baseline.Files)
+        {
+            foreach (var path in paths.Distinct(StringComparer.OrdinalIgnoreCase).Where(path => !baseline.Files.Any(file => string.Equals(file.Path, path, StringComparison.OrdinalIgnoreCase))).ToArray())
+            {
+                var content = File.Exists(path) ? File.ReadAllText(path) : null;
+                baseline.Files.Add(new CheckpointFileSnapshot { Path = path, OriginalContent = content ?? string.Empty, OriginalHash = content is null ? string.Empty : new ContentHashService().Compute(content), Existed = content is not null });
+            }
+        }
+
+        return baseline;
+    }
 
     /// <summary>The run-level policy: the run's target path must not be a restricted one.</summary>
     public static Task<AgentPolicyDecision> EvaluateRunPolicyAsync(this IAgentPolicyControlService policy, AgentRequest request, CancellationToken cancellationToken) =>
@@ -575,5 +615,9 @@ public static class AgentRunServiceExtensions
             .ToArray();
     }
 
+    /// <summary>
+    /// Waits for the captures of <see cref="Write"/> to be in the ledger. The ledger writes each
+    /// capture to its file before Capture returns, so they are there when Write returns.
+    /// </summary>
     public static Task SettleWriteAsync(this ICapturedRequestLedger ledger, CancellationToken cancellationToken) => Task.CompletedTask;
 }
