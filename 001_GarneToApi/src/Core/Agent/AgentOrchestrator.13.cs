@@ -125,19 +125,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 onStream,
                 async () =>
                 {
-                    // This flag is set before draining, so even a drain that finds no stop still
-                    // takes the paused path after the pass returns. stopAcknowledgement is never
-                    // assigned in this method, so that pause carries a null acknowledgement.
-                    midPassStopRequested = true;
-                    var drained = await _interjectionCoordinator.DrainAsync(
-                        taskId,
-                        passObjective,
-                        intent.UseLocal,
-                        request.ProviderSelection,
-                        onStream,
-                        cancellationToken);
-                    RecordCapturedRequests(request, drained);
-                    return new InvestigationSteerResult(drained.SteerDirectives, drained.StopRequested);
+                    // The user's pending steering reaches the pass between its steps; a stop asked for
+                    // mid-pass takes the paused path after the pass returns, with its acknowledgement.
+                    var steer = await DrainSteeringAsync(request, taskId, passObjective, intent, onStream, cancellationToken);
+                    midPassStopRequested |= steer.StopRequested;
+                    stopAcknowledgement ??= steer.StopAcknowledgement;
+                    return steer;
                 },
                 cancellationToken);
 

@@ -122,7 +122,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 objective,
                 intent.UseLocal,
                 request.ProviderSelection,
-                onStream: null,
+                onStream,
                 cancellationToken);
 
             // Notes come before steer directives here, while AppendSteeringContext puts directives

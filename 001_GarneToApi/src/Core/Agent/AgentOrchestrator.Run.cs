@@ -89,6 +89,10 @@ public sealed partial class AgentOrchestrator
         _changeDiagnosis = null!;
         _reproducingTest = null!;
 
+        // A "continue" after a stop resumes the checkpointed investigation, with what the user
+        // queued while it ran.
+        RestoreInvestigationContinuationIfApplicable(request);
+        ConsumeRunResumeNotesIfApplicable(request);
         var intent = _intentParser.Parse(request);
         var taskType = _taskTypeResolver.Resolve(request, intent);
         // A write task the client scoped no file for falls through to the workspace scope resolver.
@@ -114,6 +118,14 @@ public sealed partial class AgentOrchestrator
         }
 
         var executionPolicy = _executionModePolicyEngine.Resolve(request, scopeDecision, taskType);
+        var (ahead, aheadIntent) = await RunAheadOfExecutorAsync(request, intent, taskType, scopeDecision, executionPolicy, taskId, onStream, cancellationToken);
+        if (ahead is not null)
+        {
+            ahead.TaskId ??= taskId;
+            return ahead;
+        }
+
+        intent = aheadIntent;
         if (IsWriteTask(taskType))
         {
             // A write is checked by the execution mode (task type, target path) and by the safety
@@ -264,6 +276,74 @@ public sealed partial class AgentOrchestrator
         }
 
         return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
+    }
+
+    /// <summary>
+    /// What runs ahead of the single-shot executor: the classifier's direct answer, a command the
+    /// user asked to run, and, for the tasks ShouldRunReadOnlyInvestigation names, the investigation
+    /// loop. Its pause, a question about an ambiguous target and a read-only answer end the run;
+    /// otherwise its findings carry on into the executor. A loop that returns nothing falls through.
+    /// </summary>
+    private async Task<(AgentResponse? Response, AgentIntent Intent)> RunAheadOfExecutorAsync(
+        AgentRequest request,
+        AgentIntent intent,
+        TaskType taskType,
+        AgentScopeDecision scopeDecision,
+        ExecutionModePolicyContext executionPolicy,
+        string taskId,
+        Func<AgentStreamEvent, Task>? onStream,
+        CancellationToken cancellationToken)
+    {
+        var stream = onStream ?? (_ => Task.CompletedTask);
+        (AgentResponse?, AgentIntent) Ends(AgentResponse response) =>
+            (EnrichResponse(response, scopeDecision, _executionStateService.Complete(request.SessionId ?? taskId), executionPolicy.Summary), intent);
+        var classified = await _canonicalIntentClassifier.ClassifyAsync(request, intent, taskType, isExecutionMode: true, cancellationToken);
+        var envelope = CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType);
+        envelope.RequestId = taskId;
+        envelope.Intent = classified;
+        intent = intent with { CanonicalEnvelope = envelope };
+        if (CanReturnClassifierDirectAnswer(request, intent, classified))
+        {
+            return Ends(BuildClassifierDirectAnswerResponse(classified, taskId));
+        }
+
+        if (ShouldRunCommandDirectly(classified.Kind, classified.Operation, classified.ExternalCapability)
+            && await TryHandleRunCommandAsync(request, taskId, stream, cancellationToken) is { } ran)
+        {
+            return Ends(ran);
+        }
+
+        if (!ShouldRunReadOnlyInvestigation(taskType, classified.Kind, request.Images.Count > 0, classified.ExternalCapability, Safety.RunWritePolicy.ChangesForbidden))
+        {
+            return (null, intent);
+        }
+
+        var contract = _investigationDepthResolver.Resolve(request, intent, WorkspaceMetadata.Empty, resolvedTaskType: taskType, resolvedOperation: classified.Operation, intentKind: classified.Kind);
+        var investigation = await InvestigateAsync(request, taskId, intent, stream, cancellationToken, contract, continuedFrom: null, continuationEvidence: null,
+            taskType, classified.Kind, classified.ExternalCapability, scopeDecision, WorkspaceMetadata.Empty);
+        if (!investigation.Ran)
+        {
+            return (null, intent);
+        }
+
+        if (investigation.PauseRequested)
+        {
+            return Ends(BuildPausedResponse(taskId, investigation));
+        }
+
+        intent = MergeInvestigationContext(intent, investigation);
+        var asks = scopeDecision.NeedsClarification || string.Equals(investigation.FinalKind, "clarification_request", StringComparison.OrdinalIgnoreCase);
+        if (asks && ResolveClarificationTargetPath(intent, BuildClarificationCandidateFiles(intent, scopeDecision)) is null && !HasApprovedClarification(request))
+        {
+            var question = ScaffoldClarificationResponse(investigation.ClarificationMessage ?? scopeDecision.ClarificationMessage ?? investigation.FinalContent);
+            question.ClarificationOptions = investigation.ClarificationOptions;
+            return Ends(question);
+        }
+
+        // A read-only run answers from what the investigation found.
+        return !IsWriteTask(taskType) || IsReadOnlyGenerateIntent(intent) || string.Equals(classified.Kind, "RunCommand", StringComparison.OrdinalIgnoreCase)
+            ? (CompleteReadOnlyBestEffortAnswer(request, envelope, scopeDecision, investigation, executionPolicy.Summary), intent)
+            : (null, intent);
     }
 
     /// <summary>
