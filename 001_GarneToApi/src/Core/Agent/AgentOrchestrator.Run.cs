@@ -297,7 +297,8 @@ public sealed partial class AgentOrchestrator
         var stream = onStream ?? (_ => Task.CompletedTask);
         (AgentResponse?, AgentIntent) Ends(AgentResponse response) =>
             (EnrichResponse(response, scopeDecision, _executionStateService.Complete(request.SessionId ?? taskId), executionPolicy.Summary), intent);
-        var classified = await _canonicalIntentClassifier.ClassifyAsync(request, intent, taskType, isExecutionMode: true, cancellationToken);
+        // The model reads the request's meaning; only a task type the caller chose skips it.
+        var classified = await _canonicalIntentClassifier.ClassifyAsync(request, intent, request.TaskType, isExecutionMode: true, cancellationToken);
         var envelope = CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType);
         envelope.RequestId = taskId;
         envelope.Intent = classified;
@@ -333,12 +334,16 @@ public sealed partial class AgentOrchestrator
 
         intent = MergeInvestigationContext(intent, investigation);
         var asks = scopeDecision.NeedsClarification || string.Equals(investigation.FinalKind, "clarification_request", StringComparison.OrdinalIgnoreCase);
-        if (asks && ResolveClarificationTargetPath(intent, BuildClarificationCandidateFiles(intent, scopeDecision)) is null && !HasApprovedClarification(request))
+        var clarifiedTarget = asks ? ResolveClarificationTargetPath(intent, BuildClarificationCandidateFiles(intent, scopeDecision)) : null;
+        if (asks && clarifiedTarget is null && !HasApprovedClarification(request))
         {
             var question = ScaffoldClarificationResponse(investigation.ClarificationMessage ?? scopeDecision.ClarificationMessage ?? investigation.FinalContent);
             question.ClarificationOptions = investigation.ClarificationOptions;
             return Ends(question);
         }
+
+        // An ambiguous target the investigation settled is the one the change goes to.
+        intent = clarifiedTarget is null ? intent : intent with { TargetPath = clarifiedTarget };
 
         // A read-only run answers from what the investigation found.
         return !IsWriteTask(taskType) || IsReadOnlyGenerateIntent(intent) || string.Equals(classified.Kind, "RunCommand", StringComparison.OrdinalIgnoreCase)
