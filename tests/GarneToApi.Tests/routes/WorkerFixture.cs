@@ -31,7 +31,9 @@ public sealed class WorkerFixture : IAsyncLifetime
 
     /// <summary>The model's reply to a request body, by a word it carries; none is a refusal.</summary>
     private static string? Reply(string body) =>
-        body.Contains("make add subtract") ? """{"edits":[{"targetPath":"calc.py","search":"return a + b","replace":"return a - b"}]}"""
+        body.Contains("allowedIntents") ? """{"intent":"RepoModify","confidence":0.95,"disposition":"orchestrate"}"""
+        : body.Contains("Repository investigation snapshot") ? """{"action":"final","kind":"direct_answer","content":"add in calc.py returns a + b."}"""
+        : body.Contains("make add subtract") ? """{"edits":[{"targetPath":"calc.py","search":"return a + b","replace":"return a - b"}]}"""
         : body.Contains("make it subtract") ? """{"operation":"insert_at_cursor","content":"# subtract"}"""
         : body.Contains("def sub(a, b)") ? "return a - b"
         : null;

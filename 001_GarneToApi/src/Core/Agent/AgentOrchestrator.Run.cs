@@ -101,6 +101,7 @@ public sealed partial class AgentOrchestrator
         // The write then targets its one scoped file.
         intent = IsWriteTask(taskType) ? BuildExecutionIntent(intent, scopeDecision.Files) : intent;
         _auditTrailService.Record(sessionId, AgentAuditEventTypes.ScopeResolved, scopeDecision.Files, $"Task type {taskType}.");
+        EmitResolverTelemetry(request, scopeDecision, isExecutionMode: true);
 
         var deterministic = await TryRunDeterministicExecutionAsync(request, intent, scopeDecision, taskType, cancellationToken);
         if (deterministic is not null)
@@ -297,7 +298,10 @@ public sealed partial class AgentOrchestrator
         var stream = onStream ?? (_ => Task.CompletedTask);
         (AgentResponse?, AgentIntent) Ends(AgentResponse response) =>
             (EnrichResponse(response, scopeDecision, _executionStateService.Complete(request.SessionId ?? taskId), executionPolicy.Summary), intent);
-        // The model reads the request's meaning; only a task type the caller chose skips it.
+        // The classifier reads the request's meaning with the target's content and any attached
+        // image described; only a task type the caller chose skips the model.
+        HydrateClassifierTargetContext(request);
+        await AttachImageDescriptionAsync(request, cancellationToken);
         var classified = await _canonicalIntentClassifier.ClassifyAsync(request, intent, request.TaskType, isExecutionMode: true, cancellationToken);
         var envelope = CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType);
         envelope.RequestId = taskId;
@@ -312,6 +316,13 @@ public sealed partial class AgentOrchestrator
             && await TryHandleRunCommandAsync(request, taskId, stream, cancellationToken) is { } ran)
         {
             return Ends(ran);
+        }
+
+        // A new app is not built over an existing project's files without asking.
+        if (CanonicalIntentClassifier.IsScaffoldIntentKind(classified.Kind) && !HasApprovedClarification(request)
+            && BuildScaffoldWorkspaceClarification(request.Context.WorkspaceRoot) is { } scaffoldQuestion)
+        {
+            return Ends(scaffoldQuestion);
         }
 
         if (!ShouldRunReadOnlyInvestigation(taskType, classified.Kind, request.Images.Count > 0, classified.ExternalCapability, Safety.RunWritePolicy.ChangesForbidden))
@@ -331,6 +342,8 @@ public sealed partial class AgentOrchestrator
         {
             return Ends(BuildPausedResponse(taskId, investigation));
         }
+
+        _investigationFindings = ShowsInvestigationFindings(taskType, request) ? investigation : _investigationFindings;
 
         intent = MergeInvestigationContext(intent, investigation);
         var asks = scopeDecision.NeedsClarification || string.Equals(investigation.FinalKind, "clarification_request", StringComparison.OrdinalIgnoreCase);
