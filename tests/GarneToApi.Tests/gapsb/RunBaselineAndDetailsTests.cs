@@ -42,6 +42,8 @@ public sealed class RunBaselineAndDetailsTests(WorkerFixture worker) : IClassFix
     [Fact]
     public async Task A_finished_run_shows_its_own_start_and_its_events_with_the_model_calls_it_made()
     {
+        int ModelCalls() => worker.Cloud.Requests.Count(seen => seen.PathAndQuery == "/api/model-gateway/v1/generate");
+        var before = ModelCalls();
         var task = (await worker.Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "In calc.py make add subtract", mode = "dev", conversationId = "gapsb-show" })).Body.GetProperty("taskId").GetString()!;
         System.Text.Json.JsonElement waiting = default;
         await WorkerFixture.Until(async () => (waiting = (await worker.Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() == "awaiting_approval");
@@ -52,6 +54,6 @@ public sealed class RunBaselineAndDetailsTests(WorkerFixture worker) : IClassFix
         var run = details.GetProperty("run");
         Assert.True(run.GetProperty("startedAtUtc").GetDateTimeOffset() < run.GetProperty("completedAtUtc").GetDateTimeOffset());
         var done = Assert.Single(details.GetProperty("events").EnumerateArray(), e => e.GetProperty("eventType").GetString() == "completed");
-        Assert.Equal("1", done.GetProperty("payload").GetProperty("statusEvent").GetProperty("metadata").GetProperty("llmCalls").GetString());
+        Assert.Equal($"{ModelCalls() - before}", done.GetProperty("payload").GetProperty("statusEvent").GetProperty("metadata").GetProperty("llmCalls").GetString());
     }
 }
