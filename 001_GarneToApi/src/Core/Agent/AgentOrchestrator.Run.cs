@@ -92,8 +92,9 @@ public sealed partial class AgentOrchestrator
         var intent = _intentParser.Parse(request);
         var taskType = _taskTypeResolver.Resolve(request, intent);
         // A write task the client scoped no file for falls through to the workspace scope resolver.
-        var scopeDecision = ResolveExecutionScopeOrDiscoverAsync(
-            request, intent, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), taskType, isExecutionMode: true).ScopeDecision;
+        var resolvedScope = ResolveExecutionScopeOrDiscoverAsync(
+            request, intent, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), taskType, isExecutionMode: true);
+        var scopeDecision = resolvedScope.ScopeDecision;
         // The write then targets its one scoped file.
         intent = IsWriteTask(taskType) ? BuildExecutionIntent(intent, scopeDecision.Files) : intent;
         _auditTrailService.Record(sessionId, AgentAuditEventTypes.ScopeResolved, scopeDecision.Files, $"Task type {taskType}.");
@@ -147,10 +148,16 @@ public sealed partial class AgentOrchestrator
             }
         }
 
-        if (taskType == TaskType.Modify)
+        if (taskType == TaskType.Modify || (taskType == TaskType.Fix && !string.IsNullOrWhiteSpace(intent.TargetPath)))
         {
-            // The model edits the target's current content, so it is loaded before the prompt.
+            // The edit is made to the target's current content, so it is loaded before the prompt;
+            // a target that cannot be loaded is re-resolved from the workspace by name.
             var (hydrated, hydratedIntent, hydrateError) = EnsureModifyCurrentTargetContext(request, scopeDecision, intent);
+            if (!hydrated)
+            {
+                (hydrated, hydratedIntent, scopeDecision) = TryRecoverModifyTargetContext(request, scopeDecision, intent, taskId);
+            }
+
             if (!hydrated)
             {
                 var missing = CreateTaskErrorResponse(hydrateError ?? "The target file could not be loaded.", 0, 0, 0, 0, timer.ElapsedMilliseconds);
@@ -176,6 +183,11 @@ public sealed partial class AgentOrchestrator
             response = await _planExecutor.ExecuteAsync(sessionId, request.Steps, intent.RelevantSections, request.UseLocal, request.Diagnostics,
                 request.OriginalInput ?? request.Input, request.Context.WorkspaceRoot, intent.HighRiskApprovalGranted || request.SafetyApproval?.HighRiskApproved == true,
                 executionPolicy, onStream, cancellationToken, taskId);
+        }
+        else if (taskType is TaskType.Modify or TaskType.Fix
+            && await TryPatchingWorkflowAsync(taskId, request, intent, resolvedScope, executionPolicy, onStream, cancellationToken) is { } patched)
+        {
+            response = patched;
         }
         else
         {
@@ -233,11 +245,11 @@ public sealed partial class AgentOrchestrator
             // which applies them.
             var approvalId = taskId + ":approval";
             var workspaceRoot = request.Context.WorkspaceRoot ?? _workspaceExecutionContextAccessor.CurrentWorkspaceRoot;
-            var patches = PendingApprovalPatchReconstructor.TryCreateFromUnifiedDiff(
+            var patches = response.PendingApprovalPatches.Count > 0 ? response.PendingApprovalPatches : PendingApprovalPatchReconstructor.TryCreateFromUnifiedDiff(
                 taskId, approvalId, workspaceRoot, response.Diff, intent.TargetPath ?? request.TargetPath ?? string.Empty, _logger);
             if (patches.Count > 0)
             {
-                response.ApprovalId = approvalId;
+                response.ApprovalId ??= approvalId;
                 response.PendingApprovalPatches = patches;
                 response.Status = "ApprovalRequired";
                 response.TargetPath ??= intent.TargetPath;
@@ -264,6 +276,31 @@ public sealed partial class AgentOrchestrator
         }
 
         return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
+    }
+
+    /// <summary>
+    /// A change to a file first takes the patching workflow (change plan, then the patch engine or
+    /// the model's batched edits) at the file the request names; null hands the run back to the
+    /// model-driven edit path.
+    /// </summary>
+    private Task<AgentResponse?> TryPatchingWorkflowAsync(
+        string taskId,
+        AgentRequest request,
+        AgentIntent intent,
+        CanonicalScopeResolutionResult resolvedScope,
+        ExecutionModePolicyContext executionPolicy,
+        Func<AgentStreamEvent, Task>? onStream,
+        CancellationToken cancellationToken)
+    {
+        var workspaceRoot = request.Context.WorkspaceRoot;
+        var targetPath = ResolveModifyTargetPath(request, intent);
+        return TryPlanOrExecutePatchingWorkflowAsync(
+            taskId, request, intent, resolvedScope, resolvedScope.ScopeDecision.RequiresPlan, executionPolicy,
+            _executionStateService.GetState(request.SessionId ?? taskId),
+            _targetFileIdentityService.Resolve(workspaceRoot, targetPath),
+            _targetFileIdentityService.ResolveCandidates(workspaceRoot, targetPath, request.Context.IdeAction?.TargetPath),
+            cancellationToken,
+            onStream);
     }
 
     /// <summary>

@@ -144,6 +144,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
         string? failureMessage = null;
         PatchStrategy? strategy = null;
         IReadOnlyList<PatchStrategyAttempt> attempts = Array.Empty<PatchStrategyAttempt>();
+        IReadOnlyList<LegacyModifyEdit>? parsedEdits = null;
 
         if (batch.RequiresLlm && _llmExecutor is not null)
         {
@@ -175,11 +176,18 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
             output = llm.Success ? (llm.AlreadySatisfied && string.IsNullOrEmpty(llm.UpdatedContent) ? input : llm.UpdatedContent) : null;
             failureType = llm.FailureType;
             failureMessage = llm.FailureMessage;
+            // Edits the model call only parsed are not applied yet: the patch engine places them on
+            // the working copy below.
+            parsedEdits = llm.Success && llm.ValidationSource == "parseOnly" && llm.AppliedEdits.Count > 0
+                ? llm.AppliedEdits.Select(edit => new LegacyModifyEdit { TargetPath = edit.TargetPath ?? batch.TargetPath, Search = edit.Search ?? string.Empty, Replace = edit.Replace ?? string.Empty }).ToArray()
+                : null;
         }
-        else
+
+        if (parsedEdits is not null || !(batch.RequiresLlm && _llmExecutor is not null))
         {
             var intent = baseIntent with
             {
+                LegacyEdits = parsedEdits ?? baseIntent.LegacyEdits,
                 TargetPath = batch.TargetPath,
                 ActiveFile = batch.TargetPath,
                 OperationBatch = batch.Operations,
