@@ -200,6 +200,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
         response.PendingApprovalPatches = [];
         response.Status = "Completed";
+        response.Outcome = AgentOrchestrator.ModifyCompletion(null, response.ChangedFiles, response.Validation, fileWritePerformed: true).Outcome;
         response.Content = "Approved changes were applied to " + string.Join(", ", response.ChangedFiles) + ".";
         task.Finish(Completed, "approval applied", null, response);
         PublishEnd(task);

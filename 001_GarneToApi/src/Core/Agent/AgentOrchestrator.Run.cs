@@ -273,6 +273,13 @@ public sealed partial class AgentOrchestrator
             }
 
             response = AttachReview(response, intent, scopeDecision, request, changedFiles, response.Diff);
+            response = AttachPrReviewSummaries(response, intent, request, scopeDecision, changedFiles);
+        }
+
+        if (response.FileWritePerformed == true)
+        {
+            // A change that landed states its outcome: the files written and the build check when one ran.
+            response.Outcome = ModifyCompletion(response.Summary, response.ChangedFiles, response.Validation, response.FileWritePerformed).Outcome;
         }
 
         return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
