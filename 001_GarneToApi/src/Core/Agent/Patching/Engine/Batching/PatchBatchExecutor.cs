@@ -31,7 +31,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
         _engine = patchApplicationEngine;
         _changePlanner = changePlanner;
         _coverageValidator = patchCoverageValidator ?? new PatchCoverageValidator();
-        _llmExecutor = operationBatchLlmExecutor;
+        _llmExecutor = operationBatchLlmExecutor ?? NullOperationBatchLlmExecutor.Instance;
         _options = options ?? new PatchBatchExecutionOptions();
         _batcher = batcher ?? new ChangePlanBatcher();
     }
