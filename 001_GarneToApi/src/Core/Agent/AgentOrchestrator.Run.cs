@@ -178,6 +178,7 @@ public sealed partial class AgentOrchestrator
         // them, and their edits are written or held for approval below as a single edit's are.
         var runsPlanSteps = taskType == TaskType.Plan && request.Steps.Count > 0;
         AgentResponse response;
+        IAgentExecutionResult? executedResult = null;
         if (runsPlanSteps)
         {
             response = await _planExecutor.ExecuteAsync(sessionId, request.Steps, intent.RelevantSections, request.UseLocal, request.Diagnostics,
@@ -191,7 +192,14 @@ public sealed partial class AgentOrchestrator
         }
         else
         {
-            var prompt = _promptResolver.Resolve(intent, taskType);
+            if (taskType == TaskType.Modify)
+            {
+                // The single-shot edit carries the change plan's first batch of operations.
+                intent = await PrepareModifyIntentForPlannerDrivenFallbackAsync(request, intent, cancellationToken);
+            }
+
+            var executionProfile = ResolveExecutionProfile(taskType, request.Stream);
+            var prompt = ApplyExecutionProfile(_promptResolver.Resolve(intent, taskType), executionProfile);
             ExecutionEnvelope? execution = null;
             ValidationReport? report = null;
             int totalTokens = 0, promptTokens = 0, completionTokens = 0, attempt = 0;
@@ -219,7 +227,7 @@ public sealed partial class AgentOrchestrator
                     });
                 }
 
-                prompt = _promptResolver.CreateRetryPrompt(intent, taskType, prompt, execution, report);
+                prompt = ApplyExecutionProfile(_promptResolver.CreateRetryPrompt(intent, taskType, prompt, execution, report), executionProfile);
             }
 
             if (execution?.Result is null || report is null || !report.IsValid)
@@ -229,10 +237,11 @@ public sealed partial class AgentOrchestrator
                     ?? execution?.FailureMessage
                     ?? "The model reply could not be used.";
                 response = CreateTaskErrorResponse(message, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
-                response.FailureType = report?.FailureType?.ToString() ?? execution?.FailureType;
+                response.FailureType = execution?.FailureType ?? (report is null ? null : InferFailureType(report));
             }
             else
             {
+                executedResult = execution.Result;
                 response = MapResponse(execution.Result, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
             }
 
@@ -281,6 +290,11 @@ public sealed partial class AgentOrchestrator
             // A change that landed states its outcome: the files written and the build check when one ran.
             response.Outcome = ModifyCompletion(response.Summary, response.ChangedFiles, response.Validation, response.FileWritePerformed).Outcome;
         }
+        else if (response.Status == AgentRunStates.Failed && executedResult is not null)
+        {
+            // Edits that could not be written are described as unapplied changes.
+            response.Outcome ??= UnappliedOutcome(request, executedResult, intent.TargetPath, response.Error);
+        }
 
         return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
     }
@@ -312,7 +326,8 @@ public sealed partial class AgentOrchestrator
 
     /// <summary>
     /// Writes the response's patches as an approval would, checkpointed so the task's rollback
-    /// restores them; a patch that cannot be applied fails the run.
+    /// restores them; a patch that cannot be applied fails the run, and those written before it are
+    /// rolled back.
     /// </summary>
     private async Task ApplyPendingPatchesAsync(AgentResponse response, string taskId, CancellationToken cancellationToken)
     {
@@ -323,6 +338,7 @@ public sealed partial class AgentOrchestrator
             response.Status = AgentRunStates.Failed;
             response.Error = response.Content = failure.FailureMessage ?? "The change could not be applied.";
             response.FailureType = failure.FailureType?.ToString();
+            TryRollback(taskId);
         }
 
         response.PendingApprovalPatches = [];
