@@ -390,6 +390,18 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
             return ApprovalRequired;
         }
 
+        // A question back to the user, or an error under a status of its own (a patch preview or
+        // coverage failure), ends as the task routes name it.
+        if (response.NeedsClarification)
+        {
+            return ClarificationRequired;
+        }
+
+        if (string.Equals(response.Type, "error", StringComparison.OrdinalIgnoreCase))
+        {
+            return Failed;
+        }
+
         return status.Length == 0 ? Completed : char.ToLowerInvariant(status[0]) + status[1..];
     }
 

@@ -64,7 +64,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
                 {
                     Type = "status",
                     EventName = "patch_batch_started",
-                    Message = $"Batch {batch.BatchIndex + 1} of {batch.TotalBatches}: {batch.TargetPath}",
+                    Message = $"Batch {batch.BatchIndex} of {batch.TotalBatches}: {batch.TargetPath}",
                     Files = new[] { batch.TargetPath }
                 }).ConfigureAwait(false);
             }
@@ -123,7 +123,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
             ResponseStatus = status,
             UserVisibleMessage = failed is null
                 ? $"Prepared {results.Count} batch(es) across {files.Length} file(s) for approval."
-                : $"Batch {failed.BatchIndex + 1} of {batches.Length} failed: {failed.FailureMessage}"
+                : $"Batch {failed.BatchIndex} of {batches.Length} failed: {failed.FailureMessage}"
                   + (partial ? $" {completed.Count} operation(s) are ready for approval; {pendingOperations.Length} remain." : string.Empty),
             FileResults = files
         };
@@ -185,6 +185,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
 
         if (parsedEdits is not null || !(batch.RequiresLlm && _llmExecutor is not null))
         {
+            output = null;
             var intent = baseIntent with
             {
                 LegacyEdits = parsedEdits ?? baseIntent.LegacyEdits,
