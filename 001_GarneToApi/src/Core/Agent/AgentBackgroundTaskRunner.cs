@@ -206,6 +206,7 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         }
         response.PendingApprovalPatches = [];
         response.Status = "Completed";
+        response.Outcome = AgentOrchestrator.ModifyCompletion(null, response.ChangedFiles, response.Validation, fileWritePerformed: true).Outcome;
         response.Content = "Approved changes were applied to " + string.Join(", ", response.ChangedFiles) + ".";
         task.Finish(Completed, "approval applied", null, response);
         PublishEnd(task);
@@ -442,6 +443,18 @@ public sealed class AgentBackgroundTaskRunner : BackgroundService, IAgentBackgro
         if (status.Contains("ApprovalRequired", StringComparison.OrdinalIgnoreCase) || response.PendingApprovalPatches.Count > 0)
         {
             return ApprovalRequired;
+        }
+
+        // A question back to the user, or an error under a status of its own (a patch preview or
+        // coverage failure), ends as the task routes name it.
+        if (response.NeedsClarification)
+        {
+            return ClarificationRequired;
+        }
+
+        if (string.Equals(response.Type, "error", StringComparison.OrdinalIgnoreCase))
+        {
+            return Failed;
         }
 
         return status.Length == 0 ? Completed : char.ToLowerInvariant(status[0]) + status[1..];

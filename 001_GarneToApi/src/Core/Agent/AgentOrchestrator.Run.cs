@@ -96,8 +96,9 @@ public sealed partial class AgentOrchestrator
         var intent = _intentParser.Parse(request);
         var taskType = _taskTypeResolver.Resolve(request, intent);
         // A write task the client scoped no file for falls through to the workspace scope resolver.
-        var scopeDecision = ResolveExecutionScopeOrDiscoverAsync(
-            request, intent, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), taskType, isExecutionMode: true).ScopeDecision;
+        var resolvedScope = ResolveExecutionScopeOrDiscoverAsync(
+            request, intent, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), taskType, isExecutionMode: true);
+        var scopeDecision = resolvedScope.ScopeDecision;
         // The write then targets its one scoped file.
         intent = IsWriteTask(taskType) ? BuildExecutionIntent(intent, scopeDecision.Files) : intent;
         _auditTrailService.Record(sessionId, AgentAuditEventTypes.ScopeResolved, scopeDecision.Files, $"Task type {taskType}.");
@@ -160,10 +161,16 @@ public sealed partial class AgentOrchestrator
             }
         }
 
-        if (taskType == TaskType.Modify)
+        if (taskType == TaskType.Modify || (taskType == TaskType.Fix && !string.IsNullOrWhiteSpace(intent.TargetPath)))
         {
-            // The model edits the target's current content, so it is loaded before the prompt.
+            // The edit is made to the target's current content, so it is loaded before the prompt;
+            // a target that cannot be loaded is re-resolved from the workspace by name.
             var (hydrated, hydratedIntent, hydrateError) = EnsureModifyCurrentTargetContext(request, scopeDecision, intent);
+            if (!hydrated)
+            {
+                (hydrated, hydratedIntent, scopeDecision) = TryRecoverModifyTargetContext(request, scopeDecision, intent, taskId);
+            }
+
             if (!hydrated)
             {
                 var missing = CreateTaskErrorResponse(hydrateError ?? "The target file could not be loaded.", 0, 0, 0, 0, timer.ElapsedMilliseconds);
@@ -184,15 +191,28 @@ public sealed partial class AgentOrchestrator
         // them, and their edits are written or held for approval below as a single edit's are.
         var runsPlanSteps = taskType == TaskType.Plan && request.Steps.Count > 0;
         AgentResponse response;
+        IAgentExecutionResult? executedResult = null;
         if (runsPlanSteps)
         {
             response = await _planExecutor.ExecuteAsync(sessionId, request.Steps, intent.RelevantSections, request.UseLocal, request.Diagnostics,
                 request.OriginalInput ?? request.Input, request.Context.WorkspaceRoot, intent.HighRiskApprovalGranted || request.SafetyApproval?.HighRiskApproved == true,
                 executionPolicy, onStream, cancellationToken, taskId);
         }
+        else if (taskType is TaskType.Modify or TaskType.Fix
+            && await TryPatchingWorkflowAsync(taskId, request, intent, resolvedScope, executionPolicy, onStream, cancellationToken) is { } patched)
+        {
+            response = patched;
+        }
         else
         {
-            var prompt = _promptResolver.Resolve(intent, taskType);
+            if (taskType == TaskType.Modify)
+            {
+                // The single-shot edit carries the change plan's first batch of operations.
+                intent = await PrepareModifyIntentForPlannerDrivenFallbackAsync(request, intent, cancellationToken);
+            }
+
+            var executionProfile = ResolveExecutionProfile(taskType, request.Stream);
+            var prompt = ApplyExecutionProfile(_promptResolver.Resolve(intent, taskType), executionProfile);
             ExecutionEnvelope? execution = null;
             ValidationReport? report = null;
             int totalTokens = 0, promptTokens = 0, completionTokens = 0, attempt = 0;
@@ -220,7 +240,7 @@ public sealed partial class AgentOrchestrator
                     });
                 }
 
-                prompt = _promptResolver.CreateRetryPrompt(intent, taskType, prompt, execution, report);
+                prompt = ApplyExecutionProfile(_promptResolver.CreateRetryPrompt(intent, taskType, prompt, execution, report), executionProfile);
             }
 
             if (execution?.Result is null || report is null || !report.IsValid)
@@ -230,10 +250,11 @@ public sealed partial class AgentOrchestrator
                     ?? execution?.FailureMessage
                     ?? "The model reply could not be used.";
                 response = CreateTaskErrorResponse(message, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
-                response.FailureType = report?.FailureType?.ToString() ?? execution?.FailureType;
+                response.FailureType = execution?.FailureType ?? (report is null ? null : InferFailureType(report));
             }
             else
             {
+                executedResult = execution.Result;
                 response = MapResponse(execution.Result, totalTokens, promptTokens, completionTokens, attempt, timer.ElapsedMilliseconds);
             }
 
@@ -246,11 +267,11 @@ public sealed partial class AgentOrchestrator
             // which applies them.
             var approvalId = taskId + ":approval";
             var workspaceRoot = request.Context.WorkspaceRoot ?? _workspaceExecutionContextAccessor.CurrentWorkspaceRoot;
-            var patches = PendingApprovalPatchReconstructor.TryCreateFromUnifiedDiff(
+            var patches = response.PendingApprovalPatches.Count > 0 ? response.PendingApprovalPatches : PendingApprovalPatchReconstructor.TryCreateFromUnifiedDiff(
                 taskId, approvalId, workspaceRoot, response.Diff, intent.TargetPath ?? request.TargetPath ?? string.Empty, _logger);
             if (patches.Count > 0)
             {
-                response.ApprovalId = approvalId;
+                response.ApprovalId ??= approvalId;
                 response.PendingApprovalPatches = patches;
                 response.Status = "ApprovalRequired";
                 response.TargetPath ??= intent.TargetPath;
@@ -274,6 +295,18 @@ public sealed partial class AgentOrchestrator
             }
 
             response = AttachReview(response, intent, scopeDecision, request, changedFiles, response.Diff);
+            response = AttachPrReviewSummaries(response, intent, request, scopeDecision, changedFiles);
+        }
+
+        if (response.FileWritePerformed == true)
+        {
+            // A change that landed states its outcome: the files written and the build check when one ran.
+            response.Outcome = ModifyCompletion(response.Summary, response.ChangedFiles, response.Validation, response.FileWritePerformed).Outcome;
+        }
+        else if (response.Status == AgentRunStates.Failed && executedResult is not null)
+        {
+            // Edits that could not be written are described as unapplied changes.
+            response.Outcome ??= UnappliedOutcome(request, executedResult, intent.TargetPath, response.Error);
         }
 
         return EnrichResponse(response, scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
@@ -365,8 +398,34 @@ public sealed partial class AgentOrchestrator
     }
 
     /// <summary>
+    /// A change to a file first takes the patching workflow (change plan, then the patch engine or
+    /// the model's batched edits) at the file the request names; null hands the run back to the
+    /// model-driven edit path.
+    /// </summary>
+    private Task<AgentResponse?> TryPatchingWorkflowAsync(
+        string taskId,
+        AgentRequest request,
+        AgentIntent intent,
+        CanonicalScopeResolutionResult resolvedScope,
+        ExecutionModePolicyContext executionPolicy,
+        Func<AgentStreamEvent, Task>? onStream,
+        CancellationToken cancellationToken)
+    {
+        var workspaceRoot = request.Context.WorkspaceRoot;
+        var targetPath = ResolveModifyTargetPath(request, intent);
+        return TryPlanOrExecutePatchingWorkflowAsync(
+            taskId, request, intent, resolvedScope, resolvedScope.ScopeDecision.RequiresPlan, executionPolicy,
+            _executionStateService.GetState(request.SessionId ?? taskId),
+            _targetFileIdentityService.Resolve(workspaceRoot, targetPath),
+            _targetFileIdentityService.ResolveCandidates(workspaceRoot, targetPath, request.Context.IdeAction?.TargetPath),
+            cancellationToken,
+            onStream);
+    }
+
+    /// <summary>
     /// Writes the response's patches as an approval would, checkpointed so the task's rollback
-    /// restores them; a patch that cannot be applied fails the run.
+    /// restores them; a patch that cannot be applied fails the run, and those written before it are
+    /// rolled back.
     /// </summary>
     private async Task ApplyPendingPatchesAsync(AgentResponse response, string taskId, CancellationToken cancellationToken)
     {
@@ -377,6 +436,7 @@ public sealed partial class AgentOrchestrator
             response.Status = AgentRunStates.Failed;
             response.Error = response.Content = failure.FailureMessage ?? "The change could not be applied.";
             response.FailureType = failure.FailureType?.ToString();
+            TryRollback(taskId);
         }
 
         response.PendingApprovalPatches = [];

@@ -31,7 +31,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
         _engine = patchApplicationEngine;
         _changePlanner = changePlanner;
         _coverageValidator = patchCoverageValidator ?? new PatchCoverageValidator();
-        _llmExecutor = operationBatchLlmExecutor;
+        _llmExecutor = operationBatchLlmExecutor ?? NullOperationBatchLlmExecutor.Instance;
         _options = options ?? new PatchBatchExecutionOptions();
         _batcher = batcher ?? new ChangePlanBatcher();
     }
@@ -64,7 +64,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
                 {
                     Type = "status",
                     EventName = "patch_batch_started",
-                    Message = $"Batch {batch.BatchIndex + 1} of {batch.TotalBatches}: {batch.TargetPath}",
+                    Message = $"Batch {batch.BatchIndex} of {batch.TotalBatches}: {batch.TargetPath}",
                     Files = new[] { batch.TargetPath }
                 }).ConfigureAwait(false);
             }
@@ -123,7 +123,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
             ResponseStatus = status,
             UserVisibleMessage = failed is null
                 ? $"Prepared {results.Count} batch(es) across {files.Length} file(s) for approval."
-                : $"Batch {failed.BatchIndex + 1} of {batches.Length} failed: {failed.FailureMessage}"
+                : $"Batch {failed.BatchIndex} of {batches.Length} failed: {failed.FailureMessage}"
                   + (partial ? $" {completed.Count} operation(s) are ready for approval; {pendingOperations.Length} remain." : string.Empty),
             FileResults = files
         };
@@ -144,6 +144,7 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
         string? failureMessage = null;
         PatchStrategy? strategy = null;
         IReadOnlyList<PatchStrategyAttempt> attempts = Array.Empty<PatchStrategyAttempt>();
+        IReadOnlyList<LegacyModifyEdit>? parsedEdits = null;
 
         if (batch.RequiresLlm && _llmExecutor is not null)
         {
@@ -175,11 +176,19 @@ public sealed class PatchBatchExecutor : IPatchBatchExecutor
             output = llm.Success ? (llm.AlreadySatisfied && string.IsNullOrEmpty(llm.UpdatedContent) ? input : llm.UpdatedContent) : null;
             failureType = llm.FailureType;
             failureMessage = llm.FailureMessage;
+            // Edits the model call only parsed are not applied yet: the patch engine places them on
+            // the working copy below.
+            parsedEdits = llm.Success && llm.ValidationSource == "parseOnly" && llm.AppliedEdits.Count > 0
+                ? llm.AppliedEdits.Select(edit => new LegacyModifyEdit { TargetPath = edit.TargetPath ?? batch.TargetPath, Search = edit.Search ?? string.Empty, Replace = edit.Replace ?? string.Empty }).ToArray()
+                : null;
         }
-        else
+
+        if (parsedEdits is not null || !(batch.RequiresLlm && _llmExecutor is not null))
         {
+            output = null;
             var intent = baseIntent with
             {
+                LegacyEdits = parsedEdits ?? baseIntent.LegacyEdits,
                 TargetPath = batch.TargetPath,
                 ActiveFile = batch.TargetPath,
                 OperationBatch = batch.Operations,
