@@ -33,6 +33,7 @@ public sealed class WorkerFixture : IAsyncLifetime
     private static string? Reply(string body) =>
         body.Contains("allowedIntents") ? """{"intent":"RepoModify","confidence":0.95,"disposition":"orchestrate"}"""
         : body.Contains("Repository investigation snapshot") ? """{"action":"final","kind":"direct_answer","content":"add in calc.py returns a + b."}"""
+        : body.Contains("PromptType: PlannerPrompt") ? """{"steps":[{"plan":"Make add subtract","targetPath":"calc.py","action":"modify","prompt":{"instruction":"In calc.py make add subtract"}}]}"""
         : body.Contains("make add subtract") ? """{"edits":[{"targetPath":"calc.py","search":"return a + b","replace":"return a - b"}]}"""
         : body.Contains("make it subtract") ? """{"operation":"insert_at_cursor","content":"# subtract"}"""
         : body.Contains("def sub(a, b)") ? "return a - b"
