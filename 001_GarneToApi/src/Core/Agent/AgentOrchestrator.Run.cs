@@ -363,8 +363,17 @@ public sealed partial class AgentOrchestrator
             return (null, intent);
         }
 
+        // The investigation retrieves its evidence slice through the codebase-retrieval seam.
+        var investigated = ShouldRunCodebaseRetrieval(taskType, classified.Kind)
+            ? MergeRetrievalContext(intent, _codebaseRetrievalService.Retrieve(new CodebaseRetrievalRequest
+            {
+                SessionId = request.SessionId ?? taskId, WorkspaceRoot = request.Context.WorkspaceRoot ?? string.Empty, Objective = intent.Objective,
+                TaskType = taskType, IntentKind = classified.Kind, ScopeFiles = scopeDecision.Files
+            }), allowDiscoveredFiles: !IsWriteTask(taskType))
+            : intent;
+
         var contract = _investigationDepthResolver.Resolve(request, intent, WorkspaceMetadata.Empty, resolvedTaskType: taskType, resolvedOperation: classified.Operation, intentKind: classified.Kind);
-        var investigation = await InvestigateAsync(request, taskId, intent, stream, cancellationToken, contract, continuedFrom: null, continuationEvidence: null,
+        var investigation = await InvestigateAsync(request, taskId, investigated, stream, cancellationToken, contract, continuedFrom: null, continuationEvidence: null,
             taskType, classified.Kind, classified.ExternalCapability, scopeDecision, WorkspaceMetadata.Empty);
         if (!investigation.Ran)
         {
