@@ -389,7 +389,7 @@ public sealed partial class AgentOrchestrator
 
         intent = MergeInvestigationContext(intent, investigation);
         var asks = scopeDecision.NeedsClarification || string.Equals(investigation.FinalKind, "clarification_request", StringComparison.OrdinalIgnoreCase);
-        var clarifiedTarget = asks ? ResolveClarificationTargetPath(intent, BuildClarificationCandidateFiles(intent, scopeDecision)) : null;
+        var clarifiedTarget = asks ? ResolveClarificationTargetPath(intent, BuildInvestigationEvidenceFiles(intent, scopeDecision, investigation)) : null;
         if (asks && clarifiedTarget is null && !HasApprovedClarification(request))
         {
             var question = ScaffoldClarificationResponse(investigation.ClarificationMessage ?? scopeDecision.ClarificationMessage ?? investigation.FinalContent);
