@@ -387,6 +387,13 @@ public sealed partial class AgentOrchestrator
 
         _investigationFindings = ShowsInvestigationFindings(taskType, request) ? investigation : _investigationFindings;
 
+        // A change is not handed on from an investigation that could not reach a supportable conclusion.
+        if (IsWriteTask(taskType) && (investigation.ContextHandoffBlocked || IncompleteInvestigationFailure(investigation) == AgentFailureType.ProviderStopped))
+        {
+            var incomplete = BuildIncompleteInvestigationMessage(investigation, request.Input);
+            return Ends(new AgentResponse { Type = "error", Status = AgentRunStates.Failed, Content = incomplete, Error = incomplete, FailureType = IncompleteInvestigationFailure(investigation).ToString(), TaskId = taskId });
+        }
+
         intent = MergeInvestigationContext(intent, investigation);
         var asks = scopeDecision.NeedsClarification || string.Equals(investigation.FinalKind, "clarification_request", StringComparison.OrdinalIgnoreCase);
         var clarifiedTarget = asks ? ResolveClarificationTargetPath(intent, BuildInvestigationEvidenceFiles(intent, scopeDecision, investigation)) : null;
