@@ -406,6 +406,17 @@ public sealed partial class AgentOrchestrator
 
         // An ambiguous target the investigation settled is the one the change goes to.
         intent = clarifiedTarget is null ? intent : intent with { TargetPath = clarifiedTarget };
+        // Otherwise a write the investigation relocated outside its scope moves to the promoted
+        // files, their content grounding the edit.
+        if (clarifiedTarget is null && IsWriteTask(taskType) && TryPromoteInvestigatedScope(request, intent, classified.Kind) is { } promoted
+            && InvestigationRelocatesTheTarget(scopeDecision.Files, promoted.ScopeFiles, intent.TargetPath, intent.RootCauseSites))
+        {
+            intent = EnrichIntentWithDiscoveredFiles(intent, promoted.ScopeFiles) with
+            {
+                TargetPath = promoted.TargetPath,
+                RelevantSections = [.. intent.RelevantSections, .. BuildExecutionGroundingSections(request.Context.WorkspaceRoot, promoted.ScopeFiles)]
+            };
+        }
 
         // A read-only run answers from what the investigation found.
         return !IsWriteTask(taskType) || IsReadOnlyGenerateIntent(intent) || string.Equals(classified.Kind, "RunCommand", StringComparison.OrdinalIgnoreCase)
