@@ -96,10 +96,10 @@ public sealed class BackgroundProcess : IDisposable
 
         try
         {
-            if (_process is { HasExited: false })
+            if (_process is { HasExited: false } process)
             {
-                _process.Kill(entireProcessTree: true);
-                _process.WaitForExit(5000);
+                process.Kill(entireProcessTree: true);
+                process.WaitForExit(5000);
             }
         }
         catch (InvalidOperationException)
