@@ -387,9 +387,16 @@ public sealed partial class AgentOrchestrator
 
         _investigationFindings = ShowsInvestigationFindings(taskType, request) ? investigation : _investigationFindings;
 
+        // A change is not handed on from an investigation that could not reach a supportable conclusion.
+        if (IsWriteTask(taskType) && (investigation.ContextHandoffBlocked || IncompleteInvestigationFailure(investigation) == AgentFailureType.ProviderStopped))
+        {
+            var incomplete = BuildIncompleteInvestigationMessage(investigation, request.Input);
+            return Ends(new AgentResponse { Type = "error", Status = AgentRunStates.Failed, Content = incomplete, Error = incomplete, FailureType = IncompleteInvestigationFailure(investigation).ToString(), TaskId = taskId });
+        }
+
         intent = MergeInvestigationContext(intent, investigation);
         var asks = scopeDecision.NeedsClarification || string.Equals(investigation.FinalKind, "clarification_request", StringComparison.OrdinalIgnoreCase);
-        var clarifiedTarget = asks ? ResolveClarificationTargetPath(intent, BuildClarificationCandidateFiles(intent, scopeDecision)) : null;
+        var clarifiedTarget = asks ? ResolveClarificationTargetPath(intent, BuildInvestigationEvidenceFiles(intent, scopeDecision, investigation)) : null;
         if (asks && clarifiedTarget is null && !HasApprovedClarification(request))
         {
             var question = ScaffoldClarificationResponse(investigation.ClarificationMessage ?? scopeDecision.ClarificationMessage ?? investigation.FinalContent);
@@ -399,6 +406,17 @@ public sealed partial class AgentOrchestrator
 
         // An ambiguous target the investigation settled is the one the change goes to.
         intent = clarifiedTarget is null ? intent : intent with { TargetPath = clarifiedTarget };
+        // Otherwise a write the investigation relocated outside its scope moves to the promoted
+        // files, their content grounding the edit.
+        if (clarifiedTarget is null && IsWriteTask(taskType) && TryPromoteInvestigatedScope(request, intent, classified.Kind) is { } promoted
+            && InvestigationRelocatesTheTarget(scopeDecision.Files, promoted.ScopeFiles, intent.TargetPath, intent.RootCauseSites))
+        {
+            intent = EnrichIntentWithDiscoveredFiles(intent, promoted.ScopeFiles) with
+            {
+                TargetPath = promoted.TargetPath,
+                RelevantSections = [.. intent.RelevantSections, .. BuildExecutionGroundingSections(request.Context.WorkspaceRoot, promoted.ScopeFiles)]
+            };
+        }
 
         // A read-only run answers from what the investigation found.
         return !IsWriteTask(taskType) || IsReadOnlyGenerateIntent(intent) || string.Equals(classified.Kind, "RunCommand", StringComparison.OrdinalIgnoreCase)
