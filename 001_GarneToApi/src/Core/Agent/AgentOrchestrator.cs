@@ -680,7 +680,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             // GOVERNANCE: the run-start policy decision, evaluated exactly once ahead of
             // ANY execution work. The verdict is memoized transparently, so the tail
             // evaluation below resolves from cache — a single decision, a single log.
-            var policyVeto = NormalizeVeto(await _policyControlService.EvaluateRunPolicyAsync(request, cancellationToken));
+            var policyVeto = NormalizeVeto(EvaluateScopePaths(request.SessionId ?? idGen.RunId, CollectRequestScope(request)));
             // A veto returns before the task snapshot, the artifact surface, the execution-state
             // begin and ProviderInvocationGovernor.EnterRun. A vetoed run therefore never needs
             // the matching ExitRun in the inner finally.

@@ -582,12 +582,6 @@ public static class AgentRunServiceExtensions
         return baseline;
     }
 
-    /// <summary>The run-level policy: the run's target path must not be a restricted one.</summary>
-    public static Task<AgentPolicyDecision> EvaluateRunPolicyAsync(this IAgentPolicyControlService policy, AgentRequest request, CancellationToken cancellationToken) =>
-        Task.FromResult(string.IsNullOrWhiteSpace(request.TargetPath)
-            ? new AgentPolicyDecision()
-            : policy.EvaluatePath(request.TargetPath!));
-
     /// <summary>The run's outcome as an awareness state: its final text, status and changed files.</summary>
     public static AgentActionAwarenessState ProjectOutcome(this IActionAwarenessStateProjector projector, string runId, AgentResponse response) =>
         projector.ApplyExecution(AgentActionAwarenessState.Empty, new AgentActionExecutionResult
