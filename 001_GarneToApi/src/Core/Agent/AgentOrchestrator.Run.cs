@@ -101,6 +101,7 @@ public sealed partial class AgentOrchestrator
         var scopeDecision = resolvedScope.ScopeDecision;
         // The write then targets its one scoped file.
         intent = IsWriteTask(taskType) ? BuildExecutionIntent(intent, scopeDecision.Files) : intent;
+        _auditTrailService.Record(sessionId, AgentAuditEventTypes.PromptReceived, Array.Empty<string>(), BuildAuditPromptSummary(request));
         _auditTrailService.Record(sessionId, AgentAuditEventTypes.ScopeResolved, scopeDecision.Files, $"Task type {taskType}.");
         EmitResolverTelemetry(request, scopeDecision, isExecutionMode: true);
 
