@@ -120,7 +120,8 @@ public sealed partial class AgentOrchestrator
             return EnrichResponse(plan, scopeDecision, _executionStateService.Complete(sessionId));
         }
 
-        var executionPolicy = _executionModePolicyEngine.Resolve(request, scopeDecision, taskType);
+        var executionPolicy = _executionModePolicyEngine.Resolve(
+            CreateExecutionPolicyRequest(request, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), intent), scopeDecision, taskType);
         var (ahead, aheadIntent) = await RunAheadOfExecutorAsync(request, intent, taskType, scopeDecision, executionPolicy, taskId, onStream, cancellationToken);
         if (ahead is not null)
         {
