@@ -130,7 +130,7 @@ public sealed partial class AgentOrchestrator
         }
 
         intent = aheadIntent;
-        if (IsWriteTask(taskType))
+        if (IsWriteTask(taskType) && !IsMetaPromptRequest(intent))
         {
             // A write is checked by the execution mode (task type, target path) and by the safety
             // policy (the intent, then its target path) before the model is asked for it.
