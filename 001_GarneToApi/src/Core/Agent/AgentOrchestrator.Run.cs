@@ -221,11 +221,14 @@ public sealed partial class AgentOrchestrator
             for (; attempt < MaxExecutionAttempts; attempt++)
             {
                 _executionStateService.Update(sessionId, attempt + 1, isRunning: true);
+                var actionId = $"{taskId}:attempt-{attempt + 1}";
+                await RecordActionStartedAsync(taskId, actionId, ToActionType(taskType), intent.TargetPath, cancellationToken);
                 execution = await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken);
                 totalTokens += execution.ProviderResponse.TotalTokens;
                 promptTokens += execution.ProviderResponse.PromptTokens;
                 completionTokens += execution.ProviderResponse.CompletionTokens;
                 report = _validator.Validate(execution, intent);
+                await RecordActionOutcomeAsync(taskId, actionId, ToActionType(taskType), intent.TargetPath, new PatchApplyResult(), report, execution, attempt, cancellationToken);
                 EmitValidationTelemetry(sessionId, taskType, prompt, execution, report, attempt);
                 if (report.IsValid || !report.ShouldRetry || attempt + 1 >= MaxExecutionAttempts)
                 {
