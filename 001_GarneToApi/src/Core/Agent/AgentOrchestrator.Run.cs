@@ -223,7 +223,17 @@ public sealed partial class AgentOrchestrator
                 _executionStateService.Update(sessionId, attempt + 1, isRunning: true);
                 var actionId = $"{taskId}:attempt-{attempt + 1}";
                 await RecordActionStartedAsync(taskId, actionId, ToActionType(taskType), intent.TargetPath, cancellationToken);
-                execution = await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken);
+                try
+                {
+                    execution = RedirectRemovalToDeclaration(
+                        await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken), intent, taskType, request.Context.WorkspaceRoot, logger: _logger);
+                }
+                catch (Exception ex) when (IsTransientExecutorFailure(ex) && attempt + 1 < MaxExecutionAttempts)
+                {
+                    // A failure a retry may clear takes the next attempt.
+                    continue;
+                }
+
                 totalTokens += execution.ProviderResponse.TotalTokens;
                 promptTokens += execution.ProviderResponse.PromptTokens;
                 completionTokens += execution.ProviderResponse.CompletionTokens;
