@@ -276,6 +276,28 @@ public sealed partial class AgentOrchestrator
         }
 
         response.TaskId ??= taskId;
+        var safetyFiles = ExtractChangedFilesForSafety(taskType, response, intent, executedResult);
+        if (safetyFiles.Count > 0 && !string.IsNullOrWhiteSpace(response.Diff))
+        {
+            // The change is held to the run's limits (mode, files, lines changed) before it is
+            // proposed or written.
+            var linesByFile = BuildChangedLinesByFile(safetyFiles, response.Diff, 0);
+            var highRiskApproved = intent.HighRiskApprovalGranted || request.SafetyApproval?.HighRiskApproved == true;
+            var pureRemoval = executedResult is ModifyResult { AnchorStrategy: ResolvedDeclarationAnchor };
+            var progress = _executionModePolicyEngine.EvaluateRunProgress(executionPolicy, safetyFiles, linesByFile, linesByFile.Values.Sum(), response.Metadata?.RetryCount ?? 0, pureRemoval);
+            if (progress.Allowed)
+            {
+                progress = _safetyPolicyEngine.EvaluateRunProgress(safetyFiles, linesByFile, linesByFile.Values.Sum(), response.Metadata?.RetryCount ?? 0, highRiskApproved, isPureResolvedRemoval: pureRemoval);
+            }
+
+            if (!progress.Allowed)
+            {
+                _auditTrailService.Record(sessionId, AgentAuditEventTypes.PolicyBlocked, progress.ImpactedPaths, progress.Reason);
+                return EnrichResponse(new AgentResponse { Type = "error", Status = AgentRunStates.Failed, Content = progress.Reason, Error = progress.Reason, FailureType = nameof(AgentFailureType.PolicyDenied), Safety = progress, TaskId = taskId },
+                    scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
+            }
+        }
+
         if (!string.IsNullOrWhiteSpace(response.Diff))
         {
             // A change is proposed, never written here: its patches wait for the user's approval,
