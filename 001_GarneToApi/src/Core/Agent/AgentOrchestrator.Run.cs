@@ -330,6 +330,11 @@ public sealed partial class AgentOrchestrator
                 response = await AttachValidationAsync(response, changedFiles, sessionId, cancellationToken, request);
                 response = await AttachTestsAsync(response, changedFiles, sessionId, cancellationToken, request);
             }
+            else
+            {
+                // Changes prepared but not written say which file the server chose when the client scoped none.
+                response.Content = AppendScopeSelectionDisclosure(response.Content ?? string.Empty, HasExplicitClientScope(request), scopeDecision, changedFiles);
+            }
 
             response = AttachReview(response, intent, scopeDecision, request, changedFiles, response.Diff);
             response = AttachPrReviewSummaries(response, intent, request, scopeDecision, changedFiles);
