@@ -342,8 +342,11 @@ public sealed partial class AgentOrchestrator
 
         if (response.FileWritePerformed == true)
         {
-            // A change that landed states its outcome: the files written and the build check when one ran.
-            response.Outcome = ModifyCompletion(response.Summary, response.ChangedFiles, response.Validation, response.FileWritePerformed).Outcome;
+            // A change that landed states its outcome: the files written and the build check when one ran;
+            // a modify that changed files is followed by its completion summary.
+            var completion = ModifyCompletion(response.Summary, response.ChangedFiles, response.Validation, response.FileWritePerformed);
+            response.Outcome = completion.Outcome;
+            response.Summary = ShouldSummariseModifyCompletion(taskType, response.Type, response.ChangedFiles.Count) ? completion.Summary : response.Summary;
         }
         else if (response.Status == AgentRunStates.Failed && executedResult is not null)
         {
