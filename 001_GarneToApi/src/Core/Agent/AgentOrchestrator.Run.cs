@@ -101,6 +101,7 @@ public sealed partial class AgentOrchestrator
         var scopeDecision = resolvedScope.ScopeDecision;
         // The write then targets its one scoped file.
         intent = IsWriteTask(taskType) ? BuildExecutionIntent(intent, scopeDecision.Files) : intent;
+        _auditTrailService.Record(sessionId, AgentAuditEventTypes.PromptReceived, Array.Empty<string>(), BuildAuditPromptSummary(request));
         _auditTrailService.Record(sessionId, AgentAuditEventTypes.ScopeResolved, scopeDecision.Files, $"Task type {taskType}.");
         EmitResolverTelemetry(request, scopeDecision, isExecutionMode: true);
 
@@ -119,7 +120,8 @@ public sealed partial class AgentOrchestrator
             return EnrichResponse(plan, scopeDecision, _executionStateService.Complete(sessionId));
         }
 
-        var executionPolicy = _executionModePolicyEngine.Resolve(request, scopeDecision, taskType);
+        var executionPolicy = _executionModePolicyEngine.Resolve(
+            CreateExecutionPolicyRequest(request, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), intent), scopeDecision, taskType);
         var (ahead, aheadIntent) = await RunAheadOfExecutorAsync(request, intent, taskType, scopeDecision, executionPolicy, taskId, onStream, cancellationToken);
         if (ahead is not null)
         {
@@ -128,7 +130,7 @@ public sealed partial class AgentOrchestrator
         }
 
         intent = aheadIntent;
-        if (IsWriteTask(taskType))
+        if (IsWriteTask(taskType) && !IsMetaPromptRequest(intent))
         {
             // A write is checked by the execution mode (task type, target path) and by the safety
             // policy (the intent, then its target path) before the model is asked for it.
@@ -219,11 +221,24 @@ public sealed partial class AgentOrchestrator
             for (; attempt < MaxExecutionAttempts; attempt++)
             {
                 _executionStateService.Update(sessionId, attempt + 1, isRunning: true);
-                execution = await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken);
+                var actionId = $"{taskId}:attempt-{attempt + 1}";
+                await RecordActionStartedAsync(taskId, actionId, ToActionType(taskType), intent.TargetPath, cancellationToken);
+                try
+                {
+                    execution = RedirectRemovalToDeclaration(
+                        await _executor.ExecuteAsync(prompt, intent, request.UseLocal, attempt, onStream, cancellationToken), intent, taskType, request.Context.WorkspaceRoot, logger: _logger);
+                }
+                catch (Exception ex) when (IsTransientExecutorFailure(ex) && attempt + 1 < MaxExecutionAttempts)
+                {
+                    // A failure a retry may clear takes the next attempt.
+                    continue;
+                }
+
                 totalTokens += execution.ProviderResponse.TotalTokens;
                 promptTokens += execution.ProviderResponse.PromptTokens;
                 completionTokens += execution.ProviderResponse.CompletionTokens;
                 report = _validator.Validate(execution, intent);
+                await RecordActionOutcomeAsync(taskId, actionId, ToActionType(taskType), intent.TargetPath, new PatchApplyResult(), report, execution, attempt, cancellationToken);
                 EmitValidationTelemetry(sessionId, taskType, prompt, execution, report, attempt);
                 if (report.IsValid || !report.ShouldRetry || attempt + 1 >= MaxExecutionAttempts)
                 {
@@ -261,6 +276,28 @@ public sealed partial class AgentOrchestrator
         }
 
         response.TaskId ??= taskId;
+        var safetyFiles = ExtractChangedFilesForSafety(taskType, response, intent, executedResult);
+        if (safetyFiles.Count > 0 && !string.IsNullOrWhiteSpace(response.Diff))
+        {
+            // The change is held to the run's limits (mode, files, lines changed) before it is
+            // proposed or written.
+            var linesByFile = BuildChangedLinesByFile(safetyFiles, response.Diff, 0);
+            var highRiskApproved = intent.HighRiskApprovalGranted || request.SafetyApproval?.HighRiskApproved == true;
+            var pureRemoval = executedResult is ModifyResult { AnchorStrategy: ResolvedDeclarationAnchor };
+            var progress = _executionModePolicyEngine.EvaluateRunProgress(executionPolicy, safetyFiles, linesByFile, linesByFile.Values.Sum(), response.Metadata?.RetryCount ?? 0, pureRemoval);
+            if (progress.Allowed)
+            {
+                progress = _safetyPolicyEngine.EvaluateRunProgress(safetyFiles, linesByFile, linesByFile.Values.Sum(), response.Metadata?.RetryCount ?? 0, highRiskApproved, isPureResolvedRemoval: pureRemoval);
+            }
+
+            if (!progress.Allowed)
+            {
+                _auditTrailService.Record(sessionId, AgentAuditEventTypes.PolicyBlocked, progress.ImpactedPaths, progress.Reason);
+                return EnrichResponse(new AgentResponse { Type = "error", Status = AgentRunStates.Failed, Content = progress.Reason, Error = progress.Reason, FailureType = nameof(AgentFailureType.PolicyDenied), Safety = progress, TaskId = taskId },
+                    scopeDecision, _executionStateService.Complete(sessionId), executionPolicy.Summary);
+            }
+        }
+
         if (!string.IsNullOrWhiteSpace(response.Diff))
         {
             // A change is proposed, never written here: its patches wait for the user's approval,
@@ -293,6 +330,11 @@ public sealed partial class AgentOrchestrator
                 response = await AttachValidationAsync(response, changedFiles, sessionId, cancellationToken, request);
                 response = await AttachTestsAsync(response, changedFiles, sessionId, cancellationToken, request);
             }
+            else
+            {
+                // Changes prepared but not written say which file the server chose when the client scoped none.
+                response.Content = AppendScopeSelectionDisclosure(response.Content ?? string.Empty, HasExplicitClientScope(request), scopeDecision, changedFiles);
+            }
 
             response = AttachReview(response, intent, scopeDecision, request, changedFiles, response.Diff);
             response = AttachPrReviewSummaries(response, intent, request, scopeDecision, changedFiles);
@@ -300,8 +342,11 @@ public sealed partial class AgentOrchestrator
 
         if (response.FileWritePerformed == true)
         {
-            // A change that landed states its outcome: the files written and the build check when one ran.
-            response.Outcome = ModifyCompletion(response.Summary, response.ChangedFiles, response.Validation, response.FileWritePerformed).Outcome;
+            // A change that landed states its outcome: the files written and the build check when one ran;
+            // a modify that changed files is followed by its completion summary.
+            var completion = ModifyCompletion(response.Summary, response.ChangedFiles, response.Validation, response.FileWritePerformed);
+            response.Outcome = completion.Outcome;
+            response.Summary = ShouldSummariseModifyCompletion(taskType, response.Type, response.ChangedFiles.Count) ? completion.Summary : response.Summary;
         }
         else if (response.Status == AgentRunStates.Failed && executedResult is not null)
         {
