@@ -46,13 +46,18 @@ public sealed partial class AgentScopeResolutionService(
         var best = matches.Count == 0 ? 0 : matches.Max(match => match.Score);
         var top = matches.Where(match => match.Score >= best).Select(match => match.Path).ToArray();
         var token = FileToken(request.Input, request.PreferredExtension);
+        // A file the request spells out that none of the matches is: the file-name search decides.
+        var namedPath = token is null || top.Any(path => Path.GetFileName(path).Equals(token, StringComparison.OrdinalIgnoreCase)) ? null : Regex.Match(request.Input ?? string.Empty, @"[\w\-./]*" + Regex.Escape(token)).Value.TrimStart('.', '/');
         if (!string.IsNullOrWhiteSpace(workspace) && token is not null &&
-            ((matches.Count == 0 && (settings.EnablePowerShellFallback || indexed is null)) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous)))
+            ((matches.Count == 0 && (settings.EnablePowerShellFallback || indexed is null)) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous) || !string.IsNullOrEmpty(namedPath)))
         {
             var found = fallback.SearchByToken(token, workspace, settings.PowerShellSearchTimeoutMs);
             logger.LogInformation("Scope file search for {Token}: {Count} candidate(s), reason {Reason}", token, found.Candidates.Count, found.Reason ?? "none");
             if (found.ResolvedPath is not null)
                 return Decision([found.ResolvedPath], 0.9, taskType);
+            // A named file the workspace does not hold yet is the one the request creates, where it spells it.
+            if (!string.IsNullOrEmpty(namedPath) && found.Candidates.Count == 0)
+                return Decision([namedPath], 0.9, taskType);
             if (matches.Count == 0 && found.Candidates.Count > 0)
                 top = found.Candidates.ToArray();
         }

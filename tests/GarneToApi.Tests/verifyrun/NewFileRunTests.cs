@@ -1,0 +1,26 @@
+using System.Text.Json;
+using GarneToApi.Tests.routes;
+using Xunit;
+
+namespace GarneToApi.Tests.verifyrun;
+
+/// <summary>A run the command line starts, naming a new file only in its prompt, on the built worker.</summary>
+public class NewFileRunTests(WorkerFixture worker) : IClassFixture<WorkerFixture>
+{
+    [Fact]
+    public async Task A_new_file_named_in_the_prompt_is_created_on_approval_and_rolled_back()
+    {
+        var created = Path.Combine(worker.Workspace, "lib", "greet.py");
+        var task = (await worker.Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "Add a new file lib/greet.py with a function greet(name)", mode = "dev", conversationId = "verifyrun-new" })).Body.GetProperty("taskId").GetString()!;
+        JsonElement state = default;
+        await WorkerFixture.Until(async () => (state = (await worker.Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() is "awaiting_approval" or "failed" or "completed" or "clarification_required");
+        Assert.Equal("awaiting_approval", state.GetProperty("status").GetString());
+        var approvalId = state.GetProperty("result").GetProperty("approvalId").GetString();
+        await worker.Send(HttpMethod.Post, $"worker/v1/tasks/{task}/approve", new { approvalId, idempotencyKey = task });
+        await WorkerFixture.Until(() => Task.FromResult(File.Exists(created)));
+
+        Assert.Equal(200, (await worker.Send(HttpMethod.Post, $"worker/v1/tasks/{task}/rollback", new { reason = "undo", idempotencyKey = task + "-rb" })).Status);
+
+        Assert.False(Directory.Exists(Path.GetDirectoryName(created)));
+    }
+}
