@@ -55,8 +55,8 @@ public sealed partial class AgentScopeResolutionService(
             logger.LogInformation("Scope file search for {Token}: {Count} candidate(s), reason {Reason}", token, found.Candidates.Count, found.Reason ?? "none");
             if (found.ResolvedPath is not null)
                 return Decision([found.ResolvedPath], 0.9, taskType);
-            // A named file the workspace does not hold yet is the one the request creates, where it spells it.
-            if (!string.IsNullOrEmpty(namedPath) && found.Candidates.Count == 0)
+            // A named file the workspace does not hold yet is the one a change creates, where the request spells it.
+            if (!string.IsNullOrEmpty(namedPath) && found.Candidates.Count == 0 && taskType == TaskType.Modify)
                 return Decision([namedPath], 0.9, taskType);
             if (matches.Count == 0 && found.Candidates.Count > 0)
                 top = found.Candidates.ToArray();
