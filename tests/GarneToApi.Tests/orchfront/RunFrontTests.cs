@@ -151,8 +151,7 @@ public class RunFrontTests : IDisposable
         File.WriteAllText(Path.Combine(_root, "a", "util.py"), "def greet(name):\n    return \"hi \" + name\n");
         File.WriteAllText(Path.Combine(_root, "b", "util.py"), "def greet(name):\n    return \"hello \" + name\n");
         var model = Model("RepoModify", body =>
-            body.Contains("Clarification approved") && body.Contains("def greet") ? """{"action":"final","kind":"direct_answer","content":"greet in a/util.py is the one."}"""
-            : body.Contains("Clarification approved") ? """{"action":"tool_call","tool":"read_file","arguments":{"path":"a/util.py"}}"""
+            body.Contains("Clarification approved") ? """{"action":"final","kind":"direct_answer","content":"greet in a/util.py is the one."}"""
             : """{"action":"final","kind":"clarification_request","content":"Which util.py?","options":[{"label":"a/util.py","value":"Clarification approved: change greet in a/util.py to say hey"}]}""",
             modify: """{"edits":[{"targetPath":"a/util.py","search":"return \"hi \" + name","replace":"return \"hey \" + name"}]}""");
 

@@ -47,7 +47,8 @@ public sealed partial class AgentScopeResolutionService(
         var top = matches.Where(match => match.Score >= best).Select(match => match.Path).ToArray();
         var token = FileToken(request.Input, request.PreferredExtension);
         // A file the request spells out that none of the matches is: the file-name search decides.
-        var namedPath = token is null || top.Any(path => Path.GetFileName(path).Equals(token, StringComparison.OrdinalIgnoreCase)) ? null : Regex.Match(request.Input ?? string.Empty, @"[\w\-./]*" + Regex.Escape(token)).Value.TrimStart('.', '/');
+        var spelled = token is null ? null : Regex.Match(request.Input ?? string.Empty, @"[\w\-./]*" + Regex.Escape(token)).Value.TrimStart('.', '/');
+        var namedPath = token is null || top.Any(path => Path.GetFileName(path).Equals(token, StringComparison.OrdinalIgnoreCase)) ? null : spelled;
         if (!string.IsNullOrWhiteSpace(workspace) && token is not null &&
             ((matches.Count == 0 && (settings.EnablePowerShellFallback || indexed is null)) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous) || !string.IsNullOrEmpty(namedPath)))
         {
@@ -64,6 +65,9 @@ public sealed partial class AgentScopeResolutionService(
 
         if (top.Length > 1 && token is not null)
         {
+            // A path the request spells out whole names one of them.
+            if (top.FirstOrDefault(path => path.Equals(spelled, StringComparison.OrdinalIgnoreCase)) is { } spelledPath)
+                return Decision([spelledPath], 1.0, taskType);
             var candidates = top.Take(Math.Max(1, settings.MaxAmbiguousCandidates)).ToArray();
             return new AgentScopeDecision
             {
