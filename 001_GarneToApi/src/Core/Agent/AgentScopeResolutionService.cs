@@ -46,19 +46,28 @@ public sealed partial class AgentScopeResolutionService(
         var best = matches.Count == 0 ? 0 : matches.Max(match => match.Score);
         var top = matches.Where(match => match.Score >= best).Select(match => match.Path).ToArray();
         var token = FileToken(request.Input, request.PreferredExtension);
+        // A file the request spells out that none of the matches is: the file-name search decides.
+        var spelled = token is null ? null : Regex.Match(request.Input ?? string.Empty, @"[\w\-./]*" + Regex.Escape(token)).Value.TrimStart('.', '/');
+        var namedPath = token is null || top.Any(path => Path.GetFileName(path).Equals(token, StringComparison.OrdinalIgnoreCase)) ? null : spelled;
         if (!string.IsNullOrWhiteSpace(workspace) && token is not null &&
-            ((matches.Count == 0 && (settings.EnablePowerShellFallback || indexed is null)) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous)))
+            ((matches.Count == 0 && (settings.EnablePowerShellFallback || indexed is null)) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous) || !string.IsNullOrEmpty(namedPath)))
         {
             var found = fallback.SearchByToken(token, workspace, settings.PowerShellSearchTimeoutMs);
             logger.LogInformation("Scope file search for {Token}: {Count} candidate(s), reason {Reason}", token, found.Candidates.Count, found.Reason ?? "none");
             if (found.ResolvedPath is not null)
                 return Decision([found.ResolvedPath], 0.9, taskType);
+            // A named file the workspace does not hold yet is the one a change creates, where the request spells it.
+            if (!string.IsNullOrEmpty(namedPath) && found.Candidates.Count == 0 && taskType == TaskType.Modify)
+                return Decision([namedPath], 0.9, taskType);
             if (matches.Count == 0 && found.Candidates.Count > 0)
                 top = found.Candidates.ToArray();
         }
 
         if (top.Length > 1 && token is not null)
         {
+            // A path the request spells out whole names one of them.
+            if (top.FirstOrDefault(path => path.Equals(spelled, StringComparison.OrdinalIgnoreCase)) is { } spelledPath)
+                return Decision([spelledPath], 1.0, taskType);
             var candidates = top.Take(Math.Max(1, settings.MaxAmbiguousCandidates)).ToArray();
             return new AgentScopeDecision
             {
