@@ -116,9 +116,11 @@ public class RunFrontTests : IDisposable
             listed = ((WorkerBackgroundCommandListResponse)((OkObjectResult)commands.List().Result!).Value!).Running.FirstOrDefault();
         }
 
-        // Its output is read while it runs (the shell's login profile may hold it back a while).
-        Assert.Equal(listed!.Handle, ((WorkerBackgroundCommandOutput)((OkObjectResult)commands.Output(listed.Handle).Result!).Value!).Handle);
-        commands.Stop(listed.Handle);
+        // Its output is read while it runs; it is stopped once the shell is past its login profile.
+        WorkerBackgroundCommandOutput Output() => (WorkerBackgroundCommandOutput)((OkObjectResult)commands.Output(listed!.Handle).Result!).Value!;
+        for (var waited = 0; !Output().Output.Contains("serving") && waited < 600; waited++) await Task.Delay(100);
+        Assert.Contains("serving", Output().Output);
+        commands.Stop(listed!.Handle);
         Assert.Equal("Stopped as you asked.", (await run.WaitAsync(TimeSpan.FromSeconds(30))).Content);
     }
 
