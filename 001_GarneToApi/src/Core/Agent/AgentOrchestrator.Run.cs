@@ -284,10 +284,11 @@ public sealed partial class AgentOrchestrator
             var linesByFile = BuildChangedLinesByFile(safetyFiles, response.Diff, 0);
             var highRiskApproved = intent.HighRiskApprovalGranted || request.SafetyApproval?.HighRiskApproved == true;
             var pureRemoval = executedResult is ModifyResult { AnchorStrategy: ResolvedDeclarationAnchor };
-            var progress = _executionModePolicyEngine.EvaluateRunProgress(executionPolicy, safetyFiles, linesByFile, linesByFile.Values.Sum(), response.Metadata?.RetryCount ?? 0, pureRemoval);
+            var (totalLines, retries) = (linesByFile.Values.Sum(), response.Metadata?.RetryCount ?? 0);
+            var progress = _executionModePolicyEngine.EvaluateRunProgress(executionPolicy, safetyFiles, linesByFile, totalLines, retries, pureRemoval);
             if (progress.Allowed)
             {
-                progress = _safetyPolicyEngine.EvaluateRunProgress(safetyFiles, linesByFile, linesByFile.Values.Sum(), response.Metadata?.RetryCount ?? 0, highRiskApproved, isPureResolvedRemoval: pureRemoval);
+                progress = _safetyPolicyEngine.EvaluateRunProgress(safetyFiles, linesByFile, totalLines, retries, highRiskApproved, isPureResolvedRemoval: pureRemoval);
             }
 
             if (!progress.Allowed)
@@ -433,10 +434,11 @@ public sealed partial class AgentOrchestrator
         _investigationFindings = ShowsInvestigationFindings(taskType, request) ? investigation : _investigationFindings;
 
         // A change is not handed on from an investigation that could not reach a supportable conclusion.
-        if (IsWriteTask(taskType) && (investigation.ContextHandoffBlocked || IncompleteInvestigationFailure(investigation) == AgentFailureType.ProviderStopped))
+        var incompleteFailure = IncompleteInvestigationFailure(investigation);
+        if (IsWriteTask(taskType) && (investigation.ContextHandoffBlocked || incompleteFailure == AgentFailureType.ProviderStopped))
         {
             var incomplete = BuildIncompleteInvestigationMessage(investigation, request.Input);
-            return Ends(new AgentResponse { Type = "error", Status = AgentRunStates.Failed, Content = incomplete, Error = incomplete, FailureType = IncompleteInvestigationFailure(investigation).ToString(), TaskId = taskId });
+            return Ends(new AgentResponse { Type = "error", Status = AgentRunStates.Failed, Content = incomplete, Error = incomplete, FailureType = incompleteFailure.ToString(), TaskId = taskId });
         }
 
         intent = MergeInvestigationContext(intent, investigation);
