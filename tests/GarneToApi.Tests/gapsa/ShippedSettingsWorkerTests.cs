@@ -27,6 +27,10 @@ public sealed class ShippedSettingsWorkerTests(ShippedSettingsWorker shipped) : 
         foreach (var (provider, model) in new[] { ("deepseek", "deepseek-reasoning"), ("gemini", "gemini-flash-lite"), ("local", "local-default") })
             Assert.Contains((await worker.Send(HttpMethod.Get, $"worker/v1/providers/models?providerId={provider}")).Body.EnumerateArray(),
                 listed => listed.GetProperty("modelId").GetString() == model);
+        var deepseek = (await worker.Send(HttpMethod.Get, "worker/v1/providers/models?providerId=deepseek")).Body.EnumerateArray()
+            .ToDictionary(listed => listed.GetProperty("modelId").GetString()!, listed => listed.GetProperty("supportsReasoning").GetBoolean());
+        Assert.True(deepseek["deepseek-reasoning"]);
+        Assert.False(deepseek["deepseek-flash"]);
     }
 
     [Fact]

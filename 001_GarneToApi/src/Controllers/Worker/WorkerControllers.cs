@@ -46,7 +46,7 @@ public sealed class WorkerProviderController : ControllerBase
                 profile.MaxContextTokens,
                 profile.MaxOutputTokens,
                 profile.Capabilities.Contains(ModelCapability.Vision),
-                profile.Capabilities.Contains(ModelCapability.TextGeneration),
+                profile.Capabilities.Contains(ModelCapability.Reasoning),
                 profile.Pricing.InputPerMillion,
                 profile.Pricing.OutputPerMillion))
             .ToArray();

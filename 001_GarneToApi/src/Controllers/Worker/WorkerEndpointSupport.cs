@@ -112,6 +112,7 @@ public sealed class TransitionalWorkerWorkspaceService :
             _current = grant;
         }
 
+        GarneTo.Api.Core.Agent.AgentStateFolder.KeepOutOfGit(root);
         return new OpenWorkspaceResponse(grant.WorkspaceId, grant.DisplayName, grant.Root);
     }
 

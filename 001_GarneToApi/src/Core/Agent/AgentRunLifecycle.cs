@@ -141,6 +141,7 @@ public sealed class AgentRunScope
             return null;
         }
 
+        AgentStateFolder.KeepOutOfGit(workspaceRoot);
         var directory = Path.Combine(workspaceRoot, ".garneto", "runs", runId);
         System.IO.Directory.CreateDirectory(directory);
         return new AgentRunScope(directory);
