@@ -31,7 +31,10 @@ public sealed class WorkerFixture : IAsyncLifetime
 
     /// <summary>The model's reply to a request body, by a word it carries; none is a refusal.</summary>
     private static string? Reply(string body) =>
-        body.Contains("allowedIntents") ? """{"intent":"RepoModify","confidence":0.95,"disposition":"orchestrate"}"""
+        body.Contains("allowedIntents") && body.Contains("What is this project about") ? """{"intent":"RepoAnalysis","investigationIntent":"repositoryDiscovery","confidence":0.95,"disposition":"orchestrate"}"""
+        : body.Contains("allowedIntents") ? """{"intent":"RepoModify","confidence":0.95,"disposition":"orchestrate"}"""
+        : body.Contains("Tally counts words") ? """{"action":"final","kind":"direct_answer","content":"Tally counts the words in a file."}"""
+        : body.Contains("What is this project about") ? """{"action":"tool_call","tool":"read_file","arguments":{"path":"README.md"}}"""
         : body.Contains("Repository investigation snapshot") ? """{"action":"final","kind":"direct_answer","content":"add in calc.py returns a + b."}"""
         : body.Contains("PromptType: PlannerPrompt") ? """{"steps":[{"plan":"Make add subtract","targetPath":"calc.py","action":"modify","prompt":{"instruction":"In calc.py make add subtract"}}]}"""
         : body.Contains("lib/greet.py") ? """{"edits":[{"targetPath":"lib/greet.py","search":"","replace":"def greet(name):\n    return name\n"}]}"""

@@ -418,7 +418,7 @@ public sealed partial class AgentOrchestrator
             }), allowDiscoveredFiles: !IsWriteTask(taskType))
             : intent;
 
-        var contract = _investigationDepthResolver.Resolve(request, intent, WorkspaceMetadata.Empty, resolvedTaskType: taskType, resolvedOperation: classified.Operation, intentKind: classified.Kind);
+        var contract = _investigationDepthResolver.Resolve(request, intent, WorkspaceMetadata.Empty, classified.ModelInvestigationIntent, resolvedTaskType: taskType, resolvedOperation: classified.Operation, intentKind: classified.Kind);
         var investigation = await InvestigateAsync(request, taskId, investigated, stream, cancellationToken, contract, continuedFrom: null, continuationEvidence: null,
             taskType, classified.Kind, classified.ExternalCapability, scopeDecision, WorkspaceMetadata.Empty);
         if (!investigation.Ran)
