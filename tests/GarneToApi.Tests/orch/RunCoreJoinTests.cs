@@ -52,7 +52,7 @@ public class RunCoreJoinTests
         public Task<TestSummary> RunAsync(IReadOnlyList<string> changedFiles, CancellationToken cancellationToken = default) => Task.FromResult(new TestSummary { Success = true });
     }
 
-    internal static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null, GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager? checkpoints = null)
+    internal static AgentOrchestrator Orchestrator(RecordingProvider provider, string root, IConversationLog? log = null, IExecutionModePolicyEngine? policy = null, IApprovalSettingsStore? settings = null, GarneTo.Api.Core.Agent.Checkpoints.ICheckpointManager? checkpoints = null, ICanonicalIntentClassifier? classifier = null)
     {
         var executor = new Executor(
             provider,
@@ -83,6 +83,7 @@ public class RunCoreJoinTests
             NullLogger<AgentOrchestrator>.Instance,
             executionModePolicyEngine: policy,
             policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
+            canonicalIntentClassifier: classifier,
             contextAssembler: new BudgetOnly(),
             conversationContextAssembler: log is null ? null : new ConversationContextAssembler(log),
             conversationLog: log,

@@ -26,8 +26,10 @@ public class PlanStepsJoinTests
             Steps = [new PlanStep { Description = "Make Sum add", TargetPath = "Calc.cs", Action = "modify", Prompt = new() { Instruction = "Make Sum in Calc.cs add" } }]
         };
 
+        // The worker's classifier: a Plan the client chose is a plan request, without asking the model.
+        var classifier = new CanonicalIntentClassifier(new RunCoreJoinTests.RecordingProvider(_ => edit), NullLogger<CanonicalIntentClassifier>.Instance);
         var held = GarneToApi.Tests.orchA.AgentOrchestratorRunTests.Workspace();
-        var waiting = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), held, policy: policy).RunAsync(Request(held));
+        var waiting = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), held, policy: policy, classifier: classifier).RunAsync(Request(held));
         Assert.Equal(("plan_execution", "ApprovalRequired"), (waiting.Type, waiting.Status));
         Assert.Single(waiting.PendingApprovalPatches);
         Assert.Contains("a - b", File.ReadAllText(Path.Combine(held, "Calc.cs")));
@@ -35,7 +37,7 @@ public class PlanStepsJoinTests
         var settings = new FileApprovalSettingsStore(Path.Combine(held, "approval-settings.json"));
         settings.Save(null, 1, new ApprovalSettings { EditFiles = true });
         var applied = GarneToApi.Tests.orchA.AgentOrchestratorRunTests.Workspace();
-        var done = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), applied, policy: policy, settings: settings).RunAsync(Request(applied));
+        var done = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), applied, policy: policy, settings: settings, classifier: classifier).RunAsync(Request(applied));
         Assert.Equal(("plan_execution", "Completed"), (done.Type, done.Status));
         Assert.Equal(["Calc.cs"], done.ChangedFiles);
         Assert.Contains("a + b", File.ReadAllText(Path.Combine(applied, "Calc.cs")));

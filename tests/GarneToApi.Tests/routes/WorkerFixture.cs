@@ -34,6 +34,7 @@ public sealed class WorkerFixture : IAsyncLifetime
         body.Contains("allowedIntents") ? """{"intent":"RepoModify","confidence":0.95,"disposition":"orchestrate"}"""
         : body.Contains("Repository investigation snapshot") ? """{"action":"final","kind":"direct_answer","content":"add in calc.py returns a + b."}"""
         : body.Contains("PromptType: PlannerPrompt") ? """{"steps":[{"plan":"Make add subtract","targetPath":"calc.py","action":"modify","prompt":{"instruction":"In calc.py make add subtract"}}]}"""
+        : body.Contains("new file hello.py that prints hello") ? """{"edits":[{"targetPath":"hello.py","search":"","replace":"print('hello')\n"}]}"""
         : body.Contains("lib/greet.py") ? """{"edits":[{"targetPath":"lib/greet.py","search":"","replace":"def greet(name):\n    return name\n"}]}"""
         : body.Contains("make add subtract") ? """{"edits":[{"targetPath":"calc.py","search":"return a + b","replace":"return a - b"}]}"""
         : body.Contains("make it subtract") ? """{"operation":"insert_at_cursor","content":"# subtract"}"""

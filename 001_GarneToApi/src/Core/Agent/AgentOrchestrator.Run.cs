@@ -94,7 +94,13 @@ public sealed partial class AgentOrchestrator
         RestoreInvestigationContinuationIfApplicable(request);
         ConsumeRunResumeNotesIfApplicable(request);
         var intent = _intentParser.Parse(request);
-        var taskType = _taskTypeResolver.Resolve(request, intent);
+        // The classifier reads the request's meaning with the target's content and any attached
+        // image described; only a task type the caller chose skips the model. Its classification
+        // resolves the run's task type, and the scope is resolved for that type.
+        HydrateClassifierTargetContext(request);
+        await AttachImageDescriptionAsync(request, cancellationToken);
+        var classified = await _canonicalIntentClassifier.ClassifyAsync(request, intent, request.TaskType, isExecutionMode: true, cancellationToken);
+        var taskType = ResolveTaskTypeFromCanonicalIntent(request, intent, classified, isExecutionMode: true);
         // A write task the client scoped no file for falls through to the workspace scope resolver.
         var resolvedScope = ResolveExecutionScopeOrDiscoverAsync(
             request, intent, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), taskType, isExecutionMode: true);
@@ -122,7 +128,7 @@ public sealed partial class AgentOrchestrator
 
         var executionPolicy = _executionModePolicyEngine.Resolve(
             CreateExecutionPolicyRequest(request, CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType), intent), scopeDecision, taskType);
-        var (ahead, aheadIntent) = await RunAheadOfExecutorAsync(request, intent, taskType, scopeDecision, executionPolicy, taskId, onStream, cancellationToken);
+        var (ahead, aheadIntent) = await RunAheadOfExecutorAsync(request, intent, classified, taskType, scopeDecision, executionPolicy, taskId, onStream, cancellationToken);
         if (ahead is not null)
         {
             ahead.TaskId ??= taskId;
@@ -367,6 +373,7 @@ public sealed partial class AgentOrchestrator
     private async Task<(AgentResponse? Response, AgentIntent Intent)> RunAheadOfExecutorAsync(
         AgentRequest request,
         AgentIntent intent,
+        CanonicalIntentSummary classified,
         TaskType taskType,
         AgentScopeDecision scopeDecision,
         ExecutionModePolicyContext executionPolicy,
@@ -377,11 +384,6 @@ public sealed partial class AgentOrchestrator
         var stream = onStream ?? (_ => Task.CompletedTask);
         (AgentResponse?, AgentIntent) Ends(AgentResponse response) =>
             (EnrichResponse(response, scopeDecision, _executionStateService.Complete(request.SessionId ?? taskId), executionPolicy.Summary), intent);
-        // The classifier reads the request's meaning with the target's content and any attached
-        // image described; only a task type the caller chose skips the model.
-        HydrateClassifierTargetContext(request);
-        await AttachImageDescriptionAsync(request, cancellationToken);
-        var classified = await _canonicalIntentClassifier.ClassifyAsync(request, intent, request.TaskType, isExecutionMode: true, cancellationToken);
         var envelope = CanonicalRequestEnvelopeAdapter.CreatePromptEnvelope(intent, taskType);
         envelope.RequestId = taskId;
         envelope.Intent = classified;

@@ -29,9 +29,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
     /// <summary>
     /// Phase 5 dual-write: the canonical classifier running in parallel with the
-    /// legacy <see cref="IIntentParser"/>. SHADOW only — never consulted to make a
-    /// routing decision. Resolved to a no-op when the orchestrator is constructed
-    /// without one, so no existing call site changes.
+    /// legacy <see cref="IIntentParser"/>. Its classification resolves the run's task
+    /// type (ResolveTaskTypeFromCanonicalIntent). Resolved to a no-op when the
+    /// orchestrator is constructed without one, so no existing call site changes.
     /// </summary>
     private readonly ICanonicalIntentClassifier _canonicalIntentClassifier;
 
