@@ -32,9 +32,11 @@ public sealed class WorkerFixture : IAsyncLifetime
     /// <summary>The model's reply to a request body, by a word it carries; none is a refusal.</summary>
     private static string? Reply(string body) =>
         body.Contains("allowedIntents") ? """{"intent":"RepoModify","confidence":0.95,"disposition":"orchestrate"}"""
+        : body.Contains("Repository investigation snapshot") && body.Contains("lib/hello.py") ? """{"action":"final","kind":"patch_proposal","content":"Create lib/hello.py printing hello."}"""
         : body.Contains("Repository investigation snapshot") ? """{"action":"final","kind":"direct_answer","content":"add in calc.py returns a + b."}"""
         : body.Contains("PromptType: PlannerPrompt") ? """{"steps":[{"plan":"Make add subtract","targetPath":"calc.py","action":"modify","prompt":{"instruction":"In calc.py make add subtract"}}]}"""
         : body.Contains("lib/greet.py") ? """{"edits":[{"targetPath":"lib/greet.py","search":"","replace":"def greet(name):\n    return name\n"}]}"""
+        : body.Contains("lib/hello.py") ? """{"edits":[{"targetPath":"lib/hello.py","search":"","replace":"print(\"hello\")\n"}]}"""
         : body.Contains("make add subtract") ? """{"edits":[{"targetPath":"calc.py","search":"return a + b","replace":"return a - b"}]}"""
         : body.Contains("make it subtract") ? """{"operation":"insert_at_cursor","content":"# subtract"}"""
         : body.Contains("def sub(a, b)") ? "return a - b"

@@ -79,6 +79,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     ? null
                     : modifyResult.Diff,
                 Conflict = modifyResult.Conflict,
+                // A conflict prepared no change, so the run it ends fails, for its reason.
+                Status = modifyResult.Conflict is not null ? AgentRunStates.Failed : null,
+                Error = modifyResult.Conflict?.Reason,
                 PatchQuality = modifyResult.PatchQuality,
                 RequiresExplicitReview = modifyResult.RequiresExplicitReview,
                 Metadata = new GarneTo.Api.Contracts.Models.ResponseMetadata

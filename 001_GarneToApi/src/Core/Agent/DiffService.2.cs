@@ -388,9 +388,11 @@ public sealed partial class DiffService : IDiffService
 
         var hasSourceSection = intent.RelevantSections.Any(section =>
             !string.IsNullOrWhiteSpace(section.Content) &&
+            !string.Equals(section.Purpose, "llm_investigation_final", StringComparison.OrdinalIgnoreCase) &&
             SectionMatchesTargetPath(section, normalizedTargetPath));
         // If the context already holds content for this path, the file is treated as existing,
-        // even if no disk check has run.
+        // even if no disk check has run. The investigation's conclusion, a section with no path,
+        // is not the file's content.
         if (hasSourceSection)
         {
             return false;
