@@ -10,6 +10,8 @@ public class PatchProposalNewFileTests(WorkerFixture worker) : IClassFixture<Wor
     [Fact]
     public async Task A_new_file_after_a_patch_proposal_is_proposed_and_written_on_approval()
     {
+        // A file of the same name elsewhere is not the one the request spells out.
+        File.WriteAllText(Path.Combine(worker.Workspace, "hello.py"), "print('hi')\n");
         var task = (await worker.Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "add a new file lib/hello.py that prints hello", mode = "dev", conversationId = "issue24-proposal" })).Body.GetProperty("taskId").GetString()!;
         JsonElement state = default;
         await WorkerFixture.Until(async () => (state = (await worker.Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() is "awaiting_approval" or "failed" or "completed" or "clarification_required");

@@ -48,16 +48,18 @@ public sealed partial class AgentScopeResolutionService(
         var token = FileToken(request.Input, request.PreferredExtension);
         // A file the request spells out that none of the matches is: the file-name search decides.
         var spelled = token is null ? null : Regex.Match(request.Input ?? string.Empty, @"[\w\-./]*" + Regex.Escape(token)).Value.TrimStart('.', '/');
-        var namedPath = token is null || top.Any(path => Path.GetFileName(path).Equals(token, StringComparison.OrdinalIgnoreCase)) ? null : spelled;
+        // A match is the spelled file where its path ends with what the request spells (lib/a.py is not a.py).
+        bool IsSpelled(string path) => ("/" + path.Replace('\\', '/')).EndsWith("/" + spelled, StringComparison.OrdinalIgnoreCase);
+        var namedPath = token is null || top.Any(IsSpelled) ? null : spelled;
         if (!string.IsNullOrWhiteSpace(workspace) && token is not null &&
             ((matches.Count == 0 && (settings.EnablePowerShellFallback || indexed is null)) || (top.Length > 1 && settings.EnablePowerShellFallbackOnAmbiguous) || !string.IsNullOrEmpty(namedPath)))
         {
             var found = fallback.SearchByToken(token, workspace, settings.PowerShellSearchTimeoutMs);
             logger.LogInformation("Scope file search for {Token}: {Count} candidate(s), reason {Reason}", token, found.Candidates.Count, found.Reason ?? "none");
-            if (found.ResolvedPath is not null)
+            if (found.ResolvedPath is not null && (string.IsNullOrEmpty(namedPath) || IsSpelled(found.ResolvedPath)))
                 return Decision([found.ResolvedPath], 0.9, taskType);
             // A named file the workspace does not hold yet is the one a change creates, where the request spells it.
-            if (!string.IsNullOrEmpty(namedPath) && found.Candidates.Count == 0 && taskType == TaskType.Modify)
+            if (!string.IsNullOrEmpty(namedPath) && !found.Candidates.Any(IsSpelled) && taskType == TaskType.Modify)
                 return Decision([namedPath], 0.9, taskType);
             if (matches.Count == 0 && found.Candidates.Count > 0)
                 top = found.Candidates.ToArray();
