@@ -1,4 +1,3 @@
-using System.Text.Json;
 using GarneToApi.Tests.routes;
 using Xunit;
 
@@ -11,12 +10,7 @@ public class ClassifiedNewFileTests(WorkerFixture worker) : IClassFixture<Worker
     public async Task A_new_file_the_classifier_calls_a_change_is_proposed_written_on_approval_and_rolled_back()
     {
         var created = Path.Combine(worker.Workspace, "hello.py");
-        var task = (await worker.Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "create a new file hello.py that prints hello", mode = "dev", conversationId = "issue24-create" })).Body.GetProperty("taskId").GetString()!;
-        JsonElement state = default;
-        await WorkerFixture.Until(async () => (state = (await worker.Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() is "awaiting_approval" or "failed" or "completed" or "clarification_required");
-        Assert.Equal("awaiting_approval", state.GetProperty("status").GetString());
-        var approvalId = state.GetProperty("result").GetProperty("approvalId").GetString();
-        await worker.Send(HttpMethod.Post, $"worker/v1/tasks/{task}/approve", new { approvalId, idempotencyKey = task });
+        var task = await worker.Approve("create a new file hello.py that prints hello", "issue24-create");
         await WorkerFixture.Until(() => Task.FromResult(File.Exists(created)));
         Assert.Equal("print('hello')\n", File.ReadAllText(created));
 

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using GarneToApi.Tests.routes;
 using Xunit;
 
@@ -12,12 +11,8 @@ public class PatchProposalNewFileTests(WorkerFixture worker) : IClassFixture<Wor
     {
         // A file of the same name elsewhere is not the one the request spells out.
         File.WriteAllText(Path.Combine(worker.Workspace, "hello.py"), "print('hi')\n");
-        var task = (await worker.Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "add a new file lib/hello.py that prints hello", mode = "dev", conversationId = "issue24-proposal" })).Body.GetProperty("taskId").GetString()!;
-        JsonElement state = default;
-        await WorkerFixture.Until(async () => (state = (await worker.Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() is "awaiting_approval" or "failed" or "completed" or "clarification_required");
-        Assert.Equal("awaiting_approval", state.GetProperty("status").GetString());
+        await worker.Approve("add a new file lib/hello.py that prints hello", "issue24-proposal");
 
-        await worker.Send(HttpMethod.Post, $"worker/v1/tasks/{task}/approve", new { approvalId = state.GetProperty("result").GetProperty("approvalId").GetString(), idempotencyKey = task });
         var created = Path.Combine(worker.Workspace, "lib", "hello.py");
         await WorkerFixture.Until(() => Task.FromResult(File.Exists(created)));
         Assert.Equal("print(\"hello\")\n", File.ReadAllText(created));

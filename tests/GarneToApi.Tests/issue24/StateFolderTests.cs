@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json;
 using GarneToApi.Tests.routes;
 using Xunit;
 
@@ -25,10 +24,7 @@ public sealed class StateFolderTests(GitWorkspaceWorker git) : IClassFixture<Git
     public async Task An_applied_task_leaves_only_its_own_change_in_git_status()
     {
         var worker = git.Worker;
-        var task = (await worker.Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "Fix the bug in calc.py: make add subtract", mode = "dev", conversationId = "issue24-git" })).Body.GetProperty("taskId").GetString()!;
-        JsonElement state = default;
-        await WorkerFixture.Until(async () => (state = (await worker.Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() is "awaiting_approval" or "failed" or "completed");
-        await worker.Send(HttpMethod.Post, $"worker/v1/tasks/{task}/approve", new { approvalId = state.GetProperty("result").GetProperty("approvalId").GetString(), idempotencyKey = task });
+        await worker.Approve("Fix the bug in calc.py: make add subtract", "issue24-git");
         await WorkerFixture.Until(() => Task.FromResult(File.ReadAllText(Path.Combine(worker.Workspace, "calc.py")).Contains("return a - b")));
 
         var status = Process.Start(new ProcessStartInfo("git", ["-C", worker.Workspace, "status", "--porcelain", "--untracked-files=all"]) { RedirectStandardOutput = true })!;

@@ -107,6 +107,17 @@ public sealed class WorkerFixture : IAsyncLifetime
         }
     }
 
+    /// <summary>Posts a task, waits for it to ask for approval, and approves it; returns the task id.</summary>
+    public async Task<string> Approve(string prompt, string conversationId)
+    {
+        var task = (await Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = WorkspaceId, prompt, mode = "dev", conversationId })).Body.GetProperty("taskId").GetString()!;
+        JsonElement state = default;
+        await Until(async () => (state = (await Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() is "awaiting_approval" or "failed" or "completed" or "clarification_required");
+        Assert.Equal("awaiting_approval", state.GetProperty("status").GetString());
+        await Send(HttpMethod.Post, $"worker/v1/tasks/{task}/approve", new { approvalId = state.GetProperty("result").GetProperty("approvalId").GetString(), idempotencyKey = task });
+        return task;
+    }
+
     /// <summary>Polls until the condition holds; fails after the given seconds.</summary>
     public static async Task Until(Func<Task<bool>> condition, int seconds = 30)
     {

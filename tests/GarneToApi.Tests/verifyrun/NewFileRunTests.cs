@@ -1,4 +1,3 @@
-using System.Text.Json;
 using GarneToApi.Tests.routes;
 using Xunit;
 
@@ -11,12 +10,7 @@ public class NewFileRunTests(WorkerFixture worker) : IClassFixture<WorkerFixture
     public async Task A_new_file_named_in_the_prompt_is_created_on_approval_and_rolled_back()
     {
         var created = Path.Combine(worker.Workspace, "lib", "greet.py");
-        var task = (await worker.Send(HttpMethod.Post, "worker/v1/tasks", new { workspaceId = worker.WorkspaceId, prompt = "Add a new file lib/greet.py with a function greet(name)", mode = "dev", conversationId = "verifyrun-new" })).Body.GetProperty("taskId").GetString()!;
-        JsonElement state = default;
-        await WorkerFixture.Until(async () => (state = (await worker.Send(HttpMethod.Get, $"worker/v1/tasks/{task}")).Body).GetProperty("status").GetString() is "awaiting_approval" or "failed" or "completed" or "clarification_required");
-        Assert.Equal("awaiting_approval", state.GetProperty("status").GetString());
-        var approvalId = state.GetProperty("result").GetProperty("approvalId").GetString();
-        await worker.Send(HttpMethod.Post, $"worker/v1/tasks/{task}/approve", new { approvalId, idempotencyKey = task });
+        var task = await worker.Approve("Add a new file lib/greet.py with a function greet(name)", "verifyrun-new");
         await WorkerFixture.Until(() => Task.FromResult(File.Exists(created)));
 
         Assert.Equal(200, (await worker.Send(HttpMethod.Post, $"worker/v1/tasks/{task}/rollback", new { reason = "undo", idempotencyKey = task + "-rb" })).Status);
