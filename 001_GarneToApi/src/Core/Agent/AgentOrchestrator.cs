@@ -79,9 +79,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly ILlmInvestigationLoop _llmInvestigationLoop;
 
     /// <summary>
-    /// Phase 1: the shadow investigation-depth resolver. LOG-ONLY — it classifies the
-    /// task's investigation depth alongside the legacy scope but never consulted to make a
-    /// routing decision. Resolved to a no-op when unwired (NullInvestigationDepthResolver),
+    /// Phase 1: the investigation-depth resolver. It classifies the task's investigation depth
+    /// alongside the legacy scope, from the classifier's investigationIntent label first; its
+    /// contract steers the investigation loop. Resolved to a no-op when unwired (NullInvestigationDepthResolver),
     /// so no existing call site changes.
     /// </summary>
     private readonly IInvestigationDepthResolver _investigationDepthResolver;
