@@ -114,7 +114,7 @@ public sealed class WorkerSdlcApprovalController : WorkerControllerSupport
                 var requestId = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{id}:{key}:{stage.ApprovalRevision}:{identity.UserId}:{commit}:{stage.LastRunAt}")));
                 // The idempotency key omits the commit and user, so it is shared by every send for
                 // the same stage revision.
-                var data = await cloud.SendAsync(HttpMethod.Post, $"/api/projects/{id}/sign-offs", new { stageKey = key, idempotencyKey = $"{key}:{stage.ApprovalRevision}", metCriterionIds = stage.Acceptance.Where(c => !c.Met).Select(c => c.Id).ToArray(), overrideReason = request.OverrideReason, commit, requestId }, token);
+                var data = await cloud.SendAsync(HttpMethod.Post, $"/api/projects/{id}/sign-offs", new { stageKey = key, idempotencyKey = $"{key}:{stage.ApprovalRevision}", metCriterionIds = stage.Acceptance.Where(c => c.Met).Select(c => c.Id).ToArray(), overrideReason = request.OverrideReason, commit, requestId }, token);
                 return new(data.GetProperty("id").GetGuid(), data.GetProperty("userId").GetGuid(), identity.Name, data.GetProperty("at").GetDateTimeOffset());
             }
             return Accepted(_jobs.Start(workspaceId, slug, (progress, token) =>
