@@ -27,12 +27,16 @@ public sealed class WorkerSdlcBugsController : WorkerControllerSupport
     /// </summary>
     [HttpPost("{id}/fixed")] public ActionResult Fixed(string workspaceId, string slug, string id, SdlcItemTaskRequest request, [FromServices] SdlcGit git, [FromServices] SdlcStageJobs jobs) => Run(workspaceId, root =>
     {
-        // Any active task in the workspace blocks the commit. Unlike approval, this is checked
-        // only before the job starts.
+        // Any active task in the workspace blocks the commit. The same check runs again inside
+        // the job because a task may start in between.
         if (Tasks.List(null).Tasks.Any(b => b.WorkspaceId == workspaceId && SdlcTaskFacts.IsActive(b.Status))) throw new SdlcProjectException("Wait for the active task before committing the fix.");
-        // The task is fetched before the job starts and is passed into the commit as it was read
-        // at that moment.
-        var task = Tasks.Get(request.TaskId); return Accepted(jobs.Start(workspaceId, slug, (_, ct) => Projects.CommitBugFixAsync(root, slug, id, workspaceId, task, git, ct)));
+        // The task is fetched before the job starts and read again inside the job, so the commit
+        // uses its state at commit time.
+        var task = Tasks.Get(request.TaskId); return Accepted(jobs.Start(workspaceId, slug, (_, ct) =>
+        {
+            if (Tasks.List(null).Tasks.Any(b => b.WorkspaceId == workspaceId && SdlcTaskFacts.IsActive(b.Status))) throw new SdlcProjectException("Wait for the active task before committing the fix.");
+            return Projects.CommitBugFixAsync(root, slug, id, workspaceId, Tasks.Get(request.TaskId), git, ct);
+        }));
     });
     [HttpPost("{id}/verify")] public ActionResult Verify(string workspaceId, string slug, string id, SdlcVerifyBugRequest request) => Run(workspaceId, root => Ok(Projects.VerifyBug(root, slug, id, request.StageKey)));
     /// <summary>
