@@ -140,7 +140,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             taskId,
             actionType,
             "AgentOrchestrator",
-            targetPath: targetPath);
+            targetPath: targetPath,
+            actionId: actionId);
 
         _runtimeStore.RecordActionResult(taskId, result);
         await _statusPublisher.PublishActionResultAsync(result, cancellationToken);

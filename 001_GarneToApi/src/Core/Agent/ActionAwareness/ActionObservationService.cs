@@ -15,11 +15,12 @@ public sealed class ActionObservationService : IActionObservationService
         AgentActionType actionType,
         string toolName,
         string? targetPath = null,
-        IReadOnlyDictionary<string, string>? metadata = null)
+        IReadOnlyDictionary<string, string>? metadata = null,
+        string? actionId = null)
     {
         return new AgentActionExecutionResult
         {
-            ActionId = Guid.NewGuid().ToString("N"),
+            ActionId = actionId ?? Guid.NewGuid().ToString("N"),
             TaskId = taskId,
             ActionType = actionType,
             ToolName = toolName,

@@ -68,7 +68,8 @@ public interface IActionObservationService
         AgentActionType actionType,
         string toolName,
         string? targetPath = null,
-        IReadOnlyDictionary<string, string>? metadata = null);
+        IReadOnlyDictionary<string, string>? metadata = null,
+        string? actionId = null);
 
     /// <summary>
     /// actionId may be supplied to link the outcome to the result made when the action started.
