@@ -276,7 +276,7 @@ public sealed class AnchorModificationEngine : IAnchorModificationEngine
 
         // This finds the start of the line holding the match. With no earlier newline, LastIndexOf
         // returns -1 and the line start becomes 0.
-        var sourceLineStart = workingText.LastIndexOf('\n', Math.Max(0, matchStartIndex - 1)) + 1;
+        var sourceLineStart = matchStartIndex == 0 ? 0 : workingText.LastIndexOf('\n', matchStartIndex - 1) + 1;
         var boilerplateLeadingIndent = workingText[sourceLineStart..matchStartIndex];
         // Re-basing happens only when everything between the line start and the match is spaces or
         // tabs. A match that starts after code on the same line keeps the replacement as given.
