@@ -30,8 +30,8 @@ public static class ActionFacts
         string? workspaceRoot,
         string? rationale)
     {
-        // Path arguments are read in PathArgumentNames order, so the first present one is the path
-        // used for scope below.
+        // Path arguments are read in PathArgumentNames order; every present one is checked for
+        // scope below, and any path outside the workspace sets the scope.
         var pathTargets = ReadStringArguments(arguments, PathArgumentNames);
         var sensitive = pathTargets.Any(IsSensitivePath);
 
@@ -49,7 +49,9 @@ public static class ActionFacts
             : null;
         var parts = declaration.Categories.Select(category => new ActionPart(
             category,
-            ScopeOf(category, declaration, pathTargets.FirstOrDefault(), workspaceRoot, dataLocation)))
+            pathTargets.Select(path => (string?)path).DefaultIfEmpty()
+                .Select(path => ScopeOf(category, declaration, path, workspaceRoot, dataLocation))
+                .FirstOrDefault(scope => scope != ActionScope.Workspace, ActionScope.Workspace)))
             .ToArray();
 
         var targets = BuildTargets(declaration, arguments, pathTargets, dataLocation);
