@@ -14,9 +14,10 @@ public sealed class TaskTestFileGrantStore
 
     private static string Normalize(string path)
     {
-        // Backslashes become forward slashes and leading dots and slashes are trimmed, so
-        // "./tests/a.cs" and "tests\a.cs" give the same key. Note that "../x" also becomes "x".
-        var normalized = path.Replace('\\', '/').TrimStart('.', '/');
+        // Backslashes become forward slashes and leading "./" segments are removed, so
+        // "./tests/a.cs" and "tests\a.cs" give the same key. "../x" and "/x" keep their prefix.
+        var normalized = path.Replace('\\', '/');
+        while (normalized.StartsWith("./", StringComparison.Ordinal)) normalized = normalized[2..];
         return OperatingSystem.IsWindows() ? normalized.ToUpperInvariant() : normalized;
     }
 
