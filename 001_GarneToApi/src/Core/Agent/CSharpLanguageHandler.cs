@@ -114,6 +114,7 @@ public sealed class CSharpLanguageHandler : ILanguageHandler
                                  ?? string.Empty;
 
         var usages = new List<SymbolUsageEntry>();
+        var seenUsageKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Files are scanned in path order so that when MaxUsages cuts the list short, the same
         // usages are kept on every run.
         foreach (var syntaxTree in syntaxTrees.OrderBy(tree => tree.FilePath, StringComparer.OrdinalIgnoreCase))
@@ -129,7 +130,8 @@ public sealed class CSharpLanguageHandler : ILanguageHandler
             var root = syntaxTree.GetRoot();
             foreach (var node in root.DescendantNodes().Where(ShouldInspectNode))
             {
-                if (!TryCreateUsageEntry(node, semanticModel, definitions, out var usage))
+                if (!TryCreateUsageEntry(node, semanticModel, definitions, out var usage) ||
+                    !seenUsageKeys.Add($"{NormalizePath(usage.FilePath)}|{usage.SymbolName}|{usage.UsageType}|{usage.StartLine}|{usage.EndLine}"))
                 {
                     continue;
                 }
