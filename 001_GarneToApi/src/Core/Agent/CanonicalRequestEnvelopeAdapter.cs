@@ -250,7 +250,9 @@ public static class CanonicalRequestEnvelopeAdapter
     {
         var fileCandidates = intent.SubjectFiles
             .Concat(intent.DiscoveredFiles)
-            .Concat(intent.RelevantSections.Select(section => section.Path ?? string.Empty));
+            .Concat(intent.RelevantSections
+                .Where(section => !ScaffoldRunHistory.IsSummarySection(section.Path) && !ScopedSectionPathRules.IsSyntheticPath(section.Path))
+                .Select(section => section.Path ?? string.Empty));
         // The target joins the file list only when no separate output path is given, so an
         // artifact destination that is not yet a real file stays out of the readable scope.
         var explicitOrSelectedTarget = string.IsNullOrWhiteSpace(intent.OutputPath)
