@@ -81,7 +81,7 @@ public sealed class CodebaseRetrievalService : ICodebaseRetrievalService
             .Where(chunk => IsPathAllowed(workspaceRoot, chunk.Path))
             .ToArray();
 
-        // Semantic chunks are not checked against workspace files or path policy here.
+        // Semantic chunks are checked against workspace files and path policy when merged below.
         var semanticChunks = request.AllowSemanticSearch && _embeddingSearchProvider.IsConfigured
             ? _embeddingSearchProvider.Search(request)
             : Array.Empty<CodebaseRetrievedChunk>();
@@ -95,7 +95,7 @@ public sealed class CodebaseRetrievalService : ICodebaseRetrievalService
         // redaction are dropped last, so fewer than the cap may come back.
         var selectedChunks = keywordChunks
             .Concat(symbolChunks)
-            .Concat(semanticChunks)
+            .Concat(semanticChunks.Where(chunk => IsPathAllowed(workspaceRoot, chunk.Path)))
             .Where(chunk => !string.IsNullOrWhiteSpace(chunk.Path))
             .GroupBy(chunk => $"{NormalizePath(chunk.Path)}:{chunk.StartLine}:{chunk.EndLine}", StringComparer.OrdinalIgnoreCase)
             .Select(group => group.OrderByDescending(chunk => chunk.Score).First())
@@ -263,10 +263,18 @@ public sealed class CodebaseRetrievalService : ICodebaseRetrievalService
             return chunk with { Snippet = Truncate(chunk.Snippet, maxSnippetChars) };
         }
 
-        var absolutePath = ResolveAbsolutePath(workspaceRoot, chunk.Path);
-        // Line endings are unified first so that the line numbers match whichever of CRLF, CR or
-        // LF the file uses.
-        var lines = File.ReadAllText(absolutePath).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+        string[] lines;
+        try
+        {
+            var absolutePath = ResolveAbsolutePath(workspaceRoot, chunk.Path);
+            // Line endings are unified first so that the line numbers match whichever of CRLF, CR or
+            // LF the file uses.
+            lines = File.ReadAllText(absolutePath).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return chunk;
+        }
         var start = Math.Clamp(chunk.StartLine <= 0 ? 1 : chunk.StartLine, 1, Math.Max(1, lines.Length));
         // A missing end line takes up to 40 lines from the start; an end past the file is clamped
         // to the last line.
