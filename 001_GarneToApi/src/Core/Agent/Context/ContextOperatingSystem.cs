@@ -48,7 +48,7 @@ public sealed class ContextOperatingSystem : IContextOperatingSystem
 
             // Required requests take their full MaxTokens regardless of what is left, so remaining
             // can go negative; every later optional request then lands in the truncation branch
-            // with a zero or negative allocation.
+            // with a zero allocation.
             if (request.IsRequired)
             {
                 allocated = request.MaxTokens;
@@ -59,7 +59,7 @@ public sealed class ContextOperatingSystem : IContextOperatingSystem
             }
             else
             {
-                allocated = remaining;
+                allocated = Math.Max(remaining, 0);
                 truncated = true;
                 truncationReason = $"Budget exceeded: requested {request.MaxTokens}, remaining {remaining}";
             }
@@ -158,6 +158,12 @@ public sealed class ContextOperatingSystem : IContextOperatingSystem
             {
                 // Required but over budget — allocate what's needed
                 actualTokens = estimated; // required items get full allocation, budget is soft
+            }
+            else if (!isRequired && estimated > allocated)
+            {
+                // Optional item with no budget left — drop it
+                totalTruncated += estimated;
+                actualTokens = 0;
             }
 
             allocations.Add(new ContextAllocation
