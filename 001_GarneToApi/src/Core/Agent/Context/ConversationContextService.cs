@@ -235,13 +235,14 @@ public sealed class ConversationContextService : IConversationContextService
             // Cancellation is checked once per page. A cancellation inside a page surfaces from
             // the per-key gate wait instead.
             cancellationToken.ThrowIfCancellationRequested();
-            // Each pass asks again for the first 500 listings and stops only when the log lists
-            // none.
+            // Each pass asks again for the first 500 listings and stops when the log lists none
+            // or a pass deletes nothing.
             var page = _conversationLog.List(500);
             if (page.Count == 0)
             {
                 break;
             }
+            var deletedBefore = deleted;
             foreach (var listing in page)
             {
                 // Only conversations whose log delete returned true are counted. Project
@@ -250,6 +251,10 @@ public sealed class ConversationContextService : IConversationContextService
                 {
                     deleted++;
                 }
+            }
+            if (deleted == deletedBefore)
+            {
+                break;
             }
         }
         return deleted;
