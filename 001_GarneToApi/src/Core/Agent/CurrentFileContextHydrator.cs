@@ -39,7 +39,7 @@ public sealed class CurrentFileContextHydrator : ICurrentFileContextHydrator
         var normalizedTargetPath = NormalizePath(targetPath);
         // Blank scope entries are dropped, so a scope of only blank entries counts as empty and
         // allows every path.
-        var normalizedApprovedScope = approvedScope!
+        var normalizedApprovedScope = (approvedScope ?? Array.Empty<string>())
             .Select(NormalizePath)
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .ToArray();
