@@ -69,7 +69,8 @@ public sealed class WorkspaceCustomizationLoader
             try
             {
                 var raw = await File.ReadAllTextAsync(customizationFile, cancellationToken);
-                var file = JsonSerializer.Deserialize<CustomizationFile>(raw);
+                var file = JsonSerializer.Deserialize<CustomizationFile>(
+                    raw, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (file?.ModeOverrides is { Count: > 0 })
                     return file.ModeOverrides;
             }
