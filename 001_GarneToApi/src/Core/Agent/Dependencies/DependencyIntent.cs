@@ -37,7 +37,7 @@ public static class DependencyIntent
     private static readonly Regex UpgradeSignal = new(@"\b(upgrade|update|bump)\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     private static readonly Regex PackageToken = new(
-        @"(?<name>@?[A-Za-z0-9][\w.\-]*(?:/[A-Za-z0-9][\w.\-]*)?)" + @"\s*(?:[@= ]{1,2}v?(?<ver>\d[\w.\-]*))?",
+        @"(?<name>@?[A-Za-z0-9][\w.\-]*(?:/[A-Za-z0-9][\w.\-]*)?)" + @"\s*(?:(?:\s+to\s+|[@= ]{1,2})v?(?<ver>\d[\w.\-]*))?",
         RegexOptions.Compiled);
 
     /// <summary>
