@@ -252,7 +252,9 @@ public sealed class DependencyAnalysisService : IDependencyAnalysisService
             return DependencyGraph.Empty;
         }
 
-        var normalizedRootPath = Path.GetFullPath(snapshot.RootPath ?? string.Empty);
+        var normalizedRootPath = string.IsNullOrWhiteSpace(snapshot.RootPath)
+            ? string.Empty
+            : Path.GetFullPath(snapshot.RootPath);
         // This check runs without the lock as a fast path. The fields are written separately under
         // the lock, so a reader racing a rebuild may pair a new stamp with an old graph. The check
         // inside the lock decides what gets rebuilt.
@@ -542,14 +544,14 @@ public sealed class DependencyAnalysisService : IDependencyAnalysisService
 
         // A relative path that is not already in the index is dropped. Only absolute paths are
         // mapped back under the root.
-        if (!Path.IsPathRooted(normalized) || string.IsNullOrWhiteSpace(rootPath))
+        if (!Path.IsPathRooted(candidatePath.Trim()) || string.IsNullOrWhiteSpace(rootPath))
         {
             return null;
         }
 
         try
         {
-            var canonicalCandidate = Path.GetFullPath(normalized);
+            var canonicalCandidate = Path.GetFullPath(candidatePath.Trim());
             if (Directory.Exists(canonicalCandidate))
             {
                 return null;
