@@ -22,7 +22,7 @@ public static class DeployIntent
     /// so they are rejected even when DeploySignal also matches.
     /// </summary>
     private static readonly Regex NotADeploy = new(
-        @"\bdeploy\b[^.\n]{0,15}\b(a\s+)?(new\s+)?(feature|endpoint|function|method|component|button|page|change)\b",
+        @"\bdeploy\s+(a\s+)?(new\s+)?(feature|endpoint|function|method|component|button|page|change)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex RollbackVerb = new(@"\b(roll\s*back|rollback|revert|undo)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
