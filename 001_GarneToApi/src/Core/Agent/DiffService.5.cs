@@ -453,7 +453,8 @@ public sealed partial class DiffService : IDiffService
             .ToArray();
 
         var indexedPath = knownPaths.FirstOrDefault(path =>
-            ArePathsEquivalent(path, normalizedTargetPath));
+            (normalizedTargetPath.Contains('/') || string.Equals(path, normalizedTargetPath, StringComparison.OrdinalIgnoreCase))
+            && ArePathsEquivalent(path, normalizedTargetPath));
 
         if (!string.IsNullOrWhiteSpace(indexedPath))
         {
@@ -601,7 +602,7 @@ public sealed partial class DiffService : IDiffService
 
         foreach (var snapshotPath in snapshotPaths)
         {
-            if (!ArePathsEquivalent(snapshotPath, normalizedTargetPath))
+            if (!normalizedTargetPath.Contains('/') || !ArePathsEquivalent(snapshotPath, normalizedTargetPath))
             {
                 continue;
             }
