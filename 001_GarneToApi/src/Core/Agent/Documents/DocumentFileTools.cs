@@ -183,7 +183,10 @@ public static class DocumentFileTools
         var rootWithSeparator = root.EndsWith(Path.DirectorySeparatorChar) ? root : root + Path.DirectorySeparatorChar;
         // GetFullPath has already collapsed "..", so this prefix test catches a path that climbs
         // out of the workspace.
-        if (!full.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase)) return null;
+        var comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+            ? StringComparison.OrdinalIgnoreCase
+            : StringComparison.Ordinal;
+        if (!full.StartsWith(rootWithSeparator, comparison)) return null;
 
         var relative = Path.GetRelativePath(root, full).Replace('\\', '/');
         return new Target(Full: full, Relative: relative);
