@@ -212,13 +212,13 @@ public sealed class EditScopeValidator : IEditScopeValidator
         // it.
         for (var distance = trace.Count - 1; distance >= 0; distance--)
         {
-            var frontier = trace[distance];
+            var frontier = distance == 0 ? new Dictionary<int, int> { [1] = 0 } : trace[distance - 1];
             var diagonal = x - y;
             var insertion =
                 diagonal == -distance ||
                 (diagonal != distance && GetFrontier(frontier, diagonal - 1) < GetFrontier(frontier, diagonal + 1));
             var previousDiagonal = insertion ? diagonal + 1 : diagonal - 1;
-            var previousFrontier = distance == 0 ? new Dictionary<int, int> { [1] = 0 } : trace[distance - 1];
+            var previousFrontier = frontier;
             var previousX = GetFrontier(previousFrontier, previousDiagonal);
             var previousY = previousX - previousDiagonal;
 
