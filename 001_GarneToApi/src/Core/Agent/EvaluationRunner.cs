@@ -192,6 +192,7 @@ public sealed class EvaluationRunner : IEvaluationRunner
             allResponses.Add(initialResponse);
 
             var finalResponse = initialResponse;
+            var plannerReturnedNoSteps = false;
             // A "plan" response triggers a second orchestrator call in executor mode under the
             // same session id. This way usage tracking and the agent session span both calls.
             if (string.Equals(initialResponse.Type, "plan", StringComparison.OrdinalIgnoreCase))
@@ -201,6 +202,7 @@ public sealed class EvaluationRunner : IEvaluationRunner
                 if (planSteps.Count == 0)
                 {
                     errors.Add("Planner returned no steps.");
+                    plannerReturnedNoSteps = true;
                 }
                 else
                 {
@@ -286,6 +288,7 @@ public sealed class EvaluationRunner : IEvaluationRunner
                                   safetyPassed &&
                                   patchQualityPassed &&
                                   !parserFailureDetected &&
+                                  !plannerReturnedNoSteps &&
                                   assertionResults.All(result => result.Success);
 
             return new AgentEvaluationRunResult
