@@ -1176,11 +1176,11 @@ public sealed class FailureReplayService : IFailureReplayService
             .OrderByDescending(bundle => bundle.CapturedAtUtc)
             .ToArray();
 
-        // When the filters match nothing, every stored bundle is exported instead of an empty set.
-        // An unknown bundle id or session therefore still exports everything.
+        // When the filters match nothing, an empty set is exported.
+        // An unknown bundle id or session therefore exports nothing.
         return filtered.Length > 0
             ? filtered
-            : _bundles.Values.OrderByDescending(bundle => bundle.CapturedAtUtc).ToArray();
+            : Array.Empty<FailureReplayBundle>();
     }
 
     private FailureReplayBundle SanitizeBundle(FailureReplayBundle bundle, bool includeSnapshots)
