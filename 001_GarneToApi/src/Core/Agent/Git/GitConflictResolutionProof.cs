@@ -89,7 +89,7 @@ public sealed class GitConflictResolutionProof : IGitConflictResolutionProof
                 }
                 foreach (var patch in patches)
                 {
-                    var path = Owned(scratch.Root, patch.TargetPath);
+                    var path = Owned(scratch.Root, patch.TargetPath.Replace('\\', '/'));
                     var current = File.Exists(path)
                         ? await File.ReadAllTextAsync(path, token)
                         : "";
