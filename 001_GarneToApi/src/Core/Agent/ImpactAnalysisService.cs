@@ -182,11 +182,11 @@ public sealed class ImpactAnalysisService : IImpactAnalysisService
     private static IReadOnlyList<string> ResolveIncludeKinds(AgentIntent intent)
     {
         var probe = BuildRiskProbe(intent);
-        // Checks run in priority order and the first match wins. "const" is a substring of
-        // "constant", "construct" and "contract", so any of those words selects the constant and
-        // field kinds before the later checks are reached.
+        // Checks run in priority order and the first match wins. "const" is matched only as a
+        // whole word, so words such as "construct" or "constructor" do not select the constant
+        // and field kinds.
         if (probe.Contains("constant", StringComparison.OrdinalIgnoreCase)
-            || probe.Contains("const", StringComparison.OrdinalIgnoreCase))
+            || Regex.IsMatch(probe, @"\bconst\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
         {
             return ["constant", "field"];
         }
