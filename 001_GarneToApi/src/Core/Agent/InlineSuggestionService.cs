@@ -203,8 +203,10 @@ public sealed class InlineSuggestionService : IInlineSuggestionService
             return text;
         }
 
-        // The text is cut from the start. In a long file, content after about 9000 chars, possibly
-        // including the cursor marker, is dropped.
-        return text[..maxChars];
+        // The text is cut to a window centred on the cursor marker when present, otherwise from
+        // the start.
+        var markerIndex = text.IndexOf(CursorMarker, StringComparison.Ordinal);
+        var start = markerIndex < 0 ? 0 : Math.Clamp(markerIndex - maxChars / 2, 0, text.Length - maxChars);
+        return text.Substring(start, maxChars);
     }
 }
