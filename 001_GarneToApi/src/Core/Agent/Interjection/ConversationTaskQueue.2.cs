@@ -323,7 +323,7 @@ public sealed class ConversationTaskQueue : IConversationTaskQueue
     {
         return _directory is null
             ? null
-            : Path.Combine(_directory, Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(key))) + ".json");
+            : Path.Combine(_directory, Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(key.ToLowerInvariant()))) + ".json");
     }
 
     private bool Save(string conversationKey, List<QueuedTask> items)
