@@ -66,8 +66,13 @@ public sealed class DurableRunResumeStateStore : IRunResumeStateStore
             }
 
             var state = JsonSerializer.Deserialize<RunResumeState>(File.ReadAllText(path), JsonOptions);
-            // A corrupt or empty file must read as absent rather than resurrecting a half-built resume.
-            return state is null || string.IsNullOrWhiteSpace(state.Phase) ? null : state;
+            // A corrupt or empty file must read as absent rather than resurrecting a half-built resume,
+            // and so must a snapshot that belongs to another session in the same workspace.
+            return state is null
+                || string.IsNullOrWhiteSpace(state.Phase)
+                || !string.Equals(state.SessionId?.Trim(), sessionId?.Trim(), StringComparison.OrdinalIgnoreCase)
+                ? null
+                : state;
         }
         catch (Exception exception)
         {
@@ -89,7 +94,7 @@ public sealed class DurableRunResumeStateStore : IRunResumeStateStore
         try
         {
             var path = PathFor(workspaceRoot);
-            if (File.Exists(path))
+            if (File.Exists(path) && IsOwnedBy(path, sessionId))
             {
                 File.Delete(path);
             }
@@ -102,4 +107,18 @@ public sealed class DurableRunResumeStateStore : IRunResumeStateStore
 
     private static string PathFor(string workspaceRoot)
         => Path.Combine(workspaceRoot.Trim(), ".garneto", FileName);
+
+    // A file that cannot be parsed has no owner and may be removed by any session.
+    private static bool IsOwnedBy(string path, string sessionId)
+    {
+        try
+        {
+            var state = JsonSerializer.Deserialize<RunResumeState>(File.ReadAllText(path), JsonOptions);
+            return state is null || string.Equals(state.SessionId?.Trim(), sessionId?.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+        catch (JsonException)
+        {
+            return true;
+        }
+    }
 }
