@@ -476,11 +476,11 @@ public sealed class InvestigationDepthResolver : IInvestigationDepthResolver
         }
 
         // For example, "do not rewrite the entire file" leaves only " file", so "entire" no longer
-        // counts. The negation must be directly followed by one of the listed verbs in this exact
-        // form.
+        // counts. The negation must be directly followed by one of the listed verbs in its base or
+        // -ing form.
         return System.Text.RegularExpressions.Regex.Replace(
             normalized,
-            @"\b(?:do\s+not|don't|dont|without)\s+(?:rewrite|replace|change|modify|touch|scan|audit|review)\s+(?:the\s+)?(?:entire|whole|complete)\b",
+            @"\b(?:do\s+not|don't|dont|without)\s+(?:rewrit(?:e|ing)|replac(?:e|ing)|chang(?:e|ing)|modify(?:ing)?|touch(?:ing)?|scan(?:ning)?|audit(?:ing)?|review(?:ing)?)\s+(?:the\s+)?(?:entire|whole|complete)\b",
             string.Empty,
             System.Text.RegularExpressions.RegexOptions.IgnoreCase |
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
