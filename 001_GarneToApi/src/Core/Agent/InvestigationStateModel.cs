@@ -31,7 +31,8 @@ internal static class InvestigationReview
         {
             // The approved flag must be a real JSON boolean before deserializing, so a missing or
             // string-typed value cannot quietly default to false.
-            if (!json.TryGetProperty("approved", out var approvedProperty) ||
+            if (json.ValueKind != System.Text.Json.JsonValueKind.Object ||
+                !json.TryGetProperty("approved", out var approvedProperty) ||
                 approvedProperty.ValueKind is not (System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False))
             {
                 return null;
