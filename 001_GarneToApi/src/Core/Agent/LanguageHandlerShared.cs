@@ -505,7 +505,7 @@ internal static class LanguageHandlerShared
         {
             var tokens = Regex.Matches(
                     content ?? string.Empty,
-                    "\\b([A-Za-z_][A-Za-z0-9_]*)\\b",
+                    "\\b(?:class|interface|struct|record|enum|trait|type|def|function|const|let|var)\\s+([A-Za-z_][A-Za-z0-9_]*)\\b",
                     RegexOptions.CultureInvariant)
                 .Select(match => match.Groups[1].Value)
                 .Where(token => token.Length > 2 && char.IsUpper(token[0]))
