@@ -444,8 +444,8 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             .Where(reference => IsApplicationCode(workspaceRoot, reference.RelativePath, roles, included))
             .ToArray();
 
-        // The zero-references message is also sent when every reference was filtered out as
-        // non-application code. DescribeLeftOut is not appended in that case.
+        // When every reference was filtered out as non-application code, the message says so
+        // and DescribeLeftOut is appended instead of the zero-references message.
         if (references.Length == 0)
         {
             return new ToolExecutionObservation(
@@ -453,12 +453,16 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 BuildToolObservation(
                     "find_references",
                     true,
-                    "Nothing references '" + symbol + "' anywhere in the workspace. If the symbol is " +
-                        "expected to be used, the name is wrong — resolve the real one rather than " +
-                        "searching variants of this.",
+                    facts.References.Count == 0
+                        ? "Nothing references '" + symbol + "' anywhere in the workspace. If the symbol is " +
+                            "expected to be used, the name is wrong — resolve the real one rather than " +
+                            "searching variants of this."
+                        : "No application code references '" + symbol + "'; every reference is in files " +
+                            "held back from this result." + DescribeLeftOut(leftOut),
                     new
                     {
-                        references = Array.Empty<object>()
+                        references = Array.Empty<object>(),
+                        leftOut
                     },
                     null,
                     null),
