@@ -758,6 +758,7 @@ public sealed partial class LlmInvestigationLoop
             // new.
             using var document = JsonDocument.Parse(observation ?? string.Empty);
             if (!document.RootElement.TryGetProperty("output", out var output)
+                || output.ValueKind != JsonValueKind.Object
                 || !output.TryGetProperty("matches", out var matches)
                 || matches.ValueKind != JsonValueKind.Array)
             {
