@@ -158,12 +158,13 @@ public sealed record InvestigationFixShape(
             ? parsedShape
             : default;
         var whereFile = StringField(divergence, "path");
-        // GetInt32 throws when the number has a fraction or falls outside the int range, unlike
-        // the TryGetInt32 used for notices.
+        // A number with a fraction or outside the int range is treated as absent, like the
+        // TryGetInt32 used for notices.
         int? whereLine = divergence.ValueKind == JsonValueKind.Object
             && divergence.TryGetProperty("line", out var line)
             && line.ValueKind == JsonValueKind.Number
-                ? line.GetInt32()
+            && line.TryGetInt32(out var whereLineValue)
+                ? whereLineValue
                 : null;
         // Each twin needs both a path and a what; otherwise it is skipped. A positive line is
         // appended, e.g. "a.cs:7 - same null check".
@@ -176,10 +177,11 @@ public sealed record InvestigationFixShape(
                 {
                     var path = StringField(item, "path");
                     var what = StringField(item, "what");
-                    // A missing or non-number line counts as 0, which leaves the line out of the
-                    // text.
+                    // A missing, non-number or non-int line counts as 0, which leaves the line out
+                    // of the text.
                     var line = item.TryGetProperty("line", out var parsed)
-                        && parsed.ValueKind == JsonValueKind.Number ? parsed.GetInt32() : 0;
+                        && parsed.ValueKind == JsonValueKind.Number
+                        && parsed.TryGetInt32(out var lineValue) ? lineValue : 0;
                     return path is not null && what is not null
                         ? $"{path}{(line > 0 ? $":{line}" : string.Empty)} - {what}"
                         : null;
