@@ -17,6 +17,7 @@ public sealed class AgentMemoryService : IAgentMemoryService, IContextProvider, 
     /// so eviction skips entries that are no longer in _facts.
     /// </summary>
     private readonly ConcurrentQueue<string> _lruOrder = new();
+    private readonly object _lruCompactLock = new();
     private readonly ILogger<AgentMemoryService> _logger;
     private readonly int _maxFacts;
     private readonly double _minConfidenceThreshold;
@@ -91,6 +92,7 @@ public sealed class AgentMemoryService : IAgentMemoryService, IContextProvider, 
         // Each Store adds to the queue, so a key stored twice is dequeued twice before the LRU
         // scan moves past it.
         _lruOrder.Enqueue(normalizedKey);
+        if (_lruOrder.Count > 2 * _facts.Count) CompactLruOrder();
         _store.Save(fact);
 
         // Runs after Save, so a fact over the limit is written to the store and then removed from
@@ -119,6 +121,7 @@ public sealed class AgentMemoryService : IAgentMemoryService, IContextProvider, 
             };
             _facts.TryUpdate(key, updated, fact);
             _lruOrder.Enqueue(key);
+            if (_lruOrder.Count > 2 * _facts.Count) CompactLruOrder();
 
             return updated;
         }
@@ -449,6 +452,21 @@ public sealed class AgentMemoryService : IAgentMemoryService, IContextProvider, 
             {
                 _store.Remove(oldestKey);
                 _logger.LogTrace("LRU evicted fact: {Key} (category={Category})", evicted.Key, evicted.Category);
+            }
+        }
+    }
+
+    private void CompactLruOrder()
+    {
+        lock (_lruCompactLock)
+        {
+            // Keeps the first entry of each live key in order, the one the LRU scan would evict at.
+            var entries = new List<string>();
+            while (_lruOrder.TryDequeue(out var entry)) entries.Add(entry);
+            var seen = new HashSet<string>();
+            foreach (var key in entries)
+            {
+                if (_facts.ContainsKey(key) && seen.Add(key)) _lruOrder.Enqueue(key);
             }
         }
     }
