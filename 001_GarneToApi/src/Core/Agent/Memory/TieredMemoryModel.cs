@@ -151,11 +151,15 @@ public sealed class TieredMemoryManager
                 Key = query.Key is not null ? BuildTieredKey(query.Key, tier) : null
             };
 
-            // With a null key every tier runs the same unfiltered query, so one fact can appear up
-            // to four times, once per tier label.
+            // With a null key every tier runs the same unfiltered query, so only facts carrying
+            // this tier's prefix are kept under this tier label. The store keys facts as
+            // "category:key", so the prefix follows the category.
             var facts = _memoryService.Query(tieredQuery);
             foreach (var fact in facts)
             {
+                if (!fact.Key.StartsWith(fact.Category + ":" + GetTierPrefix(tier), StringComparison.Ordinal))
+                    continue;
+
                 results.Add(new TieredMemoryEntry
                 {
                     Fact = fact,
@@ -245,12 +249,10 @@ public sealed class TieredMemoryManager
             MemoryTier.ColdArchive
         })
         {
-            // The query has no tier filter, so it fetches twice the tier's capacity (20 for the
-            // working set) and filters by prefix below; tier entries beyond that window are not
-            // visited in this pass.
+            // The query has no tier filter, so it fetches all facts and filters by prefix below.
             var facts = _memoryService.Query(new AgentMemoryQuery
             {
-                MaxResults = _config.MaxEntriesPerTier.GetValueOrDefault(tier, 100) * 2
+                MaxResults = int.MaxValue
             });
 
             foreach (var fact in facts)
@@ -299,14 +301,14 @@ public sealed class TieredMemoryManager
     /// </summary>
     public IReadOnlyList<AgentMemoryFact> GetActiveWorkingSet()
     {
-        // This caps the unfiltered query at the tier's capacity before the prefix filter, so it
-        // can return fewer than 10 working-set facts while others exist.
+        // This applies the tier's capacity after the prefix filter on the unfiltered query.
         var results = _memoryService.Query(new AgentMemoryQuery
         {
-            MaxResults = _config.MaxEntriesPerTier.GetValueOrDefault(MemoryTier.ActiveWorkingSet, 10)
+            MaxResults = int.MaxValue
         });
 
         return results.Where(f => f.Key.StartsWith(GetTierPrefix(MemoryTier.ActiveWorkingSet), StringComparison.Ordinal))
+            .Take(_config.MaxEntriesPerTier.GetValueOrDefault(MemoryTier.ActiveWorkingSet, 10))
             .ToList();
     }
 
@@ -317,10 +319,11 @@ public sealed class TieredMemoryManager
     {
         var results = _memoryService.Query(new AgentMemoryQuery
         {
-            MaxResults = _config.MaxEntriesPerTier.GetValueOrDefault(MemoryTier.EpisodicSummary, 25)
+            MaxResults = int.MaxValue
         });
 
         return results.Where(f => f.Key.StartsWith(GetTierPrefix(MemoryTier.EpisodicSummary), StringComparison.Ordinal))
+            .Take(_config.MaxEntriesPerTier.GetValueOrDefault(MemoryTier.EpisodicSummary, 25))
             .ToList();
     }
 
