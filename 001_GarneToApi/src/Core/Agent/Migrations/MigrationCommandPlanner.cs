@@ -6,7 +6,7 @@ namespace GarneTo.Api.Core.Agent.Migrations;
 public static class MigrationCommandPlanner
 {
     // A migration name is pasted into the command line, so only plain identifier-like text is accepted.
-    private static readonly Regex SafeName = new(@"^[\w -]+$", RegexOptions.Compiled);
+    private static readonly Regex SafeName = new(@"^\w[\w -]*$", RegexOptions.Compiled);
 
     /// <summary>
     /// Returns null when the tool is Unknown or has no command for the operation, and also when a
@@ -54,7 +54,7 @@ public static class MigrationCommandPlanner
     /// </summary>
     private static MigrationCommand? EfCore(MigrationOperation op, string? name) => op.Kind switch
     {
-        MigrationOperationKind.Create when name is not null => Cmd("dotnet", "ef migrations add " + name, true),
+        MigrationOperationKind.Create when name is not null => Cmd("dotnet", "ef migrations add \"" + name + "\"", true),
         MigrationOperationKind.Apply => Cmd("dotnet", "ef database update", true),
         MigrationOperationKind.Rollback => Cmd("dotnet", "ef migrations remove", true),
         MigrationOperationKind.Status => Cmd("dotnet", "ef migrations list", false),
@@ -67,7 +67,7 @@ public static class MigrationCommandPlanner
     /// </summary>
     private static MigrationCommand? Prisma(MigrationOperation op, string? name) => op.Kind switch
     {
-        MigrationOperationKind.Create when name is not null => Cmd("npx", "prisma migrate dev --name " + name, true),
+        MigrationOperationKind.Create when name is not null => Cmd("npx", "prisma migrate dev --name \"" + name + "\"", true),
         MigrationOperationKind.Apply => Cmd("npx", "prisma migrate deploy", true),
         MigrationOperationKind.Status => Cmd("npx", "prisma migrate status", false),
         MigrationOperationKind.Rollback => null, // Prisma has no CLI down-migration.
@@ -80,7 +80,7 @@ public static class MigrationCommandPlanner
     /// </summary>
     private static MigrationCommand? TypeOrm(MigrationOperation op, string? name) => op.Kind switch
     {
-        MigrationOperationKind.Create when name is not null => Cmd("npx", "typeorm migration:generate " + name, true),
+        MigrationOperationKind.Create when name is not null => Cmd("npx", "typeorm migration:generate \"" + name + "\"", true),
         MigrationOperationKind.Apply => Cmd("npx", "typeorm migration:run", true),
         MigrationOperationKind.Rollback => Cmd("npx", "typeorm migration:revert", true),
         MigrationOperationKind.Status => Cmd("npx", "typeorm migration:show", false),
@@ -92,7 +92,7 @@ public static class MigrationCommandPlanner
     /// </summary>
     private static MigrationCommand? Sequelize(MigrationOperation op, string? name) => op.Kind switch
     {
-        MigrationOperationKind.Create when name is not null => Cmd("npx", "sequelize-cli migration:generate --name " + name, true),
+        MigrationOperationKind.Create when name is not null => Cmd("npx", "sequelize-cli migration:generate --name \"" + name + "\"", true),
         MigrationOperationKind.Apply => Cmd("npx", "sequelize-cli db:migrate", true),
         MigrationOperationKind.Rollback => Cmd("npx", "sequelize-cli db:migrate:undo", true),
         MigrationOperationKind.Status => Cmd("npx", "sequelize-cli db:migrate:status", false),
@@ -104,7 +104,7 @@ public static class MigrationCommandPlanner
     /// </summary>
     private static MigrationCommand? Knex(MigrationOperation op, string? name) => op.Kind switch
     {
-        MigrationOperationKind.Create when name is not null => Cmd("npx", "knex migrate:make " + name, true),
+        MigrationOperationKind.Create when name is not null => Cmd("npx", "knex migrate:make \"" + name + "\"", true),
         MigrationOperationKind.Apply => Cmd("npx", "knex migrate:latest", true),
         MigrationOperationKind.Rollback => Cmd("npx", "knex migrate:rollback", true),
         MigrationOperationKind.Status => Cmd("npx", "knex migrate:status", false),
@@ -141,7 +141,7 @@ public static class MigrationCommandPlanner
     /// </summary>
     private static MigrationCommand? Rails(MigrationOperation op, string? name) => op.Kind switch
     {
-        MigrationOperationKind.Create when name is not null => Cmd("rails", "generate migration " + name, true),
+        MigrationOperationKind.Create when name is not null => Cmd("rails", "generate migration \"" + name + "\"", true),
         MigrationOperationKind.Apply => Cmd("rails", "db:migrate", true),
         MigrationOperationKind.Rollback => Cmd("rails", "db:rollback", true),
         MigrationOperationKind.Status => Cmd("rails", "db:migrate:status", false),
@@ -153,7 +153,7 @@ public static class MigrationCommandPlanner
     /// </summary>
     private static MigrationCommand? Laravel(MigrationOperation op, string? name) => op.Kind switch
     {
-        MigrationOperationKind.Create when name is not null => Cmd("php", "artisan make:migration " + name, true),
+        MigrationOperationKind.Create when name is not null => Cmd("php", "artisan make:migration \"" + name + "\"", true),
         MigrationOperationKind.Apply => Cmd("php", "artisan migrate", true),
         MigrationOperationKind.Rollback => Cmd("php", "artisan migrate:rollback", true),
         MigrationOperationKind.Status => Cmd("php", "artisan migrate:status", false),
