@@ -23,7 +23,7 @@ public static class MigrationIntent
     /// Parse checks this before ApplyVerb, so "add and apply a migration" reads as Create.
     /// </summary>
     private static readonly Regex CreateVerb = new(
-        @"\b(create|add|generate|make|new|scaffold)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        @"\b(create|add|generate|make|new(?!\s+migrations\b)|scaffold)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>
     /// "migrate down" is listed here so it wins over the bare "migrate" in ApplyVerb, since
     /// rollback is tested first.
