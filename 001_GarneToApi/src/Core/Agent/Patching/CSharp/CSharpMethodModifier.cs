@@ -41,7 +41,9 @@ public sealed class CSharpMethodModifier
                 var statementWithTrivia = statement.WithLeadingTrivia(leading);
 
                 return method.WithBody(
-                    body.WithStatements(body.Statements.Insert(0, statementWithTrivia)));
+                    body.WithStatements(body.Statements.Insert(0, statementWithTrivia)))
+                    .WithExpressionBody(null)
+                    .WithSemicolonToken(default);
             });
     }
 
@@ -89,7 +91,9 @@ public sealed class CSharpMethodModifier
                 var parsed = SyntaxFactory.ParseStatement("{" + bodyCode + "}") as BlockSyntax
                     ?? SyntaxFactory.Block();
 
-                return method.WithBody(parsed);
+                return method.WithBody(parsed)
+                    .WithExpressionBody(null)
+                    .WithSemicolonToken(default);
             });
     }
 
