@@ -195,6 +195,13 @@ public sealed class OperationBatchLlmExecutor : IOperationBatchLlmExecutor
                 continue;
             }
 
+            // When not one edit could be placed and no retry is taken, the original edits go on to
+            // the patch engine, whose strategies then place them or report the failure.
+            if (applicableEdits.Count == 0)
+            {
+                applicableEdits = modify.Edits;
+            }
+
             // The edits that could not be found are not skipped quietly: a "transform" edit that was never
             // applied leaves the code looking finished when it is not, so the count of missing operations
             // has to reach the step executor.
@@ -235,7 +242,7 @@ public sealed class OperationBatchLlmExecutor : IOperationBatchLlmExecutor
     /// A search that does not match verbatim can still be right: models copy cited lines without their
     /// original indentation. A search that matches whitespace-insensitively is kept, and a single-line
     /// property edit is re-anchored on the real text rather than thrown away. When no edit applies at all,
-    /// the original edits are returned unchanged.
+    /// an empty list is returned.
     /// </summary>
     internal static IReadOnlyList<ModifyEdit> FilterApplicableEdits(string workingContent, IReadOnlyList<ModifyEdit> edits)
     {
@@ -275,9 +282,9 @@ public sealed class OperationBatchLlmExecutor : IOperationBatchLlmExecutor
             }
         }
 
-        // When not one edit can be placed, the full original list is returned, so the caller
-        // computes zero unmatched edits in that case rather than discarding everything.
-        return applicable.Count > 0 ? applicable : edits;
+        // When not one edit can be placed, an empty list is returned, so the caller
+        // counts every edit as unmatched in that case.
+        return applicable;
     }
 
     /// <summary>
