@@ -597,6 +597,7 @@ public sealed class PatchApplicationEngine : IPatchApplicationEngine
         }
 
         var cursor = 0;
+        var previousHunkEnd = 0;
         while (cursor < operations.Count)
         {
             if (operations[cursor].Kind == DiffOpKind.Equal)
@@ -605,10 +606,10 @@ public sealed class PatchApplicationEngine : IPatchApplicationEngine
                 continue;
             }
 
-            // Leading context is clamped at the first operation; trailing context comes from the
-            // lookahead scan below, so a hunk ends with up to contextLines equal lines after its
-            // last change.
-            var hunkStart = Math.Max(0, cursor - contextLines);
+            // Leading context is clamped at the first operation or the end of the previous hunk;
+            // trailing context comes from the lookahead scan below, so a hunk ends with up to
+            // contextLines equal lines after its last change.
+            var hunkStart = Math.Max(previousHunkEnd, cursor - contextLines);
             var lookahead = cursor;
             var lastChange = cursor;
 
@@ -658,6 +659,7 @@ public sealed class PatchApplicationEngine : IPatchApplicationEngine
 
             hunks.Add(new DiffHunk(oldStart, oldCount, newStart, newCount, selected));
             cursor = hunkEnd;
+            previousHunkEnd = hunkEnd;
         }
 
         return hunks;
