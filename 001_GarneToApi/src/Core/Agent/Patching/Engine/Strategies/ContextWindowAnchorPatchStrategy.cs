@@ -72,15 +72,16 @@ public sealed class ContextWindowAnchorPatchStrategy
         }
 
         var priorText = normalizedSource.Substring(best.Index, best.Length);
-        var builder = new StringBuilder(normalizedSource.Length - best.Length + legacy.Replace.Length);
+        var normalizedReplace = legacy.Replace.Replace("\r\n", "\n", StringComparison.Ordinal);
+        var builder = new StringBuilder(normalizedSource.Length - best.Length + normalizedReplace.Length);
         builder.Append(normalizedSource.Substring(0, best.Index));
-        builder.Append(legacy.Replace);
+        builder.Append(normalizedReplace);
         builder.Append(normalizedSource.Substring(best.Index + best.Length));
         var output = builder.ToString();
 
         // Checked after building the output so that an edit already present is reported as
         // NoChangeNeeded instead of success.
-        if (string.Equals(priorText, legacy.Replace, StringComparison.Ordinal))
+        if (string.Equals(priorText, normalizedReplace, StringComparison.Ordinal))
         {
             return Fail(
                 AgentFailureType.NoChangeNeeded,
