@@ -47,7 +47,11 @@ public sealed class TokenAwareFuzzyPatchStrategy
         }
 
         var best = candidates[0];
-        var second = candidates.Count > 1 ? candidates[1] : null;
+        // A window that only overlaps an exact match does not compete with it; any other window,
+        // or a second exact one, still does.
+        bool IsExact(Candidate c) => string.Equals(string.Join('\n', sourceLines.Skip(c.StartLine).Take(c.Length)), search, StringComparison.Ordinal);
+        var bestIsExact = IsExact(best);
+        var second = candidates.Skip(1).FirstOrDefault(c => !bestIsExact || IsExact(c) || c.StartLine + c.Length <= best.StartLine || c.StartLine >= best.StartLine + best.Length);
         // Ambiguity is checked before acceptance, so two close low scores report ambiguity rather
         // than low confidence.
         if (second is not null && (best.Score - second.Score) < AmbiguityMargin)
@@ -99,9 +103,14 @@ public sealed class TokenAwareFuzzyPatchStrategy
             }
         }
 
-        // Stable sort keeps equal scores in source order, but equal top scores are still rejected
-        // by the ambiguity margin.
-        return candidates.OrderByDescending(c => c.Score).ToList();
+        // Equal scores put an exact window first and otherwise keep source order; equal top scores
+        // are still rejected by the ambiguity margin unless only a window overlapping an exact
+        // match ties it.
+        var searchText = string.Join('\n', searchLines);
+        return candidates
+            .OrderByDescending(c => c.Score)
+            .ThenByDescending(c => string.Equals(string.Join('\n', sourceLines.Skip(c.StartLine).Take(c.Length)), searchText, StringComparison.Ordinal))
+            .ToList();
     }
 
     private static string NormalizeNewlines(string value) => value.Replace("\r\n", "\n", StringComparison.Ordinal);
