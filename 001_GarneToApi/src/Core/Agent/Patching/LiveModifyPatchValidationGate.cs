@@ -415,15 +415,15 @@ public sealed class LiveModifyPatchValidationGate : ILiveModifyPatchValidationGa
 
 
     /// <summary>
-    /// Matches in either suffix direction, so "Foo.cs" and "src/Foo.cs" match each other.
+    /// Matches when the right path equals the left or ends with it at a path segment boundary,
+    /// so "src/Foo.cs" matches "Foo.cs".
     /// </summary>
     private static bool PathLikeMatch(string left, string right)
     {
         var normalizedLeft = NormalizePath(left) ?? string.Empty;
         var normalizedRight = NormalizePath(right) ?? string.Empty;
         return normalizedLeft.Equals(normalizedRight, StringComparison.OrdinalIgnoreCase)
-               || normalizedRight.EndsWith(normalizedLeft, StringComparison.OrdinalIgnoreCase)
-               || normalizedLeft.EndsWith(normalizedRight, StringComparison.OrdinalIgnoreCase);
+               || normalizedRight.EndsWith("/" + normalizedLeft, StringComparison.OrdinalIgnoreCase);
     }
 
     private static LiveModifyPatchValidationResult Fail(AgentFailureType type, string reason, ScopeRefusal refusal = ScopeRefusal.None) =>
