@@ -206,13 +206,16 @@ internal static class PendingApprovalPatchReconstructor
             : fullWorkspaceRoot + Path.DirectorySeparatorChar;
         var normalizedTargetPath = NormalizePath(targetPath);
         var nativeTargetPath = normalizedTargetPath.Replace('/', Path.DirectorySeparatorChar);
+        var pathComparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+            ? StringComparison.OrdinalIgnoreCase
+            : StringComparison.Ordinal;
 
         // An absolute target outside the workspace is not rejected here; it falls through and is
         // retried as a path relative to the root.
         if (Path.IsPathFullyQualified(nativeTargetPath))
         {
             var absoluteCandidate = Path.GetFullPath(nativeTargetPath);
-            if (absoluteCandidate.StartsWith(workspacePrefix, StringComparison.OrdinalIgnoreCase))
+            if (absoluteCandidate.StartsWith(workspacePrefix, pathComparison))
             {
                 return absoluteCandidate;
             }
@@ -235,7 +238,7 @@ internal static class PendingApprovalPatchReconstructor
             var candidate = Path.GetFullPath(Path.Combine(
                 fullWorkspaceRoot,
                 variant.Replace('/', Path.DirectorySeparatorChar)));
-            if (!candidate.StartsWith(workspacePrefix, StringComparison.OrdinalIgnoreCase))
+            if (!candidate.StartsWith(workspacePrefix, pathComparison))
             {
                 continue;
             }
@@ -273,7 +276,10 @@ internal static class PendingApprovalPatchReconstructor
             var targetPath = NormalizeDiffPath(plusPath);
             index += 2;
             var blockLines = new List<string>();
-            while (index < lines.Length && !lines[index].StartsWith("--- ", StringComparison.Ordinal))
+            while (index < lines.Length &&
+                   !(lines[index].StartsWith("--- ", StringComparison.Ordinal) &&
+                     index + 1 < lines.Length &&
+                     lines[index + 1].StartsWith("+++ ", StringComparison.Ordinal)))
             {
                 blockLines.Add(lines[index]);
                 index++;
