@@ -649,8 +649,9 @@ public sealed class PlanGenerator : IPlanGenerator
     {
         var prompt = step.Prompt;
         // Here the prompt's own fields take precedence over the step's, the reverse of
-        // NormalizePlanStep. Both sides therefore agree when either one is set. The code reads
-        // step.Prompt without a null check.
+        // NormalizePlanStep. Both sides therefore agree when either one is set. A missing
+        // step.Prompt is treated as an empty prompt.
+        prompt ??= new PlanStepExecutionPrompt();
         var normalizedTargetPath = FirstNonEmpty(prompt.TargetPath, step.TargetPath);
         var normalizedAction = NormalizePlanAction(
             FirstNonEmpty(prompt.Action, step.Action));
@@ -1132,9 +1133,12 @@ public sealed class PlanGenerator : IPlanGenerator
                 normalizedRoot,
                 relativePath.Replace('/', Path.DirectorySeparatorChar)));
             // The prefix check compares against the full root, so a relative path containing ".."
-            // that resolves outside the root yields null. A sibling folder whose name starts with
-            // the root's name still passes, because no separator is required after the root.
-            return candidate.StartsWith(normalizedRoot, StringComparison.OrdinalIgnoreCase)
+            // that resolves outside the root yields null. A separator is required after the root,
+            // so a sibling folder whose name starts with the root's name does not pass.
+            var rootWithSeparator = Path.EndsInDirectorySeparator(normalizedRoot)
+                ? normalizedRoot
+                : normalizedRoot + Path.DirectorySeparatorChar;
+            return candidate.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase)
                 ? candidate
                 : null;
         }
