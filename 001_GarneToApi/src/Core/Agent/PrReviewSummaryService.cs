@@ -19,8 +19,8 @@ public sealed class PrReviewSummaryService : IPrReviewSummaryService
 
     public PrReviewSummaryResult Generate(PrReviewSummaryRequest request)
     {
-        // A null response is treated as an empty one, but the collectors below still read
-        // request.Response directly, so this fallback only covers the checks made on this local.
+        // A null response is treated as an empty one; the collectors below that read
+        // request.Response directly also tolerate a null response.
         var response = request.Response ?? new AgentResponse();
         // An error-type response yields an empty result rather than a partial summary built from a
         // failed run.
@@ -110,7 +110,7 @@ public sealed class PrReviewSummaryService : IPrReviewSummaryService
             AddPath(files, path);
         }
 
-        foreach (var result in request.Response.Results ?? Array.Empty<PlanStepResult>())
+        foreach (var result in request.Response?.Results ?? Array.Empty<PlanStepResult>())
         {
             if (result.NoChangesDetected)
             {
@@ -246,7 +246,7 @@ public sealed class PrReviewSummaryService : IPrReviewSummaryService
                 StringComparer.OrdinalIgnoreCase)
             ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        var stepLookup = (request.Response.Steps ?? Array.Empty<PlanStep>())
+        var stepLookup = (request.Response?.Steps ?? Array.Empty<PlanStep>())
             .Where(step => !string.IsNullOrWhiteSpace(step.TargetPath))
             .GroupBy(step => NormalizePath(step.TargetPath), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
