@@ -104,9 +104,11 @@ public sealed partial class PromptResolver : IPromptResolver
             @"\b(generate|write|create|show)\b[\s\S]{0,60}\b(class|function|code|program|script|snippet|artifact)\b",
             RegexOptions.IgnoreCase);
         // A request like "write a class that parses CSV" counts as standalone only when it names
-        // no project scope and no file, section or IDE action is present.
+        // no project scope, file or write verb and no file, section or IDE action is present.
         var standaloneArtifactRequestDetected = standaloneGenerationDetected
                                                 && !projectScopeDetected
+                                                && !writeIntentDetected
+                                                && !explicitFileReferenceDetected
                                                 && !termHintDetected;
         // A write verb, a file reference such as "@x" or "Foo.cs", or a project-scope phrase each
         // counts as a change to the workspace. For example, "explain why Foo.cs fails" still gets
@@ -251,7 +253,7 @@ public sealed partial class PromptResolver : IPromptResolver
         var resolvedFileSet = new HashSet<string>(resolvedFiles, StringComparer.OrdinalIgnoreCase);
         if (!string.IsNullOrWhiteSpace(selectedActiveFile))
         {
-            resolvedFileSet.Add(selectedActiveFile);
+            resolvedFileSet.Add(selectedActiveFile.Trim().Replace('\\', '/'));
         }
 
         var scopedSections = intent.RelevantSections
