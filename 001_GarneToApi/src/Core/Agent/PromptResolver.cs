@@ -355,6 +355,9 @@ public sealed partial class PromptResolver : IPromptResolver
             ModifyContractMode.LockedSnippetScopedEdit => "Your previous modify response was rejected. Retry with localized edits that stay within the locked target snippet.",
             ModifyContractMode.LocalizedMultiEdit => "Your previous modify response was rejected because one or more edits were too broad. If the change is genuinely several separate edits, retry as up to 6 smaller localized edits, each exact and independently applicable. If it is ONE indivisible change — removing or replacing a whole declaration — do NOT shrink it to fit: keep it whole and make the search block exactly that declaration. Never substitute a smaller change you were not asked for.",
             ModifyContractMode.FileScopedRefactor => "Your previous modify response was rejected because one or more edits crossed anchor scope or changed too many lines. Retry by splitting the change into up to 6 smaller edits, each confined to one local structural block — unless the change is one indivisible declaration, in which case keep it whole rather than substituting a smaller change you were not asked for.",
+            ModifyContractMode.ScaffoldContract => "Your previous modify response was rejected. Retry with one edit per file you are creating: \"search\" as an empty string and the complete content of that file in \"replace\".",
+            ModifyContractMode.NewFileContract => "Your previous modify response was rejected. Retry with exactly one edit that creates the file: \"search\" as an empty string and the complete file content in \"replace\".",
+            ModifyContractMode.WholeFileRewriteContract => "Your previous modify response was rejected. Retry with exactly one edit: \"search\" as an empty string and the complete updated content of the file in \"replace\".",
             _ => "This request should be planned before execution. Do not emit broad modify edits."
         };
     }
