@@ -57,9 +57,12 @@ public sealed class PromptRegistry
                 return template;
             }
 
-            // "Latest" means last in case-insensitive string order of version keys, which may
-            // differ from numeric order; for example "1.10" sorts before "1.9".
-            return versions.Values.Last();
+            // "Latest" means the highest version, ordered numerically by major and then minor
+            // version; for example "1.10" is later than "1.9".
+            return versions.Values
+                .OrderBy(template => template.Version.Major)
+                .ThenBy(template => template.Version.Minor)
+                .Last();
         }
     }
 
