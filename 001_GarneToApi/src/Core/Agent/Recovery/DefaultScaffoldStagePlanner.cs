@@ -112,7 +112,7 @@ public sealed class DefaultScaffoldStagePlanner : IScaffoldStagePlanner
                 false, ScaffoldStageKind.Infrastructure, "FrontendShell", ScaffoldStageComponent.Frontend));
 
             var dataLayer = hasBackend
-                ? "the data layer (an API client that calls the backend, or local state where no call is needed)"
+                ? "the data layer as a service module of ASYNC functions that return IN-MEMORY sample data for now — the backend is built in later stages and a final stage replaces these function bodies with real calls, so keep every screen going through these functions and do NOT call a server yet"
                 : "the data layer using IN-MEMORY / HARDCODED sample data held in local state — this is a frontend-only app, so do NOT add an API client, fetch/axios/HTTP calls to a server, or a database";
             stages.Add(new ScaffoldStage(
                 "Features",
