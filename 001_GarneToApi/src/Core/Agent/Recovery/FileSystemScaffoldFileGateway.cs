@@ -223,7 +223,9 @@ public sealed class FileSystemScaffoldFileGateway : IScaffoldFileGateway
 
             // The separator suffix keeps a sibling such as "root-other" from passing as inside
             // "root"; the root path itself also fails, since it lacks the trailing separator.
-            return fullPath.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase)
+            return fullPath.StartsWith(
+                    rootWithSeparator,
+                    OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
                 ? fullPath
                 : null;
         }
