@@ -535,6 +535,10 @@ public sealed partial class IncrementalScaffoldRunner
 
             await report(ScaffoldProgress.Note(DescribeRemainingGaps(gaps))).ConfigureAwait(false);
         }
+        catch (ManagedCreditsExhaustedException)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             // Every failure except running out of credits is logged here, and the build continues.
