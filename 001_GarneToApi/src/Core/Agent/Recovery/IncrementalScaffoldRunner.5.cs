@@ -268,9 +268,9 @@ public sealed partial class IncrementalScaffoldRunner
                             // Rollback puts back every baseline file and deletes anything the join
                             // or its repair introduced. The frontend then returns exactly to its
                             // verified state on its previous data source.
-                            ScaffoldFileEdit[] restore = joinBaseline.Select((KeyValuePair<string, string> pair) => new ScaffoldFileEdit(pair.Key, pair.Value)).ToArray();
+                            ScaffoldFileEdit[] restore = joinBaseline.Concat(previousByPath.Where((KeyValuePair<string, string> pair) => pair.Value != null && !joinBaseline.ContainsKey(pair.Key))).Select((KeyValuePair<string, string> pair) => new ScaffoldFileEdit(pair.Key, pair.Value)).ToArray();
                             this.run.runner._files.Apply(this.run.workspaceRoot, restore);
-                            string[] introduced = written.Concat(joinRepair.RepairedFiles).Select((string path) => IncrementalScaffoldRunner.NormalizePath(path)).Where((string path) => !joinBaseline.ContainsKey(path)).Distinct(StringComparer.OrdinalIgnoreCase)
+                            string[] introduced = written.Concat(joinRepair.RepairedFiles).Select((string path) => IncrementalScaffoldRunner.NormalizePath(path)).Where((string path) => !joinBaseline.ContainsKey(path) && !(previousByPath.TryGetValue(path, out var prior) && prior != null)).Distinct(StringComparer.OrdinalIgnoreCase)
                                 .ToArray();
                             this.run.runner._files.Delete(this.run.workspaceRoot, introduced);
                             this.run.created.RemoveAll((string path) => introduced.Contains(IncrementalScaffoldRunner.NormalizePath(path), StringComparer.OrdinalIgnoreCase));
