@@ -282,10 +282,17 @@ public sealed class LlmScaffoldStageGenerator : IScaffoldStageGenerator
         catch (JsonException)
         {
             // Only raw newline, return and tab inside strings are repaired. Any other defect makes
-            // this second parse throw JsonException. That exception leaves ExecuteStageStreamAsync
-            // and is wrapped as a ScaffoldStageProviderException by GenerateStageAsync.
-            using var lenientDocument = JsonDocument.Parse(EscapeControlCharactersInStrings(extracted));
-            return lenientDocument.RootElement.Clone();
+            // this second parse fail too; the reply then becomes an empty object, so ParseEdits
+            // salvages complete files from the raw text.
+            try
+            {
+                using var lenientDocument = JsonDocument.Parse(EscapeControlCharactersInStrings(extracted));
+                return lenientDocument.RootElement.Clone();
+            }
+            catch (JsonException)
+            {
+                return JsonDocument.Parse("{}").RootElement.Clone();
+            }
         }
     }
 
