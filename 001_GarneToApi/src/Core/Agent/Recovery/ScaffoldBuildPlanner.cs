@@ -608,6 +608,13 @@ public static class ScaffoldBuildPlanner
                 || normalized.EndsWith(".css") || normalized.EndsWith(".html")
                 || normalized.EndsWith(".json") || normalized.EndsWith(".vue")
                 || normalized.EndsWith(".svelte"),
+            "mvn" or "gradle" => normalized.EndsWith(".java") || normalized.EndsWith(".kt")
+                || normalized.EndsWith(".kts") || normalized.EndsWith(".gradle")
+                || normalized.EndsWith("pom.xml"),
+            "go" => normalized.EndsWith(".go") || normalized.EndsWith("go.mod") || normalized.EndsWith("go.sum"),
+            "cargo" => normalized.EndsWith(".rs") || normalized.EndsWith("cargo.toml")
+                || normalized.EndsWith("cargo.lock"),
+            "python" => normalized.EndsWith(".py") || normalized.EndsWith("pyproject.toml"),
             _ => false,
         };
         return impacts;
