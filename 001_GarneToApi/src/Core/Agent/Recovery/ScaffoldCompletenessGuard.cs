@@ -49,11 +49,11 @@ public static class ScaffoldCompletenessGuard
     /// <summary>
     /// This matches the keyword anywhere in the text. That includes nested types and `where T :
     /// class` constraints, so any word that follows `class`, `record` or `struct` counts as a
-    /// declaration.
+    /// declaration, with `record struct` and `record class` read as a single keyword.
     /// </summary>
     private static readonly Regex TypeDeclaration = new(
 
-        @"\b(?:class|record|struct)\s+([A-Za-z0-9_]+)",
+        @"\b(?:record\s+(?:struct|class)|class|record|struct)\s+([A-Za-z0-9_]+)",
 
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
