@@ -94,7 +94,9 @@ public static class ScaffoldDependencyNormalizer
                 // A volatile spec with no curated pin is left as it is; only names in KnownGood
                 // are ever rewritten.
                 if (IsVolatile(current) && KnownGood.TryGetValue(name, out var safe) &&
-                    !string.Equals(current, safe, StringComparison.Ordinal))
+                    !string.Equals(current, safe, StringComparison.Ordinal) &&
+                    !(string.Equals(name, "tailwindcss", StringComparison.OrdinalIgnoreCase) &&
+                      TailwindConfigStyle(postcssConfig, cssContent) == TailwindStyle.V4))
                 {
                     dependencies[name] = safe;
                     changed = true;
