@@ -97,9 +97,9 @@ internal sealed class ScaffoldGenerationPipeline<T> : IAsyncDisposable
                 // Drain it even though its result is discarded.
                 await pending.Task.ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (!_cancel.IsCancellationRequested)
+            catch (Exception ex) when (ex is not OperationCanceledException || !_cancel.IsCancellationRequested)
             {
-                // An intentional invalidation, unlike an outer shutdown.
+                // An intentional invalidation or a failure of the discarded result, unlike an outer shutdown.
             }
 
             // An outer cancellation rethrows here instead of generating fresh work that would be
