@@ -19,6 +19,9 @@ public static class ScaffoldSolutionGuard
     /// </summary>
     private static readonly TimeSpan MatchBudget = TimeSpan.FromSeconds(2);
 
+    /// <summary>The project type id Visual Studio writes for a solution folder entry.</summary>
+    private const string SolutionFolderTypeId = "2150E333-8FDC-42A3-9474-1A3956D46DE8";
+
     /// <summary>
     /// The edits removing every project line in <paramref name="files"/>'s .sln contents
     /// whose target isn't among the files themselves — empty when every entry already
@@ -52,14 +55,19 @@ public static class ScaffoldSolutionGuard
             // Only an entry whose EndProject comes straight after the Project line matches.
             // Entries with a nested ProjectSection are never removed.
             foreach (Match match in Regex.Matches(content,
-                         "Project\\(\"\\{[^}]+\\}\"\\)\\s*=\\s*\"[^\"]+\",\\s*\"(?<path>[^\"]+)\",\\s*\"\\{(?<id>[^}]+)\\}\"\\r?\\nEndProject\\r?\\n?",
+                         "Project\\(\"\\{(?<type>[^}]+)\\}\"\\)\\s*=\\s*\"[^\"]+\",\\s*\"(?<path>[^\"]+)\",\\s*\"\\{(?<id>[^}]+)\\}\"\\r?\\nEndProject\\r?\\n?",
                          RegexOptions.None,
                          MatchBudget))
             {
+                // Solution folders are virtual and have no file behind them.
+                if (string.Equals(match.Groups["type"].Value, SolutionFolderTypeId, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
                 // Example: for "src/App.sln" with the entry "..\\web\\web.esproj", the result is
-                // "src/../web/web.esproj". ".." is not collapsed, so a path like this never
-                // matches the normalised file set and the entry is removed.
-                var resolved = Combine(solutionDir, match.Groups["path"].Value.Replace('\\', '/'));
+                // "web/web.esproj": "." and ".." segments are collapsed before the lookup.
+                var resolved = Collapse(Combine(solutionDir, match.Groups["path"].Value.Replace('\\', '/')));
                 if (projectPaths.Contains(resolved))
                 {
                     continue;
@@ -104,6 +112,28 @@ public static class ScaffoldSolutionGuard
     /// "a".
     /// </summary>
     private static string Normalise(string path) => path.Replace('\\', '/').TrimStart('.', '/');
+
+    private static string Collapse(string path)
+    {
+        var parts = new List<string>();
+        foreach (var part in path.Split('/'))
+        {
+            if (part.Length == 0 || part == ".")
+            {
+                continue;
+            }
+
+            if (part == ".." && parts.Count > 0 && parts[^1] != "..")
+            {
+                parts.RemoveAt(parts.Count - 1);
+                continue;
+            }
+
+            parts.Add(part);
+        }
+
+        return string.Join('/', parts);
+    }
 
     private static string DirectoryOf(string path)
     {
