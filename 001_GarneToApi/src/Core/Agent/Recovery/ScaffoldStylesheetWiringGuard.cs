@@ -252,11 +252,23 @@ public static class ScaffoldStylesheetWiringGuard
         // New imports go after the first contiguous run of import lines. Blank lines inside that
         // run are skipped over. If the file has no import line, they go at the very top.
         var insertAt = 0;
+        var openImport = false;
         for (var i = 0; i < lines.Count; i++)
         {
-            if (Regex.IsMatch(lines[i], @"^\s*import\b"))
+            if (openImport)
+            {
+                // An import statement spanning several lines ends on the line that carries its
+                // quoted module specifier.
+                if (lines[i].Contains('\'') || lines[i].Contains('"'))
+                {
+                    openImport = false;
+                    insertAt = i + 1;
+                }
+            }
+            else if (Regex.IsMatch(lines[i], @"^\s*import\b"))
             {
                 insertAt = i + 1;
+                openImport = !lines[i].Contains('\'') && !lines[i].Contains('"');
             }
             else if (insertAt > 0 && lines[i].Trim().Length > 0)
             {
