@@ -129,7 +129,7 @@ public sealed class InvestigationAreaCoverageTracker : IInvestigationAreaCoverag
     {
         var unresolved = new List<string>();
 
-        foreach (var required in plan.RequiredAreas)
+        foreach (var required in plan?.RequiredAreas ?? Enumerable.Empty<string>())
         {
             var entry = coverage.Areas.FirstOrDefault(
                 a => string.Equals(a.AreaKey, required, StringComparison.OrdinalIgnoreCase));
