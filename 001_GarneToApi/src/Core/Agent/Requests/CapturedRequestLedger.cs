@@ -74,12 +74,15 @@ public sealed class CapturedRequestLedger : ICapturedRequestLedger
                 && string.Equals(existing.SessionId, entry.SessionId, StringComparison.Ordinal)
                 && string.Equals(existing.Text, entry.Text, StringComparison.OrdinalIgnoreCase));
 
-            // On a duplicate, the fresh entry is still returned and logged, but its id is never
-            // stored; Resolve against it finds nothing, and only the existing entry's id resolves
-            // the obligation.
+            // On a duplicate, the existing entry is returned and logged in place of the fresh one,
+            // so its id resolves the obligation.
             if (duplicate is null)
             {
                 entries.Add(entry);
+            }
+            else
+            {
+                entry = duplicate;
             }
 
             return entries;
@@ -159,8 +162,8 @@ public sealed class CapturedRequestLedger : ICapturedRequestLedger
                 return new();
             }
 
-            // An unreadable or corrupt file reads as an empty list, and the next Mutate then
-            // overwrites it with only the new entries.
+            // An unreadable or corrupt file reads as an empty list here; Mutate leaves such a file
+            // untouched.
             return JsonSerializer.Deserialize<List<CapturedRequest>>(File.ReadAllText(path), Json) ?? new();
         }
         catch (Exception error)
@@ -184,7 +187,7 @@ public sealed class CapturedRequestLedger : ICapturedRequestLedger
         {
             try
             {
-                var entries = change(Read(workspaceRoot));
+                var entries = change(ReadStrict(workspaceRoot));
 
                 // Pruning only starts above 200 entries. Open entries are never dropped, so with
                 // 205 open entries all 205 stay and no resolved ones are kept.
@@ -208,6 +211,17 @@ public sealed class CapturedRequestLedger : ICapturedRequestLedger
                 _logger?.LogWarning(error, "Captured request ledger could not be written.");
             }
         }
+    }
+
+    private static List<CapturedRequest> ReadStrict(string workspaceRoot)
+    {
+        var path = PathFor(workspaceRoot);
+        if (!File.Exists(path))
+        {
+            return new();
+        }
+
+        return JsonSerializer.Deserialize<List<CapturedRequest>>(File.ReadAllText(path), Json) ?? new();
     }
 
     internal static string PathFor(string workspaceRoot)
