@@ -326,7 +326,7 @@ public static class ReviewScope
         foreach (var file in projectFiles)
         {
             if (!file.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-                || file.Split('/').SkipLast(1).Any(SkippedFolders.Contains)
+                || file[prefix.Length..].Split('/').SkipLast(1).Any(SkippedFolders.Contains)
                 || IsGenerated(file))
             {
                 continue;
