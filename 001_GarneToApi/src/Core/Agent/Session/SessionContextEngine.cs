@@ -417,7 +417,7 @@ public sealed class SessionContextEngine : ISessionContextEngine
                     ArtifactPath = path,
                     WorkItemId = context.ActiveWorkItemId,
                     ContentHash = null,
-                    UpdatedAt = context.LastCheckpointId is not null ? DateTime.UtcNow : DateTimeOffset.MinValue,
+                    UpdatedAt = context.LastCheckpointId is not null ? context.UpdatedAtUtc : DateTimeOffset.MinValue,
                     SourceCheckpointId = context.LastCheckpointId
                 }).ToList();
 
