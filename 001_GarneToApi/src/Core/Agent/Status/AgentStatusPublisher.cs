@@ -185,15 +185,15 @@ public sealed class AgentStatusPublisher : IAgentStatusPublisher
     {
         var context = _contextAccessor.Current;
         var success = exitCode == 0;
-        // The stage of this event comes from the exit code, so a single non-zero command marks the
-        // event Failed with progress 100 and, through ToTimelineStatus, a Failed timeline entry.
-        // Exit code 0 gives Completed, which likewise maps to progress 100.
+        // Command completion is reported under the Validation stage, as command start is, and only
+        // the severity comes from the exit code, so a non-zero command gives, through
+        // ToTimelineStatus, a Failed timeline entry without marking the whole run finished.
         await PublishAsync(new AgentStatusEvent
         {
             TaskId = context?.TaskId ?? string.Empty,
             RunId = context?.RunId,
             ConversationId = context?.ConversationId,
-            Stage = success ? AgentStage.Completed : AgentStage.Failed,
+            Stage = AgentStage.Validation,
             EventType = AgentStatusEventType.ToolCompleted,
             Severity = success ? AgentStatusSeverity.Success : AgentStatusSeverity.Error,
             Message = success
