@@ -66,7 +66,15 @@ public sealed class SubInvestigationCoordinator(
         {
             // Waiting on the caller's token lets a cancellation release queued questions before
             // they take a slot.
-            await slots.WaitAsync(token);
+            try
+            {
+                await slots.WaitAsync(token);
+            }
+            catch (OperationCanceledException)
+            {
+                run.Finish(Report(question, "cancelled"));
+                throw;
+            }
             var clock = System.Diagnostics.Stopwatch.StartNew();
             // Per-child limits: tokens clamped to 1000..80000 (default 24000), with the remaining
             // fixed limits passed through to the child budget.
