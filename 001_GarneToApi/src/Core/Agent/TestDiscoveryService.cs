@@ -399,7 +399,7 @@ public sealed class TestDiscoveryService : ITestDiscoveryService
                     .Select(relative => NormalizePath(
                         Path.GetRelativePath(
                             rootPath,
-                            Path.GetFullPath(Path.Combine(rootPath, $"{projectDirectory}/{relative!}".Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar))))))
+                            Path.GetFullPath(Path.Combine(rootPath, $"{projectDirectory}/{relative!.Replace('\\', '/')}".Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar))))))
                     .Where(value => !string.IsNullOrWhiteSpace(value))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToArray();
