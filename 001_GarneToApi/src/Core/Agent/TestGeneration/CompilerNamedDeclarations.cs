@@ -21,7 +21,7 @@ public static class CompilerNamedDeclarations
     private static readonly Regex TypeDeclaration = new(@"\b(?:class|record|struct|interface|enum)\s+([A-Z][A-Za-z0-9_]*)", RegexOptions.Compiled);
     private static readonly Regex TypeNameInSignature = new(@"\b[A-Z][A-Za-z0-9_]*\b", RegexOptions.Compiled);
     private static readonly Regex DbSetProperty = new(@"DbSet<\s*([A-Za-z_][A-Za-z0-9_]*)\s*>\s+([A-Za-z_][A-Za-z0-9_]*)", RegexOptions.Compiled);
-    private static readonly Regex HunkStart = new(@"^@@ -(\d+)(?:,(\d+))?", RegexOptions.Multiline | RegexOptions.Compiled);
+    private static readonly Regex HunkStart = new(@"^@@ -\d+(?:,\d+)? \+(\d+)(?:,(\d+))?", RegexOptions.Multiline | RegexOptions.Compiled);
     private static readonly Regex NotFoundNamed = new(@"name '([A-Za-z_][A-Za-z0-9_]*)' could not be found", RegexOptions.Compiled);
 
     /// <summary>
@@ -500,7 +500,7 @@ public static class CompilerNamedDeclarations
             var declaration = new Regex($"\\b(class|record|struct|interface|enum|type)\\s+{Regex.Escape(type)}\\b");
             foreach (var file in files)
             {
-                if (declared.Contains(file))
+                if (declared.Contains(file) && !file.EndsWith(".cs", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
