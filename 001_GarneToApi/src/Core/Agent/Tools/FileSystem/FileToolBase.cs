@@ -256,9 +256,12 @@ public abstract class FileToolBase : IAgentTool
         var normalizedPath = Path.GetFullPath(path);
         // The second clause admits the root itself, for example "." from the list and search
         // tools, which has no trailing separator and would fail the prefix test; the comparison
-        // ignores case on every platform.
-        return normalizedPath.StartsWith(normalizedRoot, StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(normalizedPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), normalizedRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+        // ignores case only on platforms whose file systems are usually case-insensitive.
+        var comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+            ? StringComparison.OrdinalIgnoreCase
+            : StringComparison.Ordinal;
+        return normalizedPath.StartsWith(normalizedRoot, comparison) ||
+            string.Equals(normalizedPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), normalizedRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), comparison);
     }
 
     private static string EnsureTrailingSeparator(string value)
