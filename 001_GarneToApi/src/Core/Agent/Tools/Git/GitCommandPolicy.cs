@@ -234,7 +234,7 @@ public static class GitCommandPolicy
                 if (HasFlag(args, "-D") || (HasFlag(args, "-d") && HasFlag(args, "--force")) || (HasFlag(args, "--delete") && HasFlag(args, "--force")))
                     return (GitOperationClass.Destructive, "git branch -D force-deletes a branch, possibly losing commits.");
                 // A bare "git branch" lists branches, which is why zero arguments counts as Read.
-                if (HasAnyFlag(args, "-a", "-r", "-v", "-vv", "--list", "--show-current", "--contains", "--merged", "--no-merged") || args.Count == 0)
+                if (!HasAnyFlag(args, "-d", "--delete") && (HasAnyFlag(args, "-a", "-r", "-v", "-vv", "--list", "--show-current", "--contains", "--merged", "--no-merged") || args.Count == 0))
                     return (GitOperationClass.Read, "git branch listing/inspection.");
                 if (HasAnyFlag(args, "-d", "--delete"))
                     return (GitOperationClass.LocalMutate, "git branch -d deletes a merged branch (git refuses if unmerged).");
@@ -275,7 +275,7 @@ public static class GitCommandPolicy
                 // The verb is the first token that does not start with '-', so flags before it are
                 // skipped, for example "stash -q pop" gives "pop".
                 string? stashVerb = FirstNonFlag(args);
-                if (stashVerb == null || stashVerb == "list" || stashVerb == "show")
+                if (stashVerb == "list" || stashVerb == "show")
                     return (GitOperationClass.Read, "git stash list/show inspects the stash.");
                 if (stashVerb == "drop" || stashVerb == "clear")
                     return (GitOperationClass.Destructive, "git stash drop/clear permanently removes stashed changes.");
@@ -333,6 +333,11 @@ public static class GitCommandPolicy
                 if (!HasFlag(args, "-d"))
                     return (GitOperationClass.LocalMutate, "git update-ref updates a ref.");
                 return (GitOperationClass.Destructive, "git update-ref -d deletes a ref.");
+
+            case "symbolic-ref":
+                if (HasAnyFlag(args, "-d", "--delete", "-m") || args.Count(a => !a.StartsWith('-')) >= 2)
+                    return (GitOperationClass.LocalMutate, "git symbolic-ref updates or deletes a symbolic ref.");
+                return (GitOperationClass.Read, "git symbolic-ref reads a symbolic ref.");
 
             case "filter-branch":
             case "filter-repo":
