@@ -73,7 +73,23 @@ public abstract class CommandToolBase : IAgentTool
             var stdoutTask = process.StandardOutput.ReadToEndAsync(timeoutCts.Token);
             var stderrTask = process.StandardError.ReadToEndAsync(timeoutCts.Token);
 
-            await process.WaitForExitAsync(timeoutCts.Token);
+            try
+            {
+                await process.WaitForExitAsync(timeoutCts.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                try
+                {
+                    process.Kill(entireProcessTree: true);
+                }
+                catch (Exception)
+                {
+                    // The process may already have exited.
+                }
+
+                throw;
+            }
             stopwatch.Stop();
 
             var stdout = Redact(await stdoutTask);
