@@ -277,6 +277,9 @@ public sealed class ValidationRunner : IValidationRunner
                 path.EndsWith("pyproject.toml", StringComparison.OrdinalIgnoreCase) ||
                 path.EndsWith("setup.cfg", StringComparison.OrdinalIgnoreCase) ||
                 path.EndsWith("requirements.txt", StringComparison.OrdinalIgnoreCase))
+            // Stable ordering keeps pyproject.toml, then setup.cfg, ahead of requirements.txt in the same directory.
+            .OrderBy(path => path.EndsWith("pyproject.toml", StringComparison.OrdinalIgnoreCase) ? 0
+                : path.EndsWith("setup.cfg", StringComparison.OrdinalIgnoreCase) ? 1 : 2)
             .ToArray();
 
         // Python validation runs if there is any config file or any changed .py file, even when
@@ -350,7 +353,7 @@ public sealed class ValidationRunner : IValidationRunner
             var pythonFilesInScope = changedPythonFiles
                 .Where(file => IsUnderDirectory(file, NormalizePath(configDirectory)))
                 .Take(24)
-                .Select(Quote)
+                .Select(file => Quote(Path.GetFullPath(Path.Combine(rootPath, file.Replace('/', Path.DirectorySeparatorChar)))))
                 .ToArray();
 
             if (pythonFilesInScope.Length > 0)
