@@ -1418,6 +1418,8 @@ public sealed class Validator : IAgentValidator
     private static bool TryParseUnifiedDiff(string diff, out ParsedDiff parsedDiff, out string? error)
     {
         var lines = diff.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        // The empty piece after a final newline terminates the last line and is not a diff line.
+        var lineCount = lines.Length > 0 && lines[^1].Length == 0 ? lines.Length - 1 : lines.Length;
 
         string? originalPath = null;
         string? updatedPath = null;
@@ -1426,7 +1428,7 @@ public sealed class Validator : IAgentValidator
         var hunks = new List<DiffHunk>();
         DiffHunkBuilder? currentHunk = null;
 
-        for (var i = 0; i < lines.Length; i++)
+        for (var i = 0; i < lineCount; i++)
         {
             var line = lines[i];
             // Only inside a hunk does an empty line become a single space, so a blank context line
