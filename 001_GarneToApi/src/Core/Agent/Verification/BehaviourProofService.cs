@@ -362,7 +362,8 @@ public sealed class BehaviourProofService : IBehaviourProofService
                 var text = File.ReadAllText(absolute);
                 var take = Math.Min(Math.Min(text.Length, 6000), remaining);
                 // Once the 18,000-character allowance is spent, no later file is read.
-                if (take <= 0) break;
+                if (remaining <= 0) break;
+                if (take <= 0) continue;
                 remaining -= take;
                 excerpt = Path.GetRelativePath(root, absolute) + "\n"
                     + SecretRedactor.Redact(text[..take], take)
