@@ -147,7 +147,7 @@ public sealed class FixProof : IDisposable
             // The combined path is resolved first, so a change path containing ".." that leaves
             // the copy's root is refused before anything is written. Files written by earlier
             // entries of the same change stay recorded in _written.
-            if (!target.StartsWith(copy.Root, StringComparison.OrdinalIgnoreCase))
+            if (!target.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(copy.Root)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return new FixProofResult(FixProofOutcome.CouldNotProve,
                     "The change names a file outside the project: " + path, Array.Empty<TestFailure>());
 
