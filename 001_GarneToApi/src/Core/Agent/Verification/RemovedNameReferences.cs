@@ -103,13 +103,12 @@ public static class RemovedNameReferences
             }
         }
 
-        // Which eight names survive follows HashSet enumeration order, not their order in the
-        // diff.
+        // One name past the cap is enough to tell a rename from a rewrite, which stays quiet.
         var renamed = removed
             .Where(name => !added.Contains(name))
-            .Take(MaxNames)
+            .Take(MaxNames + 1)
             .ToArray();
-        if (renamed.Length == 0)
+        if (renamed.Length == 0 || renamed.Length > MaxNames)
         {
             return Array.Empty<string>();
         }
