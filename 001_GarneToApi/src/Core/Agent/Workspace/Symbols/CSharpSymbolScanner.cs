@@ -179,7 +179,7 @@ public sealed class CSharpSymbolScanner
                     GetEndLine(parsedFile.Tree, method),
                     namespaceName,
                     typeDeclaration.Identifier.ValueText,
-                    method.ToString().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim()));
+                    method.WithAttributeLists(default).ToString().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim()));
             }
 
             foreach (var property in typeDeclaration.Members.OfType<PropertyDeclarationSyntax>())
@@ -192,7 +192,7 @@ public sealed class CSharpSymbolScanner
                     GetEndLine(parsedFile.Tree, property),
                     namespaceName,
                     typeDeclaration.Identifier.ValueText,
-                    property.ToString().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim()));
+                    property.WithAttributeLists(default).ToString().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim()));
             }
 
             foreach (var constructor in typeDeclaration.Members.OfType<ConstructorDeclarationSyntax>())
@@ -205,7 +205,7 @@ public sealed class CSharpSymbolScanner
                     GetEndLine(parsedFile.Tree, constructor),
                     namespaceName,
                     typeDeclaration.Identifier.ValueText,
-                    constructor.ToString().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim()));
+                    constructor.WithAttributeLists(default).ToString().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim()));
             }
         }
 
