@@ -127,7 +127,8 @@ public sealed class WorkspaceDomainClassifier : IWorkspaceDomainClassifier
             return true;
         }
 
-        return ContainsAny(text, "[Fact]", "[Theory]", "describe(", "it(", "expect(", "Assert.");
+        return ContainsAny(text, "[Fact]", "[Theory]", "describe(", "expect(", "Assert.")
+            || Regex.IsMatch(text, @"\bit\(", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
     private static bool IsConfiguration(string path, string fileName, string ext)
