@@ -30,9 +30,9 @@ public sealed record ObservabilityEvent
     public IReadOnlyDictionary<string, string> Metadata { get; init; } = new Dictionary<string, string>();
 
     /// <summary>
-    /// Names must be 3 to 128 characters of lowercase letters, digits or dots, e.g.
+    /// Names must be 3 to 128 characters of lowercase letters, digits, dots or underscores, e.g.
     /// "agent.run.failed" passes but "Agent.Run" and "ab" fail.
     /// </summary>
     public static bool IsValidName(string name) =>
-        name is { Length: > 2 and <= 128 } && name.All(c => char.IsLower(c) || char.IsDigit(c) || c == '.');
+        name is { Length: > 2 and <= 128 } && name.All(c => char.IsLower(c) || char.IsDigit(c) || c == '.' || c == '_');
 }
