@@ -41,11 +41,12 @@ public sealed class SdlcProcessRunner : ISdlcProcessRunner
         { return new SdlcProcessResult(127, "", "The provider CLI is not installed."); }
         // Both streams are drained concurrently; reading one after the other can deadlock once the
         // child fills the unread pipe.
-        var output = ReadBoundedAsync(process.StandardOutput, token);
-        var error = ReadBoundedAsync(process.StandardError, token);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(token);
+        var output = CancelOnFaultAsync(ReadBoundedAsync(process.StandardOutput, linked.Token), linked);
+        var error = CancelOnFaultAsync(ReadBoundedAsync(process.StandardError, linked.Token), linked);
         try
         {
-            await Task.WhenAll(output, error, process.WaitForExitAsync(token));
+            await Task.WhenAll(output, error, process.WaitForExitAsync(linked.Token));
             return new SdlcProcessResult(process.ExitCode, await output, await error);
         }
         finally
@@ -53,6 +54,16 @@ public sealed class SdlcProcessRunner : ISdlcProcessRunner
             // Cancellation, a read failure or an output overflow all leave the child running, so
             // the whole process tree is killed and awaited before disposal.
             if (!process.HasExited) { process.Kill(true); await process.WaitForExitAsync(CancellationToken.None); }
+        }
+    }
+
+    static async Task<string> CancelOnFaultAsync(Task<string> read, CancellationTokenSource linked)
+    {
+        try { return await read; }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            linked.Cancel();
+            throw;
         }
     }
 
