@@ -1316,7 +1316,7 @@ public sealed class SdlcProjectService(TimeProvider clock)
         // The path must stay under this project's folder, use "/" only, and contain no empty, "."
         // or ".." segment. Chat display state is never served.
         if (!relative.StartsWith($"sdlc/{slug}/", StringComparison.Ordinal) || relative.Contains('\\')
-            || relative.Split('/').Any(part => part is "" or "." or "..")
+            || relative.Split('/').Any(part => part is "" or "." or ".." || Path.IsPathRooted(part))
             || Path.GetFileName(relative) == "chat-display.json"
             || (!IsTextArtifact(relative) && !ArtifactImageTypes.ContainsKey(Path.GetExtension(relative))))
             throw new SdlcProjectException("Choose a supported artifact within this project's folder.");
