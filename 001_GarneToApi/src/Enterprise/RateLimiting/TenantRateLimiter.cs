@@ -48,7 +48,7 @@ public sealed class TenantRateLimiter
         {
             // The reset time is when the oldest event leaves the window. With events at 12:00:10
             // and 12:00:40 and a 1-minute window, it is 12:01:10.
-            var reset = events.Min().Add(rule.Window);
+            var reset = events.Count > 0 ? events.Min().Add(rule.Window) : current.Add(rule.Window);
             return new RateLimitDecision(
                 false,
                 "rate_limit_exceeded",
