@@ -29,7 +29,7 @@ public sealed class ModelInputSanitizer
 
         var sanitized = Regex.Replace(content ?? string.Empty, @"(?is)(api[_-]?key|token|secret|password)\s*[=:]\s*['""]?([A-Za-z0-9_\-\.]{8,})", "$1=[REDACTED]");
         sanitized = Regex.Replace(sanitized, @"(?is)-----BEGIN\s+(RSA\s+)?PRIVATE\s+KEY-----.*?-----END\s+(RSA\s+)?PRIVATE\s+KEY-----", "[REDACTED_PRIVATE_KEY]");
-        sanitized = Regex.Replace(sanitized, @"(?is)Server=.*;.*Password=.*;", "[REDACTED_CONNECTION_STRING]");
+        sanitized = Regex.Replace(sanitized, @"(?is)Server=[^;]*;[^\r\n]*?Password=[^;]*;", "[REDACTED_CONNECTION_STRING]");
         sanitized = _piiRedactor.Redact(sanitized, redactPii);
 
         return new ModelInputSanitizationResult(
