@@ -68,7 +68,7 @@ public sealed class FileArtifactStore : IArtifactStore
     private static string Sanitize(string value)
     {
         var cleaned = new string(value.Where(ch => char.IsLetterOrDigit(ch) || ch is '-' or '.' or '_').ToArray());
-        return string.IsNullOrWhiteSpace(cleaned) ? "artifact" : cleaned;
+        return string.IsNullOrWhiteSpace(cleaned) || cleaned.Trim('.').Length == 0 ? "artifact" : cleaned;
     }
 }
 
