@@ -406,7 +406,7 @@ public sealed class LlmProviderFactory : ILLMProviderFactory
 
         // Fallback candidates come after the policy check, and each is filtered by the same
         // policy.
-        var fallbackProviders = ResolveFallbackProviders(providerId, effectivePolicy);
+        var fallbackProviders = ResolveFallbackProviders(useLocal ? "local" : providerId, effectivePolicy);
         if (fallbackProviders.Count == 0)
         {
             return baseProvider;
