@@ -112,7 +112,7 @@ public sealed class UserInstructionsComposer
         var rootFull = Path.GetFullPath(root);
         var full = Path.GetFullPath(Path.Combine(rootFull, relativePath));
         // The trailing separator stops a sibling such as "/repo2" from matching root "/repo".
-        if (!full.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        if (!full.StartsWith(Path.EndsInDirectorySeparator(rootFull) ? rootFull : rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             || !File.Exists(full)) return;
         var parsed = ParseRule(File.ReadAllText(full));
         // Only rule files are filtered by front matter; the workspace instructions file (rulePath
