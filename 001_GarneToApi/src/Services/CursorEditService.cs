@@ -211,8 +211,8 @@ public sealed class CursorEditService : ICursorEditService
     }
 
     /// <summary>
-    /// Cuts to the first maxChars characters, so a marker past 9,000 characters is dropped from the
-    /// prompt.
+    /// Cuts to a window of maxChars characters around the cursor or selection start marker, or to
+    /// the first maxChars characters when no marker is present.
     /// </summary>
     private static string Trim(string text, int maxChars)
     {
@@ -221,6 +221,13 @@ public sealed class CursorEditService : ICursorEditService
             return text;
         }
 
-        return text[..maxChars];
+        var markerIndex = text.IndexOf(CursorMarker, StringComparison.Ordinal);
+        if (markerIndex < 0)
+        {
+            markerIndex = text.IndexOf(SelectionStartMarker, StringComparison.Ordinal);
+        }
+
+        var start = markerIndex < 0 ? 0 : Math.Clamp(markerIndex - maxChars / 2, 0, text.Length - maxChars);
+        return text.Substring(start, maxChars);
     }
 }
