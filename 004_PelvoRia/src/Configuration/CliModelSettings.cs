@@ -29,9 +29,10 @@ public static class CliModelSettings
         foreach (var assignment in Assignments(reasoning))
         {
             EnsureRole(assignment.Key);
-            // Values were lowercased in Assignments, so "High" is accepted as "high".
-            if (assignment.Value is not ("none" or "low" or "medium" or "high")) throw new ArgumentException("--reasoning effort must be none, low, medium, or high.");
-            roles[assignment.Key] = (roles.GetValueOrDefault(assignment.Key) ?? new()) with { ReasoningEffort = assignment.Value };
+            // The effort is lowercased here, so "High" is accepted as "high".
+            var effort = assignment.Value.ToLowerInvariant();
+            if (effort is not ("none" or "low" or "medium" or "high")) throw new ArgumentException("--reasoning effort must be none, low, medium, or high.");
+            roles[assignment.Key] = (roles.GetValueOrDefault(assignment.Key) ?? new()) with { ReasoningEffort = effort };
         }
         // Passing role models turns UseRoleModels on. A reasoning-only override keeps the saved
         // flag.
@@ -91,7 +92,7 @@ public static class CliModelSettings
             // Rejects an item with no key or no value, for example "=x" or "planner=". Any later
             // '=' stays in the value.
             if (separator <= 0 || separator == item.Length - 1) throw new ArgumentException("Expected role=value, received '" + item + "'.");
-            yield return new(item[..separator].Trim().ToLowerInvariant(), item[(separator + 1)..].Trim().ToLowerInvariant());
+            yield return new(item[..separator].Trim().ToLowerInvariant(), item[(separator + 1)..].Trim());
         }
     }
 
