@@ -94,6 +94,18 @@ public class DiffServiceTests : IDisposable
         Assert.Equal(2, result.ChangedNewLineCount);
     }
 
+    [Fact]
+    public void An_edit_matching_from_the_leading_blank_line_of_a_file_applies()
+    {
+        var engine = new AnchorModificationEngine(new MethodCatalogService());
+
+        var result = engine.Apply("src/Calc.cs", ["", "namespace Demo;"], 1, new AnchorScope(1, 2),
+            [Edit("\nnamespace Demo;", "\nnamespace Demo.Math;")], [], []);
+
+        Assert.True(result.Succeeded);
+        Assert.Equal(new[] { "", "namespace Demo.Math;" }, result.UpdatedLines);
+    }
+
     [Theory]
     [InlineData("        return a + b;", true)]
     [InlineData("        return a * b;", false)]
