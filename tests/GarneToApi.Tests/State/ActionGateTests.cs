@@ -88,6 +88,23 @@ public class ActionGateTests : IDisposable
     }
 
     [Fact]
+    public void A_test_file_grant_covers_only_that_file_in_the_workspace()
+    {
+        var store = new TaskTestFileGrantStore();
+        ActionRequest Write(string path) => new()
+        {
+            ActionId = "t1", TaskId = "task-1", Tool = "write_file", OwnTestFile = true,
+            Parts = [new ActionPart(ActionCategory.WriteFile, ActionScope.Workspace)], Targets = [path], Risk = ActionRisk.Low
+        };
+
+        store.GrantIfApproved(Write("tests/a.cs"), new ActionDecision(true, ActionDecisionSource.User, null));
+
+        Assert.True(store.Allows(Write("./tests/a.cs")));
+        Assert.False(store.Allows(Write("../tests/a.cs")));
+        Assert.False(store.Allows(Write("/tests/a.cs")));
+    }
+
+    [Fact]
     public async Task With_no_one_to_ask_the_action_is_refused_at_once()
     {
         _leases.Expect("task-1", interactiveSurfaceExpected: false);
