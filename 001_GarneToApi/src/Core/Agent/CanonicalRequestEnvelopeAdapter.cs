@@ -128,7 +128,7 @@ public static class CanonicalRequestEnvelopeAdapter
         if (envelope.Scope.ResolvedFiles.Count == 0 && parsedIntent.RelevantSections.Count > 0)
         {
             var discovered = parsedIntent.RelevantSections
-                .Where(section => !ScaffoldRunHistory.IsSummarySection(section.Path))
+                .Where(section => !ScaffoldRunHistory.IsSummarySection(section.Path) && !ScopedSectionPathRules.IsSyntheticPath(section.Path))
                 .Select(section => NormalizePath(section.Path))
                 .OfType<string>()
                 .Distinct(StringComparer.OrdinalIgnoreCase)
