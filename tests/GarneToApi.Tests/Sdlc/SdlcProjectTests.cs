@@ -103,6 +103,16 @@ public class SdlcProjectTests : IDisposable
         Assert.Equal("main", (await git.BranchesAsync(_root, default)).Current);
     }
 
+    [Fact]
+    public async Task A_provider_command_that_writes_past_the_output_cap_is_stopped_instead_of_hanging()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        // timeout ends the child by itself after 60 s, so a runner that hangs is freed later.
+        var run = new SdlcProcessRunner().RunAsync(_root, "timeout", ["60", "sh", "-c", "head -c 3000000 /dev/zero | tr '\\0' a; sleep 60"], default);
+
+        await Assert.ThrowsAsync<SdlcProjectException>(() => run.WaitAsync(TimeSpan.FromSeconds(20)));
+    }
+
     private sealed class ScriptedRunner(string environmentJson) : ISdlcProcessRunner
     {
         public List<string> Calls { get; } = [];
