@@ -147,4 +147,13 @@ public class InvestigationLoopTests : IDisposable
         Assert.Equal(approve ? 1 : 0, result.TerminalExecutionCount);
         Assert.Equal("done", result.FinalContent);
     }
+
+    [Fact]
+    public async Task A_final_answer_whose_divergence_line_has_a_fraction_still_ends_the_run()
+    {
+        var (result, _) = await Investigate("""{"action":"final","kind":"direct_answer","content":"done","divergence":{"path":"a.cs","line":7.5,"expected":"1","actual":"2"}}""");
+
+        Assert.Equal("done", result.FinalContent);
+        Assert.Equal("a.cs", result.FixShape?.Where);
+    }
 }
