@@ -1,4 +1,6 @@
 using GarneTo.Api.Core.Agent;
+using GarneTo.Api.Core.Agent.Models;
+using GarneTo.Api.Core.Agent.Patching;
 using Microsoft.Extensions.Options;
 using Xunit;
 
@@ -68,5 +70,16 @@ public class EditScopeValidatorTests
 
         Assert.Contains("Full-file rewrite is not allowed.", refused.Issues);
         Assert.True(allowed.IsValid);
+    }
+
+    [Fact]
+    public void Live_patch_on_a_file_whose_name_only_ends_with_the_approved_name_is_outside_scope()
+    {
+        var result = new LiveModifyPatchValidationGate().Validate(
+            new AgentIntent { Objective = "fix the greeting", DiscoveredFiles = ["Foo.cs"] },
+            new ModifyResult([new ModifyEdit { TargetPath = "MyFoo.cs", Search = "Hello", Replace = "Hi" }]));
+
+        Assert.False(result.IsValid);
+        Assert.Equal(ScopeRefusal.OutsideApprovedScope, result.Refusal);
     }
 }
