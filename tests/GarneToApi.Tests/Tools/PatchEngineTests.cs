@@ -1,3 +1,4 @@
+using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Patching;
 using GarneTo.Api.Core.Agent.Patching.Engine;
 using GarneTo.Api.Core.Agent.Recovery;
@@ -47,6 +48,17 @@ public class PatchEngineTests
         Assert.False(result.Applied);
         Assert.Equal(AgentFailureType.StaleFileHash, result.FailureType);
         Assert.EndsWith("// edited by hand\n", workspace.Read("src/Prices.cs"));
+    }
+
+    [Fact]
+    public void Reconstructed_patch_keeps_the_hunk_lines_after_a_removed_sql_comment()
+    {
+        using var workspace = new TempWorkspace(("db/init.sql", "-- old note\nSELECT 1;\nSELECT 2;\n"));
+        var diff = "--- a/db/init.sql\n+++ b/db/init.sql\n@@ -1,3 +1,3 @@\n--- old note\n+-- new note\n SELECT 1;\n-SELECT 2;\n+SELECT 3;\n";
+
+        var patch = Assert.Single(PendingApprovalPatchReconstructor.TryCreateFromUnifiedDiff("t1", "a1", workspace.Root, diff, "db/init.sql"));
+
+        Assert.Equal("-- new note\nSELECT 1;\nSELECT 3;\n", patch.ProposedContent);
     }
 
     private static ApprovedPatch Approved(string root, string originalHash, string content, string? proposedHash) => new()
