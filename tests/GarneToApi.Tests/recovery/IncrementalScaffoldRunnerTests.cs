@@ -109,4 +109,35 @@ public sealed class IncrementalScaffoldRunnerTests : IDisposable
         Assert.Equal(["backend/Api/Program.cs", "backend/Api/Api.csproj"], IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Backend, ScaffoldStageKind.Domain));
         Assert.Equal(created, IncrementalScaffoldRunner.ScopeToHalf(created, ScaffoldStageComponent.Frontend, ScaffoldStageKind.Join));
     }
+
+    [Fact]
+    public async Task A_failed_join_puts_back_a_backend_file_it_rewrote()
+    {
+        var files = new FileSystemScaffoldFileGateway();
+        var builds = new JoinBreaks(_root);
+        var repair = new ScaffoldBuildRepairLoop(new ScaffoldBuildVerifier(builds, reuseBuilds: false), new NoFix(), files);
+        var generator = new Generator(stage => stage.Name switch
+        {
+            "Shell" => App,
+            "API" => [new("backend/Api/Api.csproj", "<Project Sdk=\"Microsoft.NET.Sdk.Web\" />"), new("backend/Api/Program.cs", "// api\n")],
+            _ => [new("src/api.js", "export const api = 1\n"), new("backend/Api/Program.cs", "// wired\n")],
+        });
+        var runner = new IncrementalScaffoldRunner(new Planner(
+            new ScaffoldStage("Shell", "", BuildCheckpoint: true, Component: ScaffoldStageComponent.Frontend),
+            new ScaffoldStage("API", "", BuildCheckpoint: true, Component: ScaffoldStageComponent.Backend),
+            new ScaffoldStage("Connect", "", BuildCheckpoint: true, Kind: ScaffoldStageKind.Join, Component: ScaffoldStageComponent.Frontend)), generator, files, repair);
+
+        await runner.RunAsync(_root, "a notes app with an API", _ => Task.CompletedTask, appDepth: "full");
+
+        Assert.False(File.Exists(Path.Combine(_root, "src", "api.js")));
+        Assert.Equal("// api\n", File.ReadAllText(Path.Combine(_root, "backend", "Api", "Program.cs")));
+    }
+
+    private sealed class JoinBreaks(string root) : IBuildCommandRunner
+    {
+        public Task<BuildCommandOutcome> RunAsync(BuildCheck check, string workspaceRoot, CancellationToken cancellationToken = default)
+            => Task.FromResult(File.Exists(Path.Combine(root, "src", "api.js"))
+                ? BuildCommandOutcome.Ran(1, "src/api.js(1,1): error: Unexpected token", string.Empty)
+                : BuildCommandOutcome.Ran(0, "ok", string.Empty));
+    }
 }
