@@ -140,4 +140,16 @@ public sealed class IncrementalScaffoldRunnerTests : IDisposable
                 ? BuildCommandOutcome.Ran(1, "src/api.js(1,1): error: Unexpected token", string.Empty)
                 : BuildCommandOutcome.Ran(0, "ok", string.Empty));
     }
+
+    [Fact]
+    public void A_write_into_a_sibling_named_like_the_root_in_other_case_is_refused()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var root = Directory.CreateDirectory(Path.Combine(_root, "app")).FullName;
+        Directory.CreateDirectory(Path.Combine(_root, "APP"));
+
+        new FileSystemScaffoldFileGateway().Apply(root, [new ScaffoldFileEdit("../APP/x.txt", "outside")]);
+
+        Assert.False(File.Exists(Path.Combine(_root, "APP", "x.txt")));
+    }
 }
