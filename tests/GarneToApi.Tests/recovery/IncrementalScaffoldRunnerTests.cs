@@ -152,4 +152,15 @@ public sealed class IncrementalScaffoldRunnerTests : IDisposable
 
         Assert.False(File.Exists(Path.Combine(_root, "APP", "x.txt")));
     }
+
+    [Fact]
+    public void A_malformed_stage_reply_still_keeps_its_complete_files()
+    {
+        const string raw = "{\"files\":[{\"path\":\"src/a.js\",\"content\":\"export const a = 1\"},{\"path\": oops}]}";
+
+        var payload = LlmScaffoldStageGenerator.ParseStageReply(raw);
+        var edits = LlmScaffoldStageGenerator.ParseEdits(new(payload, raw, 0, 0, 0, "stream"), null);
+
+        Assert.Equal("src/a.js", Assert.Single(edits).TargetPath);
+    }
 }
