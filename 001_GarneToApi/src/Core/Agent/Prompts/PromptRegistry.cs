@@ -81,7 +81,10 @@ public sealed class PromptRegistry
             }
 
             // Yields null when the id has entries but the version is absent.
-            return versions.Values.LastOrDefault();
+            return versions.Values
+                .OrderBy(template => template.Version.Major)
+                .ThenBy(template => template.Version.Minor)
+                .LastOrDefault();
         }
     }
 
