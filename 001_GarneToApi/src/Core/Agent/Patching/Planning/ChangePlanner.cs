@@ -703,7 +703,7 @@ public sealed class ChangePlanner : IChangePlanner
         try
         {
             var fullTargetPath = Path.GetFullPath(Path.Combine(intent.WorkspaceRoot, intent.TargetPath.Replace('/', Path.DirectorySeparatorChar)));
-            var fullWorkspaceRoot = Path.GetFullPath(intent.WorkspaceRoot);
+            var fullWorkspaceRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(intent.WorkspaceRoot)) + Path.DirectorySeparatorChar;
             // The resolved path must start with the workspace root, so relative segments such as
             // ".." cannot reach outside it. A missing file returns null, not an exception.
             if (!fullTargetPath.StartsWith(fullWorkspaceRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(fullTargetPath))
@@ -1000,7 +1000,7 @@ public sealed class ChangePlanner : IChangePlanner
         try
         {
             var fullPath = Path.GetFullPath(Path.Combine(workspaceRoot, relativePath.Replace('/', Path.DirectorySeparatorChar)));
-            var fullRoot = Path.GetFullPath(workspaceRoot);
+            var fullRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(workspaceRoot)) + Path.DirectorySeparatorChar;
             return !fullPath.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(fullPath)
                 ? null
                 : File.ReadAllText(fullPath);
@@ -1021,7 +1021,7 @@ public sealed class ChangePlanner : IChangePlanner
         try
         {
             var fullTargetPath = Path.GetFullPath(Path.Combine(intent.WorkspaceRoot, intent.TargetPath.Replace('/', Path.DirectorySeparatorChar)));
-            var fullWorkspaceRoot = Path.GetFullPath(intent.WorkspaceRoot);
+            var fullWorkspaceRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(intent.WorkspaceRoot)) + Path.DirectorySeparatorChar;
             if (!fullTargetPath.StartsWith(fullWorkspaceRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(fullTargetPath))
             {
                 return null;
