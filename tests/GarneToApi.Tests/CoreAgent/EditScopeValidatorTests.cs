@@ -41,6 +41,17 @@ public class EditScopeValidatorTests
     }
 
     [Fact]
+    public void A_second_edit_after_a_replacement_is_placed_on_its_own_line()
+    {
+        var updated = Replace((5, "changed")).ToList();
+        updated.Insert(9, "added");
+
+        var result = Validate(updated.ToArray(), scopes: new EditScopeRange(5, 5));
+
+        Assert.Contains("Edit modifies lines outside anchor scope.", result.Issues);
+    }
+
+    [Fact]
     public void Trailing_whitespace_is_not_an_edit()
     {
         var result = Validate(Replace((4, "line 4  \t")), scopes: new EditScopeRange(9, 9));
