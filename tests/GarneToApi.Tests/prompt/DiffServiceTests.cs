@@ -83,6 +83,17 @@ public class DiffServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task A_bare_file_name_shared_by_two_indexed_files_is_not_resolved_to_either()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "lib"));
+        File.WriteAllText(Path.Combine(_root, "lib", "Calc.cs"), Calc);
+        var diff = await CreateAsync();
+        var edit = new ModifyEdit { TargetPath = "Calc.cs", Search = "        return a + b;", Replace = "        return a - b;" };
+
+        Assert.Throws<InvalidOperationException>(() => diff.Generate(new AgentIntent { Objective = "make Add subtract" }, [edit]));
+    }
+
+    [Fact]
     public async Task A_new_file_is_a_diff_from_empty()
     {
         var diff = await CreateAsync();
