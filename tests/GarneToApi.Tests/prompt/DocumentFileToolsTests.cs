@@ -32,4 +32,21 @@ public class DocumentFileToolsTests
             Directory.Delete(root, true);
         }
     }
+
+    [Fact]
+    public void A_sibling_folder_whose_name_differs_only_in_case_is_outside_the_workspace()
+    {
+        var root = Directory.CreateTempSubdirectory("garneto-docs-").FullName;
+        var sibling = Path.Combine(Path.GetDirectoryName(root)!, Path.GetFileName(root).ToUpperInvariant());
+        try
+        {
+            Assert.False(DocumentFileTools.Write(root, $"../{Path.GetFileName(sibling)}/notes.md", "# No").Succeeded);
+            Assert.False(File.Exists(Path.Combine(sibling, "notes.md")));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+            if (Directory.Exists(sibling)) Directory.Delete(sibling, true);
+        }
+    }
 }
