@@ -45,9 +45,8 @@ public sealed class WorkspacePathResolver : IWorkspacePathResolver
         // The trailing separator stops a sibling such as "/repo-old" from matching root "/repo".
         var normalizedRoot = EnsureTrailingSeparator(Path.GetFullPath(root));
         var normalizedCandidate = Path.GetFullPath(absolutePath);
-        // Ordinal ignore-case comparison, so on a case-sensitive file system paths differing only
-        // in case are treated as the same.
-        return normalizedCandidate.StartsWith(normalizedRoot, StringComparison.OrdinalIgnoreCase);
+        // Case is ignored only on platforms whose file systems are usually case-insensitive.
+        return normalizedCandidate.StartsWith(normalizedRoot, OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
     }
 
     private string? ResolveWorkspaceRoot(string? workspaceRoot)
