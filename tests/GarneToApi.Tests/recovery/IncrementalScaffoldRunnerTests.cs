@@ -163,4 +163,16 @@ public sealed class IncrementalScaffoldRunnerTests : IDisposable
 
         Assert.Equal("src/a.js", Assert.Single(edits).TargetPath);
     }
+
+    [Fact]
+    public void A_solution_in_a_subfolder_keeps_its_entry_for_an_existing_sibling_project()
+    {
+        ScaffoldFileSnapshot[] files =
+        [
+            new("src/App.sln", "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Api\", \"..\\api\\Api.csproj\", \"{11111111-1111-1111-1111-111111111111}\"\nEndProject\n"),
+            new("api/Api.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\" />"),
+        ];
+
+        Assert.Empty(ScaffoldSolutionGuard.RemoveMissingProjectReferences(files));
+    }
 }
