@@ -1,5 +1,6 @@
 using System.Text.Json;
 using GarneTo.Api.Core.Agent.Tools;
+using GarneTo.Api.Core.Agent.Tools.FileSystem;
 using GarneTo.Api.Core.Agent.Tools.Shell;
 using Xunit;
 
@@ -46,5 +47,31 @@ public class ShellCommandPolicyTests
         Assert.False(unknown.Succeeded);
         Assert.False(failing.Succeeded);
         Assert.Equal(3, failing.ExitCode);
+    }
+
+    [Fact]
+    public async Task A_file_tool_refuses_a_rooted_path_into_a_folder_differing_from_the_workspace_only_in_case()
+    {
+        if (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()) return;
+        using var workspace = new TempWorkspace();
+        var sibling = Path.Combine(Path.GetDirectoryName(workspace.Root)!, Path.GetFileName(workspace.Root).ToUpperInvariant());
+        Directory.CreateDirectory(sibling);
+        try
+        {
+            File.WriteAllText(Path.Combine(sibling, "secret.txt"), "outside");
+            var read = await new ReadFileTool().ExecuteAsync(new AgentToolRequest
+            {
+                TaskId = "t1",
+                ToolName = "ReadFile",
+                WorkingDirectory = workspace.Root,
+                Input = JsonSerializer.SerializeToElement(new { path = Path.Combine(sibling, "secret.txt") })
+            });
+
+            Assert.False(read.Succeeded);
+        }
+        finally
+        {
+            Directory.Delete(sibling, recursive: true);
+        }
     }
 }
