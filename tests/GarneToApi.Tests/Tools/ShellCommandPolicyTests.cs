@@ -74,4 +74,23 @@ public class ShellCommandPolicyTests
             Directory.Delete(sibling, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task A_command_that_outlives_its_timeout_is_stopped_rather_than_left_running()
+    {
+        using var workspace = new TempWorkspace();
+        var tools = new ToolExecutionService(new IAgentTool[] { new RunShellCommandTool() });
+
+        var result = await tools.ExecuteAsync(new AgentToolRequest
+        {
+            TaskId = "t1",
+            ToolName = "RunShellCommand",
+            WorkingDirectory = workspace.Root,
+            Input = JsonSerializer.SerializeToElement(new { command = "sleep 2 && echo late > late.txt", timeoutSeconds = 1 })
+        });
+        await Task.Delay(TimeSpan.FromSeconds(3));
+
+        Assert.False(result.Succeeded);
+        Assert.False(File.Exists(workspace.FullPath("late.txt")));
+    }
 }
