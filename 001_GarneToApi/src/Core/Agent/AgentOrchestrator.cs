@@ -20,7 +20,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 {
     private const int MaxExecutionAttempts = 3;
 
-    // Phase 25 / Stage 2b: below this score the regex classification is noisy
+    // Below this score the regex classification is noisy
     // enough that the model fallback is allowed to reroute Answer -> Inspect.
     // At/above it the regex verdict is trusted as-is.
     private const double IntentFallbackConfidenceThreshold = 0.80d;
@@ -28,7 +28,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly IIntentParser _intentParser;
 
     /// <summary>
-    /// Phase 5 dual-write: the canonical classifier running in parallel with the
+    /// Dual-write: the canonical classifier running in parallel with the
     /// legacy <see cref="IIntentParser"/>. Its classification resolves the run's task
     /// type (ResolveTaskTypeFromCanonicalIntent). Resolved to a no-op when the
     /// orchestrator is constructed without one, so no existing call site changes.
@@ -36,7 +36,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly ICanonicalIntentClassifier _canonicalIntentClassifier;
 
     /// <summary>
-    /// Phase 25 / Stage 2b — the model-assisted intent fallback. The legacy
+    /// The model-assisted intent fallback. The legacy
     /// marker-set classifier invents intent from string overlap ("missing" + "api"
     /// -> create-features, full stop). When the request already reaches a build
     /// operation, or falls to local-only routing while still carrying live
@@ -50,25 +50,25 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     /// </summary>
     private readonly IIntentFallbackClassifier _intentFallbackClassifier;
 
-    /// <summary>PHASE 4 SHADOW: the canonical scope resolver running in parallel with the
+    /// <summary>SHADOW: the canonical scope resolver running in parallel with the
     /// legacy scope pipeline. Log-only — never consulted to make a routing decision.
     /// Resolves to a no-op when unwired (NullCanonicalScopeResolver).</summary>
     private readonly ICanonicalScopeResolver _canonicalScopeResolver;
 
     /// <summary>
-    /// Phase 5 SHADOW: the canonical prompt-input builder producing the InvestigationState-derived
+    /// SHADOW: the canonical prompt-input builder producing the InvestigationState-derived
     /// PromptBuilderInput alongside the legacy prompt input. Log-only — the reasoning chain still
     /// drives. Resolves to a no-op when unwired (NullCanonicalPromptInputBuilder).
     /// </summary>
     private readonly ICanonicalPromptInputBuilder _canonicalPromptInputBuilder;
 
     /// <summary>
-    /// PHASE 6: the step-by-step LLM investigation loop. Sees the target file's FULL content and asks the model to form
+    /// The step-by-step LLM investigation loop. Sees the target file's FULL content and asks the model to form
     /// and test hypotheses for an Explain/Inspect request — so the answer is grounded in the actual
     /// code rather than search-result snippets. Run for non-build, code-related read operations. Resolves
     /// to a no-op when unwired (NullLlmInvestigationLoop), so no existing call site changes.
     ///
-    /// Phase 10 (2026 scope deepening) — WIRED INTO THE HOT PATH. The loop now runs in the shared
+    /// WIRED INTO THE HOT PATH. The loop now runs in the shared
     /// <c>ResolvePromptForPlannedStepAsync</c> seam ahead of the single-shot resolver, so a code-related
     /// Inspect/Explain/Debug question gets multi-turn evidence assembly (the model follows a call against a
     /// bounded line window and iterates) WITHOUT restructuring the execute/stream core. Small, adversarial
@@ -79,7 +79,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly ILlmInvestigationLoop _llmInvestigationLoop;
 
     /// <summary>
-    /// Phase 1: the investigation-depth resolver. It classifies the task's investigation depth
+    /// The investigation-depth resolver. It classifies the task's investigation depth
     /// alongside the legacy scope, from the classifier's investigationIntent label first; its
     /// contract steers the investigation loop. Resolved to a no-op when unwired (NullInvestigationDepthResolver),
     /// so no existing call site changes.
@@ -87,7 +87,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly IInvestigationDepthResolver _investigationDepthResolver;
 
     /// <summary>
-    /// PHASE 7: the central codebase-retrieval abstraction. The investigation step retrieves its evidence
+    /// The central codebase-retrieval abstraction. The investigation step retrieves its evidence
     /// slice through this seam, which BUILDS on the existing graph-grounded retrieval pipeline
     /// (RepoGraph → GraphGroundedScopeService → CodebaseKnowledgeService). Resolves to a no-op when
     /// unwired (NullCodebaseRetrievalService), so no existing call site changes.
@@ -112,22 +112,22 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly IAgentOptimizationPolicyService _optimizationPolicyService;
     private readonly IAgentSafetyPolicyEngine _safetyPolicyEngine;
     private readonly IExecutionModePolicyEngine _executionModePolicyEngine;
-    // PHASE 9 OBSERVABILITY: per-run structured telemetry. Additive — emits are
+    // OBSERVABILITY: per-run structured telemetry. Additive — emits are
     // best-effort log writes and never alter execution. Resolved to a no-op when
     // the orchestrator is wired without telemetry, so no existing call site changes.
     private readonly IAgentTelemetry _telemetry;
-    // GOVERNANCE: fail-closed run-start/end policy evaluation. Phase 5 ONLY moves
+    // GOVERNANCE: fail-closed run-start/end policy evaluation. This ONLY moves
     // the gate from the tail of execution into the constructor — the policy logic
     // and decision order are unchanged. Resolves to a pass-through no-op when
     // unwired, so no existing construction site changes behavior.
     private readonly IAgentPolicyControlService _policyControlService;
-    // Phase 6 central enforcement boundary (Phase 5 wiring model: the boundary is
+    // Central enforcement boundary (the boundary is
     // constructed BUT never SAFETY-probed — only the per-file mutation gates below
     // may probe it; a file-less action must stay fail-OPEN). Resolved to a no-op
     // when unwired.
     private readonly ICodingAgentPolicyGate _policyGate;
-    // GOVERNANCE AUDIT: dual-emit of the governance audit trail. Phase 6 constructs
-    // this into the orchestrator (additive only) and wires the LIVE emit points:
+    // GOVERNANCE AUDIT: dual-emit of the governance audit trail. The orchestrator
+    // constructs this (additive only) and wires the LIVE emit points:
     // DESTRUCTIVE / CLASSIFICATION / APPLY_STATE at safety classification,
     // POLICY_EVALUATION at run start, and APPLY_STATE when the run-level apply toggle
     // is enforced. Resolved to a no-op when unwired; it never gates the run.
@@ -157,10 +157,10 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly GarneTo.Api.Core.Agent.Patching.Engine.Batching.IPatchBatchExecutor _patchBatchExecutor;
     private readonly GarneTo.Api.Core.Agent.Patching.Engine.Batching.PatchBatchExecutionOptions _patchBatchExecutionOptions;
     private readonly IWorkspaceExecutionContextAccessor _workspaceExecutionContextAccessor;
-    // Phase 18 deepening: semantic retrieval used to identify upstream callers of a changed
+    // Semantic retrieval used to identify upstream callers of a changed
     // contract. May be null, in which case the impact report is a no-op.
     private readonly GarneTo.Api.Core.Repository.IRepositoryIndexService _repositoryIndexService;
-    // Phase 16 SHADOW INSTRUMENTATION: per-run LLM traffic record. Purely observational —
+    // SHADOW INSTRUMENTATION: per-run LLM traffic record. Purely observational —
     // opens with the run id as correlation id and flushes verification-before-completion
     // evidence at the end.
     private readonly GarneTo.Api.Infrastructure.LLM.ILLMTraceWriter _traceWriter;
@@ -171,15 +171,15 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly GarneTo.Api.Core.Agent.Session.ISessionContextEngine _sessionContextEngine;
     private readonly ILogger<AgentOrchestrator> _logger;
     private readonly bool _enablePatchEnginePreLlmBypass;
-    // Item 3: the per-run BYOK credential store, bound to this run's id at run begin so every LlmClient call the
+    // The per-run BYOK credential store, bound to this run's id at run begin so every LlmClient call the
     // run makes can resolve its stated lane's credential without the key reaching any LLM body.
     private readonly GarneTo.Api.Infrastructure.LLM.IByokCredentialAccessor _byok;
-    // Phase 3: direct-answer routing config (DirectAnswer:* in "IntentRouting"). It holds the terms that gate
+    // Direct-answer routing config (DirectAnswer:* in "IntentRouting"). It holds the terms that gate
     // the deterministic Inspect->Answer rescue, so the fallback non-escalation list and the classifier's rescue
     // screen cannot diverge per call site. Defaulted when unwired so no existing construction site changes.
     private readonly DirectAnswerRoutingOptions _directAnswerRouting;
 
-    // Honest build status, Part A (continuing-work roundup item 1). The verifier that runs the workspace's
+    // Honest build status. The verifier that runs the workspace's
     // configured build command and returns its captured output; optional and defaulted INERT (null), so
     // every existing construction site and every test that does not wire it keeps today's behavior exactly.
     private readonly GarneTo.Api.Core.Agent.Recovery.ScaffoldBuildVerifier _buildPreflightVerifier;
@@ -187,56 +187,56 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     private readonly BuildPreflightOptions _buildPreflightOptions;
     private readonly GarneTo.Api.Core.Agent.Interjection.IRunInterjectionCoordinator _interjectionCoordinator;
     private readonly GarneTo.Api.Core.Agent.Interjection.IRunResumeStateStore _runResumeStateStore;
-    // Roundup item 6: the queue seeded at the start of a sectioned run, so the run id can be
+    // The queue seeded at the start of a sectioned run, so the run id can be
     // associated with it once the run has one. Optional — a null ledger leaves behavior unchanged.
     private readonly GarneTo.Api.Core.Agent.Requests.ICapturedRequestLedger? _capturedRequests;
     private GarneTo.Api.Contracts.AgentRequest? _reconcileRequestContext;
 
-    // Phase 28 Stage 3b outcome mapping: the investigation findings of the current
+    // Outcome mapping: the investigation findings of the current
     // run and its Explain/Debug comparison. Tracked per-run because the final
     // AgentResponse return points live in many methods; the two lifecycle methods
     // stamp these onto every final response.
     private LlmInvestigationResult _investigationFindings;
-    // Phase 24 Stage 3: the deterministic answer-only proposed change published as a
+    // The deterministic answer-only proposed change published as a
     // stream event at run END (the proposed-changes.json artifact is only
-    // finalized then). Phase 29: the published value now carries the exact
+    // finalized then). The published value now carries the exact
     // ORIGINAL regions too, so the payload can carry a unified diff. (null, null)
     // = nothing to publish (non-answer route or no overlapping issues).
     private (string RelativePath, IReadOnlyList<Narration.ProposedChangeRegion> Regions)? _answerOnlyChange;
 
-    // Roundup roots-up campaign: hypotheses the loop tested CONCLUSIVELY but which
-    // Phase 28 Stage 3b disproved — the roundup's Investigation summary lists them under
+    // Hypotheses the loop tested CONCLUSIVELY but which
+    // the outcome mapping disproved — the Investigation summary lists them under
     // "Noticed", since the Findings slot carries the surviving root cause.
     private LlmInvestigationResult _investigationNoticed;
 
-    // 2026-05-24-change-intelligence: the deterministic ChangeDiagnoser finding for THIS run, when its route carries an
-    // observable against code (the bug shape: observed behavior + named location). Phase 2 — the
-    // coverage rung + safety floor — puts a validated diagnosis on every change apply, through
+    // The deterministic ChangeDiagnoser finding for THIS run, when its route carries an
+    // observable against code (the bug shape: observed behavior + named location). The
+    // coverage rung + safety floor puts a validated diagnosis on every change apply, through
     // BuildChangeArbitration.EffectiveScope below; a failed or unrun diagnosis is no narrowing.
     private string _changeDiagnosis;
 
-    // 2026-05-24-hypothesis-reproduction: the run's discriminating-test verdict, captured in
+    // The run's discriminating-test verdict, captured in
     // the investigation gating verdict and attached to the SendAsync response. Null when the
     // run took a route that proves nothing through a test (answer, scaffold). Note the
     // lightweight verdict-bearing path returns before the investigation block, so there it
     // stays null.
     private GarneTo.Api.Core.Agent.TestGeneration.RedGateResult _reproducingTest;
 
-    // The hypothesis reproduction gate (Task 3): writes the regression test the
+    // The hypothesis reproduction gate: writes the regression test the
     // survivor's mechanism demands and proves it red against the current code.
     // Null-tolerant — a run wired without one keeps today's behavior.
     private readonly GarneTo.Api.Core.Agent.TestGeneration.IHypothesisReproduction _hypothesisReproduction;
 
-    // Roundup item 4 (2026-05-24): the per-task investigation memory. Written ONLY by the
+    // The per-task investigation memory. Written ONLY by the
     // investigation gating path, read ONLY by ChangeDiagnosisResolver. May be null (tests
     // that do not wire it), in which case both sides degrade to "no memory".
     private readonly GarneTo.Api.Core.Agent.Approval.TaskInvestigationMemory _taskInvestigations;
 
-    // 2026-05-24-regression-repro-proof: the regression-shape tightening of the proof bar.
+    // The regression-shape tightening of the proof bar.
     // Null tolerated — a run wired without it keeps the plain-red verdict for every task.
     private readonly GarneTo.Api.Core.Agent.Verification.IRegressionInvestigationProof _regressionProof;
 
-    // Phase 7 scope ceilings. These cover REQUESTED files (request.Scope.Files) and
+    // Scope ceilings. These cover REQUESTED files (request.Scope.Files) and
     // INVESTIGATION-NAMED files (peer modules whose exports the prompt references) — both
     // fold together as the most specific available file set, and the numbers reflect the
     // budget the LLM has for explicit, bounded scope improvements. The lower numbers apply
@@ -244,7 +244,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     // would otherwise crowd out the file content; the dynamic selection caps further down on
     // per-channel budget once the prompt is assembled.
     //
-    // Continuing-work roundup item 5: BOTH ceilings are truncating GUESSES — the scope-collection loops break
+    // BOTH ceilings are truncating GUESSES — the scope-collection loops break
     // at the count WITHOUT marking the promotion truncated, so a task with more genuinely-named files
     // than the ceiling lost the overflow SILENTLY (the landmark lesson was the old 8-write ceiling). No
     // extra honesty channel was wired here on purpose: the path that is BIG ENOUGH to reach either
@@ -264,9 +264,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
 
     /// <summary>
-    /// Outside-voice RESOLVED question 18 (2026-05-24): on the modify path the ORIGINAL file arrives as
+    /// On the modify path the ORIGINAL file arrives as
     /// "current source" — an identity the model must REPRODUCE. When the payload also carries a
-    /// STRUCTURAL ORIGINAL section for the file (Phase 2 narration ORIGINAL/REVISED blocks), the
+    /// STRUCTURAL ORIGINAL section for the file (the narration's ORIGINAL/REVISED blocks), the
     /// current source arrives TRIMMED and ANCHORED, under this anchor, at the declaration's true line.
     /// Declaration anchoring — shipped this pass: the payload's Structural.Declaration.Signature when
     /// present and non-blank (set across the three shipped collectors), falling back to the first
@@ -276,13 +276,13 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     internal const string ResolvedDeclarationAnchor = "resolved-declaration";
 
     /// <summary>
-    /// Phase 5 honesty channel, request side (the summary's "Wired so far"): when a run
+    /// Honesty channel, request side (the summary's "Wired so far"): when a run
     /// carries an inline image as <see cref="AgentScope.AttachedImageData"/> the request side
     /// — <c>AgentOrchestrationPayloadAssembler.ApplyImageAttachment</c> — appends a section to
     /// the prompt BEFORE fingerprinting, so reuse continuations stay free and the cached/new
     /// payload agrees. LIVE RISK retired by the registry-empty-on-fresh-process fix:
     /// the model may try to READ THE FILE. The price was bounded BEFORE dispatch by
-    /// entry 30's image-budget honesty: the reuse gate checks the image-digest stamp's age
+    /// the image-budget honesty check: the reuse gate checks the image-digest stamp's age
     /// against the registry's retention, so NO stamped message ever REACHES the model after
     /// the window (the file is not read and nothing is charged). Stale-stamp limitation
     /// (retires when written hypotheses are captured — anchor selection real evidence captured): the stamp may
@@ -312,8 +312,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     internal static bool FindingsAreCause(GarneTo.Api.Core.Agent.Models.TaskType taskType)
     {
         // A Fix run is ABOUT a cause by construction, and its prompt may still carry "saw"/"observed" words
-        // (bench build-verify v11 showed it: an identifyRootCause-forced Fix was nulled by the old lexical
-        // gate). The gate now brands ModeSource.UserExplicit as well (Phase 2b-II), but this guard remains
+        // (an identifyRootCause-forced Fix was once nulled by the old lexical
+        // gate). The gate now brands ModeSource.UserExplicit as well, but this guard remains
         // the backstop for Fix runs whose route promise could not thread. Protecting
         // a cause only has force through a SELECTED stage that can surface it: a non-forced Explain/Debug
         // route carries NO identifyRootCause promise, so nothing would ever show the cause — handing back
@@ -323,7 +323,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     }
 
     /// <summary>
-    /// Continuing-work roundup item 6 (2026-05-24): whether the investigation gate may show its
+    /// Whether the investigation gate may show its
     /// hypothesize-onward findings in THIS run's summary. A continuation request ("continue the
     /// remaining sections") completes OTHER work, not this observation — replaying sections
     /// 1–19's findings onto it produced a 71-line Investigation block that read as the view
@@ -341,8 +341,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
     }
 
     /// <summary>
-    /// Continuing-work roundup item 7 (2026-05-24): whether the operation routes onto the
-    /// rev-6 PLANNED-DELIVERY path rather than the direct single-file generation path. Both
+    /// Whether the operation routes onto the
+    /// PLANNED-DELIVERY path rather than the direct single-file generation path. Both
     /// routes are PLANNED (ProvidedReasoningChainState.Planned in each), so decisions between
     /// them must key off this operation-axis predicate. build ("Create <artifact>", verbs out +
     /// artifact signal in) has always taken it; ciSetup ("Set up GitHub Actions CI", tooling
@@ -359,8 +359,8 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             || string.Equals(resolvedOperation, "ciSetup", StringComparison.OrdinalIgnoreCase);
     }
 
-    // Project phase 25-C (BRANCH C, F2): the core boolean of TakesPlannedDelivery, used DIRECTLY in tests.
-    // Item 7's widening to ciSetup must NOT weaken the gate FindingsAreCause uses — for a fix persisted as
+    // The core boolean of TakesPlannedDelivery, used DIRECTLY in tests.
+    // Widening TakesPlannedDelivery to ciSetup must NOT weaken the gate FindingsAreCause uses — for a fix persisted as
     // ciSetup "tests and findings before patches" is load-bearing, and only planThenBuild is declared a
     // build. This pure core is the locked predicate; TakesPlannedDelivery just adds the ciSetup arm.
     internal static bool IsLargeImplementationBuild(string resolvedOperation) =>
@@ -591,7 +591,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
         // when the gate then aborts the run.
         if (_capturedRequests is not null && SequenceParser.Parse(workspaceInput ?? string.Empty).Length >= 2)
         {
-            // Item 1's campaign queue, written at the workspace gate itself. The write's
+            // The campaign queue, written at the workspace gate itself. The write's
             // return token is deliberately not tracked in a record-level record at this
             // boundary: this console-coupled path has bounded terminal branches.
             _ = _capturedRequests.Write(request, workspaceInput!, onStream);
@@ -634,18 +634,18 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
 
         try
         {
-            // Item 3: bind this run's BYOK credentials BEFORE the from-zero reset and before the generation below
+            // Bind this run's BYOK credentials BEFORE the from-zero reset and before the generation below
             // executes — the reset clears the per-run BYOK bucket too, so the bind must come AFTER it; BYOK
             // patches are flat per-property and re-application is idempotent, so a second bind with the same
             // credentials simply re-applies the identical patch.
             GarneTo.Api.Core.Agent.RunBoundary.FromZeroWorkingTree.ApplyToCurrentRun(request);
             GarneTo.Api.Core.Agent.RunBoundary.ByokCredentialBinding.BindFromRequest(_byok, idGen.RunId, request);
 
-            // ARBITRATION PHASE 3: ONE run-scoped folder per run, before the first artifact is written
+            // ARBITRATION: ONE run-scoped folder per run, before the first artifact is written
             // (plan/, review/, proposed-changes/ all land here from the first write).
             // Idempotent and inert when no workspace resolves — the catchpoint below covers it.
             workspaceScope = AgentRunScope.Begin(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, idGen.RunId);
-            // Item 2 (2026-05-24): capture the workspace checkpoint BEFORE the first apply —
+            // Capture the workspace checkpoint BEFORE the first apply —
             // run start, so a multi-file change that fails mid-way can roll the WHOLE run back
             // (create -> rollback restores the most recent checkpoint). Mirrors the manual path
             // in TestAgentController.BeginCheckpointAsync. Best-effort: a capture failure logs
@@ -669,12 +669,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             {
                 _logger.LogWarning(ex, "Run-start workspace checkpoint capture failed — run proceeds unguarded by run-level rollback");
             }
-            // ARBITRATION PHASE 5: run-start catchpoint. Best-effort and inert without a workspace:
+            // ARBITRATION: run-start catchpoint. Best-effort and inert without a workspace:
             // it never aborts a run. From here every rule-carrying artifact can resolve against one
             // inspection pack, and the CHECKPOINT section can point back at this commit.
             await ArbitrationRunCatchpoint.TryCaptureAsync(
                 _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, workspaceScope, idGen.RunId, cancellationToken);
-            // EXECUTION VISIBILITY PHASE 1: the central state model. Stores can be added idempotently at every layer;
+            // EXECUTION VISIBILITY: the central state model. Stores can be added idempotently at every layer;
             // the state records the decision the moment the lifecycle receives a concrete request.
             EnsureExecutionState(idGen.RunId, request);
             // GOVERNANCE: the run-start policy decision, evaluated exactly once ahead of
@@ -698,20 +698,20 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 return BuildPolicyVetoAbort(policyVeto.Reason, request.Input);
             }
 
-            // PHASE 6: emit the run-start USER TASK SNAPSHOT — a run-provenance event carrying the task text
+            // Emit the run-start USER TASK SNAPSHOT — a run-provenance event carrying the task text
             // the user actually gave (the TASK SNAPSHOT rendering resolves it from here). Emitted once the
             // run id is assigned, as the first event of the run. It only ADDS to the timeline — it neither
             // changes execution nor alters the policy verdict above, which settles the run BEFORE any work
             // happens, so an abort path intentionally carries no task snapshot.
             _timelineService.RecordTaskSnapshot(request.Input);
 
-            // DISPLAY RELOCATION PHASE 8 (2026-05-24): register the workspace-local run artifact
+            // Register the workspace-local run artifact
             // surface (.garneto/display/index.json) as the initial client target. The case file
             // resolves artifact bodies by absolute path, so workspace confinement stays intact. The
             // terminal state write mutates the document so the workspace poll observes the run end.
             AgentArtifactSurfaceCatalog.BeginRunSurface(
                 _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, idGen.RunId, request.Input);
-            // EXECUTION VISIBILITY PHASE 1: the shared lifecycle (Pending -> Started) and the
+            // EXECUTION VISIBILITY: the shared lifecycle (Pending -> Started) and the
             // run-spanning context stores (Session by workspace, Conversation by run id) the hot paths
             // merge into while the run executes. Additive — nothing here alters execution behavior.
             BeginExecutionState(request, idGen.RunId);
@@ -720,7 +720,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 // EnterRun is paired with ExitRun in the finally below. Every path after this
                 // line, including a throw from RunCoreAsync, leaves the governor balanced.
                 GarneTo.Api.Core.Agent.Runtime.ProviderInvocationGovernor.EnterRun();
-                // GOVERNANCE AUDIT (Phase 6): emit the run's APPLY_STATE decision UP FRONT, before
+                // GOVERNANCE AUDIT: emit the run's APPLY_STATE decision UP FRONT, before
                 // any path can return. Key every apply-defining run field — the POLICY
                 // EVALUATION section is the single authoritative run-policy fact, so a downstream risk
                 // assessment may only reinforce that decision and must not change the causal verdict — so the assessment
@@ -749,9 +749,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 // transition — no send button, message text, or webview memory participates.
                 if (request.ReuseExpiry?.ExpiredReplayDigests.Count > 0)
                 {
-                    // Guide Phase 11: the structured transition's SOURCE is the client clock skew —
-                    // the daemon's terminal confinement then calls the expiry "the window" (DETECTOR_v2
-                    // hardening #4). A direct REST caller with no skew keeps the generic expiry source.
+                    // The structured transition's SOURCE is the client clock skew —
+                    // the daemon's terminal confinement then calls the expiry "the window".
+                    // A direct REST caller with no skew keeps the generic expiry source.
                     var expiredPayload = PhaseRuntimeMetadataWriter.EnrichAgentStreamPayload(new Dictionary<string, object?>
                     {
                         ["state"] = "expired-reuse",
@@ -789,16 +789,16 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 // the already timed response.
                 var enrichedResponse = EnrichResponseTimings(response, idGen, requestScope.ElapsedMs, totalTimer.ElapsedMilliseconds);
                 enrichedResponse = AttachFailureClassificationIfNeeded(enrichedResponse);
-                // GOVERNANCE REFINEMENT (Track C): record how the (now fingerprint-filtered) apply
+                // GOVERNANCE REFINEMENT: record how the (now fingerprint-filtered) apply
                 // disposition lands, exactly once per run. A run that wrote through
                 // aim=write declares itself and skips the snapshot fallback; any other
                 // writing run is inspected afterward (read-only). Outcome phrasing:
                 // written when the projects pointer has content after the settle;
-                // protected when the phase-4 fingerprint gate let a text MATCH stay out; withheld
+                // protected when the fingerprint gate let a text MATCH stay out; withheld
                 // otherwise (write failure, veto, or context miss). ONE failed exit only — the slot
                 // latches, so the run-end status stamp is unaffected.
                 {
-                    // 2026-05-24-action-awareness-parity: the OUTCOME pot. Emitted ONCE per run at
+                    // Action-awareness parity: the OUTCOME pot. Emitted ONCE per run at
                     // exactly this point — the post-settle, post-stamp end-of-run OUTCOME an action
                     // detector was looking for and never found (the two quiet genuine-edit runs).
                     // The payload is the run's OWN spoken final text. Faithful parity note: the
@@ -809,7 +809,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // `runState==="running"` body gate is the narration gate sibling's — see there).
                     _actionAwarenessProjector.ProjectOutcome(idGen.RunId, enrichedResponse.Response);
 
-                    // PHASE 9 OBSERVABILITY: per-run latency. Derived from the already
+                    // OBSERVABILITY: per-run latency. Derived from the already
                     // computed totalTimer — emitted once per overall run, the only path
                     // that now reaches RecordRunLatency. BEST-EFFORT by contract
                     // (ProviderInvocationGovernorBehaviorTests pin provider throws as
@@ -833,11 +833,11 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     var bridgeAttempted = GarneTo.Api.Core.Agent.Patching.ModifyStructuralBridge.RunBridgeAttempted;
                     var redundantWritePrevented = GarneTo.Api.Core.Agent.Patching.ModifyStructuralBridge.RunRedundantWritePrevented;
                     var deterministicStructuralSuccess = GarneTo.Api.Core.Agent.Patching.ModifyStructuralBridge.RunDeterministicStructuralSuccess;
-                    // Phase 1: the per-run correlation id, threaded into every immutable payload
+                    // The per-run correlation id, threaded into every immutable payload
                     // phase runtime metadata via WithOuterPhase below — one id for a whole run.
                     var correlationId = idGen.CorrelationId;
 
-                    // 2026-05-24-change-intelligence: end-of-run ratio metrics (campaign acceptance metrics).
+                    // End-of-run change-intelligence ratio metrics.
                     // Inert when the run reached no modify path — the denominator is zero, the recorder
                     // skips, and no beat appears. Observability only: nothing below changes a result.
                     GarneTo.Api.Core.ActionContract.Agent.AgentExecutionTereSkill.RecordRunRatioMetrics(correlationId);
@@ -845,10 +845,10 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // Each rollup has its own catch. One telemetry failure neither skips the
                     // others nor changes the returned response.
                     try { await _telemetry.RecordBridgeMetricsAsync(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, correlationId, bridgeAttempted, redundantWritePrevented, deterministicStructuralSuccess, cancellationToken); } catch (Exception telemetryEx) { _logger.LogWarning(telemetryEx, "Bridge metrics telemetry append failed"); }
-                    // Phase 16 (2026-05-24-changes-pie-and-tangent): fix_targeting rollup — per-run
-                    // planned / applied / prevented counters for the metric pair's Track B half.
+                    // fix_targeting rollup — per-run
+                    // planned / applied / prevented counters.
                     try { GarneTo.Api.Core.Agent.Patching.FixTargetingMetrics.RecordRun(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, correlationId); } catch (Exception fxEx) { _logger.LogWarning(fxEx, "Fix-targeting metrics telemetry rollup failed"); }
-                    // 2026-05-24-exact-path-grounding-gate: ambiguity_skips rollup. Empty reset buffer
+                    // Exact-path grounding gate: ambiguity_skips rollup. Empty reset buffer
                     // -> no record (anti-tautology: a run the gate had nothing to decide emits no
                     // trailer), so normal clean runs stay unchanged.
                     try { ExactPathGroundingMetrics.RecordRun(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, correlationId); } catch (Exception gateEx) { _logger.LogWarning(gateEx, "Exact-path-grounding metrics telemetry rollup failed"); }
@@ -857,7 +857,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // calibration file.
                     if (bridgeAttempted > 0)
                     {
-                        // Refinement PARTICLE 1: close the run's calibration snapshot AFTER the
+                        // Close the run's calibration snapshot AFTER the
                         // settle (the instrument above is settled through the bounded reply
                         // drain), aggregate the two Adler buckets, and persist the per-run JSON
                         // file. Total-failure safety lives inside the writer; telemetry below is
@@ -876,7 +876,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                         try { ClassificationCalibrationFileWriter.Write(_workspaceExecutionContextAccessor.CurrentWorkspaceRoot, snapshot); } catch (Exception calEx) { _logger.LogWarning(calEx, "Classification calibration snapshot write failed"); }
                     }
 
-                    // ADLER DEMO (2026-05-24-adler-classifier-live-wire-demo): projects the
+                    // ADLER DEMO: projects the
                     // run's buffered [ADLER-DEMO] socket evidence at the end of the run.
                     // Observation only — a telemetry throw may never change the result.
                     try
@@ -903,10 +903,10 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // terminal state even if the finalize step does nothing.
                     AgentArtifactSurfaceCatalog.RecordRunState(
                         _workspaceExecutionContextAccessor.CurrentWorkspaceRoot, idGen.RunId, statusForRunState);
-                    // ARBITRATION PHASE 5: the rule-carrying sibling describes the run
-                    // AFTER the settle: CHECKPOINT (Phase 6 resolver over the run scope)
+                    // ARBITRATION: the rule-carrying sibling describes the run
+                    // AFTER the settle: CHECKPOINT (the resolver over the run scope)
                     // then ARTIFACTS (this run's final paths). Best-effort and capped.
-                    // OWNER DISCLOSURE (2026-05-24): the SAME stamp fans out per changed path
+                    // OWNER DISCLOSURE: the SAME stamp fans out per changed path
                     // into .garneto/change-memory/files/so any future
                     // session that touches a shared file reads whose day it is — best-effort too,
                     // a failed owner write never fails the run.
@@ -931,7 +931,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
             // An exception with a blank message falls back to its type name, so the summary and
             // reason are never empty.
             var message = string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().Name : ex.Message;
-            // SANCTIONED CONTROL-FLOW EXCEPTION (phase08_error_handling audit, Arm 1): must ride the
+            // SANCTIONED CONTROL-FLOW EXCEPTION: must ride the
             // normal outer return pipeline (run-state stamping, workspace-target run document below,
             // response enrichment), so it becomes a DEFAULT (result) rather than a propagate.
             var response = new AgentResponse
@@ -945,12 +945,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 FailureExceptionType = ex.GetType().FullName,
                 FailureReachedPhase = FailureReachedPhases.Outer
             };
-            // RUN STATE (Phase 1 failed-run terminality): the outer-exception return is a
+            // RUN STATE (failed-run terminality): the outer-exception return is a
             // narrow adversarial escape (now default arm, not experimental — bench did not
             // exercise it) rather than an execution failure, so it is
             // stamped outer. The wrap happens BEFORE the workspace-target document above,
             // so the file's stable `outcome: {status: "Failed"}` carries the exact
-            // exception summary the client sees (2026-05-24).
+            // exception summary the client sees.
             var failedOuterEnrichedResponse = EnrichResponseTimings(
                 GarneTo.Api.Core.Agent.ExecutionFailureHandling.FailureInference.WithOuterPhase(
                     response, idGen.CorrelationId, correlationId: idGen.CorrelationId, runId: idGen.RunId),
