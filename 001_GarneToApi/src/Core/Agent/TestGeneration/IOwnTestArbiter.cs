@@ -5,7 +5,7 @@ using GarneTo.Api.Infrastructure.LLM;
 namespace GarneTo.Api.Core.Agent.TestGeneration;
 
 /// <summary>
-/// Called when a scenario test fails on a task that edits code (SCENARIO-07): does the new
+/// Called when a scenario test fails on a task that edits code: does the new
 /// test contradict what this task set out to do, or what is left of behaviour a test
 /// already pinned?
 ///

@@ -5,7 +5,7 @@ using GarneTo.Api.Infrastructure.LLM;
 namespace GarneTo.Api.Core.Agent.TestGeneration;
 
 /// <summary>
-/// Reads the unedited failure of a new test before any code is changed (SCENARIO-06),
+/// Reads the unedited failure of a new test before any code is changed,
 /// because an exit code is not what the gate is asking about — it is asking whether the
 /// failure belongs to the behaviour the task changes, and a test can break for some other
 /// reason entirely: a fixture setup throws, a pattern matches nothing, a missing element

@@ -6,7 +6,7 @@ namespace GarneTo.Api.Core.Agent.TestGeneration;
 
 /// <summary>
 /// Writes the throwaway script the planner asked verification to Run, or declines
-/// to name one (SCENARIO-33): a vague method name is declined rather than guessed,
+/// to name one: a vague method name is declined rather than guessed,
 /// so the answer is either a script that was probably what the user meant or the
 /// question that says which one it was.
 ///

@@ -4,8 +4,8 @@ using GarneTo.Api.Infrastructure.LLM;
 namespace GarneTo.Api.Core.Agent.TestGeneration;
 
 /// <summary>
-/// Called when a discovered suite's own test exits non-zero after a behaviour change
-/// (SCENARIO-04): does the failure say the behaviour broke, or that the checked-in
+/// Called when a discovered suite's own test exits non-zero after a behaviour change:
+/// does the failure say the behaviour broke, or that the checked-in
 /// expectation was written against behaviour this task changes?
 ///
 /// The answer is not a form this gate obeys for itself. "Repair the test" alone would

@@ -17,7 +17,7 @@ public interface IUnitTestAuthor
     /// <param name="request">
     /// The words the user tasked this writing with ("write me unit test cases for
     /// RetryAsync") — handed to the model beside the subject's own source as the
-    /// test's rationale (SCENARIO-09): a person reading why a test exists reads
+    /// test's rationale: a person reading why a test exists reads
     /// the request, not a restatement of the model's own coverage label.
     /// </param>
     Task<UnitTestDraft> WriteAsync(

@@ -3,7 +3,7 @@ namespace GarneTo.Api.Core.Agent.TestGeneration;
 /// <summary>
 /// One numbered step on the run's own timeline — an active progress event through
 /// <see cref="Status.IAgentStatusPublisher"/> — which is how work shows itself
-/// elsewhere in this agent (SCAF-09).
+/// elsewhere in this agent.
 ///
 /// A writing step that reports nothing lives or dies silent, and a model unit tests
 /// exactly when it is running something heavy, so the gap right after the subject

@@ -8,7 +8,7 @@ namespace GarneTo.Api.Core.Agent.TestGeneration;
 
 /// <summary>
 /// Asks the model, once, what a declared runner's command line needs to be before this project's tests
-/// can be run on this machine (SWECAS-610).
+/// can be run on this machine.
 ///
 /// A declared runner's run fails for two different reasons. The tests failed - the runner works, that is
 /// what the model is judging. The runner itself did not run, because of how it is configured: a `pnpm`

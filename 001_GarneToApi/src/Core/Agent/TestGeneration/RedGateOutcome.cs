@@ -14,21 +14,21 @@ namespace GarneTo.Api.Core.Agent.TestGeneration;
 /// </summary>
 public enum RedGateOutcome
 {
-    /// <summary>The test failed the way SCENARIO-05 wants.</summary>
+    /// <summary>The test failed, as a new test should before the change.</summary>
     FailedAsExpected,
 
-    /// <summary>It passed, so it was not the new test SCENARIO-03 asked for.</summary>
+    /// <summary>It passed, so it was not the new failing test the scenario asked for.</summary>
     PassedUnexpectedly,
 
     /// <summary>
     /// Nothing ran — except a boolean that looked like the judgement. Covers a compile
     /// the model's own text says did not happen, a file that was never written, and no
-    /// named command (SCENARIO-06), where the honest account is that nothing exists here
+    /// named command, where the honest account is that nothing exists here
     /// to run it with.
     /// </summary>
     CouldNotRun,
 
-    /// <summary>No test runner is configured for this project shape (SCENARIO-06).</summary>
+    /// <summary>No test runner is configured for this project shape.</summary>
     NoTestSetup,
 
     /// <summary>
@@ -38,7 +38,7 @@ public enum RedGateOutcome
     Declined,
 
     /// <summary>
-    /// Read-only planning refused to create the test at all (SCENARIO-02) — the draft
+    /// Read-only planning refused to create the test at all — the draft
     /// exists in the report and nowhere in the workspace. Before this outcome this case
     /// reached <see cref="RedGateOutcome.CouldNotRun"/>, and the notice said writing it
     /// had "stopped".
@@ -46,7 +46,7 @@ public enum RedGateOutcome
     Refused,
 
     /// <summary>
-    /// The author ran and the workspace refused to take its files (SCENARIO-02) — not a
+    /// The author ran and the workspace refused to take its files — not a
     /// plan that was declined, so not <see cref="RedGateOutcome.Refused"/>. Both used to
     /// reach <c>CouldNotRun</c>, which the notice rendered identically to nothing having
     /// been attempted.
@@ -54,9 +54,9 @@ public enum RedGateOutcome
     WriteDenied,
 
     /// <summary>
-    /// Files were written and the project's own build failed (SCENARIO-06). Which build
+    /// Files were written and the project's own build failed. Which build
     /// is part of the wording: an MSBuild compile error's CS-and-paren shapes do not occur
-    /// for the TypeScript build the web family gets (SCAF-67), so one sentence narrated
+    /// for the TypeScript build the web family gets, so one sentence narrated
     /// the project to compile with a file named for it even when the failure was a parse
     /// error.
     /// </summary>
@@ -64,8 +64,8 @@ public enum RedGateOutcome
 
     /// <summary>
     /// The runner ran it and the failure is real, but what it complains about is not what
-    /// this task behaves this way for — <see cref="RedFailureVerdict.Trusted"/> declined
-    /// (SCENARIO-06). This case reached <see cref="RedGateOutcome.CouldNotRun"/> when the
+    /// this task behaves this way for — <see cref="RedFailureVerdict.Trusted"/> declined.
+    /// This case reached <see cref="RedGateOutcome.CouldNotRun"/> when the
     /// outcome was the boolean and the boolean turned out to be the judgement rather than
     /// the run, so the notice read that nothing had run while every field it copied
     /// recorded that it had.
@@ -74,7 +74,7 @@ public enum RedGateOutcome
 }
 
 /// <summary>
-/// The failure places one SCENARIO-05 judgement reads (SCAF-67), named once.
+/// The failure places the red-failure judgement reads, named once.
 ///
 /// The wording families joined from these were independently written — the JS
 /// family's sentence carries each value inside backticks (running `{0}`), the
@@ -86,7 +86,7 @@ public static class RedFailurePlaces
     /// <summary>
     /// Failing before the action is what a new test is supposed to do; the other two
     /// places are not it, and a run that allows all three cannot say which one
-    /// happened (SCENARIO-07).
+    /// happened.
     /// </summary>
     public const string Setup = "setup";
 

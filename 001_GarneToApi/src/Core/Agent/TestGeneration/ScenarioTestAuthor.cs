@@ -13,7 +13,7 @@ namespace GarneTo.Api.Core.Agent.TestGeneration;
 /// test from the project as the idiom to copy. This is the language model's job; everything
 /// around it - knowing where tests go, which command runs them - comes from the project.
 ///
-/// ISSUE-052: <see cref="WriteAsync"/> also takes the model's PROVIDER to ask, rather than always
+/// <see cref="WriteAsync"/> also takes the model's PROVIDER to ask, rather than always
 /// the cloud's. Every way the run alters the tree runs there, so the test it writes - the run's
 /// only output - is the model's too.
 /// </summary>
@@ -203,7 +203,7 @@ public sealed class ScenarioTestAuthor : IScenarioTestAuthor
 
     /// <summary>
     /// One ask of the model, as JSON. Sent to the PASSED provider, which is the cloud's or the user's own
-    /// API - the caller chooses, as for authoring product code (ISSUE-052).
+    /// API - the caller chooses, as for authoring product code.
     /// </summary>
     private static async Task<string> AskAsync(ScenarioTestRequest request, string? shownFiles, ILLMProvider provider, CancellationToken cancellationToken)
     {

@@ -3,7 +3,7 @@ namespace GarneTo.Api.Core.Agent.TestGeneration;
 /// <summary>
 /// Which side of a failing test the failure belongs to, in the author's own judgement.
 ///
-/// The thorough tier names witnesses (SCENARIO-03) — everything the test asserts or blames
+/// The thorough tier names witnesses — everything the test asserts or blames
 /// rather than only what it calls — so the judgement has to be made per witness, not once
 /// per test. A bad assertion under a passing act and an exception lost inside a stubbed
 /// adapter can be in the same test, and neither judgement is the other's.

@@ -1,7 +1,7 @@
 namespace GarneTo.Api.Core.Agent.TestGeneration;
 
 /// <summary>
-/// Why one unit test region could not yield a runnable draft (UNIT-17), so
+/// Why one unit test region could not yield a runnable draft, so
 /// <see cref="UnitTestWritingResult.Finding"/> can say "unit test step stopped
 /// because …" instead of a bare "failed".
 ///
