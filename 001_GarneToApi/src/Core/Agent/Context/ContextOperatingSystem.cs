@@ -6,7 +6,7 @@ using GarneTo.Api.Core.Agent.Models;
 namespace GarneTo.Api.Core.Agent.Context;
 
 /// <summary>
-/// Sprint 27 — ContextOS implementation.
+/// ContextOS implementation.
 /// Centralized context memory manager that enforces budgets per category,
 /// allocates context intelligently by priority, compresses/summarizes when needed,
 /// and provides importance scoring.

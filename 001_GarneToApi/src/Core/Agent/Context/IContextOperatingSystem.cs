@@ -3,7 +3,7 @@ using GarneTo.Api.Core.Agent.Models;
 namespace GarneTo.Api.Core.Agent.Context;
 
 /// <summary>
-/// Sprint 27 — ContextOS: centralized context memory operating system.
+/// ContextOS: centralized context memory operating system.
 /// Manages token budgets per category, enforces allocation policies,
 /// compresses/summarizes context when needed, and scores importance.
 /// </summary>
@@ -18,7 +18,7 @@ public interface IContextOperatingSystem
         IReadOnlyList<ContextBudget> requests);
 
     /// <summary>
-    /// Allocate context using registered providers (Sprint 28).
+    /// Allocate context using registered providers.
     /// Each provider reports its estimated token cost; the OS enforces budgets
     /// and compresses providers that exceed their category allocation.
     /// </summary>
