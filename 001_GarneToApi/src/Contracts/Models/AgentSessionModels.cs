@@ -118,7 +118,7 @@ public enum AgentStatusSeverity
     Error
 }
 
-/// <summary>Exact stop reasons an investigation may report (Section 5.4). Neither the worker nor
+/// <summary>Exact stop reasons an investigation may report. Neither the worker nor
 /// the extension invents a reason — each maps to one of these constants.</summary>
 public static class InvestigationStopReasons
 {

@@ -2,7 +2,7 @@ using GarneTo.Api.Core.Agent.Models;
 
 namespace GarneTo.Api.Core.Agent;
 
-/// <summary>Section 14 anomaly flags. Constants exist so callers avoid
+/// <summary>Telemetry anomaly flags. Constants exist so callers avoid
 /// stringly-typed comparisons.</summary>
 public static class AgentTelemetryAnomalyFlags
 {
@@ -16,7 +16,7 @@ public static class AgentTelemetryAnomalyFlags
     public const string RetryLoop = "retry_loop";
 }
 
-/// <summary>Section 14 telemetry event names.</summary>
+/// <summary>Telemetry event names.</summary>
 public static class AgentTelemetryEventNames
 {
     public const string FileResolverOutput = "file_resolver_output";

@@ -17,7 +17,7 @@ public interface IAgentTelemetry
     void Track(AgentTelemetryEvent telemetryEvent);
 
     /// <summary>
-    /// Section 14.1 -- prompt composition event.
+    /// Prompt composition event.
     /// </summary>
     Task TrackPromptCompositionAsync(
         string sessionId,
@@ -25,7 +25,7 @@ public interface IAgentTelemetry
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Section 14.2 -- mode execution event.
+    /// Mode execution event.
     /// </summary>
     Task TrackModeExecutionAsync(
         string sessionId,
@@ -33,7 +33,7 @@ public interface IAgentTelemetry
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Section 14.4 -- policy decision event.
+    /// Policy decision event.
     /// </summary>
     Task TrackPolicyDecisionAsync(
         string sessionId,
@@ -51,7 +51,7 @@ public interface IAgentTelemetry
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Section 14.3 -- continuation mode event (on new task entry).
+    /// Continuation mode event (on new task entry).
     /// </summary>
     Task TrackContinuationModeAsync(
         string sessionId,
