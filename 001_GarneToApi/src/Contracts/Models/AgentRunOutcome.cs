@@ -108,7 +108,6 @@ public sealed record AgentRunOutcome
     /// True when the workspace was restored after a post-apply verification
     /// step or edit-validator failed — the run changed files and then proved
     /// them wrong, and the failed edit was UNDONE rather than left in place.
-    /// See RESUMABILITY_GAPS.md §12.
     /// </summary>
     public bool ChangeUndone { get; init; }
 

@@ -1,8 +1,7 @@
 namespace GarneTo.Api.Core.Agent.Approval;
 
 /// <summary>
-/// What the owner will see for a proposed action — a diff, command, or URL
-/// (GarneTo_Optimal_Autonomy_Architecture.md §9.7, §13.4). The user sees
-/// what is being permitted before confirming, never after.
+/// What the owner will see for a proposed action — a diff, command, or URL.
+/// The user sees what is being permitted before confirming, never after.
 /// </summary>
 public sealed record ActionPreview(string? Diff = null, string? Command = null, string? Url = null);

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace GarneTo.Api.Core.Agent.Approval;
 
 /// <summary>
-/// The client's proposed action (optimal-autonomy §9.4, §13.4).
+/// The client's proposed action.
 /// </summary>
 public sealed record ActionRequest
 {
@@ -31,7 +31,7 @@ public sealed record ActionRequest
     public bool Sensitive { get; init; }
 
     /// <summary>
-    /// Advisory: the model's declaration that the call is safe (optimal-autonomy §9.6).
+    /// Advisory: the model's declaration that the call is safe.
     /// </summary>
     public bool? ModelDeclaredSafe { get; init; }
 
