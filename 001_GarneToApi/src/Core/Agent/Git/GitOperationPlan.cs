@@ -1,7 +1,7 @@
 namespace GarneTo.Api.Core.Agent.Git;
 
 /// <summary>
-/// The proposed Git operation plan (TDD §21.2, TEST-SPEC 003 B11–B13).
+/// The proposed Git operation plan.
 /// </summary>
 public sealed record GitOperationPlan
 {

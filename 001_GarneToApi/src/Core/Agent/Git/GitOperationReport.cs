@@ -5,7 +5,7 @@ namespace GarneTo.Api.Core.Agent.Git;
 public sealed record GitOperationReportMessage(string Message, bool Succeeded);
 
 /// <summary>
-/// Composes the user-facing Git report (TEST-SPEC 003 B10/B11): what ran,
+/// Composes the user-facing Git report: what ran,
 /// its key output, what was verified, warnings, and what was refused. The
 /// composer only reports exactly what happened — it never fabricates
 /// command results or success.

@@ -19,9 +19,9 @@ public sealed record GitSafetyReview
 }
 
 /// <summary>
-/// Deterministic last line of defence before Git execution (TEST-SPEC 003
-/// B10 "unauthorized destructive commands are not included"; TDD §21 "the
-/// planner must not silently generate dangerous repository operations").
+/// Deterministic last line of defence before Git execution: unauthorized
+/// destructive commands are not included, and the planner must not silently
+/// generate dangerous repository operations.
 /// A plan freshly produced from a known-risky phrasing step — or emitted
 /// raw by a model — can never reach the executor by accident.
 /// </summary>

@@ -6,7 +6,7 @@ namespace GarneTo.Api.Core.Agent.Git;
 /// The resolved review handed to the executor and the report: the validated
 /// safe commands (proofs attached), the repository snapshot the plan was
 /// grounded against, and the floor-gate classification of the overall
-/// approval (TEST-SPEC 003 B17–B19).
+/// approval.
 /// </summary>
 public sealed record GitPlanReview(
     IReadOnlyList<GitPlannedCommand> Commands,
