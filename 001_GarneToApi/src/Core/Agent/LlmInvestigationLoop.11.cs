@@ -23,7 +23,7 @@ using Microsoft.Extensions.Logging;
 namespace GarneTo.Api.Core.Agent;
 public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IContextProvider, IInvestigationReadDispatcher
 {
-    // ENG-MEDIA-001: read the images the user attached with the active model.
+    // Read the images the user attached with the active model.
     private async Task<ToolExecutionObservation> RunAnalyzeImageAsync(
         LlmInvestigationRequest request,
         JsonElement arguments,
@@ -62,7 +62,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             question = "Describe this image precisely and factually. Transcribe any error messages, stack traces, and visible code verbatim; note file names, line numbers, and UI state.";
         }
 
-        // ENG-MEDIA-001: which image?  The run may carry several. 'all', an id, or a chip
+        // Which image?  The run may carry several. 'all', an id, or a chip
         // index are valid; without a reference every attached image is read.
         var imageRef = GetString(arguments, "imageRef", false);
         var selected = ResolveAttachments(images, imageRef);
@@ -325,7 +325,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         return Array.Empty<AgentImageAttachment>();
     }
 
-    // MCP tools (ENG-MCP-001): list the tools of the configured servers, or call one
+    // MCP tools: list the tools of the configured servers, or call one
     // through McpClientManager.
     private async Task<ToolExecutionObservation> RunMcpListToolsAsync(CancellationToken cancellationToken)
     {

@@ -116,8 +116,8 @@ public sealed record InvestigationNotice(
 }
 
 /// <summary>
-/// The investigation's conclusion in user terms (ADR-027's divergence
-/// shape): what you asked, what it actually does, where, and whether the
+/// The investigation's conclusion in user terms, as a divergence
+/// shape: what you asked, what it actually does, where, and whether the
 /// two agree. Recorded BEFORE the fix is written, and the fix must be
 /// consistent with it — a test-to-code retrofit can never pass, because a
 /// recorded mismatch means the fix must restore the expected behavior, not
