@@ -30,7 +30,7 @@ public enum CandidateStatus
 /// <para>
 /// This exists because the agent judged candidates one at a time — "plausible, try unwrapping,
 /// it built" — and when that one was not the cause it had already spent all 12 turns. A
-/// Defect4J audit (evidence/defects4j_deep_audit_2026-07-09.md) showed that on the three
+/// Defect4J audit showed that on the three
 /// hardest mistakes the real cause was not the first lead but a ternary two lines below it,
 /// separated by an invariant the audit's own rules recorded as passing — the agent explored
 /// neither. The ledger makes the unexplored candidates visible, and makes "ruled out" a
@@ -68,7 +68,7 @@ public sealed record SymptomSource(string Path, int? Line, string Reaches);
 /// The cause candidates the audit named, with what the build has shown about each.
 ///
 /// <para>
-/// Turns 1-9 on traccar-3 each added lines around the one they believed was the cause, so
+/// In one benchmark run, turns 1-9 each added lines around the one they believed was the cause, so
 /// the confirming change was just another guess and the checks said PARTIALLY REPAIRED
 /// forever. The correct line already existed in the file — constraint (a) listed
 /// <c>Boolean.FALSE.equals(Position.KEY_ARCHIVE)</c> as a value-cause — but nothing held that
@@ -157,8 +157,8 @@ public sealed class CandidateLedger
     public int UnexaminedCount => _candidates.Values.Count(c => c.Status == CandidateStatus.Unexamined);
 
     /// <summary>
-    /// Unexamined named leads the audit could not locate to a line (the ";type cast" spills
-    /// in traccar-3): no removal route can be built for them, so they are not fix search
+    /// Unexamined named leads the audit could not locate to a line (for example
+    /// ";type cast" spills): no removal route can be built for them, so they are not fix search
     /// targets — but a verdict's "still unexplained" inputs point at exactly this kind of
     /// expression, and the verdict turn's investigation must be able to reach them.
     /// </summary>
