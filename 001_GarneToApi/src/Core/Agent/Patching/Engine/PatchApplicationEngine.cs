@@ -78,7 +78,7 @@ public sealed class PatchApplicationEngine : IPatchApplicationEngine
             });
         }
 
-        // PATCH-ENGINE-AH(2026-06-02): honour the source override + hash so a multi-edit
+        // Honour the source override + hash so a multi-edit
         // run threads each edit against the content produced by the previous one. Without
         // these, the selector re-read the unmodified original and StaleFileHash re-fired.
         var source = intent.SourceContentOverride ?? File.ReadAllText(absolutePath);
@@ -669,7 +669,7 @@ public sealed class PatchApplicationEngine : IPatchApplicationEngine
     {
         var n = beforeLines.Length;
         var m = afterLines.Length;
-        // PATCH-ENGINE(2026-06-02): the LCS table below is (n+1)*(m+1) int cells — for two
+        // The LCS table below is (n+1)*(m+1) int cells — for two
         // multi-thousand-line files that is ~100M entries and seconds of wall time, which is
         // why large-file edits used to stall (and occasionally reseed the whole-file fallback
         // branch that was corrupting them). Past a sane cell budget, switch to a linear greedy

@@ -87,7 +87,7 @@ public sealed record PatchIntent
     public string TaskId { get; init; } = string.Empty;
 
     /// <summary>
-    /// Optional planning artifact produced by Phase 1 or a prior execution iteration.
+    /// Optional planning artifact produced by the change planner or a prior execution iteration.
     /// Drives just-in-time planning: when populated, the engine executes the next bounded
     /// operation batch from the plan instead of planning directly from the user's request.
     /// </summary>
