@@ -130,7 +130,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
 
             // Results stop at 40 matched files, so later candidates are never examined. The counts
             // in the statements cover only the files visited up to that point.
-            if (matches.Count >= 40)
+            if (matches.Count >= MaxSearchMatches)
             {
                 break;
             }
@@ -303,18 +303,18 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // at line 1 and emits nothing.
         var offset = Math.Clamp(requestedOffset < 1 ? 1 : requestedOffset, 1, Math.Max(1, totalLines));
 
-        var requestedLimit = GetInt(arguments, "limit", 400);
+        var requestedLimit = GetInt(arguments, "limit", DefaultReadFileLines);
         // An explicit offset above 1 with limit 1 is left alone, so a single-line read in the
         // middle of a file stays possible.
         if (requestedOffset <= 1 && requestedLimit == 1)
         {
             // A one-line read from the top is taken as a request for the default window.
-            requestedLimit = 400;
+            requestedLimit = DefaultReadFileLines;
         }
 
         // A limit below 1 falls back to the default of 400 rather than to 1, and anything above
         // MaxReadFileLines is capped there.
-        var limit = Math.Clamp(requestedLimit < 1 ? 400 : requestedLimit, 1, MaxReadFileLines);
+        var limit = Math.Clamp(requestedLimit < 1 ? DefaultReadFileLines : requestedLimit, 1, MaxReadFileLines);
 
         var start = offset - 1;
         var window = new List<string>();
@@ -412,8 +412,8 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // The preview is capped at 4000 characters of redacted text and cut back to the last
         // complete line, so the model never sees half a line. The "[truncated]" marker goes only
         // into the returned preview, not into the context section.
-        var wasTruncated = content.Length > 4000;
-        var preview = wasTruncated ? TrimToLastCompleteLine(content[..4000]) : content;
+        var wasTruncated = content.Length > MaxSummaryChars;
+        var preview = wasTruncated ? TrimToLastCompleteLine(content[..MaxSummaryChars]) : content;
         var assembledPreview = wasTruncated ? preview + "\n[truncated]" : content;
         var snapshot = _repositoryIndexService.GetSnapshot();
         // Index paths are compared after normalising and ignoring case, so separator or casing
@@ -470,7 +470,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             var snapshot = _repositoryIndexService.GetSnapshot();
             // At most the first 400 characters are stored as the summary. Both callers pass
             // redacted text, so what is persisted is never the raw file.
-            var summary = leadingText.Length > 400 ? leadingText[..400] : leadingText;
+            var summary = leadingText.Length > PersistedSummaryChars ? leadingText[..PersistedSummaryChars] : leadingText;
             var symbols = snapshot.Symbols
                 .Where(symbol => string.Equals(NormalizePath(symbol.FilePath), NormalizePath(normalizedPath), StringComparison.OrdinalIgnoreCase))
                 .Select(symbol => symbol.Name)

@@ -711,7 +711,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
 
     internal static IReadOnlyList<string> ApplyObservationSlidingWindow(
         IReadOnlyList<string> observations,
-        int retentionTokens = 120000)
+        int retentionTokens = DefaultObservationRetentionTokens)
     {
         // Drop superseded reads first; only trim further when the rest is still over budget.
         var reads = DropSupersededReads(observations);
@@ -725,7 +725,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         var source = reads as IReadOnlyList<string> ?? reads.ToList();
         // With four or fewer entries there is nothing older to summarise. The list is returned as
         // is, even when it is over budget.
-        if (source.Count <= 4)
+        if (source.Count <= MaxObservations)
         {
             return source;
         }
@@ -742,10 +742,10 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // one summary, except that the newest successful read of each file survives. Reads are
         // dropped when the same path was also read within the last four entries.
         var olderEntries = observations
-            .Take(observations.Count - 4)
+            .Take(observations.Count - MaxObservations)
             .ToArray();
         var recentEntries = observations
-            .Skip(observations.Count - 4)
+            .Skip(observations.Count - MaxObservations)
             .ToArray();
 
         var summary = SummarizeOlderObservations(olderEntries);

@@ -455,7 +455,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 .TryLoadAsync(archiveId, cancellationToken)
                 .ConfigureAwait(false);
             // Selects at most 8 observations within a 4000-character budget.
-            var recall = ArchivedObservationSelector.Select(archive, 8, 4000);
+            var recall = ArchivedObservationSelector.Select(archive, MaxRecalledArchivedObservations, MaxRecalledArchiveChars);
             // Logs only when the archive held something to consider, so runs with an empty archive
             // stay quiet.
             if (recall.Selected > 0 || recall.Considered > 0)
@@ -518,7 +518,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             var facts = _memoryService!.Query(new AgentMemoryQuery
             {
                 Key = "investigation:" + WorkspaceMemoryKey(workspaceRoot) + ":",
-                MaxResults = 12,
+                MaxResults = MaxRecalledFacts,
                 MinConfidence = 0.5,
             });
             var lines = facts
@@ -621,7 +621,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         toolName.ToLowerInvariant() switch
         {
             "read_file" =>
-                $"read_file:{GetString(arguments, "path", required: false)}:{GetInt(arguments, "offset", defaultValue: 1)}:{GetInt(arguments, "limit", defaultValue: 400)}",
+                $"read_file:{GetString(arguments, "path", required: false)}:{GetInt(arguments, "offset", defaultValue: 1)}:{GetInt(arguments, "limit", defaultValue: DefaultReadFileLines)}",
             "get_file_summary" => $"get_file_summary:{GetString(arguments, "path", required: false)}",
             "get_symbols" =>
                 $"get_symbols:{GetString(arguments, "path", required: false)}:{GetString(arguments, "query", required: false)}",
@@ -697,7 +697,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         }
         // Offset and limit are raised to at least 1 before the window is cut.
         var offset = Math.Max(1, GetInt(arguments, "offset", defaultValue: 1));
-        var limit = Math.Max(1, GetInt(arguments, "limit", defaultValue: 400));
+        var limit = Math.Max(1, GetInt(arguments, "limit", defaultValue: DefaultReadFileLines));
         var lines = carried.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
         // The carried copy holds at most the seeded lines. A window that starts past
         // them says nothing about the file, and answering it as past the end would
@@ -785,7 +785,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 continue;
             }
             var key =
-                $"read_file:{path}:{1}:{400}";
+                $"read_file:{path}:{1}:{DefaultReadFileLines}";
             cache[key] = new CachedToolOutput(
                 BuildToolObservation(
                     "read_file",

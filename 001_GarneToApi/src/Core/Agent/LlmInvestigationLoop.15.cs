@@ -43,7 +43,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                     // failure is not retried.
                     var timedOut = timeoutCts.IsCancellationRequested && !cancellationToken.IsCancellationRequested;
                     if (timedOut || cancellationToken.IsCancellationRequested
-                        || consecutiveFailure >= 2
+                        || consecutiveFailure >= MaxTransientProviderRetries
                         || LlmInvestigationLoop.IsTerminalProviderFailure(exception))
                         throw;
 
@@ -51,7 +51,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                     tsl._logger.LogWarning(
                         exception,
                         "Transient investigation provider failure; retrying decision dispatch ({Retry}/{Max}). taskId={TaskId} callIndex={CallIndex}",
-                        retry, 2, request.TaskId, logicalCallIndex);
+                        retry, MaxTransientProviderRetries, request.TaskId, logicalCallIndex);
                     // The backoff waits on the caller's token, not the timeout token, so a caller
                     // cancellation aborts the wait. A retry that starts after the timeout fires
                     // fails again and is rethrown as a timeout.
@@ -149,11 +149,11 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             var observation = failureObservation;
             // At most two chained corrections per failure. Each retry starts from the previous
             // correction's tool, arguments and observation rather than the original ones.
-            for (var attempt = 0; attempt < 2; attempt++)
+            for (var attempt = 0; attempt < MaxCorrectionAttemptsPerAction; attempt++)
             {
                 // The budget of 8 is shared across the whole run. Once spent, later failures in
                 // this run get no correction.
-                if (correctionsUsed >= 8)
+                if (correctionsUsed >= MaxCorrectionsPerRun)
                 {
                     tsl._logger.LogInformation(
                         "Action correction budget spent. taskId={TaskId} used={Used} failedTool={FailedTool}",
@@ -255,7 +255,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         {
             // At most two hypotheses per run get the forced-verification turn. After that,
             // finishing is no longer held back.
-            if (hypothesisVerificationGrants.Count >= 2)
+            if (hypothesisVerificationGrants.Count >= MaxHypothesisVerificationGrants)
                 return false;
             // The first proposed hypothesis is chosen only if it has not been granted yet, has
             // read evidence and looks elsewhere. Each hypothesis is pushed at most once.

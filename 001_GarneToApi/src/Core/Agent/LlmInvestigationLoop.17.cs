@@ -210,7 +210,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
 
         // Only the last 4000 characters of output are kept, and the same tail goes both into the
         // observation and into the runtime facts.
-        var transcript = Tail(result.Output, 4000);
+        var transcript = Tail(result.Output, RuntimeObservationOutputChars);
         // The call counts as meaningful progress only when the pattern matched and the process had
         // success criteria. A plain match or an exit does not count.
         return new ToolExecutionObservation(

@@ -252,7 +252,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // compaction window gives 60,000 retained tokens if that is above the default.
         var retentionTokens = Math.Max(
             DefaultObservationRetentionTokens,
-            (int)(CompactionWindowTokens(_modelTokenLimits) * 0.6));
+            (int)(CompactionWindowTokens(_modelTokenLimits) * ObservationRetentionShareOfRequestBudget));
         // User context, recall, controls and state are taken out here, so only tool observations
         // go through the sliding window and budget; the other parts are rendered in full further
         // down.
@@ -263,7 +263,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // Each observation that is still longer than 24,000 characters after budgeting is cut on
         // its own and marked "[truncated]".
         var observationsText = string.Join("\n\n", budgetedObservations.Select(observation =>
-            observation.Length <= 24000 ? observation : observation[..24000] + "\n[truncated]"));
+            observation.Length <= MaxPromptObservationChars ? observation : observation[..MaxPromptObservationChars] + "\n[truncated]"));
 
         // At most ToolCacheCapacity paths are listed. For example, with 50 visited paths and a
         // capacity of 32, the block lists 32 paths and adds "... (+18 more)".
@@ -484,7 +484,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // Entries that are not objects are skipped before the cap is applied, so six usable file
         // objects are kept even if strings or numbers come first. For example, a batch of ten
         // objects yields six decisions and the last four are dropped without notice.
-        foreach (var fileEntry in filesSource.EnumerateArray().Where(f => f.ValueKind == JsonValueKind.Object).Take(6))
+        foreach (var fileEntry in filesSource.EnumerateArray().Where(f => f.ValueKind == JsonValueKind.Object).Take(MaxFilesPerRead))
         {
             // Every file gets a fresh copy of the whole decision, so keys such as "tool" or a
             // rationale stay in each expanded element.

@@ -71,7 +71,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         IReadOnlyList<CodeContextSection> sections,
         IReadOnlyCollection<string>? focusPaths = null,
         int? totalBudgetChars = null)
-        => BuildExistingContextBlock(sections, focusPaths ?? Array.Empty<string>(), totalBudgetChars ?? 60000);
+        => BuildExistingContextBlock(sections, focusPaths ?? Array.Empty<string>(), totalBudgetChars ?? MaxExistingSectionChars);
 
     /// <summary>
     /// Character budget for carried context: a fixed share of the per-request token
@@ -87,7 +87,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // About four characters per token, clamped. If carriedTokens is 10,000 it becomes 40,000
         // characters, raised to 60,000. If it is 150,000 it becomes 600,000, cut to 400,000. The
         // long arithmetic keeps the multiply from overflowing int before the clamp.
-        return (int)Math.Clamp(carriedTokens * 4L, 60000L, 400000L);
+        return (int)Math.Clamp(carriedTokens * CharsPerToken, MinCarriedContextChars, MaxCarriedContextChars);
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             .Where(ShouldProjectExistingSection)
             .OrderByDescending(section => focus.Contains(NormalizePath(section.Path ?? string.Empty)) ? 1 : 0)
             .ThenByDescending(GetExistingSectionPriority)
-            .Take(12)
+            .Take(MaxPromptExistingSections)
             .ToArray();
         // Sections may exist but none qualify for projection; in that case the whole block,
         // including its instructions, is omitted.
@@ -159,7 +159,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             // Each section is capped at 24,000 characters even when more budget remains. A
             // 30,000-character file with 60,000 remaining is therefore outlined, not carried
             // whole.
-            var sectionBudget = Math.Min(remaining, 24000);
+            var sectionBudget = Math.Min(remaining, MaxCharsPerExistingSection);
             // Sections with blank content are listed by path instead of shown with an empty body.
             if (string.IsNullOrWhiteSpace(section.Content) || sectionBudget <= 0)
             {

@@ -320,7 +320,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         }
 
         // Runtime output is cut to 4000 characters so the fallback answer stays bounded.
-        return completed + Environment.NewLine + Environment.NewLine + "Runtime output:" + Environment.NewLine + TruncateObservation(capturedOutput, 4000);
+        return completed + Environment.NewLine + Environment.NewLine + "Runtime output:" + Environment.NewLine + TruncateObservation(capturedOutput, RuntimeObservationOutputChars);
     }
 
     private async Task<ToolExecutionObservation> ExecuteToolAsync(

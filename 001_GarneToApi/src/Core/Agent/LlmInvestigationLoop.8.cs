@@ -60,7 +60,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         // Only the first 40 distinct candidates are read. With the hint at index 0 it is always
         // among them, but references in later files get no source and therefore no enclosing
         // declaration.
-        foreach (var relativePath in candidatePaths.Take(40))
+        foreach (var relativePath in candidatePaths.Take(MaxSymbolFactCandidateFiles))
         {
             var absolutePath = Path.Combine(workspaceRoot, relativePath.Replace('/', Path.DirectorySeparatorChar));
             try

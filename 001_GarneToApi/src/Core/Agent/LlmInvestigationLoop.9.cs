@@ -54,7 +54,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IInves
         // "limit" lines (400 if absent, at least 1): offset 101 with no limit covers 101-500.
         end ??= offset + Math.Max(
             1,
-            GetInt(arguments, "limit", 400)) - 1;
+            GetInt(arguments, "limit", DefaultReadFileLines)) - 1;
         spanStart = offset;
         spanEnd = end.Value;
         try

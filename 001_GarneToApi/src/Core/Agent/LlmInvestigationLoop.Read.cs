@@ -125,7 +125,7 @@ public sealed partial class LlmInvestigationLoop
     /// The warning is given once per file, after most of it has been covered.
     /// </summary>
     internal static bool ReadingExhaustively(double fractionCovered, bool alreadyWarned)
-        => !alreadyWarned && fractionCovered >= 0.6;
+        => !alreadyWarned && fractionCovered >= ExhaustiveReadFraction;
 
     /// <summary>
     /// The warning for a file read nearly whole: points at the next unexamined candidate when there is
@@ -194,7 +194,7 @@ public sealed partial class LlmInvestigationLoop
     /// Should a new elimination that rests on computed values be challenged? At most twice.
     /// </summary>
     internal static bool ShouldChallengeAComputedElimination(int eliminatedOnComputedValues, int alreadySeen, int challengesSpent)
-        => eliminatedOnComputedValues > alreadySeen && challengesSpent < 2;
+        => eliminatedOnComputedValues > alreadySeen && challengesSpent < MaxComputedEliminationChallenges;
 
     /// <summary>
     /// Asks which instance the latest elimination on computed values was checked against.
@@ -246,7 +246,7 @@ public sealed partial class LlmInvestigationLoop
         }
 
         // Calls count from the index passed in. The steer fires from the third index onward.
-        return callIndex >= 3;
+        return callIndex >= DecisionsBeforeCallingOutTheContract;
     }
 
     internal static string PlanContractSteer()
@@ -281,7 +281,7 @@ public sealed partial class LlmInvestigationLoop
         // confirmation or three quiet calls re-show the plan.
         if (anythingConfirmed)
         {
-            return confirmationChanged || callsSinceShown >= 3;
+            return confirmationChanged || callsSinceShown >= CallsWithoutSettlingBeforeRepeatingPlan;
         }
 
         // Unlocated leads are not counted as settled. For example, 6 total, 2 unexamined and 1
@@ -292,7 +292,7 @@ public sealed partial class LlmInvestigationLoop
             return true;
         }
 
-        return callsSinceShown >= 3;
+        return callsSinceShown >= CallsWithoutSettlingBeforeRepeatingPlan;
     }
 
     /// <summary>
@@ -322,7 +322,7 @@ public sealed partial class LlmInvestigationLoop
             return false;
         }
 
-        return callsSinceShown >= 3;
+        return callsSinceShown >= CallsWithoutSettlingBeforeRepeatingPlan;
     }
 
     /// <summary>
@@ -427,7 +427,7 @@ public sealed partial class LlmInvestigationLoop
             var why = string.IsNullOrWhiteSpace(confirmed.Why) ? ". " : " - " + confirmed.Why + ". ";
             // After two confirmation checks have been shown, the remaining checks are skipped and
             // the model is told to conclude. This branch must stay ahead of the others.
-            if (confirmationChecksShown >= 2)
+            if (confirmationChecksShown >= MaxConfirmationChecks)
             {
                 return "You have CONFIRMED a cause: " + confirmed.Operation + " at " + location + why +
                        "It has been checked against the symptom. Conclude now, and give the divergence: what the " +
@@ -600,7 +600,7 @@ public sealed partial class LlmInvestigationLoop
               "field called a total that holds only the first item is exactly the shape this hides in.";
         // The stall notice starts the message and carries its own trailing space. It appears from
         // three calls without settling onward.
-        var stalled = callsWithoutSettling < 3
+        var stalled = callsWithoutSettling < CallsWithoutSettlingBeforeRepeatingPlan
             ? string.Empty
             : $"{callsWithoutSettling} calls have passed and nothing on this list has moved. Reading more " +
               "code is not settling a candidate, and you may already have what settles this one: if your own " +
@@ -665,7 +665,7 @@ public sealed partial class LlmInvestigationLoop
     /// unproductive.
     /// </summary>
     internal static bool ShouldSteerToEvaluation(int filesRead, int unproductiveCallCount, bool alreadySteered)
-        => !alreadySteered && filesRead > 0 && unproductiveCallCount >= 2;
+        => !alreadySteered && filesRead > 0 && unproductiveCallCount >= UnproductiveCallsBeforeEvaluating;
 
     /// <summary>
     /// All three parts must be non-blank. A divergence missing any one of them is incomplete.
