@@ -313,7 +313,7 @@ public sealed partial class PromptResolver : IPromptResolver
         var workspaceDiagnostics = BuildWorkspaceDiagnosticsPayload(
             diagnosticsIntent,
             taskType == TaskType.Modify
-                ? compactRetryPayload ? 8 : ModifyDiagnosticsMaxItems
+                ? compactRetryPayload ? ModifyRetryDiagnosticsMaxItems : ModifyDiagnosticsMaxItems
                 : 80,
             includeInformationalDiagnostics: taskType != TaskType.Modify);
         if (workspaceDiagnostics.Length > 0)

@@ -390,7 +390,7 @@ public sealed partial class PromptResolver : IPromptResolver
             .OrderBy(GetPlannerSectionRank)
             .ThenBy(section => ScopedSectionPathRules.NormalizePath(section.Path) ?? section.Path, StringComparer.OrdinalIgnoreCase)
             .ThenBy(section => section.StartLine ?? int.MaxValue)
-            .Take(6)
+            .Take(PlannerContextMaxSections)
             .ToArray();
 
         if (relevantSections.Length == 0)

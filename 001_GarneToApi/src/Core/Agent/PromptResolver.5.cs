@@ -195,7 +195,7 @@ public sealed partial class PromptResolver : IPromptResolver
 
         string strippedPrompt = StripPlannerContextBlocks(lastUserSegment).Trim();
         return evidenceIndex >= 0
-            ? strippedPrompt + "\n" + Trim(normalized[evidenceIndex..], 24000, true).Trim()
+            ? strippedPrompt + "\n" + Trim(normalized[evidenceIndex..], PlannerDiagnosisCharLimit, true).Trim()
             : strippedPrompt;
     }
 
@@ -227,7 +227,7 @@ public sealed partial class PromptResolver : IPromptResolver
         int limit = taskType switch
         {
             TaskType.Investigate => CurrentFileContextCharLimit,
-            TaskType.Modify when string.Equals(section.Purpose, "batch_execution_guidance", StringComparison.OrdinalIgnoreCase) => 24000,
+            TaskType.Modify when string.Equals(section.Purpose, "batch_execution_guidance", StringComparison.OrdinalIgnoreCase) => BatchGuidanceCharLimit,
             TaskType.Modify => ModifySnippetCharLimit,
             _ => 900
         };
