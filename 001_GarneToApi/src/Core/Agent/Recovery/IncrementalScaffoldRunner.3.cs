@@ -443,7 +443,7 @@ public sealed partial class IncrementalScaffoldRunner
 
             // Backstop generation: ask the model for only the missing plumbing, not a rewrite
             // of the whole backend.
-            for (var attempt = 1; attempt <= 2; attempt++)
+            for (var attempt = 1; attempt <= CompletenessAttempts; attempt++)
             {
                 // The files are read again on each pass, because the previous pass may have
                 // created or edited them. Only the files the gap report names are sent as context.

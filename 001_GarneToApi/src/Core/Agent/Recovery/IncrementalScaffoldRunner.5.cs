@@ -76,7 +76,7 @@ public sealed partial class IncrementalScaffoldRunner
                         if (!backendVerified && this.contractEndpoints != null && this.contractEndpoints.Count > 0)
                         {
                             await this.run.ReportAsync(ScaffoldProgress.Build("The API was not ready at its first checkpoint — checking it once more before I leave the screens on sample data."));
-                            ScaffoldRunReport apiRun = await this.run.runner.RunAndRepairAsync(this.run.workspaceRoot, this.run.created, null, this.contractEndpoints, this.run.ReportAsync, this.run.cancellationToken, 2).ConfigureAwait(continueOnCapturedContext: false);
+                            ScaffoldRunReport apiRun = await this.run.runner.RunAndRepairAsync(this.run.workspaceRoot, this.run.created, null, this.contractEndpoints, this.run.ReportAsync, this.run.cancellationToken, BackendApiRepairAttempts).ConfigureAwait(continueOnCapturedContext: false);
                             this.backendApiVerified = apiRun?.Succeeded ?? false;
                             backendVerified = this.backendApiVerified;
                         }
@@ -330,7 +330,7 @@ public sealed partial class IncrementalScaffoldRunner
                         if (checkpointRepair.Verification.AnyFailed && scaffoldStage.Kind != ScaffoldStageKind.Refinement)
                         {
                             await this.run.ReportAsync(ScaffoldProgress.Build($"The {IncrementalScaffoldRunner.ComponentWord(scaffoldStage.Component)} still does not build after {maxAttempts} " + "attempt(s) — giving it a longer run at the root cause before I add anything else.")).ConfigureAwait(continueOnCapturedContext: false);
-                            ScaffoldRepairReport longerRepair = await this.run.runner._repair.VerifyAndRepairAsync(this.run.workspaceRoot, checkpointScope, 6, this.run.cancellationToken, this.run.ReportAsync, null, written, null, speculativeRepairCeiling).ConfigureAwait(continueOnCapturedContext: false);
+                            ScaffoldRepairReport longerRepair = await this.run.runner._repair.VerifyAndRepairAsync(this.run.workspaceRoot, checkpointScope, EscalatedBuildRepairAttempts, this.run.cancellationToken, this.run.ReportAsync, null, written, null, speculativeRepairCeiling).ConfigureAwait(continueOnCapturedContext: false);
                             // The longer 6-attempt run is kept only if it fully verifies.
                             // Otherwise the first report stands.
                             if (longerRepair.Verification.Verified)
@@ -410,7 +410,7 @@ public sealed partial class IncrementalScaffoldRunner
                     if (index == this.lastBackendStage && this.contractEndpoints != null && this.contractEndpoints.Count > 0)
                     {
                         await this.run.ReportAsync(ScaffoldProgress.Build("The API and its data are in place — starting it on its own and calling every route it promised to serve."));
-                        ScaffoldRunReport run2 = await this.run.runner.RunAndRepairAsync(this.run.workspaceRoot, this.run.created, null, this.contractEndpoints, this.run.ReportAsync, this.run.cancellationToken, 2).ConfigureAwait(continueOnCapturedContext: false);
+                        ScaffoldRunReport run2 = await this.run.runner.RunAndRepairAsync(this.run.workspaceRoot, this.run.created, null, this.contractEndpoints, this.run.ReportAsync, this.run.cancellationToken, BackendApiRepairAttempts).ConfigureAwait(continueOnCapturedContext: false);
                         if (run2 != null)
                         {
                             await this.run.ReportAsync(ScaffoldProgress.Verify(run2.Summarize()));
