@@ -697,12 +697,11 @@ public sealed class PatchCoverageValidator : IPatchCoverageValidator
     /// </summary>
     private static List<string> SignificantLines(string? content)
     {
-        const int minimumSignificantLineLength = 4;
         return string.IsNullOrEmpty(content)
             ? []
             : content.Split('\n')
                 .Select(line => line.Trim())
-                .Where(line => line.Length >= minimumSignificantLineLength && line.Any(char.IsLetterOrDigit))
+                .Where(line => line.Length >= SignificantLineMinimumLength && line.Any(char.IsLetterOrDigit))
                 .ToList();
     }
 
