@@ -36,7 +36,7 @@ public sealed class ContextBudgetPolicyResolver : IContextBudgetPolicyResolver
             ["artifact_lineage"] = 8000,
             ["conversation_history"] = 32000,
             ["investigation"] = 16000,
-            ["response"] = 4096
+            ["response"] = ReservedForResponse
         }
     };
 
@@ -53,7 +53,7 @@ public sealed class ContextBudgetPolicyResolver : IContextBudgetPolicyResolver
             ["artifact_lineage"] = 4000,
             ["conversation_history"] = 16000,
             ["investigation"] = 8000,
-            ["response"] = 4096
+            ["response"] = ReservedForResponse
         }
     };
 
@@ -74,7 +74,7 @@ public sealed class ContextBudgetPolicyResolver : IContextBudgetPolicyResolver
             ["artifact_lineage"] = 2000,
             ["conversation_history"] = 8000,
             ["investigation"] = 2000,
-            ["response"] = 4096
+            ["response"] = ReservedForResponse
         }
     };
 
@@ -91,7 +91,7 @@ public sealed class ContextBudgetPolicyResolver : IContextBudgetPolicyResolver
             ["artifact_lineage"] = 4000,
             ["conversation_history"] = 12000,
             ["investigation"] = 4000,
-            ["response"] = 4096
+            ["response"] = ReservedForResponse
         }
     };
 
