@@ -18,18 +18,18 @@ internal static class AgentReportSnapshotBuilder
         var ranked = source.Events.Select((item, index) => new RankedEvent(index, Rank(item.Event), new UserReportEvent(
             item.At,
             Kind(item.Event),
-            SecretRedactor.Redact(VisibleText(item.Event), 300),
-            (item.Event.Files ?? Array.Empty<string>()).Where(path => !string.IsNullOrWhiteSpace(path)).Take(10).Select(path => SecretRedactor.Redact(path, 300)).ToArray()))).ToArray();
+            SecretRedactor.Redact(VisibleText(item.Event), UserReportLimits.SnapshotEventCharacters),
+            (item.Event.Files ?? Array.Empty<string>()).Where(path => !string.IsNullOrWhiteSpace(path)).Take(UserReportLimits.SnapshotEventFiles).Select(path => SecretRedactor.Redact(path, UserReportLimits.SnapshotEventCharacters)).ToArray()))).ToArray();
         // Truncated is set from the raw count before ranking, so it is true whenever more than 80
         // events arrived, even if none are later dropped for size.
-        var truncated = ranked.Length > 80;
+        var truncated = ranked.Length > UserReportLimits.SnapshotEvents;
         // Errors come first, then approvals, both in arrival order; all other events follow newest
         // first, so the cut at 80 discards the oldest ordinary events before any error or
         // approval.
         var events = ranked.Where(item => item.Priority == 0)
             .Concat(ranked.Where(item => item.Priority == 1))
             .Concat(ranked.Where(item => item.Priority == 2).OrderByDescending(item => item.Index))
-            .Take(80)
+            .Take(UserReportLimits.SnapshotEvents)
             .Select(item => item.Value)
             .ToArray();
         // With no events, the idle time is measured from the task start.
@@ -54,11 +54,11 @@ internal static class AgentReportSnapshotBuilder
             Events = events,
             Truncated = truncated
         };
-        snapshot.FailureMessage = string.IsNullOrWhiteSpace(source.FailureMessage) ? null : SecretRedactor.Redact(source.FailureMessage, 500);
+        snapshot.FailureMessage = string.IsNullOrWhiteSpace(source.FailureMessage) ? null : SecretRedactor.Redact(source.FailureMessage, UserReportLimits.SnapshotFailureCharacters);
         // Events are removed one at a time from the end, the lowest-ranked first, until the
         // serialized snapshot fits in 262,144 bytes or no events remain. Each pass serializes the
         // whole snapshot again, so the cost grows with the number of events removed.
-        while (snapshot.Events.Count > 0 && JsonSerializer.SerializeToUtf8Bytes(snapshot).Length > 256 * 1024)
+        while (snapshot.Events.Count > 0 && JsonSerializer.SerializeToUtf8Bytes(snapshot).Length > UserReportLimits.SnapshotBytes)
         {
             snapshot = snapshot with { Events = snapshot.Events.Take(snapshot.Events.Count - 1).ToArray(), Truncated = true };
         }
