@@ -143,7 +143,7 @@ public sealed class WorkerSdlcController : WorkerControllerSupport
     {
         // 25 * 1024 * 1024 is 26,214,400 bytes. The 27,000,000 request limit leaves room for the
         // multipart boundaries and headers around a file of that size.
-        if (file.Length > 25 * 1024 * 1024) throw new SdlcProjectException("Each input file must be 25 MB or smaller.");
+        if (file.Length > SdlcProjectService.MaxInputBytes) throw new SdlcProjectException("Each input file must be 25 MB or smaller.");
         using var stream = file.OpenReadStream();
         using var memory = new MemoryStream();
         stream.CopyTo(memory);
