@@ -24,12 +24,12 @@ public sealed class ModelTokenLimitResolver : IModelTokenLimitResolver
         var custom = ResolveCustom(model);
         // A per-agent custom model's window wins over configuration, then the per-model override,
         // then the configured default, then 1,000,000.
-        return custom?.ContextWindow ?? Resolve(model, _options.ModelContextWindows, _options.DefaultContextWindowTokens, 1_000_000);
+        return custom?.ContextWindow ?? Resolve(model, _options.ModelContextWindows, _options.DefaultContextWindowTokens, DeepSeekOptions.FallbackContextWindowTokens);
     }
 
     public int GetPerRequestBudgetTokens(string? model = null)
     {
-        var configured = Resolve(model, _options.ModelPerRequestBudgets, _options.PerRequestBudgetTokens, 65_536);
+        var configured = Resolve(model, _options.ModelPerRequestBudgets, _options.PerRequestBudgetTokens, DeepSeekOptions.FallbackPerRequestBudgetTokens);
         // The budget never exceeds the context window: a 65,536 budget against a 32,000 window
         // yields 32,000.
         return Math.Min(configured, GetContextWindowTokens(model));
