@@ -7,7 +7,7 @@ public sealed record InvestigationDispatchPlan
     /// <summary>
     /// Defaults to 65536 tokens when no window size is set.
     /// </summary>
-    public int ModelContextWindowTokens { get; init; } = 65536;
+    public int ModelContextWindowTokens { get; init; } = InvestigationDispatchPlanner.DefaultModelTokenLimit;
 
     public int ReservedCompletionTokens { get; init; }
 
