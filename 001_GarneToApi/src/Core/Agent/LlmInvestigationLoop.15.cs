@@ -48,7 +48,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                         throw;
 
                     var retry = consecutiveFailure + 1;
-                    tsl._logger.LogWarning(
+                    loop._logger.LogWarning(
                         exception,
                         "Transient investigation provider failure; retrying decision dispatch ({Retry}/{Max}). taskId={TaskId} callIndex={CallIndex}",
                         retry, MaxTransientProviderRetries, request.TaskId, logicalCallIndex);
@@ -69,7 +69,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         internal Task<(JsonElement Args, string Raw, string ReasoningContent, string StableDecisionIssue)>
             RequestDecisionAsync()
         {
-            return tsl.RequestNextDecisionAsync(
+            return loop.RequestNextDecisionAsync(
                 provider,
                 request,
                 observations,
@@ -123,13 +123,13 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             // A failed inner tool still crashed its wrapper. Record that distinct outcome now, before
             // correction starts: if the model chooses finalization, the dangling action cannot be
             // reconstructed afterwards and Operate would otherwise show only the later inner status.
-            await tsl.EmitToolActivityAsync(
+            await loop.EmitToolActivityAsync(
                 request, failedTool, failureObservation, [], succeeded: false, onStream, timeoutCts.Token,
                 stepId: stepId);
             // This is recorded before either correction path, so the decision model always sees
             // the original failure even when correction is skipped or denied.
             observations.Add(failureObservation);
-            if (tsl._evidenceDirected)
+            if (loop._evidenceDirected)
             {
                 // Evidence-directed investigations already expose failures to the decision model as
                 // generic observations, including failures the simple correctors do not classify.
@@ -142,7 +142,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             }
             // Sub-investigations never run the corrector. Their failures stay as plain
             // observations for the parent flow.
-            if (tsl._actionCorrector is null || request.SubInvestigation is not null) return;
+            if (loop._actionCorrector is null || request.SubInvestigation is not null) return;
 
             var toolName = failedTool;
             var argumentsJson = SafeArgumentsJson(failedArguments);
@@ -155,13 +155,13 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 // this run get no correction.
                 if (correctionsUsed >= MaxCorrectionsPerRun)
                 {
-                    tsl._logger.LogInformation(
+                    loop._logger.LogInformation(
                         "Action correction budget spent. taskId={TaskId} used={Used} failedTool={FailedTool}",
                         request.TaskId, correctionsUsed, toolName);
                     return;
                 }
                 correctionsUsed++;
-                var correction = await tsl._actionCorrector.CorrectAsync(
+                var correction = await loop._actionCorrector.CorrectAsync(
                     provider,
                     new FailedAction(toolName, argumentsJson, observation, request.Objective,
                         SupportedTools, DescribeWorkspaceEvidence(workspaceRoot, argumentsJson)),
@@ -201,7 +201,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 // A corrected action always goes through the approval gate, even though the
                 // original tool may have been approved. A denial is recorded as unproductive and
                 // ends correction.
-                var correctionDecision = await tsl._actionGate.RequestAsync(
+                var correctionDecision = await loop._actionGate.RequestAsync(
                     action, ApprovalContext(request), onStream, timeoutCts.Token);
                 if (!correctionDecision.Approved)
                 {
@@ -212,11 +212,11 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 }
                 // toolApprovalGranted is true here only because the gate just approved this exact
                 // tool and arguments.
-                var correctedResult = await tsl.ExecuteToolAsync(
+                var correctedResult = await loop.ExecuteToolAsync(
                     request, workspaceRoot, correction.Tool, corrected, sections, files,
                     approvalGranted: true, timeoutCts.Token, dataProofBudget);
                 var correctedOutcome = await RecordAndEscalateAsync(correctedResult);
-                tsl._logger.LogInformation(
+                loop._logger.LogInformation(
                     "Corrected action executed. taskId={TaskId} failedTool={FailedTool} correctedTool={CorrectedTool} attempt={Attempt} succeeded={Succeeded} why={Why}",
                     request.TaskId, toolName, correction.Tool, attempt + 1, correctedOutcome.Succeeded,
                     TruncateObservation(correction.Why, SummarizedLineChars));
@@ -224,7 +224,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                 // learns about actual tool dispatches through these explicit activity records. A
                 // successful correction whose first dangling record was the original model-selected
                 // tool therefore made an already failed card remain "running" forever.
-                await tsl.EmitToolActivityAsync(
+                await loop.EmitToolActivityAsync(
                     request, correction.Tool, correctedOutcome.Observation,
                     correctedOutcome.Files, correctedOutcome.Succeeded, onStream, timeoutCts.Token,
                     stepId: stepId);
@@ -273,17 +273,17 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             // post-localization churn toward ending the run.
             postLocalizationChurnCount = 0;
             postLocalizationCallCount = 0;
-            tsl._logger.LogInformation(
+            loop._logger.LogInformation(
                 "Specific {TaskType} has an unsettled hypothesis; letting it verify instead of ending the investigation. taskId={TaskId} hypothesis={Hypothesis}",
                 request.TaskType, request.TaskId, hypothesis.Statement);
             // This is sent as a failed control observation, so the model treats it as needing
             // action rather than as evidence.
-            var observation = tsl.BuildToolObservation(
+            var observation = loop.BuildToolObservation(
                 toolName, false,
                 "You have not settled your own hypothesis: \"" + hypothesis.Statement + "\". "
                 + "Settle it NOW with the single call that confirms or refutes it — compare the value/branch you doubt against the code that produces or stores it, and re-read those exact lines if that is what it takes. Then finalise, restating that hypothesis with status \"supported\" or \"rejected\". Do not open a new line of enquiry first.",
                 null, "control");
-            await tsl.EmitToolActivityAsync(
+            await loop.EmitToolActivityAsync(
                 request, toolName, observation, [], succeeded: false, onStream,
                 timeoutCts.Token, stepId: currentStepId);
             observations.Add(observation);
@@ -310,7 +310,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
                || (state.repeatedCallCounts.TryGetValue(key, out var count) && (key != cacheKey || count > 1));
 
         internal Task<ToolExecutionObservation> ExecuteGuardedAsync(CancellationToken token)
-            => state.tsl.ExecuteToolAsync(
+            => state.loop.ExecuteToolAsync(
                 state.request, state.workspaceRoot, toolName, arguments, state.sections, state.files,
                 toolApprovalGranted, token, state.dataProofBudget);
 
@@ -327,7 +327,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         public ApprovedToolDispatch dispatch = null!;
 
         internal IReadOnlyList<string> CompactTools(IReadOnlyList<string> tools)
-            => dispatch.state.tsl._contextCompactor.Compact(tools, mutation, compactionPlan.TargetTokenBudget);
+            => dispatch.state.loop._contextCompactor.Compact(tools, mutation, compactionPlan.TargetTokenBudget);
     }
 
     private sealed class PreviousQuestionMatch
@@ -348,7 +348,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
             RequestReviewDecisionAsync()
         {
             var state = previous.dispatch.state;
-            return state.tsl.RequestNextDecisionAsync(
+            return state.loop.RequestNextDecisionAsync(
                 state.provider,
                 state.request,
                 state.observations,
@@ -382,7 +382,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
         public ApprovedToolDispatch dispatch = null!;
 
         internal IReadOnlyList<string> CompactTools(IReadOnlyList<string> tools)
-            => dispatch.state.tsl._contextCompactor.Compact(tools, mutation, 800);
+            => dispatch.state.loop._contextCompactor.Compact(tools, mutation, 800);
     }
 
     public async Task<LlmInvestigationResult> InvestigateAsync(

@@ -14,7 +14,7 @@ public sealed partial class LlmInvestigationLoop : ILlmInvestigationLoop, IConte
     /// </summary>
     private sealed partial class InvestigationRunState
     {
-        public LlmInvestigationLoop tsl = null!;
+        public LlmInvestigationLoop loop = null!;
         public LlmInvestigationRequest request = null!;
         public Func<AgentStreamEvent, Task>? onStream;
         public CancellationToken cancellationToken;
