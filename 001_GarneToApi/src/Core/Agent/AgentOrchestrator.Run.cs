@@ -585,7 +585,7 @@ public sealed partial class AgentOrchestrator
     }
 
     /// <summary>Whether a repair prompt made from this diagnostic would tell the model anything.</summary>
-    private static bool WouldWouldRepairPromptAnything(string diagnostic)
+    private static bool RepairPromptWouldSayAnything(string diagnostic)
     {
         var text = diagnostic.Trim();
         return text.Length >= 12

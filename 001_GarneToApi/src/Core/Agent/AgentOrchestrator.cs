@@ -891,12 +891,12 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     var enrichedResponseFailureDiagnosticNext = enrichedResponse.Response.FailureDiagnosticNext ?? string.Empty;
                     // A Failed response is restated as NeedsDecision only when all three
                     // conditions hold: the status is Failed, the next-step diagnostic is
-                    // non-blank, and WouldWouldRepairPromptAnything accepts it. Any other response
+                    // non-blank, and RepairPromptWouldSayAnything accepts it. Any other response
                     // takes the state computed by RunLifecycleCoordinator. Status and diagnostic
                     // are null-coalesced first, so missing values take the computed path.
                     var statusForRunState = string.Equals(enrichedResponseStatus, AgentRunStates.Failed, StringComparison.OrdinalIgnoreCase)
                         && !string.IsNullOrWhiteSpace(enrichedResponseFailureDiagnosticNext)
-                        && WouldWouldRepairPromptAnything(enrichedResponseFailureDiagnosticNext)
+                        && RepairPromptWouldSayAnything(enrichedResponseFailureDiagnosticNext)
                         ? AgentRunStates.NeedsDecision
                         : RunLifecycleCoordinator.DetermineEffectiveRunStateStatus(enrichedResponse.Response, request);
                     // The run-state document is written before finalization, so pollers see the
