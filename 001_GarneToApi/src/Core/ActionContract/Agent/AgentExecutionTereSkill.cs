@@ -1,7 +1,7 @@
 namespace GarneTo.Api.Core.ActionContract.Agent;
 
 /// <summary>End-of-run ratio of modify paths that reached an apply; inert when no modify path ran.</summary>
-public static class AgentExecutionTereSkill
+public static class ModifyApplyRatio
 {
     private static readonly AsyncLocal<int[]?> Counters = new();
 
