@@ -840,7 +840,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // End-of-run change-intelligence ratio metrics.
                     // Inert when the run reached no modify path — the denominator is zero, the recorder
                     // skips, and no beat appears. Observability only: nothing below changes a result.
-                    GarneTo.Api.Core.ActionContract.Agent.ModifyApplyRatio.RecordRunRatioMetrics(correlationId);
+                    GarneTo.Api.Core.ActionContract.Agent.ModifyApplyRatio.TakeRunRatio(correlationId);
 
                     // Each rollup has its own catch. One telemetry failure neither skips the
                     // others nor changes the returned response.

@@ -12,7 +12,7 @@ public static class ModifyApplyRatio
         counters[1] += applied ? 1 : 0;
     }
 
-    public static double? RecordRunRatioMetrics(string correlationId)
+    public static double? TakeRunRatio(string correlationId)
     {
         var counters = Counters.Value;
         Counters.Value = null;
