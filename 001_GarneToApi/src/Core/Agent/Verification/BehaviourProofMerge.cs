@@ -9,7 +9,7 @@ public static class BehaviourProofMerge
     /// The operation a proof certifies an activity of: one that ran and reached a verdict ("holds" or
     /// "refuted") on a named method; null otherwise.
     /// </summary>
-    public static ProbeCanonicalOperation? CertifiingActivity(ProofStep proof, ProbeCanonicalOperation operation) =>
+    public static ProbeCanonicalOperation? CertifiedOperation(ProofStep proof, ProbeCanonicalOperation operation) =>
         proof.HasExecution && proof.Verdict is "holds" or "refuted" && !string.IsNullOrWhiteSpace(operation.TargetMethodIdentity)
             ? operation : null;
 }

@@ -142,7 +142,7 @@ public sealed class ProbeTestPromotionService(TestFirstGate gate, IActionGate ac
             // Only the first candidate is processed. Every path inside the loop returns.
             return new ProbePromotionResult(prepared.State == RegressionTestPromotionState.Finalized,
                 prepared.State == RegressionTestPromotionState.Finalized ? null : "promotionUnavailable", prepared, fix.State,
-                BehaviourProofMerge.CertifiingActivity(proof, probe.CanonicalOperation) is not null && GraphScopeSafety.BrokenSources(proof, changes, launchDigest) ? "graph_stale" : null,
+                BehaviourProofMerge.CertifiedOperation(proof, probe.CanonicalOperation) is not null && GraphScopeSafety.BrokenSources(proof, changes, launchDigest) ? "graph_stale" : null,
                 $"{ActionHash.Hash(result.Text)}:{repeat.ExitCode}:{repeat.Text.Length}", verdict.Disposition);
         }
         // Reached only when the offer has no candidates.
