@@ -583,7 +583,7 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 request.Input,
                 MessageAddress.Resolve(
                     request.TargetPath is { } targetPath ? [targetPath] : [],
-                    WorkOrigin.Express(request).ResummingUntouched))
+                    WorkOrigin.Express(request).ResumesUntouched))
             : null;
         // The campaign queue is written only when a ledger is wired and the normalized input
         // parses into two or more sequence entries. A single-entry prompt is left to the normal

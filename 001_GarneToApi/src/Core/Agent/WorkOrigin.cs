@@ -20,4 +20,4 @@ internal static class WorkOrigin
         => request?.Continuation?.OriginTaskType ?? thisRun;
 }
 
-internal sealed record WorkOriginExpression(bool ResummingUntouched);
+internal sealed record WorkOriginExpression(bool ResumesUntouched);
