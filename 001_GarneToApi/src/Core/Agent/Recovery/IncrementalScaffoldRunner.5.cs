@@ -291,7 +291,7 @@ public sealed partial class IncrementalScaffoldRunner
                     }
                     // Decided before verification. The announcement further down is still held
                     // back if that verification fails.
-                    bool flag = scaffoldStage.IsFeature && written.Count > 0;
+                    bool announceFeature = scaffoldStage.IsFeature && written.Count > 0;
                     if (!this.run.previewSignaled && await this.run.runner.TryWriteBootstrapPlaceholderAsync(this.run.workspaceRoot, this.run.created, this.run.ReportAsync).ConfigureAwait(continueOnCapturedContext: false))
                     {
                         this.run.previewSignaled = true;
@@ -401,7 +401,7 @@ public sealed partial class IncrementalScaffoldRunner
                         }
                     }
                     // A feature is announced when no verification ran or none failed.
-                    if (flag && (stageVerification == null || !stageVerification.AnyFailed))
+                    if (announceFeature && (stageVerification == null || !stageVerification.AnyFailed))
                     {
                         await this.run.ReportAsync(ScaffoldProgress.FeatureAdded(IncrementalScaffoldRunner.BuildFeatureAnnouncement(scaffoldStage))).ConfigureAwait(continueOnCapturedContext: false);
                     }
