@@ -193,11 +193,11 @@ public sealed partial class IncrementalScaffoldRunner
                     var previousByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     foreach (ScaffoldFileEdit edit in staged)
                     {
-                        string text = IncrementalScaffoldRunner.NormalizePath(edit.TargetPath);
-                        incomingByPath[text] = edit.NewContent;
+                        string normalizedTarget = IncrementalScaffoldRunner.NormalizePath(edit.TargetPath);
+                        incomingByPath[normalizedTarget] = edit.NewContent;
                         // The old contents are read before Apply so that each write can be
                         // reported as a diff against what was there.
-                        previousByPath[text] = this.run.runner._files.Read(this.run.workspaceRoot, edit.TargetPath);
+                        previousByPath[normalizedTarget] = this.run.runner._files.Read(this.run.workspaceRoot, edit.TargetPath);
                     }
                     var written = this.run.runner._files.Apply(this.run.workspaceRoot, staged);
                     foreach (string writtenPath in written)
