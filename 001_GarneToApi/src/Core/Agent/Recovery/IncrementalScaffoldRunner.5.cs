@@ -385,9 +385,9 @@ public sealed partial class IncrementalScaffoldRunner
                                 // The restored snapshot is the frontend that had passed its build,
                                 // which was the precondition for running a refinement at all.
                                 this.frontendCompiled = true;
-                                string text3 = (checkpointRepair.Verification.AllPassed ? $"the visual refinement disconnected {orphanStatus.Length} existing source file{((orphanStatus.Length == 1) ? string.Empty : "s")} from the rendered application, so the exact verified frontend was restored" : "the visual refinement did not compile, so the exact verified frontend was restored");
-                                await this.run.ReportAsync(ScaffoldProgress.Decision("Whether to keep a visual refinement that weakens the working application", "restore the verified frontend", text3)).ConfigureAwait(continueOnCapturedContext: false);
-                                this.run.stageResults.Add(new ScaffoldStageResult(scaffoldStage.Name, Array.Empty<string>(), stageVerification, text3));
+                                string restoreReason = (checkpointRepair.Verification.AllPassed ? $"the visual refinement disconnected {orphanStatus.Length} existing source file{((orphanStatus.Length == 1) ? string.Empty : "s")} from the rendered application, so the exact verified frontend was restored" : "the visual refinement did not compile, so the exact verified frontend was restored");
+                                await this.run.ReportAsync(ScaffoldProgress.Decision("Whether to keep a visual refinement that weakens the working application", "restore the verified frontend", restoreReason)).ConfigureAwait(continueOnCapturedContext: false);
+                                this.run.stageResults.Add(new ScaffoldStageResult(scaffoldStage.Name, Array.Empty<string>(), stageVerification, restoreReason));
                                 return;
                             }
                         }
