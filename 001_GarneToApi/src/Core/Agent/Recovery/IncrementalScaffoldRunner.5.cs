@@ -377,15 +377,15 @@ public sealed partial class IncrementalScaffoldRunner
                         {
                             // Only orphans that did not exist before the refinement count. Files
                             // orphaned earlier do not fail the stage.
-                            string[] orphanStatus = (checkpointRepair.Verification.AllPassed ? this.run.runner.FindPrunableOrphanSet(this.run.workspaceRoot, this.run.created).Where((string path) => !refinementBaselineOrphans.Contains(path)).ToArray()
+                            string[] newOrphans = (checkpointRepair.Verification.AllPassed ? this.run.runner.FindPrunableOrphanSet(this.run.workspaceRoot, this.run.created).Where((string path) => !refinementBaselineOrphans.Contains(path)).ToArray()
                                 : Array.Empty<string>());
-                            if (!checkpointRepair.Verification.AllPassed || orphanStatus.Length != 0)
+                            if (!checkpointRepair.Verification.AllPassed || newOrphans.Length != 0)
                             {
                                 this.run.runner.RestoreSnapshot(this.run.workspaceRoot, this.run.created, refinementBaseline, written.Concat(checkpointRepair.RepairedFiles));
                                 // The restored snapshot is the frontend that had passed its build,
                                 // which was the precondition for running a refinement at all.
                                 this.frontendCompiled = true;
-                                string restoreReason = (checkpointRepair.Verification.AllPassed ? $"the visual refinement disconnected {orphanStatus.Length} existing source file{((orphanStatus.Length == 1) ? string.Empty : "s")} from the rendered application, so the exact verified frontend was restored" : "the visual refinement did not compile, so the exact verified frontend was restored");
+                                string restoreReason = (checkpointRepair.Verification.AllPassed ? $"the visual refinement disconnected {newOrphans.Length} existing source file{((newOrphans.Length == 1) ? string.Empty : "s")} from the rendered application, so the exact verified frontend was restored" : "the visual refinement did not compile, so the exact verified frontend was restored");
                                 await this.run.ReportAsync(ScaffoldProgress.Decision("Whether to keep a visual refinement that weakens the working application", "restore the verified frontend", restoreReason)).ConfigureAwait(continueOnCapturedContext: false);
                                 this.run.stageResults.Add(new ScaffoldStageResult(scaffoldStage.Name, Array.Empty<string>(), stageVerification, restoreReason));
                                 return;
