@@ -410,11 +410,11 @@ public sealed partial class IncrementalScaffoldRunner
                     if (index == this.lastBackendStage && this.contractEndpoints != null && this.contractEndpoints.Count > 0)
                     {
                         await this.run.ReportAsync(ScaffoldProgress.Build("The API and its data are in place — starting it on its own and calling every route it promised to serve."));
-                        ScaffoldRunReport run2 = await this.run.runner.RunAndRepairAsync(this.run.workspaceRoot, this.run.created, null, this.contractEndpoints, this.run.ReportAsync, this.run.cancellationToken, BackendApiRepairAttempts).ConfigureAwait(continueOnCapturedContext: false);
-                        if (run2 != null)
+                        ScaffoldRunReport backendRun = await this.run.runner.RunAndRepairAsync(this.run.workspaceRoot, this.run.created, null, this.contractEndpoints, this.run.ReportAsync, this.run.cancellationToken, BackendApiRepairAttempts).ConfigureAwait(continueOnCapturedContext: false);
+                        if (backendRun != null)
                         {
-                            await this.run.ReportAsync(ScaffoldProgress.Verify(run2.Summarize()));
-                            if (run2.Succeeded)
+                            await this.run.ReportAsync(ScaffoldProgress.Verify(backendRun.Summarize()));
+                            if (backendRun.Succeeded)
                             {
                                 this.backendApiVerified = true;
                             }
