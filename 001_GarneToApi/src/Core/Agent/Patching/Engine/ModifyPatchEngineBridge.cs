@@ -209,16 +209,16 @@ public sealed class ModifyPatchEngineBridge : IModifyPatchEngineBridge
                 batchResult);
         }
 
-        var planResult2 = await _patchApplicationEngine.PlanAsync(patchIntent, cancellationToken).ConfigureAwait(false);
-        if (!planResult2.Success || planResult2.Plan is null)
+        var patchPlanResult = await _patchApplicationEngine.PlanAsync(patchIntent, cancellationToken).ConfigureAwait(false);
+        if (!patchPlanResult.Success || patchPlanResult.Plan is null)
         {
             return ModifyPatchEngineBridgeResult.Failed(
-                planResult2.FailureType ?? AgentFailureType.PatchPreviewFailed,
-                planResult2.FailureMessage ?? "Patch planning failed.");
+                patchPlanResult.FailureType ?? AgentFailureType.PatchPreviewFailed,
+                patchPlanResult.FailureMessage ?? "Patch planning failed.");
         }
 
         var previewResult = await _patchApplicationEngine
-            .PreviewAsync(planResult2.Plan, cancellationToken)
+            .PreviewAsync(patchPlanResult.Plan, cancellationToken)
             .ConfigureAwait(false);
 
         if (!previewResult.Success)
@@ -235,7 +235,7 @@ public sealed class ModifyPatchEngineBridge : IModifyPatchEngineBridge
             : _patchCoverageValidator.Validate(planResult.Plan, previewResult);
 
         return ModifyPatchEngineBridgeResult.Succeeded(
-            planResult2,
+            patchPlanResult,
             previewResult,
             planResult.Plan,
             coverageValidation,
