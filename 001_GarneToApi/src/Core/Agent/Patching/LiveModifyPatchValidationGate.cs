@@ -67,13 +67,13 @@ public sealed class LiveModifyPatchValidationGate : ILiveModifyPatchValidationGa
             return Fail(AgentFailureType.PatchValidationFailed, "Target path is missing.");
         }
 
-        var resolvedTargetPath2 = _workspacePathResolver.ResolveAbsolutePath(
+        var absoluteTargetPath = _workspacePathResolver.ResolveAbsolutePath(
             targetPath,
             _workspaceExecutionContextAccessor.CurrentWorkspaceRoot);
         // This counts as a create only when the file is absent and the intent or the edit shape
         // says it is new. Such edits skip the scope and root-cause checks but still face the
         // workspace-root check.
-        var isScaffoldCreateModify = !File.Exists(resolvedTargetPath2) &&
+        var isScaffoldCreateModify = !File.Exists(absoluteTargetPath) &&
             (CanonicalIntentClassifier.IsScaffoldIntentKind(intent.CanonicalEnvelope?.Intent.Kind)
              || intent.IsNewFileCreation
              || IsNewFileCreateModify(intent, modifyResult, targetPath));
@@ -103,12 +103,12 @@ public sealed class LiveModifyPatchValidationGate : ILiveModifyPatchValidationGa
 
         // Checked on the resolved absolute path, so relative segments in the target path are
         // judged after resolution.
-        if (!_workspacePathResolver.IsUnderWorkspaceRoot(resolvedTargetPath2, _workspaceExecutionContextAccessor.CurrentWorkspaceRoot))
+        if (!_workspacePathResolver.IsUnderWorkspaceRoot(absoluteTargetPath, _workspaceExecutionContextAccessor.CurrentWorkspaceRoot))
         {
             return Fail(AgentFailureType.ScopeViolation, "Patch target path is outside workspace root.", ScopeRefusal.OutsideWorkspaceRoot);
         }
 
-        if (!File.Exists(resolvedTargetPath2))
+        if (!File.Exists(absoluteTargetPath))
         {
             if (isScaffoldCreateModify)
             {
@@ -124,7 +124,7 @@ public sealed class LiveModifyPatchValidationGate : ILiveModifyPatchValidationGa
             return Fail(AgentFailureType.PatchValidationFailed, "Target file does not exist: " + targetPath);
         }
 
-        var before = File.ReadAllText(resolvedTargetPath2);
+        var before = File.ReadAllText(absoluteTargetPath);
         // The simulation works on an in-memory copy, and nothing is written to disk here.
         var simulation = Simulate(before, modifyResult.Edits, targetPath);
         if (!simulation.Succeeded)
