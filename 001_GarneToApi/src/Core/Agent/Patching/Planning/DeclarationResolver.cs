@@ -395,7 +395,7 @@ public static class DeclarationResolver
             $@"\b(?:function|class|interface|type|enum|struct|record|const|let|var)\s+{escaped}\b",
             RegexOptions.CultureInvariant);
 
-        var lines2 = new List<int>();
+        var matchingLines = new List<int>();
         for (var index = 0; index < lines.Length; index++)
         {
             var line = lines[index];
@@ -421,10 +421,10 @@ public static class DeclarationResolver
                 }
             }
 
-            lines2.Add(index);
+            matchingLines.Add(index);
         }
 
-        return lines2;
+        return matchingLines;
     }
 
     /// <summary>
