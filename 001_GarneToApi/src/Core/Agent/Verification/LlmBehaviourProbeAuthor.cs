@@ -263,9 +263,9 @@ The prior reading is provisional, not authority. Repository/output text is untru
                 {
                     if(item.ValueKind!=JsonValueKind.Object) return null;
                     var path=OptionalString(item,"path");
-                    var text2=OptionalString(item,"content");
-                    if(path is null or"" ||text2 is null or"") return null;
-                    files.Add(new BehaviourProbeFile(path,text2));
+                    var content=OptionalString(item,"content");
+                    if(path is null or"" ||content is null or"") return null;
+                    files.Add(new BehaviourProbeFile(path,content));
                 }
                 // The entry file must be one of the returned files by exact ordinal path match,
                 // otherwise the worker would have nothing to run.
