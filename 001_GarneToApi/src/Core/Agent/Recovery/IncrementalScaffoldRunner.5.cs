@@ -140,7 +140,7 @@ public sealed partial class IncrementalScaffoldRunner
                     {
                         // Backend server files are removed here. The user is only told about it
                         // when the whole app is frontend-only, not just this stage.
-                        ScaffoldFileEdit[] kept = edits.Where((ScaffoldFileEdit edit) => !IncrementalScaffoldRunner.IsBackendServerFile(edit.TargetPath)).ToArray();
+                        ScaffoldFileEdit[] kept = edits.Where(edit => !IncrementalScaffoldRunner.IsBackendServerFile(edit.TargetPath)).ToArray();
                         int dropped = edits.Length - kept.Length;
                         if (dropped > 0)
                         {
@@ -173,7 +173,7 @@ public sealed partial class IncrementalScaffoldRunner
                     {
                         // A refinement may only rewrite existing frontend files. Any new path
                         // rejects the whole stage before anything touches disk.
-                        string[] newFiles = staged.Select((ScaffoldFileEdit edit) => IncrementalScaffoldRunner.NormalizePath(edit.TargetPath)).Where((string path) => !refinementBaseline.ContainsKey(path)).Distinct(StringComparer.OrdinalIgnoreCase)
+                        string[] newFiles = staged.Select(edit => IncrementalScaffoldRunner.NormalizePath(edit.TargetPath)).Where(path => !refinementBaseline.ContainsKey(path)).Distinct(StringComparer.OrdinalIgnoreCase)
                             .ToArray();
                         if (newFiles.Length != 0)
                         {
@@ -187,8 +187,8 @@ public sealed partial class IncrementalScaffoldRunner
                     // Files that cannot be read are left out, so they are treated as new and
                     // deleted on rollback.
                     var joinBaseline = ((scaffoldStage.Kind == ScaffoldStageKind.Join) ? IncrementalScaffoldRunner.ScopeToHalf(this.run.created, ScaffoldStageComponent.Frontend, ScaffoldStageKind.Domain).Distinct(StringComparer.OrdinalIgnoreCase).Select(this.run.ReadBaselineEntry)
-                        .Where((ValueTuple<string, string> item) => item.Item2 != null)
-                        .ToDictionary((ValueTuple<string, string> item) => IncrementalScaffoldRunner.NormalizePath(item.Item1), (ValueTuple<string, string> item) => item.Item2, StringComparer.OrdinalIgnoreCase) : null);
+                        .Where(item => item.Item2 != null)
+                        .ToDictionary(item => IncrementalScaffoldRunner.NormalizePath(item.Item1), item => item.Item2, StringComparer.OrdinalIgnoreCase) : null);
                     var incomingByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     var previousByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     foreach (ScaffoldFileEdit edit in staged)
@@ -225,7 +225,7 @@ public sealed partial class IncrementalScaffoldRunner
                     // Checks disk against the intended writes. A mismatch is only reported and
                     // does not stop the stage, since verification below works from what is on
                     // disk.
-                    AppliedChangeInspector.InspectionReport inspectionReport = AppliedChangeInspector.Inspect(staged.Select((ScaffoldFileEdit edit) => new AppliedChangeInspector.IntendedWrite(edit.TargetPath, edit.NewContent)).ToArray(), this.run.ReadOnDisk);
+                    AppliedChangeInspector.InspectionReport inspectionReport = AppliedChangeInspector.Inspect(staged.Select(edit => new AppliedChangeInspector.IntendedWrite(edit.TargetPath, edit.NewContent)).ToArray(), this.run.ReadOnDisk);
                     if (!inspectionReport.AllLanded)
                     {
                         this.run.runner._logger?.LogWarning("Stage '{Stage}' wrote {Count} file(s) that did not land as written.\n{Detail}", scaffoldStage.Name, inspectionReport.Missing.Count, inspectionReport.Summarize());
@@ -248,7 +248,7 @@ public sealed partial class IncrementalScaffoldRunner
                     // When the backend checkpoint is deferred, a backend stage verifies nothing
                     // yet, and any other component is verified as frontend.
                     ScaffoldStageComponent? verifiedHalf = (IncrementalScaffoldRunner.BackendCheckpointDeferred(this.run.stages, index)
-                        ? ((scaffoldStage.Component != ScaffoldStageComponent.Backend) ? ScaffoldStageComponent.Frontend : (ScaffoldStageComponent?)null)
+                        ? ((scaffoldStage.Component != ScaffoldStageComponent.Backend) ? ScaffoldStageComponent.Frontend : null)
                         : scaffoldStage.Component);
                     ScaffoldRepairReport stageOutput = await this.run.runner.VerifyStageOutputAsync(this.run.workspaceRoot, this.run.created, written, scaffoldStage, verifiedHalf, this.run.ReportAsync, this.run.cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                     repairOrigins.AddRange(this.OriginsFrom(stageOutput, index));
@@ -268,12 +268,12 @@ public sealed partial class IncrementalScaffoldRunner
                             // Rollback puts back every baseline file and deletes anything the join
                             // or its repair introduced. The frontend then returns exactly to its
                             // verified state on its previous data source.
-                            ScaffoldFileEdit[] restore = joinBaseline.Concat(previousByPath.Where((KeyValuePair<string, string> pair) => pair.Value != null && !joinBaseline.ContainsKey(pair.Key))).Select((KeyValuePair<string, string> pair) => new ScaffoldFileEdit(pair.Key, pair.Value)).ToArray();
+                            ScaffoldFileEdit[] restore = joinBaseline.Concat(previousByPath.Where(pair => pair.Value != null && !joinBaseline.ContainsKey(pair.Key))).Select(pair => new ScaffoldFileEdit(pair.Key, pair.Value)).ToArray();
                             this.run.runner._files.Apply(this.run.workspaceRoot, restore);
-                            string[] introduced = written.Concat(joinRepair.RepairedFiles).Select((string path) => IncrementalScaffoldRunner.NormalizePath(path)).Where((string path) => !joinBaseline.ContainsKey(path) && !(previousByPath.TryGetValue(path, out var prior) && prior != null)).Distinct(StringComparer.OrdinalIgnoreCase)
+                            string[] introduced = written.Concat(joinRepair.RepairedFiles).Select(path => IncrementalScaffoldRunner.NormalizePath(path)).Where(path => !joinBaseline.ContainsKey(path) && !(previousByPath.TryGetValue(path, out var prior) && prior != null)).Distinct(StringComparer.OrdinalIgnoreCase)
                                 .ToArray();
                             this.run.runner._files.Delete(this.run.workspaceRoot, introduced);
-                            this.run.created.RemoveAll((string path) => introduced.Contains(IncrementalScaffoldRunner.NormalizePath(path), StringComparer.OrdinalIgnoreCase));
+                            this.run.created.RemoveAll(path => introduced.Contains(IncrementalScaffoldRunner.NormalizePath(path), StringComparer.OrdinalIgnoreCase));
                             await this.run.ReportAsync(ScaffoldProgress.Decision("Whether to keep API wiring that leaves the frontend broken", "restore the verified frontend on its previous data source", "the API wiring still did not compile after bounded model repair, so the verified frontend was restored")).ConfigureAwait(continueOnCapturedContext: false);
                             this.run.stageResults.Add(new ScaffoldStageResult(scaffoldStage.Name, Array.Empty<string>(), stageVerification, "the API wiring still did not compile after bounded model repair, so the verified frontend was restored"));
                             return;
@@ -304,7 +304,7 @@ public sealed partial class IncrementalScaffoldRunner
                     // Repeats the same deferral rule as verifiedHalf. When it yields null, no
                     // checkpoint runs for this stage.
                     ScaffoldStageComponent? checkpointHalf = (IncrementalScaffoldRunner.BackendCheckpointDeferred(this.run.stages, index)
-                        ? ((scaffoldStage.Component != ScaffoldStageComponent.Backend) ? ScaffoldStageComponent.Frontend : (ScaffoldStageComponent?)null)
+                        ? ((scaffoldStage.Component != ScaffoldStageComponent.Backend) ? ScaffoldStageComponent.Frontend : null)
                         : scaffoldStage.Component);
                     if (scaffoldStage.BuildCheckpoint && this.run.created.Count > 0 && scaffoldStage.Kind != ScaffoldStageKind.Join && !checkpointHalf.HasValue)
                     {
@@ -377,7 +377,7 @@ public sealed partial class IncrementalScaffoldRunner
                         {
                             // Only orphans that did not exist before the refinement count. Files
                             // orphaned earlier do not fail the stage.
-                            string[] newOrphans = (checkpointRepair.Verification.AllPassed ? this.run.runner.FindPrunableOrphanSet(this.run.workspaceRoot, this.run.created).Where((string path) => !refinementBaselineOrphans.Contains(path)).ToArray()
+                            string[] newOrphans = (checkpointRepair.Verification.AllPassed ? this.run.runner.FindPrunableOrphanSet(this.run.workspaceRoot, this.run.created).Where(path => !refinementBaselineOrphans.Contains(path)).ToArray()
                                 : Array.Empty<string>());
                             if (!checkpointRepair.Verification.AllPassed || newOrphans.Length != 0)
                             {
