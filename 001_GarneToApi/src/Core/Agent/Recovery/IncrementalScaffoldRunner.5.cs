@@ -234,12 +234,12 @@ public sealed partial class IncrementalScaffoldRunner
 
                     if (this.run.runner._pipelineEnabled && index + 1 < this.run.stages.Count)
                     {
-                        ScaffoldStage scaffoldStage2 = this.run.stages[index + 1];
+                        ScaffoldStage nextStage = this.run.stages[index + 1];
                         // The next stage is prefetched only when it is a domain stage of the same
                         // frontend or backend half, this stage is not a join or refinement, and
                         // that half is not halted. Otherwise its prompt could depend on output
                         // this stage has not settled yet.
-                        if (scaffoldStage2 != null && scaffoldStage2.Kind == ScaffoldStageKind.Domain && scaffoldStage.Kind is not (ScaffoldStageKind.Refinement or ScaffoldStageKind.Join) && scaffoldStage.Component is (ScaffoldStageComponent.Frontend or ScaffoldStageComponent.Backend) && scaffoldStage2.Component == scaffoldStage.Component && this.HaltReasonFor(scaffoldStage.Component) == null)
+                        if (nextStage != null && nextStage.Kind == ScaffoldStageKind.Domain && scaffoldStage.Kind is not (ScaffoldStageKind.Refinement or ScaffoldStageKind.Join) && scaffoldStage.Component is (ScaffoldStageComponent.Frontend or ScaffoldStageComponent.Backend) && nextStage.Component == scaffoldStage.Component && this.HaltReasonFor(scaffoldStage.Component) == null)
                         {
                             this.generationPipeline.TryStart(index + 1, this.RequestFor(index + 1), this.run.PrefetchStageAsync);
                         }
