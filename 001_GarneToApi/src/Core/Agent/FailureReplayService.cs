@@ -451,7 +451,7 @@ public sealed class FailureReplayService : IFailureReplayService
 
             // This index lists only the files that existed, with no symbols or edges. Validation
             // against the snapshot sees just those files.
-            var snapshotSnapshot = new RepositoryIndexSnapshot
+            var indexSnapshot = new RepositoryIndexSnapshot
             {
                 RootPath = tempRoot,
                 UpdatedAtUtc = DateTimeOffset.UtcNow,
@@ -472,7 +472,7 @@ public sealed class FailureReplayService : IFailureReplayService
 
             // The validation pipeline is built by hand around the inline index, so the checks run
             // against the temp copy instead of the live repository.
-            var repositoryIndex = new InlineRepositoryIndexService(snapshotSnapshot);
+            var repositoryIndex = new InlineRepositoryIndexService(indexSnapshot);
             var executor = serviceProvider.GetRequiredService<IValidationCommandExecutor>();
             var parser = serviceProvider.GetRequiredService<IValidationDiagnosticParser>();
             var options = serviceProvider.GetRequiredService<IOptions<ValidationLoopOptions>>();
