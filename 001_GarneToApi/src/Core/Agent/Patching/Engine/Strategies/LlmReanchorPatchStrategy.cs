@@ -29,8 +29,8 @@ public sealed class LlmReanchorPatchStrategy
         }
 
         var sectionContent = Normalize(section.Content);
-        var sectionOffsetInSection = sectionContent.IndexOf(search, StringComparison.Ordinal);
-        if (sectionOffsetInSection < 0)
+        var searchOffsetInSection = sectionContent.IndexOf(search, StringComparison.Ordinal);
+        if (searchOffsetInSection < 0)
         {
             return Fail(AgentFailureType.PatchAnchorNotFound, "Search block was not found in relevant context section.");
         }
@@ -45,7 +45,7 @@ public sealed class LlmReanchorPatchStrategy
 
         // This offset stands only as a starting value; every branch below either replaces it or
         // fails.
-        var anchoredIndex = sectionIndexInSource + sectionOffsetInSection;
+        var anchoredIndex = sectionIndexInSource + searchOffsetInSection;
         var allAnchors = FindAllIndices(source, search);
         // The upper bound is inclusive, so a match starting exactly at the section's end still
         // counts as inside it.
