@@ -410,11 +410,11 @@ public sealed class ScenarioTestAuthor : IScenarioTestAuthor
                 .Append("success - its status and its value or body (see the rule on action results) - so that, if a step is ")
                 .Append("refused again, the run says why rather than only that it was.\n");
         }
-        else if (request.PreviousAttempt is { } previous2)
+        else if (request.PreviousAttempt is { } uncompiled)
         {
             builder.Append("\nYour previous test did not compile, so it proved nothing. You wrote ")
-                .Append(previous2.RelativePath).Append(":\n```\n")
-                .Append(Truncate(previous2.Content, MaxPreviousAttemptCharacters))
+                .Append(uncompiled.RelativePath).Append(":\n```\n")
+                .Append(Truncate(uncompiled.Content, MaxPreviousAttemptCharacters))
                 .Append("\n```\nThe compiler said:\n")
                 .Append(Truncate(request.PreviousAttemptFailure ?? string.Empty, MaxPreviousAttemptCharacters));
             if (!string.IsNullOrWhiteSpace(request.RelevantDeclarations))
