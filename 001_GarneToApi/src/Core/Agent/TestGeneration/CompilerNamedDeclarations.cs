@@ -160,9 +160,9 @@ public static class CompilerNamedDeclarations
                 continue;
             }
 
-            foreach (Match name2 in TypeNameInSignature.Matches(outline))
+            foreach (Match typeName in TypeNameInSignature.Matches(outline))
             {
-                Want(name2.Value);
+                Want(typeName.Value);
             }
         }
 
