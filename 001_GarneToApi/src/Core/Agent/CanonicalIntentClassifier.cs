@@ -793,8 +793,8 @@ public sealed class CanonicalIntentClassifier : ICanonicalIntentClassifier
             ModelFixWithoutFailingTest = modelFixWithoutFailingTest,
             ModelAppDepth = modelAppDepth,
             ModelAppPurposeStated = modelAppDetailsStated is { } details ? ModelBool(details, "purpose") : null,
-            ModelAppFeaturesStated = modelAppDetailsStated is { } details2 ? ModelBool(details2, "features") : null,
-            ModelAppStackStated = modelAppDetailsStated is { } details3 ? ModelBool(details3, "stack") : null,
+            ModelAppFeaturesStated = modelAppDetailsStated is { } featureDetails ? ModelBool(featureDetails, "features") : null,
+            ModelAppStackStated = modelAppDetailsStated is { } stackDetails ? ModelBool(stackDetails, "stack") : null,
             ModelProjectBuildOnly = modelProjectBuildOnly,
             ModelReviewTarget = operation == "codeReview"
                 ? modelReviewTarget ?? new ReviewTarget("workingChanges", null, System.Array.Empty<string>())
