@@ -12,7 +12,7 @@ using GarneTo.Api.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
-using static GarneToApi.Tests.orchA.AgentOrchestratorRunTests;
+using static GarneToApi.Tests.Orchestration.AgentOrchestratorRunTests;
 
 namespace GarneToApi.Tests.history;
 

@@ -9,13 +9,13 @@ using GarneTo.Api.Core.Agent.Tools.Shell;
 using GarneTo.Api.Core.Repository;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.Persistence;
-using GarneToApi.Tests.orch;
+using GarneToApi.Tests.Orchestration;
 using GarneToApi.Tests.routes;
 using GarneToApi.Tests.Tools;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
-using static GarneToApi.Tests.orchA.AgentOrchestratorRunTests;
+using static GarneToApi.Tests.Orchestration.AgentOrchestratorRunTests;
 
 namespace GarneToApi.Tests.loopcore;
 

@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
-using static GarneToApi.Tests.orch.RunCoreJoinTests;
+using static GarneToApi.Tests.Orchestration.RunCoreJoinTests;
 
 namespace GarneToApi.Tests.queuereads;
 

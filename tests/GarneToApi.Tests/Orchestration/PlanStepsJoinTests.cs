@@ -4,12 +4,11 @@ using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Approval;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Infrastructure.Persistence;
-using GarneToApi.Tests.orch;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.plan;
+namespace GarneToApi.Tests.Orchestration;
 
 public class PlanStepsJoinTests
 {
@@ -28,7 +27,7 @@ public class PlanStepsJoinTests
 
         // The worker's classifier: a Plan the client chose is a plan request, without asking the model.
         var classifier = new CanonicalIntentClassifier(new RunCoreJoinTests.RecordingProvider(_ => edit), NullLogger<CanonicalIntentClassifier>.Instance);
-        var held = GarneToApi.Tests.orchA.AgentOrchestratorRunTests.Workspace();
+        var held = AgentOrchestratorRunTests.Workspace();
         var waiting = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), held, policy: policy, classifier: classifier).RunAsync(Request(held));
         Assert.Equal(("plan_execution", "ApprovalRequired"), (waiting.Type, waiting.Status));
         Assert.Single(waiting.PendingApprovalPatches);
@@ -36,7 +35,7 @@ public class PlanStepsJoinTests
 
         var settings = new FileApprovalSettingsStore(Path.Combine(held, "approval-settings.json"));
         settings.Save(null, 1, new ApprovalSettings { EditFiles = true });
-        var applied = GarneToApi.Tests.orchA.AgentOrchestratorRunTests.Workspace();
+        var applied = AgentOrchestratorRunTests.Workspace();
         var done = await RunCoreJoinTests.Orchestrator(new RunCoreJoinTests.RecordingProvider(_ => edit), applied, policy: policy, settings: settings, classifier: classifier).RunAsync(Request(applied));
         Assert.Equal(("plan_execution", "Completed"), (done.Type, done.Status));
         Assert.Equal(["Calc.cs"], done.ChangedFiles);

@@ -10,13 +10,12 @@ using GarneTo.Api.Core.Agent.Session;
 using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
 using GarneTo.Api.Infrastructure.Persistence;
-using GarneToApi.Tests.orchA;
-using static GarneToApi.Tests.orchA.AgentOrchestratorRunTests;
+using static GarneToApi.Tests.Orchestration.AgentOrchestratorRunTests;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.orch;
+namespace GarneToApi.Tests.Orchestration;
 
 public class RunCoreJoinTests
 {

@@ -7,14 +7,12 @@ using GarneTo.Api.Core.Agent.Interjection;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent.Timeline;
 using GarneTo.Api.Core.Agent.Tools.Shell;
-using GarneToApi.Tests.orch;
-using GarneToApi.Tests.orchA;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.orchfront;
+namespace GarneToApi.Tests.Orchestration;
 
 /// <summary>
 /// The front of the run, ahead of the single-shot executor: the request classified, the

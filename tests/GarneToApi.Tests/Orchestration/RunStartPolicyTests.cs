@@ -1,13 +1,12 @@
 using GarneTo.Api.Contracts;
 using GarneTo.Api.Contracts.Models;
 using GarneTo.Api.Core.Agent;
-using GarneToApi.Tests.orchA;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
-using static GarneToApi.Tests.orchA.AgentOrchestratorRunTests;
+using static GarneToApi.Tests.Orchestration.AgentOrchestratorRunTests;
 
-namespace GarneToApi.Tests.checks;
+namespace GarneToApi.Tests.Orchestration;
 
 public class RunStartPolicyTests
 {

@@ -4,7 +4,7 @@ using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Checkpoints;
 using Xunit;
 
-namespace GarneTo.Api.Tests.OrchB;
+namespace GarneToApi.Tests.Orchestration;
 
 public class OrchestratorRunRulesTests
 {

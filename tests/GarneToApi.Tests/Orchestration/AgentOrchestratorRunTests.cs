@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.orchA;
+namespace GarneToApi.Tests.Orchestration;
 
 public class AgentOrchestratorRunTests
 {

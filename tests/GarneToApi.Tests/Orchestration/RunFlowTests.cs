@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.runflow;
+namespace GarneToApi.Tests.Orchestration;
 
 public class RunFlowTests
 {
@@ -63,7 +63,7 @@ public class RunFlowTests
         var intent = new IntentParser().Parse(request);
         var resolver = new CanonicalScopeResolver(
             new AgentScopeResolutionService(
-                GarneToApi.Tests.orchA.AgentOrchestratorRunTests.Unused.Of<GarneTo.Api.Core.Repository.IFileDiscoveryService>(), new OtherRootIndex(),
+                AgentOrchestratorRunTests.Unused.Of<GarneTo.Api.Core.Repository.IFileDiscoveryService>(), new OtherRootIndex(),
                 new PowerShellScopeFileSearchFallbackResolver(), Options.Create(new ScopeResolutionOptions()),
                 NullLogger<AgentScopeResolutionService>.Instance),
             NullLogger<CanonicalScopeResolver>.Instance);
