@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static GarneToApi.Tests.Orchestration.AgentOrchestratorRunTests;
 
-namespace GarneToApi.Tests.loopcore;
+namespace GarneToApi.Tests.Investigation;
 
 /// <summary>The investigation loop as Program.cs registers it, run on a scripted model.</summary>
 public sealed class LoopCoreStepsTests(WorkerFixture worker) : IClassFixture<WorkerFixture>, IDisposable

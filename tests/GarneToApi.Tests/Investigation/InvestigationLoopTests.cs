@@ -13,7 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
-namespace GarneToApi.Tests.loopA;
+namespace GarneToApi.Tests.Investigation;
 
 public class InvestigationLoopTests : IDisposable
 {

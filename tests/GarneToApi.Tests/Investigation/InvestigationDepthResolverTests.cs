@@ -3,7 +3,7 @@ using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Core.Agent;
 using Xunit;
 
-namespace GarneToApi.Tests.loopA;
+namespace GarneToApi.Tests.Investigation;
 
 public class InvestigationDepthResolverTests
 {

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.loopB;
+namespace GarneToApi.Tests.Investigation;
 
 public class InvestigationTurnsTests : IDisposable
 {
