@@ -4,7 +4,7 @@ using GarneTo.Api.Controllers.Worker;
 using GarneTo.Api.Core.Agent;
 using GarneTo.Api.Core.Agent.Interjection;
 using GarneTo.Api.Core.Agent.Modes;
-using GarneToApi.Tests.routes;
+using GarneToApi.Tests.WorkerRuns;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -1,8 +1,7 @@
 using System.Diagnostics;
-using GarneToApi.Tests.routes;
 using Xunit;
 
-namespace GarneToApi.Tests.issue24;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>The built worker opening a git workspace with no ignore entries of its own.</summary>
 public sealed class GitWorkspaceWorker : IAsyncLifetime

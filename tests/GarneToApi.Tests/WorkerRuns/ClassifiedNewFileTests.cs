@@ -1,7 +1,6 @@
-using GarneToApi.Tests.routes;
 using Xunit;
 
-namespace GarneToApi.Tests.issue24;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>A request to create a file that no edit keyword names, classified as a change, on the built worker.</summary>
 public class ClassifiedNewFileTests(WorkerFixture worker) : IClassFixture<WorkerFixture>

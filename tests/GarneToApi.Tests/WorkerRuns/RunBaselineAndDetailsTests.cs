@@ -6,12 +6,11 @@ using GarneTo.Api.Core.Agent.Checkpoints;
 using GarneTo.Api.Core.Agent.Models;
 using GarneTo.Api.Infrastructure.Persistence;
 using GarneToApi.Tests.Orchestration;
-using GarneToApi.Tests.routes;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.gapsb;
+namespace GarneToApi.Tests.WorkerRuns;
 
 public sealed class RunBaselineAndDetailsTests(WorkerFixture worker) : IClassFixture<WorkerFixture>
 {

@@ -7,7 +7,7 @@ using GarneTo.Contracts.Cloud;
 using GarneToApi.Tests.Infrastructure;
 using Xunit;
 
-namespace GarneToApi.Tests.routes;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>
 /// The built worker, started as a user starts it (its dll, a launch secret, a loopback port and a data

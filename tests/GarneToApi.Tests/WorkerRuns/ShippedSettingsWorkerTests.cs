@@ -1,7 +1,6 @@
 using Xunit;
-using GarneToApi.Tests.routes;
 
-namespace GarneToApi.Tests.gapsa;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>The built worker on the shipped appsettings.json, read from its content root as when the command line starts it.</summary>
 public sealed class ShippedSettingsWorker : IAsyncLifetime

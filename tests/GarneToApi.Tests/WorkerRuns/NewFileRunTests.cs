@@ -1,7 +1,6 @@
-using GarneToApi.Tests.routes;
 using Xunit;
 
-namespace GarneToApi.Tests.verifyrun;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>A run the command line starts, naming a new file only in its prompt, on the built worker.</summary>
 public class NewFileRunTests(WorkerFixture worker) : IClassFixture<WorkerFixture>

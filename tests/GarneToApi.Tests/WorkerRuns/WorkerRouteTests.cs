@@ -4,7 +4,7 @@ using GarneTo.Api.Core.Agent.Tools.Shell;
 using Microsoft.AspNetCore.Mvc;
 using Xunit;
 
-namespace GarneToApi.Tests.routes;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>Each route group of the worker, called over HTTP the way its clients call it.</summary>
 public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<WorkerFixture>

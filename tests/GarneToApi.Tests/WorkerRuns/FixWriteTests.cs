@@ -1,8 +1,7 @@
 using System.Text.Json;
-using GarneToApi.Tests.routes;
 using Xunit;
 
-namespace GarneToApi.Tests.orchwrite;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>A fix task run by the built worker, its model answering from the fixture's rules.</summary>
 public class FixWriteTests(WorkerFixture worker) : IClassFixture<WorkerFixture>

@@ -1,7 +1,6 @@
-using GarneToApi.Tests.routes;
 using Xunit;
 
-namespace GarneToApi.Tests.issue24;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>A new file whose investigation ends in a patch proposal, on the built worker.</summary>
 public class PatchProposalNewFileTests(WorkerFixture worker) : IClassFixture<WorkerFixture>

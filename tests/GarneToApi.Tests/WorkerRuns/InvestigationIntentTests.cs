@@ -1,8 +1,7 @@
 using System.Text.Json;
-using GarneToApi.Tests.routes;
 using Xunit;
 
-namespace GarneToApi.Tests.issue24;
+namespace GarneToApi.Tests.WorkerRuns;
 
 /// <summary>The classifier's investigationIntent, on the built worker, sets the investigation's contract.</summary>
 public class InvestigationIntentTests(WorkerFixture worker) : IClassFixture<WorkerFixture>
