@@ -9,7 +9,7 @@ public class ClassifiedNewFileTests(WorkerFixture worker) : IClassFixture<Worker
     public async Task A_new_file_the_classifier_calls_a_change_is_proposed_written_on_approval_and_rolled_back()
     {
         var created = Path.Combine(worker.Workspace, "hello.py");
-        var task = await worker.Approve("create a new file hello.py that prints hello", "issue24-create");
+        var task = await worker.Approve("create a new file hello.py that prints hello", "classified-new-file");
         await WorkerFixture.Until(() => Task.FromResult(File.Exists(created)));
         Assert.Equal("print('hello')\n", File.ReadAllText(created));
 

@@ -10,7 +10,7 @@ public class PatchProposalNewFileTests(WorkerFixture worker) : IClassFixture<Wor
     {
         // A file of the same name elsewhere is not the one the request spells out.
         File.WriteAllText(Path.Combine(worker.Workspace, "hello.py"), "print('hi')\n");
-        await worker.Approve("add a new file lib/hello.py that prints hello", "issue24-proposal");
+        await worker.Approve("add a new file lib/hello.py that prints hello", "patch-proposal-new-file");
 
         var created = Path.Combine(worker.Workspace, "lib", "hello.py");
         await WorkerFixture.Until(() => Task.FromResult(File.Exists(created)));

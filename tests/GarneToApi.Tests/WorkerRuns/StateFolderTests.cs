@@ -23,7 +23,7 @@ public sealed class StateFolderTests(GitWorkspaceWorker git) : IClassFixture<Git
     public async Task An_applied_task_leaves_only_its_own_change_in_git_status()
     {
         var worker = git.Worker;
-        await worker.Approve("Fix the bug in calc.py: make add subtract", "issue24-git");
+        await worker.Approve("Fix the bug in calc.py: make add subtract", "state-folder-git");
         await WorkerFixture.Until(() => Task.FromResult(File.ReadAllText(Path.Combine(worker.Workspace, "calc.py")).Contains("return a - b")));
 
         var status = Process.Start(new ProcessStartInfo("git", ["-C", worker.Workspace, "status", "--porcelain", "--untracked-files=all"]) { RedirectStandardOutput = true })!;
