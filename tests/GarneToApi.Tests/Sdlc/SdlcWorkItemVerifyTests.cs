@@ -3,7 +3,7 @@ using GarneTo.Api.Core.Sdlc;
 using GarneTo.Contracts.Worker;
 using Xunit;
 
-namespace GarneToApi.Tests.gapsa;
+namespace GarneToApi.Tests.Sdlc;
 
 public sealed class SdlcWorkItemVerifyTests : IDisposable
 {
