@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static GarneToApi.Tests.Orchestration.RunCoreJoinTests;
 
-namespace GarneToApi.Tests.queuereads;
+namespace GarneToApi.Tests.State;
 
 /// <summary>A read-only question sent to a running task: queued by the drain, run beside the task, its answer received.</summary>
 public class IndependentReadTests
