@@ -6,7 +6,7 @@ using GarneToApi.Tests.Infrastructure;
 using Microsoft.AspNetCore.Http;
 using Xunit;
 
-namespace GarneToApi.Tests.Verify;
+namespace GarneToApi.Tests.Tools;
 
 public class MediaTests
 {
