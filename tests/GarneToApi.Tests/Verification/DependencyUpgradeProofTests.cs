@@ -4,7 +4,7 @@ using GarneTo.Api.Core.Agent.Recovery;
 using GarneTo.Api.Core.Agent.Verification;
 using Xunit;
 
-namespace GarneToApi.Tests.Verify2;
+namespace GarneToApi.Tests.Verification;
 
 public class DependencyUpgradeProofTests
 {

@@ -8,7 +8,7 @@ using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
 using Xunit;
 
-namespace GarneToApi.Tests.Promo;
+namespace GarneToApi.Tests.Verification;
 
 public class ProbeTestPromotionTests
 {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
-namespace GarneToApi.Tests.Verify;
+namespace GarneToApi.Tests.Verification;
 
 public class BehaviourProofServiceTests
 {

@@ -2,7 +2,7 @@ using System.Text.Json;
 using GarneTo.Api.Core.Agent.Verification;
 using Xunit;
 
-namespace GarneToApi.Tests.Verify;
+namespace GarneToApi.Tests.Verification;
 
 public class InstanceHostTests
 {

@@ -2,7 +2,7 @@ using GarneTo.Api.Core.Agent.Verification;
 using GarneToApi.Tests.Infrastructure;
 using Xunit;
 
-namespace GarneToApi.Tests.Verify;
+namespace GarneToApi.Tests.Verification;
 
 public class AppSmokeProofTests
 {
