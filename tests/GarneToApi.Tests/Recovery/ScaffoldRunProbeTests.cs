@@ -2,7 +2,7 @@ using GarneTo.Api.Core.Agent.Recovery;
 using GarneTo.Api.Core.Agent.Recovery.Templates;
 using Xunit;
 
-namespace GarneToApi.Tests.recovery;
+namespace GarneToApi.Tests.Recovery;
 
 public sealed class ScaffoldRunProbeTests : IDisposable
 {

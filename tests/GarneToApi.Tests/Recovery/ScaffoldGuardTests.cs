@@ -1,7 +1,7 @@
 using GarneTo.Api.Core.Agent.Recovery;
 using Xunit;
 
-namespace GarneToApi.Tests.recovery;
+namespace GarneToApi.Tests.Recovery;
 
 public sealed class ScaffoldGuardTests
 {

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.recovery;
+namespace GarneToApi.Tests.Recovery;
 
 public sealed class ScaffoldTemplateServiceTests : IDisposable
 {
