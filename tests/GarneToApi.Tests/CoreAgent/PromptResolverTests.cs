@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
 
-namespace GarneToApi.Tests.prompt;
+namespace GarneToApi.Tests.CoreAgent;
 
 public class PromptResolverTests
 {

@@ -1,7 +1,7 @@
 using GarneTo.Api.Core.Agent.Documents;
 using Xunit;
 
-namespace GarneToApi.Tests.prompt;
+namespace GarneToApi.Tests.CoreAgent;
 
 public class DocumentFileToolsTests
 {
