@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
-namespace GarneToApi.Tests.stream;
+namespace GarneToApi.Tests.Tasks;
 
 /// <summary>A task's event stream as the command line reads it: one stream from the start of the task to its final event.</summary>
 public class TaskEventStreamTests

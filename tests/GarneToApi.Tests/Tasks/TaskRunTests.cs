@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
-namespace GarneToApi.Tests.tasks;
+namespace GarneToApi.Tests.Tasks;
 
 /// <summary>A task run as the command line follows it: its state, its events and its control calls.</summary>
 public class TaskRunTests

@@ -14,7 +14,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static GarneToApi.Tests.Orchestration.AgentOrchestratorRunTests;
 
-namespace GarneToApi.Tests.history;
+namespace GarneToApi.Tests.Tasks;
 
 public class RunHistoryTests
 {
