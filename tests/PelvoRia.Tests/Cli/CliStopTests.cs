@@ -1,11 +1,10 @@
 using System.IO.Pipes;
 using PelvoRia.Interaction;
-using PelvoRia.Tests.Cli;
 using Garneto = PelvoRia.Tests.Cli.Cli;
 using PelvoRia.Worker;
 using Xunit;
 
-namespace PelvoRia.Tests.cli2;
+namespace PelvoRia.Tests.Cli;
 
 public sealed class CliStopTests
 {
