@@ -1,6 +1,0 @@
-namespace GarneTo.Api.Core.Agent
-{
-    public sealed partial class AgentOrchestrator : IAgentOrchestrator
-    {
-    }
-}

@@ -1,5 +1,0 @@
-namespace GarneTo.Api.Core.Agent.Recovery;
-
-public sealed partial class IncrementalScaffoldRunner
-{
-}
