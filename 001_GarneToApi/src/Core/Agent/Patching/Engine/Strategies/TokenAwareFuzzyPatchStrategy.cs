@@ -49,9 +49,7 @@ public sealed class TokenAwareFuzzyPatchStrategy
         var best = candidates[0];
         // A window that only overlaps an exact match does not compete with it; any other window,
         // or a second exact one, still does.
-        bool IsExact(Candidate c) => string.Equals(string.Join('\n', sourceLines.Skip(c.StartLine).Take(c.Length)), search, StringComparison.Ordinal);
-        var bestIsExact = IsExact(best);
-        var second = candidates.Skip(1).FirstOrDefault(c => !bestIsExact || IsExact(c) || c.StartLine + c.Length <= best.StartLine || c.StartLine >= best.StartLine + best.Length);
+        var second = candidates.Skip(1).FirstOrDefault(c => !best.Exact || c.Exact || c.StartLine + c.Length <= best.StartLine || c.StartLine >= best.StartLine + best.Length);
         // Ambiguity is checked before acceptance, so two close low scores report ambiguity rather
         // than low confidence.
         if (second is not null && (best.Score - second.Score) < AmbiguityMargin)
@@ -91,25 +89,25 @@ public sealed class TokenAwareFuzzyPatchStrategy
     private static List<Candidate> BuildCandidates(IReadOnlyList<string> sourceLines, IReadOnlyList<string> searchLines)
     {
         var candidates = new List<Candidate>();
+        var searchText = string.Join('\n', searchLines);
         for (var i = 0; i <= sourceLines.Count - searchLines.Count; i++)
         {
             var window = string.Join('\n', sourceLines.Skip(i).Take(searchLines.Count));
             // Search lines are re-joined per window; the score depends only on token sets, so
             // order and repetition do not matter.
-            var score = Similarity(window, string.Join('\n', searchLines));
+            var score = Similarity(window, searchText);
             if (score >= CandidateThreshold)
             {
-                candidates.Add(new Candidate(i, searchLines.Count, score));
+                candidates.Add(new Candidate(i, searchLines.Count, score, string.Equals(window, searchText, StringComparison.Ordinal)));
             }
         }
 
         // Equal scores put an exact window first and otherwise keep source order; equal top scores
         // are still rejected by the ambiguity margin unless only a window overlapping an exact
         // match ties it.
-        var searchText = string.Join('\n', searchLines);
         return candidates
             .OrderByDescending(c => c.Score)
-            .ThenByDescending(c => string.Equals(string.Join('\n', sourceLines.Skip(c.StartLine).Take(c.Length)), searchText, StringComparison.Ordinal))
+            .ThenByDescending(c => c.Exact)
             .ToList();
     }
 
@@ -155,5 +153,5 @@ public sealed class TokenAwareFuzzyPatchStrategy
             UsedSearchReplaceFallback = true
         };
 
-    private sealed record Candidate(int StartLine, int Length, double Score);
+    private sealed record Candidate(int StartLine, int Length, double Score, bool Exact);
 }
