@@ -156,15 +156,9 @@ public sealed class CapturedRequestLedger : ICapturedRequestLedger
 
         try
         {
-            var path = PathFor(workspaceRoot);
-            if (!File.Exists(path))
-            {
-                return new();
-            }
-
             // An unreadable or corrupt file reads as an empty list here; Mutate leaves such a file
             // untouched.
-            return JsonSerializer.Deserialize<List<CapturedRequest>>(File.ReadAllText(path), Json) ?? new();
+            return ReadStrict(workspaceRoot);
         }
         catch (Exception error)
         {
