@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using GarneTo.Api.Core.Agent.Tools.Shell;
 
@@ -5,6 +6,7 @@ namespace GarneTo.Api.Controllers.Worker;
 
 [ApiController]
 [WorkerModeOnly]
+[Authorize(Policy = "agent-access")]
 [Route("worker/v1/background-commands")]
 public sealed class WorkerBackgroundCommandsController
     : ControllerBase
