@@ -544,17 +544,12 @@ public sealed class AgentController : ControllerBase
 
         if (!_backgroundTaskRunner.Exists(taskId))
         {
-            // When the background task is not known, fall back to directly applying the
-            // approval payload carried by the client.
-            if (TryApproveDirect(taskId, request, out var directState, out var directReason))
-            {
-                return Ok(directState);
-            }
-
+            // A task the runner does not know has no server-side approval record, so the patches
+            // the client carries are not applied.
             return NotFound(new AgentResponse
             {
                 Type = "error",
-                Content = string.IsNullOrWhiteSpace(directReason) ? "Task not found." : directReason,
+                Content = "Task not found.",
                 Diff = null
             });
         }

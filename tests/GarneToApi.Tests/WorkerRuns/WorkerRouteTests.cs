@@ -55,6 +55,18 @@ public sealed class WorkerRouteTests(WorkerFixture worker) : IClassFixture<Worke
     }
 
     [Fact]
+    public async Task The_agent_api_applies_nothing_for_an_approval_of_a_task_it_does_not_know()
+    {
+        var root = Directory.CreateTempSubdirectory("garneto-routes-approve-").FullName;
+        File.WriteAllText(Path.Combine(root, "notes.txt"), "hello\n");
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("hello\n"u8));
+        var patch = new { workspaceRoot = root, targetPath = "notes.txt", originalHash = hash, proposedContent = "changed\n" };
+
+        Assert.Equal(404, (await worker.Send(Post, "api/agent/tasks/no-such-task/approve", new { approvalId = "a1", pendingApprovalPatches = new[] { patch } })).Status);
+        Assert.Equal("hello\n", File.ReadAllText(Path.Combine(root, "notes.txt")));
+    }
+
+    [Fact]
     public async Task A_conversation_is_saved_listed_read_moved_and_deleted()
     {
         var other = Directory.CreateTempSubdirectory("garneto-routes-other-").FullName;
