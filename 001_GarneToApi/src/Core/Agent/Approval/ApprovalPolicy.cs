@@ -166,16 +166,17 @@ public static class ApprovalDecision
     }
 
     /// <summary>
-    /// Looks at every part, but irreversibility is taken from the whole action, so an irreversible
-    /// write anywhere makes all Git parts a hard stop.
+    /// Looks at every part, but irreversibility is taken from the whole action or the catalog's
+    /// declaration of its tool, so an irreversible write anywhere makes all Git parts a hard stop.
     /// </summary>
     internal static bool IsHardStop(ActionRequest action)
     {
+        var irreversible = action.Irreversible || AgentToolCatalog.Get(action.Tool).Irreversible;
         return action.Parts.Any(part =>
             part.Category == ActionCategory.Deploy
-            || (part.Category == ActionCategory.Git && action.Irreversible)
+            || (part.Category == ActionCategory.Git && irreversible)
             || (part.Category == ActionCategory.WriteFile
-                && action.Irreversible
+                && irreversible
                 && part.Scope != ActionScope.Workspace));
     }
 
@@ -196,7 +197,7 @@ public static class ApprovalDecision
                 || (settings.SafeCommands && action.ModelDeclaredSafe == true),
             ActionCategory.Network => settings.Network,
             ActionCategory.Mcp => settings.Mcp,
-            ActionCategory.Git when !action.Irreversible => settings.Git,
+            ActionCategory.Git when !action.Irreversible && !AgentToolCatalog.Get(action.Tool).Irreversible => settings.Git,
             _ => false
         };
     }
