@@ -18,7 +18,7 @@ public static class AnswerOnlyTaskType
     /// Constrain per user constraint precedence for the specific run.
     /// Task types that do not write are returned unchanged,
     /// but mayChangeFiles:false and runs that forbid changes
-    /// replace write-capable selections with TaskType.Generate.
+    /// replace write-capable selections with the read-only TaskType.Explain.
     /// </summary>
     public static TaskType Constrain(TaskType taskType, bool? mayChangeFiles, bool runForbidsChanges)
     {
@@ -26,9 +26,9 @@ public static class AnswerOnlyTaskType
         // goes on to the write check.
         if (mayChangeFiles != false && !runForbidsChanges) return taskType;
         if (!IsWriteTaskType(taskType)) return taskType;
-        // Generate is itself a write task type, so a forbidden run still returns a write-capable
-        // type rather than a read-only one.
-        return TaskType.Generate;
+        // Explain, not Generate: Generate is itself a write task type, and a forbidden run must
+        // get a read-only one.
+        return TaskType.Explain;
     }
 
     public static bool IsWriteTaskType(TaskType taskType)
