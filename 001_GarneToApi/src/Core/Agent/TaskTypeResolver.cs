@@ -79,7 +79,8 @@ public sealed class TaskTypeResolver : ITaskTypeResolver
 
     /// <summary>
     /// Rules run in priority order and the first match wins. Reordering changes results, for
-    /// example a caller-supplied Fix must beat IDE actions, while learning prompts beat everything.
+    /// example a caller-supplied Fix must beat IDE actions, while meta and learning prompts beat
+    /// everything.
     /// </summary>
     public GarneTo.Api.Core.Agent.Models.TaskType Resolve(AgentRequest request, AgentIntent intent)
     {
@@ -88,9 +89,14 @@ public sealed class TaskTypeResolver : ITaskTypeResolver
             request.Context.Stage == RequestStage.Intent &&
             request.Context.Mode == AgentMode.Chat;
 
-        if (ShouldUseDirectLearningResponse(request, intent))
+        if (IsMetaPrompt(intent))
         {
             return Decide(GarneTo.Api.Core.Agent.Models.TaskType.Generate, "meta-prompt", request);
+        }
+
+        if (ShouldUseDirectLearningResponse(request, intent))
+        {
+            return Decide(GarneTo.Api.Core.Agent.Models.TaskType.Generate, "learning-example", request);
         }
 
         // A Generate hint with no target from the request or the intent is kept as Generate before
