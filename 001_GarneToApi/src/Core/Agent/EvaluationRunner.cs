@@ -840,9 +840,8 @@ public sealed class EvaluationRunner : IEvaluationRunner
     }
 
     /// <summary>
-    /// Any text that contains "parse" matches the last check, so the narrower phrases before it can
-    /// never change the result on their own. An error such as "Tests failed: ParseDate ..." marks
-    /// the scenario as a parser failure, and that fails it.
+    /// Only phrases that report a failed parse match, so a reply or an error such as "Tests failed:
+    /// ParseDate ..." that merely mentions parsing does not mark the scenario as a parser failure.
     /// </summary>
     private static bool IsParserFailureText(string? value)
     {
@@ -855,7 +854,8 @@ public sealed class EvaluationRunner : IEvaluationRunner
                value.Contains("valid JSON", StringComparison.OrdinalIgnoreCase) ||
                value.Contains("complete JSON", StringComparison.OrdinalIgnoreCase) ||
                value.Contains("middle of a JSON string", StringComparison.OrdinalIgnoreCase) ||
-               value.Contains("parse", StringComparison.OrdinalIgnoreCase);
+               value.Contains("could not parse", StringComparison.OrdinalIgnoreCase) ||
+               value.Contains("couldn't parse", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string NormalizeRiskLevel(string? value)
