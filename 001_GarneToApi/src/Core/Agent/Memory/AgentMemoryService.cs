@@ -187,8 +187,9 @@ public sealed class AgentMemoryService : IAgentMemoryService, IContextProvider, 
         foreach (var fact in _store.LoadAll())
         {
             // Uses <= while IsExpired uses >, so a fact exactly at its TTL is dropped on load but
-            // kept at runtime.
-            if (fact.CreatedAt.Add(AgentMemoryCategories.ResolveTtl(fact.Category)) <= now)
+            // kept at runtime. As in the runtime sweep, only auto-evicted categories are dropped.
+            if (fact.CreatedAt.Add(AgentMemoryCategories.ResolveTtl(fact.Category)) <= now
+                && AgentMemoryCategories.ShouldAutoEvict(fact.Category))
             {
                 _store.Remove(fact.Key);
                 expired++;
