@@ -99,11 +99,9 @@ public sealed class PlanReplanningService
 
     private PlanReplanningDecision BlockPlan(AgentPlan plan, PlanReplanningObservation observation)
     {
-        // PausePlan records a plan.paused event and saves the plan. The status is then overwritten
-        // to Blocked on the same instance, and that change is not saved through the store here.
-        _plans.PausePlan(plan.Id, observation.Message);
-        plan.Status = AgentPlanStatus.Blocked;
-        plan.BlockReason = observation.Message;
+        // BlockPlan sets the status to Blocked with the reason, records a plan.blocked event and
+        // saves the plan.
+        _plans.BlockPlan(plan.Id, observation.Message);
         Record(plan, "plan.replanned.blocked", Timeline.AgentTimelineStatus.Blocked, "Plan blocked", observation.Message);
         return new PlanReplanningDecision(false, false, true, observation.Message, plan);
     }

@@ -69,6 +69,13 @@ public sealed class PlanUpdateService
         Record(plan, "plan.paused", Timeline.AgentTimelineStatus.Blocked, "Plan paused", reason);
     });
 
+    public AgentPlan BlockPlan(string planId, string? reason) => Mutate(planId, plan =>
+    {
+        plan.Status = AgentPlanStatus.Blocked;
+        plan.BlockReason = reason;
+        Record(plan, "plan.blocked", Timeline.AgentTimelineStatus.Blocked, "Plan blocked", reason);
+    });
+
     /// <summary>
     /// Resuming does not touch step states, so a Blocked step stays blocked.
     /// </summary>
