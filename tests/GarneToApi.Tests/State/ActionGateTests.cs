@@ -87,6 +87,21 @@ public class ActionGateTests : IDisposable
         Assert.Equal("deny", _events.Last().ActionDecision!.Decision);
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task A_push_the_catalog_declares_irreversible_stops_for_the_owner_under_autonomous_or_the_git_setting(bool autonomous)
+    {
+        var current = _settings.Get(null);
+        _settings.Save(null, current.Version, current with { Autonomous = autonomous, Git = true });
+        _leases.Expect("task-1", interactiveSurfaceExpected: false);
+
+        var decision = await Request(Gate(), "git_push", ActionCategory.Git, "a6");
+
+        Assert.False(decision.Approved);
+        Assert.Equal(ActionDecisionSource.SurfaceUnavailable, decision.Source);
+    }
+
     [Fact]
     public void A_test_file_grant_covers_only_that_file_in_the_workspace()
     {
