@@ -39,4 +39,22 @@ public sealed class ManagedWebSearchTests
         Assert.False(failed.Succeeded);
         Assert.Contains("429", failed.Error);
     }
+
+    [Fact]
+    public async Task A_null_result_from_the_provider_comes_back_as_a_failed_result()
+    {
+        var result = await new ManagedWebSearchService([new NullResultProvider()]).SearchAsync("kestrel", 2);
+
+        Assert.False(result.Succeeded);
+        Assert.Equal("null-provider", result.ProviderName);
+        Assert.Empty(result.Items);
+    }
+
+    private sealed class NullResultProvider : IManagedWebSearchProvider
+    {
+        public string Name => "null-provider";
+        public bool IsAvailable => true;
+        public Task<ManagedWebSearchResult?> SearchAsync(string query, int maxResults, CancellationToken cancellationToken = default)
+            => Task.FromResult<ManagedWebSearchResult?>(null);
+    }
 }

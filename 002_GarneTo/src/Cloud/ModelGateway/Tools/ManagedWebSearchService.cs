@@ -49,8 +49,9 @@ public sealed class ManagedWebSearchService
         }
 
         // Failures come back as results rather than exceptions, so they are logged here and
-        // returned unchanged.
-        var result = await provider.SearchAsync(query, maxResults, cancellationToken).ConfigureAwait(false);
+        // returned unchanged; a null result is returned as a failed one.
+        var result = await provider.SearchAsync(query, maxResults, cancellationToken).ConfigureAwait(false)
+            ?? ManagedWebSearchResult.Failed(provider.Name, "The web search provider returned no result.");
         if (!result.Succeeded)
         {
             _logger?.LogWarning(
