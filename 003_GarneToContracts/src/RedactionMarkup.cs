@@ -71,6 +71,6 @@ public static partial class RedactionMarkup
     [GeneratedRegex("\\beyJ[A-Za-z0-9_-]{5,}\\.[A-Za-z0-9_-]{3,}\\.[A-Za-z0-9_-]{3,}\\b", RegexOptions.Compiled | RegexOptions.CultureInvariant)]
     private static partial Regex JwtRegex();
 
-    [GeneratedRegex("-----BEGIN (?:RSA|EC|OPENSSH|PRIVATE) KEY-----", RegexOptions.Compiled | RegexOptions.IgnoreCase)]
+    [GeneratedRegex("-----BEGIN (?:RSA|EC|OPENSSH|PRIVATE)(?: PRIVATE)? KEY-----", RegexOptions.Compiled | RegexOptions.IgnoreCase)]
     private static partial Regex PrivateKeyMarkerRegex();
 }

@@ -73,4 +73,12 @@ public class ContractJsonTests
         Assert.Equal("connecting with password=[REDAC", SecretRedactor.Redact(text, 31));
         Assert.Null(SecretRedactor.Redact(null, 10));
     }
+
+    [Theory]
+    [InlineData("-----BEGIN PRIVATE KEY-----")]
+    [InlineData("-----BEGIN RSA PRIVATE KEY-----")]
+    [InlineData("-----BEGIN EC PRIVATE KEY-----")]
+    [InlineData("-----BEGIN OPENSSH PRIVATE KEY-----")]
+    public void Secret_redactor_masks_the_usual_private_key_headers(string header)
+        => Assert.Equal("[REDACTED_PRIVATE_KEY]", SecretRedactor.Redact(header, 500));
 }
