@@ -40,7 +40,7 @@ public sealed partial class TaskRunExecutor
         var modelSettings = options.ModelSettings ?? await new ModelSettingsStore().LoadAsync(cancellationToken);
         // A fresh idempotency key is made per run. Provider selection is sent only when a provider
         // is named; otherwise it is left null.
-        var request = new WorkerTaskCreateRequest(workspace.WorkspaceId, options.Prompt, options.Mode, options.ConversationId, IdempotencyKey: Guid.NewGuid().ToString("N"), ClientTurnId: options.Prompt, ClientTurnSummary: "multi-file execution", ProviderSelection: string.IsNullOrWhiteSpace(options.Provider) ? null : new WorkerProviderSelection(options.Provider, options.UseOwnKey, options.Model), InteractiveSurfaceExpected: options.ApprovalSurfaceExpected, ModelSettings: modelSettings);
+        var request = new WorkerTaskCreateRequest(workspace.WorkspaceId, options.Prompt, options.Mode, options.ConversationId, IdempotencyKey: Guid.NewGuid().ToString("N"), ClientTurnId: Guid.NewGuid().ToString("N"), ClientTurnSummary: "multi-file execution", ProviderSelection: string.IsNullOrWhiteSpace(options.Provider) ? null : new WorkerProviderSelection(options.Provider, options.UseOwnKey, options.Model), InteractiveSurfaceExpected: options.ApprovalSurfaceExpected, ModelSettings: modelSettings);
         var task = await client.StartTaskAsync(request, cancellationToken);
         // Elapsed time is measured from task start, so it excludes opening the workspace and
         // loading model settings.

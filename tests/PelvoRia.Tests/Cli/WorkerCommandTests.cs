@@ -172,6 +172,8 @@ public sealed class WorkerCommandTests : IDisposable
         Assert.Equal("Added the README.", end.GetProperty("message").GetString());
         Assert.True(worker.Saw("POST", "/worker/v1/tasks/t1/actions/a1/decision", "\"decision\":\"approve\""));
         Assert.True(worker.Saw("POST", "/worker/v1/tasks", "\"interactiveSurfaceExpected\":true"));
+        var turnId = JsonDocument.Parse(worker.Requests.Single(request => request.Method == "POST" && request.Path == "/worker/v1/tasks").Body).RootElement.GetProperty("clientTurnId").GetString();
+        Assert.True(Guid.TryParseExact(turnId, "N", out _));
     }
 
     [Fact]
