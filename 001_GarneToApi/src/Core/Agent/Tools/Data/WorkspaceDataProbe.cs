@@ -78,7 +78,9 @@ public static class WorkspaceDataProbe
             connection = provider switch
             {
                 DataProvider.Postgres => new NpgsqlConnection(connectionString),
-                DataProvider.Sqlite => new SqliteConnection(connectionString),
+                // SQLite opens read-only, so no statement can write, even one after a command that
+                // ends the transaction.
+                DataProvider.Sqlite => new SqliteConnection(new SqliteConnectionStringBuilder(connectionString) { Mode = SqliteOpenMode.ReadOnly }.ToString()),
                 _ => throw new NotSupportedException(
                          "This workspace's data provider (" + provider + ") is not one this probe can speak. " +
                          "Postgres and SQLite are supported.")
@@ -113,11 +115,18 @@ public static class WorkspaceDataProbe
                     command.Transaction = transaction;
                     command.CommandText = sql;
                     command.CommandTimeout = (int)CommandTimeout.TotalSeconds;
+                    // Postgres is sent the text as a one-command batch, which the server refuses when it
+                    // holds more than one statement, so none can end the transaction ahead of a change.
+                    await using var batch = connection is NpgsqlConnection postgres
+                        ? new NpgsqlBatch(postgres, (NpgsqlTransaction)transaction) { BatchCommands = { new NpgsqlBatchCommand(sql) }, Timeout = command.CommandTimeout }
+                        : null;
                     // Set just before execution so a failure report can tell a rejected statement
                     // apart from a connection or transaction that never opened.
                     queryAttempted = true;
 
-                    await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+                    await using var reader = batch is null
+                        ? await command.ExecuteReaderAsync(cancellationToken)
+                        : await batch.ExecuteReaderAsync(cancellationToken);
 
                     var rows = new List<IReadOnlyDictionary<string, string?>>();
                     var truncated = false;
