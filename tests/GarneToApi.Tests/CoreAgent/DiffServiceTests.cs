@@ -117,6 +117,18 @@ public class DiffServiceTests : IDisposable
         Assert.Equal(new[] { "", "namespace Demo.Math;" }, result.UpdatedLines);
     }
 
+    [Fact]
+    public void An_exact_multi_line_edit_starting_after_the_indentation_keeps_the_file_indentation()
+    {
+        var engine = new AnchorModificationEngine(new MethodCatalogService());
+
+        var result = engine.Apply("src/Calc.cs", ["    {", "        return a + b;", "    }"], 1, new AnchorScope(1, 3),
+            [Edit("{\n        return a + b;", "{\n        return a - b;")], [], []);
+
+        Assert.True(result.Succeeded);
+        Assert.Equal(new[] { "    {", "        return a - b;", "    }" }, result.UpdatedLines);
+    }
+
     [Theory]
     [InlineData("        return a + b;", true)]
     [InlineData("        return a * b;", false)]

@@ -251,7 +251,12 @@ public sealed class AnchorModificationEngine : IAnchorModificationEngine
         // exactly the matched span because the search was also normalized to '\n'.
         var beforeMatch = workingText[..match.StartIndex];
         var afterMatch = workingText[(match.StartIndex + search.Length)..];
-        var adjustedReplace = StripSpuriousLeadingIndent(workingText, match.StartIndex, replace);
+        // A multi-line search matched exactly, so its lines after the first carry the file's own
+        // indentation; a replace whose first line is indented as the search's is written the same
+        // way and is spliced in as given.
+        var adjustedReplace = search.Contains('\n') && LeadingWhitespace(replace) == LeadingWhitespace(search)
+            ? replace
+            : StripSpuriousLeadingIndent(workingText, match.StartIndex, replace);
         var updatedText = beforeMatch + adjustedReplace + afterMatch;
         // Replacing text with identical text still succeeds but reports no change and zero
         // operations.
