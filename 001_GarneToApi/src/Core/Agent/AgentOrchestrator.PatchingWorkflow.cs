@@ -344,8 +344,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // a generic one while burning the call to find it out.
                     throw;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
+                    // Cancellation propagates; only a failure falls back to raw generation.
                     _timelineService.Record(new AgentTimelineEvent
                     {
                         TaskId = taskId,
