@@ -8,6 +8,8 @@ using GarneTo.Api.Infrastructure.LLM;
 using GarneTo.Api.Infrastructure.LLM.Models;
 using GarneTo.Api.Core.Agent.Interjection;
 using GarneTo.Api.Core.Agent.Patching.Engine;
+using GarneTo.Api.Core.Agent.Patching.Engine.Batching;
+using GarneTo.Api.Core.Agent.Patching.Planning;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -68,7 +70,31 @@ public class AgentOrchestratorRunTests
             => throw new NotSupportedException(targetMethod?.Name);
     }
 
-    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, string root = "") => new(
+    // The change planner stand-in: one operation for the model on the requested file.
+    private sealed class OneOperationPlanner : IChangePlanner
+    {
+        public Task<ChangePlanResult> BuildPlanAsync(PatchIntent intent, CancellationToken cancellationToken) => Task.FromResult(new ChangePlanResult
+        {
+            Success = true,
+            Plan = new ChangePlan { TargetPath = intent.TargetPath, Operations = [new ChangePlanOperation { Description = "make Sum add", TargetPath = intent.TargetPath, RequiresLlm = true }] }
+        });
+    }
+
+    // Keeps the intent it is handed, then meets the user's cancel while it runs.
+    private sealed class CancelledBatchExecutor(CancellationTokenSource cancel) : IPatchBatchExecutor
+    {
+        public PatchIntent? Received { get; private set; }
+
+        public Task<PatchBatchExecutionResult> ExecuteAsync(PatchIntent baseIntent, ChangePlan changePlan, CancellationToken cancellationToken, Func<AgentStreamEvent, Task>? onStream = null)
+        {
+            Received = baseIntent;
+            cancel.Cancel();
+            cancellationToken.ThrowIfCancellationRequested();
+            throw new InvalidOperationException("not cancelled");
+        }
+    }
+
+    private static AgentOrchestrator Orchestrator(ScriptedProvider provider, string root = "", IChangePlanner? changePlanner = null, IPatchBatchExecutor? patchBatchExecutor = null) => new(
         new IntentParser(),
         new TaskTypeResolver(),
         Unused.Of<IAgentScopeResolutionService>(),
@@ -94,7 +120,9 @@ public class AgentOrchestratorRunTests
         Unused.Of<IValidationLoopService>(),
         Unused.Of<ITestRunner>(),
         NullLogger<AgentOrchestrator>.Instance,
-        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance));
+        policyControlService: new AgentPolicyControlService(Options.Create(new AgentPolicyControlOptions()), NullLogger<AgentPolicyControlService>.Instance),
+        changePlanner: changePlanner,
+        patchBatchExecutor: patchBatchExecutor);
 
     internal static string Workspace()
     {
@@ -155,6 +183,28 @@ public class AgentOrchestratorRunTests
         Assert.Equal("completed", approved!.Status);
         await events;
         Assert.Contains("a + b", File.ReadAllText(Path.Combine(root, "Calc.cs")));
+    }
+
+    [Fact]
+    public async Task A_planned_edit_hands_the_batch_executor_the_request_operation_and_a_cancel_while_it_runs_stops_the_run()
+    {
+        var provider = new ScriptedProvider("""{"edits":[{"targetPath":"Calc.cs","search":"    public static int Sum(int a, int b) => a - b;","replace":"    public static int Sum(int a, int b) => a + b;"}]}""");
+        using var cancel = new CancellationTokenSource();
+        var executor = new CancelledBatchExecutor(cancel);
+        var root = Workspace();
+
+        var response = await Orchestrator(provider, root, new OneOperationPlanner(), executor).RunAsync(new AgentRequest
+        {
+            Input = "Fix Sum in Calc.cs so it adds instead of subtracting",
+            TaskType = TaskType.Modify,
+            TargetPath = "Calc.cs",
+            PreClassifiedIntent = new() { ModelChangeOperation = "ModifyMethodBody" },
+            Context = new() { WorkspaceRoot = root }
+        }, cancellationToken: cancel.Token);
+
+        Assert.Equal("ModifyMethodBody", executor.Received?.ModelChangeOperation);
+        Assert.Equal(0, provider.Calls);
+        Assert.Equal(typeof(OperationCanceledException).FullName, response.FailureExceptionType);
     }
 
     [Fact]
