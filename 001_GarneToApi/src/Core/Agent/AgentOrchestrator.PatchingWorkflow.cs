@@ -215,7 +215,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                 LegacyEdits = patchIntent.LegacyEdits,
                 RequireApproval = patchIntent.RequireApproval,
                 RequiresPlanning = patchIntent.RequiresPlanning,
+                ApplyCompletedFeatures = patchIntent.ApplyCompletedFeatures,
                 SessionId = patchIntent.SessionId,
+                ModelChangeOperation = patchIntent.ModelChangeOperation,
                 TaskId = patchIntent.TaskId,
                 ChangePlan = changePlan,
                 OperationBatch = changePlan.Operations,
@@ -342,8 +344,9 @@ public sealed partial class AgentOrchestrator : IAgentOrchestrator
                     // a generic one while burning the call to find it out.
                     throw;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
+                    // Cancellation propagates; only a failure falls back to raw generation.
                     _timelineService.Record(new AgentTimelineEvent
                     {
                         TaskId = taskId,
