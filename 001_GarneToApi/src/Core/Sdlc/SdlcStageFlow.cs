@@ -168,7 +168,7 @@ public static class SdlcStageFlow
             return [];
         }
 
-        // A parallel stage waits only until its predecessor leaves Planned, inheriting whatever
+        // A parallel stage waits only until its predecessor leaves NotStarted, inheriting whatever
         // that predecessor is waiting for.
         if (stage.RunsWithPrevious)
         {

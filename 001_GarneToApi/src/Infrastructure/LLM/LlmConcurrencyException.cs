@@ -32,7 +32,7 @@ public sealed class LlmConcurrencyException : TimeoutException
         string providerId,
         TimeSpan timeout)
     {
-        // Only Queue gets the "busy" wording; every other failure kind is reported as a generation
+        // Only QueueTimeout gets the "busy" wording; every other failure kind is reported as a generation
         // timeout. Seconds are rounded, so 29.6 shows as 30.
         return failure switch
         {
